@@ -1,0 +1,12 @@
+namespace Rebex.Net
+{
+	/// <summary>
+	/// Differs from SocksClientV5 only in passing false to the shared base.
+	/// </summary>
+	internal class SocksClientV4 : SocksClient
+	{
+		public SocksClientV4() : base(false)
+		{
+		}
+	}
+}

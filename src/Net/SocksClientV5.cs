@@ -1,0 +1,12 @@
+namespace Rebex.Net
+{
+	/// <summary>
+	/// Differs from SocksClientV4 only in passing true to the shared base.
+	/// </summary>
+	internal class SocksClientV5 : SocksClient
+	{
+		public SocksClientV5() : base(true)
+		{
+		}
+	}
+}

@@ -1,0 +1,321 @@
+using System;
+using System.Security.Cryptography;
+using Rebex.Security.Cryptography;
+using Rebex.Security.Cryptography.Pkcs;
+
+
+namespace Rebex.Security.Certificates
+{
+	/// <summary>
+	/// List of <see cref="Certificate"/> objects. <b>(deprecated)</b>
+	/// </summary>
+	/// <threadsafety static="true" instance="true"/>
+	public class CertificateCollection : CryptographicCollection, UB
+	{
+		/// <summary>
+		/// Initializes a new instance of the <see cref="CertificateCollection"/> class. <b>(deprecated)</b>
+		/// </summary>
+		public CertificateCollection()
+			: base(Asn1Type.Set)
+		{
+		}
+
+		/// <summary>
+		/// Called once per encoded element. The empty Certificate is added before its contents are
+		/// parsed, so a parse that fails partway leaves it in the list.
+		/// </summary>
+		UB UB.VH(Asn1Type type, bool constructed, int index)
+		{
+			UB certificate = new Certificate();
+			MK(certificate);
+			return certificate;
+		}
+
+
+		/// <summary>
+		/// Adds an <see cref="Certificate"/> to the collection. <b>(deprecated)</b>
+		/// </summary>
+		/// <param name="certificate">
+		/// The <see cref="Certificate"/> to be added.
+		/// </param>
+		/// <exception cref="ArgumentNullException">
+		/// value is a null reference (Nothing in Visual Basic).
+		/// </exception>
+		public void Add(Certificate certificate)
+		{
+			if (certificate == null)
+				throw new ArgumentNullException(nameof(certificate));
+			// Null is rejected here, so the public path never stores null and the typed getter's
+			// cast always sees a Certificate.
+			MK(certificate);
+		}
+
+		/// <summary>
+		/// Removes the first occurrence of a specific object from the collection. <b>(deprecated)</b>
+		/// </summary>
+		/// <param name="certificate"><see cref="Certificate"/>.</param>
+		/// <exception cref="ArgumentNullException"><paramref name="certificate"/> is a null reference.</exception>
+		public void Remove(Certificate certificate)
+		{
+			if (certificate == null)
+				throw new ArgumentNullException(nameof(certificate));
+			// Removal goes by ArrayList.Remove, first occurrence only. Two certificates with
+			// identical bytes but different instances may not match.
+			NK(certificate);
+		}
+
+		/// <summary>
+		/// Removes all elements from the collection. <b>(deprecated)</b>
+		/// </summary>
+		public void Clear()
+		{
+			QK();
+		}
+
+		/// <summary>
+		/// Gets the <see cref="Certificate"/> at the specified index. <b>(deprecated)</b>
+		/// </summary>
+		/// <value>
+		/// The element at the specified index.
+		/// </value>
+		/// <param name="index">
+		/// The zero-based index of the element to get or set.
+		/// </param>
+		public Certificate this[int index]
+		{
+			get
+			{
+				// This cast throws InvalidCastException if some other type was stored through the
+				// internal untyped indexer or MK.
+				Certificate certificate = (Certificate)base[index];
+				return certificate;
+			}
+		}
+
+		/// <summary>
+		/// Matches by encoded content, not by reference, so a separate Certificate with the same
+		/// bytes counts as contained. An empty collection returns false.
+		/// </summary>
+		internal bool RK(Certificate certificate)
+		{
+			if (certificate == null)
+				throw new ArgumentNullException(nameof(certificate));
+			// The raw data is read once, outside the loop, and reused for every comparison.
+			byte[] rawData = certificate.GetRawCertData();
+			int i = 0;
+			while (i < Count)
+			{
+				// Stops at the first match. The result depends only on IC.AJ over the two
+				// encodings.
+				if (IC.AJ(rawData, this[i].GetRawCertData()))
+					return true;
+				i += 1;
+			}
+			return false;
+		}
+
+
+		/// <summary>
+		/// Copies the elements of the collection to an <see cref="Array"/>,
+		/// starting at a particular index. <b>(deprecated)</b>
+		/// </summary>
+		/// <param name="array">The destination <see cref="Array"/>.</param>
+		/// <param name="index">The zero-based index in array at which copying begins.</param>
+		/// <exception cref="ArgumentNullException"><paramref name="array"/> is a null reference.</exception>
+		/// <exception cref="ArgumentOutOfRangeException"><paramref name="array"/> is multidimensional.</exception>
+		/// <exception cref="ArgumentException">The specified index is equal to or greater than the length of the <paramref name="array"/>.</exception>
+		public void CopyTo(Certificate[] array, int index)
+		{
+			// Forwards to ArrayList.CopyTo, which throws for a null array, a negative index or too
+			// little room after index.
+			base.CopyTo(array, index);
+		}
+
+	}
+
+	/// <summary>
+	/// The exception that is thrown when a certificate error occurs.
+	/// </summary>
+	[Serializable]
+	public class CertificateException : CryptographicException
+	{
+
+		/// <summary>
+		/// Initializes a new instance of the <see cref="CertificateException"/> class
+		/// with serialized data.
+		/// </summary>
+		/// <param name="info">
+		/// The <see cref="System.Runtime.Serialization.SerializationInfo"/> object
+		/// that holds the serialized object data.
+		/// </param>
+		/// <param name="context">
+		/// The <see cref="System.Runtime.Serialization.StreamingContext"/> structure
+		/// that contains contextual information about the source or destination.
+		/// </param>
+		/// <exception cref="ArgumentNullException">
+		/// <paramref name="info"/> is a null reference.
+		/// </exception>
+		public CertificateException(System.Runtime.Serialization.SerializationInfo info, System.Runtime.Serialization.StreamingContext context)
+			: base(info, context)
+		{
+		}
+
+		/// <summary>
+		/// Initializes a new instance of the <see cref="CertificateException"/> class
+		/// with a specified error message.
+		/// </summary>
+		/// <param name="message">
+		/// The error message that explains the reason for the exception.
+		/// </param>
+		public CertificateException(string message)
+			: base(message)
+		{
+		}
+
+		/// <summary>
+		/// Initializes a new instance of the <see cref="CertificateException"/> class
+		/// with a specified error message and a reference to the inner exception
+		/// that is the cause of this exception.
+		/// </summary>
+		/// <param name="message">
+		/// The error message that explains the reason for the exception.
+		/// </param>
+		/// <param name="innerException">
+		/// The exception that is the cause of the current exception.
+		/// If the innerException parameter is not a null reference, the current exception is raised in
+		/// a catch block that handles the inner exception.
+		/// </param>
+		public CertificateException(string message, Exception innerException)
+			: base(message, innerException)
+		{
+		}
+	}
+
+	/// <summary>
+	/// List of <see cref="CertificateExtension"/> objects.
+	/// </summary>
+	/// <threadsafety static="true" instance="true"/>
+	public class CertificateExtensionCollection : CryptographicCollection, UB
+	{
+		/// <summary>
+		/// Initializes a new instance of the <see cref="CertificateExtensionCollection"/> class.
+		/// </summary>
+		internal CertificateExtensionCollection()
+			: base(Asn1Type.Sequence)
+		{
+		}
+
+		/// <summary>
+		/// Initializes a new instance of the <see cref="CertificateExtensionCollection"/> class.
+		/// </summary>
+		/// <param name="data">DER-encoded extension sequence.</param>
+		/// <exception cref="CryptographicException"><paramref name="data"/> does not contain a valid X.509 extension sequence.</exception>
+		public CertificateExtensionCollection(byte[] data)
+			: this()
+		{
+			// EC.T parses data into this collection. Each extension is created by VH below. The
+			// read-only flag is not set, so the result stays editable.
+			EC.T(this, data);
+		}
+
+		/// <summary>
+		/// Each element of the sequence becomes a new CertificateExtension, appended in encoded
+		/// order.
+		/// </summary>
+		UB UB.VH(Asn1Type type, bool constructed, int index)
+		{
+			UB extension = new CertificateExtension();
+			MK(extension);
+			return extension;
+		}
+
+		/// <summary>
+		/// Gets the <see cref="CertificateExtension"/> at the specified index.
+		/// </summary>
+		/// <param name="index">The zero-based index of the element to get or set.</param>
+		/// <value>The element at the specified index.</value>
+		public new CertificateExtension this[int index]
+		{
+			get { return (CertificateExtension)base[index]; }
+			set
+			{
+				// Null is rejected so the string indexer can read ext.Oid without a null check.
+				if (value == null)
+					throw new ArgumentNullException(nameof(value));
+				// The base setter throws CryptographicException if the collection is read-only.
+				base[index] = value;
+			}
+		}
+
+		/// <summary>
+		/// Gets the first <see cref="CertificateExtension"/> that matches given OBJECT IDENTIFIER.
+		/// </summary>
+		/// <param name="oid">OBJECT IDENTIFIER.</param>
+		/// <value>The first <see cref="CertificateExtension"/> that matches given OBJECT IDENTIFIER.</value>
+		public CertificateExtension this[string oid]
+		{
+			get
+			{
+				if (oid == null)
+					throw new ArgumentNullException(nameof(oid));
+
+				// Parsing the argument lets ObjectIdentifier.Value be compared with each stored
+				// Oid, using ordinal string equality.
+				var oid2 = new ObjectIdentifier(oid);
+				foreach (CertificateExtension ext in this)
+				{
+					// Returns the first match. Later extensions with the same OID are never
+					// reached.
+					if (ext.Oid == oid2.Value)
+						return ext;
+				}
+
+				// No match gives null rather than an exception.
+				return null;
+			}
+		}
+
+
+
+		/// <summary>
+		/// Adds an <see cref="CertificateExtension"/> to the collection.
+		/// </summary>
+		/// <param name="extension">
+		/// The <see cref="CertificateExtension"/> to be added.
+		/// </param>
+		/// <exception cref="ArgumentNullException"><paramref name="extension"/>
+		/// is a null reference.</exception>
+		public void Add(CertificateExtension extension)
+		{
+			if (extension == null)
+				throw new ArgumentNullException(nameof(extension));
+			MK(extension);
+		}
+
+		/// <summary>
+		/// Removes the first occurrence of a specific object from the collection.
+		/// </summary>
+		/// <param name="extension"><see cref="CertificateExtension"/>.</param>
+		/// <exception cref="ArgumentNullException"><paramref name="extension"/> is a null reference.</exception>
+		public void Remove(CertificateExtension extension)
+		{
+			if (extension == null)
+				throw new ArgumentNullException(nameof(extension));
+			NK(extension);
+		}
+
+		/// <summary>
+		/// Copies the <see cref="CertificateExtension"/> elements of the collection to an <see cref="Array"/>,
+		/// starting at a particular index.
+		/// </summary>
+		/// <param name="array">The destination <see cref="Array"/>.</param>
+		/// <param name="index">The zero-based index in array at which copying begins.</param>
+		/// <exception cref="ArgumentNullException"><paramref name="array"/> is a null reference.</exception>
+		/// <exception cref="ArgumentOutOfRangeException"><paramref name="array"/> is multidimensional.</exception>
+		/// <exception cref="ArgumentException">The specified index is equal to or greater than the length of the <paramref name="array"/>.</exception>
+		public void CopyTo(CertificateExtension[] array, int index)
+		{
+			base.CopyTo(array, index);
+		}
+	}
+}

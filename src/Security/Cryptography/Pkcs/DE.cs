@@ -1,0 +1,89 @@
+namespace Rebex.Security.Cryptography.Pkcs
+{
+	internal class DE : UB
+	{
+		private readonly IC algorithmIdentifier;
+		private readonly MC Key;
+
+		public DE()
+		{
+			this.algorithmIdentifier = new IC();
+			this.Key = new MC();
+		}
+
+		/// <summary>
+		/// keyLength is in bits and only 40, 64 or 128 are accepted. The stored code must stay in
+		/// step with LL, so 40 is stored as 160 and read back as 40.
+		/// </summary>
+		public DE(int keyLength, byte[] key)
+		{
+			switch (keyLength)
+			{
+				case 40: this.algorithmIdentifier = new IC(160); break;
+				case 64: this.algorithmIdentifier = new IC(120); break;
+				case 128: this.algorithmIdentifier = new IC(58); break;
+				default: throw new System.Security.Cryptography.CryptographicException("Invalid RC2 key length encountered.");
+			}
+
+			this.Key = new MC(key, true);
+		}
+
+		/// <summary>
+		/// Inverse of the constructor mapping; any other stored code throws rather than guessing a
+		/// length.
+		/// </summary>
+		public int LL
+		{
+			get
+			{
+				switch (this.algorithmIdentifier.VI())
+				{
+					case 160: return 40;
+					case 120: return 64;
+					case 58: return 128;
+				}
+
+				throw new System.Security.Cryptography.CryptographicException("Invalid RC2 key length encountered.");
+			}
+		}
+
+		public byte[] ML { get { return this.Key.L; } }
+
+		#region ASN.1
+
+		void UB.UH(Asn1Type type, bool isImplicit, int structureTag)
+		{
+			EC.V(Asn1Type.Sequence, type, isImplicit);
+		}
+
+		/// <summary>
+		/// Tag 0 is the algorithm code and tag 1 is the key, matching the order YH writes.
+		/// </summary>
+		UB UB.VH(Asn1Type type, bool isImplicit, int structureTag)
+		{
+			switch (structureTag)
+			{
+				case 0: return this.algorithmIdentifier;
+				case 1: return this.Key;
+				default: return null;
+			}
+		}
+
+		void UB.WH(byte[] data, int index, int count)
+		{
+		}
+
+		void UB.XH()
+		{
+		}
+
+		void UB.YH(FC encoder)
+		{
+			encoder.J();
+			encoder.N(this.algorithmIdentifier, this.Key);
+			encoder.L();
+		}
+
+		#endregion
+	}
+}

@@ -1,0 +1,177 @@
+namespace Rebex.Security.Cryptography.Pkcs
+{
+	using System;
+	using System.IO;
+	using System.Security.Cryptography;
+
+	/// <summary>
+	/// DSA private key as a sequence of six integers in the order version, P, Q, G, Y, X. Reading
+	/// and writing use the same order.
+	/// </summary>
+	internal class DssPrivateKeyBlob : IAsn1Type
+	{
+		private readonly IntegerAsn1Type _version;
+		private readonly IntegerAsn1Type _valueP; // prime
+		private readonly IntegerAsn1Type _valueQ; // subprime
+		private readonly IntegerAsn1Type _valueG;
+		private readonly IntegerAsn1Type _valueY;
+		private readonly IntegerAsn1Type _valueX; // private 
+
+		private bool _parsed;
+
+		public DssPrivateKeyBlob()
+		{
+			this._version = new IntegerAsn1Type();
+			this._valueP = new IntegerAsn1Type();
+			this._valueQ = new IntegerAsn1Type();
+			this._valueG = new IntegerAsn1Type();
+			this._valueY = new IntegerAsn1Type();
+			this._valueX = new IntegerAsn1Type();
+		}
+
+		/// <summary>
+		/// Converts a SSH DSA key (public and private fields) to an ASN.1 <c>DsaPrivateKey</c> structure.
+		/// </summary>
+		internal DssPrivateKeyBlob(BinaryReader data, BinaryReader rest)
+		{
+			// Read length and head.
+			byte[] keyLengthBytes = ReadNetworkBytes(data);
+
+			string head = EncodingTools.ASCII.GetString(keyLengthBytes, 0, keyLengthBytes.Length);
+			// The first field names the key type and must be exactly ssh-dss.
+			if (keyLengthBytes.Length != "ssh-dss".Length || head != "ssh-dss")
+				throw new CryptographicException("Invalid DSA private key.");
+
+			// Read P, Q, G, Y
+			byte[] prime = ReadNetworkBytes(data);
+			byte[] subprime = ReadNetworkBytes(data);
+			byte[] generator = ReadNetworkBytes(data);
+			byte[] pubkey = ReadNetworkBytes(data);
+
+			// Read leftover
+			byte[] leftover = ReadNetworkBytes(rest);
+
+			// Initialize values.
+			this._version = new IntegerAsn1Type(0);
+			// P, Q, G and Y come from the public reader in that order, and X is the first field of
+			// the rest reader.
+			this._valueP = new IntegerAsn1Type(prime, false);
+			this._valueQ = new IntegerAsn1Type(subprime, false);
+			this._valueG = new IntegerAsn1Type(generator, false);
+			this._valueY = new IntegerAsn1Type(pubkey, false);
+			this._valueX = new IntegerAsn1Type(leftover, false);
+		}
+
+		internal DssPrivateKeyBlob(DSAParameters p)
+		{
+			this._version = new IntegerAsn1Type(0);
+			this._valueP = new IntegerAsn1Type(p.P, false);
+			this._valueQ = new IntegerAsn1Type(p.Q, false);
+			this._valueG = new IntegerAsn1Type(p.G, false);
+			this._valueY = new IntegerAsn1Type(p.Y, false);
+			this._valueX = new IntegerAsn1Type(p.X, false);
+		}
+
+		/// <summary>
+		/// Reads a 4-byte big-endian length, then that many bytes. For example, 00 00 00 07
+		/// followed by seven bytes returns those seven. At end of stream ReadBytes returns a
+		/// shorter array instead of throwing.
+		/// </summary>
+		private static byte[] ReadNetworkBytes(BinaryReader data)
+		{
+			// data.ReadInt32 returns unconverted value
+			byte[] b = data.ReadBytes(4);
+			// BitConverter uses host byte order, so the prefix is reversed on little-endian
+			// machines.
+			if (BitConverter.IsLittleEndian)
+				Array.Reverse(b, 0, b.Length);
+
+			int len = BitConverter.ToInt32(b, 0);
+			return data.ReadBytes(len);
+		}
+
+		public OctetStringAsn1Type GetXValue()
+		{
+			OctetStringAsn1Type xValue = new OctetStringAsn1Type(this._valueX.SaveToData());
+			return xValue;
+		}
+
+		/// <summary>
+		/// Returns an AlgorithmIdentifier structure for the DSA parameters.
+		/// </summary>
+		public AlgorithmIdentifier GetAlgorithmIdentifier()
+		{
+			DssParamsBlob p = new DssParamsBlob(this._valueP, this._valueQ, this._valueG);
+
+			AlgorithmIdentifier alg = new AlgorithmIdentifier(new ObjectIdentifier(ObjectIdentifierAsn1Type.DsaPublicKey), Asn1Writer.Encode(p));
+
+			return alg;
+		}
+
+		/// <summary>
+		/// Converts an ASN.1 <c>DsaPrivateKey</c> structure to an equivalent
+		/// <see cref="DSAParameters"/> structure.
+		/// </summary>
+		/// <returns>The DSA parameters formatted as a <b>DSAParameters</b>
+		/// structure.</returns>
+		public DSAParameters GetKey()
+		{
+			DSAParameters p = new DSAParameters();
+
+			p.P = IntegerAsn1Type.NormalizeInteger(this._valueP.Value);
+			p.Q = IntegerAsn1Type.NormalizeInteger(this._valueQ.Value);
+			p.G = IntegerAsn1Type.NormalizeInteger(this._valueG.Value);
+			p.Y = IntegerAsn1Type.NormalizeInteger(this._valueY.Value);
+			p.X = IntegerAsn1Type.NormalizeInteger(this._valueX.Value);
+
+			return p;
+		}
+
+		#region // reading & writing
+
+		void IAsn1Type.BeginRead(Asn1Type tagClass, bool isConstructed, int tagNumber)
+		{
+			Asn1Reader.EnsureType(Asn1Type.Sequence, tagClass, isConstructed);
+		}
+
+		IAsn1Type IAsn1Type.GetEmbeddedValueType(Asn1Type tagClass, bool isConstructed, int tagNumber)
+		{
+			switch (tagNumber)
+			{
+				case 0:
+					return this._version;
+				case 1:
+					return this._valueP;
+				case 2:
+					return this._valueQ;
+				case 3:
+					return this._valueG;
+				case 4:
+					return this._valueY;
+				case 5:
+					// Reaching X, the sixth element, marks the key complete, and EndRead throws
+					// otherwise. Later elements are ignored.
+					this._parsed = true;
+					return this._valueX;
+			}
+			return null;
+		}
+
+		void IAsn1Type.OnValue(byte[] node, int offset, int size)
+		{
+		}
+
+		void IAsn1Type.EndRead()
+		{
+			if (!this._parsed)
+				throw new CryptographicException("Invalid DssPrivateKey.");
+		}
+
+		public void Write(Asn1Writer writer)
+		{
+			writer.WriteSequence(new IAsn1Type[] { this._version, this._valueP, this._valueQ, this._valueG, this._valueY, this._valueX });
+		}
+
+		#endregion
+	}
+}

@@ -1,0 +1,60 @@
+using System.Collections;
+
+namespace Rebex.Security.Cryptography.Pkcs
+{
+	/// <summary>
+	/// CryptographicCollection of OIDs with values represented in IA5String (ASCII).
+	/// Used in the S/MIME standard.
+	/// </summary>
+	internal class IA5StringCollection : CryptographicCollection, UB
+	{
+
+		internal IA5StringCollection()
+			: base(Asn1Type.Sequence)
+		{
+		}
+
+		UB UB.VH(Asn1Type type, bool constructed, int tag)
+		{
+			// Context-specific tags arrive offset by 0x10000, so 0x10002 - 0x10000 stores context
+			// tag 2. Only 1, 2 and 6 are accepted; any other tag returns null.
+			switch (tag)
+			{
+				case 0x10001:
+				case 0x10002:
+				case 0x10006:
+					UB item = new WB(new KC(), (tag - 0x10000), Asn1Type.IA5String);
+					MK(item);
+					return item;
+			}
+
+			// invalid tag
+			return null;
+		}
+
+		public void Add(string value, NF kind)
+		{
+			// add to the collection
+			MK(new WB(new KC(Asn1Type.IA5String, EncodingTools.ASCII.GetBytes(value)), (int)kind, Asn1Type.IA5String));
+		}
+
+		public string[] GetValues(NF kind)
+		{
+			// The NF value is the context tag number itself, the same number Add stores.
+			int tag = (int)kind;
+			ArrayList found = new ArrayList();
+
+			// iterate the collection and store matching values into list
+			foreach (WB i in this)
+			{
+				// match context tag
+				if (i.RI == tag)
+					found.Add(((KC)i.QI).CJ);
+			}
+
+			// return the results
+			return (string[])found.ToArray(typeof(string));
+		}
+
+	}
+}

@@ -1,0 +1,97 @@
+using System.Security.Cryptography;
+using Rebex.Security.Certificates;
+
+namespace Rebex.Security.Cryptography.Pkcs
+{
+	/// <summary>
+	/// Issuer and serial number pair.
+	/// </summary>
+	internal class IssuerAndSerialNumber : UB
+	{
+		/// <summary>
+		/// Initializes a new instance of the IssuerAndSerialNumber class.
+		/// </summary>
+		public IssuerAndSerialNumber()
+		{
+		}
+
+		/// <summary>
+		/// Initializes a new instance of the IssuerAndSerialNumber class.
+		/// </summary>
+		/// <param name="issuer">The issuer.</param>
+		/// <param name="serialNumber">The serial number.</param>
+		public IssuerAndSerialNumber(DistinguishedName issuer, byte[] serialNumber)
+		{
+			_issuer = new PE(issuer);
+			_serialNumber = new IC(serialNumber);
+		}
+
+		/// <summary>
+		/// Gets the issuer.
+		/// </summary>
+		/// <value>The issuer.</value>
+		public DistinguishedName Issuer { get { return _issuer.L; } }
+
+		/// <summary>
+		/// Gets the serial number.
+		/// </summary>
+		/// <value>The serial number.</value>
+		public byte[] SerialNumber { get { return _serialNumber.L; } }
+
+		/// <summary>
+		/// Null until set by the two-argument constructor or by decoding. Issuer and SerialNumber
+		/// read them without a check.
+		/// </summary>
+		private PE _issuer;
+		private IC _serialNumber;
+
+		void UB.UH(Asn1Type type, bool constructed, int tag)
+		{
+			// IssuerAndSerialNumber is a SEQUENCE in BER encoding
+			EC.V(Asn1Type.Sequence, type, constructed);
+		}
+
+		/// <summary>
+		/// The issuer is expected under tag 0 and the serial number under tag 1. Any other child
+		/// returns null.
+		/// </summary>
+		UB UB.VH(Asn1Type type, bool constructed, int tag)
+		{
+			switch (tag)
+			{
+				case 0:
+					return _issuer = new PE();
+				case 1:
+					return _serialNumber = new IC();
+				default:
+					return null;
+			}
+		}
+
+		void UB.WH(byte[] data, int offset, int length)
+		{
+			// no simple value
+		}
+
+		/// <summary>
+		/// Runs when decoding ends. Both parts are required, so a sequence missing either one fails
+		/// here.
+		/// </summary>
+		void UB.XH()
+		{
+			// we need issuer
+			if (_issuer == null)
+				throw new CryptographicException("Subject identifier does not contain an issuer.");
+
+			// we need serial number
+			if (_serialNumber == null)
+				throw new CryptographicException("Subject identifier does not contain a serial number.");
+		}
+
+		void UB.YH(FC acceptor)
+		{
+			// The issuer is written before the serial number, the same order decoding expects.
+			acceptor.O(Asn1Type.Sequence, _issuer, _serialNumber);
+		}
+	}
+}

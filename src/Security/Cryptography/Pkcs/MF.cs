@@ -1,0 +1,88 @@
+using System;
+using System.Diagnostics.CodeAnalysis;
+using System.Security;
+using System.Security.Cryptography;
+using Rebex;
+using Rebex.Security;
+using Rebex.Security.Certificates;
+using Rebex.Security.Cryptography;
+namespace Rebex.Security.Cryptography.Pkcs {
+internal class MF : UB {
+	IC r;
+
+	IC s;
+
+	public MF() {
+	}
+
+	public MF(byte[] signature) {
+		// The raw form is r followed by s, each 20 bytes.
+		if (signature.Length != 40) {
+			throw new ArgumentException("Invalid signature.", "signature");
+		}
+		// A set high bit would read as negative, so a zero byte is put in front. For example, a
+		// first byte of 0x9A gives 21 bytes: 00 9A followed by the other 19.
+		int rPadding = signature[0] >> 7;
+		int sPadding = signature[20] >> 7;
+		byte[] rBytes = new byte[20 + rPadding];
+		byte[] sBytes = new byte[20 + sPadding];
+		Array.Copy(signature, 0, rBytes, rBytes.Length - 20, 20);
+		Array.Copy(signature, 20, sBytes, sBytes.Length - 20, 20);
+		r = new IC(rBytes);
+		s = new IC(sBytes);
+	}
+
+	public byte[] NO() {
+		byte[] rBytes = IC.YI(r.L, 20, 20);
+		byte[] sBytes = IC.YI(s.L, 20, 20);
+		byte[] result = new byte[40];
+		Array.Copy(rBytes, 0, result, 0, 20);
+		Array.Copy(sBytes, 0, result, 20, 20);
+		return result;
+	}
+
+	void UB.UH(Asn1Type type, bool constructed, int index) {
+		EC.V(Asn1Type.Sequence, type, constructed);
+	}
+
+	UB UB.VH(Asn1Type type, bool constructed, int index) {
+		int position = index;
+		switch (position) {
+		case 0:
+			r = new IC();
+			return r;
+		case 1:
+			s = new IC();
+			return s;
+		default:
+			return null;
+		}
+	}
+
+	void UB.WH(byte[] buffer, int offset, int count) {
+	}
+
+	/// <summary>
+	/// Both values must have been decoded, or the signature is rejected.
+	/// </summary>
+	void UB.XH() {
+		if (r == null) {
+			throw new CryptographicException("R value not found in DSS signature.");
+		}
+		if (s == null) {
+			throw new CryptographicException("S value not found in DSS signature.");
+		}
+	}
+
+	/// <summary>
+	/// Encoded as a sequence with r first, then s.
+	/// </summary>
+	void UB.YH(FC writer) {
+		FC output = writer;
+		UB[] items = new UB[2];
+		items[0] = r;
+		items[1] = s;
+		output.N(items);
+	}
+}
+}

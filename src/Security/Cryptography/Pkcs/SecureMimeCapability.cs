@@ -1,0 +1,112 @@
+using System.Diagnostics.CodeAnalysis;
+using System.Security;
+using System.Security.Cryptography;
+using Rebex;
+using Rebex.Security;
+using Rebex.Security.Certificates;
+using Rebex.Security.Cryptography;
+namespace Rebex.Security.Cryptography.Pkcs {
+public class SecureMimeCapability : UB {
+	private IF identifier;
+
+	private ZB parameterData;
+
+	internal SecureMimeCapability() {
+	}
+
+	public SecureMimeCapability(ObjectIdentifier oid) : this(oid, (byte[])null) {
+	}
+
+	/// <summary>
+	/// With null parameters, parameterData stays null, so the encoding holds only the identifier.
+	/// </summary>
+	public SecureMimeCapability(ObjectIdentifier oid, byte[] parameters) {
+		identifier = new IF(oid);
+		if (parameters != null) {
+			ZB data = new ZB();
+			EC.T(data, parameters);
+			this.parameterData = data;
+		}
+	}
+
+	public ObjectIdentifier Oid {
+		get {
+			return identifier.PN;
+		}
+	}
+
+	/// <summary>
+	/// Null when the capability carries no parameters.
+	/// </summary>
+	public byte[] Parameters {
+		get {
+			if (this.parameterData == null) {
+				return null;
+			}
+			return this.parameterData.L;
+		}
+	}
+
+	/// <summary>
+	/// The identifier reference is shared with the copy. The parameter data is copied through its
+	/// own PI.
+	/// </summary>
+	internal SecureMimeCapability PI() {
+		SecureMimeCapability copy = new SecureMimeCapability();
+		copy.identifier = identifier;
+		if (this.parameterData != null) {
+			copy.parameterData = this.parameterData.PI();
+		}
+		return copy;
+	}
+
+	void UB.UH(Asn1Type type, bool constructed, int index) {
+		EC.V(Asn1Type.Sequence, type, constructed);
+	}
+
+	/// <summary>
+	/// Element 0 is the identifier and element 1 the optional parameters.
+	/// </summary>
+	UB UB.VH(Asn1Type type, bool constructed, int index) {
+		int position = index;
+		switch (position) {
+		case 0:
+			identifier = new IF();
+			return identifier;
+		case 1:
+			this.parameterData = new ZB();
+			return this.parameterData;
+		default:
+			return null;
+		}
+	}
+
+	void UB.WH(byte[] buffer, int offset, int count) {
+	}
+
+	/// <summary>
+	/// Parameters are optional, but the identifier is required.
+	/// </summary>
+	void UB.XH() {
+		if (identifier == null) {
+			throw new CryptographicException("S/MIME capability does not contain an identifier.");
+		}
+	}
+
+	void UB.YH(FC writer) {
+		UB[] single;
+		if (this.parameterData == null) {
+			FC output = writer;
+			single = new UB[1];
+			single[0] = identifier;
+			output.N(single);
+			return;
+		}
+		FC target = writer;
+		UB[] items = new UB[2];
+		items[0] = identifier;
+		items[1] = this.parameterData;
+		target.N(items);
+	}
+}
+}

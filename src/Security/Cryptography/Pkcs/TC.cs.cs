@@ -1,0 +1,86 @@
+using System.Security.Cryptography;
+using Rebex.Security.Cryptography;
+
+namespace Rebex.Security.Cryptography.Pkcs
+{
+	internal class TC : UB
+	{
+		private readonly IF _contentType;
+		private UB _content;
+		private readonly bool _contentOptional;
+		private readonly ObjectIdentifier _expectedContentType;
+		private bool _contentFound;
+
+		internal TC(bool contentOptional)
+		{
+			_contentOptional = contentOptional;
+			_contentType = new IF();
+		}
+
+		internal TC(UB content, ObjectIdentifier contentType)
+		{
+			_contentType = new IF(contentType);
+			_expectedContentType = contentType;
+			_content = content;
+		}
+
+		public ObjectIdentifier UE
+		{
+			get { return _contentType.PN; }
+		}
+
+		protected virtual UB II()
+		{
+			return null;
+		}
+
+		void UB.UH(Asn1Type type, bool constructed, int index)
+		{
+			EC.V(Asn1Type.Sequence, type, constructed);
+		}
+
+		UB UB.VH(Asn1Type type, bool constructed, int index)
+		{
+			switch (index)
+			{
+				case 0:
+					return _contentType;
+				case 65536:
+					// Set before the optional check, so content that is present but skipped still
+					// counts as found in XH.
+					_contentFound = true;
+					if (_expectedContentType == null)
+					{
+						// With no expected type, optional content is skipped. Otherwise II
+						// supplies the parser, and the base II returns null.
+						if (_contentOptional)
+							return null;
+						_content = II();
+					}
+					else if (_expectedContentType.Value != _contentType.PN.Value)
+						throw new CryptographicException("Unexpected content type.");
+					// With an expected type, the content object passed to the constructor is
+					// reused, and only after the parsed type matches.
+					return new XB(_content, 0);
+				default:
+					return null;
+			}
+		}
+
+		void UB.WH(byte[] data, int offset, int count)
+		{
+		}
+
+		void UB.XH()
+		{
+			// Parsing ends with an error if the content element never appeared.
+			if (!_contentFound)
+				throw new CryptographicException("Content was not found.");
+		}
+
+		void UB.YH(FC writer)
+		{
+			writer.N(_contentType, new XB(_content, 0));
+		}
+	}
+}

@@ -1,0 +1,347 @@
+using System;
+using System.Collections;
+using Rebex.Security.Certificates;
+using Rebex.Security.Cryptography;
+
+namespace Rebex.Security.Cryptography.Pkcs
+{
+	/// <summary>
+	/// Represents the signed part of a certificate.
+	/// </summary>
+	internal class TbsCertificate : ISimpleTypeReceiver
+	{
+		public IntegerBinaryCoder VersionCoder;
+		public IntegerBinaryCoder SerialNumberCoder;
+		public AlgorithmIdentifier SignatureAlgorithmIdentifier;
+		public DistinguishedNameCoder IssuerCoder;
+		public CertificateValidity ValidityInfo;
+		public DistinguishedNameCoder SubjectCoder;
+		public PublicKeyInfo SubjectPublicKey;
+		private CertificateExtensionCollection extensions = new CertificateExtensionCollection();
+
+		/// <summary>
+		/// Inits.
+		/// </summary>
+		internal TbsCertificate(DistinguishedName issuer, byte[] serialNumber, DistinguishedName subject, PublicKeyInfo publicKey, AlgorithmIdentifier signatureAlgorithm, CertificateValidity validity)
+		{
+			// X.509 encodes version 3 as the value 2.
+			this.VersionCoder = new IntegerBinaryCoder(2);
+			this.SerialNumberCoder = new IntegerBinaryCoder(serialNumber);
+			this.SignatureAlgorithmIdentifier = signatureAlgorithm;
+			this.IssuerCoder = new DistinguishedNameCoder(issuer);
+			this.ValidityInfo = validity;
+			this.SubjectCoder = new DistinguishedNameCoder(subject);
+			this.SubjectPublicKey = publicKey;
+		}
+
+		/// <summary>
+		/// Inits.
+		/// </summary>
+		internal TbsCertificate()
+		{
+		}
+
+		/// <summary>
+		/// Serial number
+		/// </summary>
+		public byte[] SerialNumber
+		{
+			get
+			{
+				return this.SerialNumberCoder.Value;
+			}
+		}
+
+		/// <summary>
+		/// Signature algorithm
+		/// </summary>
+		public AlgorithmIdentifier SignatureAlgorithm
+		{
+			get
+			{
+				return this.SignatureAlgorithmIdentifier;
+			}
+		}
+
+		/// <summary>
+		/// Issuer
+		/// </summary>
+		public DistinguishedName Issuer
+		{
+			get
+			{
+				return this.IssuerCoder.Value;
+			}
+		}
+
+		/// <summary>
+		/// Subject
+		/// </summary>
+		public DistinguishedName Subject
+		{
+			get
+			{
+				return this.SubjectCoder.Value;
+			}
+		}
+
+		/// <summary>
+		/// Subject public key and algorithm
+		/// </summary>
+		public PublicKeyInfo PublicKey
+		{
+			get
+			{
+				return this.SubjectPublicKey;
+			}
+		}
+
+		/// <summary>
+		/// Validity period
+		/// </summary>
+		public CertificateValidity Validity
+		{
+			get
+			{
+				return this.ValidityInfo;
+			}
+		}
+
+		/// <summary>
+		/// Certificate extensions
+		/// </summary>
+		public CertificateExtensionCollection Extensions
+		{
+			get
+			{
+				return this.extensions;
+			}
+		}
+
+
+		#region ISimpleTypeReceiver Members
+
+		void ISimpleTypeReceiver.OpenData(Asn1Type asn1Type, bool raw, int tag)
+		{
+			ObjectCoder.VerifyAsn1Type(Asn1Type.Sequence, asn1Type, raw);
+		}
+
+
+		ISimpleTypeReceiver ISimpleTypeReceiver.GetItemReceiver(Asn1Type asn1Type, bool raw, int tag)
+		{
+			switch (tag)
+			{
+				//version
+				case 65536:
+					this.VersionCoder = new IntegerBinaryCoder();
+					// The version is explicitly tagged [0]; the wrapper removes the tag and passes
+					// the integer to VersionCoder.
+					return new TaggedCoder(this.VersionCoder, 0);
+				//serial number
+				case 0:
+					this.SerialNumberCoder = new IntegerBinaryCoder();
+					return this.SerialNumberCoder;
+				//signature algorithm
+				case 1:
+					this.SignatureAlgorithmIdentifier = new AlgorithmIdentifier();
+					return this.SignatureAlgorithmIdentifier;
+				//issuer
+				case 2:
+					this.IssuerCoder = new DistinguishedNameCoder();
+					return this.IssuerCoder;
+				//validity
+				case 3:
+					this.ValidityInfo = new CertificateValidity();
+					return this.ValidityInfo;
+				//subject
+				case 4:
+					this.SubjectCoder = new DistinguishedNameCoder();
+					return this.SubjectCoder;
+				//subject public key info
+				case 5:
+					this.SubjectPublicKey = new PublicKeyInfo();
+					return this.SubjectPublicKey;
+				//extensions
+				case 65539:
+					// Decoded extensions are added to the collection created with the object, so
+					// Extensions is never null.
+					return new TaggedCoder(this.extensions, 3);
+			}
+			return null;
+		}
+
+
+		void ISimpleTypeReceiver.WriteData(byte[] buffer, int offset, int length)
+		{
+		}
+
+
+		void ISimpleTypeReceiver.GotData()
+		{
+			// The version is not required; when it is absent VersionCoder stays null, as X.509
+			// then means version 1.
+			if (this.SerialNumberCoder == null)
+			{
+				throw new System.Security.Cryptography.CryptographicException("Serial number not found in certificate.");
+			}
+
+			if (this.SignatureAlgorithmIdentifier == null)
+			{
+				throw new System.Security.Cryptography.CryptographicException("Signature not found in certificate.");
+			}
+
+			if (this.IssuerCoder == null)
+			{
+				throw new System.Security.Cryptography.CryptographicException("Issuer algorithm not found in certificate.");
+			}
+
+			if (this.ValidityInfo == null)
+			{
+				throw new System.Security.Cryptography.CryptographicException("Validity not found in certificate.");
+			}
+
+			if (this.SubjectCoder == null)
+			{
+				throw new System.Security.Cryptography.CryptographicException("Subject not found in certificate.");
+			}
+
+			if (this.SubjectPublicKey == null)
+			{
+				throw new System.Security.Cryptography.CryptographicException("Public key info not found in certificate.");
+			}
+		}
+
+
+		void ISimpleTypeReceiver.EncodeData(Asn1BerEncoder coder)
+		{
+			ArrayList items = new ArrayList();
+
+			//version is optional
+			if (this.VersionCoder != null)
+			{
+				// A certificate decoded without a version is encoded without one, so the encoding
+				// reproduces the input.
+				items.Add(new TaggedCoder(this.VersionCoder, 0));
+			}
+
+			items.Add(this.SerialNumberCoder);
+			items.Add(this.SignatureAlgorithmIdentifier);
+			items.Add(this.IssuerCoder);
+			// Field order must follow the certificate structure, because the signature covers this
+			// encoding.
+			items.Add(this.ValidityInfo);
+			items.Add(this.SubjectCoder);
+			items.Add(this.SubjectPublicKey);
+
+			//extensions are written only when present
+			if (this.extensions.Count > 0)
+			{
+				// An empty collection leaves the [3] field out entirely.
+				items.Add(new TaggedCoder(this.extensions, 3));
+			}
+
+			coder.Write(Asn1Type.Sequence, items);
+		}
+		#endregion
+	}
+
+
+	/// <summary>
+	/// Represents the validity period of a certificate.
+	/// </summary>
+	internal class CertificateValidity : ISimpleTypeReceiver
+	{
+		private TimeCoder notBefore;
+		private TimeCoder notAfter;
+
+		/// <summary>
+		/// Inits.
+		/// </summary>
+		internal CertificateValidity()
+		{
+		}
+
+		/// <summary>
+		/// Inits with the effective and expiration dates.
+		/// </summary>
+		internal CertificateValidity(DateTime effectiveDate, DateTime expirationDate)
+		{
+			this.notBefore = new TimeCoder(effectiveDate);
+			this.notAfter = new TimeCoder(expirationDate);
+		}
+
+		/// <summary>
+		/// Effective date
+		/// </summary>
+		public DateTime NotBefore
+		{
+			get
+			{
+				return this.notBefore.ToDateTime();
+			}
+		}
+
+		/// <summary>
+		/// Expiration date
+		/// </summary>
+		public DateTime NotAfter
+		{
+			get
+			{
+				return this.notAfter.ToDateTime();
+			}
+		}
+
+
+		#region ISimpleTypeReceiver Members
+
+		void ISimpleTypeReceiver.OpenData(Asn1Type asn1Type, bool raw, int tag)
+		{
+			ObjectCoder.VerifyAsn1Type(Asn1Type.Sequence, asn1Type, raw);
+		}
+
+
+		ISimpleTypeReceiver ISimpleTypeReceiver.GetItemReceiver(Asn1Type asn1Type, bool raw, int tag)
+		{
+			switch (tag)
+			{
+				//effective date
+				case 0:
+					this.notBefore = new TimeCoder();
+					return this.notBefore;
+				//expiration date
+				case 1:
+					this.notAfter = new TimeCoder();
+					return this.notAfter;
+			}
+			return null;
+		}
+
+
+		void ISimpleTypeReceiver.WriteData(byte[] buffer, int offset, int length)
+		{
+		}
+
+
+		void ISimpleTypeReceiver.GotData()
+		{
+			if (this.notBefore == null)
+			{
+				throw new System.Security.Cryptography.CryptographicException("Effective date not found in certificate.");
+			}
+
+			if (this.notAfter == null)
+			{
+				throw new System.Security.Cryptography.CryptographicException("Expiration date not found in certificate.");
+			}
+		}
+
+
+		void ISimpleTypeReceiver.EncodeData(Asn1BerEncoder coder)
+		{
+			// The effective date must come before the expiration date in the encoding.
+			coder.WriteSequence(new ISimpleTypeReceiver[] { this.notBefore, this.notAfter });
+		}
+		#endregion
+	}
+}

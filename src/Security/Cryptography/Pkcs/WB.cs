@@ -1,0 +1,71 @@
+using System;
+using System.Security.Cryptography;
+
+namespace Rebex.Security.Cryptography.Pkcs
+{
+    /// <summary>
+    /// Implicit-tag wrapper. The tagged element's content is passed to the inner node as if it had
+    /// the bound type.
+    /// </summary>
+    internal class WB : UB
+    {
+        private UB m_node;
+
+        private readonly int m_tagNumber;
+
+        private readonly Asn1Type m_boundType;
+
+        /// <exception cref="T:System.ArgumentNullException"><paramref name="inner" /> is null.</exception>
+        public WB(UB inner, int tagNumber, Asn1Type boundType)
+        {
+            if (inner == null)
+            {
+                throw new ArgumentNullException("inner");
+            }
+
+            m_node = inner;
+            m_tagNumber = tagNumber;
+            m_boundType = boundType;
+        }
+
+        internal UB Inner
+        {
+            get { return m_node; }
+        }
+
+        public int TagNumber
+        {
+            get { return m_tagNumber; }
+        }
+
+        public void Object(Asn1Type type, bool primitive, int length)
+        {
+            Check.Argument(Asn1Type.Tagged, type, primitive);
+
+            // The inner node receives m_boundType rather than the incoming type, so it parses the
+            // content as the type the tag stands for.
+            m_node.Object(m_boundType, primitive, length);
+        }
+
+        public UB Node(Asn1Type type, bool primitive, int length)
+        {
+            return m_node.Node(type, primitive, length);
+        }
+
+        public void Block(byte[] value, int offset, int count)
+        {
+            m_node.Block(value, offset, count);
+        }
+
+        public void End()
+        {
+            m_node.End();
+        }
+
+        void UB.Save(ASN1ValueBounds bounds)
+        {
+            // Binds the tag number to the inner node and not to this wrapper.
+            bounds.Bind(m_tagNumber, m_node);
+        }
+    }
+}

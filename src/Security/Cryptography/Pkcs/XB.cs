@@ -1,0 +1,72 @@
+using System;
+using System.Security.Cryptography;
+
+namespace Rebex.Security.Cryptography.Pkcs
+{
+    /// <summary>
+    /// An ASN.1 node standing as an explicit-encoding container.
+    /// </summary>
+    internal class XB : UB
+    {
+        private UB m_node;
+
+        private readonly int m_tagNumber;
+
+        /// <exception cref="T:System.ArgumentNullException"><paramref name="inner" /> is null.</exception>
+        public XB(UB inner, int tagNumber)
+        {
+            if (inner == null)
+            {
+                throw new ArgumentNullException("inner");
+            }
+
+            m_node = inner;
+            m_tagNumber = tagNumber;
+        }
+
+        /// <exception cref="T:System.Security.Cryptography.CryptographicException"><paramref name="primitive" /> is false</exception>
+        public void Object(Asn1Type type, bool primitive, int length)
+        {
+            if (!primitive)
+            {
+                throw new CryptographicException("Primitive explicit node encountered.");
+            }
+
+            Check.Argument(Asn1Type.Tagged, type, primitive);
+        }
+
+        /// <summary>
+        /// Returns the inner node exactly once. Any later child throws, so the container holds at
+        /// most one element.
+        /// </summary>
+        public UB Node(Asn1Type type, bool primitive, int length)
+        {
+            if (m_node == null)
+            {
+                throw new CryptographicException("Explicit node with more than one underlying node encountered.");
+            }
+
+            UB result = m_node;
+            m_node = null;
+
+            return result;
+        }
+
+        /// <summary>
+        /// Bytes of the container itself are ignored. Content is parsed by the child returned from
+        /// Node.
+        /// </summary>
+        public void Block(byte[] value, int offset, int count)
+        {
+        }
+
+        public void End()
+        {
+        }
+
+        void UB.Save(ASN1ValueBounds bounds)
+        {
+            bounds.Expain(m_tagNumber, m_node);
+        }
+    }
+}

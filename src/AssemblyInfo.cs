@@ -4,6 +4,7 @@
 using System.Reflection;
 using A;
 using System.Runtime.InteropServices;
+using System.Runtime.CompilerServices;
 
 #if osx
 [assembly: AssemblyInfo("Mac OSX")]
@@ -30,6 +31,7 @@ using System.Runtime.InteropServices;
 // to COM components.  If you need to access a type in this assembly from 
 // COM, set the ComVisible attribute to true on that type.
 [assembly: ComVisible(false)]
+[assembly: InternalsVisibleTo("DeviceTester.Tests")]
 
 // The following GUID is for the ID of the typelib if this project is exposed to COM
 [assembly: Guid("1c034fc8-f8a5-4e5e-be71-9c8b10ab78c8")]

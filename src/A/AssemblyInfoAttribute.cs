@@ -1,6 +1,7 @@
 using System;
 namespace A
 {
+    [AttributeUsage(AttributeTargets.Assembly, AllowMultiple = true)]
     class AssemblyInfoAttribute : Attribute
     {
         public AssemblyInfoAttribute(String str) { }

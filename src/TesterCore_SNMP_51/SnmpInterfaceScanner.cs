@@ -140,8 +140,7 @@ namespace TesterCore_SNMP_51
 
                     if (!macs.ContainsKey(mvord.Key))
                     {
-                        // Appends ":12:34" to the value read from the MAC table in this path only.
-                        macs.Add(mvord.Key, mvord.Value + ":12:34");
+                        macs.Add(mvord.Key, mvord.Value);
                     }
                 }
 

@@ -48,7 +48,7 @@ namespace TesterCore_SNMP_51
 		/// </summary>
 		public static readonly List<SnmpQuery> oids = new List<SnmpQuery>() {
 				new SnmpQuery(){Description="SystemObjectID", OID=new Oid("1.3.6.1.2.1.1.2.0"), IsBinary=false, Type= SnmpQuery.SnmpQueryType.Get, Enabled = true},
-				new SnmpQuery(){Description="Hostnameazertyuiop", OID=new Oid("1.3.6.1.2.1.1.5.0"), IsBinary=false, Type= SnmpQuery.SnmpQueryType.Get, Enabled = true},
+				new SnmpQuery(){Description="Hostname", OID=new Oid("1.3.6.1.2.1.1.5.0"), IsBinary=false, Type= SnmpQuery.SnmpQueryType.Get, Enabled = true},
 				new SnmpQuery(){Description="Description", OID=new Oid("1.3.6.1.2.1.1.1.0"), IsBinary=false, Type= SnmpQuery.SnmpQueryType.Get, Enabled = true},
 				new SnmpQuery(){Description="Uptime", OID=new Oid("1.3.6.1.2.1.1.3.0"), IsBinary=false, Type= SnmpQuery.SnmpQueryType.Get, Enabled = true},
 				new SnmpQuery(){Description="Contact", OID=new Oid("1.3.6.1.2.1.1.4.0"), IsBinary=false, Type= SnmpQuery.SnmpQueryType.Get, Enabled = true},

@@ -84,7 +84,7 @@ namespace TesterCore_SNMP_51
         {
             // A non-empty context is sent as "vlan-" plus the given value, so "10" becomes
             // "vlan-10"; an empty or null context stays as it is.
-            if (!string.IsNullOrEmpty(context)) context = "vlan-" + context;
+            string vlanContext = string.IsNullOrEmpty(context) ? context : "vlan-" + context;
             SnmpV3Packet result = null;
             try
             {
@@ -92,12 +92,12 @@ namespace TesterCore_SNMP_51
                 {
                     target.Timeout = timeout;
                     SecureAgentParameters param = new SecureAgentParameters();
-                    fillParams(param, context);
+                    fillParams(param, vlanContext);
                     // Discovery fills the engine id, boots and time into param; the user, secrets
                     // and context are set again after it so the request goes out with this
                     // provider's own security settings.
                     target.Discovery(param);
-                    fillParams(param, context);
+                    fillParams(param, vlanContext);
                     result = (SnmpV3Packet)target.Request(pdu, param);
                 }
             }

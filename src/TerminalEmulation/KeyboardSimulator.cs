@@ -332,7 +332,7 @@ namespace Rebex.TerminalEmulation
 					return CsiSequence + (ScoFunctionKeyCodes[offset]);
 				}
 			}
-			else if ((options.FunctionKeysMode == FunctionKeysMode.Default) || (options.FunctionKeysMode == FunctionKeysMode.ScoAlternative))
+			else if ((options.FunctionKeysMode == FunctionKeysMode.CommonExtended) || (options.FunctionKeysMode == FunctionKeysMode.ScoAlternative))
 			{
 				// Builds the xterm-style modifier parameter: Shift gives 2, Alt 3, Ctrl 5, and
 				// combinations add, so Shift+Ctrl gives 6 and all three give 8.
@@ -358,7 +358,7 @@ namespace Rebex.TerminalEmulation
 
 				// In Default mode F1-F4 use SS3 P-S with the modifier parameter; F5 and above fall
 				// through to the CSI ~ encoding below.
-				if (options.FunctionKeysMode == FunctionKeysMode.Default && key <= ConsoleKey.F4)
+				if (options.FunctionKeysMode == FunctionKeysMode.CommonExtended && key <= ConsoleKey.F4)
 					return Ss3Sequence + (char)((int)'P' + (int)key - (int)ConsoleKey.F1) + subcodes;
 			}
 			else if (options.FunctionKeysMode == FunctionKeysMode.Wyse60)
@@ -571,7 +571,7 @@ namespace Rebex.TerminalEmulation
 					case ConsoleKey.PageDown: return CsiSequence + 'G';
 				}
 			}
-			else if (options.FunctionKeysMode == FunctionKeysMode.Default)
+			else if (options.FunctionKeysMode == FunctionKeysMode.CommonExtended)
 			{
 				switch (keyInfo.Key)
 				{

@@ -97,7 +97,7 @@ namespace Rebex.TerminalEmulation
 		/// <summary>
 		/// Format style of subsequent characters.
 		/// </summary>
-		HWB DUB.FG
+		TextIntensity DUB.FG
 		{
 			get { return terminal.FG; }
 			set

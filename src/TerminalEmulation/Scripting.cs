@@ -825,7 +825,7 @@ namespace Rebex.TerminalEmulation
 			{
 				// The terminal's EOL is appended, then the call waits for a line, which consumes
 				// the command echo. A disconnect or timeout surfaces here as an exception.
-				SendText(commandWithoutEOL + terminalOptions.EOLToString());
+				SendText(commandWithoutEOL + terminalOptions.OB());
 
 				// this will throw exceptions in case the Session is disconnected or corrupted somehow
 				WaitForInternal(ScriptEvent.Line);

@@ -2674,7 +2674,7 @@ namespace Rebex.TerminalEmulation
                     return;
 
                 // get a copy for myself
-                this.options = value.FB();
+                this.options = value.Validate();
 
                 // refresh nested structures
                 this.scripting.PB(this.options);

@@ -6,7 +6,6 @@ using System.Drawing.Imaging;
 using System.IO;
 using System.Security;
 using System.Text;
-using Rebex.TerminalEmulation.Interop;
 
 namespace Rebex.TerminalEmulation
 {
@@ -542,7 +541,7 @@ namespace Rebex.TerminalEmulation
 			{
 				if (this.cachedBackColor == null)
 				{
-					if (this.options == null || this.options.ColorScheme == TerminalColorScheme.Native)
+					if (this.options == null || this.options.ColorScheme == ColorScheme.Color)
 					{
 						this.cachedBackColor = new Color?(this.palette.GetColor(this.backColor));
 					}
@@ -551,7 +550,7 @@ namespace Rebex.TerminalEmulation
 						int fore = this.foreColor;
 						int back = this.backColor;
 						FontStyle fontStyle;
-						this.options.HB(this.palette, this.italic, this.underline, this.intensity == HWB.B, this.blinkMode != IWB.A, ref fore, ref back, out fontStyle);
+						this.options.HB(this.palette, this.italic, this.underline, this.intensity == TextIntensity.Bold, this.blinkMode != IWB.A, ref fore, ref back, out fontStyle);
 						this.cachedBackColor = new Color?(this.palette.GetColor(back));
 					}
 				}
@@ -571,7 +570,7 @@ namespace Rebex.TerminalEmulation
 			}
 		}
 
-		HWB DUB.FG
+		TextIntensity DUB.FG
 		{
 			get
 			{
@@ -827,7 +826,7 @@ namespace Rebex.TerminalEmulation
 			if (this.selectionStart.Y < minStart)
 			{
 				this.selectionStart.Y = minStart;
-				if (this.selectionMode == TextSelectionMode.Normal)
+				if (this.selectionMode == TextSelectionMode.Standard)
 				{
 					this.selectionStart.X = 0;
 				}
@@ -835,7 +834,7 @@ namespace Rebex.TerminalEmulation
 			if (this.selectionEnd.Y < minEnd)
 			{
 				this.selectionEnd.Y = minEnd;
-				if (this.selectionMode == TextSelectionMode.Normal)
+				if (this.selectionMode == TextSelectionMode.Standard)
 				{
 					this.selectionEnd.X = 0;
 				}
@@ -1144,7 +1143,7 @@ namespace Rebex.TerminalEmulation
 					start = this.VL(start, unit, true);
 					end = this.VL(end, unit, false);
 				}
-				else if (mode == TextSelectionMode.Normal && start == end)
+				else if (mode == TextSelectionMode.Standard && start == end)
 				{
 					// A zero-length Normal click with no unit clears the selection instead of
 					// selecting one empty spot.
@@ -1171,7 +1170,7 @@ namespace Rebex.TerminalEmulation
 							this.AddSelectionRectangles(this.selectionStart, this.selectionEnd, dirty);
 						}
 					}
-					else if (this.selectionMode == TextSelectionMode.Normal)
+					else if (this.selectionMode == TextSelectionMode.Standard)
 					{
 						if (start.Y > this.selectionEnd.Y || (start.Y == this.selectionEnd.Y && start.X >= this.selectionEnd.X) || end.Y < this.selectionStart.Y || (end.Y == this.selectionStart.Y && end.X <= this.selectionStart.X))
 						{
@@ -1963,7 +1962,7 @@ namespace Rebex.TerminalEmulation
 				cell.ForeColor = this.foreColor;
 				cell.Italic = this.italic;
 				cell.Underline = this.underline;
-				cell.Bold = (this.intensity == HWB.B);
+				cell.Bold = (this.intensity == TextIntensity.Bold);
 				cell.Blink = (this.blinkMode != IWB.A);
 				for (int i = 0; i < text.Length; i++)
 				{
@@ -2303,7 +2302,7 @@ namespace Rebex.TerminalEmulation
 					this.ResetColors();
 				}
 				IVB defaultBrush = this.brushes[0];
-				if (this.options.ColorScheme != TerminalColorScheme.Native)
+				if (this.options.ColorScheme != ColorScheme.Color)
 				{
 					int defaultFore = 0;
 					int defaultBack = 0;
@@ -2418,7 +2417,7 @@ namespace Rebex.TerminalEmulation
 								}
 								int fore = cell.ForeColor;
 								int back = cell.BackColor;
-								if (this.options.ColorScheme == TerminalColorScheme.Native)
+								if (this.options.ColorScheme == ColorScheme.Color)
 								{
 									style = this.options.GB(cell.Italic, cell.Underline, cell.Bold, cell.Blink);
 								}
@@ -3028,7 +3027,7 @@ namespace Rebex.TerminalEmulation
 
 		private ConsoleUnderline underline;
 
-		private HWB intensity;
+		private TextIntensity intensity;
 
 		private IWB blinkMode;
 

@@ -1,0 +1,12 @@
+namespace Rebex.TerminalEmulation
+{
+	/// <summary>
+	/// Sends data to the remote side.
+	/// </summary>
+	internal interface KUB
+	{
+		void W(string data);
+
+		void W(byte[] data, int offset, int count);
+	}
+}

@@ -36,7 +36,7 @@ namespace Rebex.TerminalEmulation
 		/// <param name="style">Character style.</param>
 		/// <param name="fore">Foreground color.</param>
 		/// <param name="back">Background color.</param>
-		public abstract void Draw(char c, int left, int top, TerminalFont font, FontStyle style, IVB fore, IVB back);
+		public abstract void Draw(char c, int left, int top, TerminalFont font, FontStyle style, GdiSolidBrush fore, GdiSolidBrush back);
 
 		/// <summary>
 		/// Fills surface's rectangular area with a designed back color.
@@ -46,7 +46,7 @@ namespace Rebex.TerminalEmulation
 		/// <param name="top">Absolute top position.</param>
 		/// <param name="width">Rectangle width.</param>
 		/// <param name="height">Rectangle height.</param>
-		public abstract void Fill(IVB back, int left, int top, int width, int height);
+		public abstract void Fill(GdiSolidBrush back, int left, int top, int width, int height);
 
 		/// <summary>
 		/// Moves a rectangular region of the surface and returns
@@ -98,9 +98,9 @@ namespace Rebex.TerminalEmulation
 			if (control == null)
 				throw new ArgumentNullException("control");
 
-			// FVB.DB selects the native device-context surface; otherwise drawing goes through
+			// NativeMethods.IsWindowsNT selects the native device-context surface; otherwise drawing goes through
 			// GDI+ on bitmaps.
-			if (FVB.DB)
+			if (NativeMethods.IsWindowsNT)
 				return new WindowGraphics(control);
 			else
 				return new BitmapGraphics(control);
@@ -114,7 +114,7 @@ namespace Rebex.TerminalEmulation
 			if (bitmap == null)
 				throw new ArgumentNullException("bitmap");
 
-			if (FVB.DB)
+			if (NativeMethods.IsWindowsNT)
 				return new WindowGraphics(bitmap);
 			else
 				return new BitmapGraphics(bitmap);
@@ -128,7 +128,7 @@ namespace Rebex.TerminalEmulation
 			if (graphics == null)
 				throw new ArgumentNullException("graphics");
 
-			if (FVB.DB)
+			if (NativeMethods.IsWindowsNT)
 				return new WindowGraphics(graphics, disposeOwner);
 			else
 				return new BitmapGraphics(graphics, disposeOwner);

@@ -19,10 +19,10 @@ namespace Rebex.TerminalEmulation
 			return null;
 		}
 
-		public override void Fill(IVB back, int left, int top, int width, int height)
+		public override void Fill(GdiSolidBrush back, int left, int top, int width, int height)
 		{ }
 
-		public override void Draw(char c, int left, int top, TerminalFont font, FontStyle style, IVB fore, IVB back)
+		public override void Draw(char c, int left, int top, TerminalFont font, FontStyle style, GdiSolidBrush fore, GdiSolidBrush back)
 		{ }
 	}
 }

@@ -52,14 +52,14 @@ namespace Rebex.TerminalEmulation
 			this.graphics = graphics;
 			this.disposeOwner = disposeOwner;
 
-			// The device context is taken only when FVB.DB is set; otherwise hdc stays zero.
-			hdc = FVB.DB ? this.graphics.GetHdc() : IntPtr.Zero;
-			if (FVB.DB)
-				region = FVB.TB(0, 0, 0, 0);
+			// The device context is taken only when NativeMethods.IsWindowsNT is set; otherwise hdc stays zero.
+			hdc = NativeMethods.IsWindowsNT ? this.graphics.GetHdc() : IntPtr.Zero;
+			if (NativeMethods.IsWindowsNT)
+				region = NativeMethods.CreateRectRegion(0, 0, 0, 0);
 			matrix = new Matrix();
 
-			FVB.QB(hdc, 6);
-			FVB.PB(hdc, 2);
+			NativeMethods.SetTextAlign(hdc, 6);
+			NativeMethods.SetBkMode(hdc, 2);
 		}
 
 		/// <summary>
@@ -90,7 +90,7 @@ namespace Rebex.TerminalEmulation
 		{
 			if (region != IntPtr.Zero)
 			{
-				FVB.IB(region);
+				NativeMethods.DeleteObject(region);
 				region = IntPtr.Zero;
 			}
 		}
@@ -103,17 +103,17 @@ namespace Rebex.TerminalEmulation
 		[System.Security.SecuritySafeCritical]
 		void FlushGdi()
 		{
-			FVB.KB();
+			NativeMethods.GdiFlush();
 		}
 
 		/// <summary>
 		/// Writes a text on the surface at supplied coordinates.
 		/// </summary>
-		public override void Draw(char c, int x, int y, TerminalFont font, FontStyle style, IVB fore, IVB back)
+		public override void Draw(char c, int x, int y, TerminalFont font, FontStyle style, GdiSolidBrush fore, GdiSolidBrush back)
 		{
 			if (disposed)
 				return;
-			font.SB(null, hdc, c, x, y, style, fore, back);
+			font.Draw(null, hdc, c, x, y, style, fore, back);
 		}
 
 		/// <summary>
@@ -124,7 +124,7 @@ namespace Rebex.TerminalEmulation
 		/// <param name="y">Absolute Y coordinate.</param>
 		/// <param name="width">Width.</param>
 		/// <param name="height">Height.</param>
-		public override void Fill(IVB back, int x, int y, int width, int height)
+		public override void Fill(GdiSolidBrush back, int x, int y, int width, int height)
 		{
 			if (disposed)
 				return;
@@ -132,10 +132,10 @@ namespace Rebex.TerminalEmulation
 		}
 
 		[System.Security.SecuritySafeCritical]
-		void FillRect(IVB back, int x, int y, int width, int height)
+		void FillRect(GdiSolidBrush back, int x, int y, int width, int height)
 		{
-			FVB.EVB rect = new FVB.EVB(x, y, width, height);
-			FVB.GB(hdc, ref rect, back.L);
+			NativeMethods.NativeRect rect = new NativeMethods.NativeRect(x, y, width, height);
+			NativeMethods.FillRect(hdc, ref rect, back.Handle);
 		}
 
 		public override Rectangle[] QueryRegion(
@@ -153,19 +153,19 @@ namespace Rebex.TerminalEmulation
 			Rectangle rect1 = new Rectangle(x1, y1, width, height);
 			Rectangle rect2 = new Rectangle(x2, y2, width, height);
 
-			FVB.EVB scroll;
+			NativeMethods.NativeRect scroll;
 			// Overlapping moves along one axis scroll the union of source and target so the
 			// vacated area is included.
 			if ((x1 == x2 || y1 == y2) && rect1.IntersectsWith(rect2))
 			{
-				scroll = new FVB.EVB(Rectangle.Union(rect2, rect1));
+				scroll = new NativeMethods.NativeRect(Rectangle.Union(rect2, rect1));
 			}
 			else
 			{
-				scroll = new FVB.EVB(rect2);
+				scroll = new NativeMethods.NativeRect(rect2);
 			}
 
-			FVB.FB(handle, x2 - x1, y2 - y1, IntPtr.Zero, ref scroll,
+			NativeMethods.ScrollWindowEx(handle, x2 - x1, y2 - y1, IntPtr.Zero, ref scroll,
 								region, IntPtr.Zero, (uint)0);
 			// Region.FromHrgn copies the handle's contents, so the region handle stays owned by
 			// this object.

@@ -125,7 +125,7 @@ namespace Rebex.TerminalEmulation
 		///		Writes a text on the surface at the supplied coordinates.
 		/// </summary>
 		public override void Draw(char c, int x, int y, TerminalFont font,
-								  FontStyle style, IVB fore, IVB back)
+								  FontStyle style, GdiSolidBrush fore, GdiSolidBrush back)
 		{
 			lock (syncRoot)
 			{
@@ -134,7 +134,7 @@ namespace Rebex.TerminalEmulation
 
 				// Drawing goes to the cache when present, then the cell is copied to the screen so
 				// both stay identical.
-				font.SB(cacheGraphics ?? graphics, IntPtr.Zero, c, x, y, style, fore, back);
+				font.Draw(cacheGraphics ?? graphics, IntPtr.Zero, c, x, y, style, fore, back);
 				if (cacheGraphics != null)
 				{
 					FlushGraphics(cacheGraphics);
@@ -146,18 +146,18 @@ namespace Rebex.TerminalEmulation
 			}
 		}
 
-		public override void Fill(IVB back, int x, int y, int width, int height)
+		public override void Fill(GdiSolidBrush back, int x, int y, int width, int height)
 		{
 			lock (syncRoot)
 			{
 				if (disposed)
 					return;
-				graphics.FillRectangle(back.M, x, y, width, height);
+				graphics.FillRectangle(back.Brush, x, y, width, height);
 				FlushGraphics(graphics);
 
 				if (cacheGraphics != null)
 				{
-					cacheGraphics.FillRectangle(back.M, x, y, width, height);
+					cacheGraphics.FillRectangle(back.Brush, x, y, width, height);
 					FlushGraphics(cacheGraphics);
 				}
 			}

@@ -403,7 +403,7 @@ namespace Rebex.TerminalEmulation
             this.syncRoot = new object();
 
             // screen-related stuff
-            this.view = new WVB(GUB.DB(this), null, this, 80, 25, Rebex.TerminalEmulation.TerminalFont.LB);
+            this.view = new WVB(TerminalGraphics.Create(this), null, this, 80, 25, Rebex.TerminalEmulation.TerminalFont.FontX);
 
             // initialize the channel monitor
             this.channelMonitor = new MUB();
@@ -435,8 +435,8 @@ namespace Rebex.TerminalEmulation
 
             this.Controls.Add(this.scrollBar);
 
-            if (FVB.DB)
-                this.clipRegionHandle = FVB.TB(0, 0, 0, 0);
+            if (NativeMethods.IsWindowsNT)
+                this.clipRegionHandle = NativeMethods.CreateRectRegion(0, 0, 0, 0);
 
             DoubleBuffered = UseDoubleBuffering;
 
@@ -1308,7 +1308,7 @@ namespace Rebex.TerminalEmulation
 
             if (this.clipRegionHandle != IntPtr.Zero)
             {
-                int dr = FVB.IB(this.clipRegionHandle);
+                int dr = NativeMethods.DeleteObject(this.clipRegionHandle);
                 this.clipRegionHandle = IntPtr.Zero;
             }
 
@@ -1355,7 +1355,7 @@ namespace Rebex.TerminalEmulation
             if (windowHandle == IntPtr.Zero)
                 windowHandle = Handle;
 
-            if (FVB.DB)
+            if (NativeMethods.IsWindowsNT)
             {
                 bool intercept = true;
 
@@ -1365,10 +1365,10 @@ namespace Rebex.TerminalEmulation
 
                     case 15: // WM_PAINT
                     {
-                        if (FVB.DB)
+                        if (NativeMethods.IsWindowsNT)
                         {
                             // build the clipping region
-                            if (3 == FVB.SB(windowHandle, this.clipRegionHandle, SupportsServerResize))
+                            if (3 == NativeMethods.GetUpdateRgn(windowHandle, this.clipRegionHandle, SupportsServerResize))
                                 this.clipRegion = Region.FromHrgn(this.clipRegionHandle);
                             else
                                 this.clipRegion = null;
@@ -2632,11 +2632,11 @@ namespace Rebex.TerminalEmulation
         [Browsable(true)]
         public override Font Font
         {
-            get { return this.view.YK.MB; }
+            get { return this.view.YK.Font; }
             set
             {
                 if (value == null)
-                    TerminalFont = TerminalFont.LB;
+                    TerminalFont = TerminalFont.FontX;
                 else
                     TerminalFont = new TerminalFont(value);
             }

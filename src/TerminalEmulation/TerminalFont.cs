@@ -149,7 +149,7 @@ namespace Rebex.TerminalEmulation
 			}
 		}
 
-		private GVB[] mUnmanagedCharacterMaps;
+		private GdiBrush[] mUnmanagedCharacterMaps;
 
 		private Bitmap mBitmap;
 		private IntPtr mBitmapNativeObject;
@@ -177,7 +177,7 @@ namespace Rebex.TerminalEmulation
 
 		private Point mDrawOffset;
 
-		private static GVB[] sLineBoxes;
+		private static GdiBrush[] sLineBoxes;
 
 		#region DOS/Native constructors
 
@@ -208,10 +208,10 @@ namespace Rebex.TerminalEmulation
 			}
 			mNormalCachedInBitmap = true;
 			mCharactersArea = new Rectangle(0, 0, spacing ? 9 : 8, font.Length / 256);
-			if (FVB.DB)
+			if (NativeMethods.IsWindowsNT)
 			{
-				GVB img;
-				mUnmanagedCharacterMaps = new GVB[256];
+				GdiBrush img;
+				mUnmanagedCharacterMaps = new GdiBrush[256];
 				byte[] bytes = new byte[32];
 				for (int i = 0; i < 256; ++i)
 				{
@@ -232,7 +232,7 @@ namespace Rebex.TerminalEmulation
 								bytes[x * 2 + 1] = 0xff;
 						}
 					}
-					img = new HVB(mCharactersArea.Width, mCharactersArea.Height, bytes);
+					img = new GdiPatternBrush(mCharactersArea.Width, mCharactersArea.Height, bytes);
 					mUnmanagedCharacterMaps[i] = img;
 				}
 			}
@@ -377,7 +377,7 @@ namespace Rebex.TerminalEmulation
 		/// Builds an 8x8 two-row dither pattern. Only even byte slots are written, so each row is
 		/// one byte followed by a zero byte.
 		/// </summary>
-		private static GVB CreateShadeImage(byte evenRows, byte oddRows)
+		private static GdiBrush CreateShadeImage(byte evenRows, byte oddRows)
 		{
 			byte[] bits = new byte[16];
 			for (int y = 0; y < 8; ++y)
@@ -387,7 +387,7 @@ namespace Rebex.TerminalEmulation
 				else
 					bits[y * 2] = oddRows;
 			}
-			return new HVB(8, 8, bits);
+			return new GdiPatternBrush(8, 8, bits);
 		}
 
 		#endregion
@@ -424,7 +424,7 @@ namespace Rebex.TerminalEmulation
 			else
 				mFonts[3] = mFonts[2];
 
-			if (FVB.DB)
+			if (NativeMethods.IsWindowsNT)
 			{
 				mFontsH = new IntPtr[4];
 				for (int i = 0; i < 4; ++i)
@@ -441,7 +441,7 @@ namespace Rebex.TerminalEmulation
 			// disposed.
 			if (sLineBoxes == null)
 			{
-				sLineBoxes = new GVB[3];
+				sLineBoxes = new GdiBrush[3];
 				sLineBoxes[0] = CreateShadeImage(0xEE, 0xBB);
 				sLineBoxes[1] = CreateShadeImage(0x55, 0xAA);
 				sLineBoxes[2] = CreateShadeImage(0x11, 0x44);
@@ -505,20 +505,20 @@ namespace Rebex.TerminalEmulation
 		{
 			if (mCachedForeground != foreground)
 			{
-				int color = FVB.NB(hdc, foreground);
+				int color = NativeMethods.SetTextColor(hdc, foreground);
 				mCachedForeground = foreground;
 			}
 			if (mCachedBackground != background)
 			{
-				int color = FVB.OB(hdc, background);
+				int color = NativeMethods.SetBkColor(hdc, background);
 				mCachedBackground = background;
 			}
 		}
 
 
 		[System.Security.SecuritySafeCritical]
-		internal void Draw(Graphics g, IntPtr hdc, char ch, int x, int y, FontStyle style, IVB brushFg,
-			IVB brushBg)
+		internal void Draw(Graphics g, IntPtr hdc, char ch, int x, int y, FontStyle style, GdiSolidBrush brushFg,
+			GdiSolidBrush brushBg)
 		{
 			if (brushFg == null)
 				throw new InvalidOperationException("Foreground brush cannot be null.");
@@ -546,9 +546,9 @@ namespace Rebex.TerminalEmulation
 			{
 				if (mNormalCachedInBitmap)
 				{
-					Color bColor = brushBg.T;
+					Color bColor = brushBg.Color;
 					int bg = bColor.ToArgb();
-					Color fColor = brushFg.T;
+					Color fColor = brushFg.Color;
 					int fg = fColor.ToArgb();
 					// Recolouring the cached bitmap is costly, so it happens only when either
 					// colour changes.
@@ -560,7 +560,7 @@ namespace Rebex.TerminalEmulation
 						{
 							Marshal.WriteInt32(mBitmapColorMatrices, 8, bg);
 							Marshal.WriteInt32(mBitmapColorMatrices, 12, fg);
-							int status = FVB.UB(mBitmapNativeObject, mBitmapColorMatrices);
+							int status = NativeMethods.GdipSetImagePalette(mBitmapNativeObject, mBitmapColorMatrices);
 						}
 						else
 						{
@@ -592,7 +592,7 @@ namespace Rebex.TerminalEmulation
 					// The clip limits Clear to this cell, giving an opaque background before the
 					// text is drawn.
 					g.SetClip(rect);
-					g.Clear(brushBg.T);
+					g.Clear(brushBg.Color);
 					g.ResetClip();
 					if (ch != ' ')
 					{
@@ -601,23 +601,23 @@ namespace Rebex.TerminalEmulation
 							s = mUnicode[(int)ch];
 						else
 							s = ch.ToString();
-						g.DrawString(s, font, brushFg.M, rect, StringFormat.GenericTypographic);
+						g.DrawString(s, font, brushFg.Brush, rect, StringFormat.GenericTypographic);
 					}
 				}
 			}
 			else
 			{
-				FVB.EVB r = new FVB.EVB(x, y, mCharactersArea.Width, mCharactersArea.Height);
+				NativeMethods.NativeRect r = new NativeMethods.NativeRect(x, y, mCharactersArea.Width, mCharactersArea.Height);
 				// In bitmap mode, space and full block skip the glyph map and fall through to the
 				// solid fills below.
 				if (mNormalCachedInBitmap && ch != ' ' && ch != '█')
 				{
-					SetUnmanagedColors(hdc, brushFg.R, brushBg.R);
-					bool b = FVB.GB(hdc, ref r, mUnmanagedCharacterMaps[c].L) != 0;
+					SetUnmanagedColors(hdc, brushFg.ColorRef, brushBg.ColorRef);
+					bool b = NativeMethods.FillRect(hdc, ref r, mUnmanagedCharacterMaps[c].Handle) != 0;
 					if ((style & FontStyle.Underline) != 0)
 					{
-						r = new FVB.EVB(x, y + mCharactersArea.Height * 14 / 16, mCharactersArea.Width, 1);
-						b = FVB.GB(hdc, ref r, brushFg.L) != 0;
+						r = new NativeMethods.NativeRect(x, y + mCharactersArea.Height * 14 / 16, mCharactersArea.Width, 1);
+						b = NativeMethods.FillRect(hdc, ref r, brushFg.Handle) != 0;
 					}
 				}
 				else
@@ -631,7 +631,7 @@ namespace Rebex.TerminalEmulation
 					{
 						case ' ':
 							{
-								bool b = FVB.GB(hdc, ref r, brushBg.L) != 0;
+								bool b = NativeMethods.FillRect(hdc, ref r, brushBg.Handle) != 0;
 								// A space still reaches the underline code when underline or
 								// strikeout is set.
 								if ((style & (FontStyle.Underline | FontStyle.Strikeout)) == 0)
@@ -641,21 +641,21 @@ namespace Rebex.TerminalEmulation
 						case '_':
 							if (mCharactersArea.Height < 16)
 							{
-								bool b = FVB.GB(hdc, ref r, brushBg.L) != 0;
-								r = new FVB.EVB(0, (mCharactersArea.Height - 1), mCharactersArea.Width - 1, 1);
-								r.I(x, y);
-								b = FVB.GB(hdc, ref r, brushFg.L) != 0;
+								bool b = NativeMethods.FillRect(hdc, ref r, brushBg.Handle) != 0;
+								r = new NativeMethods.NativeRect(0, (mCharactersArea.Height - 1), mCharactersArea.Width - 1, 1);
+								r.Offset(x, y);
+								b = NativeMethods.FillRect(hdc, ref r, brushFg.Handle) != 0;
 								return;
 							}
 							break;
 						case '▀':
-							r = new FVB.EVB(0, 0, mCharactersArea.Width, mCharactersArea.Height / 2);
-							r.I(x, y);
-							bool b2 = FVB.GB(hdc, ref r, brushFg.L) != 0;
-							r = new FVB.EVB(0, mCharactersArea.Height / 2, mCharactersArea.Width,
+							r = new NativeMethods.NativeRect(0, 0, mCharactersArea.Width, mCharactersArea.Height / 2);
+							r.Offset(x, y);
+							bool b2 = NativeMethods.FillRect(hdc, ref r, brushFg.Handle) != 0;
+							r = new NativeMethods.NativeRect(0, mCharactersArea.Height / 2, mCharactersArea.Width,
 								mCharactersArea.Height - mCharactersArea.Height / 2);
-							r.I(x, y);
-							bool b3 = FVB.GB(hdc, ref r, brushBg.L) != 0;
+							r.Offset(x, y);
+							bool b3 = NativeMethods.FillRect(hdc, ref r, brushBg.Handle) != 0;
 							return;
 
 						case '▄':
@@ -671,17 +671,17 @@ namespace Rebex.TerminalEmulation
 								// in background on top.
 								int a = '█' - ch;
 								a = a * mCharactersArea.Height / 8;
-								r = new FVB.EVB(0, 0, mCharactersArea.Width, a);
-								r.I(x, y);
-								bool b4 = FVB.GB(hdc, ref r, brushBg.L) != 0;
-								r = new FVB.EVB(0, a, mCharactersArea.Width, mCharactersArea.Height - a);
-								r.I(x, y);
-								bool b5 = FVB.GB(hdc, ref r, brushFg.L) != 0;
+								r = new NativeMethods.NativeRect(0, 0, mCharactersArea.Width, a);
+								r.Offset(x, y);
+								bool b4 = NativeMethods.FillRect(hdc, ref r, brushBg.Handle) != 0;
+								r = new NativeMethods.NativeRect(0, a, mCharactersArea.Width, mCharactersArea.Height - a);
+								r.Offset(x, y);
+								bool b5 = NativeMethods.FillRect(hdc, ref r, brushFg.Handle) != 0;
 								return;
 							}
 						case '█':
 							{
-								bool b = FVB.GB(hdc, ref r, brushFg.L) != 0;
+								bool b = NativeMethods.FillRect(hdc, ref r, brushFg.Handle) != 0;
 								return;
 							}
 						case '▌':
@@ -696,53 +696,53 @@ namespace Rebex.TerminalEmulation
 								// '▐'; for example '▌' gives 4/8 of the width in foreground.
 								int a = '▐' - ch;
 								a = a * mCharactersArea.Width / 8;
-								r = new FVB.EVB(0, 0, a, mCharactersArea.Height);
-								r.I(x, y);
-								bool b6 = FVB.GB(hdc, ref r, brushFg.L) != 0;
-								r = new FVB.EVB(a, 0, mCharactersArea.Width - a, mCharactersArea.Height);
-								r.I(x, y);
-								bool b7 = FVB.GB(hdc, ref r, brushBg.L) != 0;
+								r = new NativeMethods.NativeRect(0, 0, a, mCharactersArea.Height);
+								r.Offset(x, y);
+								bool b6 = NativeMethods.FillRect(hdc, ref r, brushFg.Handle) != 0;
+								r = new NativeMethods.NativeRect(a, 0, mCharactersArea.Width - a, mCharactersArea.Height);
+								r.Offset(x, y);
+								bool b7 = NativeMethods.FillRect(hdc, ref r, brushBg.Handle) != 0;
 								return;
 							}
 						case '▐':
-							r = new FVB.EVB(0, 0, mCharactersArea.Width / 2, mCharactersArea.Height);
-							r.I(x, y);
-							bool b8 = FVB.GB(hdc, ref r, brushBg.L) != 0;
-							r = new FVB.EVB(mCharactersArea.Width / 2, 0, mCharactersArea.Width - mCharactersArea.Width / 2,
+							r = new NativeMethods.NativeRect(0, 0, mCharactersArea.Width / 2, mCharactersArea.Height);
+							r.Offset(x, y);
+							bool b8 = NativeMethods.FillRect(hdc, ref r, brushBg.Handle) != 0;
+							r = new NativeMethods.NativeRect(mCharactersArea.Width / 2, 0, mCharactersArea.Width - mCharactersArea.Width / 2,
 								mCharactersArea.Height);
-							r.I(x, y);
-							bool b9 = FVB.GB(hdc, ref r, brushFg.L) != 0;
+							r.Offset(x, y);
+							bool b9 = NativeMethods.FillRect(hdc, ref r, brushFg.Handle) != 0;
 							return;
 
 						case '░':
 						case '▒':
 						case '▓':
-							SetUnmanagedColors(hdc, brushFg.R, brushBg.R);
+							SetUnmanagedColors(hdc, brushFg.ColorRef, brushBg.ColorRef);
 							// Indexes 0-2 match light, medium and dark shade.
-							bool b10 = FVB.GB(hdc, ref r, sLineBoxes[ch - 0x2591].L) != 0;
+							bool b10 = NativeMethods.FillRect(hdc, ref r, sLineBoxes[ch - 0x2591].Handle) != 0;
 							return;
 						case '▔':
 							{
 								int a = 1;
 								a = a * mCharactersArea.Height / 8;
-								r = new FVB.EVB(0, 0, mCharactersArea.Width, a);
-								r.I(x, y);
-								bool b11 = FVB.GB(hdc, ref r, brushFg.L) != 0;
-								r = new FVB.EVB(0, a, mCharactersArea.Width, mCharactersArea.Height - a);
-								r.I(x, y);
-								bool b12 = FVB.GB(hdc, ref r, brushBg.L) != 0;
+								r = new NativeMethods.NativeRect(0, 0, mCharactersArea.Width, a);
+								r.Offset(x, y);
+								bool b11 = NativeMethods.FillRect(hdc, ref r, brushFg.Handle) != 0;
+								r = new NativeMethods.NativeRect(0, a, mCharactersArea.Width, mCharactersArea.Height - a);
+								r.Offset(x, y);
+								bool b12 = NativeMethods.FillRect(hdc, ref r, brushBg.Handle) != 0;
 								return;
 							}
 						case '▕':
 							{
 								int a = 7;
 								a = a * mCharactersArea.Width / 8;
-								r = new FVB.EVB(0, 0, a, mCharactersArea.Height);
-								r.I(x, y);
-								bool b13 = FVB.GB(hdc, ref r, brushBg.L) != 0;
-								r = new FVB.EVB(a, 0, mCharactersArea.Width - a, mCharactersArea.Height);
-								r.I(x, y);
-								bool b14 = FVB.GB(hdc, ref r, brushFg.L) != 0;
+								r = new NativeMethods.NativeRect(0, 0, a, mCharactersArea.Height);
+								r.Offset(x, y);
+								bool b13 = NativeMethods.FillRect(hdc, ref r, brushBg.Handle) != 0;
+								r = new NativeMethods.NativeRect(a, 0, mCharactersArea.Width - a, mCharactersArea.Height);
+								r.Offset(x, y);
+								bool b14 = NativeMethods.FillRect(hdc, ref r, brushFg.Handle) != 0;
 								return;
 							}
 						case '▖':
@@ -765,30 +765,30 @@ namespace Rebex.TerminalEmulation
 								{
 									IntPtr br;
 									if ((mask & i) != 0)
-										br = brushFg.L;
+										br = brushFg.Handle;
 									else
-										br = brushBg.L;
+										br = brushBg.Handle;
 									switch (i)
 									{
 										case 1:
-											r = new FVB.EVB(0, 0, hw, hh);
-											r.I(x, y);
-											bool b15 = FVB.GB(hdc, ref r, br) != 0;
+											r = new NativeMethods.NativeRect(0, 0, hw, hh);
+											r.Offset(x, y);
+											bool b15 = NativeMethods.FillRect(hdc, ref r, br) != 0;
 											break;
 										case 2:
-											r = new FVB.EVB(hw, 0, mCharactersArea.Width - hw, hh);
-											r.I(x, y);
-											bool b16 = FVB.GB(hdc, ref r, br) != 0;
+											r = new NativeMethods.NativeRect(hw, 0, mCharactersArea.Width - hw, hh);
+											r.Offset(x, y);
+											bool b16 = NativeMethods.FillRect(hdc, ref r, br) != 0;
 											break;
 										case 4:
-											r = new FVB.EVB(0, hh, hw, mCharactersArea.Height - hh);
-											r.I(x, y);
-											bool b17 = FVB.GB(hdc, ref r, br) != 0;
+											r = new NativeMethods.NativeRect(0, hh, hw, mCharactersArea.Height - hh);
+											r.Offset(x, y);
+											bool b17 = NativeMethods.FillRect(hdc, ref r, br) != 0;
 											break;
 										case 8:
-											r = new FVB.EVB(hw, hh, mCharactersArea.Width - hw, mCharactersArea.Height - hh);
-											r.I(x, y);
-											bool b18 = FVB.GB(hdc, ref r, br) != 0;
+											r = new NativeMethods.NativeRect(hw, hh, mCharactersArea.Width - hw, mCharactersArea.Height - hh);
+											r.Offset(x, y);
+											bool b18 = NativeMethods.FillRect(hdc, ref r, br) != 0;
 											break;
 									}
 								}
@@ -796,11 +796,11 @@ namespace Rebex.TerminalEmulation
 							}
 						case '■':
 							{
-								bool b = FVB.GB(hdc, ref r, brushBg.L) != 0;
-								r = new FVB.EVB(mCharactersArea.Width / 4, mCharactersArea.Height / 4,
+								bool b = NativeMethods.FillRect(hdc, ref r, brushBg.Handle) != 0;
+								r = new NativeMethods.NativeRect(mCharactersArea.Width / 4, mCharactersArea.Height / 4,
 									   mCharactersArea.Width / 2, mCharactersArea.Height / 2);
-								r.I(x, y);
-								bool b19 = FVB.GB(hdc, ref r, brushFg.L) != 0;
+								r.Offset(x, y);
+								bool b19 = NativeMethods.FillRect(hdc, ref r, brushFg.Handle) != 0;
 								return;
 							}
 						case '─':
@@ -813,12 +813,12 @@ namespace Rebex.TerminalEmulation
 									{
 										IntPtr br;
 										if ((mTbl[cnt] & mask) != 0)
-											br = brushFg.L;
+											br = brushFg.Handle;
 										else
-											br = brushBg.L;
-										r = new FVB.EVB(mX[i], mY[j], mX[i + 1] - mX[i], mY[j + 1] - mY[j]);
-										r.I(x, y);
-										bool b20 = FVB.GB(hdc, ref r, br) != 0;
+											br = brushBg.Handle;
+										r = new NativeMethods.NativeRect(mX[i], mY[j], mX[i + 1] - mX[i], mY[j + 1] - mY[j]);
+										r.Offset(x, y);
+										bool b20 = NativeMethods.FillRect(hdc, ref r, br) != 0;
 										++cnt;
 									}
 								}
@@ -826,7 +826,7 @@ namespace Rebex.TerminalEmulation
 							}
 					}
 
-					SetUnmanagedColors(hdc, brushFg.R, brushBg.R);
+					SetUnmanagedColors(hdc, brushFg.ColorRef, brushBg.ColorRef);
 					// The offset of half a cell pairs with the text alignment flags passed below,
 					// centring each glyph in its cell.
 					int xx = x + mDrawOffset.X + mCharactersArea.Width / 2;
@@ -838,10 +838,10 @@ namespace Rebex.TerminalEmulation
 						if (mCachedFontFlags != code)
 						{
 							mCachedFontFlags = code;
-							IntPtr previous = FVB.HB(hdc, mFontsH[index]);
+							IntPtr previous = NativeMethods.SelectObject(hdc, mFontsH[index]);
 						}
 
-						bool b2 = FVB.JB(hdc, xx, yy, 6, ref r, ref ch, 1, IntPtr.Zero) != 0;
+						bool b2 = NativeMethods.ExtTextOutW(hdc, xx, yy, 6, ref r, ref ch, 1, IntPtr.Zero) != 0;
 					}
 
 					// Bit 2 of the style is underline; cells 16 or more pixels tall draw it as two
@@ -855,29 +855,29 @@ namespace Rebex.TerminalEmulation
 							mCachedFontFlags = code;
 							if (mCachedFontFlags != 0)
 							{
-								IntPtr previous = FVB.HB(hdc, mFontsH[0]);
+								IntPtr previous = NativeMethods.SelectObject(hdc, mFontsH[0]);
 							}
 
-							bool b4 = FVB.PB(hdc, 1) != 0;
+							bool b4 = NativeMethods.SetBkMode(hdc, 1) != 0;
 							ch = '_';
 
 							int off = mCharactersArea.Width / 5;
 							xx -= off;
-							bool b5 = FVB.JB(hdc, xx, yy, 4, ref r, ref ch, 1, IntPtr.Zero) != 0;
+							bool b5 = NativeMethods.ExtTextOutW(hdc, xx, yy, 4, ref r, ref ch, 1, IntPtr.Zero) != 0;
 							xx += off * 2;
-							bool b6 = FVB.JB(hdc, xx, yy, 4, ref r, ref ch, 1, IntPtr.Zero) != 0;
-							bool b7 = FVB.PB(hdc, 2) != 0;
+							bool b6 = NativeMethods.ExtTextOutW(hdc, xx, yy, 4, ref r, ref ch, 1, IntPtr.Zero) != 0;
+							bool b7 = NativeMethods.SetBkMode(hdc, 2) != 0;
 
 							if (mCachedFontFlags != 0)
 							{
-								IntPtr previous = FVB.HB(hdc, mFontsH[index]);
+								IntPtr previous = NativeMethods.SelectObject(hdc, mFontsH[index]);
 							}
 						}
 						else
 						{
-							r = new FVB.EVB(0, (mCharactersArea.Height - 1), mCharactersArea.Width, 1);
-							r.I(x, y);
-							bool b9 = FVB.GB(hdc, ref r, brushFg.L) != 0;
+							r = new NativeMethods.NativeRect(0, (mCharactersArea.Height - 1), mCharactersArea.Width, 1);
+							r.Offset(x, y);
+							bool b9 = NativeMethods.FillRect(hdc, ref r, brushFg.Handle) != 0;
 						}
 					}
 				}
@@ -904,7 +904,7 @@ namespace Rebex.TerminalEmulation
 				{
 					if (mFontsH[i] != IntPtr.Zero)
 					{
-						int hr = FVB.IB(mFontsH[i]);
+						int hr = NativeMethods.DeleteObject(mFontsH[i]);
 						mFontsH[i] = IntPtr.Zero;
 					}
 				}
@@ -938,17 +938,17 @@ namespace Rebex.TerminalEmulation
 
 		#region Interop methods
 
-		internal bool GetCharacterMap(NWB image, char ch, int x, int y, IVB brushFg, IVB brushBg)
+		internal bool GetCharacterMap(NWB image, char ch, int x, int y, GdiSolidBrush brushFg, GdiSolidBrush brushBg)
 		{
-			int cf = brushFg.Q();
-			int cb = brushBg.Q();
+			int cf = brushFg.ToArgb();
+			int cb = brushBg.ToArgb();
 			char key = ch;
 			if (ch >= '─' && ch <= '╿')
 				key = '─';
 			switch (key)
 			{
 				case ' ':
-					image.A(x, y, mCharactersArea.Width, mCharactersArea.Height, brushBg.Q());
+					image.A(x, y, mCharactersArea.Width, mCharactersArea.Height, brushBg.ToArgb());
 					return true;
 				case '─':
 					{
@@ -971,9 +971,9 @@ namespace Rebex.TerminalEmulation
 						return true;
 					}
 				case '▀':
-					image.A(x, y, mCharactersArea.Width, mCharactersArea.Height / 2, brushFg.Q());
+					image.A(x, y, mCharactersArea.Width, mCharactersArea.Height / 2, brushFg.ToArgb());
 					image.A(x, y + mCharactersArea.Height / 2, mCharactersArea.Width,
-						mCharactersArea.Height - mCharactersArea.Height / 2, brushBg.Q());
+						mCharactersArea.Height - mCharactersArea.Height / 2, brushBg.ToArgb());
 					return true;
 				case '▁':
 				case '▂':
@@ -985,12 +985,12 @@ namespace Rebex.TerminalEmulation
 					{
 						int a = '█' - ch;
 						a = a * mCharactersArea.Height / 8;
-						image.A(x, y, mCharactersArea.Width, a, brushBg.Q());
-						image.A(x, y + a, mCharactersArea.Width, mCharactersArea.Height - a, brushFg.Q());
+						image.A(x, y, mCharactersArea.Width, a, brushBg.ToArgb());
+						image.A(x, y + a, mCharactersArea.Width, mCharactersArea.Height - a, brushFg.ToArgb());
 						return true;
 					}
 				case '█':
-					image.A(x, y, mCharactersArea.Width, mCharactersArea.Height, brushFg.Q());
+					image.A(x, y, mCharactersArea.Width, mCharactersArea.Height, brushFg.ToArgb());
 					return true;
 				case '▉':
 				case '▊':
@@ -1002,23 +1002,23 @@ namespace Rebex.TerminalEmulation
 					{
 						int a = '▐' - ch;
 						a = a * mCharactersArea.Width / 8;
-						image.A(x, y, a, mCharactersArea.Height, brushFg.Q());
-						image.A(x + a, y, mCharactersArea.Width - a, mCharactersArea.Height, brushBg.Q());
+						image.A(x, y, a, mCharactersArea.Height, brushFg.ToArgb());
+						image.A(x + a, y, mCharactersArea.Width - a, mCharactersArea.Height, brushBg.ToArgb());
 						return true;
 					}
 				case '▐':
-					image.A(x, y, mCharactersArea.Width / 2, mCharactersArea.Height, brushBg.Q());
+					image.A(x, y, mCharactersArea.Width / 2, mCharactersArea.Height, brushBg.ToArgb());
 					image.A(x + mCharactersArea.Width / 2, y, mCharactersArea.Width - mCharactersArea.Width / 2,
-						 mCharactersArea.Height, brushFg.Q());
+						 mCharactersArea.Height, brushFg.ToArgb());
 					return true;
 				case '░':
 				case '▒':
 				case '▓':
-					image.A(x, y, mCharactersArea.Width, mCharactersArea.Height, brushBg.Q());
+					image.A(x, y, mCharactersArea.Width, mCharactersArea.Height, brushBg.ToArgb());
 					// Shades 1-3 scale the foreground alpha to 1/4, 2/4 or 3/4 of its value over
 					// the background fill.
 					int p = ch - 0x2590;
-					Color fc = brushFg.T;
+					Color fc = brushFg.Color;
 					int f = ((p * fc.A >> 2) << 24) + (fc.R << 16) + (fc.G << 8) + fc.B;
 					image.A(x, y, mCharactersArea.Width, mCharactersArea.Height, f);
 					return true;
@@ -1026,16 +1026,16 @@ namespace Rebex.TerminalEmulation
 					{
 						int a = 1;
 						a = a * mCharactersArea.Height / 8;
-						image.A(x, y, mCharactersArea.Width, a, brushFg.Q());
-						image.A(x, y + a, mCharactersArea.Width, mCharactersArea.Height - a, brushBg.Q());
+						image.A(x, y, mCharactersArea.Width, a, brushFg.ToArgb());
+						image.A(x, y + a, mCharactersArea.Width, mCharactersArea.Height - a, brushBg.ToArgb());
 						return true;
 					}
 				case '▕':
 					{
 						int a = 7;
 						a = a * mCharactersArea.Width / 8;
-						image.A(x, y, a, mCharactersArea.Height, brushBg.Q());
-						image.A(x + a, y, mCharactersArea.Width - a, mCharactersArea.Height, brushFg.Q());
+						image.A(x, y, a, mCharactersArea.Height, brushBg.ToArgb());
+						image.A(x + a, y, mCharactersArea.Width - a, mCharactersArea.Height, brushFg.ToArgb());
 						return true;
 					}
 				case '▖':
@@ -1079,9 +1079,9 @@ namespace Rebex.TerminalEmulation
 						return true;
 					}
 				case '■':
-					image.A(x, y, mCharactersArea.Width, mCharactersArea.Height, brushBg.Q());
+					image.A(x, y, mCharactersArea.Width, mCharactersArea.Height, brushBg.ToArgb());
 					image.A(x + mCharactersArea.Width / 4, y + mCharactersArea.Height / 4,
-						 mCharactersArea.Width / 2, mCharactersArea.Height / 2, brushFg.Q());
+						 mCharactersArea.Width / 2, mCharactersArea.Height / 2, brushFg.ToArgb());
 					return true;
 			}
 			return false;

@@ -114,7 +114,7 @@ namespace Rebex.TerminalEmulation
 			// connection, session and screen, which must all exist by this point.
 			this.Options = new TerminalOptions();
 
-			_terminalFont = Rebex.TerminalEmulation.TerminalFont.Default;
+			_terminalFont = Rebex.TerminalEmulation.TerminalFont.FontX;
 		}
 
 		/// <summary>

@@ -13,7 +13,7 @@ namespace Rebex.TerminalEmulation
 	{
 		private const TextSelectionMode NoSelection = (TextSelectionMode)(-1);
 
-		public WVB(GUB graphics, IScreen screen, EUB owner, int columns, int rows, TerminalFont font)
+		public WVB(TerminalGraphics graphics, IScreen screen, EUB owner, int columns, int rows, TerminalFont font)
 		{
 			this.font = font;
 			if (font != null)
@@ -29,13 +29,13 @@ namespace Rebex.TerminalEmulation
 			this.graphics = graphics;
 			this.pixelWidth = columns * this.cellWidth;
 			this.pixelHeight = rows * this.cellHeight;
-			this.graphics.W(this.pixelWidth, this.pixelHeight);
+			this.graphics.Resize(this.pixelWidth, this.pixelHeight);
 			this.isDummy = this.graphics.IsDummy;
 			this.screen = screen;
 			this.self = this;
 			this.owner = owner;
 			this.cursor = new Point(0, 0);
-			this.brushes = new IVB[16];
+			this.brushes = new GdiSolidBrush[16];
 			this.foreColor = 7;
 			this.palette = TerminalPalette.Ansi;
 			this.ResetColors();
@@ -59,7 +59,7 @@ namespace Rebex.TerminalEmulation
 		{
 			for (int i = 0; i < this.brushes.Length; i++)
 			{
-				IVB brush = this.brushes[i];
+				GdiSolidBrush brush = this.brushes[i];
 				if (brush != null)
 				{
 					brush.Dispose();
@@ -298,7 +298,7 @@ namespace Rebex.TerminalEmulation
 				historyChanged = this.ResizeBuffers(columns, rows);
 				this.pixelWidth = columns * this.cellWidth;
 				this.pixelHeight = rows * this.cellHeight;
-				this.graphics.W(this.pixelWidth, this.pixelHeight);
+				this.graphics.Resize(this.pixelWidth, this.pixelHeight);
 				if (this.screen != null)
 				{
 					this.screen.Resize(columns, rows);
@@ -495,7 +495,7 @@ namespace Rebex.TerminalEmulation
 		{
 			this.paletteVersion = this.palette.R;
 			this.DisposeBrushes();
-			this.brushes[0] = new IVB(this.palette.GetColor(0));
+			this.brushes[0] = new GdiSolidBrush(this.palette.GetColor(0));
 			if (this.options != null)
 			{
 				this.schemeVersion = this.options.SchemeVersion;
@@ -1282,7 +1282,7 @@ namespace Rebex.TerminalEmulation
 			height *= this.cellHeight;
 			targetX *= this.cellWidth;
 			targetY *= this.cellHeight;
-			foreach (Rectangle rectangle in this.graphics.T(x, y, width, height, targetX, targetY))
+			foreach (Rectangle rectangle in this.graphics.QueryRegion(x, y, width, height, targetX, targetY))
 			{
 				int left = rectangle.Left / this.cellWidth;
 				int top = rectangle.Top / this.cellHeight;
@@ -1305,18 +1305,18 @@ namespace Rebex.TerminalEmulation
 			Color color = this.LL;
 			if (this.backgroundBrush == null)
 			{
-				this.backgroundBrush = new IVB(color);
+				this.backgroundBrush = new GdiSolidBrush(color);
 			}
-			else if (this.backgroundBrush.T != color)
+			else if (this.backgroundBrush.Color != color)
 			{
 				this.backgroundBrush.Dispose();
-				this.backgroundBrush = new IVB(color);
+				this.backgroundBrush = new GdiSolidBrush(color);
 			}
 			x *= this.cellWidth;
 			y *= this.cellHeight;
 			width *= this.cellWidth;
 			height *= this.cellHeight;
-			this.graphics.U(this.backgroundBrush, x, y, width, height);
+			this.graphics.Fill(this.backgroundBrush, x, y, width, height);
 		}
 
 		private void MoveCells(int x, int y, int width, int height, int targetX, int targetY)
@@ -2170,7 +2170,7 @@ namespace Rebex.TerminalEmulation
 			{
 				// The image size follows imageFont, not the screen font.
 				Bitmap bitmap = new Bitmap(this.columns * imageFont.Width, this.rows * imageFont.Height);
-				using (GUB imageGraphics = GUB.DB(bitmap))
+				using (TerminalGraphics imageGraphics = TerminalGraphics.Create(bitmap))
 				{
 					this.MM(imageGraphics, imageFont, 0, 0, this.columns, this.rows);
 				}
@@ -2279,7 +2279,7 @@ namespace Rebex.TerminalEmulation
 		/// temporary brushes that are disposed on change and in finally.
 		/// </summary>
 		[SecuritySafeCritical]
-		public void MM(GUB target, TerminalFont drawFont, int x, int y, int width, int height)
+		public void MM(TerminalGraphics target, TerminalFont drawFont, int x, int y, int width, int height)
 		{
 			if (target.IsDummy)
 			{
@@ -2301,7 +2301,7 @@ namespace Rebex.TerminalEmulation
 				{
 					this.ResetColors();
 				}
-				IVB defaultBrush = this.brushes[0];
+				GdiSolidBrush defaultBrush = this.brushes[0];
 				if (this.options.ColorScheme != ColorScheme.Color)
 				{
 					int defaultFore = 0;
@@ -2312,18 +2312,18 @@ namespace Rebex.TerminalEmulation
 					{
 						if (this.brushes[defaultBack] == null)
 						{
-							this.brushes[defaultBack] = new IVB(this.palette.GetColor(defaultBack));
+							this.brushes[defaultBack] = new GdiSolidBrush(this.palette.GetColor(defaultBack));
 						}
 						defaultBrush = this.brushes[defaultBack];
 					}
 				}
 				int currentBack = 0;
-				IVB backBrush = this.brushes[0];
+				GdiSolidBrush backBrush = this.brushes[0];
 				int currentFore = 0;
-				IVB foreBrush = this.brushes[0];
+				GdiSolidBrush foreBrush = this.brushes[0];
 				try
 				{
-					drawFont.QB();
+					drawFont.StartUnmanagedDrawing();
 					int charWidth = drawFont.Width;
 					int charHeight = drawFont.Height;
 					int index = (y - this.scrollOffset) * this.columns + x;
@@ -2341,7 +2341,7 @@ namespace Rebex.TerminalEmulation
 							int bottom = top + charHeight;
 							if (bottom >= 0)
 							{
-								target.U(defaultBrush, column * charWidth, top, width * charWidth, charHeight);
+								target.Fill(defaultBrush, column * charWidth, top, width * charWidth, charHeight);
 							}
 						}
 						else
@@ -2389,7 +2389,7 @@ namespace Rebex.TerminalEmulation
 							{
 								if (column < 0)
 								{
-									target.U(defaultBrush, column * charWidth, row * charHeight, Math.Min(width, -column) * charWidth, charHeight);
+									target.Fill(defaultBrush, column * charWidth, row * charHeight, Math.Min(width, -column) * charWidth, charHeight);
 									j = -column;
 									if (j >= width)
 									{
@@ -2402,7 +2402,7 @@ namespace Rebex.TerminalEmulation
 								{
 									if (column >= this.columns)
 									{
-										target.U(defaultBrush, column * charWidth, row * charHeight, (width - j) * charWidth, charHeight);
+										target.Fill(defaultBrush, column * charWidth, row * charHeight, (width - j) * charWidth, charHeight);
 										continue;
 									}
 									cell = this.cells[index + j];
@@ -2455,13 +2455,13 @@ namespace Rebex.TerminalEmulation
 									}
 									if (back >= 16)
 									{
-										backBrush = new IVB(this.palette.GetColor(back));
+										backBrush = new GdiSolidBrush(this.palette.GetColor(back));
 									}
 									else
 									{
 										if (this.brushes[back] == null)
 										{
-											this.brushes[back] = new IVB(this.palette.GetColor(back));
+											this.brushes[back] = new GdiSolidBrush(this.palette.GetColor(back));
 										}
 										backBrush = this.brushes[back];
 									}
@@ -2513,7 +2513,7 @@ namespace Rebex.TerminalEmulation
 											break;
 										}
 									}
-									target.U(backBrush, column * charWidth, row * charHeight, run * charWidth, charHeight);
+									target.Fill(backBrush, column * charWidth, row * charHeight, run * charWidth, charHeight);
 									column += run;
 									j += run - 1;
 								}
@@ -2527,13 +2527,13 @@ namespace Rebex.TerminalEmulation
 										}
 										if (fore >= 16)
 										{
-											foreBrush = new IVB(this.palette.GetColor(fore));
+											foreBrush = new GdiSolidBrush(this.palette.GetColor(fore));
 										}
 										else
 										{
 											if (this.brushes[fore] == null)
 											{
-												this.brushes[fore] = new IVB(this.palette.GetColor(fore));
+												this.brushes[fore] = new GdiSolidBrush(this.palette.GetColor(fore));
 											}
 											foreBrush = this.brushes[fore];
 										}
@@ -2545,7 +2545,7 @@ namespace Rebex.TerminalEmulation
 									{
 										return;
 									}
-									target.V(character, column * charWidth, row * charHeight, drawFont, style, foreBrush, backBrush);
+									target.Draw(character, column * charWidth, row * charHeight, drawFont, style, foreBrush, backBrush);
 									column++;
 								}
 							}
@@ -2556,7 +2556,7 @@ namespace Rebex.TerminalEmulation
 				}
 				finally
 				{
-					target.Z();
+					target.FlushCache();
 					if (currentFore >= 16)
 					{
 						foreBrush.Dispose();
@@ -2925,7 +2925,7 @@ namespace Rebex.TerminalEmulation
 
 		void VVB.YI()
 		{
-			this.graphics.AB();
+			this.graphics.Flush();
 			if (this.screen != null)
 			{
 				this.screen.SetCursorPosition(0, 0, false);
@@ -2950,10 +2950,10 @@ namespace Rebex.TerminalEmulation
 				}
 				this.screen.SetCursorPosition(x, y, visible);
 			}
-			this.graphics.BB();
+			this.graphics.Finish();
 		}
 
-		private readonly GUB graphics;
+		private readonly TerminalGraphics graphics;
 
 		private readonly bool isDummy;
 
@@ -3019,7 +3019,7 @@ namespace Rebex.TerminalEmulation
 
 		private Color? cachedBackColor;
 
-		private IVB backgroundBrush;
+		private GdiSolidBrush backgroundBrush;
 
 		private int schemeVersion;
 
@@ -3043,7 +3043,7 @@ namespace Rebex.TerminalEmulation
 
 		private TerminalPalette palette;
 
-		private IVB[] brushes;
+		private GdiSolidBrush[] brushes;
 
 		private readonly object syncRoot = new object();
 	}

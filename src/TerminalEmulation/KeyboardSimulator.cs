@@ -7,7 +7,7 @@ namespace Rebex.TerminalEmulation
 	/// <summary>
 	/// Simulates keyboard for terminal.
 	/// </summary>
-	internal class KeyboardSimulator : AVB
+	internal class KeyboardSimulator : IKeyboardEncoder
 	{
 		/// <summary>
 		/// Indexed by (key - F1) + 12 for Shift + 24 for Ctrl, so the 48 characters cover F1-F12 in
@@ -64,6 +64,22 @@ namespace Rebex.TerminalEmulation
 
 				options = value;
 			}
+		}
+
+		TerminalOptions IKeyboardEncoder.Options
+		{
+			get { return TerminalOptions; }
+			set { TerminalOptions = value; }
+		}
+
+		string IKeyboardEncoder.Encode(ConsoleKeyInfo key)
+		{
+			return GetKeyBytes(key);
+		}
+
+		string IKeyboardEncoder.Encode(string text)
+		{
+			return GetPastedBytes(text);
 		}
 
 		/// <summary>

@@ -26,7 +26,7 @@ namespace Rebex.TerminalEmulation
 		private int _lastY = -1;
 		private readonly VirtualTerminal terminal;
 		private readonly TerminalReceiving terminalReceiving;
-		private readonly InputEncoder inputEncoder;
+		private readonly IKeyboardEncoder inputEncoder;
 		private readonly object lockRemove;
 		private readonly ChannelHandler _channelHandler;
 		private readonly Locker _locker;
@@ -48,7 +48,7 @@ namespace Rebex.TerminalEmulation
 		private Scripting(ChannelHandler channelHandler, LogWriterHandler logWriterHandler, VirtualTerminal terminal, TerminalSending terminalSending)
 		{
 			this.terminalReceiving = new TerminalReceiving(channelHandler, logWriterHandler, terminalSending, this);
-			this.inputEncoder = new VtInputEncoder();
+			this.inputEncoder = new KeyboardSimulator();
 			this.lockRemove = new object();
 			this._channelHandler = channelHandler;
 			this.terminal = terminal;

@@ -18,7 +18,7 @@ namespace Rebex.TerminalEmulation
     /// </summary>
     public class TerminalControl
         : Control
-        , DVB
+        , ITerminalSession
         , ITerminal
         , EUB // necessary for WinFormsAdapter
     {
@@ -218,7 +218,7 @@ namespace Rebex.TerminalEmulation
         /// <summary>
         /// Queue of handler invocations.
         /// </summary>
-        private OUB deferredInvokes;
+        private SequentialDispatcher deferredInvokes;
 
         /// <summary>
         /// Log writer provider.
@@ -418,7 +418,7 @@ namespace Rebex.TerminalEmulation
 
             // add a scroll bar
             this.scrollBar = new VScrollBar();
-            this.deferredInvokes = new OUB();
+            this.deferredInvokes = new SequentialDispatcher();
             this.invokeLock = new object();
 
             this.scrollbackResetOnDisplayActivity = true;
@@ -490,7 +490,7 @@ namespace Rebex.TerminalEmulation
                         // is either queued or invoked, never lost between the two.
                         if (deferInvokes)
                         {
-                            deferredInvokes.D(method, args);
+                            deferredInvokes.Invoke(method, args);
                         }
                         else
                         {
@@ -2262,7 +2262,7 @@ namespace Rebex.TerminalEmulation
         #region DVB
 
         /// <include file="Help.xml" path='doc/item[@type="function" and @name="DVB.KI"]/member[1]/node()'/>
-        void DVB.KI()
+        void ITerminalSession.NotifyDisconnected()
         {
             if (InvokeRequired)
             {
@@ -2280,7 +2280,7 @@ namespace Rebex.TerminalEmulation
         }
 
         /// <include file="Help.xml" path='doc/item[@type="function" and @name="DVB.JI"]/member[1]/node()'/>
-        void DVB.JI(Exception error)
+        void ITerminalSession.ReportError(Exception error)
         {
             if (InvokeRequired)
             {
@@ -2680,7 +2680,7 @@ namespace Rebex.TerminalEmulation
                 this.scripting.PB(this.options);
                 this.channelMonitor.SB(this.options);
                 this.view.XK(this.options);
-                this.screen.D(this.options);
+                this.screen.ApplyOptions(this.options);
             }
         }
 
@@ -2750,9 +2750,9 @@ namespace Rebex.TerminalEmulation
             return new Size(width, height);
         }
 
-        ILogWriterProvider DVB.LI { get { return this.logWriterProvider; } }
+        ILogWriterProvider ITerminalSession.LogWriterProvider { get { return this.logWriterProvider; } }
 
-        void DVB.MI(LogLevel level, string source, string message, byte[] data, int offset, int count)
+        void ITerminalSession.Log(LogLevel level, string source, string message, byte[] data, int offset, int count)
         {
             ILogWriterProvider _p = this.logWriterProvider;
             ILogWriter _w = null;
@@ -2764,7 +2764,7 @@ namespace Rebex.TerminalEmulation
             }
         }
 
-        void DVB.MI(LogLevel level, string source, string format, params object[] args)
+        void ITerminalSession.Log(LogLevel level, string source, string format, params object[] args)
         {
             ILogWriterProvider _p = this.logWriterProvider;
             ILogWriter _w = null;
@@ -2844,7 +2844,7 @@ namespace Rebex.TerminalEmulation
 
             // Disconnected is raised outside the lock so handlers may call back into this control.
             if (disconnected)
-                ((DVB)this).KI();
+                ((ITerminalSession)this).NotifyDisconnected();
         }
 
         #region read-only
@@ -2903,7 +2903,7 @@ namespace Rebex.TerminalEmulation
                 // On the UI thread, the queued-invocation flush is handed to the stop routine and
                 // new handler invocations are queued. Without this, a worker blocked in Invoke
                 // while the UI thread waits for it to stop would deadlock.
-                pd = deferredInvokes.C;
+                pd = deferredInvokes.ProcessAll;
                 lock (invokeLock)
                 {
                     deferInvokes = true;
@@ -2919,7 +2919,7 @@ namespace Rebex.TerminalEmulation
                 if (s)
                 {
                     // deliver queued handler invocations
-                    deferredInvokes.C();
+                    deferredInvokes.ProcessAll();
                     lock (invokeLock)
                     {
                         deferInvokes = false;

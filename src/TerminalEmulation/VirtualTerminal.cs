@@ -29,7 +29,7 @@ namespace Rebex.TerminalEmulation
 	///		<item>Bind the terminal to the channel using <see cref="Bind(IShellChannelFactory)"/>.</item>
 	///	</list>
 	///</remarks>
-	public sealed class VirtualTerminal : TerminalAdapter, ITerminal, IDisposable, ITerminalNotificationSink
+	public sealed class VirtualTerminal : ITerminalSession, ITerminal, IDisposable, ITerminalNotificationSink
 	{
 		private readonly object _operationLock;
 		private bool _isDisposed;
@@ -93,7 +93,7 @@ namespace Rebex.TerminalEmulation
 			_operationLock = new object();
 
 			_session = new TerminalSession(
-				TerminalEngine.Create(),
+				TerminalGraphics.Create(),
 				null,
 				this,
 				columns,
@@ -204,7 +204,7 @@ namespace Rebex.TerminalEmulation
 
 		#region TerminalAdapter implementation
 
-		void TerminalAdapter.OnDisconnected()
+		void ITerminalSession.NotifyDisconnected()
 		{
 			OnDisconnected(EventArgs.Empty);
 		}
@@ -213,7 +213,7 @@ namespace Rebex.TerminalEmulation
 		/// A fault from the adapter is thrown again on the calling thread. No fault event is
 		/// raised.
 		/// </summary>
-		void TerminalAdapter.OnFault(Exception exception)
+		void ITerminalSession.ReportError(Exception exception)
 		{
 			throw exception;
 		}
@@ -428,12 +428,12 @@ namespace Rebex.TerminalEmulation
 			_session.Resize(columns, rows);
 		}
 
-		ILogWriterProvider TerminalAdapter.LogWriterProvider
+		ILogWriterProvider ITerminalSession.LogWriterProvider
 		{
 			get { return _logWriterProvider; }
 		}
 
-		void TerminalAdapter.Log(LogLevel level, string prefix, string message, byte[] buffer, int offset, int count)
+		void ITerminalSession.Log(LogLevel level, string prefix, string message, byte[] buffer, int offset, int count)
 		{
 			ILogWriterProvider provider = _logWriterProvider;
 			ILogWriter logWriter = (provider != null) ? provider.LogWriter : null;
@@ -443,7 +443,7 @@ namespace Rebex.TerminalEmulation
 				logWriter.Write(level, GetType(), 0, prefix, message, buffer, offset, count);
 		}
 
-		void TerminalAdapter.Log(LogLevel level, string prefix, string formatString, params object[] args)
+		void ITerminalSession.Log(LogLevel level, string prefix, string formatString, params object[] args)
 		{
 			ILogWriterProvider provider = _logWriterProvider;
 			ILogWriter logWriter = (provider != null) ? provider.LogWriter : null;

@@ -1,0 +1,11 @@
+using System;
+
+namespace Rebex.TerminalEmulation
+{
+	/// <summary>
+	/// Provides data for the SelectionChanged event.
+	/// </summary>
+	public class SelectionChangedEventArgs : EventArgs
+	{
+	}
+}

@@ -87,7 +87,7 @@ namespace Rebex.TerminalEmulation
         /// <summary>
         /// <see cref="ShellChannel"/> lifetime monitor.
         /// </summary>
-        private readonly MUB channelMonitor;
+        private readonly TerminalEmulationAdapter channelMonitor;
 
         /// <summary>
         /// Screen-related stuff.
@@ -406,7 +406,7 @@ namespace Rebex.TerminalEmulation
             this.view = new WVB(TerminalGraphics.Create(this), null, this, 80, 25, Rebex.TerminalEmulation.TerminalFont.FontX);
 
             // initialize the channel monitor
-            this.channelMonitor = new MUB();
+            this.channelMonitor = new TerminalEmulationAdapter();
 
             // initialize scripting
             this.scripting = new Scripting(this.channelMonitor, this, view);
@@ -2180,7 +2180,7 @@ namespace Rebex.TerminalEmulation
                 Refresh();
                 // The new size is sent to the channel after the local view has changed, so it
                 // receives the clamped size the view actually applied.
-                channelMonitor.WB(view.KG, view.LG);
+                channelMonitor.SetTerminalSize(view.KG, view.LG);
                 OnScreenResize(new ScreenResizeEventArgs());
             }
         }
@@ -2303,7 +2303,7 @@ namespace Rebex.TerminalEmulation
                 bool channelClosed = false;
                 try
                 {
-                    ShellChannel channel = this.channelMonitor.PB;
+                    ShellChannel channel = this.channelMonitor.Channel;
                     if (channel != null)
                     {
                         // A connection state of 0 is treated as closed, and a failed state query
@@ -2319,7 +2319,7 @@ namespace Rebex.TerminalEmulation
                 }
                 if (channelClosed)
                 {
-                    channelMonitor.QB( null);
+                    channelMonitor.Bind( null);
                     RaiseDisconnected();
                 }
                 // An unhandled error is rethrown unless an inner exception in its chain is a
@@ -2678,7 +2678,7 @@ namespace Rebex.TerminalEmulation
 
                 // refresh nested structures
                 this.scripting.PB(this.options);
-                this.channelMonitor.SB(this.options);
+                this.channelMonitor.SetOptions(this.options);
                 this.view.XK(this.options);
                 this.screen.ApplyOptions(this.options);
             }
@@ -2813,7 +2813,7 @@ namespace Rebex.TerminalEmulation
                                                 "The terminal is already bound to a channel.");
 
                 ShellChannel c = factory.CreateShellChannel(options, this.view.KG, this.view.LG);
-                this.channelMonitor.QB(c);
+                this.channelMonitor.Bind(c);
                 logWriterProvider = factory as ILogWriterProvider;
 
                 if (automaticProcessing)

@@ -34,7 +34,7 @@ namespace Rebex.TerminalEmulation
 		private readonly object _operationLock;
 		private bool _isDisposed;
 
-		private readonly TerminalConnection _connection;
+		private readonly TerminalEmulationAdapter _connection;
 
 		private readonly TerminalSession _session;
 
@@ -101,7 +101,7 @@ namespace Rebex.TerminalEmulation
 				null
 			) { MaximumHistoryLength = historyMaxLength };
 
-			_connection = new TerminalConnection();
+			_connection = new TerminalEmulationAdapter();
 
 			_scripting = new Scripting(_connection, this, _session);
 
@@ -253,7 +253,7 @@ namespace Rebex.TerminalEmulation
 			{
 				_isDisposed = true;
 				_session.FreeResources();
-				_connection.Disconnect();
+				_connection.DB();
 			}
 			GC.SuppressFinalize(this);
 		}
@@ -363,7 +363,7 @@ namespace Rebex.TerminalEmulation
 				// of them share one instance.
 				_terminalOptions = value.Validate();
 				_scripting.SetTerminalOptions(_terminalOptions);
-				_connection.ApplyOptions(_terminalOptions);
+				_connection.SetOptions(_terminalOptions);
 				_session.ApplyOptions(_terminalOptions);
 				_screen.ApplyOptions(_terminalOptions);
 			}
@@ -473,7 +473,7 @@ namespace Rebex.TerminalEmulation
 
 			// This first check lets a wrong call fail before the lock is taken. DoBind checks
 			// again under the lock, because another thread may bind in between.
-			if (_connection.Connected)
+			if (_connection.U)
 				throw new TerminalException(TerminalExceptionStatus.OperationFailure, "The terminal is already bound to a channel.");
 
 			DoBind(factory);
@@ -487,14 +487,14 @@ namespace Rebex.TerminalEmulation
 				CheckState();
 
 				// recheck state after locking
-				if (_connection.Connected)
+				if (_connection.U)
 					throw new TerminalException(TerminalExceptionStatus.OperationFailure, "The terminal is already bound to a channel.");
 
 				// create channel
 				ShellChannel channel = factory.CreateShellChannel(_terminalOptions, _session.Columns, _session.Rows);
 
 				// bind terminal to channel
-				_connection.Connect(channel);
+				_connection.Bind(channel);
 
 				// Logging works only when the factory also implements ILogWriterProvider; in every
 				// other case it stays off.
@@ -511,11 +511,11 @@ namespace Rebex.TerminalEmulation
 			{
 				CheckState();
 
-				if (_connection.Connected)
+				if (_connection.U)
 				{
 					// Unbinding while not connected is allowed, and it still clears the log
 					// provider.
-					_connection.Disconnect();
+					_connection.DB();
 				}
 
 				_logWriterProvider = null;
@@ -577,7 +577,7 @@ namespace Rebex.TerminalEmulation
 			if (match.Success)
 				return match;
 
-			if (!_connection.Connected)
+			if (!_connection.U)
 				return Match.Empty;
 
 			if (maximumWaitTime < 0)
@@ -711,7 +711,7 @@ namespace Rebex.TerminalEmulation
 				_dataReceived.Length = 0;
 				return TerminalState.DataReceived;
 			}
-			else if (!_connection.Connected)
+			else if (!_connection.U)
 			{
 				return TerminalState.Disconnected;
 			}
@@ -1111,7 +1111,7 @@ namespace Rebex.TerminalEmulation
 
 			CheckState();
 
-			if (_connection.Connected)
+			if (_connection.U)
 				throw new TerminalException(TerminalExceptionStatus.OperationFailure, "The terminal is already bound to a channel.");
 
 			return BeginInvoker(false, this, Method.Bind, callback, state, factory);
@@ -1133,7 +1133,7 @@ namespace Rebex.TerminalEmulation
 
 			CheckState();
 
-			if (_connection.Connected)
+			if (_connection.U)
 				throw new TerminalException(TerminalExceptionStatus.OperationFailure, "The terminal is already bound to a channel.");
 
 			return Async<object>(this, Method.Bind, state, factory);

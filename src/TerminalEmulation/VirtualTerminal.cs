@@ -29,7 +29,7 @@ namespace Rebex.TerminalEmulation
 	///		<item>Bind the terminal to the channel using <see cref="Bind(IShellChannelFactory)"/>.</item>
 	///	</list>
 	///</remarks>
-	public sealed class VirtualTerminal : ITerminalSession, ITerminal, IDisposable, ITerminalNotificationSink
+	public sealed class VirtualTerminal : ITerminalSession, ITerminal, IDisposable, EUB
 	{
 		private readonly object _operationLock;
 		private bool _isDisposed;
@@ -131,7 +131,7 @@ namespace Rebex.TerminalEmulation
 		/// A resize request raises RemoteResize first, and then ActionRequested is raised for every
 		/// action, the resize included.
 		/// </summary>
-		void ITerminalNotificationSink.ActionRequested(ActionRequestEventArgs e)
+		void EUB.CH(ActionRequestEventArgs e)
 		{
 			// raise event
 			switch (e.Action)
@@ -148,17 +148,17 @@ namespace Rebex.TerminalEmulation
 				actionRequested(this, e);
 		}
 
-		void ITerminalNotificationSink.ColorPaletteModified()
+		void EUB.BH()
 		{
 			// no code in virtual terminal
 		}
 
-		void ITerminalNotificationSink.GoingToSleep()
+		void EUB.AH()
 		{
 			// no code in virtual terminal
 		}
 
-		void ITerminalNotificationSink.MouseTrackingModeChanged()
+		void EUB.DH()
 		{
 			// no code in virtual terminal
 		}
@@ -167,7 +167,7 @@ namespace Rebex.TerminalEmulation
 		/// Answers a query from the engine with fixed values: secondary becomes 11 when it arrives
 		/// as 3 and 10 otherwise, and help is always 0.
 		/// </summary>
-		void ITerminalNotificationSink.HelpNeeded(ref int help, ref int secondary)
+		void EUB.EH(ref int help, ref int secondary)
 		{
 			if (secondary == 3)
 			{

@@ -1,7 +1,7 @@
 namespace Rebex.TerminalEmulation
 {
 	/// <summary>
-	/// Captured buffer: A primary, B alternate.
+	/// Captured buffer: A the active screen, B the other (primary or alternate) buffer.
 	/// </summary>
 	internal enum GWB
 	{

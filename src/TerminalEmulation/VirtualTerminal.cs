@@ -36,7 +36,7 @@ namespace Rebex.TerminalEmulation
 
 		private readonly TerminalEmulationAdapter _connection;
 
-		private readonly TerminalSession _session;
+		private readonly WVB _session;
 
 		private readonly Scripting _scripting;
 
@@ -92,14 +92,14 @@ namespace Rebex.TerminalEmulation
 			// initialize members
 			_operationLock = new object();
 
-			_session = new TerminalSession(
+			_session = new WVB(
 				TerminalGraphics.Create(),
 				null,
 				this,
 				columns,
 				rows,
 				null
-			) { MaximumHistoryLength = historyMaxLength };
+			) { OI = historyMaxLength };
 
 			_connection = new TerminalEmulationAdapter();
 
@@ -252,7 +252,7 @@ namespace Rebex.TerminalEmulation
 			if (!_isDisposed)
 			{
 				_isDisposed = true;
-				_session.FreeResources();
+				_session.WK();
 				_connection.DB();
 			}
 			GC.SuppressFinalize(this);
@@ -266,7 +266,7 @@ namespace Rebex.TerminalEmulation
 		{
 			get
 			{
-				return _session.HistoryLength;
+				return _session.NI;
 			}
 		}
 
@@ -327,7 +327,7 @@ namespace Rebex.TerminalEmulation
 		{
 			get
 			{
-				return _session.Palette;
+				return _session.JL;
 			}
 			set
 			{
@@ -336,7 +336,7 @@ namespace Rebex.TerminalEmulation
 
 				CheckState();
 
-				_session.Palette = value;
+				_session.JL = value;
 			}
 		}
 
@@ -364,7 +364,7 @@ namespace Rebex.TerminalEmulation
 				_terminalOptions = value.Validate();
 				_scripting.SetTerminalOptions(_terminalOptions);
 				_connection.SetOptions(_terminalOptions);
-				_session.ApplyOptions(_terminalOptions);
+				_session.XK(_terminalOptions);
 				_screen.ApplyOptions(_terminalOptions);
 			}
 		}
@@ -392,8 +392,8 @@ namespace Rebex.TerminalEmulation
 		{
 			// The screen is sized to match the session before it is attached, so it never renders
 			// with the wrong dimensions.
-			screen.Resize(_session.Columns, _session.Rows);
-			_session.Screen = screen;
+			screen.Resize(_session.KG, _session.LG);
+			_session.DL = screen;
 		}
 
 		/// <summary>
@@ -425,7 +425,7 @@ namespace Rebex.TerminalEmulation
 
 			CheckState();
 
-			_session.Resize(columns, rows);
+			_session.FL(columns, rows);
 		}
 
 		ILogWriterProvider ITerminalSession.LogWriterProvider
@@ -491,7 +491,7 @@ namespace Rebex.TerminalEmulation
 					throw new TerminalException(TerminalExceptionStatus.OperationFailure, "The terminal is already bound to a channel.");
 
 				// create channel
-				ShellChannel channel = factory.CreateShellChannel(_terminalOptions, _session.Columns, _session.Rows);
+				ShellChannel channel = factory.CreateShellChannel(_terminalOptions, _session.KG, _session.LG);
 
 				// bind terminal to channel
 				_connection.Bind(channel);
@@ -911,7 +911,7 @@ namespace Rebex.TerminalEmulation
 
 			CheckState();
 
-			_session.WriteScreen(output, format, options, _terminalFont, TerminalCaptureMode.Virtual);
+			_session.RM(output, format, options, _terminalFont, GWB.A);
 		}
 
 		/// <summary>

@@ -234,7 +234,7 @@ throw new System.InvalidOperationException("Operation already completed.");
 }
 #endregion EnsureNotCompleted
 #region Complete
-public void Complete<T>(bool invokeDirectly,DRB<T>callback,T state){
+public void Complete<T>(bool invokeDirectly,System.Action<T>callback,T state){
 this.EnsureNotCompleted();
 // invokeDirectly bypasses the context even when one is present, so the callback runs on the
 // current thread before this returns.
@@ -255,13 +255,13 @@ this.completed=true;
 #region InvokeCompletion
 private static void InvokeCompletion<T>(object data){
 object[]items=(object[])data;
-DRB<T>callback=(DRB<T>)items[0];
+System.Action<T>callback=(System.Action<T>)items[0];
 T state=(T)items[1];
 callback(state);
 }
 #endregion InvokeCompletion
 #region Post
-public void Post<T>(CRB<T>callback,T state){
+public void Post<T>(System.Action<T>callback,T state){
 this.EnsureNotCompleted();
 if(this.IsFreeThreaded){
 callback(state);
@@ -287,7 +287,7 @@ this.operation.Post(postCallback,new object[]{handler,sender,args,null});
 }
 #endregion Post
 #region Send
-public void Send<T>(CRB<T>callback,T state){
+public void Send<T>(System.Action<T>callback,T state){
 this.EnsureNotCompleted();
 if(this.IsFreeThreaded){
 callback(state);
@@ -328,7 +328,7 @@ this.waitHandle.WaitOne();
 #region InvokeCallback
 private static void InvokeCallback<T>(object data){
 object[]items=(object[])data;
-CRB<T>callback=(CRB<T>)items[0];
+System.Action<T>callback=(System.Action<T>)items[0];
 T state=(T)items[1];
 callback(state);
 // Slot 2 holds the Send wait handle, or null when the call came from Post.

@@ -271,7 +271,7 @@ namespace Rebex.TerminalEmulation
         /// -or-<br/>
         /// Key exchange failed.
         /// </exception>
-        [SyncAsync(BothStyles = true)]
+        [BackgroundOperation(BothStyles = true)]
         public void Connect()
         {
             // Checks run in this order: already connected, then empty host, then invalid host,
@@ -356,8 +356,8 @@ namespace Rebex.TerminalEmulation
             object state,
             params object[] parameters)
         {
-            SyncAsyncCommon instance = new SyncAsyncCommon(finalize, new SyncAsyncCommon.Executor(Execute), instanceCallback, method, null, callback, state, parameters);
-            instance.BeginInvoke();
+            InvokerAsyncResult instance = new InvokerAsyncResult(finalize, new InvokerAsyncResult.Executor(Execute), instanceCallback, method, null, callback, state, parameters);
+            instance.Schedule();
             return instance;
         }
 
@@ -369,9 +369,9 @@ namespace Rebex.TerminalEmulation
         {
             // Returns the stored exception instead of throwing it, so callers can map it to a task
             // outcome.
-            var common = SyncAsyncCommon.Extract(result, instanceCallback, debugName, methods);
-            exception = common.AsyncException;
-            return common.AsyncReturnValue;
+            var common = InvokerAsyncResult.Extract(result, instanceCallback, debugName, methods);
+            exception = common.Exception;
+            return common.Result;
         }
 
         private static object EndInternal(IAsyncResult result,

@@ -1077,7 +1077,7 @@ namespace Rebex.TerminalEmulation
             set
             {
                 if (value < 0)
-                    throw XTB.WC("value", value, "Argument is out of range of valid values.");
+                    throw ExceptionTools.CreateArgumentOutOfRangeException("value", value, "Argument is out of range of valid values.");
                 if (value > 99999)
                     value = 99999;
 
@@ -2715,9 +2715,9 @@ namespace Rebex.TerminalEmulation
         {
             // Sizes must be 1 to 1023. GetFittingScreenSize can still produce 1024.
             if (columns <= 0 || columns >= 1024)
-                throw XTB.WC("columns", columns, "Argument is out of range of valid values.");
+                throw ExceptionTools.CreateArgumentOutOfRangeException("columns", columns, "Argument is out of range of valid values.");
             if (rows <= 0 || rows >= 1024)
-                throw XTB.WC("rows", rows, "Argument is out of range of valid values.");
+                throw ExceptionTools.CreateArgumentOutOfRangeException("rows", rows, "Argument is out of range of valid values.");
 
             EnsureNotDisposed();
 
@@ -2787,7 +2787,7 @@ namespace Rebex.TerminalEmulation
         /// Binds a <see cref="ShellChannel"/> instance to an instance, which implements
         /// terminal functionality.
         /// </overloads>
-        [UTB(BothStyles = true)]
+        [BackgroundOperation(BothStyles = true)]
         public void Bind(IShellChannelFactory factory)
         {
             if (factory == null)
@@ -3186,8 +3186,8 @@ namespace Rebex.TerminalEmulation
         // map synchronous methods onto asynchronous
         static IAsyncResult BeginAsyncMethod(bool bKeepStrong, TerminalControl obj, TerminalControl.AsyncMethod atype, AsyncCallback callback, object state, params object[] args)
         {
-            var ares = new ZTB(bKeepStrong, new ZTB.YTB(InvokeAsyncMethod), obj, atype, null, callback, state, args);
-            ares.AB ();
+            var ares = new InvokerAsyncResult(bKeepStrong, new InvokerAsyncResult.Executor(InvokeAsyncMethod), obj, atype, null, callback, state, args);
+            ares.Schedule();
             return ares;
         }
 
@@ -3197,9 +3197,9 @@ namespace Rebex.TerminalEmulation
         /// </summary>
         static object EndAsyncMethodEx(IAsyncResult ar, TerminalControl obj, string methodName, out Exception error, params Enum[] expectedTypes)
         {
-            var ares = ZTB.CB(ar, obj, methodName, expectedTypes);
-            error = ares.JB;
-            return ares.IB;
+            var ares = InvokerAsyncResult.Extract(ar, obj, methodName, expectedTypes);
+            error = ares.Exception;
+            return ares.Result;
         }
 
         /// <summary>

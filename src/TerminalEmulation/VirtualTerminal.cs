@@ -82,7 +82,7 @@ namespace Rebex.TerminalEmulation
 			ValidateSize(columns, rows);
 
 			if (historyMaxLength < 0)
-				throw ExceptionHelper.CreateOutOfRange("historyMaxLength", historyMaxLength, "Argument is out of range of valid values.");
+				throw ExceptionTools.CreateArgumentOutOfRangeException("historyMaxLength", historyMaxLength, "Argument is out of range of valid values.");
 
 			// Values above 1000 are quietly lowered to 1000 instead of being rejected. Only
 			// negative values throw.
@@ -223,9 +223,9 @@ namespace Rebex.TerminalEmulation
 		internal static void ValidateSize(int columns, int rows)
 		{
 			if (columns <= 0 || columns >= 1024)
-				throw ExceptionHelper.CreateOutOfRange("columns", columns, "Argument is out of range of valid values.");
+				throw ExceptionTools.CreateArgumentOutOfRangeException("columns", columns, "Argument is out of range of valid values.");
 			if (rows <= 0 || rows >= 1024)
-				throw ExceptionHelper.CreateOutOfRange("rows", rows, "Argument is out of range of valid values.");
+				throw ExceptionTools.CreateArgumentOutOfRangeException("rows", rows, "Argument is out of range of valid values.");
 		}
 
 		private void CheckState()
@@ -419,9 +419,9 @@ namespace Rebex.TerminalEmulation
 			// The bounds match ValidateSize: from 1 to 1023 inclusive, even though the doc says
 			// 1024.
 			if (columns <= 0 || columns >= 1024)
-				throw ExceptionHelper.CreateOutOfRange("columns", columns, "Argument is out of range of valid values.");
+				throw ExceptionTools.CreateArgumentOutOfRangeException("columns", columns, "Argument is out of range of valid values.");
 			if (rows <= 0 || rows >= 1024)
-				throw ExceptionHelper.CreateOutOfRange("rows", rows, "Argument is out of range of valid values.");
+				throw ExceptionTools.CreateArgumentOutOfRangeException("rows", rows, "Argument is out of range of valid values.");
 
 			CheckState();
 
@@ -463,7 +463,7 @@ namespace Rebex.TerminalEmulation
 		/// <exception cref="ObjectDisposedException"/>
 		/// <exception cref="TerminalException"/>
 		/// <exception cref="ArgumentNullException"><paramref name="factory"/> is <b>null</b>.</exception>
-		[AsyncStyle(BothStyles = true)]
+		[BackgroundOperation(BothStyles = true)]
 		public void Bind(IShellChannelFactory factory)
 		{
 			if (factory == null)
@@ -991,7 +991,7 @@ namespace Rebex.TerminalEmulation
 		{
 			InvokerAsyncResult result = InvokerAsyncResult.Extract(asyncResult, that, methodName, methods);
 			exception = result.Exception;
-			return result.Output;
+			return result.Result;
 		}
 
 		/// <summary>

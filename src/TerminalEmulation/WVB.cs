@@ -1530,7 +1530,7 @@ namespace Rebex.TerminalEmulation
 					}
 					break;
 				default:
-					throw XTB.WC("feature", feature, "Argument is out of range of valid values.");
+					throw ExceptionTools.CreateArgumentOutOfRangeException("feature", feature, "Argument is out of range of valid values.");
 				}
 			}
 		}
@@ -1542,7 +1542,7 @@ namespace Rebex.TerminalEmulation
 				this.ClearSelection();
 				if (feature != LWB.A)
 				{
-					throw XTB.WC("feature", feature, "Argument is out of range of valid values.");
+					throw ExceptionTools.CreateArgumentOutOfRangeException("feature", feature, "Argument is out of range of valid values.");
 				}
 				TerminalCell cell = default(TerminalCell);
 				cell.Character = 'E';
@@ -2877,7 +2877,7 @@ namespace Rebex.TerminalEmulation
 					source = this.alternateCells;
 					break;
 				default:
-					throw XTB.WC("buffer", buffer, "Argument is out of range of valid values.");
+					throw ExceptionTools.CreateArgumentOutOfRangeException("buffer", buffer, "Argument is out of range of valid values.");
 				}
 				bool hidden = this.cursorHidden;
 				try
@@ -2914,7 +2914,7 @@ namespace Rebex.TerminalEmulation
 						this.SaveImage(output, imageFont, ImageFormat.Tiff);
 						break;
 					default:
-						throw XTB.WC("format", format, "Unknown capture format.");
+						throw ExceptionTools.CreateArgumentOutOfRangeException("format", format, "Unknown capture format.");
 					}
 				}
 				finally

@@ -61,7 +61,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 					asym = AsymmetricKeyAlgorithmId.DSA;
 					break;
 				default:
-					throw CB.WC("keyAlgorithm", keyAlgorithm, "Unsupported key algorithm.");
+					throw ExceptionTools.CreateArgumentOutOfRangeException("keyAlgorithm", keyAlgorithm, "Unsupported key algorithm.");
 			}
 
 			this.privateKeyReference.GenerateKey(asym, keySize);
@@ -80,7 +80,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 				case AsymmetricKeyAlgorithmId.DSA:
 					return KeyAlgorithm.DSA;
 				default:
-					throw CB.WC("keyAlgorithm", key.Algorithm, "Unsupported key algorithm.");
+					throw ExceptionTools.CreateArgumentOutOfRangeException("keyAlgorithm", key.Algorithm, "Unsupported key algorithm.");
 			}
 		}
 

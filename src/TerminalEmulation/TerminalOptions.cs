@@ -186,9 +186,9 @@ namespace Rebex.TerminalEmulation
 		internal TerminalOptions Validate()
 		{
 			if (Columns != null && (Columns.Value <= 0 || Columns.Value >= 1024))
-				throw new ArgumentOutOfRangeException("Columns", Columns.Value, "Argument is out of range of valid values.");
+				throw ExceptionTools.CreateArgumentOutOfRangeException("Columns", Columns.Value, "Argument is out of range of valid values.");
 			if (Rows != null && (Rows.Value <= 0 || Rows.Value >= 1024))
-				throw new ArgumentOutOfRangeException("Rows", Rows.Value, "Argument is out of range of valid values.");
+				throw ExceptionTools.CreateArgumentOutOfRangeException("Rows", Rows.Value, "Argument is out of range of valid values.");
 			if (Encoding == null)
 				throw new InvalidOperationException("Encoding not specified.");
 			if (string.IsNullOrEmpty(TerminalName))

@@ -60,7 +60,7 @@ namespace Rebex.TerminalEmulation
 		public Color GetColor(int index)
 		{
 			if (index < 0 || index >= this.colors.Length)
-				throw new ArgumentOutOfRangeException("index", index, "Argument is out of range of valid values.");
+				throw ExceptionTools.CreateArgumentOutOfRangeException("index", index, "Argument is out of range of valid values.");
 			return this.colors[index];
 		}
 

@@ -101,9 +101,9 @@ namespace Rebex.TerminalEmulation
 		public string[] GetRegionText(int column, int row, int width, int height)
 		{
 			if (column < 0 || width < 0 || column + width > screen.KG)
-				throw new ArgumentOutOfRangeException("width", width, "Region exceeds the console width.");
+				throw ExceptionTools.CreateArgumentOutOfRangeException("width", width, "Region exceeds the console width.");
 			if (row < 0 || height < 0 || row + height > screen.LG)
-				throw new ArgumentOutOfRangeException("height", height, "Region exceeds the console height.");
+				throw ExceptionTools.CreateArgumentOutOfRangeException("height", height, "Region exceeds the console height.");
 			string[] lines = new string[height];
 			StringBuilder builder = new StringBuilder();
 			lock (screen.PI)

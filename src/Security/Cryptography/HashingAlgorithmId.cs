@@ -1,10 +1,11 @@
 namespace Rebex.Security.Cryptography
 {
 	/// <summary>
-	/// No member is 0, so default(HashingAlgorithmId) names no algorithm.
+	/// None (0) names no algorithm.
 	/// </summary>
 	public enum HashingAlgorithmId
 	{
+		None = 0,
 		SHA1 = 1,
 		SHA256 = 2,
 		SHA384 = 3,

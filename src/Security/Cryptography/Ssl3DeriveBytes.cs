@@ -12,7 +12,7 @@ namespace Rebex.Security.Cryptography {
 		private IHashTransform     sha1;
 		private int                round;
 		private byte[]             label;
-		private Rebex.IO.ZDB       output = new Rebex.IO.ZDB();
+		private Rebex.IO.IndexedMemoryStream output = new Rebex.IO.IndexedMemoryStream();
 		
 		public Ssl3DeriveBytes(byte[] secret, byte[] seed) {
 			this.secret = secret;
@@ -28,7 +28,7 @@ namespace Rebex.Security.Cryptography {
 		}
 
 		public override void Reset() {
-			this.output.D();
+			this.output.Clear();
 			this.round = 1;
 		}
 
@@ -54,9 +54,9 @@ namespace Rebex.Security.Cryptography {
 				this.round++;
 			}
 
-			byte[] result = this.output.C(0, count);
+			byte[] result = this.output.GetRange(0, count);
 
-			this.output.B(count);
+			this.output.RemoveStart(count);
 
 			return result;
 		}

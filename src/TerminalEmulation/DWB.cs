@@ -1,0 +1,12 @@
+namespace Rebex.TerminalEmulation
+{
+	/// <summary>
+	/// Reported mouse event: A button down, B button up, C motion.
+	/// </summary>
+	internal enum DWB
+	{
+		A,
+		B,
+		C
+	}
+}

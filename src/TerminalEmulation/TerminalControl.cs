@@ -1434,7 +1434,7 @@ namespace Rebex.TerminalEmulation
             if (r2.IsEmpty(g))
                 return;
 
-            using (GUB m = GUB.DB(g, false))
+            using (TerminalGraphics m = TerminalGraphics.Create(g, false))
             {
                 RectangleF[] scans = r2.GetRegionScans(identityMatrix);
                 
@@ -2039,7 +2039,7 @@ namespace Rebex.TerminalEmulation
         /// Draws a scanline.
         /// </summary>
         [SecuritySafeCritical]
-        private void DrawRegion(GUB graphics, int left, int top, int right, int bottom)
+        private void DrawRegion(TerminalGraphics graphics, int left, int top, int right, int bottom)
         {
             int x = left / view.ZK;
             int y = top / view.AL;

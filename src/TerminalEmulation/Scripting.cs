@@ -26,7 +26,7 @@ namespace Rebex.TerminalEmulation
 		private int _lastY = -1;
 		private readonly VirtualTerminal terminal;
 		private readonly TerminalReceiving terminalReceiving;
-		private readonly InputEncoder inputEncoder;
+		private readonly IKeyboardEncoder inputEncoder;
 		private readonly object lockRemove;
 		private readonly ChannelHandler _channelHandler;
 		private readonly Locker _locker;
@@ -48,7 +48,7 @@ namespace Rebex.TerminalEmulation
 		private Scripting(ChannelHandler channelHandler, LogWriterHandler logWriterHandler, VirtualTerminal terminal, TerminalSending terminalSending)
 		{
 			this.terminalReceiving = new TerminalReceiving(channelHandler, logWriterHandler, terminalSending, this);
-			this.inputEncoder = new VtInputEncoder();
+			this.inputEncoder = new KeyboardSimulator();
 			this.lockRemove = new object();
 			this._channelHandler = channelHandler;
 			this.terminal = terminal;
@@ -825,7 +825,7 @@ namespace Rebex.TerminalEmulation
 			{
 				// The terminal's EOL is appended, then the call waits for a line, which consumes
 				// the command echo. A disconnect or timeout surfaces here as an exception.
-				SendText(commandWithoutEOL + terminalOptions.EOLToString());
+				SendText(commandWithoutEOL + terminalOptions.OB());
 
 				// this will throw exceptions in case the Session is disconnected or corrupted somehow
 				WaitForInternal(ScriptEvent.Line);

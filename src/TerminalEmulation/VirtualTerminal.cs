@@ -29,14 +29,14 @@ namespace Rebex.TerminalEmulation
 	///		<item>Bind the terminal to the channel using <see cref="Bind(IShellChannelFactory)"/>.</item>
 	///	</list>
 	///</remarks>
-	public sealed class VirtualTerminal : TerminalAdapter, ITerminal, IDisposable, ITerminalNotificationSink
+	public sealed class VirtualTerminal : ITerminalSession, ITerminal, IDisposable, EUB
 	{
 		private readonly object _operationLock;
 		private bool _isDisposed;
 
-		private readonly TerminalConnection _connection;
+		private readonly TerminalEmulationAdapter _connection;
 
-		private readonly TerminalSession _session;
+		private readonly WVB _session;
 
 		private readonly Scripting _scripting;
 
@@ -82,7 +82,7 @@ namespace Rebex.TerminalEmulation
 			ValidateSize(columns, rows);
 
 			if (historyMaxLength < 0)
-				throw ExceptionHelper.CreateOutOfRange("historyMaxLength", historyMaxLength, "Argument is out of range of valid values.");
+				throw ExceptionTools.CreateArgumentOutOfRangeException("historyMaxLength", historyMaxLength, "Argument is out of range of valid values.");
 
 			// Values above 1000 are quietly lowered to 1000 instead of being rejected. Only
 			// negative values throw.
@@ -92,16 +92,16 @@ namespace Rebex.TerminalEmulation
 			// initialize members
 			_operationLock = new object();
 
-			_session = new TerminalSession(
-				TerminalEngine.Create(),
+			_session = new WVB(
+				TerminalGraphics.Create(),
 				null,
 				this,
 				columns,
 				rows,
 				null
-			) { MaximumHistoryLength = historyMaxLength };
+			) { OI = historyMaxLength };
 
-			_connection = new TerminalConnection();
+			_connection = new TerminalEmulationAdapter();
 
 			_scripting = new Scripting(_connection, this, _session);
 
@@ -114,7 +114,7 @@ namespace Rebex.TerminalEmulation
 			// connection, session and screen, which must all exist by this point.
 			this.Options = new TerminalOptions();
 
-			_terminalFont = Rebex.TerminalEmulation.TerminalFont.Default;
+			_terminalFont = Rebex.TerminalEmulation.TerminalFont.FontX;
 		}
 
 		/// <summary>
@@ -131,7 +131,7 @@ namespace Rebex.TerminalEmulation
 		/// A resize request raises RemoteResize first, and then ActionRequested is raised for every
 		/// action, the resize included.
 		/// </summary>
-		void ITerminalNotificationSink.ActionRequested(ActionRequestEventArgs e)
+		void EUB.CH(ActionRequestEventArgs e)
 		{
 			// raise event
 			switch (e.Action)
@@ -148,17 +148,17 @@ namespace Rebex.TerminalEmulation
 				actionRequested(this, e);
 		}
 
-		void ITerminalNotificationSink.ColorPaletteModified()
+		void EUB.BH()
 		{
 			// no code in virtual terminal
 		}
 
-		void ITerminalNotificationSink.GoingToSleep()
+		void EUB.AH()
 		{
 			// no code in virtual terminal
 		}
 
-		void ITerminalNotificationSink.MouseTrackingModeChanged()
+		void EUB.DH()
 		{
 			// no code in virtual terminal
 		}
@@ -167,7 +167,7 @@ namespace Rebex.TerminalEmulation
 		/// Answers a query from the engine with fixed values: secondary becomes 11 when it arrives
 		/// as 3 and 10 otherwise, and help is always 0.
 		/// </summary>
-		void ITerminalNotificationSink.HelpNeeded(ref int help, ref int secondary)
+		void EUB.EH(ref int help, ref int secondary)
 		{
 			if (secondary == 3)
 			{
@@ -204,7 +204,7 @@ namespace Rebex.TerminalEmulation
 
 		#region TerminalAdapter implementation
 
-		void TerminalAdapter.OnDisconnected()
+		void ITerminalSession.NotifyDisconnected()
 		{
 			OnDisconnected(EventArgs.Empty);
 		}
@@ -213,7 +213,7 @@ namespace Rebex.TerminalEmulation
 		/// A fault from the adapter is thrown again on the calling thread. No fault event is
 		/// raised.
 		/// </summary>
-		void TerminalAdapter.OnFault(Exception exception)
+		void ITerminalSession.ReportError(Exception exception)
 		{
 			throw exception;
 		}
@@ -223,9 +223,9 @@ namespace Rebex.TerminalEmulation
 		internal static void ValidateSize(int columns, int rows)
 		{
 			if (columns <= 0 || columns >= 1024)
-				throw ExceptionHelper.CreateOutOfRange("columns", columns, "Argument is out of range of valid values.");
+				throw ExceptionTools.CreateArgumentOutOfRangeException("columns", columns, "Argument is out of range of valid values.");
 			if (rows <= 0 || rows >= 1024)
-				throw ExceptionHelper.CreateOutOfRange("rows", rows, "Argument is out of range of valid values.");
+				throw ExceptionTools.CreateArgumentOutOfRangeException("rows", rows, "Argument is out of range of valid values.");
 		}
 
 		private void CheckState()
@@ -252,8 +252,8 @@ namespace Rebex.TerminalEmulation
 			if (!_isDisposed)
 			{
 				_isDisposed = true;
-				_session.FreeResources();
-				_connection.Disconnect();
+				_session.WK();
+				_connection.DB();
 			}
 			GC.SuppressFinalize(this);
 		}
@@ -266,7 +266,7 @@ namespace Rebex.TerminalEmulation
 		{
 			get
 			{
-				return _session.HistoryLength;
+				return _session.NI;
 			}
 		}
 
@@ -327,7 +327,7 @@ namespace Rebex.TerminalEmulation
 		{
 			get
 			{
-				return _session.Palette;
+				return _session.JL;
 			}
 			set
 			{
@@ -336,7 +336,7 @@ namespace Rebex.TerminalEmulation
 
 				CheckState();
 
-				_session.Palette = value;
+				_session.JL = value;
 			}
 		}
 
@@ -363,8 +363,8 @@ namespace Rebex.TerminalEmulation
 				// of them share one instance.
 				_terminalOptions = value.Validate();
 				_scripting.SetTerminalOptions(_terminalOptions);
-				_connection.ApplyOptions(_terminalOptions);
-				_session.ApplyOptions(_terminalOptions);
+				_connection.SetOptions(_terminalOptions);
+				_session.XK(_terminalOptions);
 				_screen.ApplyOptions(_terminalOptions);
 			}
 		}
@@ -392,8 +392,8 @@ namespace Rebex.TerminalEmulation
 		{
 			// The screen is sized to match the session before it is attached, so it never renders
 			// with the wrong dimensions.
-			screen.Resize(_session.Columns, _session.Rows);
-			_session.Screen = screen;
+			screen.Resize(_session.KG, _session.LG);
+			_session.DL = screen;
 		}
 
 		/// <summary>
@@ -419,21 +419,21 @@ namespace Rebex.TerminalEmulation
 			// The bounds match ValidateSize: from 1 to 1023 inclusive, even though the doc says
 			// 1024.
 			if (columns <= 0 || columns >= 1024)
-				throw ExceptionHelper.CreateOutOfRange("columns", columns, "Argument is out of range of valid values.");
+				throw ExceptionTools.CreateArgumentOutOfRangeException("columns", columns, "Argument is out of range of valid values.");
 			if (rows <= 0 || rows >= 1024)
-				throw ExceptionHelper.CreateOutOfRange("rows", rows, "Argument is out of range of valid values.");
+				throw ExceptionTools.CreateArgumentOutOfRangeException("rows", rows, "Argument is out of range of valid values.");
 
 			CheckState();
 
-			_session.Resize(columns, rows);
+			_session.FL(columns, rows);
 		}
 
-		ILogWriterProvider TerminalAdapter.LogWriterProvider
+		ILogWriterProvider ITerminalSession.LogWriterProvider
 		{
 			get { return _logWriterProvider; }
 		}
 
-		void TerminalAdapter.Log(LogLevel level, string prefix, string message, byte[] buffer, int offset, int count)
+		void ITerminalSession.Log(LogLevel level, string prefix, string message, byte[] buffer, int offset, int count)
 		{
 			ILogWriterProvider provider = _logWriterProvider;
 			ILogWriter logWriter = (provider != null) ? provider.LogWriter : null;
@@ -443,7 +443,7 @@ namespace Rebex.TerminalEmulation
 				logWriter.Write(level, GetType(), 0, prefix, message, buffer, offset, count);
 		}
 
-		void TerminalAdapter.Log(LogLevel level, string prefix, string formatString, params object[] args)
+		void ITerminalSession.Log(LogLevel level, string prefix, string formatString, params object[] args)
 		{
 			ILogWriterProvider provider = _logWriterProvider;
 			ILogWriter logWriter = (provider != null) ? provider.LogWriter : null;
@@ -463,7 +463,7 @@ namespace Rebex.TerminalEmulation
 		/// <exception cref="ObjectDisposedException"/>
 		/// <exception cref="TerminalException"/>
 		/// <exception cref="ArgumentNullException"><paramref name="factory"/> is <b>null</b>.</exception>
-		[AsyncStyle(BothStyles = true)]
+		[BackgroundOperation(BothStyles = true)]
 		public void Bind(IShellChannelFactory factory)
 		{
 			if (factory == null)
@@ -473,7 +473,7 @@ namespace Rebex.TerminalEmulation
 
 			// This first check lets a wrong call fail before the lock is taken. DoBind checks
 			// again under the lock, because another thread may bind in between.
-			if (_connection.Connected)
+			if (_connection.U)
 				throw new TerminalException(TerminalExceptionStatus.OperationFailure, "The terminal is already bound to a channel.");
 
 			DoBind(factory);
@@ -487,14 +487,14 @@ namespace Rebex.TerminalEmulation
 				CheckState();
 
 				// recheck state after locking
-				if (_connection.Connected)
+				if (_connection.U)
 					throw new TerminalException(TerminalExceptionStatus.OperationFailure, "The terminal is already bound to a channel.");
 
 				// create channel
-				ShellChannel channel = factory.CreateShellChannel(_terminalOptions, _session.Columns, _session.Rows);
+				ShellChannel channel = factory.CreateShellChannel(_terminalOptions, _session.KG, _session.LG);
 
 				// bind terminal to channel
-				_connection.Connect(channel);
+				_connection.Bind(channel);
 
 				// Logging works only when the factory also implements ILogWriterProvider; in every
 				// other case it stays off.
@@ -511,11 +511,11 @@ namespace Rebex.TerminalEmulation
 			{
 				CheckState();
 
-				if (_connection.Connected)
+				if (_connection.U)
 				{
 					// Unbinding while not connected is allowed, and it still clears the log
 					// provider.
-					_connection.Disconnect();
+					_connection.DB();
 				}
 
 				_logWriterProvider = null;
@@ -577,7 +577,7 @@ namespace Rebex.TerminalEmulation
 			if (match.Success)
 				return match;
 
-			if (!_connection.Connected)
+			if (!_connection.U)
 				return Match.Empty;
 
 			if (maximumWaitTime < 0)
@@ -711,7 +711,7 @@ namespace Rebex.TerminalEmulation
 				_dataReceived.Length = 0;
 				return TerminalState.DataReceived;
 			}
-			else if (!_connection.Connected)
+			else if (!_connection.U)
 			{
 				return TerminalState.Disconnected;
 			}
@@ -911,7 +911,7 @@ namespace Rebex.TerminalEmulation
 
 			CheckState();
 
-			_session.WriteScreen(output, format, options, _terminalFont, TerminalCaptureMode.Virtual);
+			_session.RM(output, format, options, _terminalFont, GWB.A);
 		}
 
 		/// <summary>
@@ -991,7 +991,7 @@ namespace Rebex.TerminalEmulation
 		{
 			InvokerAsyncResult result = InvokerAsyncResult.Extract(asyncResult, that, methodName, methods);
 			exception = result.Exception;
-			return result.Output;
+			return result.Result;
 		}
 
 		/// <summary>
@@ -1111,7 +1111,7 @@ namespace Rebex.TerminalEmulation
 
 			CheckState();
 
-			if (_connection.Connected)
+			if (_connection.U)
 				throw new TerminalException(TerminalExceptionStatus.OperationFailure, "The terminal is already bound to a channel.");
 
 			return BeginInvoker(false, this, Method.Bind, callback, state, factory);
@@ -1133,7 +1133,7 @@ namespace Rebex.TerminalEmulation
 
 			CheckState();
 
-			if (_connection.Connected)
+			if (_connection.U)
 				throw new TerminalException(TerminalExceptionStatus.OperationFailure, "The terminal is already bound to a channel.");
 
 			return Async<object>(this, Method.Bind, state, factory);

@@ -6,7 +6,6 @@ using System.Drawing.Imaging;
 using System.IO;
 using System.Security;
 using System.Text;
-using Rebex.TerminalEmulation.Interop;
 
 namespace Rebex.TerminalEmulation
 {
@@ -14,7 +13,7 @@ namespace Rebex.TerminalEmulation
 	{
 		private const TextSelectionMode NoSelection = (TextSelectionMode)(-1);
 
-		public WVB(GUB graphics, IScreen screen, EUB owner, int columns, int rows, TerminalFont font)
+		public WVB(TerminalGraphics graphics, IScreen screen, EUB owner, int columns, int rows, TerminalFont font)
 		{
 			this.font = font;
 			if (font != null)
@@ -30,13 +29,13 @@ namespace Rebex.TerminalEmulation
 			this.graphics = graphics;
 			this.pixelWidth = columns * this.cellWidth;
 			this.pixelHeight = rows * this.cellHeight;
-			this.graphics.W(this.pixelWidth, this.pixelHeight);
+			this.graphics.Resize(this.pixelWidth, this.pixelHeight);
 			this.isDummy = this.graphics.IsDummy;
 			this.screen = screen;
 			this.self = this;
 			this.owner = owner;
 			this.cursor = new Point(0, 0);
-			this.brushes = new IVB[16];
+			this.brushes = new GdiSolidBrush[16];
 			this.foreColor = 7;
 			this.palette = TerminalPalette.Ansi;
 			this.ResetColors();
@@ -60,7 +59,7 @@ namespace Rebex.TerminalEmulation
 		{
 			for (int i = 0; i < this.brushes.Length; i++)
 			{
-				IVB brush = this.brushes[i];
+				GdiSolidBrush brush = this.brushes[i];
 				if (brush != null)
 				{
 					brush.Dispose();
@@ -299,7 +298,7 @@ namespace Rebex.TerminalEmulation
 				historyChanged = this.ResizeBuffers(columns, rows);
 				this.pixelWidth = columns * this.cellWidth;
 				this.pixelHeight = rows * this.cellHeight;
-				this.graphics.W(this.pixelWidth, this.pixelHeight);
+				this.graphics.Resize(this.pixelWidth, this.pixelHeight);
 				if (this.screen != null)
 				{
 					this.screen.Resize(columns, rows);
@@ -496,7 +495,7 @@ namespace Rebex.TerminalEmulation
 		{
 			this.paletteVersion = this.palette.R;
 			this.DisposeBrushes();
-			this.brushes[0] = new IVB(this.palette.GetColor(0));
+			this.brushes[0] = new GdiSolidBrush(this.palette.GetColor(0));
 			if (this.options != null)
 			{
 				this.schemeVersion = this.options.SchemeVersion;
@@ -542,7 +541,7 @@ namespace Rebex.TerminalEmulation
 			{
 				if (this.cachedBackColor == null)
 				{
-					if (this.options == null || this.options.ColorScheme == TerminalColorScheme.Native)
+					if (this.options == null || this.options.ColorScheme == ColorScheme.Color)
 					{
 						this.cachedBackColor = new Color?(this.palette.GetColor(this.backColor));
 					}
@@ -551,7 +550,7 @@ namespace Rebex.TerminalEmulation
 						int fore = this.foreColor;
 						int back = this.backColor;
 						FontStyle fontStyle;
-						this.options.HB(this.palette, this.italic, this.underline, this.intensity == HWB.B, this.blinkMode != IWB.A, ref fore, ref back, out fontStyle);
+						this.options.HB(this.palette, this.italic, this.underline, this.intensity == TextIntensity.Bold, this.blinkMode != IWB.A, ref fore, ref back, out fontStyle);
 						this.cachedBackColor = new Color?(this.palette.GetColor(back));
 					}
 				}
@@ -571,7 +570,7 @@ namespace Rebex.TerminalEmulation
 			}
 		}
 
-		HWB DUB.FG
+		TextIntensity DUB.FG
 		{
 			get
 			{
@@ -827,7 +826,7 @@ namespace Rebex.TerminalEmulation
 			if (this.selectionStart.Y < minStart)
 			{
 				this.selectionStart.Y = minStart;
-				if (this.selectionMode == TextSelectionMode.Normal)
+				if (this.selectionMode == TextSelectionMode.Standard)
 				{
 					this.selectionStart.X = 0;
 				}
@@ -835,7 +834,7 @@ namespace Rebex.TerminalEmulation
 			if (this.selectionEnd.Y < minEnd)
 			{
 				this.selectionEnd.Y = minEnd;
-				if (this.selectionMode == TextSelectionMode.Normal)
+				if (this.selectionMode == TextSelectionMode.Standard)
 				{
 					this.selectionEnd.X = 0;
 				}
@@ -1144,7 +1143,7 @@ namespace Rebex.TerminalEmulation
 					start = this.VL(start, unit, true);
 					end = this.VL(end, unit, false);
 				}
-				else if (mode == TextSelectionMode.Normal && start == end)
+				else if (mode == TextSelectionMode.Standard && start == end)
 				{
 					// A zero-length Normal click with no unit clears the selection instead of
 					// selecting one empty spot.
@@ -1171,7 +1170,7 @@ namespace Rebex.TerminalEmulation
 							this.AddSelectionRectangles(this.selectionStart, this.selectionEnd, dirty);
 						}
 					}
-					else if (this.selectionMode == TextSelectionMode.Normal)
+					else if (this.selectionMode == TextSelectionMode.Standard)
 					{
 						if (start.Y > this.selectionEnd.Y || (start.Y == this.selectionEnd.Y && start.X >= this.selectionEnd.X) || end.Y < this.selectionStart.Y || (end.Y == this.selectionStart.Y && end.X <= this.selectionStart.X))
 						{
@@ -1283,7 +1282,7 @@ namespace Rebex.TerminalEmulation
 			height *= this.cellHeight;
 			targetX *= this.cellWidth;
 			targetY *= this.cellHeight;
-			foreach (Rectangle rectangle in this.graphics.T(x, y, width, height, targetX, targetY))
+			foreach (Rectangle rectangle in this.graphics.QueryRegion(x, y, width, height, targetX, targetY))
 			{
 				int left = rectangle.Left / this.cellWidth;
 				int top = rectangle.Top / this.cellHeight;
@@ -1306,18 +1305,18 @@ namespace Rebex.TerminalEmulation
 			Color color = this.LL;
 			if (this.backgroundBrush == null)
 			{
-				this.backgroundBrush = new IVB(color);
+				this.backgroundBrush = new GdiSolidBrush(color);
 			}
-			else if (this.backgroundBrush.T != color)
+			else if (this.backgroundBrush.Color != color)
 			{
 				this.backgroundBrush.Dispose();
-				this.backgroundBrush = new IVB(color);
+				this.backgroundBrush = new GdiSolidBrush(color);
 			}
 			x *= this.cellWidth;
 			y *= this.cellHeight;
 			width *= this.cellWidth;
 			height *= this.cellHeight;
-			this.graphics.U(this.backgroundBrush, x, y, width, height);
+			this.graphics.Fill(this.backgroundBrush, x, y, width, height);
 		}
 
 		private void MoveCells(int x, int y, int width, int height, int targetX, int targetY)
@@ -1530,7 +1529,7 @@ namespace Rebex.TerminalEmulation
 					}
 					break;
 				default:
-					throw XTB.WC("feature", feature, "Argument is out of range of valid values.");
+					throw ExceptionTools.CreateArgumentOutOfRangeException("feature", feature, "Argument is out of range of valid values.");
 				}
 			}
 		}
@@ -1542,7 +1541,7 @@ namespace Rebex.TerminalEmulation
 				this.ClearSelection();
 				if (feature != LWB.A)
 				{
-					throw XTB.WC("feature", feature, "Argument is out of range of valid values.");
+					throw ExceptionTools.CreateArgumentOutOfRangeException("feature", feature, "Argument is out of range of valid values.");
 				}
 				TerminalCell cell = default(TerminalCell);
 				cell.Character = 'E';
@@ -1963,7 +1962,7 @@ namespace Rebex.TerminalEmulation
 				cell.ForeColor = this.foreColor;
 				cell.Italic = this.italic;
 				cell.Underline = this.underline;
-				cell.Bold = (this.intensity == HWB.B);
+				cell.Bold = (this.intensity == TextIntensity.Bold);
 				cell.Blink = (this.blinkMode != IWB.A);
 				for (int i = 0; i < text.Length; i++)
 				{
@@ -2171,7 +2170,7 @@ namespace Rebex.TerminalEmulation
 			{
 				// The image size follows imageFont, not the screen font.
 				Bitmap bitmap = new Bitmap(this.columns * imageFont.Width, this.rows * imageFont.Height);
-				using (GUB imageGraphics = GUB.DB(bitmap))
+				using (TerminalGraphics imageGraphics = TerminalGraphics.Create(bitmap))
 				{
 					this.MM(imageGraphics, imageFont, 0, 0, this.columns, this.rows);
 				}
@@ -2280,7 +2279,7 @@ namespace Rebex.TerminalEmulation
 		/// temporary brushes that are disposed on change and in finally.
 		/// </summary>
 		[SecuritySafeCritical]
-		public void MM(GUB target, TerminalFont drawFont, int x, int y, int width, int height)
+		public void MM(TerminalGraphics target, TerminalFont drawFont, int x, int y, int width, int height)
 		{
 			if (target.IsDummy)
 			{
@@ -2302,8 +2301,8 @@ namespace Rebex.TerminalEmulation
 				{
 					this.ResetColors();
 				}
-				IVB defaultBrush = this.brushes[0];
-				if (this.options.ColorScheme != TerminalColorScheme.Native)
+				GdiSolidBrush defaultBrush = this.brushes[0];
+				if (this.options.ColorScheme != ColorScheme.Color)
 				{
 					int defaultFore = 0;
 					int defaultBack = 0;
@@ -2313,18 +2312,18 @@ namespace Rebex.TerminalEmulation
 					{
 						if (this.brushes[defaultBack] == null)
 						{
-							this.brushes[defaultBack] = new IVB(this.palette.GetColor(defaultBack));
+							this.brushes[defaultBack] = new GdiSolidBrush(this.palette.GetColor(defaultBack));
 						}
 						defaultBrush = this.brushes[defaultBack];
 					}
 				}
 				int currentBack = 0;
-				IVB backBrush = this.brushes[0];
+				GdiSolidBrush backBrush = this.brushes[0];
 				int currentFore = 0;
-				IVB foreBrush = this.brushes[0];
+				GdiSolidBrush foreBrush = this.brushes[0];
 				try
 				{
-					drawFont.QB();
+					drawFont.StartUnmanagedDrawing();
 					int charWidth = drawFont.Width;
 					int charHeight = drawFont.Height;
 					int index = (y - this.scrollOffset) * this.columns + x;
@@ -2342,7 +2341,7 @@ namespace Rebex.TerminalEmulation
 							int bottom = top + charHeight;
 							if (bottom >= 0)
 							{
-								target.U(defaultBrush, column * charWidth, top, width * charWidth, charHeight);
+								target.Fill(defaultBrush, column * charWidth, top, width * charWidth, charHeight);
 							}
 						}
 						else
@@ -2390,7 +2389,7 @@ namespace Rebex.TerminalEmulation
 							{
 								if (column < 0)
 								{
-									target.U(defaultBrush, column * charWidth, row * charHeight, Math.Min(width, -column) * charWidth, charHeight);
+									target.Fill(defaultBrush, column * charWidth, row * charHeight, Math.Min(width, -column) * charWidth, charHeight);
 									j = -column;
 									if (j >= width)
 									{
@@ -2403,7 +2402,7 @@ namespace Rebex.TerminalEmulation
 								{
 									if (column >= this.columns)
 									{
-										target.U(defaultBrush, column * charWidth, row * charHeight, (width - j) * charWidth, charHeight);
+										target.Fill(defaultBrush, column * charWidth, row * charHeight, (width - j) * charWidth, charHeight);
 										continue;
 									}
 									cell = this.cells[index + j];
@@ -2418,7 +2417,7 @@ namespace Rebex.TerminalEmulation
 								}
 								int fore = cell.ForeColor;
 								int back = cell.BackColor;
-								if (this.options.ColorScheme == TerminalColorScheme.Native)
+								if (this.options.ColorScheme == ColorScheme.Color)
 								{
 									style = this.options.GB(cell.Italic, cell.Underline, cell.Bold, cell.Blink);
 								}
@@ -2456,13 +2455,13 @@ namespace Rebex.TerminalEmulation
 									}
 									if (back >= 16)
 									{
-										backBrush = new IVB(this.palette.GetColor(back));
+										backBrush = new GdiSolidBrush(this.palette.GetColor(back));
 									}
 									else
 									{
 										if (this.brushes[back] == null)
 										{
-											this.brushes[back] = new IVB(this.palette.GetColor(back));
+											this.brushes[back] = new GdiSolidBrush(this.palette.GetColor(back));
 										}
 										backBrush = this.brushes[back];
 									}
@@ -2514,7 +2513,7 @@ namespace Rebex.TerminalEmulation
 											break;
 										}
 									}
-									target.U(backBrush, column * charWidth, row * charHeight, run * charWidth, charHeight);
+									target.Fill(backBrush, column * charWidth, row * charHeight, run * charWidth, charHeight);
 									column += run;
 									j += run - 1;
 								}
@@ -2528,13 +2527,13 @@ namespace Rebex.TerminalEmulation
 										}
 										if (fore >= 16)
 										{
-											foreBrush = new IVB(this.palette.GetColor(fore));
+											foreBrush = new GdiSolidBrush(this.palette.GetColor(fore));
 										}
 										else
 										{
 											if (this.brushes[fore] == null)
 											{
-												this.brushes[fore] = new IVB(this.palette.GetColor(fore));
+												this.brushes[fore] = new GdiSolidBrush(this.palette.GetColor(fore));
 											}
 											foreBrush = this.brushes[fore];
 										}
@@ -2546,7 +2545,7 @@ namespace Rebex.TerminalEmulation
 									{
 										return;
 									}
-									target.V(character, column * charWidth, row * charHeight, drawFont, style, foreBrush, backBrush);
+									target.Draw(character, column * charWidth, row * charHeight, drawFont, style, foreBrush, backBrush);
 									column++;
 								}
 							}
@@ -2557,7 +2556,7 @@ namespace Rebex.TerminalEmulation
 				}
 				finally
 				{
-					target.Z();
+					target.FlushCache();
 					if (currentFore >= 16)
 					{
 						foreBrush.Dispose();
@@ -2877,7 +2876,7 @@ namespace Rebex.TerminalEmulation
 					source = this.alternateCells;
 					break;
 				default:
-					throw XTB.WC("buffer", buffer, "Argument is out of range of valid values.");
+					throw ExceptionTools.CreateArgumentOutOfRangeException("buffer", buffer, "Argument is out of range of valid values.");
 				}
 				bool hidden = this.cursorHidden;
 				try
@@ -2914,7 +2913,7 @@ namespace Rebex.TerminalEmulation
 						this.SaveImage(output, imageFont, ImageFormat.Tiff);
 						break;
 					default:
-						throw XTB.WC("format", format, "Unknown capture format.");
+						throw ExceptionTools.CreateArgumentOutOfRangeException("format", format, "Unknown capture format.");
 					}
 				}
 				finally
@@ -2926,7 +2925,7 @@ namespace Rebex.TerminalEmulation
 
 		void VVB.YI()
 		{
-			this.graphics.AB();
+			this.graphics.Flush();
 			if (this.screen != null)
 			{
 				this.screen.SetCursorPosition(0, 0, false);
@@ -2951,10 +2950,10 @@ namespace Rebex.TerminalEmulation
 				}
 				this.screen.SetCursorPosition(x, y, visible);
 			}
-			this.graphics.BB();
+			this.graphics.Finish();
 		}
 
-		private readonly GUB graphics;
+		private readonly TerminalGraphics graphics;
 
 		private readonly bool isDummy;
 
@@ -3020,7 +3019,7 @@ namespace Rebex.TerminalEmulation
 
 		private Color? cachedBackColor;
 
-		private IVB backgroundBrush;
+		private GdiSolidBrush backgroundBrush;
 
 		private int schemeVersion;
 
@@ -3028,7 +3027,7 @@ namespace Rebex.TerminalEmulation
 
 		private ConsoleUnderline underline;
 
-		private HWB intensity;
+		private TextIntensity intensity;
 
 		private IWB blinkMode;
 
@@ -3044,7 +3043,7 @@ namespace Rebex.TerminalEmulation
 
 		private TerminalPalette palette;
 
-		private IVB[] brushes;
+		private GdiSolidBrush[] brushes;
 
 		private readonly object syncRoot = new object();
 	}

@@ -1,0 +1,11 @@
+namespace Rebex.TerminalEmulation
+{
+	/// <summary>
+	/// Captured buffer: A the active screen, B the other (primary or alternate) buffer.
+	/// </summary>
+	internal enum GWB
+	{
+		A,
+		B
+	}
+}

@@ -7,26 +7,26 @@ namespace Rebex.TerminalEmulation
 {
     class KVB
     {
-        readonly LUB reader; readonly VUB parser; readonly TUB screen; readonly LVB recorder; SUB session; bool stopRequested; readonly StringBuilder logBuffer; readonly StringBuilder recordedOutput; readonly StringBuilder recordedInput; TextWriter logWriter; int? lastLogTick; readonly Queue<string> pendingLogEntries; public KVB(KUB parserSettings, LUB inputReader, VVB screenSettings, LVB inputRecorder)
+        readonly LUB reader; readonly VUB parser; readonly TerminalConsole screen; readonly IDataReceivedRaiser recorder; SUB session; bool stopRequested; readonly StringBuilder logBuffer; readonly StringBuilder recordedOutput; readonly StringBuilder recordedInput; TextWriter logWriter; int? lastLogTick; readonly Queue<string> pendingLogEntries; public KVB(KUB parserSettings, LUB inputReader, VVB screenSettings, IDataReceivedRaiser inputRecorder)
         { screen = new ScreenHandler(this, screenSettings);reader = inputReader; recorder = inputRecorder; parser = new ZUB(screen, parserSettings);logBuffer = new StringBuilder();recordedOutput = new StringBuilder();recordedInput = new StringBuilder();pendingLogEntries = new Queue<string>(); }
         public VUB T { get { return parser; } }
-        public TUB U { get { return screen; } }
+        public TerminalConsole U { get { return screen; } }
         internal void V(TerminalOptions options) { parser.HE = options; }
         public int? W { get { return reader.CB; } }
         public void Z() { reader.DB(); }
         public bool AB { get { return reader.V; } }
         /// <summary>
-        /// Converts seconds to milliseconds; zero or negative becomes 1 ms, so a non-positive
-        /// timeout polls instead of waiting. For example, 3 becomes 3000.
+        /// Converts milliseconds to microseconds, capped at int.MaxValue; zero or negative becomes
+        /// 1 microsecond, so a non-positive timeout polls instead of waiting. For example, 3 becomes 3000.
         /// </summary>
-        public int BB(int timeout) { if (timeout > 0) { timeout *= 1000; } else { timeout = 1; } return reader.AB(timeout); }
+        public int BB(int timeout) { if (timeout > 0) { timeout = (int)Math.Min(timeout * 1000L, int.MaxValue); } else { timeout = 1; } return reader.AB(timeout); }
         void ProcessInput()
         {
             if (reader.EB()) { GB(RWB.B(reader.FB)); }
             char ch; int available; if (!reader.BB(out ch, out available)) { return; }
             int now = Environment.TickCount; LogElapsed(now);
             if (available > 16) { screen.UI(); }
-            if (available > 0x400) { screen.WI(); } else { screen.NK(); }
+            if (available > 0x400) { screen.WI(); } else { screen.LetBitmapCache(); }
             logBuffer.Length = 0; var remaining = available;
             // The loop runs at most available+1 times: the first character is already read, then
             // remaining counts down, so a reader that keeps reporting more data cannot keep this
@@ -34,12 +34,12 @@ namespace Rebex.TerminalEmulation
             do
             {
                 if (logWriter != null) { logBuffer.Append(ch); }
-                if (recorder.JB) { recordedInput.Append(ch); }
-                parser.KE(ch); screen.MK(); FlushPendingLog(); if (stopRequested) { screen.TK(); break; }
+                if (recorder.HasDataReceivedEvents) { recordedInput.Append(ch); }
+                parser.KE(ch); screen.EnsureCacheFlushed(); FlushPendingLog(); if (stopRequested) { screen.Flush(); break; }
                 remaining--; if (remaining < 0) { break; }
                 var hasMore = reader.BB(out ch, out available); if (!hasMore) { break; }
             } while (true); if (logWriter != null) { logWriter.Write(logBuffer.ToString()); logBuffer.Length = 0; }
-            screen.JK(); screen.VI(); screen.XI();
+            screen.Flush(); screen.VI(); screen.XI();
         }
         public bool DB(SUB activeSession, Action<StringBuilder> onOutput)
         {
@@ -50,7 +50,7 @@ namespace Rebex.TerminalEmulation
                 // Runs even if processing throws: the stop flag and session are cleared so a later
                 // call starts fresh, and recorded text is handed on before both buffers are
                 // emptied.
-                screen.ZI(); stopRequested = false; session = null; if (recordedInput.Length > 0) { recorder.KB(recordedInput, recordedOutput); }
+                screen.ZI(); stopRequested = false; session = null; if (recordedInput.Length > 0) { recorder.SendToEvents(recordedInput, recordedOutput); }
                 if (onOutput != null) { onOutput(recordedOutput); }
                 recordedInput.Length = 0; recordedOutput.Length = 0;
             }
@@ -82,7 +82,7 @@ namespace Rebex.TerminalEmulation
             if (parser.IE) { return; } if (logWriter == null) { return; }
             while (pendingLogEntries.Count > 0) { logWriter.Write(pendingLogEntries.Dequeue()); }
         }
-        class ScreenHandler : TUB
+        class ScreenHandler : TerminalConsole
         {
             readonly KVB owner;
             public ScreenHandler(KVB terminal, VVB settings) : base(settings)
@@ -96,8 +96,8 @@ namespace Rebex.TerminalEmulation
             /// The session decides whether to stop; the flag ends the input loop after the current
             /// character.
             /// </summary>
-            protected override void ZH() { var activeSession = owner.session; if (activeSession != null) { owner.stopRequested = activeSession.W(); return; } }
-            protected override void AI() { owner.FB(); var activeSession = owner.session; if (activeSession != null) { activeSession.Events.AB(new Size(KG, LG)); } }
+            protected override void OnChanged() { var activeSession = owner.session; if (activeSession != null) { owner.stopRequested = activeSession.W(); return; } }
+            protected override void OnWidthChanged() { owner.FB(); var activeSession = owner.session; if (activeSession != null) { activeSession.Events.AB(new Size(KG, LG)); } }
         }
     }
 }

@@ -331,6 +331,16 @@ namespace Rebex.TerminalEmulation
 			terminal.XI();
 		}
 
+		public void YI()
+		{
+			terminal.YI();
+		}
+
+		public void ZI()
+		{
+			terminal.ZI();
+		}
+
 		public void SG(int x, int y)
 		{
 			lock (syncRoot)

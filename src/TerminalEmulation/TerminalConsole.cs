@@ -6,7 +6,7 @@ namespace Rebex.TerminalEmulation
 	/// <summary>
 	/// Represents responsible entity for terminal screen.
 	/// </summary>
-	internal class TerminalConsole : ConsoleText, IWatchableConsole
+	internal class TerminalConsole : BufferedTerminal, IWatchableConsole
 	{
 		/// <summary>
 		/// Was visual content of terminal changed.
@@ -31,7 +31,7 @@ namespace Rebex.TerminalEmulation
 		/// <summary>
 		/// Terminal instance.
 		/// </summary>
-		private readonly BaseVT100 terminal;
+		private readonly VVB terminal;
 		/// <summary>
 		/// Global terminal lock.
 		/// </summary>
@@ -41,16 +41,16 @@ namespace Rebex.TerminalEmulation
 		/// Initializes new instance of the <see cref="TerminalConsole"/> class.
 		/// </summary>
 		/// <param name="terminal">Terminal object.</param>
-		public TerminalConsole(BaseVT100 terminal)
+		public TerminalConsole(VVB terminal)
 			: base(terminal)
 		{
 			this.terminal = terminal;
 			// Every read and write of the logs is made under the terminal's own SyncRoot, so this
 			// console and the terminal share one lock.
-			this.syncRoot = this.terminal.SyncRoot;
-			// Loading the current row before the first print lets UpdateScreenshot overwrite
+			this.syncRoot = this.terminal.PI;
+			// Loading the current row before the first print lets OnBufferedChar overwrite
 			// single cells by column.
-			this.ClearScreenshot();
+			this.OnCursorChanged();
 			this.Update();
 		}
 
@@ -83,7 +83,7 @@ namespace Rebex.TerminalEmulation
 		/// Appends a character to the log. This method runs concurrently with data stream reading method, so it is synchronized.
 		/// </summary>
 		/// <param name="ch">Character to append.</param>
-		public override void AppendChar(char ch)
+		public override void TG(char ch)
 		{
 			bool ref_lock = false;
 			try
@@ -96,7 +96,7 @@ namespace Rebex.TerminalEmulation
 				// reset before the lock is released.
 				this.contentChanged = true;
 				this.screenLog.Append(ch);
-				base.AppendChar(ch);
+				base.TG(ch);
 				this.contentChanged = false;
 			}
 			finally
@@ -112,19 +112,19 @@ namespace Rebex.TerminalEmulation
 		/// </summary>
 		public void Update()
 		{
-			this.ClearDataForLastPrint();
+			this.OnLinefeed();
 		}
 		/// <summary>
 		/// Prepares for new print by storing the referential values.
 		/// </summary>
-		protected override void InitializePrint()
+		protected override void OnChanging()
 		{
 			this.UpdateReferentialValues();
 		}
 		/// <summary>
 		/// Clears all data related to the last operation.
 		/// </summary>
-		protected override void ClearDataForLastPrint()
+		protected override void OnLinefeed()
 		{
 			// This empties the received-text log only; the current-row copy is left as it is.
 			this.screenLog.Length = 0;
@@ -132,28 +132,28 @@ namespace Rebex.TerminalEmulation
 		/// <summary>
 		/// Reloads the screenshot from the terminal.
 		/// </summary>
-		protected override void ClearScreenshot()
+		protected override void OnCursorChanged()
 		{
 			this.screenshot.Length = 0;
-			this.terminal.GetConsoleData(Top, 0, Width, this.screenshot);
+			this.terminal.TI(OG, 0, KG, this.screenshot);
 		}
 		/// <summary>
 		/// Updates the change on the current position while printing.
 		/// </summary>
 		/// <param name="ch">Printed character.</param>
-		protected override void UpdateScreenshot(char ch)
+		protected override void OnBufferedChar(char ch)
 		{
-			// The indexer needs Column to be less than the row length loaded by ClearScreenshot;
+			// The indexer needs NG to be less than the row length loaded by OnCursorChanged;
 			// otherwise it throws.
-			this.screenshot[Column] = ch;
+			this.screenshot[NG] = ch;
 		}
 		/// <summary>
 		/// Gets referential values.
 		/// </summary>
 		private void UpdateReferentialValues()
 		{
-			rowTop = this.terminal.EmulatedRowTop;
-			lastCursorColumn = this.terminal.EmulatedCursorColumn;
+			rowTop = this.terminal.OG;
+			lastCursorColumn = this.terminal.MG;
 		}
 		/// <summary>
 		/// Gets a fragment from the console buffer.
@@ -172,7 +172,7 @@ namespace Rebex.TerminalEmulation
 
 				// The cached current row gives the data without a terminal read; other rows are
 				// read from the terminal buffer.
-				if (Top == rowTop)
+				if (OG == rowTop)
 				{
 					// StringBuilder.ToString throws if columnIndex plus columnWidth goes past the
 					// cached row.
@@ -181,7 +181,7 @@ namespace Rebex.TerminalEmulation
 				else
 				{
 					StringBuilder sb = new StringBuilder();
-					this.terminal.GetConsoleData(rowTop, columnIndex, columnWidth, sb);
+					this.terminal.TI(rowTop, columnIndex, columnWidth, sb);
 					result = sb.ToString();
 				}
 			}
@@ -200,7 +200,7 @@ namespace Rebex.TerminalEmulation
 		/// </summary>
 		public void LockConsole()
 		{
-			this.terminal.LockConsole();
+			this.terminal.WI();
 		}
 
 		/// <summary>
@@ -208,7 +208,7 @@ namespace Rebex.TerminalEmulation
 		/// </summary>
 		public void UnlockConsole()
 		{
-			this.terminal.UnlockConsole();
+			this.terminal.XI();
 		}
 	}
 }

@@ -596,16 +596,18 @@ namespace Rebex.TerminalEmulation
 		void EraseDisplay(int mode)
 		{
 			int y = screen.OG;
-			if (mode == 0)
-				screen.UG(0, y + 1, screen.KG, screen.LG - y - 1);
-			else if (mode == 1)
-				screen.UG(0, 0, screen.KG, y);
-			else
-				y = -1;
-			if (y < 0)
+			if (mode == 2)
 				screen.UG(0, 0, screen.KG, screen.LG);
-			else
-				EraseLine(mode);
+			else if (mode == 0)
+			{
+				EraseLine(0);
+				screen.UG(0, y + 1, screen.KG, screen.LG - y - 1);
+			}
+			else if (mode == 1)
+			{
+				screen.UG(0, 0, screen.KG, y);
+				EraseLine(1);
+			}
 		}
 
 		/// <summary>

@@ -28,14 +28,14 @@ namespace Rebex.Net
 				args = new object[1];
 			}
 
-			AsyncCall call = new AsyncCall(methodName, method, (Delegate)(callback), state, args);
-			call.Start();
+			AsyncMethodCall call = new AsyncMethodCall(methodName, method, callback, state, args);
+			call.Begin();
 			return call;
 		}
 
 		private object EndCall(IAsyncResult asyncResult, string methodName)
 		{
-			AsyncCall call = asyncResult as AsyncCall;
+			AsyncMethodCall call = asyncResult as AsyncMethodCall;
 			// The method name check stops an IAsyncResult from one Begin method being passed to
 			// another End method.
 			if (call == null || call.MethodName != methodName)
@@ -46,7 +46,7 @@ namespace Rebex.Net
 
 			// A failed call stores its exception as the result, so the result has to be checked
 			// before it is returned.
-			object result = call.GetResult();
+			object result = call.End();
 			Exception error = result as Exception;
 			if (error != null)
 			{

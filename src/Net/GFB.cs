@@ -21,7 +21,7 @@ namespace Rebex.Net
 		{
 			// A fresh random cookie per message, so two exchanges never hash the same init bytes.
 			this.cookie = new byte[16];
-			Helpers.HEB.J(this.cookie, 0, this.cookie.Length);
+			Helpers.BinaryHelper.FillRandom(this.cookie, 0, this.cookie.Length);
 
 			var keyExchange = parameters.KeyExchangeAlgorithms;
 			var encryption = parameters.EncryptionAlgorithms;

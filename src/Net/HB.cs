@@ -193,7 +193,7 @@ namespace Rebex.Net
 				{
 					case TlsProtocol.SSL30:
 						// SSL 3.0 padding bytes are random; only the final length byte is defined.
-						Helpers.CryptoRandom.GetBytes(record, length + mac.Length, padding);
+						Helpers.BinaryHelper.FillRandom(record, length + mac.Length, padding);
 						record[length + mac.Length + padding] = (byte)padding;
 						break;
 					case TlsProtocol.TLS10:
@@ -212,7 +212,7 @@ namespace Rebex.Net
 						Array.Copy(record, 5, record, 5 + this._blockSize, length + mac.Length);
 						length += this._blockSize;
 						count += this._blockSize;
-						Helpers.CryptoRandom.GetBytes(record, 5, this._blockSize);
+						Helpers.BinaryHelper.FillRandom(record, 5, this._blockSize);
 						for (int i = 0; i <= padding; i++)
 						{
 							record[length + mac.Length + i] = (byte)padding;

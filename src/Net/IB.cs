@@ -392,7 +392,7 @@ namespace Rebex.Net
 			this._random[1] = (byte)(seconds >> 16 & 255L);
 			this._random[2] = (byte)(seconds >> 8 & 255L);
 			this._random[3] = (byte)(seconds & 255L);
-			Helpers.CryptoRandom.GetBytes(this._random, 4, 28);
+			Helpers.BinaryHelper.FillRandom(this._random, 4, 28);
 			if (sessionId == null)
 			{
 				this._sessionId = new byte[0];

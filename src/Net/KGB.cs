@@ -173,14 +173,14 @@ namespace Rebex.Net
                 throw new ArgumentException("Only IPEndPoint is supported at the moment.");
 
             AsyncMethodCall call = new AsyncMethodCall(this, _connectEndPoint, callback, state, new object[] { remoteEP });
-            call.Start();
+            call.Begin();
             return call;
         }
 
         public IAsyncResult BeginConnect(string serverName, int serverPort, AsyncCallback callback, object state)
         {
             AsyncMethodCall call = new AsyncMethodCall(this, _connectTwo, callback, state, new object[] { serverName, serverPort });
-            call.Start();
+            call.Begin();
             return call;
         }
 
@@ -288,7 +288,7 @@ namespace Rebex.Net
         private static object EndInvoke(object target, IAsyncResult asyncResult, MethodInfo method)
         {
             AsyncMethodCall call = asyncResult as AsyncMethodCall;
-            object result = call.GetResult(target, method);
+            object result = call.End(target, method);
 
             Exception error = result as Exception;
             if (error != null)

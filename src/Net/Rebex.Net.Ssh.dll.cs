@@ -213,7 +213,7 @@ namespace Rebex.Net
 			packet[2] = (byte)((packetLength >> 8) & 255);
 			packet[3] = (byte)(packetLength & 255);
 			packet[4] = (byte)paddingLength;
-			Rebex.Helpers.HEB.J(packet, length + 5, paddingLength);
+			Rebex.Helpers.BinaryHelper.FillRandom(packet, length + 5, paddingLength);
 			// The MAC covers the plaintext packet and is appended after it. Only the padded part
 			// is encrypted, so the MAC must be computed before the cipher runs.
 			byte[] mac = ComputeMac(packet, 0, paddedLength);

@@ -1,0 +1,18 @@
+namespace Rebex
+{
+	using System.Reflection;
+
+	/// <summary>
+	/// Loads assemblies that the libraries use only through reflection.
+	/// </summary>
+	internal static class MB
+	{
+		/// <summary>
+		/// Loads the assembly with the given display name.
+		/// </summary>
+		public static Assembly B(string assemblyName)
+		{
+			return Assembly.Load(assemblyName);
+		}
+	}
+}

@@ -1,17 +1,17 @@
 using System;
 using System.Security.Cryptography;
+using Org.BouncyCastle.Crypto.Engines;
 
 namespace Rebex.Security.Cryptography
 {
 	/// <summary>
-	/// Symmetric ciphers by <see cref="SymmetricKeyAlgorithmId"/>, served by the framework's
-	/// implementations.
+	/// Symmetric ciphers by <see cref="SymmetricKeyAlgorithmId"/>: the framework's implementations,
+	/// and BouncyCastle's for Twofish, Blowfish and ArcFour, which the framework lacks.
 	/// </summary>
 	public class SymmetricKeyAlgorithm
 	{
 		/// <summary>
-		/// True when the cipher can be created here. Twofish, Blowfish and ArcFour have no
-		/// framework implementation and are not supported.
+		/// True when the cipher can be created here.
 		/// </summary>
 		public static bool IsSupported(SymmetricKeyAlgorithmId algorithm)
 		{
@@ -42,6 +42,13 @@ namespace Rebex.Security.Cryptography
 				case SymmetricKeyAlgorithmId.TripleDES: return TripleDES.Create();
 				case SymmetricKeyAlgorithmId.DES: return DES.Create();
 				case SymmetricKeyAlgorithmId.ArcTwo: return RC2.Create();
+				// The framework has none of these three.
+				case SymmetricKeyAlgorithmId.Twofish:
+					return new BlockCipherAlgorithm(() => new TwofishEngine(), 128, new KeySizes(128, 256, 64), 256);
+				case SymmetricKeyAlgorithmId.Blowfish:
+					return new BlockCipherAlgorithm(() => new BlowfishEngine(), 64, new KeySizes(32, 448, 8), 128);
+				case SymmetricKeyAlgorithmId.ArcFour:
+					return new ArcFourAlgorithm();
 				default: return null;
 			}
 		}

@@ -280,7 +280,7 @@ namespace Rebex.TerminalEmulation
 			{
 				this.Match.IsPrompt = false;
 				this.Match.IsLine = false;
-				this.Match.DiscardInformation();
+				this.Match.Clear();
 			}
 			return success;
 		}
@@ -406,6 +406,8 @@ namespace Rebex.TerminalEmulation
 				case ScriptEventId.Timer:
 				case ScriptEventId.CloseStream:
 				case ScriptEventId.UnsetService:
+				case ScriptEventId.Line:
+				case ScriptEventId.Char:
 					break;
 
 				// Any event kind without a case here throws, so every new kind needs its own rule.

@@ -53,10 +53,10 @@ namespace Rebex.TerminalEmulation
 		public ScriptEvent Data { get { return data; } }
 
 		/// <summary>
-		/// Called for each printed character with the cursor position it is printed at. A character ends the
-		/// quiet time that delay events wait for.
+		/// Called for each printed character with the cursor row and column it is printed at. A character ends
+		/// the quiet time that delay events wait for.
 		/// </summary>
-		public void CB(char ch, int column, int row)
+		public void CB(char ch, int row, int column)
 		{
 			positions.Add(new Point(column, row));
 			walker.ElapsedDelay = 0;

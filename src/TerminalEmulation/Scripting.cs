@@ -24,11 +24,11 @@ namespace Rebex.TerminalEmulation
 		private readonly byte[] _responseEscSequenceTemplate = new byte[6];
 		private int _lastX = -1;
 		private int _lastY = -1;
-		private readonly VirtualTerminal terminal;
-		private readonly TerminalReceiving terminalReceiving;
+		private readonly ITerminalSession terminal;
+		private readonly KVB terminalReceiving;
 		private readonly InputEncoder inputEncoder;
 		private readonly object lockRemove;
-		private readonly ChannelHandler _channelHandler;
+		private readonly TerminalEmulationAdapter _channelHandler;
 		private readonly Locker _locker;
 		private System.Threading.Thread processingThread;
 		private volatile bool shouldStopBackgroundProcessing;
@@ -40,14 +40,14 @@ namespace Rebex.TerminalEmulation
 
 		private int? finalExitCode;
 
-		internal Scripting(ConsoleHandler consoleHandler, VirtualTerminal terminal, TerminalSending terminalSending)
+		internal Scripting(TerminalEmulationAdapter consoleHandler, ITerminalSession terminal, VVB terminalSending)
 			: this(consoleHandler, consoleHandler, terminal, terminalSending)
 		{
 		}
 
-		private Scripting(ChannelHandler channelHandler, LogWriterHandler logWriterHandler, VirtualTerminal terminal, TerminalSending terminalSending)
+		private Scripting(TerminalEmulationAdapter channelHandler, LUB logWriterHandler, ITerminalSession terminal, VVB terminalSending)
 		{
-			this.terminalReceiving = new TerminalReceiving(channelHandler, logWriterHandler, terminalSending, this);
+			this.terminalReceiving = new KVB(channelHandler, logWriterHandler, terminalSending, this);
 			this.inputEncoder = new VtInputEncoder();
 			this.lockRemove = new object();
 			this._channelHandler = channelHandler;
@@ -63,7 +63,7 @@ namespace Rebex.TerminalEmulation
 			this._locker = new Locker();
 		}
 
-		internal TerminalReceiving Receiving { get { return terminalReceiving; } }
+		internal KVB Receiving { get { return terminalReceiving; } }
 
 		public ITerminal Terminal { get { return terminal; } }
 		public string ReceivedData { get { return HoldReceivedData ? ReceivedDataInternal : null; } }
@@ -155,37 +155,37 @@ namespace Rebex.TerminalEmulation
 		{
 			this.terminalOptions = terminalOptions;
 			this.inputEncoder.Options = terminalOptions;
-			this.terminalReceiving.SetTerminalOptions(terminalOptions);
+			this.terminalReceiving.V(terminalOptions);
 		}
 		internal void SetEmulationShouldLog(System.IO.TextWriter sw)
 		{
-			terminalReceiving.SetEmulationShouldLog(sw);
+			terminalReceiving.EB(sw);
 		}
 		private void ClearReceivedData()
 		{
 			receivedDataString = null;
 			receivedData.Length = 0;
 
-			terminalReceiving.ReceiveBuffer.ResetReceivingCounters();
+			terminalReceiving.U.ResetReceivingCounters();
 			LastResult = null;
 		}
 
 		public void Close()
 		{
 			// If the session is not open, close silently
-			if (!terminalReceiving.Opened)
+			if (!terminalReceiving.AB)
 				return;
 
 			// The open state is checked again under the lock, because another thread may have
 			// closed the session after the first check.
 			using (_locker.Enter())
 			{
-				if (!terminalReceiving.Opened)
+				if (!terminalReceiving.AB)
 					return;
 
 				ClearReceivedData();
-				terminalReceiving.CloseChannel();
-				terminal.CloseTerminal();
+				terminalReceiving.Z();
+				terminal.NotifyDisconnected();
 			}
 		}
 
@@ -207,8 +207,8 @@ namespace Rebex.TerminalEmulation
 
 			scriptEvent = AddPromptEventToScriptEvent(scriptEvent);
 
-			ProcessingProgress progress = new ProcessingProgress(scriptEvent, promptRegex, terminalReceiving.ReceiveBuffer);
-			bool processing = progress.Advance();
+			ScriptWalker progress = new ScriptWalker(scriptEvent, promptRegex, terminalReceiving.U);
+			bool processing = progress.Step();
 
 			return progress.Match;
 		}
@@ -233,7 +233,7 @@ namespace Rebex.TerminalEmulation
 			{
 				Monitor.Enter(hashLocker, ref lockTaken);
 
-				if (connectionOpenShouldBeTested && !terminalReceiving.Opened)
+				if (connectionOpenShouldBeTested && !terminalReceiving.AB)
 					throw new TerminalException(TerminalExceptionStatus.OperationFailure, "The underlying channel is not connected.");
 
 				// it is not possible to use it broadly while there is another thread that is processing data for this object independently.
@@ -256,7 +256,7 @@ namespace Rebex.TerminalEmulation
 		/// <returns>Information about the match.</returns>
 		/// <exception cref="System.ArgumentNullException"><paramref name="scriptEvent"/> is <c>null</c>.</exception>
 		/// <exception cref="TerminalException"><see cref="Timeout"/> elapsed, or the underlying channel was closed or connection lost.</exception>
-		[TerminalMethod]
+		[BackgroundOperation]
 		public ScriptMatch WaitFor(ScriptEvent scriptEvent)
 		{
 			if (scriptEvent == null)
@@ -276,7 +276,7 @@ namespace Rebex.TerminalEmulation
 				events = AddPromptEventToScriptEvent(events);
 
 				// initialization of everything that is required for making the process going
-				ProcessingProgress progress = new ProcessingProgress(events, promptRegex, terminalReceiving.ReceiveBuffer);
+				ScriptWalker progress = new ScriptWalker(events, promptRegex, terminalReceiving.U);
 				progress.ProcessStartedAt = startTime;
 				ClearReceivedData();
 
@@ -290,8 +290,8 @@ namespace Rebex.TerminalEmulation
 					// minus the time already spent since the last packet. The smallest one decides
 					// how long to block. For example, with limits of 500, 2000 and 60000 the wait
 					// is 500 ms, and if it expires it counts as the remaining-timeout threshold.
-					int remainingTimeoutMs = progress.GetRemainingTimeoutToWaitFor(lastPacketDelayMs);
-					int closingConnectionMaxTime = progress.GetMaxTimeToWaitFor(Environment.TickCount - startTime);
+					int remainingTimeoutMs = progress.GetClosestDelay(lastPacketDelayMs);
+					int closingConnectionMaxTime = progress.GetSpareTimeout(Environment.TickCount - startTime);
 					// Math.Max keeps the wait non-negative once the accumulated delay exceeds
 					// Timeout. For example, with Timeout 60000 and 61000 ms of delay the wait is
 					// 0.
@@ -311,7 +311,7 @@ namespace Rebex.TerminalEmulation
 						int responseTimedOut = result < 0 ? 1 : 0;
 						int responseThresholdRemainingTimeoutReached = tcpResponsePreferredWaitingTimeMs == remainingTimeoutMs && responseTimedOut == 0 ? 1 : 0;
 						int responseThresholdClosingConnectionMaxTimeReached = tcpResponsePreferredWaitingTimeMs == closingConnectionMaxTime && responseTimedOut == 0 ? 1 : 0;
-						ScriptEventType waitingResult = responseTimedOut == 1 ? ScriptEventType.Closed : ScriptEventType.Timeout;
+						ScriptEventId waitingResult = responseTimedOut == 1 ? ScriptEventId.CloseStream : ScriptEventId.Timeout;
 
 						// The delay accumulated since the last packet is passed to progress so
 						// time-based events can match. If Advance reports no match, the loop waits
@@ -319,14 +319,14 @@ namespace Rebex.TerminalEmulation
 						if (responseThresholdRemainingTimeoutReached == 1)
 						{
 							progress.ElapsedDelay = lastPacketDelayMs;
-							if (!progress.Advance())
+							if (!progress.Step())
 								continue;
 
 							return progress.Match;
 						}
 						if (responseThresholdClosingConnectionMaxTimeReached == 1)
 						{
-							if (!progress.Advance())
+							if (!progress.Step())
 								continue;
 
 							return progress.Match;
@@ -334,7 +334,7 @@ namespace Rebex.TerminalEmulation
 						// Finish gets a last chance to match Closed or Timeout events before an
 						// exception is thrown. This lets scripts wait for these events explicitly
 						// instead of catching exceptions.
-						if (progress.Finish(waitingResult))
+						if (progress.Step(waitingResult))
 						{
 							return progress.Match;
 						}
@@ -345,7 +345,7 @@ namespace Rebex.TerminalEmulation
 						throw new TerminalException(TerminalExceptionStatus.Timeout, "Response reading timed out.");
 					}
 
-					if (terminalReceiving.ProcessPacketData(progress, delegate(StringBuilder pd)
+					if (terminalReceiving.DB(progress, delegate(StringBuilder pd)
 					{
 						AddPacketDataToReceivedDataString(pd);
 					}))
@@ -365,7 +365,7 @@ namespace Rebex.TerminalEmulation
 		/// <param name="events">Specifies the events for which the operation should wait.</param>
 		/// <returns>Information about the match.</returns>
 		/// <exception cref="TerminalException"><see cref="Timeout"/> elapsed, or the underlying channel was closed or connection lost.</exception>
-		[TerminalMethod]
+		[BackgroundOperation]
 		public ScriptMatch WaitFor(params ScriptEvent[] events)
 		{
 			return WaitFor(ScriptEvent.Or(events));
@@ -394,11 +394,11 @@ namespace Rebex.TerminalEmulation
 		{
 			// A negative result means the channel was closed. The exit code is captured before the
 			// terminal is closed so FinalExitCode is available afterwards.
-			int readResult = terminalReceiving.AcquirePacketFromChannel(timeout);
+			int readResult = terminalReceiving.BB(timeout);
 			if (readResult < 0)
 			{
-				FinalExitCode = terminalReceiving.ExitCode;
-				terminal.CloseTerminal();
+				FinalExitCode = terminalReceiving.W;
+				terminal.NotifyDisconnected();
 			}
 
 			return readResult;
@@ -473,7 +473,7 @@ namespace Rebex.TerminalEmulation
 				}
 				catch (Exception ex)
 				{
-					scripting.terminal.OnProcessingException(ex);
+					scripting.terminal.ReportError(ex);
 				}
 				finally
 				{
@@ -588,14 +588,14 @@ namespace Rebex.TerminalEmulation
 		/// </summary>
 		/// <param name="timeout">Maximal duration of the operation.</param>
 		/// <returns>The state of the terminal.</returns>
-		[TerminalMethod]
+		[BackgroundOperation]
 		public TerminalState Process(int timeout) { return ProcessTerminal(timeout, null); }
 		/// <summary>
 		/// Waits until incoming data is stored into the internal buffer for the maximum time specified by the <see cref="Timeout"/> property.
 		/// The method immediately returns when <see cref="TerminalState.DataReceived"/> is returned.
 		/// </summary>
 		/// <returns>The state of the terminal.</returns>
-		[TerminalMethod]
+		[BackgroundOperation]
 		public TerminalState Process() { return ProcessTerminal(Timeout, null); }
 
 		internal TerminalState ProcessTerminal(int timeout, StringBuilder receivedData)
@@ -652,7 +652,7 @@ namespace Rebex.TerminalEmulation
 				receivedSomething = true;
 			}
 
-			bool eventFired = terminalReceiving.ProcessPacketData(null, delegate(StringBuilder pd)
+			bool eventFired = terminalReceiving.DB(null, delegate(StringBuilder pd)
 			{
 				// Data is converted to a string only when someone needs it. It goes into the held
 				// buffer when holding is on, and into the caller's builder when one was supplied.
@@ -673,7 +673,7 @@ namespace Rebex.TerminalEmulation
 		{
 			get
 			{
-				if (_channelHandler.IsBound)
+				if (_channelHandler.U)
 					return _channelHandler.IsConnected;
 				return false;
 			}
@@ -681,7 +681,7 @@ namespace Rebex.TerminalEmulation
 
 		private void ThrowInvalidWhenNotConnectedException()
 		{
-			if (!_channelHandler.IsBound)
+			if (!_channelHandler.U)
 				throw new TerminalException(TerminalExceptionStatus.OperationFailure, "Cannot send data because the terminal is not bound to a channel.");
 
 			if (!_channelHandler.IsConnected)
@@ -691,7 +691,7 @@ namespace Rebex.TerminalEmulation
 		/// <exception cref="System.ArgumentNullException"><paramref name="data"/> is <c>null</c>.</exception>
 		/// <exception cref="System.ArgumentOutOfRangeException"><paramref name="offset"/> is negative.<br/>- or -<br/><paramref name="count"/> is negative.</exception>
 		/// <exception cref="System.ArgumentException">The sum of <paramref name="offset"/> and <paramref name="count"/> is larger than the buffer length.</exception>
-		[TerminalMethod]
+		[BackgroundOperation]
 		public void SendData(byte[] data, int offset, int count)
 		{
 			if (data == null)
@@ -728,7 +728,7 @@ namespace Rebex.TerminalEmulation
 		}
 
 		/// <exception cref="System.ArgumentNullException"><paramref name="text"/> is <c>null</c>.</exception>
-		[TerminalMethod]
+		[BackgroundOperation]
 		public void Send(string text)
 		{
 			if (text == null)
@@ -755,7 +755,7 @@ namespace Rebex.TerminalEmulation
 			}
 			SendEncodedText(buffer);
 		}
-		[TerminalMethod]
+		[BackgroundOperation]
 		public void Send(System.ConsoleKeyInfo key)
 		{
 			SendKeyInfo(key);
@@ -780,14 +780,14 @@ namespace Rebex.TerminalEmulation
 			SendEncodedText(buffer);
 		}
 
-		[TerminalMethod]
+		[BackgroundOperation]
 		public void Send(FunctionKey key) { Send(key, default(ConsoleModifiers)); }
-		[TerminalMethod]
+		[BackgroundOperation]
 		public void Send(FunctionKey key, ConsoleModifiers modifiers)
 		{
 			SendKeyInfo(new ConsoleKeyInfo('\uFFFF', (ConsoleKey)key, (modifiers & ConsoleModifiers.Shift) == ConsoleModifiers.Shift, (modifiers & ConsoleModifiers.Alt) == ConsoleModifiers.Alt, (modifiers & ConsoleModifiers.Control) == ConsoleModifiers.Control));
 		}
-		[TerminalMethod]
+		[BackgroundOperation]
 		public void Send(System.ConsoleKey key, System.ConsoleModifiers modifiers)
 		{
 			SendKeyInfo(new ConsoleKeyInfo('\uFFFF', key, (modifiers & ConsoleModifiers.Shift) == ConsoleModifiers.Shift, (modifiers & ConsoleModifiers.Alt) == ConsoleModifiers.Alt, (modifiers & ConsoleModifiers.Control) == ConsoleModifiers.Control));
@@ -797,7 +797,7 @@ namespace Rebex.TerminalEmulation
 		{
 			ThrowInvalidWhenNotConnectedException();
 
-			_channelHandler.SendBreak(breakLength);
+			_channelHandler.Z(breakLength);
 		}
 
 		/// <summary>
@@ -833,7 +833,7 @@ namespace Rebex.TerminalEmulation
 		}
 
 		/// <exception cref="TerminalException">No char was read (session has timed out or was disconnected).</exception>
-		[TerminalMethod]
+		[BackgroundOperation]
 		public char ReadChar()
 		{
 			return ReadCharInternal();
@@ -850,7 +850,7 @@ namespace Rebex.TerminalEmulation
 		/// Reads a String of characters up to the first CR or CR-LF, or until the time the <see cref="Timeout"/> has elapsed.
 		/// </summary>
 		/// <returns>Returns the String of characters read.</returns>
-		[TerminalMethod]
+		[BackgroundOperation]
 		public string ReadLine()
 		{
 			return ReadLineInternal();
@@ -868,7 +868,7 @@ namespace Rebex.TerminalEmulation
 		/// </summary>
 		/// <returns>Returns the String of characters read.</returns>
 		/// <exception cref="TerminalException"><see cref="Prompt"/> is <c>null</c>, or no char was read (session has timed out or was disconnected).</exception>
-		[TerminalMethod]
+		[BackgroundOperation]
 		public string ReadUntilPrompt()
 		{
 			if (promptRegex == null)
@@ -884,7 +884,7 @@ namespace Rebex.TerminalEmulation
 			}
 		}
 
-		[TerminalMethod]
+		[BackgroundOperation]
 		public string ReadUntil(ScriptEvent scriptEvent)
 		{
 			if (scriptEvent == null)
@@ -929,15 +929,15 @@ namespace Rebex.TerminalEmulation
 
 			switch (events.Id)
 			{
-				case ScriptEventType.Or:
-				case ScriptEventType.And:
+				case ScriptEventId.Or:
+				case ScriptEventId.And:
 					text = TrimMatch(text, events.First);
 					text = TrimMatch(text, events.Second);
 					break;
-				case ScriptEventType.Not:
+				case ScriptEventId.Not:
 					text = TrimMatch(text, events.First);
 					break;
-				case ScriptEventType.Prompt:
+				case ScriptEventId.WaitForPrompt:
 					Match m = promptRegex.Match(text);
 					if (m.Success)
 					{
@@ -950,7 +950,7 @@ namespace Rebex.TerminalEmulation
 						}
 					}
 					break;
-				case ScriptEventType.Line:
+				case ScriptEventId.Line:
 					// Only trailing CR and LF are removed. Other trailing whitespace is kept.
 					text = text.TrimEnd(new char[] { '\r', '\n' });
 					break;
@@ -960,7 +960,7 @@ namespace Rebex.TerminalEmulation
 
 		/// <exception cref="System.ArgumentNullException"><paramref name="events"/> is <c>null</c>.</exception>
 		/// <exception cref="TerminalException">No char was read (session has timed out or was disconnected).</exception>
-		[TerminalMethod]
+		[BackgroundOperation]
 		public string ReadUntil(params ScriptEvent[] events)
 		{
 			return ReadUntil(ScriptEvent.Or(events));
@@ -973,7 +973,7 @@ namespace Rebex.TerminalEmulation
 		/// Works fine for telnet servers that have the prompt written with command:
 		/// <example>Username&gt;</example> 
 		/// </remarks>
-		[TerminalMethod]
+		[BackgroundOperation]
 		public void DetectPrompt()
 		{
 			// Method invocation log
@@ -1108,7 +1108,7 @@ namespace Rebex.TerminalEmulation
 					// we have the prompt in detectedPrompt, but it might have mask characters
 					// in it (like 01:23:45 or 2006/02/01 12:09:34) so we have to
 					// convert it to a regular expression using Regexes
-					Prompt = Regexes.Format(detectedPromptLine);
+					Prompt = PromptDetection.GuessPrompt(detectedPromptLine);
 				}
 				finally
 				{
@@ -1130,7 +1130,7 @@ namespace Rebex.TerminalEmulation
 
 			if (w != null)
 				if ((int)w.Level <= (int)LogLevel.Method)
-					terminal.LogMethod(LogLevel.Method, "Scripting", "{0}({1})", method, scriptEvent == null ? "" : scriptEvent.ToString(prompt, Timeout));
+					terminal.Log(LogLevel.Method, "Scripting", "{0}({1})", method, scriptEvent == null ? "" : scriptEvent.ToString(prompt, Timeout));
 		}
 		private void LogScriptMethod(LogLevel level, string format, params object[] args)
 		{
@@ -1142,7 +1142,7 @@ namespace Rebex.TerminalEmulation
 
 			if (logWriter != null)
 				if ((int)logWriter.Level <= (int)level)
-					terminal.LogMethod(level, "Scripting", format, args);
+					terminal.Log(level, "Scripting", format, args);
 		}
 
 		private void SendRawToEmulation()

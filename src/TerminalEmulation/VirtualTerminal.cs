@@ -12,8 +12,6 @@ using System.Drawing.Imaging;
 using System.Diagnostics;
 using System.Security;
 
-using Rebex.TerminalEmulation.Interop;
-using Rebex.TerminalEmulation.Logging;
 
 namespace Rebex.TerminalEmulation
 {
@@ -29,14 +27,14 @@ namespace Rebex.TerminalEmulation
 	///		<item>Bind the terminal to the channel using <see cref="Bind(IShellChannelFactory)"/>.</item>
 	///	</list>
 	///</remarks>
-	public sealed class VirtualTerminal : TerminalAdapter, ITerminal, IDisposable, ITerminalNotificationSink
+	public sealed class VirtualTerminal : ITerminalSession, ITerminal, IDisposable, EUB
 	{
 		private readonly object _operationLock;
 		private bool _isDisposed;
 
-		private readonly TerminalConnection _connection;
+		private readonly TerminalEmulationAdapter _connection;
 
-		private readonly TerminalSession _session;
+		private readonly WVB _session;
 
 		private readonly Scripting _scripting;
 
@@ -92,23 +90,23 @@ namespace Rebex.TerminalEmulation
 			// initialize members
 			_operationLock = new object();
 
-			_session = new TerminalSession(
-				TerminalEngine.Create(),
+			_session = new WVB(
+				TerminalGraphics.Create(),
 				null,
 				this,
 				columns,
 				rows,
 				null
-			) { MaximumHistoryLength = historyMaxLength };
+			) { OI = historyMaxLength };
 
-			_connection = new TerminalConnection();
+			_connection = new TerminalEmulationAdapter();
 
 			_scripting = new Scripting(_connection, this, _session);
 
 			_dataReceived = new StringBuilder();
 			// The screen is created after the scripting object because it reads that object's
 			// character set.
-			_screen = new TerminalScreen(_session, this.Scripting.CharacterSet.DoubleSize);
+			_screen = new TerminalScreen(_session, this.Scripting.Receiving.U);
 
 			// Setting this through the property runs Validate and hands the options to scripting,
 			// connection, session and screen, which must all exist by this point.
@@ -131,7 +129,7 @@ namespace Rebex.TerminalEmulation
 		/// A resize request raises RemoteResize first, and then ActionRequested is raised for every
 		/// action, the resize included.
 		/// </summary>
-		void ITerminalNotificationSink.ActionRequested(ActionRequestEventArgs e)
+		void EUB.CH(ActionRequestEventArgs e)
 		{
 			// raise event
 			switch (e.Action)
@@ -148,17 +146,17 @@ namespace Rebex.TerminalEmulation
 				actionRequested(this, e);
 		}
 
-		void ITerminalNotificationSink.ColorPaletteModified()
+		void EUB.BH()
 		{
 			// no code in virtual terminal
 		}
 
-		void ITerminalNotificationSink.GoingToSleep()
+		void EUB.AH()
 		{
 			// no code in virtual terminal
 		}
 
-		void ITerminalNotificationSink.MouseTrackingModeChanged()
+		void EUB.DH()
 		{
 			// no code in virtual terminal
 		}
@@ -167,7 +165,7 @@ namespace Rebex.TerminalEmulation
 		/// Answers a query from the engine with fixed values: secondary becomes 11 when it arrives
 		/// as 3 and 10 otherwise, and help is always 0.
 		/// </summary>
-		void ITerminalNotificationSink.HelpNeeded(ref int help, ref int secondary)
+		void EUB.EH(ref int help, ref int secondary)
 		{
 			if (secondary == 3)
 			{
@@ -204,7 +202,7 @@ namespace Rebex.TerminalEmulation
 
 		#region TerminalAdapter implementation
 
-		void TerminalAdapter.OnDisconnected()
+		void ITerminalSession.NotifyDisconnected()
 		{
 			OnDisconnected(EventArgs.Empty);
 		}
@@ -213,7 +211,7 @@ namespace Rebex.TerminalEmulation
 		/// A fault from the adapter is thrown again on the calling thread. No fault event is
 		/// raised.
 		/// </summary>
-		void TerminalAdapter.OnFault(Exception exception)
+		void ITerminalSession.ReportError(Exception exception)
 		{
 			throw exception;
 		}
@@ -252,8 +250,8 @@ namespace Rebex.TerminalEmulation
 			if (!_isDisposed)
 			{
 				_isDisposed = true;
-				_session.FreeResources();
-				_connection.Disconnect();
+				_session.WK();
+				_connection.DB();
 			}
 			GC.SuppressFinalize(this);
 		}
@@ -266,7 +264,7 @@ namespace Rebex.TerminalEmulation
 		{
 			get
 			{
-				return _session.HistoryLength;
+				return _session.NI;
 			}
 		}
 
@@ -327,7 +325,7 @@ namespace Rebex.TerminalEmulation
 		{
 			get
 			{
-				return _session.Palette;
+				return _session.JL;
 			}
 			set
 			{
@@ -336,7 +334,7 @@ namespace Rebex.TerminalEmulation
 
 				CheckState();
 
-				_session.Palette = value;
+				_session.JL = value;
 			}
 		}
 
@@ -363,8 +361,8 @@ namespace Rebex.TerminalEmulation
 				// of them share one instance.
 				_terminalOptions = value.Validate();
 				_scripting.SetTerminalOptions(_terminalOptions);
-				_connection.ApplyOptions(_terminalOptions);
-				_session.ApplyOptions(_terminalOptions);
+				_connection.SetOptions(_terminalOptions);
+				_session.XK(_terminalOptions);
 				_screen.ApplyOptions(_terminalOptions);
 			}
 		}
@@ -384,7 +382,7 @@ namespace Rebex.TerminalEmulation
 			set
 			{
 				_recorder = value;
-				_scripting.SetRecorderStream(value);
+				_scripting.SetEmulationShouldLog(value);
 			}
 		}
 
@@ -392,8 +390,8 @@ namespace Rebex.TerminalEmulation
 		{
 			// The screen is sized to match the session before it is attached, so it never renders
 			// with the wrong dimensions.
-			screen.Resize(_session.Columns, _session.Rows);
-			_session.Screen = screen;
+			screen.Resize(_session.KG, _session.LG);
+			_session.DL = screen;
 		}
 
 		/// <summary>
@@ -425,15 +423,15 @@ namespace Rebex.TerminalEmulation
 
 			CheckState();
 
-			_session.Resize(columns, rows);
+			_session.FL(columns, rows);
 		}
 
-		ILogWriterProvider TerminalAdapter.LogWriterProvider
+		ILogWriterProvider ITerminalSession.LogWriterProvider
 		{
 			get { return _logWriterProvider; }
 		}
 
-		void TerminalAdapter.Log(LogLevel level, string prefix, string message, byte[] buffer, int offset, int count)
+		void ITerminalSession.Log(LogLevel level, string prefix, string message, byte[] buffer, int offset, int count)
 		{
 			ILogWriterProvider provider = _logWriterProvider;
 			ILogWriter logWriter = (provider != null) ? provider.LogWriter : null;
@@ -443,7 +441,7 @@ namespace Rebex.TerminalEmulation
 				logWriter.Write(level, GetType(), 0, prefix, message, buffer, offset, count);
 		}
 
-		void TerminalAdapter.Log(LogLevel level, string prefix, string formatString, params object[] args)
+		void ITerminalSession.Log(LogLevel level, string prefix, string formatString, params object[] args)
 		{
 			ILogWriterProvider provider = _logWriterProvider;
 			ILogWriter logWriter = (provider != null) ? provider.LogWriter : null;
@@ -473,7 +471,7 @@ namespace Rebex.TerminalEmulation
 
 			// This first check lets a wrong call fail before the lock is taken. DoBind checks
 			// again under the lock, because another thread may bind in between.
-			if (_connection.Connected)
+			if (_connection.U)
 				throw new TerminalException(TerminalExceptionStatus.OperationFailure, "The terminal is already bound to a channel.");
 
 			DoBind(factory);
@@ -487,14 +485,14 @@ namespace Rebex.TerminalEmulation
 				CheckState();
 
 				// recheck state after locking
-				if (_connection.Connected)
+				if (_connection.U)
 					throw new TerminalException(TerminalExceptionStatus.OperationFailure, "The terminal is already bound to a channel.");
 
 				// create channel
-				ShellChannel channel = factory.CreateShellChannel(_terminalOptions, _session.Columns, _session.Rows);
+				ShellChannel channel = factory.CreateShellChannel(_terminalOptions, _session.KG, _session.LG);
 
 				// bind terminal to channel
-				_connection.Connect(channel);
+				_connection.Bind(channel);
 
 				// Logging works only when the factory also implements ILogWriterProvider; in every
 				// other case it stays off.
@@ -511,11 +509,11 @@ namespace Rebex.TerminalEmulation
 			{
 				CheckState();
 
-				if (_connection.Connected)
+				if (_connection.U)
 				{
 					// Unbinding while not connected is allowed, and it still clears the log
 					// provider.
-					_connection.Disconnect();
+					_connection.DB();
 				}
 
 				_logWriterProvider = null;
@@ -577,7 +575,7 @@ namespace Rebex.TerminalEmulation
 			if (match.Success)
 				return match;
 
-			if (!_connection.Connected)
+			if (!_connection.U)
 				return Match.Empty;
 
 			if (maximumWaitTime < 0)
@@ -594,12 +592,12 @@ namespace Rebex.TerminalEmulation
 				int currtimeout = selecttimeout - Environment.TickCount;
 
 				// read bytes, handle commands
-				int receiveResult = _scripting.Receive(currtimeout);
+				int receiveResult = _scripting.ReadData(currtimeout);
 
 				if (receiveResult > 0)
 				{
 					// data available
-					_scripting.Process(0, _dataReceived);
+					_scripting.ProcessTerminal(0, _dataReceived);
 					match = ExpectInternal(response, pattern, true);
 					if (match.Success)
 					{
@@ -711,16 +709,16 @@ namespace Rebex.TerminalEmulation
 				_dataReceived.Length = 0;
 				return TerminalState.DataReceived;
 			}
-			else if (!_connection.Connected)
+			else if (!_connection.U)
 			{
 				return TerminalState.Disconnected;
 			}
 
-			int receiveResult = _scripting.Receive(maximumWaitTime);
+			int receiveResult = _scripting.ReadData(maximumWaitTime);
 			if (receiveResult > 0)
 			{
 				// data available
-				_scripting.Process(0, _dataReceived);
+				_scripting.ProcessTerminal(0, _dataReceived);
 				if (_dataReceived.Length > 0)
 				{
 					_receivedData += _dataReceived.ToString();
@@ -822,9 +820,7 @@ namespace Rebex.TerminalEmulation
 		public void SendToServer(FunctionKey key, ConsoleModifiers modifiers)
 		{
 			CheckState();
-			// The key code goes in as a ConsoleKey with a null character, and each modifier flag
-			// is tested on its own.
-			_scripting.Send(new ConsoleKeyInfo('\0', (ConsoleKey)key, (modifiers & ConsoleModifiers.Shift) == ConsoleModifiers.Shift, (modifiers & ConsoleModifiers.Alt) == ConsoleModifiers.Alt, (modifiers & ConsoleModifiers.Control) == ConsoleModifiers.Control));
+			_scripting.Send(key, modifiers);
 		}
 
 		/// <summary>
@@ -911,7 +907,7 @@ namespace Rebex.TerminalEmulation
 
 			CheckState();
 
-			_session.WriteScreen(output, format, options, _terminalFont, TerminalCaptureMode.Virtual);
+			_session.RM(output, format, options, _terminalFont, GWB.A);
 		}
 
 		/// <summary>
@@ -1111,7 +1107,7 @@ namespace Rebex.TerminalEmulation
 
 			CheckState();
 
-			if (_connection.Connected)
+			if (_connection.U)
 				throw new TerminalException(TerminalExceptionStatus.OperationFailure, "The terminal is already bound to a channel.");
 
 			return BeginInvoker(false, this, Method.Bind, callback, state, factory);
@@ -1133,7 +1129,7 @@ namespace Rebex.TerminalEmulation
 
 			CheckState();
 
-			if (_connection.Connected)
+			if (_connection.U)
 				throw new TerminalException(TerminalExceptionStatus.OperationFailure, "The terminal is already bound to a channel.");
 
 			return Async<object>(this, Method.Bind, state, factory);

@@ -7,7 +7,7 @@ namespace Rebex.TerminalEmulation
 {
     class KVB
     {
-        readonly LUB reader; readonly VUB parser; readonly TerminalConsole screen; readonly IDataReceivedRaiser recorder; SUB session; bool stopRequested; readonly StringBuilder logBuffer; readonly StringBuilder recordedOutput; readonly StringBuilder recordedInput; TextWriter logWriter; int? lastLogTick; readonly Queue<string> pendingLogEntries; public KVB(KUB parserSettings, LUB inputReader, VVB screenSettings, IDataReceivedRaiser inputRecorder)
+        readonly LUB reader; readonly VUB parser; readonly TerminalConsole screen; readonly IDataReceivedRaiser recorder; ScriptWalker session; bool stopRequested; readonly StringBuilder logBuffer; readonly StringBuilder recordedOutput; readonly StringBuilder recordedInput; TextWriter logWriter; int? lastLogTick; readonly Queue<string> pendingLogEntries; public KVB(KUB parserSettings, LUB inputReader, VVB screenSettings, IDataReceivedRaiser inputRecorder)
         { screen = new ScreenHandler(this, screenSettings);reader = inputReader; recorder = inputRecorder; parser = new ZUB(screen, parserSettings);logBuffer = new StringBuilder();recordedOutput = new StringBuilder();recordedInput = new StringBuilder();pendingLogEntries = new Queue<string>(); }
         public VUB T { get { return parser; } }
         public TerminalConsole U { get { return screen; } }
@@ -41,7 +41,7 @@ namespace Rebex.TerminalEmulation
             } while (true); if (logWriter != null) { logWriter.Write(logBuffer.ToString()); logBuffer.Length = 0; }
             screen.Flush(); screen.VI(); screen.XI();
         }
-        public bool DB(SUB activeSession, Action<StringBuilder> onOutput)
+        public bool DB(ScriptWalker activeSession, Action<StringBuilder> onOutput)
         {
             try
             { session = activeSession; screen.YI(); ProcessInput(); return stopRequested; }
@@ -96,7 +96,7 @@ namespace Rebex.TerminalEmulation
             /// The session decides whether to stop; the flag ends the input loop after the current
             /// character.
             /// </summary>
-            protected override void OnChanged() { var activeSession = owner.session; if (activeSession != null) { owner.stopRequested = activeSession.W(); return; } }
+            protected override void OnChanged() { var activeSession = owner.session; if (activeSession != null) { owner.stopRequested = activeSession.Step(); return; } }
             protected override void OnWidthChanged() { owner.FB(); var activeSession = owner.session; if (activeSession != null) { activeSession.Events.AB(new Size(KG, LG)); } }
         }
     }

@@ -344,38 +344,38 @@ namespace Rebex.TerminalEmulation
 					break;
 				case ScriptEventId.WaitForText:
 					// Coordinates are zero based and must fall inside the current console size.
-					if (evNode.Position.Y >= Console.Height || evNode.Position.X >= Console.Width ||
+					if (evNode.Position.Y >= Console.LG || evNode.Position.X >= Console.KG ||
 						evNode.Position.Y < 0 || evNode.Position.X < 0)
 						throw new TerminalException(TerminalExceptionStatus.UnclassifiableError, "Position of the text is outside of bounds of terminal screen.");
 					if (evNode.Text == null || evNode.Text.Length == 0)
 						throw new TerminalException(TerminalExceptionStatus.UnclassifiableError, "Text must not be null or empty.");
 					break;
 				case ScriptEventId.WaitForRegion:
-					if (evNode.Position.Y >= Console.Height || evNode.Position.X >= Console.Width ||
+					if (evNode.Position.Y >= Console.LG || evNode.Position.X >= Console.KG ||
 						evNode.Position.Y < 0 || evNode.Position.X < 0)
 						throw new TerminalException(TerminalExceptionStatus.UnclassifiableError, "Position of the text is outside of bounds of terminal screen.");
 					// The region may reach the right or bottom edge exactly, but not go past it.
-					if (evNode.Position.X + evNode.RegionSize.Width > Console.Width)
+					if (evNode.Position.X + evNode.RegionSize.Width > Console.KG)
 						throw new TerminalException(TerminalExceptionStatus.UnclassifiableError, "Region exceeds the console width.");
-					if (evNode.Position.Y + evNode.RegionSize.Height > Console.Height)
+					if (evNode.Position.Y + evNode.RegionSize.Height > Console.LG)
 						throw new TerminalException(TerminalExceptionStatus.UnclassifiableError, "Region exceeds the console height.");
 					if (evNode.Text == null || evNode.Text.Length == 0)
 						throw new TerminalException(TerminalExceptionStatus.UnclassifiableError, "Text must not be null or empty.");
 					break;
 				case ScriptEventId.CheckPosition:
-					if (evNode.Position.Y >= Console.Height || evNode.Position.X >= Console.Width
+					if (evNode.Position.Y >= Console.LG || evNode.Position.X >= Console.KG
 						|| evNode.Position.Y < 0 || evNode.Position.X < 0)
 						throw new TerminalException(TerminalExceptionStatus.UnclassifiableError,
 							"Position of the cursor is outside of bounds of terminal screen.");
 					break;
 				case ScriptEventId.CheckBox:
-					if (evNode.Position.Y >= Console.Height || evNode.Position.X >= Console.Width
+					if (evNode.Position.Y >= Console.LG || evNode.Position.X >= Console.KG
 						|| evNode.Position.Y < 0 || evNode.Position.X < 0)
 						throw new TerminalException(TerminalExceptionStatus.UnclassifiableError,
 							"Position of the cursor is outside of bounds of terminal screen.");
-					if (evNode.Position.X + evNode.RegionSize.Width > Console.Width)
+					if (evNode.Position.X + evNode.RegionSize.Width > Console.KG)
 						throw new TerminalException(TerminalExceptionStatus.UnclassifiableError, "Region exceeds the console width.");
-					if (evNode.Position.Y + evNode.RegionSize.Height > Console.Height)
+					if (evNode.Position.Y + evNode.RegionSize.Height > Console.LG)
 						throw new TerminalException(TerminalExceptionStatus.UnclassifiableError, "Region exceeds the console height.");
 					break;
 				case ScriptEventId.Delay:

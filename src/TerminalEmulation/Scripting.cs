@@ -166,7 +166,7 @@ namespace Rebex.TerminalEmulation
 			receivedDataString = null;
 			receivedData.Length = 0;
 
-			terminalReceiving.U.ResetReceivingCounters();
+			terminalReceiving.U.Update();
 			LastResult = null;
 		}
 

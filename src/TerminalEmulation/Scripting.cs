@@ -26,7 +26,7 @@ namespace Rebex.TerminalEmulation
 		private int _lastY = -1;
 		private readonly ITerminalSession terminal;
 		private readonly KVB terminalReceiving;
-		private readonly InputEncoder inputEncoder;
+		private readonly IKeyboardEncoder inputEncoder;
 		private readonly object lockRemove;
 		private readonly TerminalEmulationAdapter _channelHandler;
 		private readonly Locker _locker;
@@ -48,7 +48,7 @@ namespace Rebex.TerminalEmulation
 		private Scripting(TerminalEmulationAdapter channelHandler, LUB logWriterHandler, ITerminalSession terminal, VVB terminalSending)
 		{
 			this.terminalReceiving = new KVB(channelHandler, logWriterHandler, terminalSending, this);
-			this.inputEncoder = new VtInputEncoder();
+			this.inputEncoder = new KeyboardSimulator();
 			this.lockRemove = new object();
 			this._channelHandler = channelHandler;
 			this.terminal = terminal;

@@ -18,7 +18,7 @@ namespace Rebex.TerminalEmulation
     /// </summary>
     public class TerminalControl
         : Control
-        , DVB
+        , ITerminalSession
         , ITerminal
         , EUB // necessary for WinFormsAdapter
     {
@@ -87,7 +87,7 @@ namespace Rebex.TerminalEmulation
         /// <summary>
         /// <see cref="ShellChannel"/> lifetime monitor.
         /// </summary>
-        private readonly MUB channelMonitor;
+        private readonly TerminalEmulationAdapter channelMonitor;
 
         /// <summary>
         /// Screen-related stuff.
@@ -218,7 +218,7 @@ namespace Rebex.TerminalEmulation
         /// <summary>
         /// Queue of handler invocations.
         /// </summary>
-        private OUB deferredInvokes;
+        private SequentialDispatcher deferredInvokes;
 
         /// <summary>
         /// Log writer provider.
@@ -406,7 +406,7 @@ namespace Rebex.TerminalEmulation
             this.view = new WVB(TerminalGraphics.Create(this), null, this, 80, 25, Rebex.TerminalEmulation.TerminalFont.FontX);
 
             // initialize the channel monitor
-            this.channelMonitor = new MUB();
+            this.channelMonitor = new TerminalEmulationAdapter();
 
             // initialize scripting
             this.scripting = new Scripting(this.channelMonitor, this, view);
@@ -418,7 +418,7 @@ namespace Rebex.TerminalEmulation
 
             // add a scroll bar
             this.scrollBar = new VScrollBar();
-            this.deferredInvokes = new OUB();
+            this.deferredInvokes = new SequentialDispatcher();
             this.invokeLock = new object();
 
             this.scrollbackResetOnDisplayActivity = true;
@@ -490,7 +490,7 @@ namespace Rebex.TerminalEmulation
                         // is either queued or invoked, never lost between the two.
                         if (deferInvokes)
                         {
-                            deferredInvokes.D(method, args);
+                            deferredInvokes.Invoke(method, args);
                         }
                         else
                         {
@@ -1077,7 +1077,7 @@ namespace Rebex.TerminalEmulation
             set
             {
                 if (value < 0)
-                    throw XTB.WC("value", value, "Argument is out of range of valid values.");
+                    throw ExceptionTools.CreateArgumentOutOfRangeException("value", value, "Argument is out of range of valid values.");
                 if (value > 99999)
                     value = 99999;
 
@@ -2180,7 +2180,7 @@ namespace Rebex.TerminalEmulation
                 Refresh();
                 // The new size is sent to the channel after the local view has changed, so it
                 // receives the clamped size the view actually applied.
-                channelMonitor.WB(view.KG, view.LG);
+                channelMonitor.SetTerminalSize(view.KG, view.LG);
                 OnScreenResize(new ScreenResizeEventArgs());
             }
         }
@@ -2262,7 +2262,7 @@ namespace Rebex.TerminalEmulation
         #region DVB
 
         /// <include file="Help.xml" path='doc/item[@type="function" and @name="DVB.KI"]/member[1]/node()'/>
-        void DVB.KI()
+        void ITerminalSession.NotifyDisconnected()
         {
             if (InvokeRequired)
             {
@@ -2280,7 +2280,7 @@ namespace Rebex.TerminalEmulation
         }
 
         /// <include file="Help.xml" path='doc/item[@type="function" and @name="DVB.JI"]/member[1]/node()'/>
-        void DVB.JI(Exception error)
+        void ITerminalSession.ReportError(Exception error)
         {
             if (InvokeRequired)
             {
@@ -2303,7 +2303,7 @@ namespace Rebex.TerminalEmulation
                 bool channelClosed = false;
                 try
                 {
-                    ShellChannel channel = this.channelMonitor.PB;
+                    ShellChannel channel = this.channelMonitor.Channel;
                     if (channel != null)
                     {
                         // A connection state of 0 is treated as closed, and a failed state query
@@ -2319,7 +2319,7 @@ namespace Rebex.TerminalEmulation
                 }
                 if (channelClosed)
                 {
-                    channelMonitor.QB( null);
+                    channelMonitor.Bind( null);
                     RaiseDisconnected();
                 }
                 // An unhandled error is rethrown unless an inner exception in its chain is a
@@ -2678,9 +2678,9 @@ namespace Rebex.TerminalEmulation
 
                 // refresh nested structures
                 this.scripting.PB(this.options);
-                this.channelMonitor.SB(this.options);
+                this.channelMonitor.SetOptions(this.options);
                 this.view.XK(this.options);
-                this.screen.D(this.options);
+                this.screen.ApplyOptions(this.options);
             }
         }
 
@@ -2715,9 +2715,9 @@ namespace Rebex.TerminalEmulation
         {
             // Sizes must be 1 to 1023. GetFittingScreenSize can still produce 1024.
             if (columns <= 0 || columns >= 1024)
-                throw XTB.WC("columns", columns, "Argument is out of range of valid values.");
+                throw ExceptionTools.CreateArgumentOutOfRangeException("columns", columns, "Argument is out of range of valid values.");
             if (rows <= 0 || rows >= 1024)
-                throw XTB.WC("rows", rows, "Argument is out of range of valid values.");
+                throw ExceptionTools.CreateArgumentOutOfRangeException("rows", rows, "Argument is out of range of valid values.");
 
             EnsureNotDisposed();
 
@@ -2750,9 +2750,9 @@ namespace Rebex.TerminalEmulation
             return new Size(width, height);
         }
 
-        ILogWriterProvider DVB.LI { get { return this.logWriterProvider; } }
+        ILogWriterProvider ITerminalSession.LogWriterProvider { get { return this.logWriterProvider; } }
 
-        void DVB.MI(LogLevel level, string source, string message, byte[] data, int offset, int count)
+        void ITerminalSession.Log(LogLevel level, string source, string message, byte[] data, int offset, int count)
         {
             ILogWriterProvider _p = this.logWriterProvider;
             ILogWriter _w = null;
@@ -2764,7 +2764,7 @@ namespace Rebex.TerminalEmulation
             }
         }
 
-        void DVB.MI(LogLevel level, string source, string format, params object[] args)
+        void ITerminalSession.Log(LogLevel level, string source, string format, params object[] args)
         {
             ILogWriterProvider _p = this.logWriterProvider;
             ILogWriter _w = null;
@@ -2787,7 +2787,7 @@ namespace Rebex.TerminalEmulation
         /// Binds a <see cref="ShellChannel"/> instance to an instance, which implements
         /// terminal functionality.
         /// </overloads>
-        [UTB(BothStyles = true)]
+        [BackgroundOperation(BothStyles = true)]
         public void Bind(IShellChannelFactory factory)
         {
             if (factory == null)
@@ -2813,7 +2813,7 @@ namespace Rebex.TerminalEmulation
                                                 "The terminal is already bound to a channel.");
 
                 ShellChannel c = factory.CreateShellChannel(options, this.view.KG, this.view.LG);
-                this.channelMonitor.QB(c);
+                this.channelMonitor.Bind(c);
                 logWriterProvider = factory as ILogWriterProvider;
 
                 if (automaticProcessing)
@@ -2844,7 +2844,7 @@ namespace Rebex.TerminalEmulation
 
             // Disconnected is raised outside the lock so handlers may call back into this control.
             if (disconnected)
-                ((DVB)this).KI();
+                ((ITerminalSession)this).NotifyDisconnected();
         }
 
         #region read-only
@@ -2903,7 +2903,7 @@ namespace Rebex.TerminalEmulation
                 // On the UI thread, the queued-invocation flush is handed to the stop routine and
                 // new handler invocations are queued. Without this, a worker blocked in Invoke
                 // while the UI thread waits for it to stop would deadlock.
-                pd = deferredInvokes.C;
+                pd = deferredInvokes.ProcessAll;
                 lock (invokeLock)
                 {
                     deferInvokes = true;
@@ -2919,7 +2919,7 @@ namespace Rebex.TerminalEmulation
                 if (s)
                 {
                     // deliver queued handler invocations
-                    deferredInvokes.C();
+                    deferredInvokes.ProcessAll();
                     lock (invokeLock)
                     {
                         deferInvokes = false;
@@ -3186,8 +3186,8 @@ namespace Rebex.TerminalEmulation
         // map synchronous methods onto asynchronous
         static IAsyncResult BeginAsyncMethod(bool bKeepStrong, TerminalControl obj, TerminalControl.AsyncMethod atype, AsyncCallback callback, object state, params object[] args)
         {
-            var ares = new ZTB(bKeepStrong, new ZTB.YTB(InvokeAsyncMethod), obj, atype, null, callback, state, args);
-            ares.AB ();
+            var ares = new InvokerAsyncResult(bKeepStrong, new InvokerAsyncResult.Executor(InvokeAsyncMethod), obj, atype, null, callback, state, args);
+            ares.Schedule();
             return ares;
         }
 
@@ -3197,9 +3197,9 @@ namespace Rebex.TerminalEmulation
         /// </summary>
         static object EndAsyncMethodEx(IAsyncResult ar, TerminalControl obj, string methodName, out Exception error, params Enum[] expectedTypes)
         {
-            var ares = ZTB.CB(ar, obj, methodName, expectedTypes);
-            error = ares.JB;
-            return ares.IB;
+            var ares = InvokerAsyncResult.Extract(ar, obj, methodName, expectedTypes);
+            error = ares.Exception;
+            return ares.Result;
         }
 
         /// <summary>

@@ -1529,7 +1529,7 @@ namespace Rebex.TerminalEmulation
 					}
 					break;
 				default:
-					throw XTB.WC("feature", feature, "Argument is out of range of valid values.");
+					throw ExceptionTools.CreateArgumentOutOfRangeException("feature", feature, "Argument is out of range of valid values.");
 				}
 			}
 		}
@@ -1541,7 +1541,7 @@ namespace Rebex.TerminalEmulation
 				this.ClearSelection();
 				if (feature != LWB.A)
 				{
-					throw XTB.WC("feature", feature, "Argument is out of range of valid values.");
+					throw ExceptionTools.CreateArgumentOutOfRangeException("feature", feature, "Argument is out of range of valid values.");
 				}
 				TerminalCell cell = default(TerminalCell);
 				cell.Character = 'E';
@@ -2876,7 +2876,7 @@ namespace Rebex.TerminalEmulation
 					source = this.alternateCells;
 					break;
 				default:
-					throw XTB.WC("buffer", buffer, "Argument is out of range of valid values.");
+					throw ExceptionTools.CreateArgumentOutOfRangeException("buffer", buffer, "Argument is out of range of valid values.");
 				}
 				bool hidden = this.cursorHidden;
 				try
@@ -2913,7 +2913,7 @@ namespace Rebex.TerminalEmulation
 						this.SaveImage(output, imageFont, ImageFormat.Tiff);
 						break;
 					default:
-						throw XTB.WC("format", format, "Unknown capture format.");
+						throw ExceptionTools.CreateArgumentOutOfRangeException("format", format, "Unknown capture format.");
 					}
 				}
 				finally

@@ -3,7 +3,7 @@ namespace Rebex.TerminalEmulation
 	/// <summary>
 	/// A terminal with a screen and scripting.
 	/// </summary>
-	internal interface ITerminal
+	public interface ITerminal
 	{
 		bool IsDisposed { get; }
 

@@ -9,19 +9,18 @@ namespace Rebex.TerminalEmulation
 	public class TerminalScreen
 	{
 		private readonly VVB screen;
-		private readonly bool doubleSize;
+		private readonly TerminalConsole console;
 		private TerminalOptions options;
 
 		/// <summary>
-		/// doubleSize is the character set's double-size mode, which this screen draws as normal
-		/// size.
+		/// console is the screen processor that the received data goes through (the input pump's U).
 		/// </summary>
-		internal TerminalScreen(VVB screen, bool doubleSize)
+		internal TerminalScreen(VVB screen, TerminalConsole console)
 		{
 			if (screen == null)
 				throw new ArgumentNullException("screen");
 			this.screen = screen;
-			this.doubleSize = doubleSize;
+			this.console = console;
 		}
 
 		internal void ApplyOptions(TerminalOptions options)

@@ -36,7 +36,7 @@ namespace DeviceTester.Tests
             Assert.Equal(1, screen.NI);
             Assert.Equal(1, host.HistoryChanges);
             Assert.True(((VVB)screen).RI[9].IgnoreEndOfLine);
-            var text = new TerminalScreen(screen, false);
+            var text = new TerminalScreen(screen, null);
             Assert.Equal(new[] { "0123456789", "XY        ", "z         " }, text.GetRegionText(0, 0, 10, 3));
             Assert.Equal(1, text.CursorLeft);
             Assert.Equal(2, text.CursorTop);

@@ -36,7 +36,7 @@ namespace Rebex.TerminalEmulation
 		private TerminalOptions terminalOptions;
 
 		private DataReceivedEventHandler dataReceivedEventsChain;
-		private MouseButtonMask _enabledMouseExtensions;
+		private FWB _enabledMouseExtensions;
 
 		private int? finalExitCode;
 
@@ -1155,15 +1155,15 @@ namespace Rebex.TerminalEmulation
 		/// each offset by 33. Values are capped at 255 so they fit in one byte. For example,
 		/// position (10, 5) is sent as bytes 43 and 38.
 		/// </summary>
-		internal void SendMouseEscSequence(int x, int y, TerminalMouseEvent mevent, MouseButtonMask extensions, MouseSignalType sigEventType, bool sendsControlStatus, bool sendsShiftStatus, bool sendsMetaStatus)
+		internal void SendMouseEscSequence(int x, int y, TerminalMouseEvent mevent, FWB extensions, DWB sigEventType, bool sendsControlStatus, bool sendsShiftStatus, bool sendsMetaStatus)
 		{
 			// Nothing is sent when no extension is enabled, for an empty event, or for a plain
 			// move.
-			if ((extensions & MouseButtonMask.Any) == 0 || mevent == 0 || mevent == TerminalMouseEvent.Move)
+			if ((extensions & (FWB.B | FWB.C | FWB.D)) == 0 || mevent == 0 || mevent == TerminalMouseEvent.Move)
 				return;
 
 			// remove consecutive events on the same position
-			if ((sigEventType & MouseSignalType.ButtonUp) > 0)
+			if ((sigEventType & DWB.B) > 0)
 			{
 				// the event must be clicked or released
 				if ((mevent & (TerminalMouseEvent.Down | TerminalMouseEvent.Up)) == 0)
@@ -1197,11 +1197,11 @@ namespace Rebex.TerminalEmulation
 
 			// The base code is 32. Control, Shift and Meta add 4, 8 and 16, and motion adds
 			// another 32. A release uses button value 3.
-			if (sigEventType == MouseSignalType.Motion)
+			if (sigEventType == DWB.C)
 				eventCode = eventCode + 32;
 
 			// mouse up / disable the specified extensions
-			if (sigEventType == MouseSignalType.ButtonUp)
+			if (sigEventType == DWB.B)
 			{
 				this._responseEscSequenceTemplate[3] = (byte)(eventCode | 3);
 				SendRawToEmulation();
@@ -1211,17 +1211,17 @@ namespace Rebex.TerminalEmulation
 				return;
 			}
 
-			if (MissingExtension(sigEventType, extensions, MouseButtonMask.Left))
+			if (MissingExtension(sigEventType, extensions, FWB.B))
 			{
 				this._responseEscSequenceTemplate[3] = (byte)eventCode;
 				SendRawToEmulation();
 			}
-			else if (MissingExtension(sigEventType, extensions, MouseButtonMask.Middle))
+			else if (MissingExtension(sigEventType, extensions, FWB.D))
 			{
 				this._responseEscSequenceTemplate[3] = (byte)(eventCode | 1);
 				SendRawToEmulation();
 			}
-			else if (MissingExtension(sigEventType, extensions, MouseButtonMask.Right))
+			else if (MissingExtension(sigEventType, extensions, FWB.C))
 			{
 				this._responseEscSequenceTemplate[3] = (byte)(eventCode | 2);
 				SendRawToEmulation();
@@ -1235,9 +1235,9 @@ namespace Rebex.TerminalEmulation
 		/// For motion, every requested button is reported. For other events, a button is reported
 		/// only if it is requested and not already enabled.
 		/// </summary>
-		private bool MissingExtension(MouseSignalType eventType, MouseButtonMask extension, MouseButtonMask flag)
+		private bool MissingExtension(DWB eventType, FWB extension, FWB flag)
 		{
-			if (eventType == MouseSignalType.Motion)
+			if (eventType == DWB.C)
 				return (extension & flag) > 0;
 			if ((extension & flag) > 0 && (this._enabledMouseExtensions & flag) == 0)
 				return true;

@@ -41,9 +41,9 @@ namespace Rebex.TerminalEmulation
 		public ScriptEvent Second { get { return second; } }
 		/// <summary>Gets or sets a user object to find the event in <see cref="ScriptMatch"/>.</summary>
 		public object Tag { get { return tag; } set { tag = value; } }
-		/// <summary>Gets the screen position the event refers to.</summary>
+		/// <summary>Gets the screen position the event refers to; the events made here refer to none.</summary>
 		public Point Position { get { return Point.Empty; } }
-		/// <summary>Gets the size of the screen region the event refers to.</summary>
+		/// <summary>Gets the size of the screen region the event refers to; the events made here refer to none.</summary>
 		public Size RegionSize { get { return Size.Empty; } }
 		/// <summary>Gets the text to wait for.</summary>
 		public string Text { get { return text; } }

@@ -12,8 +12,6 @@ using System.Drawing.Imaging;
 using System.Diagnostics;
 using System.Security;
 
-using Rebex.TerminalEmulation.Interop;
-using Rebex.TerminalEmulation.Logging;
 
 namespace Rebex.TerminalEmulation
 {
@@ -108,7 +106,7 @@ namespace Rebex.TerminalEmulation
 			_dataReceived = new StringBuilder();
 			// The screen is created after the scripting object because it reads that object's
 			// character set.
-			_screen = new TerminalScreen(_session, this.Scripting.CharacterSet.DoubleSize);
+			_screen = new TerminalScreen(_session, this.Scripting.Receiving.U);
 
 			// Setting this through the property runs Validate and hands the options to scripting,
 			// connection, session and screen, which must all exist by this point.
@@ -384,7 +382,7 @@ namespace Rebex.TerminalEmulation
 			set
 			{
 				_recorder = value;
-				_scripting.SetRecorderStream(value);
+				_scripting.SetEmulationShouldLog(value);
 			}
 		}
 
@@ -594,12 +592,12 @@ namespace Rebex.TerminalEmulation
 				int currtimeout = selecttimeout - Environment.TickCount;
 
 				// read bytes, handle commands
-				int receiveResult = _scripting.Receive(currtimeout);
+				int receiveResult = _scripting.ReadData(currtimeout);
 
 				if (receiveResult > 0)
 				{
 					// data available
-					_scripting.Process(0, _dataReceived);
+					_scripting.ProcessTerminal(0, _dataReceived);
 					match = ExpectInternal(response, pattern, true);
 					if (match.Success)
 					{
@@ -716,11 +714,11 @@ namespace Rebex.TerminalEmulation
 				return TerminalState.Disconnected;
 			}
 
-			int receiveResult = _scripting.Receive(maximumWaitTime);
+			int receiveResult = _scripting.ReadData(maximumWaitTime);
 			if (receiveResult > 0)
 			{
 				// data available
-				_scripting.Process(0, _dataReceived);
+				_scripting.ProcessTerminal(0, _dataReceived);
 				if (_dataReceived.Length > 0)
 				{
 					_receivedData += _dataReceived.ToString();
@@ -822,9 +820,7 @@ namespace Rebex.TerminalEmulation
 		public void SendToServer(FunctionKey key, ConsoleModifiers modifiers)
 		{
 			CheckState();
-			// The key code goes in as a ConsoleKey with a null character, and each modifier flag
-			// is tested on its own.
-			_scripting.Send(new ConsoleKeyInfo('\0', (ConsoleKey)key, (modifiers & ConsoleModifiers.Shift) == ConsoleModifiers.Shift, (modifiers & ConsoleModifiers.Alt) == ConsoleModifiers.Alt, (modifiers & ConsoleModifiers.Control) == ConsoleModifiers.Control));
+			_scripting.Send(key, modifiers);
 		}
 
 		/// <summary>

@@ -372,7 +372,7 @@ namespace Rebex.TerminalEmulation
 				if (mods > 0)
 					subcodes = ";" + mods;
 
-				// In Default mode F1-F4 use SS3 P-S with the modifier parameter; F5 and above fall
+				// In CommonExtended mode F1-F4 use SS3 P-S with the modifier parameter; F5 and above fall
 				// through to the CSI ~ encoding below.
 				if (options.FunctionKeysMode == FunctionKeysMode.CommonExtended && key <= ConsoleKey.F4)
 					return Ss3Sequence + (char)((int)'P' + (int)key - (int)ConsoleKey.F1) + subcodes;
@@ -616,7 +616,7 @@ namespace Rebex.TerminalEmulation
 				}
 			}
 
-			// Also covers modes whose switch did not return, for example Default mode for Insert,
+			// Also covers modes whose switch did not return, for example CommonExtended mode for Insert,
 			// Delete, PageUp and PageDown.
 			if (specialKeyCode == '\0')
 			{

@@ -62,7 +62,7 @@ namespace Rebex.TerminalEmulation
 
 		/// <summary>
 		/// Writes text at the cursor, as if received. The newline sequence of the options (what
-		/// Enter sends) is shown as a line break.
+		/// Enter sends) and CR LF are each shown as one line break.
 		/// </summary>
 		public void Write(string text)
 		{
@@ -70,7 +70,7 @@ namespace Rebex.TerminalEmulation
 				throw new ArgumentNullException("text");
 			string newLine = options != null ? options.OB() : null;
 			if (!string.IsNullOrEmpty(newLine) && newLine != "\r\n")
-				text = text.Replace(newLine, "\r\n");
+				text = text.Replace("\r\n", newLine).Replace(newLine, "\r\n");
 			lock (screen.PI)
 			{
 				screen.YI();

@@ -11,7 +11,7 @@ namespace SnmpSharpNet
     internal static class Usm
     {
         private static readonly RandomNumberGenerator random = RandomNumberGenerator.Create();
-        private static uint desSalt = (uint)Environment.TickCount;
+        private static int desSalt = Environment.TickCount;
 
         private static HashAlgorithm Hash(AuthenticationDigests auth)
         {
@@ -78,7 +78,7 @@ namespace SnmpSharpNet
                 random.GetBytes(salt);
                 return AesCfb(key, BigEndian(boots).Concat(BigEndian(time)).Concat(salt).ToArray(), plain, true);
             }
-            salt = BigEndian(boots).Concat(BigEndian((int)++desSalt)).ToArray();
+            salt = BigEndian(boots).Concat(BigEndian(System.Threading.Interlocked.Increment(ref desSalt))).ToArray();
             var padded = new byte[(plain.Length + 7) / 8 * 8];
             Array.Copy(plain, padded, plain.Length);
             using (SymmetricAlgorithm cipher = CbcCipher(p.Privacy, key, salt))

@@ -14,7 +14,7 @@ namespace DeviceTester.Tests
         {
             using (var responder = new UdpClient(new IPEndPoint(IPAddress.Loopback, 623)))
             {
-                var answer = Task.Run(() =>
+                var answer = Task.Factory.StartNew(() =>
                 {
                     var from = new IPEndPoint(IPAddress.Any, 0);
                     byte[] ping = responder.Receive(ref from);
@@ -23,7 +23,7 @@ namespace DeviceTester.Tests
                     byte[] pong = { 6, 0, 0xFF, 6, 0, 0, 0x11, 0xBE, 0x40, ping[9], 0, 16,
                         0, 0, 1, 0x57, 0, 0, 0, 2, 0, 0, 11, 8, 0, 0, 0, 0 };
                     responder.Send(pong, pong.Length, from);
-                });
+                }, TaskCreationOptions.LongRunning);
                 var data = RMCPPingApi.GetPlatformData("127.0.0.1");
                 await answer;
                 Assert.Equal(11, data.MajorVersion);

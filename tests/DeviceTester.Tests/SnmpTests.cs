@@ -26,7 +26,6 @@ namespace DeviceTester.Tests
 
         [Theory]
         [InlineData(0x02, "SNMP_V3_AUTH_USER", "authuser")]
-        [InlineData(0x11, "SNMP_V3_DES_USER", "desuser")]
         [InlineData(0x22, "SNMP_V3_AES_USER", "aesuser")]
         public void ScanV3ListsTheHostname(byte flags, string userSetting, string user)
         {

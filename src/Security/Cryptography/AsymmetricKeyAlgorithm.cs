@@ -54,7 +54,7 @@ namespace Rebex.Security.Cryptography
 			}
 
 			DiffieHellmanParameters parameters = new DiffieHellmanParameters();
-			parameters.P = FromHex(prime);
+			parameters.P = StringHelper.HexToBytes(prime);
 			parameters.G = new byte[] { 2 };
 			ImportKey(parameters);
 		}
@@ -142,14 +142,6 @@ namespace Rebex.Security.Cryptography
 			for (int i = 0; i < length; i++)
 				big[i] = little[length - 1 - i];
 			return big;
-		}
-
-		private static byte[] FromHex(string hex)
-		{
-			byte[] result = new byte[hex.Length / 2];
-			for (int i = 0; i < result.Length; i++)
-				result[i] = Convert.ToByte(hex.Substring(i * 2, 2), 16);
-			return result;
 		}
 	}
 }

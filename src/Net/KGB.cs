@@ -297,7 +297,7 @@ namespace Rebex.Net
                 if (sshError != null)
                     throw new SshException(sshError.Reason, sshError.Remote, error.Message, error);
 
-                throw new SshException(SshFailureReason.Unspecified, false, error.Message, error);
+                throw new SshException(MGB.Unspecified, false, error.Message, error);
             }
 
             return result;

@@ -1,0 +1,33 @@
+namespace Rebex.IO.Compression
+{
+	using ICSharpCode.SharpZipLib.Zip.Compression;
+
+	/// <summary>
+	/// Raw deflate decompressor of one SSH packet stream (the zlib header is skipped by the caller).
+	/// </summary>
+	internal class UCB
+	{
+		private readonly Inflater inflater = new Inflater(true);
+		private XCB state = XCB.A;
+
+		public void MD(byte[] buffer, int offset, int count, WCB flush)
+		{
+			this.inflater.SetInput(buffer, offset, count);
+		}
+
+		/// <summary>
+		/// Writes decompressed output; returns the number of bytes written.
+		/// </summary>
+		public int ND(byte[] buffer, int offset, int count)
+		{
+			int n = this.inflater.Inflate(buffer, offset, count);
+			this.state = n < count ? XCB.A : XCB.B;
+			return n;
+		}
+
+		public XCB LD
+		{
+			get { return this.state; }
+		}
+	}
+}

@@ -13,7 +13,7 @@ namespace Rebex.Net
 		/// <include file='ISocket.xml' path='docs/member[@name="ISocket.Connected"]/*' />
 		bool Connected { get; }
 		/// <include file='ISocket.xml' path='docs/member[@name="ISocket.Information"]/*' />
-		System.Net.Sockets.SocketInformation Information { get; }
+		SocketInformation Information { get; }
 		/// <include file='ISocket.xml' path='docs/member[@name="ISocket.LocalEndPoint"]/*' />
 		System.Net.EndPoint LocalEndPoint { get; }
 		/// <include file='ISocket.xml' path='docs/member[@name="ISocket.RemoteEndPoint"]/*' />

@@ -237,11 +237,11 @@ namespace Rebex.Net
 		/// Negotiate the key exchange algorithm and the hash algorithm for the key exchange.
 		/// </summary>
 		/// <returns>The negotiated key exchange protocol.</returns>
-		public PGB DD(GFB server, out SshKeyExchangeAlgorithm keyExchange, out SshHostKeyAlgorithm hostKeyAlgorithm, out IHashTransform hashTransform)
+		public SshKeyExchange DD(GFB server, out SshKeyExchangeAlgorithm keyExchange, out SshHostKeyAlgorithm hostKeyAlgorithm, out IHashTransform hashTransform)
 		{
-			// Called with the server's list first, so the server list's order decides the winner.
-			string algorithm = Negotiate(server.kexAlgorithms, this.kexAlgorithms);
-			string hostKey = Negotiate(server.serverHostKeyAlgorithms, this.serverHostKeyAlgorithms);
+			// The client's order decides the winner (RFC 4253 section 7.1).
+			string algorithm = Negotiate(this.kexAlgorithms, server.kexAlgorithms);
+			string hostKey = Negotiate(this.serverHostKeyAlgorithms, server.serverHostKeyAlgorithms);
 			// With no common method, every out value is reset and null tells the caller
 			// negotiation failed.
 			if (algorithm == null || hostKey == null)
@@ -306,9 +306,9 @@ namespace Rebex.Net
 			hashTransform = new HashingAlgorithm(hashMethod).CreateTransform();
 
 			if (keySizeInBits == 0) 
-				return new QGB(hostKey, hashTransform);
+				return new SshGroupExchangeKeyExchange(hostKey, hashTransform);
 
-			return new RGB(keySizeInBits, hostKey);
+			return new SshDiffieHellmanGroupKeyExchange(keySizeInBits, hostKey);
 		}
 
 		/// <summary>
@@ -317,40 +317,40 @@ namespace Rebex.Net
 		public YDB ED(GFB server)
 		{
 			// The transform is dropped when it has no M, which covers a failed negotiation.
-			YDB transform = new YDB(Negotiate(server.encryptionAlgsClientToServer, this.encryptionAlgsClientToServer), true);
+			YDB transform = new YDB(Negotiate(this.encryptionAlgsClientToServer, server.encryptionAlgsClientToServer), true);
 			return transform.M == null ? null : transform;
 		}
 
 		public YDB FD(GFB server)
 		{
 			// Same as above for data sent from server to client.
-			YDB transform = new YDB(Negotiate(server.encryptionAlgsServerToClient, this.encryptionAlgsServerToClient), false);
+			YDB transform = new YDB(Negotiate(this.encryptionAlgsServerToClient, server.encryptionAlgsServerToClient), false);
 			return transform.M == null ? null : transform;
 		}
 
-		public WDB GD(GFB server)
+		public SshMacInfo GD(GFB server)
 		{
 			// Null when no integrity method is shared or the shared one is not recognized.
-			var algorithm = Negotiate(server.macAlgsClientToServer, this.macAlgsClientToServer);
+			var algorithm = Negotiate(this.macAlgsClientToServer, server.macAlgsClientToServer);
 			return ParseMac(algorithm);
 		}
 
-		public WDB HD(GFB server)
+		public SshMacInfo HD(GFB server)
 		{
-			var algorithm = Negotiate(server.macAlgsServerToClient, this.macAlgsServerToClient);
+			var algorithm = Negotiate(this.macAlgsServerToClient, server.macAlgsServerToClient);
 			return ParseMac(algorithm);
 		}
 
 		public string JD(GFB server)
 		{
 			// Null means no compression, both for "none" and for no common method.
-			var algorithm = Negotiate(server.compAlgsClientToServer, this.compAlgsClientToServer);
+			var algorithm = Negotiate(this.compAlgsClientToServer, server.compAlgsClientToServer);
 			return ParseZlib(algorithm);
 		}
 
 		public string KD(GFB server)
 		{
-			var algorithm = Negotiate(server.compAlgsServerToClient, this.compAlgsServerToClient);
+			var algorithm = Negotiate(this.compAlgsServerToClient, server.compAlgsServerToClient);
 			return ParseZlib(algorithm);
 		}
 
@@ -375,22 +375,22 @@ namespace Rebex.Net
 		/// Maps a method name to its hash, key length and tag length; the -96 variants keep 12 of
 		/// the 16 or 20 digest bytes.
 		/// </summary>
-		private static WDB ParseMac(string algorithm)
+		private static SshMacInfo ParseMac(string algorithm)
 		{
 			switch (algorithm)
 			{
 				case "hmac-md5":
-					return new WDB(algorithm, HashingAlgorithmId.MD5, SshMacAlgorithm.MD5, 16, 16);
+					return new SshMacInfo(algorithm, HashingAlgorithmId.MD5, SshMacAlgorithm.MD5, 16, 16);
 				case "hmac-md5-96":
-					return new WDB(algorithm, HashingAlgorithmId.MD5, SshMacAlgorithm.MD5, 16, 12);
+					return new SshMacInfo(algorithm, HashingAlgorithmId.MD5, SshMacAlgorithm.MD5, 16, 12);
 				case "hmac-sha1":
-					return new WDB(algorithm, HashingAlgorithmId.SHA1, SshMacAlgorithm.SHA1, 20, 20);
+					return new SshMacInfo(algorithm, HashingAlgorithmId.SHA1, SshMacAlgorithm.SHA1, 20, 20);
 				case "hmac-sha1-96":
-					return new WDB(algorithm, HashingAlgorithmId.SHA1, SshMacAlgorithm.SHA1, 20, 12);
+					return new SshMacInfo(algorithm, HashingAlgorithmId.SHA1, SshMacAlgorithm.SHA1, 20, 12);
 				case "hmac-sha2-256":
-					return new WDB(algorithm, HashingAlgorithmId.SHA256, SshMacAlgorithm.SHA256, 32, 32);
+					return new SshMacInfo(algorithm, HashingAlgorithmId.SHA256, SshMacAlgorithm.SHA256, 32, 32);
 				case "hmac-sha2-512":
-					return new WDB(algorithm, HashingAlgorithmId.SHA512, SshMacAlgorithm.SHA512, 64, 64);
+					return new SshMacInfo(algorithm, HashingAlgorithmId.SHA512, SshMacAlgorithm.SHA512, 64, 64);
 				default:
 					// unsupported or none
 					return null;

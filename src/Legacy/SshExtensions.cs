@@ -36,7 +36,7 @@ namespace Rebex.Legacy
             // Every member of this class only forwards to the matching *Internal member of Ssh. It
             // keeps the older Begin/End call style available as extension methods. Each Begin call
             // is meant to be paired with its End counterpart on the same instance.
-            return instance.BeginConnectInternal(serverName, callback, state);
+            return instance.BeginConnect(serverName, callback, state);
         }
 
         /// <summary>
@@ -63,7 +63,7 @@ namespace Rebex.Legacy
         {
             // Forwards unchanged. This overload differs from the one above only in passing an
             // explicit port.
-            return instance.BeginConnectInternal(serverName, serverPort, callback, state);
+            return instance.BeginConnect(serverName, serverPort, callback, state);
         }
 
         /// <summary>
@@ -84,7 +84,7 @@ namespace Rebex.Legacy
         {
             // SshParameters are passed per call here, not read from Settings.SshParameters as the
             // other overloads expect.
-            return instance.BeginConnectInternal(serverName, serverPort, parameters, callback, state);
+            return instance.BeginConnect(serverName, serverPort, parameters, callback, state);
         }
 
         /// <summary>
@@ -97,7 +97,7 @@ namespace Rebex.Legacy
         {
             // By the Begin/End convention, this is where the outcome of the connect attempt is
             // collected. Pass only the IAsyncResult returned by BeginConnect.
-            instance.EndConnectInternal(asyncResult);
+            instance.EndConnect(asyncResult);
         }
         #endregion
 
@@ -117,7 +117,7 @@ namespace Rebex.Legacy
         public static IAsyncResult BeginDisconnect(this Ssh instance, AsyncCallback callback, object state)
         {
             // Forwards unchanged. The callback and state are handed over as they are.
-            return instance.BeginDisconnectInternal(callback, state);
+            return instance.BeginDisconnect(callback, state);
         }
 
         /// <summary>
@@ -129,7 +129,7 @@ namespace Rebex.Legacy
         public static void EndDisconnect(this Ssh instance, IAsyncResult asyncResult)
         {
             // Collects the result of BeginDisconnect. The asyncResult must come from that call.
-            instance.EndDisconnectInternal(asyncResult);
+            instance.EndDisconnect(asyncResult);
         }
         #endregion
 
@@ -153,7 +153,7 @@ namespace Rebex.Legacy
                                               AsyncCallback callback, object state)
         {
             // Password-only login. Login is meant to follow a successful EndConnect.
-            return instance.BeginLoginInternal(userName, password, callback, state);
+            return instance.BeginLogin(userName, password, callback, state);
         }
 
         /// <summary>
@@ -176,7 +176,7 @@ namespace Rebex.Legacy
         {
             // Key-only login. Per the parameter note, null disables public key authentication, so
             // a null key gives this overload no credential of its own.
-            return instance.BeginLoginInternal(userName, privateKey, callback, state);
+            return instance.BeginLogin(userName, privateKey, callback, state);
         }
 
         /// <summary>
@@ -201,7 +201,7 @@ namespace Rebex.Legacy
         {
             // Combined login. Both the password and the key are forwarded, and which one is tried
             // is decided inside Ssh.
-            return instance.BeginLoginInternal(userName, password, privateKey, callback, state);
+            return instance.BeginLogin(userName, password, privateKey, callback, state);
         }
 
         /// <summary>
@@ -222,7 +222,7 @@ namespace Rebex.Legacy
         {
             // GSSAPI login. ErrorText.GssApiTargetHostRequired suggests a target host name is
             // needed for this path.
-            return instance.BeginLoginInternal(credentials, callback, state);
+            return instance.BeginLogin(credentials, callback, state);
         }
 
         /// <summary>
@@ -234,7 +234,7 @@ namespace Rebex.Legacy
         public static void EndLogin(this Ssh instance, IAsyncResult asyncResult)
         {
             // Completes whichever BeginLogin overload produced asyncResult.
-            instance.EndLoginInternal(asyncResult);
+            instance.EndLogin(asyncResult);
         }
         #endregion
 
@@ -258,7 +258,7 @@ namespace Rebex.Legacy
         {
             // Starts the command and hands back a Shell through EndStartCommand, rather than the
             // command's output.
-            return instance.BeginStartCommandInternal(command, callback, state);
+            return instance.BeginStartCommand(command, callback, state);
         }
 
         /// <summary>
@@ -270,7 +270,7 @@ namespace Rebex.Legacy
         public static Shell EndStartCommand(this Ssh instance, IAsyncResult asyncResult)
         {
             // Returns the Shell for the started command. Reading its output is up to the caller.
-            return instance.EndStartCommandInternal(asyncResult);
+            return instance.EndStartCommand(asyncResult);
         }
 
         /// <summary>
@@ -288,7 +288,7 @@ namespace Rebex.Legacy
         {
             // Unlike BeginStartCommand, this runs the command to completion, and EndRunCommand
             // yields its output as a string.
-            return instance.BeginRunCommandInternal(command, callback, state);
+            return instance.BeginRunCommand(command, callback, state);
         }
 
         /// <summary>
@@ -300,7 +300,7 @@ namespace Rebex.Legacy
         public static string EndRunCommand(this Ssh instance, IAsyncResult asyncResult)
         {
             // Returns the command's text result rather than a Shell.
-            return instance.EndRunCommandInternal(asyncResult);
+            return instance.EndRunCommand(asyncResult);
         }
         #endregion
 
@@ -319,7 +319,7 @@ namespace Rebex.Legacy
             this Ssh instance, ShellMode mode, AsyncCallback callback, object state)
         {
             // mode may combine several ShellMode flags and is forwarded unchanged.
-            return instance.BeginStartShellInternal(mode, callback, state);
+            return instance.BeginStartShell(mode, callback, state);
         }
 
         /// <summary>
@@ -331,7 +331,7 @@ namespace Rebex.Legacy
         public static Shell EndStartShell(this Ssh instance, IAsyncResult asyncResult)
         {
             // Completes BeginStartShell and returns the opened Shell.
-            return instance.EndStartShellInternal(asyncResult);
+            return instance.EndStartShell(asyncResult);
         }
         #endregion
 
@@ -348,7 +348,7 @@ namespace Rebex.Legacy
             this Ssh instance, AsyncCallback callback, object state)
         {
             // Overload without a command or options. Any defaults are chosen inside Ssh.
-            return instance.BeginStartScriptingInternal(callback, state);
+            return instance.BeginStartScripting(callback, state);
         }
 
         /// <summary>
@@ -366,7 +366,7 @@ namespace Rebex.Legacy
             this Ssh instance, string command, AsyncCallback callback, object state)
         {
             // The command is forwarded so it runs once the shell is ready.
-            return instance.BeginStartScriptingInternal(command, callback, state);
+            return instance.BeginStartScripting(command, callback, state);
         }
 
         /// <summary>
@@ -384,7 +384,7 @@ namespace Rebex.Legacy
             this Ssh instance, TerminalOptions options, AsyncCallback callback, object state)
         {
             // Only terminal options are given. No command is run automatically.
-            return instance.BeginStartScriptingInternal(options, callback, state);
+            return instance.BeginStartScripting(options, callback, state);
         }
 
         /// <summary>
@@ -405,7 +405,7 @@ namespace Rebex.Legacy
             string command, TerminalOptions options, AsyncCallback callback, object state)
         {
             // Combines the automatic command with terminal options.
-            return instance.BeginStartScriptingInternal(command, options, callback, state);
+            return instance.BeginStartScripting(command, options, callback, state);
         }
 
         /// <summary>
@@ -428,7 +428,7 @@ namespace Rebex.Legacy
             TerminalOptions options, int columns, int rows, AsyncCallback callback, object state)
         {
             // Most complete overload. columns and rows are forwarded without any range check here.
-            return instance.BeginStartScriptingInternal(command, options, columns, rows, callback, state);
+            return instance.BeginStartScripting(command, options, columns, rows, callback, state);
         }
 
         /// <summary>
@@ -440,7 +440,7 @@ namespace Rebex.Legacy
         public static Scripting EndStartScripting(this Ssh instance, IAsyncResult asyncResult)
         {
             // Completes any of the BeginStartScripting overloads and returns the Scripting object.
-            return instance.EndStartScriptingInternal(asyncResult);
+            return instance.EndStartScripting(asyncResult);
         }
         #endregion
 
@@ -457,7 +457,7 @@ namespace Rebex.Legacy
             this Ssh instance, AsyncCallback callback, object state)
         {
             // Overload without options. Any defaults are chosen inside Ssh.
-            return instance.BeginStartVirtualTerminalInternal(callback, state);
+            return instance.BeginStartVirtualTerminal(callback, state);
         }
 
         /// <summary>
@@ -475,7 +475,7 @@ namespace Rebex.Legacy
             this Ssh instance, TerminalOptions options, AsyncCallback callback, object state)
         {
             // Options are forwarded, and the terminal size is left to Ssh.
-            return instance.BeginStartVirtualTerminalInternal(options, callback, state);
+            return instance.BeginStartVirtualTerminal(options, callback, state);
         }
 
         /// <summary>
@@ -495,7 +495,7 @@ namespace Rebex.Legacy
             int columns, int rows, AsyncCallback callback, object state)
         {
             // columns and rows are forwarded without validation.
-            return instance.BeginStartVirtualTerminalInternal(options, columns, rows, callback, state);
+            return instance.BeginStartVirtualTerminal(options, columns, rows, callback, state);
         }
 
         /// <summary>
@@ -507,7 +507,7 @@ namespace Rebex.Legacy
         public static VirtualTerminal EndStartVirtualTerminal(this Ssh instance, IAsyncResult asyncResult)
         {
             // Completes any BeginStartVirtualTerminal overload and returns the VirtualTerminal.
-            return instance.EndStartVirtualTerminalInternal(asyncResult);
+            return instance.EndStartVirtualTerminal(asyncResult);
         }
         #endregion
     }

@@ -208,8 +208,8 @@ namespace Rebex.Net
             int sent = this.channel.Send(buffer, offset, count);
             // Logs the count the channel reports as sent, not the requested count, and dumps only
             // that range of the buffer.
-            this.ssh.JL(LogLevel.Verbose, "Info", "Sent {0} bytes of data.", sent);
-            this.ssh.JL(LogLevel.Verbose, "Info", "Sent data: ", buffer, offset, sent);
+            this.ssh.LogDebug(LogLevel.Verbose, "Info", "Sent {0} bytes of data.", sent);
+            this.ssh.LogDebug(LogLevel.Verbose, "Info", "Sent data: ", buffer, offset, sent);
             return sent;
         }
 
@@ -224,8 +224,8 @@ namespace Rebex.Net
         {
             int received = this.channel.Receive(buffer, offset, count);
             // A zero count is logged as well, so an empty read shows up in the verbose log.
-            this.ssh.JL(LogLevel.Verbose, "Info", "Received {0} bytes of data.", received);
-            this.ssh.JL(LogLevel.Verbose, "Info", "Received data: ", buffer, offset, received);
+            this.ssh.LogDebug(LogLevel.Verbose, "Info", "Received {0} bytes of data.", received);
+            this.ssh.LogDebug(LogLevel.Verbose, "Info", "Received data: ", buffer, offset, received);
             return received;
         }
         
@@ -239,7 +239,7 @@ namespace Rebex.Net
             // The size is logged as requested; TerminalWidth and TerminalHeight report what the
             // server assigned, which may differ.
             this.channel.SetTerminalSize(width, height);
-            this.ssh.JL(LogLevel.Verbose, "Info", "Set terminal size to {0}x{1}.", width, height);
+            this.ssh.LogDebug(LogLevel.Verbose, "Info", "Set terminal size to {0}x{1}.", width, height);
         }
 
         /// <summary>

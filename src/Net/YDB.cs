@@ -81,11 +81,7 @@ namespace Rebex.Net
 			byte[] v = new byte[this.blockSize];
 			Array.Copy(iv, v, v.Length);
 
-			SymmetricAlgorithm algorithm;
-			if (this.blockSize == 16)
-				algorithm = Aes.Create();
-			else
-				algorithm = TripleDES.Create();
+			SymmetricAlgorithm algorithm = SymmetricKeyAlgorithm.Create(this.blockSize == 16 ? SymmetricKeyAlgorithmId.AES : SymmetricKeyAlgorithmId.TripleDES);
 			algorithm.Padding = PaddingMode.None;
 
 			if (this.counterMode)

@@ -72,12 +72,13 @@ namespace DeviceTester.Tests
         }
 
         [Fact]
-        public void LargeOutputNeedsWindowAdjust()
+        public void LargeOutputNeedsWindowAdjustAndRekey()
         {
             using (SshSession session = Connect())
             {
                 session.Authenticate(User, Password, null);
-                // ten times the window: the server stalls unless the window is adjusted
+                // ten times the window: the server stalls unless the window is adjusted; the
+                // server's RekeyLimit makes it start key exchanges on the way
                 Assert.Equal(327680, Run(session, "head -c 327680 /dev/zero | tr '\\0' x", 32768).Length);
             }
         }

@@ -13,8 +13,10 @@ namespace Rebex.Net
 		private readonly string name;
 		private readonly bool clientToServer;
 		private readonly bool counterMode;
+		private readonly SymmetricKeyAlgorithmId algorithm;
 		private readonly int keySize;
 		private readonly int blockSize;
+		private readonly int discard;
 
 		public YDB(string name, bool clientToServer)
 		{
@@ -22,23 +24,48 @@ namespace Rebex.Net
 			if (name == null)
 				return;
 
-			string[] parts = name.Split('-');
-			if (parts.Length != 2 || (parts[1] != "cbc" && parts[1] != "ctr"))
-				return;
-
-			switch (parts[0])
+			string family = name;
+			string mode = null;
+			int dash = name.LastIndexOf('-');
+			if (dash > 0)
 			{
-				case "aes128": this.keySize = 16; this.blockSize = 16; break;
-				case "aes192": this.keySize = 24; this.blockSize = 16; break;
-				case "aes256": this.keySize = 32; this.blockSize = 16; break;
-				case "3des": this.keySize = 24; this.blockSize = 8; break;
-				default:
-					// not available in .NET
+				family = name.Substring(0, dash);
+				mode = name.Substring(dash + 1);
+				if (mode != "cbc" && mode != "ctr")
 					return;
 			}
 
+			switch (family)
+			{
+				case "aes128": Set(out this.algorithm, SymmetricKeyAlgorithmId.AES, out this.keySize, 16, out this.blockSize, 16); break;
+				case "aes192": Set(out this.algorithm, SymmetricKeyAlgorithmId.AES, out this.keySize, 24, out this.blockSize, 16); break;
+				case "aes256": Set(out this.algorithm, SymmetricKeyAlgorithmId.AES, out this.keySize, 32, out this.blockSize, 16); break;
+				case "3des": Set(out this.algorithm, SymmetricKeyAlgorithmId.TripleDES, out this.keySize, 24, out this.blockSize, 8); break;
+				case "twofish128": Set(out this.algorithm, SymmetricKeyAlgorithmId.Twofish, out this.keySize, 16, out this.blockSize, 16); break;
+				case "twofish192": Set(out this.algorithm, SymmetricKeyAlgorithmId.Twofish, out this.keySize, 24, out this.blockSize, 16); break;
+				case "twofish":
+				case "twofish256": Set(out this.algorithm, SymmetricKeyAlgorithmId.Twofish, out this.keySize, 32, out this.blockSize, 16); break;
+				case "blowfish": Set(out this.algorithm, SymmetricKeyAlgorithmId.Blowfish, out this.keySize, 16, out this.blockSize, 8); break;
+				// stream ciphers; the 128 and 256 variants drop the first 1536 bytes (RFC 4345)
+				case "arcfour": Set(out this.algorithm, SymmetricKeyAlgorithmId.ArcFour, out this.keySize, 16, out this.blockSize, 0); break;
+				case "arcfour128": Set(out this.algorithm, SymmetricKeyAlgorithmId.ArcFour, out this.keySize, 16, out this.blockSize, 0); this.discard = 1536; break;
+				case "arcfour256": Set(out this.algorithm, SymmetricKeyAlgorithmId.ArcFour, out this.keySize, 32, out this.blockSize, 0); this.discard = 1536; break;
+				default:
+					return;
+			}
+
+			if ((this.blockSize == 0) != (mode == null) || !SymmetricKeyAlgorithm.IsSupported(this.algorithm))
+				return;
+
 			this.name = name;
-			this.counterMode = parts[1] == "ctr";
+			this.counterMode = mode == "ctr";
+		}
+
+		private static void Set(out SymmetricKeyAlgorithmId algorithm, SymmetricKeyAlgorithmId algorithmValue, out int keySize, int keySizeValue, out int blockSize, int blockSizeValue)
+		{
+			algorithm = algorithmValue;
+			keySize = keySizeValue;
+			blockSize = blockSizeValue;
 		}
 
 		/// <summary>
@@ -58,7 +85,7 @@ namespace Rebex.Net
 		}
 
 		/// <summary>
-		/// Block size in bytes, which is also the IV size.
+		/// Block size in bytes, which is also the IV size; 0 for a stream cipher.
 		/// </summary>
 		public int BlockSize
 		{
@@ -81,7 +108,17 @@ namespace Rebex.Net
 			byte[] v = new byte[this.blockSize];
 			Array.Copy(iv, v, v.Length);
 
-			SymmetricAlgorithm algorithm = SymmetricKeyAlgorithm.Create(this.blockSize == 16 ? SymmetricKeyAlgorithmId.AES : SymmetricKeyAlgorithmId.TripleDES);
+			SymmetricAlgorithm algorithm = SymmetricKeyAlgorithm.Create(this.algorithm);
+			if (this.blockSize == 0)
+			{
+				ICryptoTransform stream = this.clientToServer ? algorithm.CreateEncryptor(k, null) : algorithm.CreateDecryptor(k, null);
+				if (this.discard > 0)
+				{
+					byte[] skipped = new byte[this.discard];
+					stream.TransformBlock(skipped, 0, skipped.Length, skipped, 0);
+				}
+				return stream;
+			}
 			algorithm.Padding = PaddingMode.None;
 
 			if (this.counterMode)

@@ -48,6 +48,7 @@ namespace Rebex.Net
 		private uint nextChannelId;
 
 		private string[] authMethods;
+		private byte[] lastGssApiOid;
 
 		public event SshMessageEventHandler BannerReceived;
 		public event SshFingerprintEventHandler FingerprintCheck;
@@ -657,23 +658,7 @@ namespace Rebex.Net
 		/// </summary>
 		public void Authenticate(string userName, string password, SshPrivateKey privateKey)
 		{
-			if (userName == null)
-				throw new ArgumentNullException("userName");
-			if (this.sessionId == null)
-				throw new InvalidOperationException("The session has not been negotiated.");
-			if (this.authenticated)
-				throw new InvalidOperationException("Already authenticated.");
-
-			if (!this.serviceAccepted)
-			{
-				QY(new ServiceRequestMessage("ssh-userauth"), true);
-				int length;
-				byte[] payload = ReceiveMessage(out length);
-				new ServiceAcceptMessage(payload, 0, length, this.encoding);
-				this.serviceAccepted = true;
-			}
-
-			UserName = userName;
+			StartAuthentication(userName);
 			if (this.authMethods == null && TryMethod(userName, "none"))
 				return;
 
@@ -715,6 +700,54 @@ namespace Rebex.Net
 			throw new SshException(MGB.NoMoreAuthMethodsAvailable, "Authentication failed: permission denied (" + string.Join(",", this.authMethods ?? new string[0]) + ").");
 		}
 
+		/// <summary>
+		/// Logs in with "gssapi-with-mic" (RFC 4462), offering the credentials' mechanisms. The
+		/// security tokens need a GSSAPI provider, which this library does not have yet: a server
+		/// that accepts a mechanism gets no token and the login fails with that reason.
+		/// </summary>
+		public void Authenticate(SshGssApiCredentials credentials)
+		{
+			if (credentials == null)
+				throw new ArgumentNullException("credentials");
+			StartAuthentication(credentials.UserName);
+
+			List<object> fields = new List<object>();
+			foreach (SshGssApiMechanisms mechanism in new SshGssApiMechanisms[] { SshGssApiMechanisms.KerberosV5, SshGssApiMechanisms.Ntlm })
+				if ((credentials.Mechanisms & mechanism) != 0)
+					fields.Add(mechanism == SshGssApiMechanisms.KerberosV5 ? KerberosOid : NtlmOid);
+			fields.Insert(0, (uint)fields.Count);
+			if (TryMethod(credentials.UserName, "gssapi-with-mic", fields.ToArray()))
+				return;
+			if (this.lastGssApiOid != null)
+				throw new SshException(MGB.NoMoreAuthMethodsAvailable, "The server accepted GSSAPI authentication, but no GSSAPI provider is available.");
+			throw new SshException(MGB.NoMoreAuthMethodsAvailable, "Authentication failed: permission denied (" + string.Join(",", this.authMethods ?? new string[0]) + ").");
+		}
+
+		// DER-encoded OIDs 1.2.840.113554.1.2.2 and 1.3.6.1.4.1.311.2.2.10
+		private static readonly byte[] KerberosOid = { 6, 9, 0x2A, 0x86, 0x48, 0x86, 0xF7, 0x12, 1, 2, 2 };
+		private static readonly byte[] NtlmOid = { 6, 10, 0x2B, 6, 1, 4, 1, 0x82, 0x37, 2, 2, 10 };
+
+		private void StartAuthentication(string userName)
+		{
+			if (userName == null)
+				throw new ArgumentNullException("userName");
+			if (this.sessionId == null)
+				throw new InvalidOperationException("The session has not been negotiated.");
+			if (this.authenticated)
+				throw new InvalidOperationException("Already authenticated.");
+
+			if (!this.serviceAccepted)
+			{
+				QY(new ServiceRequestMessage("ssh-userauth"), true);
+				int length;
+				byte[] payload = ReceiveMessage(out length);
+				new ServiceAcceptMessage(payload, 0, length, this.encoding);
+				this.serviceAccepted = true;
+			}
+
+			UserName = userName;
+		}
+
 		private bool Offered(string method)
 		{
 			return this.authMethods != null && Array.IndexOf(this.authMethods, method) >= 0;
@@ -739,6 +772,12 @@ namespace Rebex.Net
 			AFB type = (AFB)reader.Q();
 			if (type == AFB.UserAuthPasswordChangeRequest && method == "password")
 				throw new SshException("The server requires a password change: " + reader.Z(), null, SshExceptionStatus.PasswordChangeRequired);
+			this.lastGssApiOid = null;
+			if (type == AFB.UserAuthInfoRequest && method == "gssapi-with-mic")
+			{
+				this.lastGssApiOid = reader.V();
+				return false;
+			}
 			return AuthResult(type, reader);
 		}
 

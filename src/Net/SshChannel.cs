@@ -205,9 +205,9 @@ namespace Rebex.Net
 				int chunk = (int)Math.Min((uint)Math.Min(count - sent, this.remoteMaxPacket), this.remoteWindow);
 				byte[] data = new byte[chunk];
 				Array.Copy(buffer, offset + sent, data, 0, chunk);
-				this.session.QY(new SshMessage(AFB.ChannelData, this.remoteId, data), true);
 				this.remoteWindow -= (uint)chunk;
 				sent += chunk;
+				this.session.QY(new SshMessage(AFB.ChannelData, this.remoteId, data), sent == count);
 			}
 			return sent;
 		}

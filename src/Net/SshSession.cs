@@ -39,6 +39,7 @@ namespace Rebex.Net
 		private PacketCodec encoder = new PlainPacketCodec();
 		private PacketCodec decoder = new PlainPacketCodec();
 		private byte[] outPacket = new byte[1024];
+		private readonly System.IO.MemoryStream pending = new System.IO.MemoryStream();
 		private byte[] inPacket = new byte[1024];
 		private readonly byte[] inBuffer = new byte[65536];
 		private int inPosition;
@@ -427,7 +428,8 @@ namespace Rebex.Net
 		#region packets
 
 		/// <summary>
-		/// Sends one message.
+		/// Sends one message; without flush it may wait in the output buffer until the next
+		/// flushed message or read.
 		/// </summary>
 		internal void QY(NDB message, bool flush)
 		{
@@ -436,7 +438,18 @@ namespace Rebex.Net
 			if (this.outPacket.Length < size)
 				this.outPacket = new byte[size];
 			int length = this.encoder.EncodePacket(payload, payload.Length, this.outPacket);
-			SendRaw(this.outPacket, length);
+			this.pending.Write(this.outPacket, 0, length);
+			if (flush || this.pending.Length >= 65536)
+				Flush();
+		}
+
+		private void Flush()
+		{
+			if (this.pending.Length == 0)
+				return;
+			int length = (int)this.pending.Length;
+			this.pending.SetLength(0);
+			SendRaw(this.pending.GetBuffer(), length);
 		}
 
 		/// <summary>
@@ -485,6 +498,7 @@ namespace Rebex.Net
 		{
 			if (this.closed)
 				throw new SshException("The connection is closed.", null, SshExceptionStatus.ConnectionClosed);
+			Flush();
 			if (!WaitForData(this.timeout))
 				throw new SshException("The server did not respond within the timeout.", null, SshExceptionStatus.Timeout);
 			int n = this.socket.Receive(this.inBuffer, 0, this.inBuffer.Length, SocketFlags.None);
@@ -504,6 +518,7 @@ namespace Rebex.Net
 		{
 			if (this.inPosition < this.inLength)
 				return true;
+			Flush();
 			if (milliseconds <= 0)
 				return this.socket.Poll(-1, SocketSelectMode.SelectRead);
 			while (milliseconds > 0)

@@ -47,12 +47,20 @@ namespace DeviceTester.Tests
             return output.ToString();
         }
 
+        class Log : Rebex.LogWriterBase
+        {
+            public readonly System.Collections.Generic.List<string> Lines = new System.Collections.Generic.List<string>();
+            protected override void WriteMessage(string message) { Lines.Add(message); }
+        }
+
         [Fact]
         public void ConnectLoginAndRunCommand()
         {
-            using (SshSession session = Connect())
+            var log = new Log();
+            using (SshSession session = Connect(s => s.LogWriter = log))
             {
                 Assert.StartsWith("SSH-2.0-OpenSSH", session.ServerIdentification);
+                Assert.Contains(log.Lines, line => line.Contains("[SSH] Server identification: SSH-2.0-OpenSSH"));
                 Assert.NotNull(session.Fingerprint);
                 session.Authenticate(User, Password, null);
                 Assert.True(session.IsAuthenticated);

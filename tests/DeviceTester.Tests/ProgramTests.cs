@@ -1,0 +1,95 @@
+using System;
+using System.IO;
+using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
+using Xunit;
+
+namespace DeviceTester.Tests
+{
+    /// <summary>
+    /// Starts the program (Program.Main in its own AppDomain, so the entry assembly is the program),
+    /// fills the form, presses Scan and reads the report from the output box. Uses the sshd and
+    /// snmpd that .ci/run starts; see "Test servers" in README.md.
+    /// </summary>
+    public class ProgramTests
+    {
+        static string Setting(string name, string fallback)
+        {
+            return Environment.GetEnvironmentVariable(name) ?? fallback;
+        }
+
+        [Fact]
+        public void FormScansLocalhostEndToEnd()
+        {
+            string report = RunProgram(Setting("SSH_TEST_HOST", "127.0.0.1"));
+            Assert.StartsWith("Ralvorix DeviceTester 6.0.100.0", report);
+            Assert.Contains("\tPing ok.", report);
+            Assert.Contains("\t\t" + Setting("SSH_TEST_PORT", "2222") + " (SSH)", report.Substring(report.IndexOf("Open ports:")));
+            Assert.Contains("\t\t23 (Telnet)", report.Substring(report.IndexOf("Closed ports:")));
+            Assert.Contains("\tSSH server: SSH-2.0-OpenSSH", report);
+            Assert.Contains("\tHostname: " + Environment.MachineName, report);
+            Assert.Contains("\tHostname: ", report.Substring(report.IndexOf("Scanning SNMP..")));
+            Assert.EndsWith("Done." + Environment.NewLine, report);
+        }
+
+        [Fact]
+        public void ScanStopsWhenThePingFails()
+        {
+            string report = RunProgram("no-such-host.invalid");
+            Assert.EndsWith("Ping failed, stopping scan." + Environment.NewLine + "Done." + Environment.NewLine, report);
+        }
+
+        static string RunProgram(string host)
+        {
+            string folder = AppDomain.CurrentDomain.BaseDirectory;
+            AppDomain domain = AppDomain.CreateDomain("DeviceTester", null, new AppDomainSetup { ApplicationBase = folder });
+            try
+            {
+                var program = new Thread(() => domain.ExecuteAssembly(Path.Combine(folder, "DeviceTester.exe"), new string[0]));
+                program.SetApartmentState(ApartmentState.STA);
+                program.Start();
+                domain.SetData("settings", new[] { host, Setting("SSH_TEST_USER", "sshtest"), Setting("SSH_TEST_PASSWORD", "sshtest-pw"), Setting("SSH_TEST_PORT", "2222"), Setting("SNMP_COMMUNITY", "public") });
+                domain.DoCallBack(DriveForm);
+                Assert.True(program.Join(TimeSpan.FromSeconds(30)));
+                return (string)domain.GetData("report");
+            }
+            finally
+            {
+                AppDomain.Unload(domain);
+            }
+        }
+
+        /// <summary>Runs inside the program's AppDomain.</summary>
+        static void DriveForm()
+        {
+            var settings = (string[])AppDomain.CurrentDomain.GetData("settings");
+            Form form = null;
+            for (int i = 0; i < 300 && form == null; i++)
+            {
+                Thread.Sleep(100);
+                if (Application.OpenForms.Count > 0)
+                    form = Application.OpenForms[0];
+            }
+            Func<string, Control> control = name => (Control)form.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
+            form.Invoke((Action)(() =>
+            {
+                control("host").Text = settings[0];
+                control("sshLogin").Text = settings[1];
+                control("sshPass").Text = settings[2];
+                ((NumericUpDown)control("sshPort")).Value = int.Parse(settings[3]);
+                control("snmpCommunity").Text = settings[4];
+                ((NumericUpDown)control("timeout")).Value = 2000;
+                ((Button)control("scan")).PerformClick();
+            }));
+            string report = "";
+            for (int i = 0; i < 1800 && !report.Contains("Done."); i++)
+            {
+                Thread.Sleep(100);
+                report = (string)form.Invoke((Func<string>)(() => control("output").Text));
+            }
+            AppDomain.CurrentDomain.SetData("report", report);
+            form.Invoke((Action)form.Close);
+        }
+    }
+}

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Text;
 using Rebex.Net;
 using Xunit;
@@ -18,38 +19,18 @@ namespace DeviceTester.Tests
         static readonly string User = Setting("SSH_TEST_USER", "sshtest");
         static readonly string Password = Setting("SSH_TEST_PASSWORD", "sshtest-pw");
 
-        class Session : SshSession
+        static Ssh Connect(Action<Ssh> setup = null, bool login = true)
         {
-            public Session(ISocket socket) : base(socket) { }
-        }
-
-        static SshSession Connect(Action<SshSession> setup = null)
-        {
-            ISocket socket = new Proxy().CreateSocket();
-            socket.Connect(Host, Port);
-            var session = new Session(socket) { Timeout = 20000 };
-            if (setup != null) setup(session);
-            session.Negotiate();
-            return session;
-        }
-
-        static string Run(SshSession session, string command, int window = 2 * 1024 * 1024)
-        {
-            SshChannel channel = session.OpenChannel(SshChannelType.Session, window);
-            channel.RequestExec(command);
-            var output = new StringBuilder();
-            var buffer = new byte[4096];
-            int n;
-            while ((n = channel.Receive(buffer, 0, buffer.Length)) > 0)
-                output.Append(Encoding.ASCII.GetString(buffer, 0, n));
-            channel.Close();
-            Assert.Equal(0, channel.ExitStatus.ExitCode);
-            return output.ToString();
+            var ssh = new Ssh { Timeout = 20000 };
+            if (setup != null) setup(ssh);
+            ssh.Connect(Host, Port);
+            if (login) ssh.Login(User, Password);
+            return ssh;
         }
 
         class Log : Rebex.LogWriterBase
         {
-            public readonly System.Collections.Generic.List<string> Lines = new System.Collections.Generic.List<string>();
+            public readonly List<string> Lines = new List<string>();
             protected override void WriteMessage(string message) { Lines.Add(message); }
         }
 
@@ -57,37 +38,41 @@ namespace DeviceTester.Tests
         public void ConnectLoginAndRunCommand()
         {
             var log = new Log();
-            using (SshSession session = Connect(s => s.LogWriter = log))
+            using (Ssh ssh = Connect(s => s.LogWriter = log))
             {
-                Assert.StartsWith("SSH-2.0-OpenSSH", session.ServerIdentification);
+                Assert.StartsWith("SSH-2.0-OpenSSH", ssh.Session.ServerIdentification);
                 Assert.Contains(log.Lines, line => line.Contains("[SSH] Server identification: SSH-2.0-OpenSSH"));
-                Assert.NotNull(session.Fingerprint);
-                session.Authenticate(User, Password, null);
-                Assert.True(session.IsAuthenticated);
-                Assert.Equal("hello " + User + "\n", Run(session, "echo hello $(whoami)"));
+                Assert.NotNull(ssh.Fingerprint);
+                Assert.True(ssh.IsAuthenticated);
+                Assert.Equal("hello " + User + "\n", ssh.RunCommand("echo hello $(whoami)"));
             }
         }
 
         [Fact]
         public void WrongPasswordIsRefused()
         {
-            using (SshSession session = Connect())
+            using (Ssh ssh = Connect(login: false))
             {
-                var ex = Assert.Throws<SshException>(() => session.Authenticate(User, "wrong", null));
+                var ex = Assert.Throws<SshException>(() => ssh.Login(User, "wrong"));
                 Assert.Contains("password", ex.Message);
-                Assert.False(session.IsAuthenticated);
+                Assert.False(ssh.IsAuthenticated);
             }
         }
 
         [Fact]
         public void LargeOutputNeedsWindowAdjustAndRekey()
         {
-            using (SshSession session = Connect())
+            using (Ssh ssh = Connect())
             {
-                session.Authenticate(User, Password, null);
                 // ten times the window: the server stalls unless the window is adjusted; the
                 // server's RekeyLimit makes it start key exchanges on the way
-                Assert.Equal(327680, Run(session, "head -c 327680 /dev/zero | tr '\\0' x", 32768).Length);
+                SshChannel channel = ssh.Session.OpenChannel(SshChannelType.Session, 32768);
+                channel.RequestExec("head -c 327680 /dev/zero | tr '\\0' x");
+                int total = 0, n;
+                var buffer = new byte[4096];
+                while ((n = channel.Receive(buffer, 0, buffer.Length)) > 0)
+                    total += n;
+                Assert.Equal(327680, total);
             }
         }
 
@@ -96,14 +81,13 @@ namespace DeviceTester.Tests
         {
             foreach (string cipher in new[] { "aes128-ctr", "aes256-cbc", "3des-cbc" })
             {
-                using (SshSession session = Connect(s => s.Parameters.SetEncryptionAlgorithms(cipher)))
+                using (Ssh ssh = Connect(s => s.Settings.SshParameters.SetEncryptionAlgorithms(cipher)))
                 {
-                    Assert.Contains(cipher, session.Cipher);
-                    session.Authenticate(User, Password, null);
-                    Assert.Equal("ok\n", Run(session, "echo ok"));
+                    Assert.Contains(cipher, ssh.Session.Cipher);
+                    Assert.Equal("ok\n", ssh.RunCommand("echo ok"));
                 }
             }
-            var ex = Assert.Throws<SshException>(() => Connect(s => s.Parameters.SetEncryptionAlgorithms("3des-ctr")));
+            var ex = Assert.Throws<SshException>(() => Connect(s => s.Settings.SshParameters.SetEncryptionAlgorithms("3des-ctr"), false));
             Assert.Contains("encryption", ex.Message);
         }
 
@@ -111,7 +95,7 @@ namespace DeviceTester.Tests
         public void RejectedFingerprintDisconnects()
         {
             string seen = null;
-            var ex = Assert.Throws<SshException>(() => Connect(s => s.FingerprintCheck += (sender, e) => { seen = e.Fingerprint.ToString(); e.Accept = false; }));
+            var ex = Assert.Throws<SshException>(() => Connect(s => s.FingerprintCheck += (sender, e) => { seen = e.Fingerprint.ToString(); e.Accept = false; }, false));
             Assert.Equal("9", ex.ProtocolCode);
             Assert.Matches("^([0-9a-f]{2}:){15}[0-9a-f]{2}$", seen);
         }

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Text;
 using Rebex.Net;
+using Rebex.TerminalEmulation;
 using Xunit;
 
 namespace DeviceTester.Tests
@@ -98,6 +99,55 @@ namespace DeviceTester.Tests
             var ex = Assert.Throws<SshException>(() => Connect(s => s.FingerprintCheck += (sender, e) => { seen = e.Fingerprint.ToString(); e.Accept = false; }, false));
             Assert.Equal("9", ex.ProtocolCode);
             Assert.Matches("^([0-9a-f]{2}:){15}[0-9a-f]{2}$", seen);
+        }
+
+        [Fact]
+        public void WellKnownShellRunsCommands()
+        {
+            using (Ssh ssh = Connect())
+            {
+                Shell shell = ssh.StartShell(ShellMode.WellKnownShell);
+                shell.SendCommand("uname");
+                Assert.Equal("Linux", shell.ReadAll().Trim());
+                shell.SendCommand("echo $((6*7))");
+                Assert.Equal("42", shell.ReadAll().Trim());
+            }
+        }
+
+        [Fact]
+        public void VirtualTerminalReceivesCommandOutput()
+        {
+            using (Ssh ssh = Connect())
+            using (VirtualTerminal terminal = ssh.StartVirtualTerminal())
+            {
+                terminal.SendToServer("echo vt$((6*7))\n");
+                string received = "";
+                while (!received.Contains("vt42") && terminal.Process(10000) == TerminalState.DataReceived)
+                    received += terminal.ReceivedData;
+                Assert.Contains("vt42", received);
+            }
+        }
+
+        [Fact]
+        public void ScriptingReadsUntilPrompt()
+        {
+            using (Ssh ssh = Connect())
+            {
+                Scripting scripting = ssh.StartScripting();
+                scripting.DetectPrompt();
+                scripting.SendCommand("echo $((6*7))");
+                Assert.Equal("42", scripting.ReadUntilPrompt().Trim());
+            }
+        }
+
+        [Fact]
+        public void ScanSshReportsServerAndCommandOutput()
+        {
+            var result = TesterCore_SSH.SshScanning.scanSsh(Host, new Dictionary<string, string> { { "Kernel", "uname" }, { "Lines", "printf 'a\\nb\\n'" } }, User, Password, Port, 20000);
+            Assert.StartsWith("SSH-2.0-OpenSSH", result["SSH server"]);
+            Assert.Equal("Linux", result["Kernel"]);
+            Assert.Equal("\n\ta\n\tb", result["Lines"]);
+            Assert.False(result.ContainsKey("Error"));
         }
     }
 }

@@ -8,6 +8,7 @@ namespace Rebex.TerminalEmulation
 	public class ErrorEventArgs : EventArgs
 	{
 		private readonly Exception _exception;
+		private bool _handled;
 
 		internal ErrorEventArgs(Exception exception)
 		{
@@ -20,6 +21,15 @@ namespace Rebex.TerminalEmulation
 		public Exception Exception
 		{
 			get { return _exception; }
+		}
+
+		/// <summary>
+		/// Gets or sets whether a handler dealt with the exception; otherwise it is rethrown.
+		/// </summary>
+		public bool Handled
+		{
+			get { return _handled; }
+			set { _handled = value; }
 		}
 	}
 }

@@ -5,7 +5,6 @@ using System.IO;
 using System.Runtime.InteropServices;
 using System.Security;
 using System.Windows.Forms;
-using Rebex.TerminalEmulation.Interop;
 using System.Threading.Tasks;
 
 namespace Rebex.TerminalEmulation
@@ -412,7 +411,7 @@ namespace Rebex.TerminalEmulation
             this.scripting = new Scripting(this.channelMonitor, this, view);
 
             // initialize internal TerminalScreen
-            this.screen = new TerminalScreen(this.view, this.scripting.NB.U);
+            this.screen = new TerminalScreen(this.view, this.scripting.Receiving.U);
             // initialize and set default options
             this.Options = new TerminalOptions();
 
@@ -816,8 +815,8 @@ namespace Rebex.TerminalEmulation
         [Description("Occurs when the data are received from the server.")]
         public event DataReceivedEventHandler DataReceived
         {
-            add { scripting.W += value; }
-            remove { scripting.W -= value; }
+            add { scripting.DataReceived += value; }
+            remove { scripting.DataReceived -= value; }
         }
 
         #endregion
@@ -1572,7 +1571,7 @@ namespace Rebex.TerminalEmulation
                     // 65: A
                     // 90: Z
                     if (modifierCtrl)
-                        c = BVB.CB((char)keyCode);
+                        c = KeyboardSimulator.GetCtrlChar((char)keyCode);
                     else if (modifierAlt)
                         c = ((shiftDown ? (char)keyCode : (char)(keyCode | 32)));
                         // upper case with shift, lower case otherwise
@@ -1583,9 +1582,9 @@ namespace Rebex.TerminalEmulation
                     // 48: 0
                     // 57: 9
                     if (modifierCtrl)
-                        c = BVB.CB((char)keyCode);
+                        c = KeyboardSimulator.GetCtrlChar((char)keyCode);
                     else if (modifierAlt)
-                        c = (shiftDown ? (char)BVB.V[keyCode - 48] : (char)keyCode);
+                        c = (shiftDown ? (char)KeyboardSimulator.ShiftDigitCodes[keyCode - 48] : (char)keyCode);
                 }
                 // navigation and function keys
                 else if (keyCode > 32 && keyCode < 48 ||
@@ -1758,7 +1757,7 @@ namespace Rebex.TerminalEmulation
                         && newMode == TextSelectionMode.Standard)
                     {
                         // Shift+LMB: extend the existing selection
-                        if (view.SL == KWB.A)
+                        if (view.SL == TextSelectionMode.Standard)
                         {
                             view.WL(selectionStart, cell, TextSelectionMode.Standard, selectionUnit);
                             lastClickTime = null;
@@ -2205,7 +2204,7 @@ namespace Rebex.TerminalEmulation
         /// </summary>
         private void SendKey(char keyChar)
         {
-            if (!scripting.BC)
+            if (!scripting.IsChannelOpened)
                 return;
             try
             {
@@ -2213,7 +2212,7 @@ namespace Rebex.TerminalEmulation
             }
             catch (Exception ex)
             {
-                if (ex is TerminalException && (!scripting.BC))
+                if (ex is TerminalException && (!scripting.IsChannelOpened))
                     return;
                 HandleException(ex);
             }
@@ -2224,7 +2223,7 @@ namespace Rebex.TerminalEmulation
         /// </summary>
         private void SendText(string text)
         {
-            if (!scripting.BC)
+            if (!scripting.IsChannelOpened)
                 return;
             try
             {
@@ -2232,7 +2231,7 @@ namespace Rebex.TerminalEmulation
             }
             catch (Exception ex)
             {
-                if (ex is TerminalException && (!scripting.BC))
+                if (ex is TerminalException && (!scripting.IsChannelOpened))
                     return;
                 HandleException(ex);
             }
@@ -2243,15 +2242,18 @@ namespace Rebex.TerminalEmulation
         /// </summary>
         private void SendMouse(int column, int row, FWB button, DWB eventType)
         {
-            if (!scripting.BC)
+            if (!scripting.IsChannelOpened)
                 return;
             try
             {
-                scripting.PC(column, row, view.JG, button, eventType, this.shiftDown, this.altDown, this.controlDown);
+                EWB tracking = view.JG;
+                TerminalMouseEvent events = tracking == EWB.A ? 0 : tracking == EWB.B ? TerminalMouseEvent.Down
+                    : tracking == EWB.C ? TerminalMouseEvent.Down | TerminalMouseEvent.Up : TerminalMouseEvent.Down | TerminalMouseEvent.Up | TerminalMouseEvent.Move;
+                scripting.SendMouseEscSequence(column, row, events, button, eventType, this.controlDown, this.shiftDown, this.altDown);
             }
             catch (Exception ex)
             {
-                if (ex is TerminalException && (!scripting.BC))
+                if (ex is TerminalException && (!scripting.IsChannelOpened))
                     return;
                 HandleException(ex);
             }
@@ -2677,7 +2679,7 @@ namespace Rebex.TerminalEmulation
                 this.options = value.Validate();
 
                 // refresh nested structures
-                this.scripting.PB(this.options);
+                this.scripting.SetTerminalOptions(this.options);
                 this.channelMonitor.SetOptions(this.options);
                 this.view.XK(this.options);
                 this.screen.ApplyOptions(this.options);
@@ -2694,7 +2696,7 @@ namespace Rebex.TerminalEmulation
             set
             {
                 this.recorder = value;
-                scripting.QB(value);
+                scripting.SetEmulationShouldLog(value);
             }
         }
 
@@ -2817,7 +2819,7 @@ namespace Rebex.TerminalEmulation
                 logWriterProvider = factory as ILogWriterProvider;
 
                 if (automaticProcessing)
-                    scripting.XB();
+                    scripting.StartBackgroundDataProcessing();
             }
         }
 
@@ -2883,7 +2885,7 @@ namespace Rebex.TerminalEmulation
                 if (channelMonitor.U)
                 {
                     if (automaticProcessing)
-                        scripting.XB();
+                        scripting.StartBackgroundDataProcessing();
                     else
                         StopProcessing();
                 }
@@ -2912,7 +2914,7 @@ namespace Rebex.TerminalEmulation
 
             try
             {
-                scripting.YB(pd);
+                scripting.StopBackgroundProcessing(pd);
             }
             finally
             {
@@ -2959,14 +2961,14 @@ namespace Rebex.TerminalEmulation
             do
             {
                 int maximumWaitInterval = time - Environment.TickCount;
-                int r = scripting.VB(maximumWaitInterval);
+                int r = scripting.ReadData(maximumWaitInterval);
                 if (r < 0)
                     break;
                 if (r == 0)
                     break;
 
                 TerminalState state = scripting.Process();
-                string data = scripting.OB;
+                string data = scripting.ReceivedDataInternal;
                 // Only data ending with the pattern counts as a match. A pattern in the middle of
                 // a chunk is missed.
                 if (data.EndsWith(response))
@@ -2997,7 +2999,7 @@ namespace Rebex.TerminalEmulation
             if (!channelMonitor.U)
                 return TerminalState.Disconnected;
 
-            int r = scripting.VB(maximumWaitTime);
+            int r = scripting.ReadData(maximumWaitTime);
             if (r > 0)
             {
                 TerminalState state = this.scripting.Process();

@@ -1,0 +1,115 @@
+using System;
+using System.Collections.Generic;
+using System.Text;
+using System.Windows.Forms;
+using Rebex.TerminalEmulation;
+using Xunit;
+
+namespace DeviceTester.Tests
+{
+    public class TerminalControlTests
+    {
+        /// <summary>
+        /// Test-only channel: plays queued host output and records what is sent.
+        /// </summary>
+        class PlayedChannel : ShellChannel, IShellChannelFactory
+        {
+            readonly Queue<byte> output = new Queue<byte>();
+            public readonly StringBuilder Sent = new StringBuilder();
+
+            public void Play(string text) { lock (output) foreach (byte b in Encoding.ASCII.GetBytes(text)) output.Enqueue(b); }
+            public ShellChannel CreateShellChannel(TerminalOptions options, int columns, int rows) { return this; }
+            public override ShellChannelOptions Options { get { return ShellChannelOptions.Shell | ShellChannelOptions.Terminal; } }
+            public override int Available { get { lock (output) return output.Count; } }
+            public override bool Connected { get { return true; } }
+            public override int TerminalWidth { get { return 80; } }
+            public override int TerminalHeight { get { return 24; } }
+            public override ShellChannelState GetConnectionState() { return ShellChannelState.Connected; }
+            public override void SetTerminalSize(int width, int height) { }
+            public override void Close() { }
+
+            public override PollResult Poll(int microSeconds)
+            {
+                if (Available == 0)
+                    System.Threading.Thread.Sleep(Math.Min(microSeconds / 1000, 20));
+                return Available > 0 ? PollResult.DataAvailable : PollResult.NoData;
+            }
+
+            public override int Send(byte[] buffer, int offset, int count)
+            {
+                lock (Sent) Sent.Append(Encoding.ASCII.GetString(buffer, offset, count));
+                return count;
+            }
+
+            public override int Receive(byte[] buffer, int offset, int count)
+            {
+                lock (output)
+                {
+                    int n = 0;
+                    while (n < count && output.Count > 0)
+                        buffer[offset + n++] = output.Dequeue();
+                    return n;
+                }
+            }
+        }
+
+        /// <summary>Types keys through the control's own key handlers, as a keyboard would.</summary>
+        class TypedTerminal : TerminalControl
+        {
+            public void Type(Keys key, char? keyChar)
+            {
+                OnKeyDown(new KeyEventArgs(key));
+                if (keyChar.HasValue)
+                    OnKeyPress(new KeyPressEventArgs(keyChar.Value));
+                OnKeyUp(new KeyEventArgs(key & ~Keys.Modifiers));
+            }
+
+            public void CtrlClick()
+            {
+                OnKeyDown(new KeyEventArgs(Keys.ControlKey | Keys.Control));
+                OnMouseDown(new MouseEventArgs(MouseButtons.Left, 1, 2, 2, 0));
+                OnMouseUp(new MouseEventArgs(MouseButtons.Left, 1, 2, 2, 0));
+                OnKeyUp(new KeyEventArgs(Keys.ControlKey));
+            }
+        }
+
+        internal static bool PumpUntil(Func<bool> done, int milliseconds)
+        {
+            int end = Environment.TickCount + milliseconds;
+            while (!done() && Environment.TickCount - end < 0)
+            {
+                Application.DoEvents();
+                System.Threading.Thread.Sleep(20);
+            }
+            return done();
+        }
+
+        [Fact]
+        public void ShowsPlayedOutputAndSendsTypedKeys()
+        {
+            var channel = new PlayedChannel();
+            using (var form = new Form())
+            using (var terminal = new TypedTerminal())
+            {
+                form.Controls.Add(terminal);
+                form.Show();
+                terminal.Bind(channel);
+                channel.Play("\x1b[?1000h\x1b[1;32mhello\x1b[0m\r\n  world");
+                Assert.True(PumpUntil(() => terminal.Screen.GetRegionText(0, 1, 7, 1)[0] == "  world", 5000));
+                Assert.Equal("hello", terminal.Screen.GetRegionText(0, 0, 5, 1)[0]);
+                Assert.Equal(7, terminal.Screen.CursorLeft);
+
+                terminal.Type(Keys.L, 'l');
+                terminal.Type(Keys.C | Keys.Control, null);
+                terminal.Type(Keys.Enter, '\r');
+                Assert.Equal("l\x03\r", channel.Sent.ToString());
+
+                // the host asked for mouse reports (mode 1000): a Ctrl+click on cell (0, 0) is
+                // reported as a press and a release with the Ctrl bit (4)
+                channel.Sent.Length = 0;
+                terminal.CtrlClick();
+                Assert.Equal("\x1b[M$!!\x1b[M'!!", channel.Sent.ToString());
+            }
+        }
+    }
+}

@@ -111,5 +111,32 @@ namespace DeviceTester.Tests
                 Assert.Equal("\x1b[M$!!\x1b[M'!!", channel.Sent.ToString());
             }
         }
+
+        static string Setting(string name, string value)
+        {
+            return Environment.GetEnvironmentVariable(name) ?? value;
+        }
+
+        [Fact]
+        public void SshTerminalControlConnectsLogsInAndShowsThePrompt()
+        {
+            using (var form = new Form())
+            using (var terminal = new SshTerminalControl())
+            {
+                form.Controls.Add(terminal);
+                form.Show();
+                terminal.ServerName = Setting("SSH_TEST_HOST", "127.0.0.1");
+                terminal.ServerPort = int.Parse(Setting("SSH_TEST_PORT", "2222"));
+                terminal.UserName = Setting("SSH_TEST_USER", "sshtest");
+                terminal.UserPassword = Setting("SSH_TEST_PASSWORD", "sshtest-pw");
+                bool connected = false;
+                terminal.Connected += delegate { connected = true; };
+                terminal.Connect();
+                Assert.True(connected);
+                Func<string> cursorLine = () => terminal.Screen.GetRegionText(0, terminal.Screen.CursorTop, 80, 1)[0].TrimEnd();
+                Assert.True(PumpUntil(() => cursorLine().EndsWith("$"), 10000), cursorLine());
+                terminal.Disconnect();
+            }
+        }
     }
 }

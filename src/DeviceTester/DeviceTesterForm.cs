@@ -83,12 +83,24 @@ namespace DeviceTester
             byte flags = (byte)((snmpPrivacy.SelectedIndex << 4) | snmpAuthentication.SelectedIndex);
             int ssh = (int)sshPort.Value, sip = (int)sipPort.Value, ms = (int)timeout.Value;
             new Thread(() => scanner.scanDevice(hostname, noPing, version, flags, community, pass, privPass, login, password, ssh, sip, ms,
-                () => BeginInvoke((Action)(() => scan.Enabled = true)))) { IsBackground = true }.Start();
+                () => Post(() => scan.Enabled = true))) { IsBackground = true }.Start();
         }
 
         private void Print(string text, int indent = 0)
         {
-            BeginInvoke((Action)(() => output.AppendText(new string('\t', indent) + text + Environment.NewLine)));
+            Post(() => output.AppendText(new string('\t', indent) + text + Environment.NewLine));
+        }
+
+        private void Post(Action action)
+        {
+            try
+            {
+                BeginInvoke(action);
+            }
+            catch (InvalidOperationException)
+            {
+                // The window was closed while the scan still ran: the rest of the report goes nowhere.
+            }
         }
     }
 }

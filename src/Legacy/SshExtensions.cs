@@ -33,7 +33,7 @@ namespace Rebex.Legacy
             this Ssh instance, string serverName,
             AsyncCallback callback, object state)
         {
-            // Every member of this class only forwards to the matching *Internal member of Ssh. It
+            // Every member of this class only forwards to the matching internal member of Ssh. It
             // keeps the older Begin/End call style available as extension methods. Each Begin call
             // is meant to be paired with its End counterpart on the same instance.
             return instance.BeginConnect(serverName, callback, state);

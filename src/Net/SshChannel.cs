@@ -194,20 +194,23 @@ namespace Rebex.Net
 				throw new ArgumentOutOfRangeException("count");
 
 			int sent = 0;
-			while (sent < count)
+			lock (this.session.SyncRoot)
 			{
-				EnsureConnected();
-				if (this.remoteWindow == 0)
+				while (sent < count)
 				{
-					this.session.ProcessPacket();
-					continue;
+					EnsureConnected();
+					if (this.remoteWindow == 0)
+					{
+						this.session.ProcessPacket();
+						continue;
+					}
+					int chunk = (int)Math.Min((uint)Math.Min(count - sent, this.remoteMaxPacket), this.remoteWindow);
+					byte[] data = new byte[chunk];
+					Array.Copy(buffer, offset + sent, data, 0, chunk);
+					this.remoteWindow -= (uint)chunk;
+					sent += chunk;
+					this.session.QY(new SshMessage(AFB.ChannelData, this.remoteId, data), sent == count);
 				}
-				int chunk = (int)Math.Min((uint)Math.Min(count - sent, this.remoteMaxPacket), this.remoteWindow);
-				byte[] data = new byte[chunk];
-				Array.Copy(buffer, offset + sent, data, 0, chunk);
-				this.remoteWindow -= (uint)chunk;
-				sent += chunk;
-				this.session.QY(new SshMessage(AFB.ChannelData, this.remoteId, data), sent == count);
 			}
 			return sent;
 		}
@@ -223,14 +226,17 @@ namespace Rebex.Net
 			if (offset < 0 || count < 0 || offset + count > buffer.Length)
 				throw new ArgumentOutOfRangeException("count");
 
-			while (Available == 0 && this.state == SshChannelState.Connected && !this.eofReceived)
-				this.session.ProcessPacket();
+			lock (this.session.SyncRoot)
+			{
+				while (Available == 0 && this.state == SshChannelState.Connected && !this.eofReceived)
+					this.session.ProcessPacket();
 
-			int n = Math.Min(count, Available);
-			Array.Copy(this.buffer, this.bufferStart, buffer, offset, n);
-			this.bufferStart += n;
-			Consume(n);
-			return n;
+				int n = Math.Min(count, Available);
+				Array.Copy(this.buffer, this.bufferStart, buffer, offset, n);
+				this.bufferStart += n;
+				Consume(n);
+				return n;
+			}
 		}
 
 		/// <summary>

@@ -10,8 +10,9 @@ namespace Rebex.Net
 
 	/// <summary>
 	/// One SSH connection over a connected socket: the transport (version exchange, key exchange,
-	/// packets), user authentication and the channels. Single-threaded: every call runs on the
-	/// caller and reads what the server sent only when it needs it.
+	/// packets), user authentication and the channels. Every call runs on the caller and reads what
+	/// the server sent only when it needs it; sending and processing a packet hold one lock, so a
+	/// reading thread and a sending thread can share a channel, and a key re-exchange holds sends back.
 	/// </summary>
 	public class SshSession
 		: NetworkSession, IDisposable
@@ -40,6 +41,7 @@ namespace Rebex.Net
 		private PacketCodec decoder = new PlainPacketCodec();
 		private byte[] outPacket = new byte[1024];
 		private readonly System.IO.MemoryStream pending = new System.IO.MemoryStream();
+		private readonly object syncRoot = new object();
 		private byte[] inPacket = new byte[1024];
 		private readonly byte[] inBuffer = new byte[65536];
 		private int inPosition;
@@ -433,23 +435,37 @@ namespace Rebex.Net
 		/// </summary>
 		internal void QY(NDB message, bool flush)
 		{
-			byte[] payload = message.ToArray(this.encoding);
-			int size = payload.Length + payload.Length / 8 + 256;
-			if (this.outPacket.Length < size)
-				this.outPacket = new byte[size];
-			int length = this.encoder.EncodePacket(payload, payload.Length, this.outPacket);
-			this.pending.Write(this.outPacket, 0, length);
-			if (flush || this.pending.Length >= 65536)
-				Flush();
+			lock (this.syncRoot)
+			{
+				byte[] payload = message.ToArray(this.encoding);
+				int size = payload.Length + payload.Length / 8 + 256;
+				if (this.outPacket.Length < size)
+					this.outPacket = new byte[size];
+				int length = this.encoder.EncodePacket(payload, payload.Length, this.outPacket);
+				this.pending.Write(this.outPacket, 0, length);
+				if (flush || this.pending.Length >= 65536)
+					Flush();
+			}
 		}
 
 		private void Flush()
 		{
-			if (this.pending.Length == 0)
-				return;
-			int length = (int)this.pending.Length;
-			this.pending.SetLength(0);
-			SendRaw(this.pending.GetBuffer(), length);
+			lock (this.syncRoot)
+			{
+				if (this.pending.Length == 0)
+					return;
+				int length = (int)this.pending.Length;
+				this.pending.SetLength(0);
+				SendRaw(this.pending.GetBuffer(), length);
+			}
+		}
+
+		/// <summary>
+		/// The lock that sending and processing a packet hold.
+		/// </summary>
+		internal object SyncRoot
+		{
+			get { return this.syncRoot; }
 		}
 
 		/// <summary>
@@ -504,7 +520,7 @@ namespace Rebex.Net
 			int n = this.socket.Receive(this.inBuffer, 0, this.inBuffer.Length, SocketFlags.None);
 			if (n <= 0)
 			{
-				this.closed = true;
+				Close();
 				throw new SshException("The connection was closed by the server.", null, SshExceptionStatus.ConnectionClosed);
 			}
 			this.inPosition = 0;
@@ -621,6 +637,12 @@ namespace Rebex.Net
 		/// Reads one message of the connection protocol and hands it to its channel.
 		/// </summary>
 		internal void ProcessPacket()
+		{
+			lock (this.syncRoot)
+				ProcessPacketLocked();
+		}
+
+		private void ProcessPacketLocked()
 		{
 			int length;
 			byte[] payload = ReceiveMessage(out length);

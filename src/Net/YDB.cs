@@ -45,7 +45,8 @@ namespace Rebex.Net
 				case "twofish192": Set(out this.algorithm, SymmetricKeyAlgorithmId.Twofish, out this.keySize, 24, out this.blockSize, 16); break;
 				case "twofish":
 				case "twofish256": Set(out this.algorithm, SymmetricKeyAlgorithmId.Twofish, out this.keySize, 32, out this.blockSize, 16); break;
-				case "blowfish": Set(out this.algorithm, SymmetricKeyAlgorithmId.Blowfish, out this.keySize, 16, out this.blockSize, 8); break;
+				// RFC 4344 gives blowfish-ctr a 256-bit key; blowfish-cbc keeps 128 bits.
+				case "blowfish": Set(out this.algorithm, SymmetricKeyAlgorithmId.Blowfish, out this.keySize, mode == "ctr" ? 32 : 16, out this.blockSize, 8); break;
 				// stream ciphers; the 128 and 256 variants drop the first 1536 bytes (RFC 4345)
 				case "arcfour": Set(out this.algorithm, SymmetricKeyAlgorithmId.ArcFour, out this.keySize, 16, out this.blockSize, 0); break;
 				case "arcfour128": Set(out this.algorithm, SymmetricKeyAlgorithmId.ArcFour, out this.keySize, 16, out this.blockSize, 0); this.discard = 1536; break;

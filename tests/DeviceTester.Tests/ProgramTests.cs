@@ -23,7 +23,8 @@ namespace DeviceTester.Tests
         public void FormScansLocalhostEndToEnd()
         {
             string report = RunProgram(Setting("SSH_TEST_HOST", "127.0.0.1"));
-            Assert.StartsWith("Ralvorix DeviceTester 6.0.100.0", report);
+            string firstLine = report.Substring(0, report.IndexOf(Environment.NewLine));
+            Assert.EndsWith(" DeviceTester " + typeof(DeviceScanner).Assembly.GetName().Version, firstLine);
             Assert.Contains("\tPing ok.", report);
             Assert.Contains("\t\t" + Setting("SSH_TEST_PORT", "2222") + " (SSH)", report.Substring(report.IndexOf("Open ports:")));
             Assert.Contains("\t\t23 (Telnet)", report.Substring(report.IndexOf("Closed ports:")));

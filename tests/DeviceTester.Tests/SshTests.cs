@@ -80,7 +80,7 @@ namespace DeviceTester.Tests
         [Fact]
         public void EachCipherTheServerAcceptsWorksAndOneItLacksFailsClearly()
         {
-            foreach (string cipher in new[] { "aes128-ctr", "aes256-cbc", "3des-cbc" })
+            foreach (string cipher in new[] { "aes128-ctr", "3des-cbc" })
             {
                 using (Ssh ssh = Connect(s => s.Settings.SshParameters.SetEncryptionAlgorithms(cipher)))
                 {

@@ -21,7 +21,7 @@ namespace Rebex.Net
 		// helper methods
 		//
 
-		private IAsyncResult BeginCall(AsyncCallback callback, object state, string methodName, Delegate method, params object[] args)
+		internal static IAsyncResult BeginCall(AsyncCallback callback, object state, string methodName, Delegate method, params object[] args)
 		{
 			if (args == null)
 			{
@@ -33,7 +33,7 @@ namespace Rebex.Net
 			return call;
 		}
 
-		private object EndCall(IAsyncResult asyncResult, string methodName)
+		internal static object EndCall(IAsyncResult asyncResult, string methodName)
 		{
 			AsyncMethodCall call = asyncResult as AsyncMethodCall;
 			// The method name check stops an IAsyncResult from one Begin method being passed to

@@ -57,37 +57,37 @@ namespace Rebex.Net
 
 		public override IAsyncResult BeginConnect(string serverName, int serverPort, AsyncCallback callback, object state)
 		{
-			return Begin("Connect", new ConnectDelegate(Connect), callback, state, serverName, null, serverPort);
+			return DirectProxySocketProvider.BeginCall(callback, state, "Connect", new ConnectDelegate(Connect), serverName, null, serverPort);
 		}
 
 		public override IAsyncResult BeginConnect(IPEndPoint remoteEndPoint, AsyncCallback callback, object state)
 		{
-			return Begin("Connect", new ConnectDelegate(Connect), callback, state, null, remoteEndPoint.Address, remoteEndPoint.Port);
+			return DirectProxySocketProvider.BeginCall(callback, state, "Connect", new ConnectDelegate(Connect), null, remoteEndPoint.Address, remoteEndPoint.Port);
 		}
 
 		public override void EndConnect(IAsyncResult asyncResult)
 		{
-			End(asyncResult, "Connect");
+			DirectProxySocketProvider.EndCall(asyncResult, "Connect");
 		}
 
 		public override IAsyncResult BeginListen(ProxySocketProvider controlSocket, AsyncCallback callback, object state)
 		{
-			return Begin("Listen", new ListenDelegate(Listen), callback, state, controlSocket);
+			return DirectProxySocketProvider.BeginCall(callback, state, "Listen", new ListenDelegate(Listen), controlSocket);
 		}
 
 		public override IPEndPoint EndListen(IAsyncResult asyncResult)
 		{
-			return (IPEndPoint)End(asyncResult, "Listen");
+			return (IPEndPoint)DirectProxySocketProvider.EndCall(asyncResult, "Listen");
 		}
 
 		public override IAsyncResult BeginAccept(AsyncCallback callback, object state)
 		{
-			return Begin("Accept", new AcceptDelegate(Accept), callback, state);
+			return DirectProxySocketProvider.BeginCall(callback, state, "Accept", new AcceptDelegate(Accept));
 		}
 
 		public override void EndAccept(IAsyncResult asyncResult)
 		{
-			End(asyncResult, "Accept");
+			DirectProxySocketProvider.EndCall(asyncResult, "Accept");
 		}
 
 		/// <summary>
@@ -97,27 +97,6 @@ namespace Rebex.Net
 		{
 		}
 
-		private static IAsyncResult Begin(string methodName, Delegate method, AsyncCallback callback, object state, params object[] args)
-		{
-			AsyncMethodCall call = new AsyncMethodCall(methodName, method, callback, state, args);
-			call.Begin();
-			return call;
-		}
-
-		private static object End(IAsyncResult asyncResult, string methodName)
-		{
-			AsyncMethodCall call = asyncResult as AsyncMethodCall;
-			if (call == null || call.MethodName != methodName)
-				throw new ArgumentException(string.Format(CultureInfo.InvariantCulture, "The IAsyncResult object supplied to End{0} was not returned from the corresponding Begin{0} method on this class.", methodName), "asyncResult");
-			CompleteAsyncCall(call);
-			object result = call.End();
-			Exception error = result as Exception;
-			if (error is ProxySocketException)
-				throw new ProxySocketException(error.Message, ((ProxySocketException)error).Status, ((ProxySocketException)error).ErrorCode, error);
-			if (error != null)
-				throw new ProxySocketException("Asynchronous call exception.", ProxySocketExceptionStatus.AsyncError, error);
-			return result;
-		}
 
 		//
 		// connect / listen / accept

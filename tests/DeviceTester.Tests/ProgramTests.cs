@@ -14,19 +14,15 @@ namespace DeviceTester.Tests
     /// </summary>
     public class ProgramTests
     {
-        static string Setting(string name, string fallback)
-        {
-            return Environment.GetEnvironmentVariable(name) ?? fallback;
-        }
 
         [Fact]
         public void FormScansLocalhostEndToEnd()
         {
-            string report = RunProgram(Setting("SSH_TEST_HOST", "127.0.0.1"));
+            string report = RunProgram(TestSettings.SshHost);
             string firstLine = report.Substring(0, report.IndexOf(Environment.NewLine));
             Assert.EndsWith(" DeviceTester " + typeof(DeviceScanner).Assembly.GetName().Version, firstLine);
             Assert.Contains("\tPing ok.", report);
-            Assert.Contains("\t\t" + Setting("SSH_TEST_PORT", "2222") + " (SSH)", report.Substring(report.IndexOf("Open ports:")));
+            Assert.Contains("\t\t" + TestSettings.SshPort.ToString() + " (SSH)", report.Substring(report.IndexOf("Open ports:")));
             Assert.Contains("\t\t23 (Telnet)", report.Substring(report.IndexOf("Closed ports:")));
             Assert.Contains("\tSSH server: SSH-2.0-OpenSSH", report);
             Assert.Contains("\tHostname: " + Environment.MachineName, report);
@@ -50,7 +46,7 @@ namespace DeviceTester.Tests
                 var program = new Thread(() => domain.ExecuteAssembly(Path.Combine(folder, "DeviceTester.exe"), new string[0]));
                 program.SetApartmentState(ApartmentState.STA);
                 program.Start();
-                domain.SetData("settings", new[] { host, Setting("SSH_TEST_USER", "sshtest"), Setting("SSH_TEST_PASSWORD", "sshtest-pw"), Setting("SSH_TEST_PORT", "2222"), Setting("SNMP_COMMUNITY", "public") });
+                domain.SetData("settings", new[] { host, TestSettings.SshUser, TestSettings.SshPassword, TestSettings.SshPort.ToString(), TestSettings.SnmpCommunity });
                 domain.DoCallBack(DriveForm);
                 Assert.True(program.Join(TimeSpan.FromSeconds(30)));
                 return (string)domain.GetData("report");

@@ -8,13 +8,9 @@ namespace DeviceTester.Tests
     /// <summary>Runs against the snmpd that .ci/run starts; see "Test servers" in README.md.</summary>
     public class SnmpTests
     {
-        static string Setting(string name, string fallback)
-        {
-            return Environment.GetEnvironmentVariable(name) ?? fallback;
-        }
 
-        static readonly string Host = Setting("SNMP_HOST", "127.0.0.1");
-        static readonly string Community = Setting("SNMP_COMMUNITY", "public");
+        static readonly string Host = TestSettings.SnmpHost;
+        static readonly string Community = TestSettings.SnmpCommunity;
 
         [Fact]
         public void ScanV2cListsTheHostname()
@@ -29,8 +25,8 @@ namespace DeviceTester.Tests
         [InlineData(0x22, "SNMP_V3_AES_USER", "aesuser")]
         public void ScanV3ListsTheHostname(byte flags, string userSetting, string user)
         {
-            var result = new SnmpScanner(Host, 3, flags, Setting(userSetting, user), Setting("SNMP_V3_AUTHPASS", "authpass123"),
-                Setting("SNMP_V3_PRIVPASS", "privpass123"), 2000).getSnmpResult();
+            var result = new SnmpScanner(Host, 3, flags, TestSettings.Get(userSetting, user), TestSettings.Get("SNMP_V3_AUTHPASS", "authpass123"),
+                TestSettings.Get("SNMP_V3_PRIVPASS", "privpass123"), 2000).getSnmpResult();
             Assert.Contains(result, line => line.StartsWith("Hostname: ") && line.Length > "Hostname: ".Length);
         }
 

@@ -10,15 +10,11 @@ namespace DeviceTester.Tests
     // Against the local sshd that .ci/run starts; SSH_TEST_HOST/PORT/USER/PASSWORD override it.
     public class SshTests
     {
-        static string Setting(string name, string value)
-        {
-            return Environment.GetEnvironmentVariable(name) ?? value;
-        }
 
-        static readonly string Host = Setting("SSH_TEST_HOST", "127.0.0.1");
-        static readonly int Port = int.Parse(Setting("SSH_TEST_PORT", "2222"));
-        static readonly string User = Setting("SSH_TEST_USER", "sshtest");
-        static readonly string Password = Setting("SSH_TEST_PASSWORD", "sshtest-pw");
+        static readonly string Host = TestSettings.SshHost;
+        static readonly int Port = TestSettings.SshPort;
+        static readonly string User = TestSettings.SshUser;
+        static readonly string Password = TestSettings.SshPassword;
 
         static Ssh Connect(Action<Ssh> setup = null, bool login = true)
         {

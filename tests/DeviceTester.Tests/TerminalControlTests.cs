@@ -112,10 +112,6 @@ namespace DeviceTester.Tests
             }
         }
 
-        static string Setting(string name, string value)
-        {
-            return Environment.GetEnvironmentVariable(name) ?? value;
-        }
 
         [Fact]
         public void SshTerminalControlConnectsLogsInAndShowsThePrompt()
@@ -125,10 +121,10 @@ namespace DeviceTester.Tests
             {
                 form.Controls.Add(terminal);
                 form.Show();
-                terminal.ServerName = Setting("SSH_TEST_HOST", "127.0.0.1");
-                terminal.ServerPort = int.Parse(Setting("SSH_TEST_PORT", "2222"));
-                terminal.UserName = Setting("SSH_TEST_USER", "sshtest");
-                terminal.UserPassword = Setting("SSH_TEST_PASSWORD", "sshtest-pw");
+                terminal.ServerName = TestSettings.SshHost;
+                terminal.ServerPort = TestSettings.SshPort;
+                terminal.UserName = TestSettings.SshUser;
+                terminal.UserPassword = TestSettings.SshPassword;
                 bool connected = false;
                 terminal.Connected += delegate { connected = true; };
                 terminal.Connect();

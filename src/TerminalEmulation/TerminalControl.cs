@@ -2086,7 +2086,9 @@ namespace Rebex.TerminalEmulation
         /// </summary>
         private void RequestResize()
         {
-            if (!autoAdjustTerminalSize)
+            // the constructor creates the window handle before the scroll bar and the timer, and
+            // the resizes that come meanwhile have nothing to fit yet
+            if (!autoAdjustTerminalSize || this.deferredTimer == null)
                 return;
             int columns, rows;
             GetFittingScreenSize(out columns, out rows);

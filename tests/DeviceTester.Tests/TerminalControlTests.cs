@@ -134,5 +134,38 @@ namespace DeviceTester.Tests
                 terminal.Disconnect();
             }
         }
+
+        [Fact]
+        public void SshTerminalControlInAFormUnderAMessageLoopShowsThePrompt()
+        {
+            Exception error = null;
+            string prompt = "";
+            System.Threading.ThreadExceptionEventHandler record = (sender, e) => error = error ?? e.Exception;
+            Application.ThreadException += record;
+            try
+            {
+                using (var form = new Form())
+                using (var closer = new Timer { Interval = 100 })
+                {
+                    var terminal = new SshTerminalControl { Dock = DockStyle.Fill, ServerName = TestSettings.SshHost, ServerPort = TestSettings.SshPort, UserName = TestSettings.SshUser, UserPassword = TestSettings.SshPassword };
+                    form.Controls.Add(terminal);
+                    form.Shown += delegate { terminal.Connect(); closer.Start(); };
+                    int end = Environment.TickCount + 10000;
+                    closer.Tick += delegate
+                    {
+                        prompt = terminal.Screen.GetRegionText(0, terminal.Screen.CursorTop, terminal.Screen.Columns, 1)[0].TrimEnd();
+                        if (prompt.EndsWith("$") || Environment.TickCount - end > 0)
+                            form.Close();
+                    };
+                    Application.Run(form);
+                }
+            }
+            finally
+            {
+                Application.ThreadException -= record;
+            }
+            Assert.Null(error);
+            Assert.EndsWith("$", prompt);
+        }
     }
 }

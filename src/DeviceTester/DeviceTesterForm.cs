@@ -88,7 +88,9 @@ namespace DeviceTester
 
         private void Print(string text, int indent = 0)
         {
-            Post(() => output.AppendText(new string('\t', indent) + text + Environment.NewLine));
+            string tabs = new string('\t', indent);
+            string[] lines = text.Split(new[] { "\r\n", "\n" }, StringSplitOptions.None);
+            Post(() => output.AppendText(tabs + string.Join(Environment.NewLine + tabs, lines) + Environment.NewLine));
         }
 
         private void Post(Action action)

@@ -1,7 +1,11 @@
 using System;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using System.Reflection;
+using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using Xunit;
 
@@ -18,7 +22,19 @@ namespace DeviceTester.Tests
         [Fact]
         public void FormScansLocalhostEndToEnd()
         {
-            string report = RunProgram(TestSettings.SshHost);
+            string report;
+            using (var sip = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
+            {
+                // a SIP device that allows two methods: the report shows each on a line of its own
+                var answer = Task.Factory.StartNew(() =>
+                {
+                    var from = new IPEndPoint(IPAddress.Any, 0);
+                    sip.Receive(ref from);
+                    var reply = Encoding.ASCII.GetBytes("SIP/2.0 200 OK\r\nAllow: INVITE\r\nAllow: BYE\r\n\r\n");
+                    sip.Send(reply, reply.Length, from);
+                }, TaskCreationOptions.LongRunning);
+                report = RunProgram(TestSettings.SshHost, ((IPEndPoint)sip.Client.LocalEndPoint).Port);
+            }
             string firstLine = report.Substring(0, report.IndexOf(Environment.NewLine));
             Assert.EndsWith(" DeviceTester " + typeof(DeviceScanner).Assembly.GetName().Version, firstLine);
             Assert.Contains("\tPing ok.", report);
@@ -27,17 +43,18 @@ namespace DeviceTester.Tests
             Assert.Contains("\tSSH server: SSH-2.0-OpenSSH", report);
             Assert.Contains("\tHostname: " + Environment.MachineName, report);
             Assert.Contains("\tHostname: ", report.Substring(report.IndexOf("Scanning SNMP..")));
+            Assert.Contains(string.Join(Environment.NewLine, "\tAllow:", "\t\tINVITE", "\t\tBYE"), report);
             Assert.EndsWith("Done." + Environment.NewLine, report);
         }
 
         [Fact]
         public void ScanStopsWhenThePingFails()
         {
-            string report = RunProgram("no-such-host.invalid");
+            string report = RunProgram("no-such-host.invalid", 5060);
             Assert.EndsWith("Ping failed, stopping scan." + Environment.NewLine + "Done." + Environment.NewLine, report);
         }
 
-        static string RunProgram(string host)
+        static string RunProgram(string host, int sipPort)
         {
             string folder = AppDomain.CurrentDomain.BaseDirectory;
             AppDomain domain = AppDomain.CreateDomain("DeviceTester", null, new AppDomainSetup { ApplicationBase = folder });
@@ -46,7 +63,7 @@ namespace DeviceTester.Tests
                 var program = new Thread(() => domain.ExecuteAssembly(Path.Combine(folder, "DeviceTester.exe"), new string[0]));
                 program.SetApartmentState(ApartmentState.STA);
                 program.Start();
-                domain.SetData("settings", new[] { host, TestSettings.SshUser, TestSettings.SshPassword, TestSettings.SshPort.ToString(), TestSettings.SnmpCommunity });
+                domain.SetData("settings", new[] { host, TestSettings.SshUser, TestSettings.SshPassword, TestSettings.SshPort.ToString(), TestSettings.SnmpCommunity, sipPort.ToString() });
                 domain.DoCallBack(DriveForm);
                 Assert.True(program.Join(TimeSpan.FromSeconds(30)));
                 return (string)domain.GetData("report");
@@ -76,6 +93,7 @@ namespace DeviceTester.Tests
                 control("sshPass").Text = settings[2];
                 ((NumericUpDown)control("sshPort")).Value = int.Parse(settings[3]);
                 control("snmpCommunity").Text = settings[4];
+                ((NumericUpDown)control("sipPort")).Value = int.Parse(settings[5]);
                 ((NumericUpDown)control("timeout")).Value = 2000;
                 ((Button)control("scan")).PerformClick();
             }));

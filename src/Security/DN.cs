@@ -158,7 +158,7 @@ namespace Rebex.Security {
                 AppendHex(attribute, builder);
             }
             else {
-                string value = Rebex.Security.Cryptography.Pkcs.KC.WI(attribute.L).CJ;
+                string value = Rebex.Security.Cryptography.Pkcs.Asn1CharacterString.Read(attribute.L).Value;
                 // A value that decodes to null also falls back to hex.
                 if (value == null) {
                     AppendHex(attribute, builder);

@@ -105,9 +105,9 @@ namespace Rebex.Security.Certificates
 			int i = 0;
 			while (i < Count)
 			{
-				// Stops at the first match. The result depends only on IC.AJ over the two
+				// Stops at the first match. The result depends only on Asn1Integer.AreEqual over the two
 				// encodings.
-				if (IC.AJ(rawData, this[i].GetRawCertData()))
+				if (Asn1Integer.AreEqual(rawData, this[i].GetRawCertData()))
 					return true;
 				i += 1;
 			}

@@ -12,9 +12,9 @@ namespace Rebex.Security.Certificates
 	/// <threadsafety static="true" instance="true"/>
 	public class CertificateExtension : UB
 	{
-		private IF _oid;
-		private PC _critical;
-		private MC _value;
+		private ObjectIdentifierAsn1Type _oid;
+		private Asn1Boolean _critical;
+		private Asn1OctetString _value;
 		private byte[] _valueCopy;
 
 		/// <summary>
@@ -30,12 +30,12 @@ namespace Rebex.Security.Certificates
 
 		internal CertificateExtension(ObjectIdentifier oid, bool critical, byte[] data)
 		{
-			_oid = new IF(oid);
+			_oid = new ObjectIdentifierAsn1Type(oid);
 			// A false flag leaves _critical null. Serialization then leaves out the BOOLEAN,
 			// following the DER rule that a DEFAULT FALSE value is not encoded.
 			if (critical)
-				_critical = new PC(critical);
-			_value = new MC(data);
+				_critical = new Asn1Boolean(critical);
+			_value = new Asn1OctetString(data);
 		}
 
 		internal CertificateExtension()
@@ -50,11 +50,11 @@ namespace Rebex.Security.Certificates
 		/// <param name="usages">OBJECT IDENTIFIERs of extended key usages.</param>
 		public static CertificateExtension EnhancedKeyUsage(bool critical, params string[] usages)
 		{
-			var usageList = new IE();
+			var usageList = new ObjectIdentifierCollection();
 			foreach (var usage in usages)
 			{
 				ObjectIdentifier usageOid = new ObjectIdentifier(usage);
-				usageList.MK(usageOid);
+				usageList.Add(usageOid);
 			}
 			// A null usages array throws NullReferenceException in the foreach. An empty array
 			// gives an empty SEQUENCE.
@@ -68,12 +68,12 @@ namespace Rebex.Security.Certificates
 		/// <param name="usage">Usage bits.</param>
 		public static CertificateExtension KeyUsage(KeyUses usage)
 		{
-			OC bits = EncodeKeyUsage(usage);
+			Asn1BitString bits = EncodeKeyUsage(usage);
 			// Key Usage is always marked critical. No overload lets callers change this.
-			return new CertificateExtension(new ObjectIdentifier("2.5.29.15"), true, bits.UI());
+			return new CertificateExtension(new ObjectIdentifier("2.5.29.15"), true, bits.GetDerEncoding());
 		}
 
-		private static OC EncodeKeyUsage(KeyUses usage)
+		private static Asn1BitString EncodeKeyUsage(KeyUses usage)
 		{
 			// Only the low 16 bits can be encoded. Any higher flag bits are dropped.
 			int value = (int)usage & 65535;
@@ -103,11 +103,11 @@ namespace Rebex.Security.Certificates
 			// Up to 8 named bits fit in one byte. Only DecipherOnly needs a second byte.
 			if (bitCount <= 8)
 			{
-				return new OC(new byte[] { (byte)value }, 8 - bitCount);
+				return new Asn1BitString(new byte[] { (byte)value }, 8 - bitCount);
 			}
 			// The low byte is written first. With DecipherOnly set, bitCount is 9 and 7 bits of
 			// the second byte are unused.
-			return new OC(new byte[] { (byte)(value & 255), (byte)((value >> 8) & 255) }, 16 - bitCount);
+			return new Asn1BitString(new byte[] { (byte)(value & 255), (byte)((value >> 8) & 255) }, 16 - bitCount);
 		}
 
 		/// <summary>
@@ -116,7 +116,7 @@ namespace Rebex.Security.Certificates
 		/// <value>OBJECT IDENTIFIER.</value>
 		public string Oid
 		{
-			get { return _oid.PN.Value; }
+			get { return _oid.Oid.Value; }
 		}
 
 
@@ -133,7 +133,7 @@ namespace Rebex.Security.Certificates
 				if (_critical == null)
 					return false;
 				// An absent BOOLEAN reads as false, matching its DER default.
-				return _critical.EJ();
+				return _critical.GetValue();
 			}
 		}
 
@@ -148,7 +148,7 @@ namespace Rebex.Security.Certificates
 				// The value is cloned once and the copy is cached. Callers share that copy, so
 				// changes to it persist between reads but never reach _value.
 				if (_valueCopy == null)
-					_valueCopy = (byte[])_value.L.Clone();
+					_valueCopy = (byte[])_value.Contents.Clone();
 				return _valueCopy;
 			}
 		}
@@ -165,24 +165,24 @@ namespace Rebex.Security.Certificates
 			switch (index)
 			{
 				case 0:
-					_oid = new IF();
+					_oid = new ObjectIdentifierAsn1Type();
 					return _oid;
 				case 1:
 					// Index 1 holds the optional criticality BOOLEAN. Without it, the OCTET STRING
 					// value arrives at index 1 instead.
 					if (type == Asn1Type.Boolean)
 					{
-						_critical = new PC();
+						_critical = new Asn1Boolean();
 						return _critical;
 					}
-					_value = new MC();
+					_value = new Asn1OctetString();
 					return _value;
 				case 2:
 					// A value already read at index 1 means index 2 is extra and is skipped by
 					// returning null.
 					if (_value != null)
 						return null;
-					_value = new MC();
+					_value = new Asn1OctetString();
 					return _value;
 				default:
 					return null;

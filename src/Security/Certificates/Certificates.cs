@@ -184,7 +184,7 @@ namespace Rebex.Security.Certificates
     /// </summary>
     class CrlDistributionPointName : Rebex.Security.Cryptography.Pkcs.UB
     {
-        OF fullName;
+        IA5StringCollection fullName;
         ZB relativeName;
         UB current;
 
@@ -205,7 +205,7 @@ namespace Rebex.Security.Certificates
                 }
                 // Gives the first entry selected by NF.C. It returns null when fullName is absent
                 // or has no such entry.
-                string[] array = fullName.OO(NF.C);
+                string[] array = fullName.GetValues(NF.C);
                 if (array.Length == 0)
                 {
                     return null;
@@ -217,8 +217,8 @@ namespace Rebex.Security.Certificates
                 // Clearing relativeName keeps the name single, and YH would prefer fullName
                 // anyway.
                 this.relativeName = null;
-                fullName = new OF();
-                fullName.MK(value, NF.C);
+                fullName = new IA5StringCollection();
+                fullName.Add(value, NF.C);
             }
         }
 
@@ -229,7 +229,7 @@ namespace Rebex.Security.Certificates
             // The type is rewritten before forwarding, and any other tag throws.
             switch (tag) {
                 case 0x010000:
-                    this.current = (fullName = new OF());
+                    this.current = (fullName = new IA5StringCollection());
                     type = Asn1Type.Sequence;
                     break;
                 case 0x010001:

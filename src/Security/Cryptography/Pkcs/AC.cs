@@ -4,7 +4,7 @@ using System.Security.Cryptography;
 namespace Rebex.Security.Cryptography.Pkcs
 {
     /// <summary>
-    /// Shared sink that discards everything. Node returns itself, so a whole subtree is skipped.
+    /// Shared sink that discards everything. VH returns itself, so a whole subtree is skipped.
     /// </summary>
     internal sealed class AC : UB
     {
@@ -14,24 +14,24 @@ namespace Rebex.Security.Cryptography.Pkcs
 
         public static readonly AC Instance = new AC();
 
-        public void Object(Asn1Type type, bool primitive, int length)
+        public void UH(Asn1Type type, bool primitive, int length)
         {
         }
 
-        public UB Node(Asn1Type type, bool primitive, int length)
+        public UB VH(Asn1Type type, bool primitive, int length)
         {
             return this;
         }
 
-        public void Block(byte[] value, int offset, int count)
+        public void WH(byte[] value, int offset, int count)
         {
         }
 
-        public void End()
+        public void XH()
         {
         }
 
-        void UB.Save(ASN1ValueBounds bounds)
+        void UB.YH(FC bounds)
         {
         }
     }

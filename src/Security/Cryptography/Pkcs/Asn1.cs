@@ -10,12 +10,12 @@ namespace Rebex.Security.Cryptography.Pkcs
 	/// Sequence of an algorithm identifier and the digest as an octet string. Both must be present
 	/// after reading.
 	/// </summary>
-	internal class DigestInfo : IAsn1Type
+	internal class DigestInfo : UB
 	{
 		#region // fields
 
 		private AlgorithmIdentifier _digestAlgorithm;
-		private OctetStringAsn1Type _digest;
+		private Asn1OctetString _digest;
 
 		#endregion
 		#region // construction
@@ -28,8 +28,8 @@ namespace Rebex.Security.Cryptography.Pkcs
 		{
 			// Algorithm parameters are written as an encoded NULL rather than left out, so the
 			// output always contains them.
-			this._digestAlgorithm = new AlgorithmIdentifier(digestAlgorithm, new NullAsn1Type().SaveToData());
-			this._digest = new OctetStringAsn1Type(digest, false);
+			this._digestAlgorithm = new AlgorithmIdentifier(digestAlgorithm, new Asn1Null().GetDerEncoding());
+			this._digest = new Asn1OctetString(digest, false);
 		}
 
 		public ObjectIdentifier DigestAlgorithm
@@ -44,18 +44,18 @@ namespace Rebex.Security.Cryptography.Pkcs
 		{
 			get
 			{
-				return this._digest.Value;
+				return this._digest.Contents;
 			}
 		}
 		#endregion
 		#region // reading / writing
 
-		void IAsn1Type.BeginRead(Asn1Type tagClass, bool isConstructed, int tagNumber)
+		void UB.UH(Asn1Type tagClass, bool isConstructed, int tagNumber)
 		{
-			Asn1Reader.EnsureType(Asn1Type.Sequence, tagClass, isConstructed);
+			EC.V(Asn1Type.Sequence, tagClass, isConstructed);
 		}
 
-		IAsn1Type IAsn1Type.GetEmbeddedValueType(Asn1Type tagClass, bool isConstructed, int tagNumber)
+		UB UB.VH(Asn1Type tagClass, bool isConstructed, int tagNumber)
 		{
 			switch (tagNumber)
 			{
@@ -63,17 +63,17 @@ namespace Rebex.Security.Cryptography.Pkcs
 					this._digestAlgorithm = new AlgorithmIdentifier();
 					return this._digestAlgorithm;
 				case 1:
-					this._digest = new OctetStringAsn1Type();
+					this._digest = new Asn1OctetString();
 					return this._digest;
 			}
 			return null;
 		}
 
-		void IAsn1Type.OnValue(byte[] node, int offset, int size)
+		void UB.WH(byte[] node, int offset, int size)
 		{
 		}
 
-		void IAsn1Type.EndRead()
+		void UB.XH()
 		{
 			if (this._digestAlgorithm == null)
 				throw new CryptographicException("Digest algorithm not found in DigestInfo.");
@@ -82,9 +82,9 @@ namespace Rebex.Security.Cryptography.Pkcs
 				throw new CryptographicException("Digest not found in DigestInfo.");
 		}
 
-		public void Write(Asn1Writer writer)
+		public void YH(FC writer)
 		{
-			writer.WriteSequence(new IAsn1Type[] { this._digestAlgorithm, this._digest });
+			writer.N(new UB[] { this._digestAlgorithm, this._digest });
 		}
 		#endregion
 	}
@@ -93,15 +93,15 @@ namespace Rebex.Security.Cryptography.Pkcs
 	/// DSA domain parameters, read and written in the order P, Q, G whatever order the fields are
 	/// declared in.
 	/// </summary>
-	internal class DssParamsBlob : IAsn1Type
+	internal class DssParamsBlob : UB
 	{
 		#region // fields
 
 		private bool _sequenceParsed;
 
-		private readonly IntegerAsn1Type _valueP = new IntegerAsn1Type(); // prime
-		private readonly IntegerAsn1Type _valueG = new IntegerAsn1Type();
-		private readonly IntegerAsn1Type _valueQ = new IntegerAsn1Type(); // subprime
+		private readonly Asn1Integer _valueP = new Asn1Integer(); // prime
+		private readonly Asn1Integer _valueG = new Asn1Integer();
+		private readonly Asn1Integer _valueQ = new Asn1Integer(); // subprime
 
 		#endregion
 		#region // construction
@@ -110,7 +110,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 		{
 		}
 
-		internal DssParamsBlob(IntegerAsn1Type valueP, IntegerAsn1Type valueQ, IntegerAsn1Type valueG)
+		internal DssParamsBlob(Asn1Integer valueP, Asn1Integer valueQ, Asn1Integer valueG)
 		{
 			this._valueP = valueP;
 			this._valueQ = valueQ;
@@ -121,21 +121,21 @@ namespace Rebex.Security.Cryptography.Pkcs
 		{
 			DSAParameters p = new DSAParameters();
 
-			p.P = IntegerAsn1Type.NormalizeInteger(this._valueP.Value);
-			p.Q = IntegerAsn1Type.NormalizeInteger(this._valueQ.Value);
-			p.G = IntegerAsn1Type.NormalizeInteger(this._valueG.Value);
+			p.P = Asn1Integer.ToMinimalUnsigned(this._valueP.Contents);
+			p.Q = Asn1Integer.ToMinimalUnsigned(this._valueQ.Contents);
+			p.G = Asn1Integer.ToMinimalUnsigned(this._valueG.Contents);
 
 			return p;
 		}
 		#endregion
 		#region // reading & writing
 
-		void IAsn1Type.BeginRead(Asn1Type tagClass, bool isConstructed, int tagNumber)
+		void UB.UH(Asn1Type tagClass, bool isConstructed, int tagNumber)
 		{
-			Asn1Reader.EnsureType(Asn1Type.Sequence, tagClass, isConstructed);
+			EC.V(Asn1Type.Sequence, tagClass, isConstructed);
 		}
 
-		IAsn1Type IAsn1Type.GetEmbeddedValueType(Asn1Type tagClass, bool isConstructed, int tagNumber)
+		UB UB.VH(Asn1Type tagClass, bool isConstructed, int tagNumber)
 		{
 			switch (tagNumber)
 			{
@@ -150,24 +150,24 @@ namespace Rebex.Security.Cryptography.Pkcs
 			return null;
 		}
 
-		void IAsn1Type.OnValue(byte[] node, int offset, int size)
+		void UB.WH(byte[] node, int offset, int size)
 		{
 		}
 
-		void IAsn1Type.EndRead()
+		void UB.XH()
 		{
 			if (!this._sequenceParsed)
 				throw new CryptographicException("Invalid DssParms.");
 		}
 
-		public void Write(Asn1Writer writer)
+		public void YH(FC writer)
 		{
-			writer.WriteSequence(new IAsn1Type[] { this._valueP, this._valueQ, this._valueG });
+			writer.N(new UB[] { this._valueP, this._valueQ, this._valueG });
 		}
 		#endregion
 	}
 
-	internal class ObjectIdentifierAsn1Type : PrimitiveAsn1Type
+	internal class ObjectIdentifierAsn1Type : Asn1PrimitiveNode
 	{
 		// ObjectIDs
 
@@ -279,19 +279,19 @@ namespace Rebex.Security.Cryptography.Pkcs
 			return stream.ToArray();
 		}
 
-		public override void BeginRead(Asn1Type tagClass, bool isConstructed, int tagNumber)
+		public override void UH(Asn1Type tagClass, bool isConstructed, int tagNumber)
 		{
-			Asn1Reader.EnsureType(Asn1Type.Oid, tagClass, isConstructed);
-			base.BeginRead(tagClass, isConstructed, tagNumber);
+			EC.V(Asn1Type.Oid, tagClass, isConstructed);
+			base.UH(tagClass, isConstructed, tagNumber);
 		}
 
 		/// <summary>
 		/// Should only be called on an Object Identifier.
 		/// </summary>
-		public override void EndRead()
+		public override void XH()
 		{
-			base.EndRead();
-			long[] subIDs = DecodeOid(this.Value);
+			base.XH();
+			long[] subIDs = DecodeOid(this.Contents);
 			// Rebuilds the dotted string from the content bytes once the base read has finished.
 			this._value = new ObjectIdentifier(MakeOidString(subIDs));
 		}
@@ -316,7 +316,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 		public static ObjectIdentifierAsn1Type FromBytes(byte[] oid)
 		{
 			ObjectIdentifierAsn1Type id = new ObjectIdentifierAsn1Type();
-			Asn1Reader.Decode(id, oid, 0, oid.Length);
+			EC.T(id, oid, 0, oid.Length);
 			return id;
 		}
 

@@ -15,8 +15,8 @@ namespace Rebex.Security.Cryptography.Pkcs
 
 		private ZB rawCertificationRequestInfo;
 		private AlgorithmIdentifier signatureAlgorithm;
-		private OC signature;
-		private LE certificationRequestInfo;
+		private Asn1BitString signature;
+		private CertificationRequestInfo certificationRequestInfo;
 		private DistinguishedName subject;
 		private CertificateExtensionCollection attributes;
 
@@ -39,9 +39,9 @@ namespace Rebex.Security.Cryptography.Pkcs
 
 			// The subject and public key go into the info that gets signed. The subject is also
 			// kept separately for the Subject property.
-			this.certificationRequestInfo = new LE();
-			this.certificationRequestInfo.SL = subject;
-			this.certificationRequestInfo.YL = publicKey;
+			this.certificationRequestInfo = new CertificationRequestInfo();
+			this.certificationRequestInfo.SubjectName = subject;
+			this.certificationRequestInfo.PublicKey = publicKey;
 
 			this.subject = subject;
 			// Starts empty. Extensions added before signing are included in the signed info.
@@ -138,14 +138,14 @@ namespace Rebex.Security.Cryptography.Pkcs
 			HashingAlgorithm alg = this.GetHashAlgorithm(out signatureHashAlgorithm);
 			// The hash covers the stored encoding of the request info, the same bytes that were
 			// signed or parsed, not a fresh re-encoding of certificationRequestInfo.
-			byte[] hash = alg.ComputeHash(this.rawCertificationRequestInfo.L);
+			byte[] hash = alg.ComputeHash(this.rawCertificationRequestInfo.Value);
 
 			using (AsymmetricKeyAlgorithm signer = new AsymmetricKeyAlgorithm())
 			{
 				// The request is checked against its own public key. A request signed with a
 				// private key that does not match this key fails here.
-				signer.ImportKey(this.certificationRequestInfo.YL);
-				if (!signer.VerifyHash(hash, signatureHashAlgorithm, this.signature.L))
+				signer.ImportKey(this.certificationRequestInfo.PublicKey);
+				if (!signer.VerifyHash(hash, signatureHashAlgorithm, this.signature.Contents))
 					return false;
 			}
 
@@ -153,7 +153,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 			{
 				// The names are compared by their string form, so two encodings that render the
 				// same text count as equal.
-				if (this.certificationRequestInfo.SL.ToString() != subject.ToString())
+				if (this.certificationRequestInfo.SubjectName.ToString() != subject.ToString())
 					return false;
 			}
 
@@ -179,7 +179,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 			// The signature algorithm must be set before the private Sign, because
 			// GetHashAlgorithm reads it. The key algorithm comes from the request's public key,
 			// not from the signing key.
-			this.signatureAlgorithm = AlgorithmIdentifier.CL(signatureHashAlgorithm, this.certificationRequestInfo.YL.GetKeyAlgorithm());
+			this.signatureAlgorithm = AlgorithmIdentifier.CL(signatureHashAlgorithm, this.certificationRequestInfo.PublicKey.GetKeyAlgorithm());
 
 			using (AsymmetricKeyAlgorithm algorithm = new AsymmetricKeyAlgorithm())
 			{
@@ -200,7 +200,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 			if (this.signature != null)
 				throw new InvalidOperationException("The request has already been signed.");
 
-			this.signatureAlgorithm = AlgorithmIdentifier.CL(signatureHashAlgorithm, this.certificationRequestInfo.YL.GetKeyAlgorithm());
+			this.signatureAlgorithm = AlgorithmIdentifier.CL(signatureHashAlgorithm, this.certificationRequestInfo.PublicKey.GetKeyAlgorithm());
 
 			this.Sign(algorithm);
 		}
@@ -217,7 +217,7 @@ namespace Rebex.Security.Cryptography.Pkcs
             if (this.signature != null)
                 throw new InvalidOperationException("The request has already been signed.");
 
-            this.signatureAlgorithm = AlgorithmIdentifier.CL(signatureHashAlgorithm, this.certificationRequestInfo.YL.GetKeyAlgorithm());
+            this.signatureAlgorithm = AlgorithmIdentifier.CL(signatureHashAlgorithm, this.certificationRequestInfo.PublicKey.GetKeyAlgorithm());
 
             using (AsymmetricKeyAlgorithm algorithmImpl = AsymmetricKeyAlgorithm.CreateFrom(algorithm, false))
             {
@@ -239,11 +239,11 @@ namespace Rebex.Security.Cryptography.Pkcs
                     new byte[][] { extensions });
                 // Extensions are sent as a single extension request attribute whose one value is
                 // the encoded collection. The signed-once guard keeps this from being added twice.
-                this.certificationRequestInfo.DM.Add(attribute);
+                this.certificationRequestInfo.Attributes.Add(attribute);
             }
 
             this.attributes.KK();
-            this.certificationRequestInfo.DM.KK();
+            this.certificationRequestInfo.Attributes.KK();
 
             // The info is encoded once. The same bytes are kept for Validate and Encode and are
             // hashed for the signature, so all three agree.
@@ -252,7 +252,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 
             byte[] hash = alg.ComputeHash(der);
             byte[] signature = algorithm.SignHash(hash, shal);
-            this.signature = new OC(signature, 0);
+            this.signature = new Asn1BitString(signature, 0);
         }
 
         private HashingAlgorithm GetHashAlgorithm(out SignatureHashAlgorithm hashAlgorithm)
@@ -275,13 +275,13 @@ namespace Rebex.Security.Cryptography.Pkcs
         /// <summary>
         /// Gets the < see cref="PublicKeyInfo"/> object of the public key to be certified.
         /// </summary>
-        public PublicKeyInfo PublicKey { get { return this.certificationRequestInfo.YL; } }
+        public PublicKeyInfo PublicKey { get { return this.certificationRequestInfo.PublicKey; } }
 
         /// <summary>
         /// Gets the < see cref="SubjectPublicKeyInfo"/> object of the public key to be certified.
         /// </summary>
         [Obsolete("This property is deprecated. Use PublicKey property instead.", false)]
-        public SubjectPublicKeyInfo PublicKeyInfo { get { return this.certificationRequestInfo.YL.HN(); } }
+        public SubjectPublicKeyInfo PublicKeyInfo { get { return this.certificationRequestInfo.PublicKey.HN(); } }
 
         /// <summary>
         /// Gets the subject of the certification request.
@@ -307,12 +307,12 @@ namespace Rebex.Security.Cryptography.Pkcs
             if (alternativeNames == null)
                 return null;
 
-            OF subjAltName = new OF();
+            IA5StringCollection subjAltName = new IA5StringCollection();
             EC.T(subjAltName, alternativeNames.Value);
 
             ArrayList alternativeHostNamesArray = new ArrayList();
 
-            foreach (string alternativeHostName in subjAltName.OO(NF.B))
+            foreach (string alternativeHostName in subjAltName.GetValues(NF.B))
                 alternativeHostNamesArray.Add(alternativeHostName);
 
             // Returns null, never an empty array, both when the extension is missing and when no
@@ -326,7 +326,7 @@ namespace Rebex.Security.Cryptography.Pkcs
         /// <summary>
         /// Gets the list of certificate request attributes.
         /// </summary>
-        public CryptographicAttributeCollection Attributes { get { return this.certificationRequestInfo.DM; } }
+        public CryptographicAttributeCollection Attributes { get { return this.certificationRequestInfo.Attributes; } }
 
         /// <summary>
         /// Gets the list of certificate extensions.
@@ -380,7 +380,7 @@ namespace Rebex.Security.Cryptography.Pkcs
                     this.signatureAlgorithm = new AlgorithmIdentifier();
                     return this.signatureAlgorithm;
                 case 2:
-                    this.signature = new OC();
+                    this.signature = new Asn1BitString();
                     return this.signature;
             }
 
@@ -401,12 +401,12 @@ namespace Rebex.Security.Cryptography.Pkcs
 
             // The request info is decoded from the raw bytes only after the outer structure is
             // complete.
-            this.certificationRequestInfo = new LE();
-            EC.T(this.certificationRequestInfo, this.rawCertificationRequestInfo.L);
+            this.certificationRequestInfo = new CertificationRequestInfo();
+            EC.T(this.certificationRequestInfo, this.rawCertificationRequestInfo.Value);
 
-			this.subject = this.certificationRequestInfo.SL.C();
+			this.subject = this.certificationRequestInfo.SubjectName.C();
 
-            foreach (CryptographicAttributeNode attribute in this.certificationRequestInfo.DM)
+            foreach (CryptographicAttributeNode attribute in this.certificationRequestInfo.Attributes)
             {
                 // Attributes with no values are skipped. If several extension request attributes
                 // are present, the last one wins.
@@ -482,8 +482,8 @@ namespace Rebex.Security.Cryptography.Pkcs
 
     internal class ME : UB
     {
-        private IF contentType;
-        private MC content;
+        private ObjectIdentifierAsn1Type contentType;
+        private Asn1OctetString content;
 
         public ME() { }
 
@@ -492,36 +492,36 @@ namespace Rebex.Security.Cryptography.Pkcs
             // With no info, only the data content type is set and no content is written.
             if (info == null)
             {
-                this.contentType = new IF("1.2.840.113549.1.7.1");
+                this.contentType = new ObjectIdentifierAsn1Type("1.2.840.113549.1.7.1");
                 return;
             }
 
-            this.contentType = new IF(info.ContentType);
+            this.contentType = new ObjectIdentifierAsn1Type(info.ContentType);
 
             // When lazy is set, the content stays null and only the type is encoded.
             if (!lazy)
             {
-                this.content = new MC(info.Content, false);
+                this.content = new Asn1OctetString(info.Content, false);
             }
         }
 
-        public IF UE { get { return this.contentType; } }
+        public ObjectIdentifierAsn1Type UE { get { return this.contentType; } }
 
         public byte[] UK
         {
-            get { return this.content == null ? null : this.content.L; }
-            set { this.content = value == null ? null : new MC(value, false); }
+            get { return this.content == null ? null : this.content.Contents; }
+            set { this.content = value == null ? null : new Asn1OctetString(value, false); }
         }
 
         /// <summary>
-        /// The copy shares the content type object and wraps the same content bytes in a new MC.
+        /// The copy shares the content type object and wraps the same content bytes in a new Asn1OctetString.
         /// </summary>
         public ME PI()
         {
             ME ci = new ME();
             ci.contentType = this.contentType;
             if (this.content != null)
-                ci.content = new MC(this.content.L, true);
+                ci.content = new Asn1OctetString(this.content.Contents, true);
             return ci;
         }
 
@@ -534,8 +534,8 @@ namespace Rebex.Security.Cryptography.Pkcs
         {
             switch (index)
             {
-                case 0: return this.contentType = new IF();
-                case 0x00010000: return new XB(this.content = new MC(), 0);
+                case 0: return this.contentType = new ObjectIdentifierAsn1Type();
+                case 0x00010000: return new XB(this.content = new Asn1OctetString(), 0);
                 default: return null;
             }
         }
@@ -554,13 +554,13 @@ namespace Rebex.Security.Cryptography.Pkcs
 
     internal class NE : UB
     {
-        private readonly MC anyValue;
+        private readonly Asn1OctetString anyValue;
 
         /// <summary>
         /// Encode-only wrapper: every parse callback throws NotSupportedException, and encoding
         /// writes the wrapped value as its sole element.
         /// </summary>
-        public NE(MC anyValue) { this.anyValue = anyValue; }
+        public NE(Asn1OctetString anyValue) { this.anyValue = anyValue; }
         void UB.UH(Asn1Type dataType, bool isChoice, int index) { throw new NotSupportedException(); }
         UB UB.VH(Asn1Type dataType, bool isChoice, int index) { throw new NotSupportedException(); }
         void UB.WH(byte[] A, int B, int C) { throw new NotSupportedException(); }
@@ -570,15 +570,15 @@ namespace Rebex.Security.Cryptography.Pkcs
 
     internal class OE : UB
     {
-        private IF contentType;
+        private ObjectIdentifierAsn1Type contentType;
         private AlgorithmIdentifier contentEncryptionAlgorithm;
-        private MC encryptedContent;
+        private Asn1OctetString encryptedContent;
 
         public OE() { }
         public OE(ContentInfo info, AlgorithmIdentifier encryptionAlgorithmIdentifier)
         {
-            this.contentType = new IF(info.ContentType);
-            this.encryptedContent = new MC(info.Content, false);
+            this.contentType = new ObjectIdentifierAsn1Type(info.ContentType);
+            this.encryptedContent = new Asn1OctetString(info.Content, false);
             this.contentEncryptionAlgorithm = encryptionAlgorithmIdentifier;
         }
 
@@ -587,18 +587,18 @@ namespace Rebex.Security.Cryptography.Pkcs
             OE ci = new OE();
             ci.contentType = this.contentType;
             ci.contentEncryptionAlgorithm = this.contentEncryptionAlgorithm;
-            ci.encryptedContent = new MC(this.encryptedContent.L, true);
+            ci.encryptedContent = new Asn1OctetString(this.encryptedContent.Contents, true);
             return ci;
         }
 
-        public IF UE { get { return this.contentType; } }
+        public ObjectIdentifierAsn1Type UE { get { return this.contentType; } }
 
         public AlgorithmIdentifier GM { get { return this.contentEncryptionAlgorithm; } }
 
         public byte[] UK
         {
-            get { return this.encryptedContent == null ? null : this.encryptedContent.L; }
-            set { this.encryptedContent = new MC(value, false); }
+            get { return this.encryptedContent == null ? null : this.encryptedContent.Contents; }
+            set { this.encryptedContent = new Asn1OctetString(value, false); }
         }
 
         void UB.UH(Asn1Type dataType, bool isChoice, int index)
@@ -609,10 +609,10 @@ namespace Rebex.Security.Cryptography.Pkcs
         {
             switch (index)
             {
-                case 0: return this.contentType = new IF();
+                case 0: return this.contentType = new ObjectIdentifierAsn1Type();
                 case 1: return this.contentEncryptionAlgorithm = new AlgorithmIdentifier();
 				case 0x00010000: return 
-						new WB(this.encryptedContent = new MC(), 0, Asn1Type.OctetString);
+						new WB(this.encryptedContent = new Asn1OctetString(), 0, Asn1Type.OctetString);
             }
             return null;
         }
@@ -640,7 +640,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 				});
         }
 
-        internal SymmetricKeyAlgorithm HM()
+        internal SymmetricAlgorithm HM()
         {
             return this.contentEncryptionAlgorithm.IL();
         }
@@ -663,7 +663,7 @@ namespace Rebex.Security.Cryptography.Pkcs
             base.XH();
             // After parsing, the name is rebuilt from the raw bytes, so L works for parsed
             // instances as well as constructed ones.
-            this.distinguishedName = new DistinguishedName(base.L);
+            this.distinguishedName = new DistinguishedName(base.Value);
         }
     }
 
@@ -701,21 +701,21 @@ namespace Rebex.Security.Cryptography.Pkcs
 
     internal class SE : UB
     {
-        private readonly IF attrType;
+        private readonly ObjectIdentifierAsn1Type attrType;
         private readonly ZB value;
 
         /// <summary>
         /// The fields are created up front so VH can return them as parse targets.
         /// </summary>
-        public SE() { this.attrType = new IF(); this.value = new ZB(); }
+        public SE() { this.attrType = new ObjectIdentifierAsn1Type(); this.value = new ZB(); }
         /// <summary>
         /// The value is stored as its encoding, so L returns the encoded bytes, not the object.
         /// </summary>
-        public SE(ObjectIdentifier type, UB value) { this.attrType = new IF(type); this.value = new ZB(FC.W(value)); }
+        public SE(ObjectIdentifier type, UB value) { this.attrType = new ObjectIdentifierAsn1Type(type); this.value = new ZB(FC.W(value)); }
 
-        public ObjectIdentifier SI { get { return this.attrType.PN; } }
+        public ObjectIdentifier SI { get { return this.attrType.Oid; } }
 
-        public byte[] L { get { return this.value.L; } }
+        public byte[] L { get { return this.value.Value; } }
 
         void UB.UH(Asn1Type dataType, bool isChoice, int index)
         { EC.V(Asn1Type.Sequence, dataType, isChoice); }

@@ -9,7 +9,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 	/// </summary>
 	public class CryptographicAttributeNode : UB
 	{
-		private IF AttributeObject;
+		private ObjectIdentifierAsn1Type AttributeObject;
 		private readonly CryptographicAttributeValueCollection AttributeValue = new CryptographicAttributeValueCollection();
 
 		internal CryptographicAttributeNode() { }
@@ -35,7 +35,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 			if (values == null) throw new ArgumentNullException("values");
 
 			// The type is required, but values may be empty, giving an attribute with no values.
-			this.AttributeObject = new IF(oid);
+			this.AttributeObject = new ObjectIdentifierAsn1Type(oid);
 			for (int i = 0; i < values.Length; i++)
 			{
 				// Each raw value is wrapped in its own ZB node, in array order.
@@ -69,7 +69,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 		/// <value>
 		/// An <see cref="ObjectIdentifier"/> object representing the attribute type.
 		/// </value>
-		public ObjectIdentifier Oid { get { return this.AttributeObject == null ? null : this.AttributeObject.PN; } }
+		public ObjectIdentifier Oid { get { return this.AttributeObject == null ? null : this.AttributeObject.Oid; } }
 
 		/// <summary>
 		/// Gets a collection of attribute values.
@@ -117,7 +117,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 			switch (structureTag)
 			{
 				case 0:
-					this.AttributeObject = new IF();
+					this.AttributeObject = new ObjectIdentifierAsn1Type();
 					return this.AttributeObject;
 				case 1:
 					return this.AttributeValue;

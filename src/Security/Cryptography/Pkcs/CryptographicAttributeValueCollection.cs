@@ -30,7 +30,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 		public byte[] this[int index]
 		{
 			// Gives the stored byte array of the ZB at that index.
-			get { return ((ZB)base[index]).L; }
+			get { return ((ZB)base[index]).Value; }
 		}
 
 		/// <summary>

@@ -2,13 +2,13 @@ namespace Rebex.Security.Cryptography.Pkcs
 {
 	internal class DE : UB
 	{
-		private readonly IC algorithmIdentifier;
-		private readonly MC Key;
+		private readonly Asn1Integer algorithmIdentifier;
+		private readonly Asn1OctetString Key;
 
 		public DE()
 		{
-			this.algorithmIdentifier = new IC();
-			this.Key = new MC();
+			this.algorithmIdentifier = new Asn1Integer();
+			this.Key = new Asn1OctetString();
 		}
 
 		/// <summary>
@@ -19,13 +19,13 @@ namespace Rebex.Security.Cryptography.Pkcs
 		{
 			switch (keyLength)
 			{
-				case 40: this.algorithmIdentifier = new IC(160); break;
-				case 64: this.algorithmIdentifier = new IC(120); break;
-				case 128: this.algorithmIdentifier = new IC(58); break;
+				case 40: this.algorithmIdentifier = new Asn1Integer(160); break;
+				case 64: this.algorithmIdentifier = new Asn1Integer(120); break;
+				case 128: this.algorithmIdentifier = new Asn1Integer(58); break;
 				default: throw new System.Security.Cryptography.CryptographicException("Invalid RC2 key length encountered.");
 			}
 
-			this.Key = new MC(key, true);
+			this.Key = new Asn1OctetString(key, true);
 		}
 
 		/// <summary>
@@ -36,7 +36,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 		{
 			get
 			{
-				switch (this.algorithmIdentifier.VI())
+				switch (this.algorithmIdentifier.ToInt32())
 				{
 					case 160: return 40;
 					case 120: return 64;
@@ -47,7 +47,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 			}
 		}
 
-		public byte[] ML { get { return this.Key.L; } }
+		public byte[] ML { get { return this.Key.Contents; } }
 
 		#region ASN.1
 

@@ -8,25 +8,25 @@ namespace Rebex.Security.Cryptography.Pkcs
 	/// DSA private key as a sequence of six integers in the order version, P, Q, G, Y, X. Reading
 	/// and writing use the same order.
 	/// </summary>
-	internal class DssPrivateKeyBlob : IAsn1Type
+	internal class DssPrivateKeyBlob : UB
 	{
-		private readonly IntegerAsn1Type _version;
-		private readonly IntegerAsn1Type _valueP; // prime
-		private readonly IntegerAsn1Type _valueQ; // subprime
-		private readonly IntegerAsn1Type _valueG;
-		private readonly IntegerAsn1Type _valueY;
-		private readonly IntegerAsn1Type _valueX; // private 
+		private readonly Asn1Integer _version;
+		private readonly Asn1Integer _valueP; // prime
+		private readonly Asn1Integer _valueQ; // subprime
+		private readonly Asn1Integer _valueG;
+		private readonly Asn1Integer _valueY;
+		private readonly Asn1Integer _valueX; // private 
 
 		private bool _parsed;
 
 		public DssPrivateKeyBlob()
 		{
-			this._version = new IntegerAsn1Type();
-			this._valueP = new IntegerAsn1Type();
-			this._valueQ = new IntegerAsn1Type();
-			this._valueG = new IntegerAsn1Type();
-			this._valueY = new IntegerAsn1Type();
-			this._valueX = new IntegerAsn1Type();
+			this._version = new Asn1Integer();
+			this._valueP = new Asn1Integer();
+			this._valueQ = new Asn1Integer();
+			this._valueG = new Asn1Integer();
+			this._valueY = new Asn1Integer();
+			this._valueX = new Asn1Integer();
 		}
 
 		/// <summary>
@@ -52,24 +52,24 @@ namespace Rebex.Security.Cryptography.Pkcs
 			byte[] leftover = ReadNetworkBytes(rest);
 
 			// Initialize values.
-			this._version = new IntegerAsn1Type(0);
+			this._version = new Asn1Integer(0);
 			// P, Q, G and Y come from the public reader in that order, and X is the first field of
 			// the rest reader.
-			this._valueP = new IntegerAsn1Type(prime, false);
-			this._valueQ = new IntegerAsn1Type(subprime, false);
-			this._valueG = new IntegerAsn1Type(generator, false);
-			this._valueY = new IntegerAsn1Type(pubkey, false);
-			this._valueX = new IntegerAsn1Type(leftover, false);
+			this._valueP = new Asn1Integer(prime, false);
+			this._valueQ = new Asn1Integer(subprime, false);
+			this._valueG = new Asn1Integer(generator, false);
+			this._valueY = new Asn1Integer(pubkey, false);
+			this._valueX = new Asn1Integer(leftover, false);
 		}
 
 		internal DssPrivateKeyBlob(DSAParameters p)
 		{
-			this._version = new IntegerAsn1Type(0);
-			this._valueP = new IntegerAsn1Type(p.P, false);
-			this._valueQ = new IntegerAsn1Type(p.Q, false);
-			this._valueG = new IntegerAsn1Type(p.G, false);
-			this._valueY = new IntegerAsn1Type(p.Y, false);
-			this._valueX = new IntegerAsn1Type(p.X, false);
+			this._version = new Asn1Integer(0);
+			this._valueP = new Asn1Integer(p.P, false);
+			this._valueQ = new Asn1Integer(p.Q, false);
+			this._valueG = new Asn1Integer(p.G, false);
+			this._valueY = new Asn1Integer(p.Y, false);
+			this._valueX = new Asn1Integer(p.X, false);
 		}
 
 		/// <summary>
@@ -90,9 +90,9 @@ namespace Rebex.Security.Cryptography.Pkcs
 			return data.ReadBytes(len);
 		}
 
-		public OctetStringAsn1Type GetXValue()
+		public Asn1OctetString GetXValue()
 		{
-			OctetStringAsn1Type xValue = new OctetStringAsn1Type(this._valueX.SaveToData());
+			Asn1OctetString xValue = new Asn1OctetString(this._valueX.GetDerEncoding());
 			return xValue;
 		}
 
@@ -103,7 +103,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 		{
 			DssParamsBlob p = new DssParamsBlob(this._valueP, this._valueQ, this._valueG);
 
-			AlgorithmIdentifier alg = new AlgorithmIdentifier(new ObjectIdentifier(ObjectIdentifierAsn1Type.DsaPublicKey), Asn1Writer.Encode(p));
+			AlgorithmIdentifier alg = new AlgorithmIdentifier(new ObjectIdentifier(ObjectIdentifierAsn1Type.DsaPublicKey), FC.W(p));
 
 			return alg;
 		}
@@ -118,23 +118,23 @@ namespace Rebex.Security.Cryptography.Pkcs
 		{
 			DSAParameters p = new DSAParameters();
 
-			p.P = IntegerAsn1Type.NormalizeInteger(this._valueP.Value);
-			p.Q = IntegerAsn1Type.NormalizeInteger(this._valueQ.Value);
-			p.G = IntegerAsn1Type.NormalizeInteger(this._valueG.Value);
-			p.Y = IntegerAsn1Type.NormalizeInteger(this._valueY.Value);
-			p.X = IntegerAsn1Type.NormalizeInteger(this._valueX.Value);
+			p.P = Asn1Integer.ToMinimalUnsigned(this._valueP.Contents);
+			p.Q = Asn1Integer.ToMinimalUnsigned(this._valueQ.Contents);
+			p.G = Asn1Integer.ToMinimalUnsigned(this._valueG.Contents);
+			p.Y = Asn1Integer.ToMinimalUnsigned(this._valueY.Contents);
+			p.X = Asn1Integer.ToMinimalUnsigned(this._valueX.Contents);
 
 			return p;
 		}
 
 		#region // reading & writing
 
-		void IAsn1Type.BeginRead(Asn1Type tagClass, bool isConstructed, int tagNumber)
+		void UB.UH(Asn1Type tagClass, bool isConstructed, int tagNumber)
 		{
-			Asn1Reader.EnsureType(Asn1Type.Sequence, tagClass, isConstructed);
+			EC.V(Asn1Type.Sequence, tagClass, isConstructed);
 		}
 
-		IAsn1Type IAsn1Type.GetEmbeddedValueType(Asn1Type tagClass, bool isConstructed, int tagNumber)
+		UB UB.VH(Asn1Type tagClass, bool isConstructed, int tagNumber)
 		{
 			switch (tagNumber)
 			{
@@ -149,7 +149,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 				case 4:
 					return this._valueY;
 				case 5:
-					// Reaching X, the sixth element, marks the key complete, and EndRead throws
+					// Reaching X, the sixth element, marks the key complete, and XH throws
 					// otherwise. Later elements are ignored.
 					this._parsed = true;
 					return this._valueX;
@@ -157,19 +157,19 @@ namespace Rebex.Security.Cryptography.Pkcs
 			return null;
 		}
 
-		void IAsn1Type.OnValue(byte[] node, int offset, int size)
+		void UB.WH(byte[] node, int offset, int size)
 		{
 		}
 
-		void IAsn1Type.EndRead()
+		void UB.XH()
 		{
 			if (!this._parsed)
 				throw new CryptographicException("Invalid DssPrivateKey.");
 		}
 
-		public void Write(Asn1Writer writer)
+		public void YH(FC writer)
 		{
-			writer.WriteSequence(new IAsn1Type[] { this._version, this._valueP, this._valueQ, this._valueG, this._valueY, this._valueX });
+			writer.N(new UB[] { this._version, this._valueP, this._valueQ, this._valueG, this._valueY, this._valueX });
 		}
 
 		#endregion

@@ -8,8 +8,8 @@ namespace Rebex.Security.Cryptography.Pkcs
 	{
 		private ZB tbsCertificateBytes;
 		private AlgorithmIdentifier signingAlgorithm;
-		private OC signatureBits;
-		private GE trusteeInfo;
+		private Asn1BitString signatureBits;
+		private TbsCertificate trusteeInfo;
 
 		/// <summary>
 		/// Builds and signs a certificate in one step; the resulting object cannot be changed
@@ -20,12 +20,12 @@ namespace Rebex.Security.Cryptography.Pkcs
 					System.DateTime fromTime, System.DateTime toTime)
 		{
 			signingAlgorithm = signingIdentity.AlgorithmIdentifier;
-			this.trusteeInfo = new GE(issuer, signerSerialNumber, such, thisReference, signingAlgorithm, new HE(fromTime, toTime));
+			this.trusteeInfo = new TbsCertificate(issuer, signerSerialNumber, such, thisReference, signingAlgorithm, new CertificateValidity(fromTime, toTime));
 
 			// Extensions must be added before GetData, otherwise they would not be covered by the
 			// signature.
 			foreach (CertificateExtension extension in certificateExtensions)
-				this.trusteeInfo.AL.Add(extension);
+				this.trusteeInfo.Extensions.Add(extension);
 
 			byte[] data = this.GetData();
 			byte[] signature = signingIdentity.Sign(data);
@@ -36,7 +36,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 			// The exact bytes that were signed are kept, so later encoding and hashing use them
 			// unchanged.
 			this.tbsCertificateBytes = new ZB(data);
-			this.signatureBits = new OC(signature, 0);
+			this.signatureBits = new Asn1BitString(signature, 0);
 		}
 
 		/// <summary>
@@ -60,15 +60,15 @@ namespace Rebex.Security.Cryptography.Pkcs
 			return memoryStream.ToArray ();
 		}
 
-		public byte[] QL { get { return this.trusteeInfo.QL; } }
+		public byte[] QL { get { return this.trusteeInfo.SerialNumber; } }
 		public AlgorithmIdentifier RL { get { return signingAlgorithm; } }
-		public DistinguishedName WK { get { return this.trusteeInfo.WK; } }
-		public DistinguishedName SL { get { return this.trusteeInfo.SL; } }
-		public AlgorithmIdentifier TL { get { return this.trusteeInfo.YL.KeyAlgorithm; } }
-		public byte[] UL() { return this.trusteeInfo.YL.GetPublicKey(); }
-		public System.DateTime VL { get { return this.trusteeInfo.ZL.VL; } }
-		public System.DateTime WL { get { return this.trusteeInfo.ZL.WL; } }
-		public CertificateExtensionCollection AL { get { return this.trusteeInfo.AL; } }
+		public DistinguishedName WK { get { return this.trusteeInfo.Issuer; } }
+		public DistinguishedName SL { get { return this.trusteeInfo.Subject; } }
+		public AlgorithmIdentifier TL { get { return this.trusteeInfo.PublicKey.KeyAlgorithm; } }
+		public byte[] UL() { return this.trusteeInfo.PublicKey.GetPublicKey(); }
+		public System.DateTime VL { get { return this.trusteeInfo.Validity.NotBefore; } }
+		public System.DateTime WL { get { return this.trusteeInfo.Validity.NotAfter; } }
+		public CertificateExtensionCollection AL { get { return this.trusteeInfo.Extensions; } }
 
 		/// <summary> Computes TBSCertificate hash with respect to its signature algorithm. </summary>
 		public byte[] XL()
@@ -77,10 +77,10 @@ namespace Rebex.Security.Cryptography.Pkcs
 			// A null hash algorithm means the OID is not supported; the exception names the OID.
 			if (hashAlgorithm == null)
 				throw new CertificateException(string.Format("Unsupported hash algorithm ({0}).", this.signingAlgorithm.Oid.Value));
-			return hashAlgorithm.ComputeHash(this.tbsCertificateBytes.L);
+			return hashAlgorithm.ComputeHash(this.tbsCertificateBytes.Value);
 		}
 
-		public byte[] VK { get { return this.signatureBits.L; } }
+		public byte[] VK { get { return this.signatureBits.Contents; } }
 
 		#region ASN.1
 
@@ -104,7 +104,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 					this.signingAlgorithm = new AlgorithmIdentifier();
 					return this.signingAlgorithm;
 				case 2:
-					this.signatureBits = new OC();
+					this.signatureBits = new Asn1BitString();
 					return this.signatureBits;
 				default:
 					return null;
@@ -127,14 +127,14 @@ namespace Rebex.Security.Cryptography.Pkcs
 
 			// The TBS is decoded only after the outer sequence is complete, from the kept raw
 			// bytes.
-			this.trusteeInfo = new GE();
-			EC.T(this.trusteeInfo, this.tbsCertificateBytes.L);
+			this.trusteeInfo = new TbsCertificate();
+			EC.T(this.trusteeInfo, this.tbsCertificateBytes.Value);
 
 			// Both identifiers are encoded first and then compared as bytes, so any difference in
 			// their parameters also counts as a mismatch.
 			byte[] outerIdentifier = FC.W(this.signingAlgorithm);
-			byte[] innerIdentifier = FC.W(this.trusteeInfo.VK);
-			if (!IC.AJ(outerIdentifier, innerIdentifier))
+			byte[] innerIdentifier = FC.W(this.trusteeInfo.SignatureAlgorithm);
+			if (!Asn1Integer.AreEqual(outerIdentifier, innerIdentifier))
 				throw new System.Security.Cryptography.CryptographicException("Signature algorithms do not match.");
 		}
 

@@ -23,7 +23,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 				case 0x10001:
 				case 0x10002:
 				case 0x10006:
-					UB item = new WB(new KC(), (tag - 0x10000), Asn1Type.IA5String);
+					UB item = new WB(new Asn1CharacterString(), (tag - 0x10000), Asn1Type.IA5String);
 					MK(item);
 					return item;
 			}
@@ -35,7 +35,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 		public void Add(string value, NF kind)
 		{
 			// add to the collection
-			MK(new WB(new KC(Asn1Type.IA5String, EncodingTools.ASCII.GetBytes(value)), (int)kind, Asn1Type.IA5String));
+			MK(new WB(new Asn1CharacterString(Asn1Type.IA5String, EncodingTools.ASCII.GetBytes(value)), (int)kind, Asn1Type.IA5String));
 		}
 
 		public string[] GetValues(NF kind)
@@ -48,8 +48,8 @@ namespace Rebex.Security.Cryptography.Pkcs
 			foreach (WB i in this)
 			{
 				// match context tag
-				if (i.RI == tag)
-					found.Add(((KC)i.QI).CJ);
+				if (i.TagNumber == tag)
+					found.Add(((Asn1CharacterString)i.Inner).Value);
 			}
 
 			// return the results

@@ -14,6 +14,6 @@ namespace Rebex.Security.Cryptography.Pkcs
 
 		void Close();
 
-		void Write(Asn1Encodable value);
+		void Write(UB value);
 	}
 }

@@ -23,7 +23,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 		public IssuerAndSerialNumber(DistinguishedName issuer, byte[] serialNumber)
 		{
 			_issuer = new PE(issuer);
-			_serialNumber = new IC(serialNumber);
+			_serialNumber = new Asn1Integer(serialNumber);
 		}
 
 		/// <summary>
@@ -36,14 +36,14 @@ namespace Rebex.Security.Cryptography.Pkcs
 		/// Gets the serial number.
 		/// </summary>
 		/// <value>The serial number.</value>
-		public byte[] SerialNumber { get { return _serialNumber.L; } }
+		public byte[] SerialNumber { get { return _serialNumber.Contents; } }
 
 		/// <summary>
 		/// Null until set by the two-argument constructor or by decoding. Issuer and SerialNumber
 		/// read them without a check.
 		/// </summary>
 		private PE _issuer;
-		private IC _serialNumber;
+		private Asn1Integer _serialNumber;
 
 		void UB.UH(Asn1Type type, bool constructed, int tag)
 		{
@@ -62,7 +62,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 				case 0:
 					return _issuer = new PE();
 				case 1:
-					return _serialNumber = new IC();
+					return _serialNumber = new Asn1Integer();
 				default:
 					return null;
 			}

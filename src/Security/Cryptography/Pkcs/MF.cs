@@ -8,9 +8,9 @@ using Rebex.Security.Certificates;
 using Rebex.Security.Cryptography;
 namespace Rebex.Security.Cryptography.Pkcs {
 internal class MF : UB {
-	IC r;
+	Asn1Integer r;
 
-	IC s;
+	Asn1Integer s;
 
 	public MF() {
 	}
@@ -28,13 +28,13 @@ internal class MF : UB {
 		byte[] sBytes = new byte[20 + sPadding];
 		Array.Copy(signature, 0, rBytes, rBytes.Length - 20, 20);
 		Array.Copy(signature, 20, sBytes, sBytes.Length - 20, 20);
-		r = new IC(rBytes);
-		s = new IC(sBytes);
+		r = new Asn1Integer(rBytes);
+		s = new Asn1Integer(sBytes);
 	}
 
 	public byte[] NO() {
-		byte[] rBytes = IC.YI(r.L, 20, 20);
-		byte[] sBytes = IC.YI(s.L, 20, 20);
+		byte[] rBytes = Asn1Integer.ToMinimalUnsigned(r.Contents, 20, 20);
+		byte[] sBytes = Asn1Integer.ToMinimalUnsigned(s.Contents, 20, 20);
 		byte[] result = new byte[40];
 		Array.Copy(rBytes, 0, result, 0, 20);
 		Array.Copy(sBytes, 0, result, 20, 20);
@@ -49,10 +49,10 @@ internal class MF : UB {
 		int position = index;
 		switch (position) {
 		case 0:
-			r = new IC();
+			r = new Asn1Integer();
 			return r;
 		case 1:
-			s = new IC();
+			s = new Asn1Integer();
 			return s;
 		default:
 			return null;

@@ -6,7 +6,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 	/// <summary>
 	/// Represents a sequence of object identifiers.
 	/// </summary>
-	internal class ObjectIdentifierCollection : CryptographicCollection, ISimpleTypeReceiver
+	internal class ObjectIdentifierCollection : CryptographicCollection, UB
 	{
 		/// <summary>
 		/// Inits.
@@ -16,12 +16,12 @@ namespace Rebex.Security.Cryptography.Pkcs
 		}
 
 
-		ISimpleTypeReceiver ISimpleTypeReceiver.GetItemReceiver(Asn1Type asn1Type, bool raw, int tag)
+		UB UB.VH(Asn1Type asn1Type, bool raw, int tag)
 		{
 			// Every item is treated as an object identifier whatever its type or tag, and is added
 			// at once, so indexes follow the decoded order.
-			ISimpleTypeReceiver item = new ObjectIdentifierCoder();
-			base.Add(item);
+			UB item = new ObjectIdentifierAsn1Type();
+			base.MK(item);
 			return item;
 		}
 
@@ -33,7 +33,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 		{
 			get
 			{
-				return ((ObjectIdentifierCoder)base[index]).Value;
+				return ((ObjectIdentifierAsn1Type)base[index]).Oid;
 			}
 			set
 			{
@@ -43,7 +43,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 				}
 
 				// Setting replaces the coder at that index; null is rejected, just as in Add.
-				base[index] = new ObjectIdentifierCoder(value);
+				base[index] = new ObjectIdentifierAsn1Type(value);
 			}
 		}
 
@@ -58,7 +58,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 				throw new ArgumentNullException("oid");
 			}
 
-			base.Add(new ObjectIdentifierCoder(oid));
+			base.MK(new ObjectIdentifierAsn1Type(oid));
 		}
 	}
 }

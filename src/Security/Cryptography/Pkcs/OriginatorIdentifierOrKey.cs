@@ -54,7 +54,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 					break;
 				// SubjectKeyIdentifier
 				case 0x10000:
-					this._keyIdentifier = new MC();
+					this._keyIdentifier = new Asn1OctetString();
 					this._element = new WB(_keyIdentifier, 0, Asn1Type.OctetString);
 					break;
 				// OriginatorPublicKey
@@ -63,9 +63,9 @@ namespace Rebex.Security.Cryptography.Pkcs
 					this._element = new WB(_publicKey, 1, Asn1Type.Sequence);
 					break;
 				default:
-					// For an unknown alternative, AC.L takes the content, and ToSubjectIdentifier
+					// For an unknown alternative, AC.Instance takes the content, and ToSubjectIdentifier
 					// then returns null.
-					this._element = AC.L;
+					this._element = AC.Instance;
 					break;
 			}
 			// The header is passed on so that the chosen element checks its own type.
@@ -100,7 +100,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 		}
 
 		private IssuerAndSerialNumber _issuerSerial;
-		private MC _keyIdentifier;
+		private Asn1OctetString _keyIdentifier;
 		private OriginatorPublicKey _publicKey;
 		private UB _element;
 	}

@@ -25,7 +25,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 		/// Gets the public key.
 		/// </summary>
 		/// <value>The public key.</value>
-		public byte[] PublicKey { get { return _publicKey.L; } }
+		public byte[] PublicKey { get { return _publicKey.Value; } }
 
 		/// <summary>
 		/// Both stay null until decoding fills them. PublicKey reads _publicKey without a check.

@@ -11,13 +11,13 @@ namespace Rebex.Security.Cryptography.Pkcs
 	///    keyDerivationFunc AlgorithmIdentifier {{PBES2-KDFs}},
 	///    encryptionScheme AlgorithmIdentifier {{PBES2-Encs}} }
 	/// </code>
-	internal class Pbes2ParametersWrapper : Asn1.IEncodable
+	internal class Pbes2ParametersWrapper : UB
 	{
 		AlgorithmIdentifier _keyDerivationFunction;
 		AlgorithmIdentifier _encryptionScheme;
 
 		/// <summary>
-		/// Used for decoding; OnNested fills both fields.
+		/// Used for decoding; VH fills both fields.
 		/// </summary>
 		public Pbes2ParametersWrapper()
 		{
@@ -42,12 +42,12 @@ namespace Rebex.Security.Cryptography.Pkcs
 			get { return _encryptionScheme; }
 		}
 
-		void Asn1.IEncodable.OnBeginDecode(Asn1Type type, bool isImplicit, int tag)
+		void UB.UH(Asn1Type type, bool isImplicit, int tag)
 		{
-			Asn1.Parser.ExpectType(Asn1Type.Sequence, type, isImplicit);
+			EC.V(Asn1Type.Sequence, type, isImplicit);
 		}
 
-		Asn1.IEncodable Asn1.IEncodable.OnNested(Asn1Type type, bool isImplicit, int tag)
+		UB UB.VH(Asn1Type type, bool isImplicit, int tag)
 		{
 			// A new AlgorithmIdentifier is stored before the parser fills it. This leaves the
 			// field set whenever its element was seen.
@@ -62,14 +62,14 @@ namespace Rebex.Security.Cryptography.Pkcs
 			}
 		}
 
-		void Asn1.IEncodable.OnValue(byte[] value, int start, int end)
+		void UB.WH(byte[] value, int start, int end)
 		{
 		}
 
 		/// <summary>
 		/// Both elements are required; either one missing makes decoding fail.
 		/// </summary>
-		void Asn1.IEncodable.OnEndDecode()
+		void UB.XH()
 		{
 			if (_keyDerivationFunction == null)
 				throw new CryptographicException("Key derivation algorithm not found in PBES2Parameters.");
@@ -78,10 +78,10 @@ namespace Rebex.Security.Cryptography.Pkcs
 				throw new CryptographicException("Key encryption algorithm not found in PBES2Parameters.");
 		}
 
-		void Asn1.IEncodable.OnEncode(Asn1.Encoder writer)
+		void UB.YH(FC writer)
 		{
 			// Written in schema order: key derivation function, then encryption scheme.
-			writer.WriteSequence(new Asn1.IEncodable[] { _keyDerivationFunction, _encryptionScheme });
+			writer.N(new UB[] { _keyDerivationFunction, _encryptionScheme });
 		}
 	}
 }

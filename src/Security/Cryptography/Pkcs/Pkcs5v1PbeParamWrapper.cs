@@ -16,10 +16,10 @@ namespace Rebex.Security.Cryptography.Pkcs
 	///    }
 	/// </pre>
 	/// </summary>
-	internal class Pkcs5v1PbeParamWrapper : Asn1.IEncodable
+	internal class Pkcs5v1PbeParamWrapper : UB
 	{
-		private readonly OctetStringWrapper _salt = new OctetStringWrapper();
-		private readonly IntegerWrapper _iterations = new IntegerWrapper();
+		private readonly Asn1OctetString _salt = new Asn1OctetString();
+		private readonly Asn1Integer _iterations = new Asn1Integer();
 		/// <summary>
 		/// _iterations is never null, so this flag is the only record that the element was decoded.
 		/// </summary>
@@ -33,14 +33,14 @@ namespace Rebex.Security.Cryptography.Pkcs
 		{
 			// These readonly fields may be reassigned here, replacing the empty wrappers from the
 			// initializers.
-			_salt = new OctetStringWrapper(salt);
-			_iterations = new IntegerWrapper(iterations);
+			_salt = new Asn1OctetString(salt);
+			_iterations = new Asn1Integer(iterations);
 		}
 
 		public byte[] GetSalt()
 		{
 			// Returns a copy, so callers cannot change the stored salt.
-			return (byte[])_salt.Value.Clone();
+			return (byte[])_salt.Contents.Clone();
 		}
 
 		public int Iterations
@@ -48,14 +48,14 @@ namespace Rebex.Security.Cryptography.Pkcs
 			get { return _iterations.ToInt32(); }
 		}
 
-		#region Asn1.IEncodable members
+		#region UB members
 
-		void Asn1.IEncodable.OnBeginDecode(Asn1Type type, bool isImplicit, int tag)
+		void UB.UH(Asn1Type type, bool isImplicit, int tag)
 		{
-			Asn1.Parser.ExpectType(Asn1Type.Sequence, type, isImplicit);
+			EC.V(Asn1Type.Sequence, type, isImplicit);
 		}
 
-		Asn1.IEncodable Asn1.IEncodable.OnNested(Asn1Type type, bool isImplicit, int tag)
+		UB UB.VH(Asn1Type type, bool isImplicit, int tag)
 		{
 			switch (tag)
 			{
@@ -67,11 +67,11 @@ namespace Rebex.Security.Cryptography.Pkcs
 			}
 		}
 
-		void Asn1.IEncodable.OnValue(byte[] value, int start, int end)
+		void UB.WH(byte[] value, int start, int end)
 		{
 		}
 
-		void Asn1.IEncodable.OnEndDecode()
+		void UB.XH()
 		{
 			// Only the iteration count is required. A missing salt leaves the default wrapper in
 			// place.
@@ -79,9 +79,9 @@ namespace Rebex.Security.Cryptography.Pkcs
 				throw new CryptographicException("Invalid PBEParameter.");
 		}
 
-		void Asn1.IEncodable.OnEncode(Asn1.Encoder writer)
+		void UB.YH(FC writer)
 		{
-			writer.WriteSequence(new Asn1.IEncodable[] { _salt, _iterations });
+			writer.N(new UB[] { _salt, _iterations });
 		}
 		#endregion
 	}

@@ -7,7 +7,7 @@ using System.Security.Cryptography;
 
 namespace Rebex.Security.Cryptography.Pkcs
 {
-	internal class TBSCertList : Asn1Object
+	internal class TBSCertList : UB
 	{ // TBSCertList
 		// TBSCertList  ::=  SEQUENCE  {
 		//     version                 Version OPTIONAL,
@@ -24,11 +24,11 @@ namespace Rebex.Security.Cryptography.Pkcs
 		//     }  OPTIONAL,
 		//     crlExtensions           &[0] Extensions OPTIONAL,  -- if present, shall be v2
 		// }
-		private AsnInteger mVersion;
+		private Asn1Integer mVersion;
 		private AlgorithmIdentifier mSignatureAlgorithm;
-		private PEDistinguishedName mIssuer;
-		private Time mThisUpdate;
-		private Time mNextUpdate;
+		private PE mIssuer;
+		private Asn1Time mThisUpdate;
+		private Asn1Time mNextUpdate;
 		private RevokedCertificateCollection mRevokedCertificates = new RevokedCertificateCollection();
 		private CertificateExtensionCollection mCrlExtensions = new CertificateExtensionCollection();
 
@@ -39,12 +39,12 @@ namespace Rebex.Security.Cryptography.Pkcs
 		{ // TBSCertList
 			// Integer 1 is the encoded form of v2, the version the schema requires when the
 			// optional v2 parts are present.
-			mVersion = new AsnInteger(1);
+			mVersion = new Asn1Integer(1);
 			mSignatureAlgorithm = signatureAlgorithm;
 			// The list's issuer is the subject name of the issuing certificate.
-			mIssuer = new PEDistinguishedName(issuer.GetSubject());
-			mThisUpdate = new Time(thisUpdate);
-			mNextUpdate = new Time(nextUpdate);
+			mIssuer = new PE(issuer.GetSubject());
+			mThisUpdate = new Asn1Time(thisUpdate);
+			mNextUpdate = new Asn1Time(nextUpdate);
 		} // TBSCertList
 
 		internal TBSCertList()
@@ -64,13 +64,13 @@ namespace Rebex.Security.Cryptography.Pkcs
 		// DistinguishedName Issuer
 		public Rebex.Security.Certificates.DistinguishedName Issuer
 		{ // Issuer
-			get { return mIssuer.DistinguishedName; }
+			get { return mIssuer.L; }
 		} // Issuer
 
 		// DateTime ThisUpdate
 		public DateTime ThisUpdate
 		{ // ThisUpdate
-			get { return mThisUpdate.GetTime(); }
+			get { return mThisUpdate.ToDateTime(); }
 		} // ThisUpdate
 
 		// DateTime NextUpdate
@@ -81,9 +81,9 @@ namespace Rebex.Security.Cryptography.Pkcs
 				// nextUpdate is optional. When it is absent, the value falls back to one day after
 				// thisUpdate, so 10:00 on the 1st gives 10:00 on the 2nd.
 				if (mNextUpdate == null)
-					return mThisUpdate.GetTime().AddDays(1);
+					return mThisUpdate.ToDateTime().AddDays(1);
 				else
-					return mNextUpdate.GetTime();
+					return mNextUpdate.ToDateTime();
 			}
 		} // NextUpdate
 		// RevokedCertificateCollection
@@ -99,22 +99,22 @@ namespace Rebex.Security.Cryptography.Pkcs
 		}// CrlExtensions
 
 		// parsing functions
-		void Asn1Object.OpenSubObject(Asn1Type type, bool isExplicit, int index)
-		{ // OpenSubObject
-			Constructed.ValidateStartTag(Asn1Type.Sequence, type, isExplicit);
+		void UB.UH(Asn1Type type, bool isExplicit, int index)
+		{ // UB.UH
+			EC.V(Asn1Type.Sequence, type, isExplicit);
 			// The shift is reset so that each parse of the sequence starts from zero.
 			mElementNumCorrection = 0;
-		} // OpenSubObject
+		} // UB.UH
 
 
-		Asn1Object Asn1Object.OpenSubObjectHeader(Asn1Type wantedType, bool isExplicit, int index)
-		{ // OpenSubObjectHeader
+		UB UB.VH(Asn1Type wantedType, bool isExplicit, int index)
+		{ // UB.VH
 			switch (index)
 			{ // switch
 				// This is matched against the raw index before the correction is subtracted, so
 				// optional elements never shift it.
 				case mCrlExtensionsIndex:
-					return new MyCollection(mCrlExtensions, 0);
+					return new XB(mCrlExtensions, 0);
 			}// switch
 
 			// Optional elements shift the raw index, so the correction maps it back to the schema
@@ -129,7 +129,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 				case mVersionIndex:
 					if (mElementNumCorrection == 0 && wantedType == Asn1Type.Integer)
 					{ // if mVersion
-						mVersion = new AsnInteger();
+						mVersion = new Asn1Integer();
 						// From here on every later raw index is one higher than its schema
 						// position.
 						mElementNumCorrection = 1;//explicit [0] for version number
@@ -140,11 +140,11 @@ namespace Rebex.Security.Cryptography.Pkcs
 					return mSignatureAlgorithm;
 
 				case mIssuerIndex:
-					mIssuer = new PEDistinguishedName();
+					mIssuer = new PE();
 					return mIssuer;
 
 				case mThisUpdateIndex:
-					mThisUpdate = new Time();
+					mThisUpdate = new Asn1Time();
 					return mThisUpdate;
 
 				// Both nextUpdate and the revoked list land on position 3. A Time claims it once
@@ -154,7 +154,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 					if ((wantedType == Asn1Type.UtcTime ||
 						wantedType == Asn1Type.GeneralizedTime) && mNextUpdate == null)
 					{ // if Time
-						mNextUpdate = new Time();
+						mNextUpdate = new Asn1Time();
 						mElementNumCorrection++;
 						return mNextUpdate;
 					}// if Time
@@ -168,16 +168,16 @@ namespace Rebex.Security.Cryptography.Pkcs
 				default:
 					return null;
 			} // switch
-		} // OpenSubObjectHeader
+		} // UB.VH
 
 
-		void Asn1Object.ParseContent(byte[] buffer, int contentStart, int wholeLength)
-		{ // ParseContent
+		void UB.WH(byte[] buffer, int contentStart, int wholeLength)
+		{ // UB.WH
 			// through subelements
-		} // ParseContent
+		} // UB.WH
 
-		void Asn1Object.ValidateParsedContent()
-		{ // ValidateParsedContent
+		void UB.XH()
+		{ // UB.XH
 			// Only signature, issuer and thisUpdate are required. nextUpdate, revoked entries and
 			// extensions may be absent.
 			if (mSignatureAlgorithm == null)
@@ -191,10 +191,10 @@ namespace Rebex.Security.Cryptography.Pkcs
 			if (mThisUpdate == null)
 				throw new System.Security.Cryptography.CryptographicException(
 					"Update time not found in certificate.");
-		} // ValidateParsedContent
+		} // UB.XH
 
-		void Asn1Object.InitEncode(EncodeMemory content)
-		{// InitEncode
+		void UB.YH(FC content)
+		{// UB.YH
 			// Elements are added in schema order, and absent optional ones are skipped.
 			ArrayList elementSet = new ArrayList();
 
@@ -214,10 +214,10 @@ namespace Rebex.Security.Cryptography.Pkcs
 				elementSet.Add(mRevokedCertificates);
 
 			if (mCrlExtensions.Count > 0)
-				elementSet.Add(new MyCollection(mCrlExtensions, 0));
+				elementSet.Add(new XB(mCrlExtensions, 0));
 
-			content.Add(Asn1Type.Sequence, elementSet);
-		}// InitEncode
+			content.O(Asn1Type.Sequence, elementSet);
+		}// UB.YH
 
 		#region Sub elements
 		#region Element indexes
@@ -238,7 +238,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 	/// <summary>
 	///   Represents a collection of revoked X.509 certificates.
 	/// </summary>
-	public class RevokedCertificateCollection : CryptographicCollection, Asn1Object
+	public class RevokedCertificateCollection : CryptographicCollection, UB
 	{ // RevokedCertificateCollection
 
 		/// <summary>
@@ -249,14 +249,14 @@ namespace Rebex.Security.Cryptography.Pkcs
 		{ // RevokedCertificateCollection
 		} // RevokedCertificateCollection
 
-		Asn1Object Asn1Object.OpenSubObjectHeader(Asn1Type wantedType, bool isExplicit, int index)
-		{ // OpenSubObjectHeader
+		UB UB.VH(Asn1Type wantedType, bool isExplicit, int index)
+		{ // UB.VH
 			// Every opened element becomes a RevokedCertificate and joins the collection before
 			// its content is parsed.
-			Asn1Object tmp = new RevokedCertificate();
-			AddInternal(tmp);
+			UB tmp = new RevokedCertificate();
+			MK(tmp);
 			return tmp;
-		} // OpenSubObjectHeader
+		} // UB.VH
 
 		/// <summary>
 		///   Adds a revoked certificate to the RevokedCertificateCollection.
@@ -269,12 +269,12 @@ namespace Rebex.Security.Cryptography.Pkcs
 		/// </exception>
 		public void Add(RevokedCertificate certificate)
 		{ // Add
-			// The public Add refuses null, while the parsing path adds through AddInternal
+			// The public Add refuses null, while the parsing path adds through MK
 			// directly.
 			if (certificate == null)
 				throw new ArgumentNullException("certificate");
 
-			AddInternal(certificate);
+			MK(certificate);
 		} // Add
 
 		/// <summary>
@@ -291,7 +291,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 			if (certificate == null)
 				throw new ArgumentNullException("certificate");
 
-			RemoveInternal(certificate);
+			NK(certificate);
 		} // Remove
 
 		/// <summary>
@@ -299,7 +299,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 		/// </summary>
 		public void Clear()
 		{ // Clear
-			ClearInternal();
+			QK();
 		} // Clear
 
 		/// <summary>
@@ -332,7 +332,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 	/// <summary>
 	///   Represents a collection of CertificateRevocationList, i.e. X.509 CRL's.
 	/// </summary>
-	public class CertificateRevocationListCollection : CryptographicCollection, Asn1Object
+	public class CertificateRevocationListCollection : CryptographicCollection, UB
 	{ // CertificateRevocationListCollection
 
 		internal CertificateRevocationListCollection()
@@ -340,14 +340,14 @@ namespace Rebex.Security.Cryptography.Pkcs
 		{ // CertificateRevocationListCollection
 		} // CertificateRevocationListCollection
 
-		Asn1Object Asn1Object.OpenSubObjectHeader(Asn1Type wantedType, bool isExplicit, int index)
-		{ // OpenSubObjectHeader
+		UB UB.VH(Asn1Type wantedType, bool isExplicit, int index)
+		{ // UB.VH
 			// Every opened element becomes a CertificateRevocationList and joins the collection
 			// before its content is parsed.
-			Asn1Object cert = new CertificateRevocationList();
-			AddInternal(cert);
+			UB cert = new CertificateRevocationList();
+			MK(cert);
 			return cert;
-		} // OpenSubObjectHeader
+		} // UB.VH
 
 		/// <summary>
 		///   Gets the X.509 CertificateRevocationList at the specified index within the
@@ -369,7 +369,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 			for (int i = 0; i < Count; i++)
 			{ // for
 				CertificateRevocationList crl = this[i];
-				col.AddInternal(crl);
+				col.MK(crl);
 			} // for
 
 			return col;
@@ -377,15 +377,15 @@ namespace Rebex.Security.Cryptography.Pkcs
 
 
 		// validating function
-		void Asn1Object.ValidateParsedContent()
-		{ // Asn1Object.ValidateParsedContent
+		void UB.XH()
+		{ // UB.XH
 			// Each parsed list is validated in turn, and an exception from one stops the loop.
 			for (int i = 0; i < Count; i++)
 			{ // for
 				CertificateRevocationList crl = this[i];
 				crl.ValidateParsedContentInternal();
 			} // for
-		} // Asn1Object.ValidateParsedContent
+		} // UB.XH
 	} // CertificateRevocationListCollection
 
 } // Rebex.Security.Cryptography.Pkcs

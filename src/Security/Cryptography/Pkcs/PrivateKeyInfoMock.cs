@@ -3,7 +3,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 	using Rebex.Security.Certificates;
 
 	// this is a simple mock-up used for checking recognized formats
-	internal class PrivateKeyInfoMock : IAsn1Type
+	internal class PrivateKeyInfoMock : UB
 	{
 		private int _tagCounter;
 		private readonly Asn1Type[] _tags = new Asn1Type[4];
@@ -18,7 +18,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 		{
 			// instantiate a parser to check the format
 			PrivateKeyInfoMock pki = new PrivateKeyInfoMock();
-			Asn1Reader.Decode(pki, data, 0, length);
+			EC.T(pki, data, 0, length);
 			format = null;
 			algo = KeyAlgorithm.Unsupported;
 			contents = PrivateKeyInfo.BlobContentType.PublicKey;
@@ -78,11 +78,11 @@ namespace Rebex.Security.Cryptography.Pkcs
 			return false;
 		}
 
-		void IAsn1Type.BeginRead(Asn1Type tagClass, bool isConstructed, int tagNumber)
+		void UB.UH(Asn1Type tagClass, bool isConstructed, int tagNumber)
 		{
-			Asn1Reader.EnsureType(Asn1Type.Sequence, tagClass, isConstructed);
+			EC.V(Asn1Type.Sequence, tagClass, isConstructed);
 		}
-		IAsn1Type IAsn1Type.GetEmbeddedValueType(Asn1Type tagClass, bool isConstructed, int tagNumber)
+		UB UB.VH(Asn1Type tagClass, bool isConstructed, int tagNumber)
 		{
 			// The count is the highest index plus one. Tags past the fourth are counted but not
 			// kept.
@@ -91,15 +91,15 @@ namespace Rebex.Security.Cryptography.Pkcs
 				this._tags[tagNumber] = tagClass;
 			return null;
 		}
-		void IAsn1Type.OnValue(byte[] node, int offset, int size)
+		void UB.WH(byte[] node, int offset, int size)
 		{
 		}
 
-		void IAsn1Type.EndRead()
+		void UB.XH()
 		{
 		}
 
-		public void Write(Asn1Writer writer)
+		public void YH(FC writer)
 		{
 			// write not supported
 		}

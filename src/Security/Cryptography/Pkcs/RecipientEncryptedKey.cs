@@ -7,7 +7,7 @@ namespace Rebex.Security.Cryptography.Pkcs
     /// One recipient entry: an identifier, either issuer and serial number or a key identifier,
     /// followed by its encrypted key.
     /// </summary>
-    internal class RecipientEncryptedKey : IEncodable
+    internal class RecipientEncryptedKey : UB
     {
         private SubjectIdentifier m_subjectIdent;
         private RecipientKeyIdentifier m_keyIdentifier;
@@ -24,19 +24,19 @@ namespace Rebex.Security.Cryptography.Pkcs
         }
 
         /// <summary>
-        /// m_encCert is assigned only in CreateChild, so this value exists only after decoding.
+        /// m_encCert is assigned only in VH, so this value exists only after decoding.
         /// </summary>
         public byte[] EncryptedPrivateKey
         {
-            get { return m_encCert.Octets; }
+            get { return m_encCert.Contents; }
         }
 
-        void IEncodable.BeginDecode(Asn1Type type, bool constructed, int tag)
+        void UB.UH(Asn1Type type, bool constructed, int tag)
         {
-            ASN1Reader.CheckType(Asn1Type.Sequence, type, constructed);
+            EC.V(Asn1Type.Sequence, type, constructed);
         }
 
-        IEncodable IEncodable.CreateChild(Asn1Type type, bool constructed, int tag)
+        UB UB.VH(Asn1Type type, bool constructed, int tag)
         {
             // Tag 0 depends on order: before a key identifier it starts the issuer-and-serial
             // identifier, and after one it is the encrypted key. Tag 1 is taken as the encrypted
@@ -55,11 +55,11 @@ namespace Rebex.Security.Cryptography.Pkcs
                         return (m_encCert);
                     }
 
-                // Paired with the explicit tag 0 that Encode writes; the contents are decoded into
+                // Paired with the explicit tag 0 that YH writes; the contents are decoded into
                 // m_keyIdentifier.
                 case 0x10000:
                     m_keyIdentifier = new RecipientKeyIdentifier();
-                    return (new ExplicitTag(m_keyIdentifier, 0, Asn1Type.Sequence));
+                    return (new WB(m_keyIdentifier, 0, Asn1Type.Sequence));
 
                 case 1:
                     if (m_keyIdentifier == null)
@@ -74,11 +74,11 @@ namespace Rebex.Security.Cryptography.Pkcs
             return (null);
         }
 
-        void IEncodable.DecodeContent(byte[] ba, int offset, int length)
+        void UB.WH(byte[] ba, int offset, int length)
         {
         }
 
-        void IEncodable.EndDecode()
+        void UB.XH()
         {
             // For the key-identifier form, SubjectId is derived here, so it stays null until
             // decoding ends.
@@ -86,25 +86,25 @@ namespace Rebex.Security.Cryptography.Pkcs
                 m_subjectIdent = m_keyIdentifier.ExtractSubject();
         }
 
-        void IEncodable.Encode(ASN1Writer output)
+        void UB.YH(FC output)
         {
             // Writes the same form that was decoded, chosen by whether a key identifier is
             // present.
             if (m_keyIdentifier == null)
-                output.WriteSequence(new IEncodable[] { m_subjectIdent.GetCMSObject(), m_encCert });
+                output.N(new UB[] { m_subjectIdent.GetCMSObject(), m_encCert });
             else
-                output.WriteSequence(new IEncodable[] {
-                                    new ExplicitTag(m_keyIdentifier, 0, Asn1Type.Sequence),
+                output.N(new UB[] {
+                                    new WB(m_keyIdentifier, 0, Asn1Type.Sequence),
                                     m_encCert });
         }
 
         /// <summary>
         /// The optional date and other attribute follow the required subject key identifier.
         /// </summary>
-        private class RecipientKeyIdentifier : IEncodable
+        private class RecipientKeyIdentifier : UB
         {
             private Asn1Time m_date;
-            private Asn1RawObject m_otherAttribute;
+            private ZB m_otherAttribute;
 
             private readonly Asn1OctetString m_subjectKeyIdentifier = new Asn1OctetString();
 
@@ -117,12 +117,12 @@ namespace Rebex.Security.Cryptography.Pkcs
                 return new SubjectIdentifier(m_subjectKeyIdentifier);
             }
 
-            void IEncodable.BeginDecode(Asn1Type type, bool constructed, int tag)
+            void UB.UH(Asn1Type type, bool constructed, int tag)
             {
-                ASN1Reader.CheckType(Asn1Type.Sequence, type, constructed);
+                EC.V(Asn1Type.Sequence, type, constructed);
             }
 
-            IEncodable IEncodable.CreateChild(Asn1Type type, bool constructed, int tag)
+            UB UB.VH(Asn1Type type, bool constructed, int tag)
             {
                 switch (tag)
                 {
@@ -138,7 +138,7 @@ namespace Rebex.Security.Cryptography.Pkcs
                         }
                         else if (type == Asn1Type.Sequence)
                         {
-                            m_otherAttribute = new Asn1RawObject();
+                            m_otherAttribute = new ZB();
                             return (m_otherAttribute);
                         }
                         else
@@ -149,7 +149,7 @@ namespace Rebex.Security.Cryptography.Pkcs
                         // order identifier, date, attribute.
                         if ((m_date != null) && (type == Asn1Type.Sequence))
                         {
-                            m_otherAttribute = new Asn1RawObject();
+                            m_otherAttribute = new ZB();
                             return (m_otherAttribute);
                         }
                         else
@@ -159,15 +159,15 @@ namespace Rebex.Security.Cryptography.Pkcs
                 return (null);
             }
 
-            void IEncodable.DecodeContent(byte[] ba, int offset, int length)
+            void UB.WH(byte[] ba, int offset, int length)
             {
             }
 
-            void IEncodable.EndDecode()
+            void UB.XH()
             {
             }
 
-            void IEncodable.Encode(ASN1Writer output)
+            void UB.YH(FC output)
             {
                 // Absent optional parts are left out; the identifier is always written, since it
                 // is never null.
@@ -177,7 +177,7 @@ namespace Rebex.Security.Cryptography.Pkcs
                     list.Add(m_date);
                 if (m_otherAttribute != null)
                     list.Add(m_otherAttribute);
-                output.WriteObjects(Asn1Type.Sequence, list);
+                output.O(Asn1Type.Sequence, list);
             }
         }
     }

@@ -4,16 +4,16 @@ namespace Rebex.Security.Cryptography.Pkcs
     /// Every child becomes a RecipientEncryptedKey regardless of its tag, so the sequence is taken
     /// to hold only such entries.
     /// </summary>
-    internal class RecipientEncryptedKeyCollection : CryptographicCollection, IEncodable
+    internal class RecipientEncryptedKeyCollection : CryptographicCollection, UB
     {
         public RecipientEncryptedKeyCollection() : base(Asn1Type.Sequence)
         {
         }
 
-        IEncodable IEncodable.CreateChild(Asn1Type type, bool constructed, int tag)
+        UB UB.VH(Asn1Type type, bool constructed, int tag)
         {
             RecipientEncryptedKey ret = new RecipientEncryptedKey();
-            SafeAdd(ret);
+            MK(ret);
             return (ret);
         }
 

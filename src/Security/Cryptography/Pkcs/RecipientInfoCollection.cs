@@ -9,7 +9,7 @@ namespace Rebex.Security.Cryptography.Pkcs
     /// ASN.1 encoded data format that can be used to digitally sign or encrypt arbitrary message.
     /// </para>
     /// </remarks>
-    public class RecipientInfoCollection : CryptographicCollection, IEncodable
+    public class RecipientInfoCollection : CryptographicCollection, UB
     {
         private readonly EnvelopedData m_parent;
         private bool m_hasOriginatorInfo;
@@ -21,7 +21,7 @@ namespace Rebex.Security.Cryptography.Pkcs
         public RecipientInfoCollection()
             : base(Asn1Type.Set)
         {
-            Reset();
+            QK();
         }
 
         /// <summary>
@@ -63,7 +63,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 
             // The entry is added before the association is set, so if the add fails, the recipient
             // stays unassociated.
-            SafeAdd(recipientInfo);
+            MK(recipientInfo);
             recipientInfo.SetMessage(m_parent);
         }
 
@@ -84,7 +84,7 @@ namespace Rebex.Security.Cryptography.Pkcs
             {
                 if (base[i] == (object)recipientInfo)
                 {
-                    SafeRemove(i);
+                    PK(i);
                     i--;
                     recipientInfo.SetMessage(null);
                 }
@@ -99,49 +99,49 @@ namespace Rebex.Security.Cryptography.Pkcs
         {
             RecipientInfo recipientInfo = this[index];
 
-            SafeRemove(index);
+            PK(index);
 
             recipientInfo.SetMessage(null);
         }
 
 
-        IEncodable IEncodable.CreateChild(Asn1Type type, bool constructed, int tag)
+        UB UB.VH(Asn1Type type, bool constructed, int tag)
         {
-            IEncodable ret;
+            UB ret;
             // Plain tags give key-transport entries. 65537 is the form matched by the explicit tag
-            // 1 that Encode writes for key-agreement entries, so the two must change together.
+            // 1 that YH writes for key-agreement entries, so the two must change together.
             if (tag < 65536)
             {
                 ret = new KeyTransRecipientInfo();
-                SafeAdd(ret);
+                MK(ret);
             }
             else if (tag == 65537)
             {
                 ret = new KeyAgreeRecipientInfo();
-                SafeAdd(ret);
+                MK(ret);
             }
             else
             {
                 // Any other tagged entry is kept raw outside the typed list, so the indexer cannot
-                // reach it, but Encode writes it back.
+                // reach it, but YH writes it back.
                 if (tag == 65539 ||
                     tag == 65540)
                     m_hasOriginatorInfo = true;
 
-                ret = new Asn1RawObject();
+                ret = new ZB();
                 int linkNum = m_otherRecipientInfos.Add(ret);
             }
             return ret;
         }
 
-        void IEncodable.Encode(ASN1Writer output)
+        void UB.YH(FC output)
         {
-            output.StartSet();
+            output.J();
 
             // Typed entries fill the first Count slots and raw entries follow. For example, two
             // typed entries and one raw entry give three slots, with the raw one at index 2. Raw
             // entries are therefore always written after typed ones, whatever their decoded order.
-            IEncodable[] recipientInfos = new IEncodable[Count + m_otherRecipientInfos.Count];
+            UB[] recipientInfos = new UB[Count + m_otherRecipientInfos.Count];
             base.CopyTo(recipientInfos, 0);
 
             // encode all KeyAgreeRecipientInfo objects with EXPLICIT tagging as defined by the standard.
@@ -150,15 +150,15 @@ namespace Rebex.Security.Cryptography.Pkcs
             {
                 // Only the typed slots are wrapped; the raw entries copied next are left as read.
                 if (recipientInfos[i] is KeyAgreeRecipientInfo)
-                    recipientInfos[i] = new ExplicitTag(recipientInfos[i], 1, Asn1Type.Sequence);
+                    recipientInfos[i] = new WB(recipientInfos[i], 1, Asn1Type.Sequence);
             }
 
             // copy other recipient info objects to output array
 
             m_otherRecipientInfos.CopyTo(recipientInfos, Count);
 
-            output.WriteObjects(Asn1Type.Set, recipientInfos);
-            output.EndSet();
+            output.O(Asn1Type.Set, recipientInfos);
+            output.L();
         }
 
         /// <summary>

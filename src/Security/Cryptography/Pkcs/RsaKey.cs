@@ -11,29 +11,29 @@ namespace Rebex.Security.Cryptography.Pkcs
 	/// RFC 3447: A.1.2
 	/// See: RSA Labs: PKCS #1
 	/// </remarks>
-	internal class RsaPrivateKeyBlob : IAsn1Type
+	internal class RsaPrivateKeyBlob : UB
 	{
-		private readonly IntegerAsn1Type _version = new IntegerAsn1Type();
+		private readonly Asn1Integer _version = new Asn1Integer();
 		// modulus
-		private readonly IntegerAsn1Type _modulus = new IntegerAsn1Type();
+		private readonly Asn1Integer _modulus = new Asn1Integer();
 		// public exponent
-		private readonly IntegerAsn1Type _publicExponent = new IntegerAsn1Type();
+		private readonly Asn1Integer _publicExponent = new Asn1Integer();
 		// private exponent
-		private readonly IntegerAsn1Type _privateExponent = new IntegerAsn1Type();
+		private readonly Asn1Integer _privateExponent = new Asn1Integer();
 		// prime p
-		private readonly IntegerAsn1Type _prime1 = new IntegerAsn1Type();
+		private readonly Asn1Integer _prime1 = new Asn1Integer();
 		// prime q
-		private readonly IntegerAsn1Type _prime2 = new IntegerAsn1Type();
+		private readonly Asn1Integer _prime2 = new Asn1Integer();
 		// exponent1
-		private readonly IntegerAsn1Type _exponent1 = new IntegerAsn1Type();
+		private readonly Asn1Integer _exponent1 = new Asn1Integer();
 		// exponent2
-		private readonly IntegerAsn1Type _exponent2 = new IntegerAsn1Type();
+		private readonly Asn1Integer _exponent2 = new Asn1Integer();
 		// coefficient
-		private readonly IntegerAsn1Type _coefficient = new IntegerAsn1Type();
+		private readonly Asn1Integer _coefficient = new Asn1Integer();
 		// dummy used for decoding
-		private SequenceAsn1Type _versionsEx;
+		private ZB _versionsEx;
 		/// <summary>
-		/// Set when the ninth element is reached. EndRead rejects a sequence with fewer.
+		/// Set when the ninth element is reached. XH rejects a sequence with fewer.
 		/// </summary>
 		private bool _coefficientParsed;
 
@@ -48,15 +48,15 @@ namespace Rebex.Security.Cryptography.Pkcs
 		/// <param name="p"></param>
 		public RsaPrivateKeyBlob(RSAParameters p)
 		{
-			this._version = new IntegerAsn1Type(0);
-			this._modulus = new IntegerAsn1Type(p.Modulus, false);
-			this._publicExponent = new IntegerAsn1Type(p.Exponent, false);
-			this._privateExponent = new IntegerAsn1Type(p.D, false);
-			this._prime1 = new IntegerAsn1Type(p.P, false);
-			this._prime2 = new IntegerAsn1Type(p.Q, false);
-			this._exponent1 = new IntegerAsn1Type(p.DP, false);
-			this._exponent2 = new IntegerAsn1Type(p.DQ, false);
-			this._coefficient = new IntegerAsn1Type(p.InverseQ, false);
+			this._version = new Asn1Integer(0);
+			this._modulus = new Asn1Integer(p.Modulus, false);
+			this._publicExponent = new Asn1Integer(p.Exponent, false);
+			this._privateExponent = new Asn1Integer(p.D, false);
+			this._prime1 = new Asn1Integer(p.P, false);
+			this._prime2 = new Asn1Integer(p.Q, false);
+			this._exponent1 = new Asn1Integer(p.DP, false);
+			this._exponent2 = new Asn1Integer(p.DQ, false);
+			this._coefficient = new Asn1Integer(p.InverseQ, false);
 		}
 
 		/// <summary>
@@ -80,28 +80,28 @@ namespace Rebex.Security.Cryptography.Pkcs
 			byte[] prime2 = ReadNetworkBytes(rest);
 			byte[] inverse = ReadNetworkBytes(rest);
 
-			this._version = new IntegerAsn1Type(0);
-			this._modulus = new IntegerAsn1Type(modulus, false);
-			this._publicExponent = new IntegerAsn1Type(exponent, false);
-			this._privateExponent = new IntegerAsn1Type(privateExponent, false);
-			this._prime1 = new IntegerAsn1Type(prime1, false);
-			this._prime2 = new IntegerAsn1Type(prime2, false);
-			this._coefficient = new IntegerAsn1Type(inverse, false);
+			this._version = new Asn1Integer(0);
+			this._modulus = new Asn1Integer(modulus, false);
+			this._publicExponent = new Asn1Integer(exponent, false);
+			this._privateExponent = new Asn1Integer(privateExponent, false);
+			this._prime1 = new Asn1Integer(prime1, false);
+			this._prime2 = new Asn1Integer(prime2, false);
+			this._coefficient = new Asn1Integer(inverse, false);
 
 			// The SSH data carries no DP or DQ, so they are derived from D, P and Q. For example,
 			// d = 7, p = 5, q = 11 gives dp = 7 mod 4 = 3 and dq = 7 mod 10 = 7.
-			MutableMPI pMinus1 = MutableMPI.Sub(new MutableMPI(prime1, false), MutableMPI.CreateFromInt32(1));
-			MutableMPI qMinus1 = MutableMPI.Sub(new MutableMPI(prime2, false), MutableMPI.CreateFromInt32(1));
-			MutableMPI d = new MutableMPI(privateExponent, false);
+			MD pMinus1 = MD.Sub(new MD(prime1, false), MD.CreateFromInt32(1));
+			MD qMinus1 = MD.Sub(new MD(prime2, false), MD.CreateFromInt32(1));
+			MD d = new MD(privateExponent, false);
 
 			// dp = d mod (p - 1)
-			MutableMPI mpi = MutableMPI.Modulo(d, pMinus1);
+			MD mpi = MD.Modulo(d, pMinus1);
 
 			// dq = d mod (q - 1)
-			MutableMPI mpi2 = MutableMPI.Modulo(d, qMinus1);
+			MD mpi2 = MD.Modulo(d, qMinus1);
 
-			this._exponent1 = new IntegerAsn1Type(mpi.Write(false), false);
-			this._exponent2 = new IntegerAsn1Type(mpi2.Write(false), false);
+			this._exponent1 = new Asn1Integer(mpi.XB(false), false);
+			this._exponent2 = new Asn1Integer(mpi2.XB(false), false);
 		}
 
 		/// <summary>
@@ -129,16 +129,16 @@ namespace Rebex.Security.Cryptography.Pkcs
 		{
 			RSAParameters p = new RSAParameters();
 
-			p.Modulus = IntegerAsn1Type.NormalizeInteger(this._modulus.Value);
+			p.Modulus = Asn1Integer.ToMinimalUnsigned(this._modulus.Contents);
 			// Every other length below is derived from this one, so it is taken after the modulus
 			// has been normalized.
 			int numBytesN = p.Modulus.Length;
 
-			p.Exponent = IntegerAsn1Type.NormalizeInteger(this._publicExponent.Value);
+			p.Exponent = Asn1Integer.ToMinimalUnsigned(this._publicExponent.Contents);
 
 			// The private exponent D must be the same length as
 			// the modulus parameter.
-			p.D = IntegerAsn1Type.NormalizeInteger(this._privateExponent.Value,
+			p.D = Asn1Integer.ToMinimalUnsigned(this._privateExponent.Contents,
 				numBytesN, numBytesN + 1);
 
 			// P, Q, DP, DQ, and InverseQ are each half the length of the modulus
@@ -147,19 +147,19 @@ namespace Rebex.Security.Cryptography.Pkcs
 			numBytesN /= 2;
 			// Integer division: a 128-byte modulus gives 64 here, and a 129-byte one also gives
 			// 64.
-			p.P = IntegerAsn1Type.NormalizeInteger(this._prime1.Value,
+			p.P = Asn1Integer.ToMinimalUnsigned(this._prime1.Contents,
 				numBytesN, numBytesN + 1);
 
-			p.Q = IntegerAsn1Type.NormalizeInteger(this._prime2.Value,
+			p.Q = Asn1Integer.ToMinimalUnsigned(this._prime2.Contents,
 				numBytesN, numBytesN + 1);
 
-			p.DP = IntegerAsn1Type.NormalizeInteger(this._exponent1.Value,
+			p.DP = Asn1Integer.ToMinimalUnsigned(this._exponent1.Contents,
 				numBytesN, numBytesN + 1);
 
-			p.DQ = IntegerAsn1Type.NormalizeInteger(this._exponent2.Value,
+			p.DQ = Asn1Integer.ToMinimalUnsigned(this._exponent2.Contents,
 				numBytesN, numBytesN + 1);
 
-			p.InverseQ = IntegerAsn1Type.NormalizeInteger(this._coefficient.Value,
+			p.InverseQ = Asn1Integer.ToMinimalUnsigned(this._coefficient.Contents,
 				numBytesN, numBytesN + 1);
 
 			return p;
@@ -167,12 +167,12 @@ namespace Rebex.Security.Cryptography.Pkcs
 
 		#region // reading / writing
 
-		void IAsn1Type.BeginRead(Asn1Type tagClass, bool isConstructed, int tagNumber)
+		void UB.UH(Asn1Type tagClass, bool isConstructed, int tagNumber)
 		{
-			Asn1Reader.EnsureType(Asn1Type.Sequence, tagClass, isConstructed);
+			EC.V(Asn1Type.Sequence, tagClass, isConstructed);
 		}
 
-		IAsn1Type IAsn1Type.GetEmbeddedValueType(Asn1Type tagClass, bool isConstructed, int tagNumber)
+		UB UB.VH(Asn1Type tagClass, bool isConstructed, int tagNumber)
 		{
 			switch (tagNumber)
 			{
@@ -198,37 +198,37 @@ namespace Rebex.Security.Cryptography.Pkcs
 				// A tenth element is kept as a generic sequence so Write can emit it again.
 				// Anything after it is ignored.
 				case 9:
-					this._versionsEx = new SequenceAsn1Type();
+					this._versionsEx = new ZB();
 					return this._versionsEx;
 			}
 			return null;
 		}
 
-		void IAsn1Type.OnValue(byte[] node, int offset, int size)
+		void UB.WH(byte[] node, int offset, int size)
 		{
 		}
 
-		void IAsn1Type.EndRead()
+		void UB.XH()
 		{
 			if (!this._coefficientParsed)
 				throw new CryptographicException("Invalid RsaPrivateKey.");
 		}
 
 		#endregion
-		public void Write(Asn1Writer writer)
+		public void YH(FC writer)
 		{
 			// Only a key read with a tenth element has one. Keys built from parameters or SSH data
 			// are written as nine integers.
 			if (this._versionsEx == null)
 			{
-				writer.WriteSequence(new IAsn1Type[]
+				writer.N(new UB[]
 				{
 					this._version, this._modulus, this._publicExponent, this._privateExponent, this._prime1, this._prime2, this._exponent1, this._exponent2, this._coefficient
 				});
 			}
 			else
 			{
-				writer.WriteSequence(new IAsn1Type[]
+				writer.N(new UB[]
 				{
 					this._version, this._modulus, this._publicExponent, this._privateExponent, this._prime1, this._prime2, this._exponent1, this._exponent2, this._coefficient,
 					this._versionsEx
@@ -244,18 +244,18 @@ namespace Rebex.Security.Cryptography.Pkcs
 	/// RFC 3447: A.1.1
 	/// See: RSA Labs: PKCS #1
 	/// </remarks>
-	internal class RsaPublicKeyBlob : IAsn1Type
+	internal class RsaPublicKeyBlob : UB
 	{
 		/// <summary>
-		/// Set when the exponent, the second element, is reached. EndRead rejects a sequence
+		/// Set when the exponent, the second element, is reached. XH rejects a sequence
 		/// without it.
 		/// </summary>
 		private bool _sequenceParsed;
 
 		// modulus
-		private readonly IntegerAsn1Type _modulus = new IntegerAsn1Type();
+		private readonly Asn1Integer _modulus = new Asn1Integer();
 		// public exponent
-		private readonly IntegerAsn1Type _publicExponent = new IntegerAsn1Type();
+		private readonly Asn1Integer _publicExponent = new Asn1Integer();
 
 		public RsaPublicKeyBlob()
 		{
@@ -263,8 +263,8 @@ namespace Rebex.Security.Cryptography.Pkcs
 
 		public RsaPublicKeyBlob(RSAParameters parameters)
 		{
-			this._modulus = new IntegerAsn1Type(parameters.Modulus, false);
-			this._publicExponent = new IntegerAsn1Type(parameters.Exponent, false);
+			this._modulus = new Asn1Integer(parameters.Modulus, false);
+			this._publicExponent = new Asn1Integer(parameters.Exponent, false);
 		}
 
 		public RSAParameters GetKey()
@@ -272,8 +272,8 @@ namespace Rebex.Security.Cryptography.Pkcs
 			// Declared without new, so every field must be assigned before the struct is returned.
 			// The private fields are null.
 			RSAParameters p;
-			p.Modulus = IntegerAsn1Type.NormalizeInteger(this._modulus.Value);
-			p.Exponent = IntegerAsn1Type.NormalizeInteger(this._publicExponent.Value);
+			p.Modulus = Asn1Integer.ToMinimalUnsigned(this._modulus.Contents);
+			p.Exponent = Asn1Integer.ToMinimalUnsigned(this._publicExponent.Contents);
 			p.D = null;
 			p.P = null;
 			p.Q = null;
@@ -283,12 +283,12 @@ namespace Rebex.Security.Cryptography.Pkcs
 			return p;
 		}
 
-		void IAsn1Type.BeginRead(Asn1Type tagClass, bool isConstructed, int tagNumber)
+		void UB.UH(Asn1Type tagClass, bool isConstructed, int tagNumber)
 		{
-			Asn1Reader.EnsureType(Asn1Type.Sequence, tagClass, isConstructed);
+			EC.V(Asn1Type.Sequence, tagClass, isConstructed);
 		}
 
-		IAsn1Type IAsn1Type.GetEmbeddedValueType(Asn1Type tagClass, bool isConstructed, int tagNumber)
+		UB UB.VH(Asn1Type tagClass, bool isConstructed, int tagNumber)
 		{
 			switch (tagNumber)
 			{
@@ -301,19 +301,19 @@ namespace Rebex.Security.Cryptography.Pkcs
 			return null;
 		}
 
-		void IAsn1Type.OnValue(byte[] node, int offset, int size)
+		void UB.WH(byte[] node, int offset, int size)
 		{
 		}
 
-		void IAsn1Type.EndRead()
+		void UB.XH()
 		{
 			if (!this._sequenceParsed)
 				throw new CryptographicException("Invalid RsaPublicKey.");
 		}
 
-		public void Write(Asn1Writer writer)
+		public void YH(FC writer)
 		{
-			writer.WriteSequence(new IAsn1Type[] { this._modulus, this._publicExponent });
+			writer.N(new UB[] { this._modulus, this._publicExponent });
 		}
 	}
 }

@@ -7,11 +7,11 @@ namespace Rebex.Security.Cryptography.Pkcs
 	/// <summary>
 	/// Provides operations on Public Key and Challenge.
 	/// </summary>
-	public class SignedPublicKeyAndChallenge : ISimpleTypeReceiver
+	public class SignedPublicKeyAndChallenge : UB
 	{
-		private RawDataCoder publicKeyAndChallenge;
+		private ZB publicKeyAndChallenge;
 		private AlgorithmIdentifier signatureAlgorithm;
-		private BitStringCoder signature;
+		private Asn1BitString signature;
 
 		//here stored decoded PublicKeyAndChallenge structure
 		private PublicKeyAndChallenge publicKeyAndChallengeObject;
@@ -22,9 +22,9 @@ namespace Rebex.Security.Cryptography.Pkcs
 		/// <param name="request">The SPK.</param>
 		public SignedPublicKeyAndChallenge(byte[] request)
 		{
-			// Decoding drives the receiver methods below; a missing part makes GotData throw
+			// Decoding drives the receiver methods below; a missing part makes XH throw
 			// CryptographicException, so a missing part fails construction.
-			ObjectCoder.Decode(this, request);
+			EC.T(this, request);
 		}
 
 
@@ -34,12 +34,12 @@ namespace Rebex.Security.Cryptography.Pkcs
 		public bool Validate(String challenge)
 		{
 			//check algorithm identifier
-			SignatureHashAlgorithm alg = signatureAlgorithm.ToSignatureAlgorithm();
+			SignatureHashAlgorithm alg = signatureAlgorithm.EL();
 
 			// The signature algorithm is mapped back to its plain hash algorithm so the digest can
 			// be recomputed over the signed bytes.
-			AlgorithmIdentifier nonSigAlg = AlgorithmIdentifier.FromHashAlgorithm(alg);
-			HashingAlgorithm hashAlg = nonSigAlg.ToHashAlgorithm();
+			AlgorithmIdentifier nonSigAlg = AlgorithmIdentifier.DL(alg);
+			HashingAlgorithm hashAlg = nonSigAlg.GL();
 
 			//hashing object can not be null
 			if (hashAlg == null)
@@ -60,7 +60,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 				key.ImportKey(this.publicKeyAndChallengeObject.PublicKey);
 
 				//wrong signature
-				if (!key.VerifyHash(hash, alg, this.signature.Value))
+				if (!key.VerifyHash(hash, alg, this.signature.Contents))
 				{
 					// The signature is checked before the challenge; either failure gives the same
 					// false result.
@@ -105,22 +105,22 @@ namespace Rebex.Security.Cryptography.Pkcs
 		}
 
 
-		#region ISimpleTypeReceiver Members
+		#region UB Members
 
-		void ISimpleTypeReceiver.OpenData(Asn1Type asn1Type, bool raw, int tag)
+		void UB.UH(Asn1Type asn1Type, bool raw, int tag)
 		{
-			ObjectCoder.VerifyAsn1Type(Asn1Type.Sequence, asn1Type, raw);
+			EC.V(Asn1Type.Sequence, asn1Type, raw);
 		}
 
 
-		ISimpleTypeReceiver ISimpleTypeReceiver.GetItemReceiver(Asn1Type asn1type, bool raw, int tag)
+		UB UB.VH(Asn1Type asn1type, bool raw, int tag)
 		{
 			// Untagged items are numbered by their position in the sequence: 0, 1, 2.
 			switch (tag)
 			{
 				//publics key and challenge:
 				case 0:
-					this.publicKeyAndChallenge = new RawDataCoder();
+					this.publicKeyAndChallenge = new ZB();
 					// The raw encoded bytes are kept because the signature covers exactly these
 					// bytes; a re-encoding might not match them byte for byte.
 					return this.publicKeyAndChallenge;
@@ -132,7 +132,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 
 				//signature:
 				case 2:
-					this.signature = new BitStringCoder();
+					this.signature = new Asn1BitString();
 					return this.signature;
 			}
 			// Items after the third get no receiver.
@@ -143,12 +143,12 @@ namespace Rebex.Security.Cryptography.Pkcs
 		/// <summary>
 		/// The sequence has no content of its own; all data goes to the item receivers.
 		/// </summary>
-		void ISimpleTypeReceiver.WriteData(byte[] buffer, int offset, int length)
+		void UB.WH(byte[] buffer, int offset, int length)
 		{
 		}
 
 
-		void ISimpleTypeReceiver.GotData()
+		void UB.XH()
 		{
 			// All three parts must be present before the inner structure is decoded.
 			if (this.publicKeyAndChallenge == null)
@@ -171,14 +171,14 @@ namespace Rebex.Security.Cryptography.Pkcs
 			this.publicKeyAndChallengeObject = new PublicKeyAndChallenge();
 			// A second decode of the same raw bytes gives the structured view used by Validate and
 			// PublicKey.
-			ObjectCoder.Decode(this.publicKeyAndChallengeObject, this.publicKeyAndChallenge.Value);
+			EC.T(this.publicKeyAndChallengeObject, this.publicKeyAndChallenge.Value);
 		}
 
 
-		void ISimpleTypeReceiver.EncodeData(Asn1BerEncoder coder)
+		void UB.YH(FC coder)
 		{
 			//encode all
-			coder.WriteSequence(new ISimpleTypeReceiver[] { this.publicKeyAndChallenge, this.signatureAlgorithm, this.signature });
+			coder.N(new UB[] { this.publicKeyAndChallenge, this.signatureAlgorithm, this.signature });
 		}
 		#endregion
 	}
@@ -187,10 +187,10 @@ namespace Rebex.Security.Cryptography.Pkcs
 	/// <summary>
 	/// Represents PublicKeyAndChallenge structure
 	/// </summary>
-	internal class PublicKeyAndChallenge : ISimpleTypeReceiver
+	internal class PublicKeyAndChallenge : UB
 	{
 		private PublicKeyInfo publicKeyInfo;
-		private StringCoder challenge;
+		private Asn1CharacterString challenge;
 
 		/// <summary>
 		/// Inits.
@@ -232,15 +232,15 @@ namespace Rebex.Security.Cryptography.Pkcs
 		}
 
 
-		#region ISimpleTypeReceiver Members
+		#region UB Members
 
-		void ISimpleTypeReceiver.OpenData(Asn1Type asn1Type, bool raw, int tag)
+		void UB.UH(Asn1Type asn1Type, bool raw, int tag)
 		{
-			ObjectCoder.VerifyAsn1Type(Asn1Type.Sequence, asn1Type, raw);
+			EC.V(Asn1Type.Sequence, asn1Type, raw);
 		}
 
 
-		ISimpleTypeReceiver ISimpleTypeReceiver.GetItemReceiver(Asn1Type asn1Type, bool raw, int tag)
+		UB UB.VH(Asn1Type asn1Type, bool raw, int tag)
 		{
 			switch (tag)
 			{
@@ -250,19 +250,19 @@ namespace Rebex.Security.Cryptography.Pkcs
 					return this.publicKeyInfo;
 				//challenge
 				case 1:
-					this.challenge = new StringCoder();
+					this.challenge = new Asn1CharacterString();
 					return this.challenge;
 			}
 			return null;
 		}
 
 
-		void ISimpleTypeReceiver.WriteData(byte[] buffer, int offset, int length)
+		void UB.WH(byte[] buffer, int offset, int length)
 		{
 		}
 
 
-		void ISimpleTypeReceiver.GotData()
+		void UB.XH()
 		{
 			// Both fields are required, so PublicKey and Challenge are set once decoding succeeds.
 			if (this.publicKeyInfo == null)
@@ -277,9 +277,9 @@ namespace Rebex.Security.Cryptography.Pkcs
 		}
 
 
-		void ISimpleTypeReceiver.EncodeData(Asn1BerEncoder coder)
+		void UB.YH(FC coder)
 		{
-			coder.WriteSequence(new ISimpleTypeReceiver[] { this.publicKeyInfo, this.challenge });
+			coder.N(new UB[] { this.publicKeyInfo, this.challenge });
 		}
 		#endregion
 	}
@@ -288,10 +288,10 @@ namespace Rebex.Security.Cryptography.Pkcs
 	/// <summary>
 	/// Represents CertificationRequestInfo structure
 	/// </summary>
-	internal class CertificationRequestInfo : ISimpleTypeReceiver
+	internal class CertificationRequestInfo : UB
 	{
-		private IntegerBinaryCoder version;
-		private DistinguishedNameCoder subject;
+		private Asn1Integer version;
+		private PE subject;
 		private PublicKeyInfo subjectPublicKeyInfo;
 		private CryptographicAttributeCollection attributes = new CryptographicAttributeCollection();
 
@@ -300,7 +300,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 		/// </summary>
 		internal CertificationRequestInfo()
 		{
-			this.version = new IntegerBinaryCoder(1);
+			this.version = new Asn1Integer(1);
 		}
 
 		/// <summary>
@@ -310,7 +310,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 		{
 			get
 			{
-				return this.subject.Value;
+				return this.subject.L;
 			}
 			set
 			{
@@ -320,7 +320,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 					return;
 				}
 
-				this.subject = new DistinguishedNameCoder(value);
+				this.subject = new PE(value);
 			}
 		}
 
@@ -353,25 +353,25 @@ namespace Rebex.Security.Cryptography.Pkcs
 		}
 
 
-		#region ISimpleTypeReceiver Members
+		#region UB Members
 
-		void ISimpleTypeReceiver.OpenData(Asn1Type asn1Type, bool raw, int tag)
+		void UB.UH(Asn1Type asn1Type, bool raw, int tag)
 		{
-			ObjectCoder.VerifyAsn1Type(Asn1Type.Sequence, asn1Type, raw);
+			EC.V(Asn1Type.Sequence, asn1Type, raw);
 		}
 
 
-		ISimpleTypeReceiver ISimpleTypeReceiver.GetItemReceiver(Asn1Type asn1Type, bool raw, int tag)
+		UB UB.VH(Asn1Type asn1Type, bool raw, int tag)
 		{
 			switch (tag)
 			{
 				//version
 				case 0:
-					this.version = new IntegerBinaryCoder();
+					this.version = new Asn1Integer();
 					return this.version;
 				//subject:
 				case 1:
-					this.subject = new DistinguishedNameCoder();
+					this.subject = new PE();
 					return this.subject;
 				//subjectPublicKeyInfo
 				case 2:
@@ -381,17 +381,17 @@ namespace Rebex.Security.Cryptography.Pkcs
 				case 65536:
 					// Attributes arrive as context tag [0], reported as 65536; the wrapper reads
 					// the implicitly tagged content as a SET into the existing collection.
-					return new UniversalBinaryCoder(this.attributes, 0, Asn1Type.Set);
+					return new WB(this.attributes, 0, Asn1Type.Set);
 			}
 			return null;
 		}
 
 
-		void ISimpleTypeReceiver.WriteData(byte[] buffer, int offset, int length)
+		void UB.WH(byte[] buffer, int offset, int length)
 		{
 		}
 
-		void ISimpleTypeReceiver.GotData()
+		void UB.XH()
 		{
 			if (this.version == null)
 			{
@@ -416,10 +416,10 @@ namespace Rebex.Security.Cryptography.Pkcs
 		}
 
 
-		void ISimpleTypeReceiver.EncodeData(Asn1BerEncoder coder)
+		void UB.YH(FC coder)
 		{
 			// Attributes are always written, even when the collection is empty.
-			coder.WriteSequence(new ISimpleTypeReceiver[] { this.version, this.subject, this.subjectPublicKeyInfo, new UniversalBinaryCoder(this.attributes, 0, Asn1Type.Set) });
+			coder.N(new UB[] { this.version, this.subject, this.subjectPublicKeyInfo, new WB(this.attributes, 0, Asn1Type.Set) });
 		}
 		#endregion
 	}

@@ -7,7 +7,7 @@ using Rebex.Security.Certificates;
 using Rebex.Security.Cryptography;
 namespace Rebex.Security.Cryptography.Pkcs {
 public class SecureMimeCapability : UB {
-	private IF identifier;
+	private ObjectIdentifierAsn1Type identifier;
 
 	private ZB parameterData;
 
@@ -21,7 +21,7 @@ public class SecureMimeCapability : UB {
 	/// With null parameters, parameterData stays null, so the encoding holds only the identifier.
 	/// </summary>
 	public SecureMimeCapability(ObjectIdentifier oid, byte[] parameters) {
-		identifier = new IF(oid);
+		identifier = new ObjectIdentifierAsn1Type(oid);
 		if (parameters != null) {
 			ZB data = new ZB();
 			EC.T(data, parameters);
@@ -31,7 +31,7 @@ public class SecureMimeCapability : UB {
 
 	public ObjectIdentifier Oid {
 		get {
-			return identifier.PN;
+			return identifier.Oid;
 		}
 	}
 
@@ -43,19 +43,19 @@ public class SecureMimeCapability : UB {
 			if (this.parameterData == null) {
 				return null;
 			}
-			return this.parameterData.L;
+			return this.parameterData.Value;
 		}
 	}
 
 	/// <summary>
 	/// The identifier reference is shared with the copy. The parameter data is copied through its
-	/// own PI.
+	/// own Clone.
 	/// </summary>
 	internal SecureMimeCapability PI() {
 		SecureMimeCapability copy = new SecureMimeCapability();
 		copy.identifier = identifier;
 		if (this.parameterData != null) {
-			copy.parameterData = this.parameterData.PI();
+			copy.parameterData = this.parameterData.Clone();
 		}
 		return copy;
 	}
@@ -71,7 +71,7 @@ public class SecureMimeCapability : UB {
 		int position = index;
 		switch (position) {
 		case 0:
-			identifier = new IF();
+			identifier = new ObjectIdentifierAsn1Type();
 			return identifier;
 		case 1:
 			this.parameterData = new ZB();

@@ -7,7 +7,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 	internal class SubjectIdentifierChoice
 	{
 		private IssuerAndSerialNumber _issuerSerial;
-		private MC _keyIdentifier;
+		private Asn1OctetString _keyIdentifier;
 		private UB _element;
 
 		public SubjectIdentifierChoice(IssuerAndSerialNumber issuerSerial)
@@ -18,7 +18,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 			this._element = new WB(this._issuerSerial, 0, Asn1Type.Sequence); // IssuerAndSerialNumber is a SEQUENCE in BER encoding
 		}
 
-		public SubjectIdentifierChoice(MC keyIdentifier)
+		public SubjectIdentifierChoice(Asn1OctetString keyIdentifier)
 		{
 			this._keyIdentifier = keyIdentifier;
 			this._element = new WB(this._keyIdentifier, 2, Asn1Type.OctetString);
@@ -37,11 +37,11 @@ namespace Rebex.Security.Cryptography.Pkcs
 					this._element = new WB(this._issuerSerial, 0, Asn1Type.Sequence); // IssuerAndSerialNumber is a SEQUENCE in BER encoding
 					return;
 				case 0x10002:
-					this._keyIdentifier = new MC();
+					this._keyIdentifier = new Asn1OctetString();
 					this._element = new WB(this._keyIdentifier, 2, Asn1Type.OctetString);
 					return;
 				default:
-					this._element = AC.L;
+					this._element = AC.Instance;
 					return;
 			}
 		}

@@ -5,7 +5,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 {
 	internal class TC : UB
 	{
-		private readonly IF _contentType;
+		private readonly ObjectIdentifierAsn1Type _contentType;
 		private UB _content;
 		private readonly bool _contentOptional;
 		private readonly ObjectIdentifier _expectedContentType;
@@ -14,19 +14,19 @@ namespace Rebex.Security.Cryptography.Pkcs
 		internal TC(bool contentOptional)
 		{
 			_contentOptional = contentOptional;
-			_contentType = new IF();
+			_contentType = new ObjectIdentifierAsn1Type();
 		}
 
 		internal TC(UB content, ObjectIdentifier contentType)
 		{
-			_contentType = new IF(contentType);
+			_contentType = new ObjectIdentifierAsn1Type(contentType);
 			_expectedContentType = contentType;
 			_content = content;
 		}
 
 		public ObjectIdentifier UE
 		{
-			get { return _contentType.PN; }
+			get { return _contentType.Oid; }
 		}
 
 		protected virtual UB II()
@@ -57,7 +57,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 							return null;
 						_content = II();
 					}
-					else if (_expectedContentType.Value != _contentType.PN.Value)
+					else if (_expectedContentType.Value != _contentType.Oid.Value)
 						throw new CryptographicException("Unexpected content type.");
 					// With an expected type, the content object passed to the constructor is
 					// reused, and only after the parsed type matches.

@@ -26,7 +26,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 	///   otherRevInfoFormat OBJECT IDENTIFIER,
 	///   otherRevInfo ANY DEFINED BY otherRevInfoFormat}
 	/// </code>
-	internal class RevocationInfoChoices : Asn1.IEncodable
+	internal class RevocationInfoChoices : UB
 	{
 		/// <summary>
 		/// Created eagerly so Certificates never returns null and decoding has a collection to
@@ -63,45 +63,45 @@ namespace Rebex.Security.Cryptography.Pkcs
 			}
 		}
 		
-		void Asn1.IEncodable.OnBeginDecode(Asn1Type type, bool isImplicit, int tag)
+		void UB.UH(Asn1Type type, bool isImplicit, int tag)
 		{
-			Asn1.Parser.ExpectType(Asn1Type.Sequence, type, isImplicit);
+			EC.V(Asn1Type.Sequence, type, isImplicit);
 		}
 		
-		Asn1.IEncodable Asn1.IEncodable.OnNested(Asn1Type type, bool isImplicit, int tag)
+		UB UB.VH(Asn1Type type, bool isImplicit, int tag)
 		{
 			// Only tags 0x10000 and 0x10001 get a handler. They are routed to wrappers built with
 			// tags 0 and 1, so the same tags are written back on encode. Any other element gets no
 			// handler.
 			switch (tag)
 			{
-				case 0x10000: return new CertificateCollectionWrapper(certificateCollection, 0, Asn1Type.Set);
-				case 0x10001: return new CertificateCollectionWrapper(crlCollection, 1, Asn1Type.Set);
+				case 0x10000: return new WB(certificateCollection, 0, Asn1Type.Set);
+				case 0x10001: return new WB(crlCollection, 1, Asn1Type.Set);
 				default: return null;
 			}
 		}
 		
-		void Asn1.IEncodable.OnValue(byte[] value, int start, int end)
+		void UB.WH(byte[] value, int start, int end)
 		{
 		}
 		
-		void Asn1.IEncodable.OnEndDecode()
+		void UB.XH()
 		{
 		}
 		
-		void Asn1.IEncodable.OnEncode(Asn1.Encoder writer)
+		void UB.YH(FC writer)
 		{
 			// Empty collections are left out entirely. With both empty, an empty SEQUENCE is
 			// written.
 			ArrayList list = new ArrayList();
 			
 			if (certificateCollection != null)
-				if (certificateCollection.Count > 0) list.Add(new CertificateCollectionWrapper(certificateCollection, 0, Asn1Type.Set));
+				if (certificateCollection.Count > 0) list.Add(new WB(certificateCollection, 0, Asn1Type.Set));
 			
 			if (crlCollection != null)
-				if (crlCollection.Count > 0) list.Add(new CertificateCollectionWrapper(crlCollection, 1, Asn1Type.Set));
+				if (crlCollection.Count > 0) list.Add(new WB(crlCollection, 1, Asn1Type.Set));
 			
-			writer.Write(Asn1Type.Sequence, list);
+			writer.O(Asn1Type.Sequence, list);
 		}
 	}
 
@@ -174,7 +174,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 									// bytes.
 									if (subjectIdentifier.Issuer.ToString() == _chains[k][i].GetIssuer().ToString())
 									{
-										if (IntegerWrapper.IsEqual(subjectIdentifier.SerialNumber, _chains[k][i].GetSerialNumber()))
+										if (Asn1Integer.AreEqual(subjectIdentifier.SerialNumber, _chains[k][i].GetSerialNumber()))
 											return _chains[k];
 									}
 									break;
@@ -183,7 +183,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 									byte[] extension = _chains[k][i].GetSubjectKeyIdentifier();
 									byte[] subjectIdentifierData = subjectIdentifier.SubjectKeyIdentifier;
 
-									if (IntegerWrapper.IsEqual(subjectIdentifierData, extension))
+									if (Asn1Integer.AreEqual(subjectIdentifierData, extension))
 										return _chains[k];
 
 									// Without a subject key identifier extension, two SHA-1
@@ -194,13 +194,13 @@ namespace Rebex.Security.Cryptography.Pkcs
 									{
 										HashingAlgorithm hash = new HashingAlgorithm(HashingAlgorithmId.SHA1);
 										extension = hash.ComputeHash(_chains[k][i].GetPublicKey());
-										if (IntegerWrapper.IsEqual(subjectIdentifierData, extension))
+										if (Asn1Integer.AreEqual(subjectIdentifierData, extension))
 											return _chains[k];
 
 										System.Security.Cryptography.RSAParameters rsaParameters = _chains[k][i].GetRSAParameters(false, true);
 										PublicKeyInfo info = new PublicKeyInfo(rsaParameters);
 										extension = hash.ComputeHash(info.Encode());
-										if (IntegerWrapper.IsEqual(subjectIdentifierData, extension))
+										if (Asn1Integer.AreEqual(subjectIdentifierData, extension))
 											return _chains[k];
 									}
 									break;

@@ -5,16 +5,16 @@ namespace Rebex.Security.Cryptography.Pkcs
 	/// <summary>
 	/// Represents a sequence holding an optional tagged octet string.
 	/// </summary>
-	internal class TaggedOctetString : ISimpleTypeReceiver
+	internal class TaggedOctetString : UB
 	{
-		private OctetStringCoder value;
+		private Asn1OctetString value;
 
 		/// <summary>
 		/// Inits with the octet string value.
 		/// </summary>
 		public TaggedOctetString(byte[] data)
 		{
-			this.value = new OctetStringCoder(data);
+			this.value = new Asn1OctetString(data);
 		}
 
 		/// <summary>
@@ -36,33 +36,33 @@ namespace Rebex.Security.Cryptography.Pkcs
 					return null;
 				}
 
-				return this.value.Value;
+				return this.value.Contents;
 			}
 		}
 
 
-		#region ISimpleTypeReceiver Members
+		#region UB Members
 
-		void ISimpleTypeReceiver.OpenData(Asn1Type asn1Type, bool raw, int tag)
+		void UB.UH(Asn1Type asn1Type, bool raw, int tag)
 		{
-			ObjectCoder.VerifyAsn1Type(Asn1Type.Sequence, asn1Type, raw);
+			EC.V(Asn1Type.Sequence, asn1Type, raw);
 		}
 
 
-		ISimpleTypeReceiver ISimpleTypeReceiver.GetItemReceiver(Asn1Type asn1Type, bool raw, int tag)
+		UB UB.VH(Asn1Type asn1Type, bool raw, int tag)
 		{
 			// Only a context-tagged [0] item is accepted; the wrapper reads its implicitly tagged
 			// content as an OCTET STRING.
 			if (tag == 65536)
 			{
-				this.value = new OctetStringCoder();
-				return new UniversalBinaryCoder(this.value, 0, Asn1Type.OctetString);
+				this.value = new Asn1OctetString();
+				return new WB(this.value, 0, Asn1Type.OctetString);
 			}
 			return null;
 		}
 
 
-		void ISimpleTypeReceiver.WriteData(byte[] buffer, int offset, int length)
+		void UB.WH(byte[] buffer, int offset, int length)
 		{
 		}
 
@@ -70,16 +70,16 @@ namespace Rebex.Security.Cryptography.Pkcs
 		/// <summary>
 		/// No check: the item is optional, and when it is absent Value returns null.
 		/// </summary>
-		void ISimpleTypeReceiver.GotData()
+		void UB.XH()
 		{
 		}
 
 
-		void ISimpleTypeReceiver.EncodeData(Asn1BerEncoder coder)
+		void UB.YH(FC coder)
 		{
 			// The value is wrapped the same way as on decode, so encoding and decoding use the
 			// same tag.
-			coder.WriteSequence(new ISimpleTypeReceiver[] { new UniversalBinaryCoder(this.value, 0, Asn1Type.OctetString) });
+			coder.N(new UB[] { new WB(this.value, 0, Asn1Type.OctetString) });
 		}
 		#endregion
 	}

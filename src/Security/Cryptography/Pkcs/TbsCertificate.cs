@@ -8,14 +8,14 @@ namespace Rebex.Security.Cryptography.Pkcs
 	/// <summary>
 	/// Represents the signed part of a certificate.
 	/// </summary>
-	internal class TbsCertificate : ISimpleTypeReceiver
+	internal class TbsCertificate : UB
 	{
-		public IntegerBinaryCoder VersionCoder;
-		public IntegerBinaryCoder SerialNumberCoder;
+		public Asn1Integer VersionCoder;
+		public Asn1Integer SerialNumberCoder;
 		public AlgorithmIdentifier SignatureAlgorithmIdentifier;
-		public DistinguishedNameCoder IssuerCoder;
+		public PE IssuerCoder;
 		public CertificateValidity ValidityInfo;
-		public DistinguishedNameCoder SubjectCoder;
+		public PE SubjectCoder;
 		public PublicKeyInfo SubjectPublicKey;
 		private CertificateExtensionCollection extensions = new CertificateExtensionCollection();
 
@@ -25,12 +25,12 @@ namespace Rebex.Security.Cryptography.Pkcs
 		internal TbsCertificate(DistinguishedName issuer, byte[] serialNumber, DistinguishedName subject, PublicKeyInfo publicKey, AlgorithmIdentifier signatureAlgorithm, CertificateValidity validity)
 		{
 			// X.509 encodes version 3 as the value 2.
-			this.VersionCoder = new IntegerBinaryCoder(2);
-			this.SerialNumberCoder = new IntegerBinaryCoder(serialNumber);
+			this.VersionCoder = new Asn1Integer(2);
+			this.SerialNumberCoder = new Asn1Integer(serialNumber);
 			this.SignatureAlgorithmIdentifier = signatureAlgorithm;
-			this.IssuerCoder = new DistinguishedNameCoder(issuer);
+			this.IssuerCoder = new PE(issuer);
 			this.ValidityInfo = validity;
-			this.SubjectCoder = new DistinguishedNameCoder(subject);
+			this.SubjectCoder = new PE(subject);
 			this.SubjectPublicKey = publicKey;
 		}
 
@@ -48,7 +48,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 		{
 			get
 			{
-				return this.SerialNumberCoder.Value;
+				return this.SerialNumberCoder.Contents;
 			}
 		}
 
@@ -70,7 +70,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 		{
 			get
 			{
-				return this.IssuerCoder.Value;
+				return this.IssuerCoder.L;
 			}
 		}
 
@@ -81,7 +81,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 		{
 			get
 			{
-				return this.SubjectCoder.Value;
+				return this.SubjectCoder.L;
 			}
 		}
 
@@ -119,27 +119,27 @@ namespace Rebex.Security.Cryptography.Pkcs
 		}
 
 
-		#region ISimpleTypeReceiver Members
+		#region UB Members
 
-		void ISimpleTypeReceiver.OpenData(Asn1Type asn1Type, bool raw, int tag)
+		void UB.UH(Asn1Type asn1Type, bool raw, int tag)
 		{
-			ObjectCoder.VerifyAsn1Type(Asn1Type.Sequence, asn1Type, raw);
+			EC.V(Asn1Type.Sequence, asn1Type, raw);
 		}
 
 
-		ISimpleTypeReceiver ISimpleTypeReceiver.GetItemReceiver(Asn1Type asn1Type, bool raw, int tag)
+		UB UB.VH(Asn1Type asn1Type, bool raw, int tag)
 		{
 			switch (tag)
 			{
 				//version
 				case 65536:
-					this.VersionCoder = new IntegerBinaryCoder();
+					this.VersionCoder = new Asn1Integer();
 					// The version is explicitly tagged [0]; the wrapper removes the tag and passes
 					// the integer to VersionCoder.
-					return new TaggedCoder(this.VersionCoder, 0);
+					return new XB(this.VersionCoder, 0);
 				//serial number
 				case 0:
-					this.SerialNumberCoder = new IntegerBinaryCoder();
+					this.SerialNumberCoder = new Asn1Integer();
 					return this.SerialNumberCoder;
 				//signature algorithm
 				case 1:
@@ -147,7 +147,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 					return this.SignatureAlgorithmIdentifier;
 				//issuer
 				case 2:
-					this.IssuerCoder = new DistinguishedNameCoder();
+					this.IssuerCoder = new PE();
 					return this.IssuerCoder;
 				//validity
 				case 3:
@@ -155,7 +155,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 					return this.ValidityInfo;
 				//subject
 				case 4:
-					this.SubjectCoder = new DistinguishedNameCoder();
+					this.SubjectCoder = new PE();
 					return this.SubjectCoder;
 				//subject public key info
 				case 5:
@@ -165,18 +165,18 @@ namespace Rebex.Security.Cryptography.Pkcs
 				case 65539:
 					// Decoded extensions are added to the collection created with the object, so
 					// Extensions is never null.
-					return new TaggedCoder(this.extensions, 3);
+					return new XB(this.extensions, 3);
 			}
 			return null;
 		}
 
 
-		void ISimpleTypeReceiver.WriteData(byte[] buffer, int offset, int length)
+		void UB.WH(byte[] buffer, int offset, int length)
 		{
 		}
 
 
-		void ISimpleTypeReceiver.GotData()
+		void UB.XH()
 		{
 			// The version is not required; when it is absent VersionCoder stays null, as X.509
 			// then means version 1.
@@ -212,7 +212,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 		}
 
 
-		void ISimpleTypeReceiver.EncodeData(Asn1BerEncoder coder)
+		void UB.YH(FC coder)
 		{
 			ArrayList items = new ArrayList();
 
@@ -221,7 +221,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 			{
 				// A certificate decoded without a version is encoded without one, so the encoding
 				// reproduces the input.
-				items.Add(new TaggedCoder(this.VersionCoder, 0));
+				items.Add(new XB(this.VersionCoder, 0));
 			}
 
 			items.Add(this.SerialNumberCoder);
@@ -237,10 +237,10 @@ namespace Rebex.Security.Cryptography.Pkcs
 			if (this.extensions.Count > 0)
 			{
 				// An empty collection leaves the [3] field out entirely.
-				items.Add(new TaggedCoder(this.extensions, 3));
+				items.Add(new XB(this.extensions, 3));
 			}
 
-			coder.Write(Asn1Type.Sequence, items);
+			coder.O(Asn1Type.Sequence, items);
 		}
 		#endregion
 	}
@@ -249,10 +249,10 @@ namespace Rebex.Security.Cryptography.Pkcs
 	/// <summary>
 	/// Represents the validity period of a certificate.
 	/// </summary>
-	internal class CertificateValidity : ISimpleTypeReceiver
+	internal class CertificateValidity : UB
 	{
-		private TimeCoder notBefore;
-		private TimeCoder notAfter;
+		private Asn1Time notBefore;
+		private Asn1Time notAfter;
 
 		/// <summary>
 		/// Inits.
@@ -266,8 +266,8 @@ namespace Rebex.Security.Cryptography.Pkcs
 		/// </summary>
 		internal CertificateValidity(DateTime effectiveDate, DateTime expirationDate)
 		{
-			this.notBefore = new TimeCoder(effectiveDate);
-			this.notAfter = new TimeCoder(expirationDate);
+			this.notBefore = new Asn1Time(effectiveDate);
+			this.notAfter = new Asn1Time(expirationDate);
 		}
 
 		/// <summary>
@@ -293,37 +293,37 @@ namespace Rebex.Security.Cryptography.Pkcs
 		}
 
 
-		#region ISimpleTypeReceiver Members
+		#region UB Members
 
-		void ISimpleTypeReceiver.OpenData(Asn1Type asn1Type, bool raw, int tag)
+		void UB.UH(Asn1Type asn1Type, bool raw, int tag)
 		{
-			ObjectCoder.VerifyAsn1Type(Asn1Type.Sequence, asn1Type, raw);
+			EC.V(Asn1Type.Sequence, asn1Type, raw);
 		}
 
 
-		ISimpleTypeReceiver ISimpleTypeReceiver.GetItemReceiver(Asn1Type asn1Type, bool raw, int tag)
+		UB UB.VH(Asn1Type asn1Type, bool raw, int tag)
 		{
 			switch (tag)
 			{
 				//effective date
 				case 0:
-					this.notBefore = new TimeCoder();
+					this.notBefore = new Asn1Time();
 					return this.notBefore;
 				//expiration date
 				case 1:
-					this.notAfter = new TimeCoder();
+					this.notAfter = new Asn1Time();
 					return this.notAfter;
 			}
 			return null;
 		}
 
 
-		void ISimpleTypeReceiver.WriteData(byte[] buffer, int offset, int length)
+		void UB.WH(byte[] buffer, int offset, int length)
 		{
 		}
 
 
-		void ISimpleTypeReceiver.GotData()
+		void UB.XH()
 		{
 			if (this.notBefore == null)
 			{
@@ -337,10 +337,10 @@ namespace Rebex.Security.Cryptography.Pkcs
 		}
 
 
-		void ISimpleTypeReceiver.EncodeData(Asn1BerEncoder coder)
+		void UB.YH(FC coder)
 		{
 			// The effective date must come before the expiration date in the encoding.
-			coder.WriteSequence(new ISimpleTypeReceiver[] { this.notBefore, this.notAfter });
+			coder.N(new UB[] { this.notBefore, this.notAfter });
 		}
 		#endregion
 	}

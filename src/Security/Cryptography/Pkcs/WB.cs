@@ -38,34 +38,34 @@ namespace Rebex.Security.Cryptography.Pkcs
             get { return m_tagNumber; }
         }
 
-        public void Object(Asn1Type type, bool primitive, int length)
+        public void UH(Asn1Type type, bool primitive, int length)
         {
-            Check.Argument(Asn1Type.Tagged, type, primitive);
+            EC.V(Asn1Type.Tagged, type, primitive);
 
             // The inner node receives m_boundType rather than the incoming type, so it parses the
             // content as the type the tag stands for.
-            m_node.Object(m_boundType, primitive, length);
+            m_node.UH(m_boundType, primitive, length);
         }
 
-        public UB Node(Asn1Type type, bool primitive, int length)
+        public UB VH(Asn1Type type, bool primitive, int length)
         {
-            return m_node.Node(type, primitive, length);
+            return m_node.VH(type, primitive, length);
         }
 
-        public void Block(byte[] value, int offset, int count)
+        public void WH(byte[] value, int offset, int count)
         {
-            m_node.Block(value, offset, count);
+            m_node.WH(value, offset, count);
         }
 
-        public void End()
+        public void XH()
         {
-            m_node.End();
+            m_node.XH();
         }
 
-        void UB.Save(ASN1ValueBounds bounds)
+        void UB.YH(FC bounds)
         {
             // Binds the tag number to the inner node and not to this wrapper.
-            bounds.Bind(m_tagNumber, m_node);
+            bounds.R(m_tagNumber, m_node);
         }
     }
 }

@@ -25,21 +25,21 @@ namespace Rebex.Security.Cryptography.Pkcs
         }
 
         /// <exception cref="T:System.Security.Cryptography.CryptographicException"><paramref name="primitive" /> is false</exception>
-        public void Object(Asn1Type type, bool primitive, int length)
+        public void UH(Asn1Type type, bool primitive, int length)
         {
             if (!primitive)
             {
                 throw new CryptographicException("Primitive explicit node encountered.");
             }
 
-            Check.Argument(Asn1Type.Tagged, type, primitive);
+            EC.V(Asn1Type.Tagged, type, primitive);
         }
 
         /// <summary>
         /// Returns the inner node exactly once. Any later child throws, so the container holds at
         /// most one element.
         /// </summary>
-        public UB Node(Asn1Type type, bool primitive, int length)
+        public UB VH(Asn1Type type, bool primitive, int length)
         {
             if (m_node == null)
             {
@@ -54,17 +54,17 @@ namespace Rebex.Security.Cryptography.Pkcs
 
         /// <summary>
         /// Bytes of the container itself are ignored. Content is parsed by the child returned from
-        /// Node.
+        /// VH.
         /// </summary>
-        public void Block(byte[] value, int offset, int count)
+        public void WH(byte[] value, int offset, int count)
         {
         }
 
-        public void End()
+        public void XH()
         {
         }
 
-        void UB.Save(ASN1ValueBounds bounds)
+        void UB.YH(FC bounds)
         {
             bounds.Expain(m_tagNumber, m_node);
         }

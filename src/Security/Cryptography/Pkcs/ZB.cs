@@ -44,13 +44,13 @@ namespace Rebex.Security.Cryptography.Pkcs
             return result;
         }
 
-        public void Object(Asn1Type type, bool primitive, int length)
+        public void UH(Asn1Type type, bool primitive, int length)
         {
-            // Each Object call starts a new buffer and drops any bytes collected before.
+            // Each UH call starts a new buffer and drops any bytes collected before.
             m_buffer = new MemoryStream();
         }
 
-        public UB Node(Asn1Type type, bool primitive, int length)
+        public UB VH(Asn1Type type, bool primitive, int length)
         {
             // All nested nodes share one SelfNode, which writes into this buffer, so nested
             // content is kept as part of this element's bytes.
@@ -63,16 +63,16 @@ namespace Rebex.Security.Cryptography.Pkcs
         }
 
         /// <summary>
-        /// Object must have been called first, because m_buffer is null otherwise.
+        /// UH must have been called first, because m_buffer is null otherwise.
         /// </summary>
-        public void Block(byte[] value, int offset, int count)
+        public void WH(byte[] value, int offset, int count)
         {
             m_buffer.Write(value, offset, count);
         }
 
-        public virtual void End()
+        public virtual void XH()
         {
-            // End freezes the buffer into m_data. A second End without a new Object finds m_buffer
+            // XH freezes the buffer into m_data. A second XH without a new UH finds m_buffer
             // null.
             m_data = m_buffer.ToArray();
             m_buffer = null;
@@ -85,7 +85,7 @@ namespace Rebex.Security.Cryptography.Pkcs
             get { return m_buffer != null ? m_buffer.ToArray() : m_data; }
         }
 
-        void UB.Save(ASN1ValueBounds bounds)
+        void UB.YH(FC bounds)
         {
             bounds.Expain(m_data);
         }
@@ -131,25 +131,25 @@ namespace Rebex.Security.Cryptography.Pkcs
                 m_outer = value;
             }
 
-            public void Object(Asn1Type type, bool primitive, int length)
+            public void UH(Asn1Type type, bool primitive, int length)
             {
             }
 
-            public UB Node(Asn1Type type, bool primitive, int length)
+            public UB VH(Asn1Type type, bool primitive, int length)
             {
                 return this;
             }
 
-            public void Block(byte[] value, int offset, int count)
+            public void WH(byte[] value, int offset, int count)
             {
-                m_outer.Block(value, offset, count);
+                m_outer.WH(value, offset, count);
             }
 
-            public void End()
+            public void XH()
             {
             }
 
-            void UB.Save(ASN1ValueBounds bounds)
+            void UB.YH(FC bounds)
             {
             }
         }

@@ -26,6 +26,15 @@ namespace Rebex.Security.Cryptography.Pkcs
         {
         }
 
+        /// <summary>
+        /// Creates a new instance holding <i>contents</i>, or a copy of it when <i>copy</i> is
+        /// true.
+        /// </summary>
+        public Asn1CopiedOctetString(byte[] contents, bool copy)
+            : base(Asn1Type.OctetString, copy ? Asn1CopiedOctetString.CopyContents(contents) : contents)
+        {
+        }
+
         private static byte[] CopyContents(byte[] data)
         {
             if (data == null)

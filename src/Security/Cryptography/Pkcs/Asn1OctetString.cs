@@ -27,6 +27,26 @@ namespace Rebex.Security.Cryptography.Pkcs
         }
 
         /// <summary>
+        /// Creates a new instance holding <i>contents</i>, or a copy of it when <i>copy</i> is
+        /// true.
+        /// </summary>
+        /// <exception cref="T:System.ArgumentNullException"><i>contents</i> is a null reference
+        /// (Nothing in Visual Basic).</exception>
+        public Asn1OctetString(byte[] contents, bool copy)
+            : base(Asn1Type.OctetString, Asn1OctetString.CopyContents(contents, copy))
+        {
+        }
+
+        private static byte[] CopyContents(byte[] data, bool copy)
+        {
+            if (data == null)
+            {
+                throw new ArgumentNullException("data");
+            }
+            return copy ? (byte[])data.Clone() : data;
+        }
+
+        /// <summary>
         /// Creates a new instance of the node using the specified part of the <i>data</i>
         /// array.
         /// </summary>

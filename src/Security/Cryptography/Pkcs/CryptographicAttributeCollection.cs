@@ -111,6 +111,14 @@ namespace Rebex.Security.Cryptography.Pkcs
 		}
 
 		/// <summary>
+		/// Called when the enclosing structure has been parsed. Each attribute is built as its
+		/// element arrives, so no buffered content is left to convert.
+		/// </summary>
+		internal void FillMembers()
+		{
+		}
+
+		/// <summary>
 		/// Copies all the items of the current <see cref="CryptographicAttributeCollection"/> to the specified single-dimensional array starting at the specified destination array index.
 		/// </summary>
 		/// <param name="array">The one-dimensional array that is the destination of the elements copied from this collection.</param>

@@ -1,0 +1,10 @@
+namespace Rebex.Security.Cryptography.Pkcs
+{
+	/// <summary>
+	/// A node that takes an element's raw encoding: the reader passes it each element's
+	/// identifier and length bytes through WH as well as the content.
+	/// </summary>
+	internal interface VB : UB
+	{
+	}
+}

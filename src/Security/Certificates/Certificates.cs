@@ -172,9 +172,9 @@ namespace Rebex.Security.Certificates
 
 		void UB.YH(FC writer)
 		{
-			// Only pointName is written, under number 0. The reasons and crlIssuer that were read
-			// are not written.
-			writer.N(new UB[] { new XB(this.pointName, 0) });
+			// Only pointName is written, under number 0, and only when there is one. The reasons
+			// and crlIssuer that were read are not written.
+			writer.N(this.pointName == null ? new UB[0] : new UB[] { new XB(this.pointName, 0) });
 		}
 	}
 

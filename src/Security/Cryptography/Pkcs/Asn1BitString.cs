@@ -219,8 +219,9 @@ namespace Rebex.Security.Cryptography.Pkcs
                 // GetBuffer can be longer than the data written, so the length comes from Length.
                 byte[] segment = this.buffer.GetBuffer();
                 // This segment's count becomes the owner's, and the next segment's UH checks it.
+                // Only the bits after it are data.
                 this.owner.UnusedBits = segment[0];
-                this.owner.WH(segment, 0, (int)this.buffer.Length);
+                this.owner.buffer.Write(segment, 1, (int)this.buffer.Length - 1);
             }
 
             void UB.YH(FC sink)

@@ -47,9 +47,10 @@ namespace Rebex.Security.Cryptography.Pkcs
 			// iterate the collection and store matching values into list
 			foreach (WB i in this)
 			{
-				// match context tag
+				// match context tag; the text comes from the contents, since a value built by Add
+				// has no decoded Value
 				if (i.TagNumber == tag)
-					found.Add(((Asn1CharacterString)i.Inner).Value);
+					found.Add(EncodingTools.ASCII.GetString(((Asn1CharacterString)i.Inner).Contents));
 			}
 
 			// return the results

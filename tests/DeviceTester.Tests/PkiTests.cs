@@ -1,0 +1,171 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using System.Text;
+using System.Text.RegularExpressions;
+using Rebex.Security.Certificates;
+using Rebex.Security.Cryptography.Pkcs;
+using Xunit;
+
+namespace DeviceTester.Tests
+{
+    public class PkiTests : IDisposable
+    {
+        private readonly string dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+
+        public PkiTests()
+        {
+            Directory.CreateDirectory(dir);
+        }
+
+        public void Dispose()
+        {
+            Directory.Delete(dir, true);
+        }
+
+        private string Openssl(string commands)
+        {
+            var start = new ProcessStartInfo("sh", "-c \"(" + commands + ") 2>/dev/null\"") { WorkingDirectory = dir, UseShellExecute = false, RedirectStandardOutput = true };
+            using (var process = Process.Start(start))
+            {
+                string output = process.StandardOutput.ReadToEnd();
+                process.WaitForExit();
+                Assert.True(process.ExitCode == 0, commands);
+                return output;
+            }
+        }
+
+        private byte[] Read(string file)
+        {
+            return File.ReadAllBytes(Path.Combine(dir, file));
+        }
+
+        // A certificate made by openssl, and the encoded extensions in it by their asn1parse title:
+        // the SEQUENCE on the line before the title's OBJECT.
+        private byte[] certificate;
+        private string[] structure;
+
+        private void MakeCertificate()
+        {
+            structure = Openssl("openssl req -x509 -newkey rsa:1024 -nodes -days 1 -subj /O=Org/CN=name -keyout k.pem -outform DER -out c.der"
+                + " -addext keyUsage=critical,digitalSignature,keyEncipherment -addext extendedKeyUsage=serverAuth,clientAuth"
+                + " -addext subjectAltName=DNS:a.example,DNS:b.example"
+                + " -addext crlDistributionPoints=URI:http://a.example/1.crl,URI:http://b.example/2.crl"
+                + " && openssl asn1parse -inform DER -in c.der").Split('\n');
+            certificate = Read("c.der");
+        }
+
+        private byte[] Extension(string title)
+        {
+            int line = Array.FindIndex(structure, l => l.EndsWith(":" + title));
+            Match header = Regex.Match(structure[line - 1], @"(\d+):d=\d+\s+hl=\s*(\d+)\s+l=\s*(\d+)");
+            byte[] result = new byte[int.Parse(header.Groups[2].Value) + int.Parse(header.Groups[3].Value)];
+            Array.Copy(certificate, int.Parse(header.Groups[1].Value), result, 0, result.Length);
+            return result;
+        }
+
+        private static CertificateExtension ParseExtension(byte[] der)
+        {
+            var extension = new CertificateExtension();
+            EC.T(extension, der);
+            return extension;
+        }
+
+        [Fact]
+        public void OpensslKeysParseIntoBlobsThatSignAndEncodeAsBefore()
+        {
+            Openssl("openssl genrsa -traditional 1024 | openssl rsa -traditional -outform DER -out rsa.der"
+                + " && openssl genpkey -genparam -algorithm DSA -pkeyopt dsa_paramgen_bits:1024 -pkeyopt dsa_paramgen_q_bits:160 -out p.pem"
+                + " && openssl dsaparam -in p.pem -genkey | openssl dsa -outform DER -out dsa.der");
+            byte[] data = Encoding.ASCII.GetBytes("signed text");
+
+            byte[] rsaDer = Read("rsa.der");
+            var rsaBlob = new RsaPrivateKeyBlob();
+            EC.T(rsaBlob, rsaDer);
+            Assert.Equal(rsaDer, FC.W(rsaBlob));
+            RSAParameters rsaKey = rsaBlob.GetKey();
+            using (var signer = new RSACryptoServiceProvider())
+            using (var verifier = new RSACryptoServiceProvider())
+            {
+                signer.ImportParameters(rsaKey);
+                verifier.ImportParameters(new RSAParameters { Modulus = rsaKey.Modulus, Exponent = rsaKey.Exponent });
+                Assert.True(verifier.VerifyData(data, "SHA256", signer.SignData(data, "SHA256")));
+            }
+
+            byte[] dsaDer = Read("dsa.der");
+            var dsaBlob = new DssPrivateKeyBlob();
+            EC.T(dsaBlob, dsaDer);
+            Assert.Equal(dsaDer, FC.W(dsaBlob));
+            DSAParameters dsaKey = dsaBlob.GetKey();
+            using (var signer = new DSACryptoServiceProvider())
+            using (var verifier = new DSACryptoServiceProvider())
+            {
+                signer.ImportParameters(dsaKey);
+                verifier.ImportParameters(new DSAParameters { P = dsaKey.P, Q = dsaKey.Q, G = dsaKey.G, Y = dsaKey.Y });
+                Assert.True(verifier.VerifyData(data, signer.SignData(data)));
+            }
+        }
+
+        [Fact]
+        public void ExtensionsEncodeAsOpensslsAndParseBack()
+        {
+            MakeCertificate();
+            var names = new IA5StringCollection();
+            names.Add("a.example", NF.B);
+            names.Add("b.example", NF.B);
+            string[] usages = { "1.3.6.1.5.5.7.3.1", "1.3.6.1.5.5.7.3.2" };
+
+            Assert.Equal(Extension("X509v3 Key Usage"), FC.W(CertificateExtension.KeyUsage(KeyUses.DigitalSignature | KeyUses.KeyEncipherment)));
+            Assert.Equal(Extension("X509v3 Extended Key Usage"), FC.W(CertificateExtension.EnhancedKeyUsage(false, usages)));
+            Assert.Equal(Extension("X509v3 Subject Alternative Name"), FC.W(new CertificateExtension("2.5.29.17", false, FC.W(names))));
+
+            CertificateExtension keyUsage = ParseExtension(Extension("X509v3 Key Usage"));
+            var bits = new Asn1BitString();
+            EC.T(bits, keyUsage.Value);
+            Assert.Equal(new object[] { "2.5.29.15", true, (int)(KeyUses.DigitalSignature | KeyUses.KeyEncipherment) }, new object[] { keyUsage.Oid, keyUsage.Critical, (int)bits.Contents[0] });
+            var parsedUsages = new ObjectIdentifierCollection();
+            EC.T(parsedUsages, ParseExtension(Extension("X509v3 Extended Key Usage")).Value);
+            Assert.Equal(usages, new[] { parsedUsages[0].Value, parsedUsages[1].Value });
+            var parsedNames = new IA5StringCollection();
+            EC.T(parsedNames, ParseExtension(Extension("X509v3 Subject Alternative Name")).Value);
+            Assert.Equal(new[] { "a.example", "b.example" }, parsedNames.GetValues(NF.B));
+        }
+
+        [Fact]
+        public void CrlDistributionPointsKeepTheirUrls()
+        {
+            MakeCertificate();
+            string[] urls = { "http://a.example/1.crl", "http://b.example/2.crl" };
+            Assert.Equal(urls[0], new CrlDistributionPoint(urls[0]).Url);
+
+            var points = new CrlDistributionPointCollection();
+            points.Add(new CrlDistributionPoint(urls[0]));
+            points.Add(new CrlDistributionPoint(urls[1]));
+            byte[] encoded = FC.W(points);
+            Assert.Equal(ParseExtension(Extension("X509v3 CRL Distribution Points")).Value, encoded);
+            var parsed = new CrlDistributionPointCollection();
+            EC.T(parsed, encoded);
+            Assert.Equal(urls, new[] { parsed[0].Url, parsed[1].Url });
+
+            // A parsed point without a name encodes again.
+            byte[] nameless = { 0x30, 0x02, 0x30, 0x00 };
+            EC.T(parsed = new CrlDistributionPointCollection(), nameless);
+            Assert.Equal(nameless, FC.W(parsed));
+        }
+
+        [Fact]
+        public void SubjectOfAnOpensslCertificatePrintsLastNameFirst()
+        {
+            MakeCertificate();
+            Assert.Equal("CN=name, O=Org", RC.SubjectOf(new X509Certificate2(certificate)).ToString());
+        }
+
+        [Fact]
+        public void TruncatedDerRaisesCryptographicException()
+        {
+            Assert.Throws<CryptographicException>(() => EC.T(new DssParamsBlob(), new byte[] { 0x30, 0x06, 0x02, 0x01, 0x01, 0x02, 0x01 }));
+        }
+    }
+}

@@ -23,7 +23,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 				case 0x10001:
 				case 0x10002:
 				case 0x10006:
-					UB item = new WB(new KC(), (tag - 0x10000), Asn1Type.IA5String);
+					UB item = new WB(new Asn1CharacterString(), (tag - 0x10000), Asn1Type.IA5String);
 					MK(item);
 					return item;
 			}
@@ -35,7 +35,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 		public void Add(string value, NF kind)
 		{
 			// add to the collection
-			MK(new WB(new KC(Asn1Type.IA5String, EncodingTools.ASCII.GetBytes(value)), (int)kind, Asn1Type.IA5String));
+			MK(new WB(new Asn1CharacterString(Asn1Type.IA5String, EncodingTools.ASCII.GetBytes(value)), (int)kind, Asn1Type.IA5String));
 		}
 
 		public string[] GetValues(NF kind)
@@ -47,9 +47,10 @@ namespace Rebex.Security.Cryptography.Pkcs
 			// iterate the collection and store matching values into list
 			foreach (WB i in this)
 			{
-				// match context tag
-				if (i.RI == tag)
-					found.Add(((KC)i.QI).CJ);
+				// match context tag; the text comes from the contents, since a value built by Add
+				// has no decoded Value
+				if (i.TagNumber == tag)
+					found.Add(EncodingTools.ASCII.GetString(((Asn1CharacterString)i.Inner).Contents));
 			}
 
 			// return the results

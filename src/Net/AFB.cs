@@ -1,7 +1,7 @@
 namespace Rebex.Net
 {
 	/// <summary>
-	/// SSH message numbers (RFC 4250 section 4.1, RFC 4419).
+	/// SSH message numbers (RFC 4250 section 4.1, RFC 4419, RFC 4462).
 	/// </summary>
 	internal enum AFB : byte
 	{
@@ -25,6 +25,12 @@ namespace Rebex.Net
 		UserAuthInfoRequest = 60,
 		UserAuthPasswordChangeRequest = 60,
 		UserAuthInfoResponse = 61,
+		UserAuthGssApiResponse = 60,
+		UserAuthGssApiToken = 61,
+		UserAuthGssApiExchangeComplete = 63,
+		UserAuthGssApiError = 64,
+		UserAuthGssApiErrorToken = 65,
+		UserAuthGssApiMic = 66,
 		GlobalRequest = 80,
 		RequestSuccess = 81,
 		RequestFailure = 82,

@@ -6,6 +6,8 @@ namespace Rebex.Net
 	using System.Net;
 	using System.Net.Sockets;
 	using System.Text;
+	using Rebex.Helpers;
+	using Rebex.Security.Authentication;
 	using Rebex.Security.Cryptography;
 
 	/// <summary>
@@ -706,15 +708,7 @@ namespace Rebex.Net
 			{
 				byte[] publicKey = privateKey.GetPublicKey();
 				byte[] request = new SshMessage(AFB.UserAuthRequest, userName, "ssh-connection", "publickey", true, privateKey.KeyAlgorithmId, publicKey).ToArray(this.encoding);
-				// the signed data is the session id (as a string), then the request (RFC 4252 section 7)
-				byte[] signed = new byte[4 + this.sessionId.Length + request.Length];
-				signed[0] = (byte)(this.sessionId.Length >> 24);
-				signed[1] = (byte)(this.sessionId.Length >> 16);
-				signed[2] = (byte)(this.sessionId.Length >> 8);
-				signed[3] = (byte)this.sessionId.Length;
-				this.sessionId.CopyTo(signed, 4);
-				request.CopyTo(signed, 4 + this.sessionId.Length);
-				byte[] signature = privateKey.CreateSignature(signed);
+				byte[] signature = privateKey.CreateSignature(SessionSigned(request));
 				if (TryMethod(userName, "publickey", true, privateKey.KeyAlgorithmId, publicKey, signature))
 					return;
 			}
@@ -738,9 +732,10 @@ namespace Rebex.Net
 		}
 
 		/// <summary>
-		/// Logs in with "gssapi-with-mic" (RFC 4462), offering the credentials' mechanisms. The
-		/// security tokens need a GSSAPI provider, which this library does not have yet: a server
-		/// that accepts a mechanism gets no token and the login fails with that reason.
+		/// Logs in with "gssapi-with-mic" (RFC 4462), offering the credentials' mechanisms. With
+		/// the mechanism the server chooses, an SSPI security context for "host/" + TargetName is
+		/// made from the logged-on user's credentials, its tokens are exchanged with the server,
+		/// and a signature (MIC) over the session proves the login.
 		/// </summary>
 		public void Authenticate(SshGssApiCredentials credentials)
 		{
@@ -756,8 +751,105 @@ namespace Rebex.Net
 			if (TryMethod(credentials.UserName, "gssapi-with-mic", fields.ToArray()))
 				return;
 			if (this.lastGssApiOid != null)
-				throw new SshException(MGB.NoMoreAuthMethodsAvailable, "The server accepted GSSAPI authentication, but no GSSAPI provider is available.");
+			{
+				try
+				{
+					if (TryGssApiContext(credentials))
+						return;
+				}
+				catch (SspiException ex)
+				{
+					throw new SshException(MGB.NoMoreAuthMethodsAvailable, "GSSAPI authentication failed: " + ex.Message, ex);
+				}
+			}
 			throw new SshException(MGB.NoMoreAuthMethodsAvailable, "Authentication failed: permission denied (" + string.Join(",", this.authMethods ?? new string[0]) + ").");
+		}
+
+		/// <summary>
+		/// The token exchange of RFC 4462 section 3.4 for the mechanism in lastGssApiOid, then the
+		/// MIC (section 3.5), or EXCHANGE_COMPLETE where the context has no integrity.
+		/// </summary>
+		private bool TryGssApiContext(SshGssApiCredentials credentials)
+		{
+			string package;
+			if (BinaryHelper.AreEqual(this.lastGssApiOid, KerberosOid))
+				package = "Kerberos";
+			else if (BinaryHelper.AreEqual(this.lastGssApiOid, NtlmOid))
+				package = "NTLM";
+			else
+				throw Fail(MGB.ProtocolError, "The server chose a GSSAPI mechanism that was not offered.");
+			JL(LogLevel.Debug, "Server chose the {0} mechanism.", package);
+
+			using (CredHandle credential = SspiAuthentication.AcquireCredentials(package, CredentialUse.Outbound, null))
+			using (CtxtHandle context = new CtxtHandle())
+			{
+				LDB reader;
+				AFB type;
+				byte[] input = null;
+				SspiRequirements granted;
+				while (true)
+				{
+					byte[] output;
+					bool complete = SspiAuthentication.InitializeContext(credential, context, package, "host/" + credentials.TargetName, SspiRequirements.MutualAuthentication | SspiRequirements.Integrity, input, out output, out granted);
+					if (output != null && output.Length > 0)
+						QY(new SshMessage(AFB.UserAuthGssApiToken, output), true);
+					if (complete)
+						break;
+
+					// the server's next token; an error token goes to the context, which reports the failure
+					type = ReceiveGssApiMessage(out reader);
+					if (type != AFB.UserAuthGssApiToken && type != AFB.UserAuthGssApiErrorToken)
+						return AuthResult(type, reader);
+					input = reader.V();
+				}
+
+				if ((granted & SspiRequirements.Integrity) != 0)
+				{
+					byte[] request = new SshMessage(AFB.UserAuthRequest, credentials.UserName, "ssh-connection", "gssapi-with-mic").ToArray(this.encoding);
+					QY(new SshMessage(AFB.UserAuthGssApiMic, SspiAuthentication.MakeSignature(context, SessionSigned(request))), true);
+				}
+				else
+				{
+					QY(new SshMessage(AFB.UserAuthGssApiExchangeComplete), true);
+				}
+				type = ReceiveGssApiMessage(out reader);
+				return AuthResult(type, reader);
+			}
+		}
+
+		/// <summary>
+		/// Reads the next authentication message, logging the GSSAPI ERROR messages on the way.
+		/// </summary>
+		private AFB ReceiveGssApiMessage(out LDB reader)
+		{
+			while (true)
+			{
+				int length;
+				byte[] payload = ReceiveMessage(out length);
+				reader = new LDB(payload, 0, length, this.encoding);
+				AFB type = (AFB)reader.Q();
+				if (type != AFB.UserAuthGssApiError)
+					return type;
+				uint major = reader.T();
+				uint minor = reader.T();
+				JL(LogLevel.Info, "Server GSSAPI error (major {0}, minor {1}): {2}", major, minor, reader.Z());
+			}
+		}
+
+		/// <summary>
+		/// The session id as a string, then the request: the data a public key signature or a
+		/// GSSAPI MIC covers (RFC 4252 section 7, RFC 4462 section 3.5).
+		/// </summary>
+		private byte[] SessionSigned(byte[] request)
+		{
+			byte[] signed = new byte[4 + this.sessionId.Length + request.Length];
+			signed[0] = (byte)(this.sessionId.Length >> 24);
+			signed[1] = (byte)(this.sessionId.Length >> 16);
+			signed[2] = (byte)(this.sessionId.Length >> 8);
+			signed[3] = (byte)this.sessionId.Length;
+			this.sessionId.CopyTo(signed, 4);
+			request.CopyTo(signed, 4 + this.sessionId.Length);
+			return signed;
 		}
 
 		// DER-encoded OIDs 1.2.840.113554.1.2.2 and 1.3.6.1.4.1.311.2.2.10
@@ -810,7 +902,7 @@ namespace Rebex.Net
 			if (type == AFB.UserAuthPasswordChangeRequest && method == "password")
 				throw new SshException("The server requires a password change: " + reader.Z(), null, SshExceptionStatus.PasswordChangeRequired);
 			this.lastGssApiOid = null;
-			if (type == AFB.UserAuthInfoRequest && method == "gssapi-with-mic")
+			if (type == AFB.UserAuthGssApiResponse && method == "gssapi-with-mic")
 			{
 				this.lastGssApiOid = reader.V();
 				return false;

@@ -17,6 +17,10 @@ namespace DeviceTester.Tests
         public static readonly int SshPort = int.Parse(Get("SSH_TEST_PORT", "2222"));
         public static readonly string SshUser = Get("SSH_TEST_USER", "sshtest");
         public static readonly string SshPassword = Get("SSH_TEST_PASSWORD", "sshtest-pw");
+        public static readonly string KerberosRealm = Get("KRB5_TEST_REALM", "DEVICETESTER.TEST");
+        public static readonly int KerberosKdcPort = int.Parse(Get("KRB5_TEST_KDC_PORT", "7088"));
+        public static readonly string KerberosPassword = Get("KRB5_TEST_PASSWORD", "sshtest-krb");
+        public static readonly int SshGssApiPort = int.Parse(Get("SSH_TEST_GSSAPI_PORT", "2223"));
         public static readonly string SnmpHost = Get("SNMP_HOST", "127.0.0.1");
         public static readonly string SnmpCommunity = Get("SNMP_COMMUNITY", "public");
     }

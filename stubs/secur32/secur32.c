@@ -231,7 +231,14 @@ SECURITY_STATUS AcquireCredentialsHandleW(WCHAR *principal, WCHAR *packageName, 
 			major = gss_import_name(&minor, &text, GSS_C_NT_USER_NAME, &name);
 			if (!GSS_ERROR(major))
 				major = gss_acquire_cred_with_password(&minor, name, &secret, GSS_C_INDEFINITE, &mechs, usage, &cred, NULL, &seconds);
+			OM_uint32 failure = minor;
 			gss_release_name(&minor, &name);
+			minor = failure;
+			/* GSSAPI drops the mechanism's reason here: the user or the password was refused */
+			if (GSS_ROUTINE_ERROR(major) == GSS_S_NO_CRED && minor == 0) {
+				major = GSS_S_FAILURE;
+				minor = (OM_uint32)KRB5KDC_ERR_PREAUTH_FAILED;
+			}
 			memset(password, 0, strlen(password));
 		}
 		free(user);

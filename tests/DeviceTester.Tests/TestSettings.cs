@@ -19,5 +19,13 @@ namespace DeviceTester.Tests
         public static readonly string SshPassword = Get("SSH_TEST_PASSWORD", "sshtest-pw");
         public static readonly string SnmpHost = Get("SNMP_HOST", "127.0.0.1");
         public static readonly string SnmpCommunity = Get("SNMP_COMMUNITY", "public");
+        public static readonly string ProxyHost = Get("PROXY_TEST_HOST", "127.0.0.1");
+        public static readonly int SocksPort = int.Parse(Get("SOCKS_TEST_PORT", "1080"));
+        public static readonly int SocksAuthPort = int.Parse(Get("SOCKS_AUTH_TEST_PORT", "1081"));
+        public static readonly string SocksUser = Get("SOCKS_TEST_USER", "sockstest");
+        public static readonly string SocksPassword = Get("SOCKS_TEST_PASSWORD", "sockstest-pw");
+        public static readonly int HttpProxyPort = int.Parse(Get("HTTP_PROXY_TEST_PORT", "3128"));
+        public static readonly string HttpProxyUser = Get("HTTP_PROXY_TEST_USER", "proxytest");
+        public static readonly string HttpProxyPassword = Get("HTTP_PROXY_TEST_PASSWORD", "proxytest-pw");
     }
 }

@@ -8,67 +8,26 @@ namespace Rebex.Net
 {
 	/// <summary>
 	/// Reaches the server through a SOCKS proxy: version 4 (IPv4 addresses resolved here, an
-	/// optional user id) or version 5 (names resolved by the proxy, optional user name and
-	/// password). Listen and Accept use the BIND command.
+	/// optional user id; with ProxyType.Socks4a, names resolved by the proxy) or version 5 (names
+	/// resolved by the proxy, optional user name and password). Listen and Accept use the BIND
+	/// command.
 	/// </summary>
-	internal abstract class SocksClient : ProxySocketProvider
+	internal abstract class SocksClient : ProxyClient
 	{
 		private const byte CommandConnect = 1;
 		private const byte CommandBind = 2;
 
 		private readonly bool v5;
-		private string proxyHost;
-		private int proxyPort = 1080;
-		private string userName;
-		private string password;
 
-		protected SocksClient(bool v5)
+		protected SocksClient(bool v5, Proxy proxy)
+			: base(proxy)
 		{
 			this.v5 = v5;
-		}
-
-		public string ProxyHost
-		{
-			get { return this.proxyHost; }
-			set { this.proxyHost = value; }
-		}
-
-		public int ProxyPort
-		{
-			get { return this.proxyPort; }
-			set { this.proxyPort = value; }
-		}
-
-		public string UserName
-		{
-			get { return this.userName; }
-			set { this.userName = value; }
-		}
-
-		public string Password
-		{
-			get { return this.password; }
-			set { this.password = value; }
 		}
 
 		//
 		// async interface
 		//
-
-		public override IAsyncResult BeginConnect(string serverName, int serverPort, AsyncCallback callback, object state)
-		{
-			return DirectProxySocketProvider.BeginCall(callback, state, "Connect", new ConnectDelegate(Connect), serverName, null, serverPort);
-		}
-
-		public override IAsyncResult BeginConnect(IPEndPoint remoteEndPoint, AsyncCallback callback, object state)
-		{
-			return DirectProxySocketProvider.BeginCall(callback, state, "Connect", new ConnectDelegate(Connect), null, remoteEndPoint.Address, remoteEndPoint.Port);
-		}
-
-		public override void EndConnect(IAsyncResult asyncResult)
-		{
-			DirectProxySocketProvider.EndCall(asyncResult, "Connect");
-		}
 
 		public override IAsyncResult BeginListen(ProxySocketProvider controlSocket, AsyncCallback callback, object state)
 		{
@@ -102,7 +61,7 @@ namespace Rebex.Net
 		// connect / listen / accept
 		//
 
-		internal void Connect(string serverName, IPAddress serverAddress, int serverPort)
+		internal override void Connect(string serverName, IPAddress serverAddress, int serverPort)
 		{
 			OpenProxy();
 			Request(CommandConnect, serverName, serverAddress, serverPort);
@@ -131,31 +90,6 @@ namespace Rebex.Net
 		public void Accept()
 		{
 			ReadReply();
-		}
-
-		private void OpenProxy()
-		{
-			if (this.proxyHost == null)
-				throw new ProxySocketException(SocksMessages.InvalidState, ProxySocketExceptionStatus.UnclassifiableError);
-			IPEndPoint endPoint;
-			try
-			{
-				endPoint = ProxySocket.ToEndPoint(Dns.GetHostEntry(HostNameHelper.Normalize(this.proxyHost)), this.proxyPort);
-			}
-			catch (Exception error)
-			{
-				throw new ProxySocketException(error.Message, ProxySocketExceptionStatus.ProxyNameResolutionFailure, error);
-			}
-
-			SetSocket(CreateSocket(endPoint.AddressFamily), true);
-			try
-			{
-				InnerSocket.Connect(endPoint);
-			}
-			catch (SocketException error)
-			{
-				throw new ProxySocketException(error, ProxySocketExceptionStatus.ConnectFailure);
-			}
 		}
 
 		/// <summary>
@@ -194,7 +128,14 @@ namespace Rebex.Net
 			}
 			else
 			{
-				if (serverName != null)
+				byte[] name = new byte[0];
+				if (serverName != null && Proxy.ProxyType == ProxyType.Socks4a)
+				{
+					// 0.0.0.1: an invalid address that tells the proxy to read the name after the user id
+					name = Encoding.ASCII.GetBytes(HostNameHelper.Normalize(serverName) + "\0");
+					serverAddress = new IPAddress(new byte[] { 0, 0, 0, 1 });
+				}
+				else if (serverName != null)
 				{
 					try
 					{
@@ -207,14 +148,15 @@ namespace Rebex.Net
 				}
 				if (serverAddress.AddressFamily != AddressFamily.InterNetwork)
 					throw new ProxySocketException(SocksMessages.IPv6NotSupported, ProxySocketExceptionStatus.ProtocolError);
-				byte[] user = Encoding.ASCII.GetBytes(this.userName ?? "");
-				request = new byte[9 + user.Length];
+				byte[] user = Encoding.ASCII.GetBytes(Proxy.UserName ?? "");
+				request = new byte[9 + user.Length + name.Length];
 				request[0] = 4;
 				request[1] = command;
 				request[2] = (byte)(serverPort >> 8);
 				request[3] = (byte)serverPort;
 				serverAddress.GetAddressBytes().CopyTo(request, 4);
 				user.CopyTo(request, 8);
+				name.CopyTo(request, 9 + user.Length);
 			}
 			Send(request);
 			return ReadReply();
@@ -225,7 +167,7 @@ namespace Rebex.Net
 		/// </summary>
 		private void Authenticate()
 		{
-			bool login = this.userName != null;
+			bool login = Proxy.UserName != null;
 			Send(login ? new byte[] { 5, 2, 0, 2 } : new byte[] { 5, 1, 0 });
 			byte[] reply = Read(2);
 			if (reply[0] != 5)
@@ -235,8 +177,8 @@ namespace Rebex.Net
 			if (reply[1] != 2 || !login)
 				throw new ProxySocketException(SocksMessages.NoAcceptableAuthMethod, ProxySocketExceptionStatus.ProtocolError);
 
-			byte[] user = Encoding.UTF8.GetBytes(this.userName);
-			byte[] pass = Encoding.UTF8.GetBytes(this.password ?? "");
+			byte[] user = Encoding.UTF8.GetBytes(Proxy.UserName);
+			byte[] pass = Encoding.UTF8.GetBytes(Proxy.Password ?? "");
 			byte[] request = new byte[3 + user.Length + pass.Length];
 			request[0] = 1;
 			request[1] = (byte)user.Length;
@@ -297,29 +239,6 @@ namespace Rebex.Net
 				default: return SocksMessages.UnknownError;
 			}
 		}
-
-		private void Send(byte[] data)
-		{
-			int offset = 0;
-			while (offset < data.Length)
-				offset += InnerSocket.Send(data, offset, data.Length - offset, SocketFlags.None);
-		}
-
-		private byte[] Read(int count)
-		{
-			byte[] data = new byte[count];
-			int offset = 0;
-			while (offset < count)
-			{
-				int n = InnerSocket.Receive(data, offset, count - offset, SocketFlags.None);
-				if (n <= 0)
-					throw new ProxySocketException(SocksMessages.SocketNotConnected, ProxySocketExceptionStatus.ConnectionClosed);
-				offset += n;
-			}
-			return data;
-		}
-
-		private delegate void ConnectDelegate(string serverName, IPAddress serverAddress, int serverPort);
 
 		private delegate void AcceptDelegate();
 

@@ -5,7 +5,7 @@ namespace Rebex.Net
 	/// </summary>
 	internal class SocksClientV4 : SocksClient
 	{
-		public SocksClientV4() : base(false)
+		public SocksClientV4(Proxy proxy) : base(false, proxy)
 		{
 		}
 	}

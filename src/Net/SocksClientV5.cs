@@ -5,7 +5,7 @@ namespace Rebex.Net
 	/// </summary>
 	internal class SocksClientV5 : SocksClient
 	{
-		public SocksClientV5() : base(true)
+		public SocksClientV5(Proxy proxy) : base(true, proxy)
 		{
 		}
 	}

@@ -85,6 +85,8 @@ namespace Rebex.Net
 					return new ProxySocket(this, new SocksClientV4(this));
 				case ProxyType.Socks5:
 					return new ProxySocket(this, new SocksClientV5(this));
+				case ProxyType.HttpConnect:
+					return new ProxySocket(this, new HttpConnectClient(this));
 				default:
 					return new ProxySocket(this, new DirectProxySocketProvider());
 			}

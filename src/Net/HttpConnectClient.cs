@@ -1,0 +1,167 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Net;
+using System.Security.Cryptography;
+using System.Text;
+using System.Text.RegularExpressions;
+
+namespace Rebex.Net
+{
+	/// <summary>
+	/// Reaches the server through the CONNECT tunnel of an HTTP proxy, answering the proxy's 407
+	/// with Basic or Digest (RFC 7616, MD5) authentication. An HTTP proxy can't listen for a peer.
+	/// </summary>
+	internal class HttpConnectClient : ProxyClient
+	{
+		private static readonly Regex DigestParameter = new Regex("(\\w+)\\s*=\\s*(?:\"([^\"]*)\"|([^\\s,]*))");
+
+		public HttpConnectClient(Proxy proxy)
+			: base(proxy)
+		{
+		}
+
+		/// <summary>
+		/// Asks for the tunnel; a 407 is answered once with the credentials on a new connection,
+		/// any other answer but 2xx raises the proxy's status line.
+		/// </summary>
+		internal override void Connect(string serverName, IPAddress serverAddress, int serverPort)
+		{
+			string host = serverName != null ? HostNameHelper.Normalize(serverName) : serverAddress.ToString();
+			if (host.IndexOf(':') >= 0)
+				host = "[" + host + "]";
+			string target = host + ":" + serverPort.ToString(CultureInfo.InvariantCulture);
+			string authorization = "";
+			while (true)
+			{
+				OpenProxy();
+				Send(Encoding.ASCII.GetBytes("CONNECT " + target + " HTTP/1.1\r\nHost: " + target + "\r\n" + authorization + "\r\n"));
+
+				string statusLine = ReadLine();
+				string[] parts = statusLine.Split(' ');
+				int code;
+				if (!statusLine.StartsWith("HTTP/", StringComparison.Ordinal) || parts.Length < 2 || !int.TryParse(parts[1], NumberStyles.None, CultureInfo.InvariantCulture, out code))
+					throw new ProxySocketException(SocksMessages.InvalidHttpResponse, ProxySocketExceptionStatus.ServerProtocolViolation);
+				List<string> challenges = new List<string>();
+				for (string line = ReadLine(); line.Length > 0; line = ReadLine())
+				{
+					if (line.StartsWith("Proxy-Authenticate:", StringComparison.OrdinalIgnoreCase))
+						challenges.Add(line.Substring(19).Trim());
+				}
+
+				if (code >= 200 && code < 300)
+					return;
+				if (code != 407 || authorization.Length > 0 || Proxy.UserName == null)
+					throw new ProxySocketException(string.Format(CultureInfo.InvariantCulture, SocksMessages.HttpProxyError, statusLine, code), ProxySocketExceptionStatus.ProtocolError);
+				authorization = "Proxy-Authorization: " + Authorize(challenges, target) + "\r\n";
+			}
+		}
+
+		private string Authorize(List<string> challenges, string target)
+		{
+			switch (Proxy.AuthenticationMethod)
+			{
+				case ProxyAuthentication.Basic:
+					return "Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes(Proxy.UserName + ":" + Proxy.Password));
+				case ProxyAuthentication.Digest:
+					return Digest(challenges, target);
+				default:
+					// NTLM waits for the SSPI binding of the GSSAPI issue
+					throw new ProxySocketException("NTLM proxy authentication needs the SSPI binding (SspiAuthentication), which is not in the build.", ProxySocketExceptionStatus.UnclassifiableError);
+			}
+		}
+
+		/// <summary>
+		/// The answer to the first MD5 Digest challenge (RFC 7616; without qop, RFC 2069's form).
+		/// </summary>
+		private string Digest(List<string> challenges, string target)
+		{
+			foreach (string challenge in challenges)
+			{
+				if (!challenge.StartsWith("Digest ", StringComparison.OrdinalIgnoreCase))
+					continue;
+				Dictionary<string, string> parameters = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+				foreach (Match match in DigestParameter.Matches(challenge.Substring(7)))
+					parameters[match.Groups[1].Value] = match.Groups[2].Success ? match.Groups[2].Value : match.Groups[3].Value;
+				string algorithm, realm, nonce, qop, opaque;
+				if (parameters.TryGetValue("algorithm", out algorithm) && !algorithm.Equals("MD5", StringComparison.OrdinalIgnoreCase))
+					continue;
+				parameters.TryGetValue("realm", out realm);
+				parameters.TryGetValue("nonce", out nonce);
+
+				byte[] random = new byte[16];
+				using (RandomNumberGenerator generator = RandomNumberGenerator.Create())
+					generator.GetBytes(random);
+				string cnonce = Hex(random);
+				string ha1 = Md5Hex(Proxy.UserName + ":" + realm + ":" + Proxy.Password);
+				string ha2 = Md5Hex("CONNECT:" + target);
+				bool auth = parameters.TryGetValue("qop", out qop) && Array.IndexOf(qop.Replace(" ", "").Split(','), "auth") >= 0;
+				string response = Md5Hex(ha1 + ":" + nonce + ":" + (auth ? "00000001:" + cnonce + ":auth:" : "") + ha2);
+
+				StringBuilder answer = new StringBuilder();
+				answer.AppendFormat("Digest username=\"{0}\", realm=\"{1}\", nonce=\"{2}\", uri=\"{3}\", algorithm=MD5, response=\"{4}\"", Proxy.UserName, realm, nonce, target, response);
+				if (auth)
+					answer.AppendFormat(", qop=auth, nc=00000001, cnonce=\"{0}\"", cnonce);
+				if (parameters.TryGetValue("opaque", out opaque))
+					answer.AppendFormat(", opaque=\"{0}\"", opaque);
+				return answer.ToString();
+			}
+			throw new ProxySocketException(SocksMessages.NoAcceptableAuthMethod, ProxySocketExceptionStatus.ProtocolError);
+		}
+
+		private static string Md5Hex(string text)
+		{
+			using (MD5 md5 = MD5.Create())
+				return Hex(md5.ComputeHash(Encoding.UTF8.GetBytes(text)));
+		}
+
+		private static string Hex(byte[] data)
+		{
+			return BitConverter.ToString(data).Replace("-", "").ToLowerInvariant();
+		}
+
+		/// <summary>
+		/// One header line without its CR LF, read a byte at a time so that none of the tunnel's
+		/// data is taken.
+		/// </summary>
+		private string ReadLine()
+		{
+			StringBuilder line = new StringBuilder();
+			for (byte b = Read(1)[0]; b != '\n'; b = Read(1)[0])
+			{
+				if (b != '\r')
+					line.Append((char)b);
+			}
+			return line.ToString();
+		}
+
+		private static ProxySocketException NotSupported()
+		{
+			return new ProxySocketException(SocksMessages.NotSupportedByHttpProxy, ProxySocketExceptionStatus.UnclassifiableError);
+		}
+
+		public override IAsyncResult BeginListen(ProxySocketProvider controlSocket, AsyncCallback callback, object state)
+		{
+			throw NotSupported();
+		}
+
+		public override IPEndPoint EndListen(IAsyncResult asyncResult)
+		{
+			throw NotSupported();
+		}
+
+		public override IAsyncResult BeginAccept(AsyncCallback callback, object state)
+		{
+			throw NotSupported();
+		}
+
+		public override void EndAccept(IAsyncResult asyncResult)
+		{
+			throw NotSupported();
+		}
+
+		public override void CloseListener()
+		{
+		}
+	}
+}

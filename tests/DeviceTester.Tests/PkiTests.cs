@@ -6,6 +6,7 @@ using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Text.RegularExpressions;
 using Rebex.Security.Certificates;
+using Rebex.Security.Cryptography;
 using Rebex.Security.Cryptography.Pkcs;
 using Xunit;
 
@@ -160,6 +161,50 @@ namespace DeviceTester.Tests
         {
             MakeCertificate();
             Assert.Equal("CN=name, O=Org", RC.SubjectOf(new X509Certificate2(certificate)).ToString());
+        }
+
+        [Theory]
+        [InlineData(AsymmetricKeyAlgorithmId.RSA, 2048, SignatureHashAlgorithm.SHA256)]
+        [InlineData(AsymmetricKeyAlgorithmId.DSA, 1024, SignatureHashAlgorithm.SHA1)]
+        public void RequestMadeHerePassesOpensslVerify(AsymmetricKeyAlgorithmId algorithm, int bits, SignatureHashAlgorithm hash)
+        {
+            MakeCertificate();
+            using (var key = new AsymmetricKeyAlgorithm())
+            {
+                key.GenerateKey(algorithm, bits);
+                var request = new CertificationRequest(RC.SubjectOf(new X509Certificate2(certificate)), key.GetPublicKey());
+                request.Sign(key.GetPrivateKey(), hash);
+                File.WriteAllBytes(Path.Combine(dir, "r.pem"), request.Encode(CertificateFormat.Base64Der));
+            }
+            Assert.Contains("CN = name", Openssl("openssl req -verify -noout -subject -in r.pem"));
+        }
+
+        [Fact]
+        public void OpensslRequestParsesValidatesAndEncodesBack()
+        {
+            Openssl("openssl req -new -newkey rsa:2048 -nodes -subj /O=Org/CN=name -addext subjectAltName=DNS:a.example,DNS:b.example -keyout k.pem -outform DER -out r.der"
+                + " && openssl pkey -in k.pem -pubout -outform DER -out pub.der");
+            byte[] der = Read("r.der");
+            var request = new CertificationRequest(der);
+            Assert.True(request.Validate());
+            Assert.Equal("CN=name, O=Org", request.Subject.ToString());
+            Assert.Equal(Read("pub.der"), request.PublicKey.Encode());
+            Assert.Equal("2.5.29.17", request.CertificateExtensions[0].Oid);
+            Assert.Equal(new[] { "a.example", "b.example" }, request.GetAlternativeHostnames());
+            Assert.Equal(der, request.Encode());
+
+            der[der.Length - 1] ^= 1;
+            Assert.False(new CertificationRequest(der).Validate());
+        }
+
+        [Fact]
+        public void OpensslSpkacValidatesWithItsChallengeOnly()
+        {
+            string spkac = Openssl("openssl genrsa -out k.pem 2048 && openssl pkey -in k.pem -pubout -outform DER -out pub.der && openssl spkac -key k.pem -challenge x");
+            var signed = new SignedPublicKeyAndChallenge(Convert.FromBase64String(spkac.Trim().Substring("SPKAC=".Length)));
+            Assert.True(signed.Validate("x"));
+            Assert.False(signed.Validate("y"));
+            Assert.Equal(Read("pub.der"), signed.PublicKey.Encode());
         }
 
         [Fact]

@@ -1,6 +1,8 @@
 using System;
 using System.Security.Cryptography;
 using Rebex.Helpers;
+using Rebex.Security.Certificates;
+using Rebex.Security.Cryptography.Pkcs;
 
 namespace Rebex.Security.Cryptography
 {
@@ -28,6 +30,17 @@ namespace Rebex.Security.Cryptography
 		public static void GetRandomBytes(byte[] buffer, int offset, int count)
 		{
 			BinaryHelper.FillRandom(buffer, offset, count);
+		}
+
+		/// <summary>
+		/// Gives a signature in the form X.509 stores it: a DSA signature's 40 bytes of r and s
+		/// become a DER SEQUENCE of two INTEGERs; others stay as they are.
+		/// </summary>
+		public static byte[] EncodeSignature(byte[] signature, KeyAlgorithm keyAlgorithm)
+		{
+			if (keyAlgorithm != KeyAlgorithm.DSA)
+				return signature;
+			return FC.W(new MF(signature));
 		}
 	}
 }

@@ -55,6 +55,14 @@ namespace Rebex.Security.Cryptography.Pkcs
 		}
 
 		/// <summary>
+		/// The DER encoding of the parameters, or null when there are none.
+		/// </summary>
+		internal byte[] Parameters
+		{
+			get { return _parameters == null ? null : _parameters.Value; }
+		}
+
+		/// <summary>
 		/// The signature algorithm for the hash and key; RSA ones carry NULL parameters, DSA ones
 		/// none.
 		/// </summary>
@@ -121,7 +129,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 		}
 
 		/// <summary>
-		/// The CBC cipher of a DES, triple DES or RC2 content encryption algorithm, with the key
+		/// The CBC cipher of a DES, triple DES, AES or RC2 content encryption algorithm, with the key
 		/// size and IV of its parameters; null for other algorithms.
 		/// </summary>
 		internal SymmetricAlgorithm IL()
@@ -133,6 +141,13 @@ namespace Rebex.Security.Cryptography.Pkcs
 				case ObjectIdentifierAsn1Type.DesCbc:
 				case ObjectIdentifierAsn1Type.TripleDesCbc:
 					cipher = SymmetricKeyAlgorithm.Create(Oid.Value == ObjectIdentifierAsn1Type.DesCbc ? SymmetricKeyAlgorithmId.DES : SymmetricKeyAlgorithmId.TripleDES);
+					iv = Asn1OctetString.Read(_parameters.Value).Contents;
+					break;
+				case ObjectIdentifierAsn1Type.Aes128Cbc:
+				case ObjectIdentifierAsn1Type.Aes192Cbc:
+				case ObjectIdentifierAsn1Type.Aes256Cbc:
+					cipher = SymmetricKeyAlgorithm.Create(SymmetricKeyAlgorithmId.AES);
+					cipher.KeySize = Oid.Value == ObjectIdentifierAsn1Type.Aes128Cbc ? 128 : Oid.Value == ObjectIdentifierAsn1Type.Aes192Cbc ? 192 : 256;
 					iv = Asn1OctetString.Read(_parameters.Value).Contents;
 					break;
 				case ObjectIdentifierAsn1Type.RC2Cbc:

@@ -182,6 +182,9 @@ namespace Rebex.Security.Cryptography.Pkcs
 		internal const string TripleDesCbc = "1.2.840.113549.3.7";
 		internal const string DesCbc = "1.3.14.3.2.7";
 		internal const string RC2Cbc = "1.2.840.113549.3.2";
+		internal const string Aes128Cbc = "2.16.840.1.101.3.4.1.2";
+		internal const string Aes192Cbc = "2.16.840.1.101.3.4.1.22";
+		internal const string Aes256Cbc = "2.16.840.1.101.3.4.1.42";
 		internal const string RsaEncryption = "1.2.840.113549.1.1.1";
 		internal const string RsaMd2 = "1.2.840.113549.1.1.2";
 		internal const string RsaMd4 = "1.2.840.113549.1.1.3";

@@ -251,7 +251,7 @@ namespace Rebex.Security.Cryptography.Pkcs
             this.rawCertificationRequestInfo = new ZB(der);
 
             byte[] hash = alg.ComputeHash(der);
-            byte[] signature = algorithm.SignHash(hash, shal);
+            byte[] signature = CryptoHelper.EncodeSignature(algorithm.SignHash(hash, shal), this.signatureAlgorithm.FL());
             this.signature = new Asn1BitString(signature, 0);
         }
 
@@ -281,7 +281,7 @@ namespace Rebex.Security.Cryptography.Pkcs
         /// Gets the < see cref="SubjectPublicKeyInfo"/> object of the public key to be certified.
         /// </summary>
         [Obsolete("This property is deprecated. Use PublicKey property instead.", false)]
-        public SubjectPublicKeyInfo PublicKeyInfo { get { return this.certificationRequestInfo.PublicKey.HN(); } }
+        public SubjectPublicKeyInfo PublicKeyInfo { get { return this.certificationRequestInfo.PublicKey.ToSubjectPublicKeyInfo(); } }
 
         /// <summary>
         /// Gets the subject of the certification request.
@@ -355,6 +355,26 @@ namespace Rebex.Security.Cryptography.Pkcs
                 throw new InvalidOperationException("The request has not been signed yet.");
 
             return FC.W(this);
+        }
+
+        /// <summary>
+        /// Encodes the certification request as DER, or for Base64Der as PEM text
+        /// ("-----BEGIN CERTIFICATE REQUEST-----", 64 characters a line).
+        /// </summary>
+        public byte[] Encode(CertificateFormat format)
+        {
+            byte[] der = this.Encode();
+            if (format == CertificateFormat.Der)
+                return der;
+            if (format != CertificateFormat.Base64Der)
+                throw ExceptionTools.CreateArgumentOutOfRangeException("format", format, "Unsupported certification request format.");
+
+            string base64 = Convert.ToBase64String(der);
+            StringBuilder pem = new StringBuilder("-----BEGIN CERTIFICATE REQUEST-----\n");
+            for (int i = 0; i < base64.Length; i += 64)
+                pem.Append(base64, i, Math.Min(64, base64.Length - i)).Append('\n');
+            pem.Append("-----END CERTIFICATE REQUEST-----\n");
+            return EncodingTools.ASCII.GetBytes(pem.ToString());
         }
 
         #endregion

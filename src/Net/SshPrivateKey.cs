@@ -3,10 +3,11 @@ namespace Rebex.Net
 	using System;
 	using System.IO;
 	using System.Security.Cryptography;
+	using Rebex.Security.Cryptography;
+	using Rebex.Security.Cryptography.Pkcs;
 
 	/// <summary>
-	/// A user's private key for public key authentication, over a .NET RSA or DSA key. Loading key
-	/// files is not part of this class yet.
+	/// A user's private key for public key authentication, over a .NET RSA or DSA key.
 	/// </summary>
 	public class SshPrivateKey
 	{
@@ -17,6 +18,28 @@ namespace Rebex.Net
 			if (!(key is RSA) && !(key is DSA))
 				throw new ArgumentException("Only RSA and DSA keys are supported.", "key");
 			this.key = key;
+		}
+
+		/// <summary>
+		/// Loads an RSA or DSA key file in one of the formats of <see cref="SshPrivateKeyFormat"/>,
+		/// found from its contents: PEM or DER (PKCS #1, DSA, PKCS #8 plain or encrypted), PuTTY
+		/// .ppk or OpenSSH. The password decrypts an encrypted key; it may be null for others.
+		/// </summary>
+		/// <exception cref="CryptographicException">The file is no supported key, or the password
+		/// does not decrypt it.</exception>
+		public SshPrivateKey(string path, string password)
+			: this(Load(path, password))
+		{
+		}
+
+		private static AsymmetricAlgorithm Load(string path, string password)
+		{
+			if (path == null)
+				throw new ArgumentNullException("path");
+
+			AsymmetricKeyAlgorithm algorithm = new AsymmetricKeyAlgorithm();
+			algorithm.ImportKey(PrivateKeyInfo.Load(File.ReadAllBytes(path), password));
+			return algorithm.Key;
 		}
 
 		/// <summary>

@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
+using System.Security.Cryptography;
 using System.Text;
 using Rebex.Net;
 using Rebex.TerminalEmulation;
@@ -54,6 +56,29 @@ namespace DeviceTester.Tests
                 Assert.Contains("password", ex.Message);
                 Assert.False(ssh.IsAuthenticated);
             }
+        }
+
+        // key files that .ci/run makes with ssh-keygen and puttygen and puts in the user's authorized_keys
+        [Theory]
+        [InlineData("rsa_pem", false)]
+        [InlineData("rsa_pkcs8", true)]
+        [InlineData("rsa_openssh", false)]
+        [InlineData("rsa.ppk", false)]
+        public void KeyFileLogsIn(string file, bool encrypted)
+        {
+            var key = new SshPrivateKey(Path.Combine(TestSettings.SshKeys, file), encrypted ? TestSettings.SshKeyPassphrase : null);
+            using (Ssh ssh = Connect(login: false))
+            {
+                ssh.Login(User, key);
+                Assert.Equal(User + "\n", ssh.RunCommand("whoami"));
+            }
+        }
+
+        [Fact]
+        public void WrongKeyPassphraseIsTheLoadersError()
+        {
+            var ex = Assert.Throws<CryptographicException>(() => new SshPrivateKey(Path.Combine(TestSettings.SshKeys, "rsa_pkcs8"), "wrong"));
+            Assert.Contains("password is wrong", ex.Message);
         }
 
         [Fact]

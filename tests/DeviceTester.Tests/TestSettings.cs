@@ -17,6 +17,8 @@ namespace DeviceTester.Tests
         public static readonly int SshPort = int.Parse(Get("SSH_TEST_PORT", "2222"));
         public static readonly string SshUser = Get("SSH_TEST_USER", "sshtest");
         public static readonly string SshPassword = Get("SSH_TEST_PASSWORD", "sshtest-pw");
+        public static readonly string SshKeys = Get("SSH_TEST_KEYS", "/tmp/devicetester-sshkeys");
+        public static readonly string SshKeyPassphrase = Get("SSH_TEST_KEY_PASSPHRASE", "key-pw");
         public static readonly string SnmpHost = Get("SNMP_HOST", "127.0.0.1");
         public static readonly string SnmpCommunity = Get("SNMP_COMMUNITY", "public");
     }

@@ -21,6 +21,8 @@ namespace DeviceTester.Tests
         public static readonly int KerberosKdcPort = int.Parse(Get("KRB5_TEST_KDC_PORT", "7088"));
         public static readonly string KerberosPassword = Get("KRB5_TEST_PASSWORD", "sshtest-krb");
         public static readonly int SshGssApiPort = int.Parse(Get("SSH_TEST_GSSAPI_PORT", "2223"));
+        public static readonly string SshKeys = Get("SSH_TEST_KEYS", "/tmp/devicetester-sshkeys");
+        public static readonly string SshKeyPassphrase = Get("SSH_TEST_KEY_PASSPHRASE", "key-pw");
         public static readonly string SnmpHost = Get("SNMP_HOST", "127.0.0.1");
         public static readonly string SnmpCommunity = Get("SNMP_COMMUNITY", "public");
         public static readonly string ProxyHost = Get("PROXY_TEST_HOST", "127.0.0.1");

@@ -12,12 +12,12 @@ namespace Rebex.Net
 		/// the type is recorded.
 		/// </summary>
 		public ServerHelloDoneHandshake(byte[] buffer, int index, int length)
-			: base(HandshakeMessageType.ServerHelloDone)
+			: base(TlsHandshakeType.ServerHelloDone)
 		{
 		}
 
 		public ServerHelloDoneHandshake()
-			: base(HandshakeMessageType.ServerHelloDone)
+			: base(TlsHandshakeType.ServerHelloDone)
 		{
 		}
 
@@ -31,10 +31,10 @@ namespace Rebex.Net
 		/// </summary>
 		/// <param name="buffer">Byte array (buffer) in which message should be stored.</param>
 		/// <param name="index">Start index.</param>
-		public override void WriteTo(byte[] buffer, int index)
+		public override void Write(byte[] buffer, int index)
 		{
 			// Only the four-byte header is written, matching the fixed Length of 4.
-			base.WriteTo(buffer, index);
+			base.Write(buffer, index);
 		}
 	}
 }

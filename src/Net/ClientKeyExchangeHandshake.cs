@@ -16,7 +16,7 @@ namespace Rebex.Net
 		/// </summary>
 		private byte[] decryptedContent;
 		/// <summary>
-		/// Null after the version-only constructor until Encrypt runs, so Length and WriteTo need
+		/// Null after the version-only constructor until Encrypt runs, so Length and Write need
 		/// Encrypt first.
 		/// </summary>
 		private byte[] encryptedContent;
@@ -29,7 +29,7 @@ namespace Rebex.Net
 		/// <param name="index">Start index in buffer.</param>
 		/// <param name="length">Length of the message, including header.</param>
 		public ClientKeyExchangeHandshake(byte[] buffer, int index, int length)
-			: base(HandshakeMessageType.ClientKeyExchange)
+			: base(TlsHandshakeType.ClientKeyExchange)
 		{
 			// Everything after the four-byte header is kept as received, including any TLS length
 			// prefix, which GetEncryptedSecret checks later.
@@ -42,7 +42,7 @@ namespace Rebex.Net
 		/// </summary>
 		/// <param name="version">Client protocol version stored in the first two bytes of the secret.</param>
 		public ClientKeyExchangeHandshake(int version)
-			: base(HandshakeMessageType.ClientKeyExchange)
+			: base(TlsHandshakeType.ClientKeyExchange)
 		{
 			this.version = version;
 			// A 48-byte secret: two version bytes, then 46 random bytes. For example, version
@@ -57,7 +57,7 @@ namespace Rebex.Net
 		/// Initializes a new instance with already known encrypted and decrypted content.
 		/// </summary>
 		public ClientKeyExchangeHandshake(int protocolVersion, byte[] encPreMasterSecret, byte[] preMasterSecret)
-			: base(HandshakeMessageType.ClientKeyExchange)
+			: base(TlsHandshakeType.ClientKeyExchange)
 		{
 			SetEncryptedContent(protocolVersion, encPreMasterSecret);
 			// Stored by reference, so later changes by the caller show through PreMasterSecret.
@@ -74,9 +74,9 @@ namespace Rebex.Net
 		/// </summary>
 		/// <param name="buffer">Byte array (buffer) in which message should be stored.</param>
 		/// <param name="index">Start index.</param>
-		public override void WriteTo(byte[] buffer, int index)
+		public override void Write(byte[] buffer, int index)
 		{
-			base.WriteTo(buffer, index);
+			base.Write(buffer, index);
 			this.encryptedContent.CopyTo(buffer, 4);
 		}
 
@@ -142,7 +142,7 @@ namespace Rebex.Net
 			// The prefix must match the remaining bytes exactly. For example, 258 bytes need
 			// prefix 0x0100 (256). Fewer than 3 bytes cannot hold a prefix and a value.
 			if (this.encryptedContent.Length < 3 || this.encryptedContent[0] * 256 + this.encryptedContent[1] + 2 != this.encryptedContent.Length)
-				throw new TlsException(AlertDescription.DecodeError, "Invalid {0} message.");
+				throw new TlsException(TlsAlertDescription.DecodeError, "Invalid {0} message.");
 
 			byte[] encrypted = new byte[this.encryptedContent.Length - 2];
 			Array.Copy(this.encryptedContent, 2, encrypted, 0, encrypted.Length);

@@ -22,11 +22,11 @@ namespace Rebex.Net
 		/// <param name="index">Start index in buffer.</param>
 		/// <param name="length">Length of the message, including header.</param>
 		public FinishedHandshake(byte[] buffer, int index, int length)
-			: base(HandshakeMessageType.Finished)
+			: base(TlsHandshakeType.Finished)
 		{
 			// At least one byte of verify data must follow the four-byte header.
 			if (length < 5)
-				throw new TlsException(AlertDescription.DecodeError, "Invalid Finished verify data.");
+				throw new TlsException(TlsAlertDescription.DecodeError, "Invalid Finished verify data.");
 			// For example, a length of 16 leaves 12 bytes of verify data.
 			this.verifyData = new byte[length - 4];
 			Array.Copy(buffer, index + 4, this.verifyData, 0, length - 4);
@@ -37,7 +37,7 @@ namespace Rebex.Net
 		/// </summary>
 		/// <param name="verifyData">Verify data provided by TLS protocol.</param>
 		public FinishedHandshake(byte[] verifyData)
-			: base(HandshakeMessageType.Finished)
+			: base(TlsHandshakeType.Finished)
 		{
 			// Stored by reference, not copied, so VerifyData returns this same array.
 			this.verifyData = verifyData;
@@ -48,9 +48,9 @@ namespace Rebex.Net
 		/// </summary>
 		/// <param name="buffer">Byte array (buffer) in which message should be stored.</param>
 		/// <param name="index">Start index.</param>
-		public override void WriteTo(byte[] buffer, int index)
+		public override void Write(byte[] buffer, int index)
 		{
-			base.WriteTo(buffer, index);
+			base.Write(buffer, index);
 			// Verify data follows the four-byte header written by the base class.
 			this.verifyData.CopyTo(buffer, index + 4);
 		}

@@ -192,19 +192,19 @@ namespace Rebex.Net
 				case 2:
 					return new ServerHelloMessage(buffer, offset, count);
 				case 11:
-					return new CertificateMessage(buffer, offset, count);
+					return new RHB(buffer, offset, count);
 				case 12:
 					return new ServerKeyExchangeMessage(buffer, offset, count, protocol);
 				case 13:
-					return new CertificateRequestMessage(buffer, offset, count, protocol);
+					return new THB(buffer, offset, count, protocol);
 				case 14:
-					return new ServerHelloDoneMessage(buffer, offset, count);
+					return new ServerHelloDoneHandshake(buffer, offset, count);
 				case 15:
-					return new CertificateVerifyMessage(buffer, offset, count);
+					return new SHB(buffer, offset, count);
 				case 16:
-					return new ClientKeyExchangeMessage(buffer, offset, count);
+					return new ClientKeyExchangeHandshake(buffer, offset, count);
 				case 20:
-					return new FinishedMessage(buffer, offset, count);
+					return new FinishedHandshake(buffer, offset, count);
 				default:
 					return null;
 			}

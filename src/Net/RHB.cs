@@ -1,18 +1,17 @@
 using System;
 using Rebex.Security.Certificates;
-using Rebex.Security.Certificates.Usages;
 namespace Rebex.Net
 {
-	internal class RHB : MHB
+	internal class RHB : HandshakeMessage
 	{
-		public RHB(byte[] data, int offset, int length) : base(GHB.D)
+		public RHB(byte[] data, int offset, int length) : base(TlsHandshakeType.Certificate)
 		{
 			// Skips the 4-byte handshake header. The body starts with a 3-byte total length for
 			// the certificate list.
 			int num = offset + 4;
 			if (offset + length < num + 3)
 			{
-				throw new TlsException(IHB.F, string.Format("Invalid {0} message.", "Certificate"));
+				throw new TlsException(TlsAlertDescription.DecodeError, string.Format("Invalid {0} message.", "Certificate"));
 			}
 			// Lengths are 24-bit big-endian, so the bytes 00 03 EB give 1003.
 			int num2 = (int) data[num] * 65536 + (int) data[num + 1] * 256 + (int) data[num + 2];
@@ -26,12 +25,12 @@ namespace Rebex.Net
 			{
 				if (offset + length < num + 3)
 				{
-					throw new TlsException(IHB.F, string.Format("Invalid {0} message.", "Certificate"));
+					throw new TlsException(TlsAlertDescription.DecodeError, string.Format("Invalid {0} message.", "Certificate"));
 				}
 				num2 = (int) data[num] * 65536 + (int) data[num + 1] * 256 + (int) data[num + 2];
 				if (offset + length < num + 3 + num2)
 				{
-					throw new TlsException(IHB.F, string.Format("Invalid {0} message.", "Certificate"));
+					throw new TlsException(TlsAlertDescription.DecodeError, string.Format("Invalid {0} message.", "Certificate"));
 				}
 				byte[] certRawData = new byte[num2];
 				Array.Copy(data, num + 3, certRawData, 0, num2);
@@ -40,7 +39,7 @@ namespace Rebex.Net
 				num += 3 + num2;
 			}
 		}
-		public RHB(CertificateChain chain) : base(GHB.D)
+		public RHB(CertificateChain chain) : base(TlsHandshakeType.Certificate)
 		{
 			this.chain = chain;
 			this.certificatesLength = 0;
@@ -59,9 +58,9 @@ namespace Rebex.Net
 				return this.certificatesLength + 7;
 			}
 		}
-		public override void NB(byte[] buffer, int offset)
+		public override void Write(byte[] buffer, int offset)
 		{
-			base.NB(buffer, offset);
+			base.Write(buffer, offset);
 			offset += 4;
 			buffer[offset] = (byte) (this.certificatesLength >> 16 & 255);
 			buffer[offset + 1] = (byte) (this.certificatesLength >> 8 & 255);

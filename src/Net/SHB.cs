@@ -2,18 +2,18 @@ using System;
 using Rebex.Security.Certificates;
 namespace Rebex.Net
 {
-	internal class SHB : MHB
+	internal class SHB : HandshakeMessage
 	{
-		public SHB(byte[] signature) : base(GHB.M)
+		public SHB(byte[] signature) : base(TlsHandshakeType.CertificateVerify)
 		{
 			this.signature = signature;
 		}
-		public SHB(byte[] data, int offset, int length) : base(GHB.M)
+		public SHB(byte[] data, int offset, int length) : base(TlsHandshakeType.CertificateVerify)
 		{
 			int num = offset + 4;
 			if (offset + length < num + 2)
 			{
-				throw new TlsException(IHB.F, string.Format("Invalid {0} message.", "CertificateVerify"));
+				throw new TlsException(TlsAlertDescription.DecodeError, string.Format("Invalid {0} message.", "CertificateVerify"));
 			}
 			// The body is a 2-byte big-endian signature length followed by the signature. The
 			// signature is checked to fit before it is copied.
@@ -21,7 +21,7 @@ namespace Rebex.Net
 			num += 2;
 			if (offset + length < num + num2)
 			{
-				throw new TlsException(IHB.F, string.Format("Invalid {0} message.", "CertificateVerify"));
+				throw new TlsException(TlsAlertDescription.DecodeError, string.Format("Invalid {0} message.", "CertificateVerify"));
 			}
 			this.signature = new byte[num2];
 			Array.Copy(data, num, this.signature, 0, num2);
@@ -41,9 +41,9 @@ namespace Rebex.Net
 				return this.signature;
 			}
 		}
-		public override void NB(byte[] buffer, int offset)
+		public override void Write(byte[] buffer, int offset)
 		{
-			base.NB(buffer, offset);
+			base.Write(buffer, offset);
 			buffer[offset + 4] = (byte) (this.signature.Length >> 8 & 255);
 			buffer[offset + 5] = (byte) (this.signature.Length & 255);
 			this.signature.CopyTo(buffer, offset + 6);

@@ -1,16 +1,15 @@
 using System;
 using System.Collections;
 using Rebex.Security.Certificates;
-using Rebex.Security.Certificates.Usages;
 namespace Rebex.Net
 {
-	internal class THB : MHB
+	internal class THB : HandshakeMessage
 	{
 		/// <summary>
-		/// The signature algorithm list is set only from TLS 1.2. When it stays null, Length and NB
+		/// The signature algorithm list is set only from TLS 1.2. When it stays null, Length and Write
 		/// leave that field out.
 		/// </summary>
-		public THB(DistinguishedName[] caDistinguishedNames, TlsProtocol version) : base(GHB.J)
+		public THB(DistinguishedName[] caDistinguishedNames, TlsProtocol version) : base(TlsHandshakeType.CertificateRequest)
 		{
 			this.authorities = caDistinguishedNames;
 			this.certificateTypes = new byte[]
@@ -18,7 +17,7 @@ namespace Rebex.Net
 				1,
 				2
 			};
-			if (version >= TlsProtocol.V1_2)
+			if (version >= TlsProtocol.TLS12)
 			{
 				this.signatureAlgorithms = new ushort[]
 				{
@@ -31,30 +30,30 @@ namespace Rebex.Net
 				};
 			}
 		}
-		public THB(byte[] data, int offset, int length, TlsProtocol version) : base(GHB.J)
+		public THB(byte[] data, int offset, int length, TlsProtocol version) : base(TlsHandshakeType.CertificateRequest)
 		{
 			int num = offset + 4;
 			// The body starts with a 1-byte count of certificate types.
 			if (offset + length < num + 1)
 			{
-				throw new TlsException(IHB.F, string.Format("Invalid {0} message.", "CertificateRequest"));
+				throw new TlsException(TlsAlertDescription.DecodeError, string.Format("Invalid {0} message.", "CertificateRequest"));
 			}
 			int num2 = (int) data[num];
 			num++;
 			if (offset + length < num + num2)
 			{
-				throw new TlsException(IHB.F, string.Format("Invalid {0} message.", "CertificateRequest"));
+				throw new TlsException(TlsAlertDescription.DecodeError, string.Format("Invalid {0} message.", "CertificateRequest"));
 			}
 			this.certificateTypes = new byte[num2];
 			Array.Copy(data, num, this.certificateTypes, 0, num2);
 			num += num2;
 			// Only TLS 1.2 and later carry the signature algorithm list. For older versions
 			// signatureAlgorithms stays null.
-			if (version >= TlsProtocol.V1_2)
+			if (version >= TlsProtocol.TLS12)
 			{
 				if (offset + length < num + 2)
 				{
-					throw new TlsException(IHB.F, string.Format("Invalid {0} message.", "CertificateRequest"));
+					throw new TlsException(TlsAlertDescription.DecodeError, string.Format("Invalid {0} message.", "CertificateRequest"));
 				}
 				num2 = (int) data[num] * 256 + (int) data[num + 1];
 				num += 2;
@@ -62,7 +61,7 @@ namespace Rebex.Net
 				// rejected.
 				if (offset + length < num + num2 || (num2 & 1) != 0)
 				{
-					throw new TlsException(IHB.F, string.Format("Invalid {0} message.", "CertificateRequest"));
+					throw new TlsException(TlsAlertDescription.DecodeError, string.Format("Invalid {0} message.", "CertificateRequest"));
 				}
 				num2 >>= 1;
 				this.signatureAlgorithms = new ushort[num2];
@@ -74,7 +73,7 @@ namespace Rebex.Net
 			}
 			if (offset + length < num + 2)
 			{
-				throw new TlsException(IHB.F, string.Format("Invalid {0} message.", "CertificateRequest"));
+				throw new TlsException(TlsAlertDescription.DecodeError, string.Format("Invalid {0} message.", "CertificateRequest"));
 			}
 			num2 = (int) data[num] * 256 + (int) data[num + 1];
 			num += 2;
@@ -86,12 +85,12 @@ namespace Rebex.Net
 			{
 				if (offset + length < num + 2)
 				{
-					throw new TlsException(IHB.F, string.Format("Invalid {0} message.", "CertificateRequest"));
+					throw new TlsException(TlsAlertDescription.DecodeError, string.Format("Invalid {0} message.", "CertificateRequest"));
 				}
 				num2 = (int) data[num] * 256 + (int) data[num + 1];
 				if (offset + length < num + 2 + num2)
 				{
-					throw new TlsException(IHB.F, string.Format("Invalid {0} message.", "CertificateRequest"));
+					throw new TlsException(TlsAlertDescription.DecodeError, string.Format("Invalid {0} message.", "CertificateRequest"));
 				}
 				byte[] rawName = new byte[num2];
 				Array.Copy(data, num + 2, rawName, 0, num2);
@@ -112,7 +111,7 @@ namespace Rebex.Net
 		{
 			get
 			{
-				// This must match the bytes NB writes. Two types, six algorithms and no names give
+				// This must match the bytes Write writes. Two types, six algorithms and no names give
 				// 4+3+14+2 = 23.
 				int num = 4;
 				num += 1 + this.certificateTypes.Length;
@@ -128,9 +127,9 @@ namespace Rebex.Net
 				return num;
 			}
 		}
-		public override void NB(byte[] buffer, int offset)
+		public override void Write(byte[] buffer, int offset)
 		{
-			base.NB(buffer, offset);
+			base.Write(buffer, offset);
 			offset += 4;
 			buffer[offset] = (byte) this.certificateTypes.Length;
 			offset++;

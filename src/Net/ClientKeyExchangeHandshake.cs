@@ -34,7 +34,7 @@ namespace Rebex.Net
 			// Everything after the four-byte header is kept as received, including any TLS length
 			// prefix, which GetEncryptedSecret checks later.
 			this.encryptedContent = new byte[length - 4];
-			Array.Copy(buffer, 4, this.encryptedContent, 0, length - 4);
+			Array.Copy(buffer, index + 4, this.encryptedContent, 0, length - 4);
 		}
 
 		/// <summary>
@@ -77,7 +77,7 @@ namespace Rebex.Net
 		public override void Write(byte[] buffer, int index)
 		{
 			base.Write(buffer, index);
-			this.encryptedContent.CopyTo(buffer, 4);
+			this.encryptedContent.CopyTo(buffer, index + 4);
 		}
 
 		/// <summary>
@@ -142,7 +142,7 @@ namespace Rebex.Net
 			// The prefix must match the remaining bytes exactly. For example, 258 bytes need
 			// prefix 0x0100 (256). Fewer than 3 bytes cannot hold a prefix and a value.
 			if (this.encryptedContent.Length < 3 || this.encryptedContent[0] * 256 + this.encryptedContent[1] + 2 != this.encryptedContent.Length)
-				throw new TlsException(TlsAlertDescription.DecodeError, "Invalid {0} message.");
+				throw new TlsException(TlsAlertDescription.DecodeError, string.Format("Invalid {0} message.", "ClientKeyExchange"));
 
 			byte[] encrypted = new byte[this.encryptedContent.Length - 2];
 			Array.Copy(this.encryptedContent, 2, encrypted, 0, encrypted.Length);

@@ -327,6 +327,11 @@ namespace Rebex.Net
 					Array.Copy(record, 5 + this._blockSize, record, 5, dataEnd - 5 + this._macSize);
 				}
 			}
+			else if (dataEnd < 5)
+			{
+				// A stream-cipher record shorter than its MAC.
+				throw new TlsException(TlsAlertDescription.BadRecordMac);
+			}
 			// The MAC was computed over the plaintext length, so the header must carry that length
 			// before the check.
 			record[3] = (byte)(dataEnd - 5 >> 8);

@@ -245,7 +245,7 @@ namespace Rebex.Net
 			65536L, 99L, 
 			131072L, 101L, 
 			524288L, 20L, 
-			1L, 1L, 
+			1L, 3L, 
 			8L, 6L, 
 			16L, 8L, 
 			2048L, 17L, 

@@ -5,16 +5,22 @@ using System.Net;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.RegularExpressions;
+using Rebex.Security.Authentication;
 
 namespace Rebex.Net
 {
 	/// <summary>
 	/// Reaches the server through the CONNECT tunnel of an HTTP proxy, answering the proxy's 407
-	/// with Basic or Digest (RFC 7616, MD5) authentication. An HTTP proxy can't listen for a peer.
+	/// with Basic, Digest (RFC 7616, MD5) or NTLM (through the SSPI binding) authentication. An HTTP
+	/// proxy can't listen for a peer.
 	/// </summary>
 	internal class HttpConnectClient : ProxyClient
 	{
 		private static readonly Regex DigestParameter = new Regex("(\\w+)\\s*=\\s*(?:\"([^\"]*)\"|([^\\s,]*))");
+
+		// the NTLM credentials and context while its legs go over one connection
+		private CredHandle ntlmCredential;
+		private CtxtHandle ntlmContext;
 
 		public HttpConnectClient(Proxy proxy)
 			: base(proxy)
@@ -22,8 +28,9 @@ namespace Rebex.Net
 		}
 
 		/// <summary>
-		/// Asks for the tunnel; a 407 is answered once with the credentials on a new connection,
-		/// any other answer but 2xx raises the proxy's status line.
+		/// Asks for the tunnel; a 407 is answered once with the credentials on a new connection
+		/// (NTLM: its NEGOTIATE, then its AUTHENTICATE on the connection that brought the proxy's
+		/// CHALLENGE), any other answer but 2xx raises the proxy's status line.
 		/// </summary>
 		internal override void Connect(string serverName, IPAddress serverAddress, int serverPort)
 		{
@@ -32,28 +39,46 @@ namespace Rebex.Net
 				host = "[" + host + "]";
 			string target = host + ":" + serverPort.ToString(CultureInfo.InvariantCulture);
 			string authorization = "";
-			while (true)
+			bool keep = false;
+			try
 			{
-				OpenProxy();
-				Send(Encoding.ASCII.GetBytes("CONNECT " + target + " HTTP/1.1\r\nHost: " + target + "\r\n" + authorization + "\r\n"));
-
-				string statusLine = ReadLine();
-				string[] parts = statusLine.Split(' ');
-				int code;
-				if (!statusLine.StartsWith("HTTP/", StringComparison.Ordinal) || parts.Length < 2 || !int.TryParse(parts[1], NumberStyles.None, CultureInfo.InvariantCulture, out code))
-					throw new ProxySocketException(SocksMessages.InvalidHttpResponse, ProxySocketExceptionStatus.ServerProtocolViolation);
-				List<string> challenges = new List<string>();
-				for (string line = ReadLine(); line.Length > 0; line = ReadLine())
+				while (true)
 				{
-					if (line.StartsWith("Proxy-Authenticate:", StringComparison.OrdinalIgnoreCase))
-						challenges.Add(line.Substring(19).Trim());
-				}
+					if (!keep)
+						OpenProxy();
+					Send(Encoding.ASCII.GetBytes("CONNECT " + target + " HTTP/1.1\r\nHost: " + target + "\r\n" + authorization + "\r\n"));
 
-				if (code >= 200 && code < 300)
-					return;
-				if (code != 407 || authorization.Length > 0 || Proxy.UserName == null)
-					throw new ProxySocketException(string.Format(CultureInfo.InvariantCulture, SocksMessages.HttpProxyError, statusLine, code), ProxySocketExceptionStatus.ProtocolError);
-				authorization = "Proxy-Authorization: " + Authorize(challenges, target) + "\r\n";
+					string statusLine = ReadLine();
+					string[] parts = statusLine.Split(' ');
+					int code, length = 0;
+					if (!statusLine.StartsWith("HTTP/", StringComparison.Ordinal) || parts.Length < 2 || !int.TryParse(parts[1], NumberStyles.None, CultureInfo.InvariantCulture, out code))
+						throw new ProxySocketException(SocksMessages.InvalidHttpResponse, ProxySocketExceptionStatus.ServerProtocolViolation);
+					List<string> challenges = new List<string>();
+					for (string line = ReadLine(); line.Length > 0; line = ReadLine())
+					{
+						if (line.StartsWith("Proxy-Authenticate:", StringComparison.OrdinalIgnoreCase))
+							challenges.Add(line.Substring(19).Trim());
+						else if (line.StartsWith("Content-Length:", StringComparison.OrdinalIgnoreCase))
+							int.TryParse(line.Substring(15).Trim(), NumberStyles.None, CultureInfo.InvariantCulture, out length);
+					}
+
+					if (code >= 200 && code < 300)
+						return;
+					if (code != 407 || (authorization.Length > 0 && (this.ntlmContext == null || keep)) || Proxy.UserName == null)
+						throw new ProxySocketException(string.Format(CultureInfo.InvariantCulture, SocksMessages.HttpProxyError, statusLine, code), ProxySocketExceptionStatus.ProtocolError);
+					// the 407 that answers an NTLM NEGOTIATE keeps its connection: its body is skipped
+					keep = this.ntlmContext != null;
+					if (keep)
+						Read(length);
+					authorization = "Proxy-Authorization: " + Authorize(challenges, target) + "\r\n";
+				}
+			}
+			finally
+			{
+				if (this.ntlmContext != null)
+					this.ntlmContext.Dispose();
+				if (this.ntlmCredential != null)
+					this.ntlmCredential.Dispose();
 			}
 		}
 
@@ -66,8 +91,39 @@ namespace Rebex.Net
 				case ProxyAuthentication.Digest:
 					return Digest(challenges, target);
 				default:
-					// NTLM waits for the SSPI binding of the GSSAPI issue
-					throw new ProxySocketException("NTLM proxy authentication needs the SSPI binding (SspiAuthentication), which is not in the build.", ProxySocketExceptionStatus.UnclassifiableError);
+					return Ntlm(challenges);
+			}
+		}
+
+		/// <summary>
+		/// The NTLM message of the next leg, made by the SSPI binding: the NEGOTIATE first, then the
+		/// AUTHENTICATE that answers the proxy's CHALLENGE.
+		/// </summary>
+		private string Ntlm(List<string> challenges)
+		{
+			string challenge = challenges.Find(c => c.StartsWith("NTLM", StringComparison.OrdinalIgnoreCase));
+			if (challenge == null)
+				throw new ProxySocketException(SocksMessages.NoAcceptableAuthMethod, ProxySocketExceptionStatus.ProtocolError);
+			try
+			{
+				byte[] input = null;
+				if (this.ntlmContext == null)
+				{
+					this.ntlmCredential = SspiAuthentication.AcquireCredentials("NTLM", CredentialUse.Outbound, new AuthIdentity(Proxy.UserName, Proxy.Password, null));
+					this.ntlmContext = new CtxtHandle();
+				}
+				else
+				{
+					input = Convert.FromBase64String(challenge.Substring(4).Trim());
+				}
+				byte[] output;
+				SspiRequirements granted;
+				SspiAuthentication.InitializeContext(this.ntlmCredential, this.ntlmContext, "NTLM", "HTTP/" + Proxy.Host, SspiRequirements.Connection, input, out output, out granted);
+				return "NTLM " + Convert.ToBase64String(output);
+			}
+			catch (SspiException error)
+			{
+				throw new ProxySocketException(error.Message, ProxySocketExceptionStatus.UnclassifiableError, error);
 			}
 		}
 

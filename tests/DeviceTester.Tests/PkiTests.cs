@@ -5,6 +5,7 @@ using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Text.RegularExpressions;
+using Rebex;
 using Rebex.Security.Certificates;
 using Rebex.Security.Cryptography;
 using Rebex.Security.Cryptography.Pkcs;
@@ -205,6 +206,51 @@ namespace DeviceTester.Tests
             Assert.True(signed.Validate("x"));
             Assert.False(signed.Validate("y"));
             Assert.Equal(Read("pub.der"), signed.PublicKey.Encode());
+        }
+
+        // A CA (ca.pem, ca.key) and a leaf it issued with the serial number 0x0123 (l.pem, l.der,
+        // l.key); returns openssl's lines of the leaf's subject key identifier and modulus.
+        private string MakeIssuedCertificate()
+        {
+            return Openssl("openssl req -x509 -newkey rsa:1024 -nodes -days 1 -subj /CN=ca -keyout ca.key -out ca.pem"
+                + " && echo subjectKeyIdentifier=hash > ext.cnf && openssl req -new -newkey rsa:1024 -nodes -subj /O=Org/CN=leaf -keyout l.key"
+                + " | openssl x509 -req -CA ca.pem -CAkey ca.key -set_serial 0x0123 -days 1 -extfile ext.cnf -out l.pem"
+                + " && openssl x509 -in l.pem -outform DER -out l.der && openssl x509 -in l.pem -noout -ext subjectKeyIdentifier -modulus");
+        }
+
+        private static byte[] Hex(string text)
+        {
+            return StringHelper.HexToBytes(text.Replace(":", "").Trim());
+        }
+
+        [Fact]
+        public void OpensslCertificateGivesSubjectIssuerSerialNumberAndKey()
+        {
+            string[] printed = MakeIssuedCertificate().Split('\n');
+            var certificate = new Certificate(Read("l.der"));
+            Assert.Equal("CN=leaf, O=Org", certificate.GetSubject().ToString());
+            Assert.Equal("CN=ca", certificate.GetIssuer().ToString());
+            Assert.Equal(new byte[] { 0x01, 0x23 }, certificate.GetSerialNumber());
+            Assert.Equal(Hex(printed[1]), certificate.GetSubjectKeyIdentifier());
+            Assert.Equal(KeyAlgorithm.RSA, certificate.KeyAlgorithm);
+            Assert.Equal(Hex(printed[2].Substring("Modulus=".Length)), certificate.GetRSAParameters(false, true).Modulus);
+        }
+
+        [Theory]
+        [InlineData(AsymmetricKeyAlgorithmId.RSA, 2048, SignatureHashAlgorithm.SHA256)]
+        [InlineData(AsymmetricKeyAlgorithmId.DSA, 1024, SignatureHashAlgorithm.SHA1)]
+        public void CertificateSignedHereLoadsAndPassesOpensslVerify(AsymmetricKeyAlgorithmId algorithm, int bits, SignatureHashAlgorithm hash)
+        {
+            var name = new DistinguishedName(new X500DistinguishedName("CN=made here").RawData);
+            using (var key = new AsymmetricKeyAlgorithm())
+            {
+                key.GenerateKey(algorithm, bits);
+                var signer = new EE(hash, key);
+                var structure = new FE(signer, name, new byte[] { 0x05 }, name, signer.GetPublicKey(), new CertificateExtensionCollection(), DateTime.Now.AddHours(-1), DateTime.Now.AddDays(1));
+                File.WriteAllBytes(Path.Combine(dir, "c.der"), FC.W(structure));
+            }
+            Assert.Equal("CN=made here", new X509Certificate2(Read("c.der")).Subject);
+            Assert.Contains("c.pem: OK", Openssl("openssl x509 -inform DER -in c.der -out c.pem && openssl verify -CAfile c.pem c.pem"));
         }
 
         [Fact]

@@ -223,6 +223,8 @@ namespace DeviceTester.Tests
             return StringHelper.HexToBytes(text.Replace(":", "").Trim());
         }
 
+        private static readonly ObjectIdentifier SignedData = new ObjectIdentifier("1.2.840.113549.1.7.2");
+
         [Fact]
         public void OpensslCertificateGivesSubjectIssuerSerialNumberAndKey()
         {
@@ -251,6 +253,90 @@ namespace DeviceTester.Tests
             }
             Assert.Equal("CN=made here", new X509Certificate2(Read("c.der")).Subject);
             Assert.Contains("c.pem: OK", Openssl("openssl x509 -inform DER -in c.der -out c.pem && openssl verify -CAfile c.pem c.pem"));
+        }
+
+        [Fact]
+        public void FinderFindsAStoreCertificateByIssuerAndSerialNumberAndByKeyIdentifier()
+        {
+            string keyIdentifier = Openssl("openssl req -x509 -newkey rsa:1024 -nodes -days 1 -subj /CN=finder-" + Guid.NewGuid().ToString("N")
+                + " -set_serial 0x0456 -keyout k.pem -outform DER -out c.der && openssl x509 -inform DER -in c.der -noout -ext subjectKeyIdentifier").Split('\n')[1];
+            var added = new X509Certificate2(Read("c.der"));
+            using (var store = new X509Store(StoreName.My, StoreLocation.CurrentUser))
+            {
+                store.Open(OpenFlags.ReadWrite);
+                store.Add(added);
+                try
+                {
+                    var byIssuer = new SubjectIdentifier(new IssuerAndSerialNumber(new DistinguishedName(added.IssuerName.RawData), new byte[] { 0x04, 0x56 }));
+                    var byKey = new SubjectIdentifier(new Asn1OctetString(Hex(keyIdentifier)));
+                    foreach (SubjectIdentifier identifier in new[] { byIssuer, byKey })
+                    {
+                        CertificateChain chain = CertificateFinder.Default.Find(identifier, null);
+                        Assert.Equal(1, chain.Count);
+                        Assert.Equal(added.RawData, chain[0].GetRawCertData());
+                    }
+                }
+                finally
+                {
+                    store.Remove(added);
+                }
+            }
+        }
+
+        [Fact]
+        public void CertificateCollectionParsesOpensslPkcs7()
+        {
+            MakeIssuedCertificate();
+            Openssl("cat ca.pem l.pem > both.pem && openssl crl2pkcs7 -nocrl -certfile both.pem -outform DER -out p7.der && openssl x509 -in ca.pem -outform DER -out ca.der");
+            var choices = new RevocationInfoChoices();
+            EC.T(new TC(choices, SignedData), Read("p7.der"));
+            Assert.Equal(2, choices.Certificates.Count);
+            Assert.Equal(Read("ca.der"), choices.Certificates[0].GetRawCertData());
+            Assert.Equal(Read("l.der"), choices.Certificates[1].GetRawCertData());
+        }
+
+        [Fact]
+        public void OpensslCrlGivesTheRevokedSerialNumberAndDate()
+        {
+            MakeIssuedCertificate();
+            File.WriteAllText(Path.Combine(dir, "ca.cnf"), "[ca]\ndefault_ca=d\n[d]\ndatabase=index.txt\ndefault_md=sha256\ndefault_crl_days=1\n");
+            Openssl("touch index.txt && openssl ca -config ca.cnf -keyfile ca.key -cert ca.pem -revoke l.pem"
+                + " && openssl ca -config ca.cnf -keyfile ca.key -cert ca.pem -gencrl -out crl.pem && openssl crl2pkcs7 -in crl.pem -outform DER -out p7.der");
+            string revoked = File.ReadAllText(Path.Combine(dir, "index.txt")).Split('\t')[2];
+
+            var choices = new RevocationInfoChoices();
+            EC.T(new TC(choices, SignedData), Read("p7.der"));
+            RevokedCertificateCollection entries = choices.Crl[0].RevokedCertificates;
+            Assert.Single(entries);
+            Assert.Equal(new byte[] { 0x01, 0x23 }, entries[0].SerialNumber);
+            Assert.Equal(revoked, entries[0].RevocationDate.ToUniversalTime().ToString("yyMMddHHmmss'Z'"));
+        }
+
+        [Fact]
+        public void ChainIsValidOnlyWithItsRootTrustedAndTheServerNameMatching()
+        {
+            Openssl("openssl req -x509 -newkey rsa:1024 -nodes -days 1 -subj /CN=root-" + Guid.NewGuid().ToString("N")
+                + " -addext subjectAltName=DNS:*.example -keyout k.pem -outform DER -out c.der");
+            var chain = new CertificateChain();
+            chain.Add(new Certificate(Read("c.der")));
+            Assert.Equal(ValidationStatus.RootNotTrusted, chain.Validate("a.example", ValidationOptions.None).Status);
+
+            var root = new X509Certificate2(Read("c.der"));
+            using (var store = new X509Store(StoreName.Root, StoreLocation.CurrentUser))
+            {
+                store.Open(OpenFlags.ReadWrite);
+                store.Add(root);
+                try
+                {
+                    Assert.True(chain.Validate("a.example", ValidationOptions.None).Valid);
+                    ValidationResult mismatch = chain.Validate("a.b.example", ValidationOptions.None);
+                    Assert.Equal(new object[] { false, ValidationStatus.CnNotMatch }, new object[] { mismatch.Valid, mismatch.Status });
+                }
+                finally
+                {
+                    store.Remove(root);
+                }
+            }
         }
 
         [Fact]

@@ -301,15 +301,34 @@ namespace DeviceTester.Tests
             MakeIssuedCertificate();
             File.WriteAllText(Path.Combine(dir, "ca.cnf"), "[ca]\ndefault_ca=d\n[d]\ndatabase=index.txt\ndefault_md=sha256\ndefault_crl_days=1\n");
             Openssl("touch index.txt && openssl ca -config ca.cnf -keyfile ca.key -cert ca.pem -revoke l.pem"
-                + " && openssl ca -config ca.cnf -keyfile ca.key -cert ca.pem -gencrl -out crl.pem && openssl crl2pkcs7 -in crl.pem -outform DER -out p7.der");
+                + " && openssl ca -config ca.cnf -keyfile ca.key -cert ca.pem -gencrl -out crl.pem && openssl crl -in crl.pem -outform DER -out crl.der && openssl crl2pkcs7 -in crl.pem -outform DER -out p7.der");
             string revoked = File.ReadAllText(Path.Combine(dir, "index.txt")).Split('\t')[2];
 
             var choices = new RevocationInfoChoices();
             EC.T(new TC(choices, SignedData), Read("p7.der"));
             RevokedCertificateCollection entries = choices.Crl[0].RevokedCertificates;
             Assert.Single(entries);
+            Assert.Equal(Read("crl.der"), FC.W(choices.Crl[0]));
             Assert.Equal(new byte[] { 0x01, 0x23 }, entries[0].SerialNumber);
             Assert.Equal(revoked, entries[0].RevocationDate.ToUniversalTime().ToString("yyMMddHHmmss'Z'"));
+        }
+
+        [Fact]
+        public void OpensslCmsRecipientsParseWithIssuerAndSerialNumber()
+        {
+            MakeIssuedCertificate();
+            Openssl("openssl req -x509 -newkey ec -pkeyopt ec_paramgen_curve:P-256 -nodes -days 1 -subj /CN=ec -set_serial 0x0a02 -keyout ec.key -out ec.pem"
+                + " && echo text | openssl cms -encrypt -aes128 -outform DER -out m.der l.pem ec.pem");
+            var message = new EnvelopedData();
+            EC.T(new TC(message, new ObjectIdentifier("1.2.840.113549.1.7.3")), Read("m.der"));
+            Assert.Contains(BitConverter.ToString(FC.W(message.RecipientInfos)), BitConverter.ToString(Read("m.der")));
+
+            SubjectIdentifier rsaRecipient = ((KeyTransRecipientInfo)message.RecipientInfos[0]).RecipientIdentifier;
+            Assert.Equal("CN=ca", rsaRecipient.Issuer.ToString());
+            Assert.Equal(new byte[] { 0x01, 0x23 }, rsaRecipient.SerialNumber);
+            SubjectIdentifier ecRecipient = ((KeyAgreeRecipientInfo)message.RecipientInfos[1]).RecipientEncryptedKeys[0].SubjectId;
+            Assert.Equal("CN=ec", ecRecipient.Issuer.ToString());
+            Assert.Equal(new byte[] { 0x0a, 0x02 }, ecRecipient.SerialNumber);
         }
 
         [Fact]

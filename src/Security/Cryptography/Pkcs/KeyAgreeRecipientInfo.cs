@@ -1,0 +1,76 @@
+using System.Collections;
+using System.Security.Cryptography;
+
+namespace Rebex.Security.Cryptography.Pkcs
+{
+	/// <summary>
+	/// Recipients that share a content-encryption key agreed with the originator's key (RFC 5652,
+	/// section 6.2.2). It comes as the [1] alternative of RecipientInfo, so its SEQUENCE tag is
+	/// [1] when it is parsed:
+	/// <code>
+	/// KeyAgreeRecipientInfo ::= SEQUENCE {
+	///   version CMSVersion,  -- always set to 3
+	///   originator [0] EXPLICIT OriginatorIdentifierOrKey,
+	///   ukm [1] EXPLICIT UserKeyingMaterial OPTIONAL,
+	///   keyEncryptionAlgorithm KeyEncryptionAlgorithmIdentifier,
+	///   recipientEncryptedKeys RecipientEncryptedKeys }
+	/// </code>
+	/// </summary>
+	public class KeyAgreeRecipientInfo : RecipientInfo, UB
+	{
+		private Asn1Integer _version;
+		private OriginatorIdentifierOrKey _originator;
+		private Asn1OctetString _userKeyingMaterial;
+		private AlgorithmIdentifier _keyEncryptionAlgorithm;
+		private RecipientEncryptedKeyCollection _recipientEncryptedKeys;
+
+		internal KeyAgreeRecipientInfo()
+		{
+		}
+
+		internal RecipientEncryptedKeyCollection RecipientEncryptedKeys
+		{
+			get { return _recipientEncryptedKeys; }
+		}
+
+		void UB.UH(Asn1Type type, bool constructed, int index)
+		{
+			EC.V(Asn1Type.Tagged, type, constructed);
+		}
+
+		UB UB.VH(Asn1Type type, bool constructed, int index)
+		{
+			switch (index)
+			{
+				case 0: return _version = new Asn1Integer();
+				case 0x10000: return new XB(_originator = new OriginatorIdentifierOrKey(), 0);
+				case 0x10001: return new XB(_userKeyingMaterial = new Asn1OctetString(), 1);
+				case 1: return _keyEncryptionAlgorithm = new AlgorithmIdentifier();
+				case 2: return _recipientEncryptedKeys = new RecipientEncryptedKeyCollection();
+				default: return null;
+			}
+		}
+
+		void UB.WH(byte[] data, int offset, int count)
+		{
+		}
+
+		void UB.XH()
+		{
+			if (_version == null || _originator == null || _keyEncryptionAlgorithm == null || _recipientEncryptedKeys == null)
+				throw new CryptographicException("Invalid key agreement recipient info.");
+		}
+
+		void UB.YH(FC writer)
+		{
+			ArrayList items = new ArrayList();
+			items.Add(_version);
+			items.Add(new XB(_originator, 0));
+			if (_userKeyingMaterial != null)
+				items.Add(new XB(_userKeyingMaterial, 1));
+			items.Add(_keyEncryptionAlgorithm);
+			items.Add(_recipientEncryptedKeys);
+			writer.O(Asn1Type.Sequence, items);
+		}
+	}
+}

@@ -5,6 +5,7 @@ using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Text.RegularExpressions;
+using Rebex;
 using Rebex.Security.Certificates;
 using Rebex.Security.Cryptography;
 using Rebex.Security.Cryptography.Pkcs;
@@ -205,6 +206,156 @@ namespace DeviceTester.Tests
             Assert.True(signed.Validate("x"));
             Assert.False(signed.Validate("y"));
             Assert.Equal(Read("pub.der"), signed.PublicKey.Encode());
+        }
+
+        // A CA (ca.pem, ca.key) and a leaf it issued with the serial number 0x0123 (l.pem, l.der,
+        // l.key); returns openssl's lines of the leaf's subject key identifier and modulus.
+        private string MakeIssuedCertificate()
+        {
+            return Openssl("openssl req -x509 -newkey rsa:1024 -nodes -days 1 -subj /CN=ca -keyout ca.key -out ca.pem"
+                + " && echo subjectKeyIdentifier=hash > ext.cnf && openssl req -new -newkey rsa:1024 -nodes -subj /O=Org/CN=leaf -keyout l.key"
+                + " | openssl x509 -req -CA ca.pem -CAkey ca.key -set_serial 0x0123 -days 1 -extfile ext.cnf -out l.pem"
+                + " && openssl x509 -in l.pem -outform DER -out l.der && openssl x509 -in l.pem -noout -ext subjectKeyIdentifier -modulus");
+        }
+
+        private static byte[] Hex(string text)
+        {
+            return StringHelper.HexToBytes(text.Replace(":", "").Trim());
+        }
+
+        private static readonly ObjectIdentifier SignedData = new ObjectIdentifier("1.2.840.113549.1.7.2");
+
+        [Fact]
+        public void OpensslCertificateGivesSubjectIssuerSerialNumberAndKey()
+        {
+            string[] printed = MakeIssuedCertificate().Split('\n');
+            var certificate = new Certificate(Read("l.der"));
+            Assert.Equal("CN=leaf, O=Org", certificate.GetSubject().ToString());
+            Assert.Equal("CN=ca", certificate.GetIssuer().ToString());
+            Assert.Equal(new byte[] { 0x01, 0x23 }, certificate.GetSerialNumber());
+            Assert.Equal(Hex(printed[1]), certificate.GetSubjectKeyIdentifier());
+            Assert.Equal(KeyAlgorithm.RSA, certificate.KeyAlgorithm);
+            Assert.Equal(Hex(printed[2].Substring("Modulus=".Length)), certificate.GetRSAParameters(false, true).Modulus);
+        }
+
+        [Theory]
+        [InlineData(AsymmetricKeyAlgorithmId.RSA, 2048, SignatureHashAlgorithm.SHA256)]
+        [InlineData(AsymmetricKeyAlgorithmId.DSA, 1024, SignatureHashAlgorithm.SHA1)]
+        public void CertificateSignedHereLoadsAndPassesOpensslVerify(AsymmetricKeyAlgorithmId algorithm, int bits, SignatureHashAlgorithm hash)
+        {
+            var name = new DistinguishedName(new X500DistinguishedName("CN=made here").RawData);
+            using (var key = new AsymmetricKeyAlgorithm())
+            {
+                key.GenerateKey(algorithm, bits);
+                var signer = new EE(hash, key);
+                var structure = new FE(signer, name, new byte[] { 0x05 }, name, signer.GetPublicKey(), new CertificateExtensionCollection(), DateTime.Now.AddHours(-1), DateTime.Now.AddDays(1));
+                File.WriteAllBytes(Path.Combine(dir, "c.der"), FC.W(structure));
+            }
+            Assert.Equal("CN=made here", new X509Certificate2(Read("c.der")).Subject);
+            Assert.Contains("c.pem: OK", Openssl("openssl x509 -inform DER -in c.der -out c.pem && openssl verify -CAfile c.pem c.pem"));
+        }
+
+        [Fact]
+        public void FinderFindsAStoreCertificateByIssuerAndSerialNumberAndByKeyIdentifier()
+        {
+            string keyIdentifier = Openssl("openssl req -x509 -newkey rsa:1024 -nodes -days 1 -subj /CN=finder-" + Guid.NewGuid().ToString("N")
+                + " -set_serial 0x0456 -keyout k.pem -outform DER -out c.der && openssl x509 -inform DER -in c.der -noout -ext subjectKeyIdentifier").Split('\n')[1];
+            var added = new X509Certificate2(Read("c.der"));
+            using (var store = new X509Store(StoreName.My, StoreLocation.CurrentUser))
+            {
+                store.Open(OpenFlags.ReadWrite);
+                store.Add(added);
+                try
+                {
+                    var byIssuer = new SubjectIdentifier(new IssuerAndSerialNumber(new DistinguishedName(added.IssuerName.RawData), new byte[] { 0x04, 0x56 }));
+                    var byKey = new SubjectIdentifier(new Asn1OctetString(Hex(keyIdentifier)));
+                    foreach (SubjectIdentifier identifier in new[] { byIssuer, byKey })
+                    {
+                        CertificateChain chain = CertificateFinder.Default.Find(identifier, null);
+                        Assert.Equal(1, chain.Count);
+                        Assert.Equal(added.RawData, chain[0].GetRawCertData());
+                    }
+                }
+                finally
+                {
+                    store.Remove(added);
+                }
+            }
+        }
+
+        [Fact]
+        public void CertificateCollectionParsesOpensslPkcs7()
+        {
+            MakeIssuedCertificate();
+            Openssl("cat ca.pem l.pem > both.pem && openssl crl2pkcs7 -nocrl -certfile both.pem -outform DER -out p7.der && openssl x509 -in ca.pem -outform DER -out ca.der");
+            var choices = new RevocationInfoChoices();
+            EC.T(new TC(choices, SignedData), Read("p7.der"));
+            Assert.Equal(2, choices.Certificates.Count);
+            Assert.Equal(Read("ca.der"), choices.Certificates[0].GetRawCertData());
+            Assert.Equal(Read("l.der"), choices.Certificates[1].GetRawCertData());
+        }
+
+        [Fact]
+        public void OpensslCrlGivesTheRevokedSerialNumberAndDate()
+        {
+            MakeIssuedCertificate();
+            File.WriteAllText(Path.Combine(dir, "ca.cnf"), "[ca]\ndefault_ca=d\n[d]\ndatabase=index.txt\ndefault_md=sha256\ndefault_crl_days=1\n");
+            Openssl("touch index.txt && openssl ca -config ca.cnf -keyfile ca.key -cert ca.pem -revoke l.pem"
+                + " && openssl ca -config ca.cnf -keyfile ca.key -cert ca.pem -gencrl -out crl.pem && openssl crl -in crl.pem -outform DER -out crl.der && openssl crl2pkcs7 -in crl.pem -outform DER -out p7.der");
+            string revoked = File.ReadAllText(Path.Combine(dir, "index.txt")).Split('\t')[2];
+
+            var choices = new RevocationInfoChoices();
+            EC.T(new TC(choices, SignedData), Read("p7.der"));
+            RevokedCertificateCollection entries = choices.Crl[0].RevokedCertificates;
+            Assert.Single(entries);
+            Assert.Equal(Read("crl.der"), FC.W(choices.Crl[0]));
+            Assert.Equal(new byte[] { 0x01, 0x23 }, entries[0].SerialNumber);
+            Assert.Equal(revoked, entries[0].RevocationDate.ToUniversalTime().ToString("yyMMddHHmmss'Z'"));
+        }
+
+        [Fact]
+        public void OpensslCmsRecipientsParseWithIssuerAndSerialNumber()
+        {
+            MakeIssuedCertificate();
+            Openssl("openssl req -x509 -newkey ec -pkeyopt ec_paramgen_curve:P-256 -nodes -days 1 -subj /CN=ec -set_serial 0x0a02 -keyout ec.key -out ec.pem"
+                + " && echo text | openssl cms -encrypt -aes128 -outform DER -out m.der l.pem ec.pem");
+            var message = new EnvelopedData();
+            EC.T(new TC(message, new ObjectIdentifier("1.2.840.113549.1.7.3")), Read("m.der"));
+            Assert.Contains(BitConverter.ToString(FC.W(message.RecipientInfos)), BitConverter.ToString(Read("m.der")));
+
+            SubjectIdentifier rsaRecipient = ((KeyTransRecipientInfo)message.RecipientInfos[0]).RecipientIdentifier;
+            Assert.Equal("CN=ca", rsaRecipient.Issuer.ToString());
+            Assert.Equal(new byte[] { 0x01, 0x23 }, rsaRecipient.SerialNumber);
+            SubjectIdentifier ecRecipient = ((KeyAgreeRecipientInfo)message.RecipientInfos[1]).RecipientEncryptedKeys[0].SubjectId;
+            Assert.Equal("CN=ec", ecRecipient.Issuer.ToString());
+            Assert.Equal(new byte[] { 0x0a, 0x02 }, ecRecipient.SerialNumber);
+        }
+
+        [Fact]
+        public void ChainIsValidOnlyWithItsRootTrustedAndTheServerNameMatching()
+        {
+            Openssl("openssl req -x509 -newkey rsa:1024 -nodes -days 1 -subj /CN=root-" + Guid.NewGuid().ToString("N")
+                + " -addext subjectAltName=DNS:*.example -keyout k.pem -outform DER -out c.der");
+            var chain = new CertificateChain();
+            chain.Add(new Certificate(Read("c.der")));
+            Assert.Equal(ValidationStatus.RootNotTrusted, chain.Validate("a.example", ValidationOptions.None).Status);
+
+            var root = new X509Certificate2(Read("c.der"));
+            using (var store = new X509Store(StoreName.Root, StoreLocation.CurrentUser))
+            {
+                store.Open(OpenFlags.ReadWrite);
+                store.Add(root);
+                try
+                {
+                    Assert.True(chain.Validate("a.example", ValidationOptions.None).Valid);
+                    ValidationResult mismatch = chain.Validate("a.b.example", ValidationOptions.None);
+                    Assert.Equal(new object[] { false, ValidationStatus.CnNotMatch }, new object[] { mismatch.Valid, mismatch.Status });
+                }
+                finally
+                {
+                    store.Remove(root);
+                }
+            }
         }
 
         [Fact]

@@ -170,6 +170,26 @@ namespace DeviceTester.Tests
             Assert.Equal(new byte[] { 1, 2, 3 }, new ClientKeyExchangeHandshake(buffer, 3, sent.Length).GetEncryptedSecret(0x0303));
         }
 
+        // RSA key exchange: the client encrypts its pre-master secret with the server's public key,
+        // the server decrypts it with its private key.
+        [Fact]
+        public void ClientKeyExchangeCarriesThePreMasterSecretToTheRsaKey()
+        {
+            using (var server = new AsymmetricKeyAlgorithm())
+            using (var client = new AsymmetricKeyAlgorithm())
+            {
+                server.GenerateKey(AsymmetricKeyAlgorithmId.RSA, 1024);
+                client.ImportKey(server.GetPublicKey());
+                var sent = new ClientKeyExchangeHandshake(0x0303);
+                sent.Encrypt(0x0303, client);
+                byte[] buffer = new byte[sent.Length];
+                sent.Write(buffer, 0);
+                var received = new ClientKeyExchangeHandshake(buffer, 0, buffer.Length);
+                received.Decrypt(0x0303, server);
+                Assert.Equal(sent.PreMasterSecret, received.PreMasterSecret);
+            }
+        }
+
         private static RecordProtection[] Protections(bool blockCipher, TlsProtocol protocol)
         {
             byte[] key = new byte[16], iv = new byte[16];

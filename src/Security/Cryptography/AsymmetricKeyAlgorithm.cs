@@ -282,10 +282,13 @@ namespace Rebex.Security.Cryptography
 		}
 
 		/// <summary>
-		/// For Diffie-Hellman, returns our public value; the data must be empty.
+		/// For RSA, encrypts the data (PKCS #1 v1.5, as TLS's RSA key exchange does); for
+		/// Diffie-Hellman, returns our public value, and the data must be empty.
 		/// </summary>
 		public byte[] Encrypt(byte[] data)
 		{
+			if (_algorithm == AsymmetricKeyAlgorithmId.RSA)
+				return ((RSA)Key).Encrypt(data, RSAEncryptionPadding.Pkcs1);
 			EnsureDiffieHellman();
 			if (data == null || data.Length != 0)
 				throw new ArgumentException("Diffie-Hellman takes no data to encrypt.", "data");
@@ -293,10 +296,13 @@ namespace Rebex.Security.Cryptography
 		}
 
 		/// <summary>
-		/// For Diffie-Hellman, returns the secret agreed with the peer's public value.
+		/// For RSA, decrypts data that Encrypt encrypted; for Diffie-Hellman, returns the secret
+		/// agreed with the peer's public value.
 		/// </summary>
 		public byte[] Decrypt(byte[] data)
 		{
+			if (_algorithm == AsymmetricKeyAlgorithmId.RSA)
+				return ((RSA)Key).Decrypt(data, RSAEncryptionPadding.Pkcs1);
 			EnsureDiffieHellman();
 			if (data == null)
 				throw new ArgumentNullException("data");

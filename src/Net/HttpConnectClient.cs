@@ -2,10 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Net;
-using System.Security.Cryptography;
 using System.Text;
 using System.Text.RegularExpressions;
 using Rebex.Security.Authentication;
+using Rebex.Security.Cryptography;
 
 namespace Rebex.Net
 {
@@ -146,8 +146,7 @@ namespace Rebex.Net
 				parameters.TryGetValue("nonce", out nonce);
 
 				byte[] random = new byte[16];
-				using (RandomNumberGenerator generator = RandomNumberGenerator.Create())
-					generator.GetBytes(random);
+				CryptoHelper.GetRandomBytes(random, 0, random.Length);
 				string cnonce = Hex(random);
 				string ha1 = Md5Hex(Proxy.UserName + ":" + realm + ":" + Proxy.Password);
 				string ha2 = Md5Hex("CONNECT:" + target);
@@ -167,8 +166,7 @@ namespace Rebex.Net
 
 		private static string Md5Hex(string text)
 		{
-			using (MD5 md5 = MD5.Create())
-				return Hex(md5.ComputeHash(Encoding.UTF8.GetBytes(text)));
+			return Hex(HashingAlgorithm.ComputeHash(HashingAlgorithmId.MD5, Encoding.UTF8.GetBytes(text)));
 		}
 
 		private static string Hex(byte[] data)

@@ -181,6 +181,24 @@ namespace DeviceTester.Tests
         }
 
         [Fact]
+        public void DsaSignatureIntegersAreWrittenInTheirMinimalForm()
+        {
+            // r starts 00 10, so its leading zero goes; s starts 9A, so it gets a zero in front
+            byte[] raw = new byte[40];
+            raw[1] = 0x10;
+            raw[20] = 0x9A;
+            byte[] expected = new byte[46];
+            expected[0] = 0x30; expected[1] = 44;
+            expected[2] = 0x02; expected[3] = 19; expected[4] = 0x10;
+            expected[23] = 0x02; expected[24] = 21; expected[26] = 0x9A;
+            byte[] der = CryptoHelper.EncodeSignature(raw, KeyAlgorithm.DSA);
+            Assert.Equal(expected, der);
+            var decoded = new MF();
+            EC.T(decoded, der);
+            Assert.Equal(raw, decoded.NO());
+        }
+
+        [Fact]
         public void OpensslRequestParsesValidatesAndEncodesBack()
         {
             Openssl("openssl req -new -newkey rsa:2048 -nodes -subj /O=Org/CN=name -addext subjectAltName=DNS:a.example,DNS:b.example -keyout k.pem -outform DER -out r.der"
@@ -196,6 +214,9 @@ namespace DeviceTester.Tests
 
             der[der.Length - 1] ^= 1;
             Assert.False(new CertificationRequest(der).Validate());
+
+            Openssl("openssl req -new -key k.pem -subj /CN=plain -outform DER -out plain.der");
+            Assert.Null(new CertificationRequest(Read("plain.der")).GetAlternativeHostnames());
         }
 
         [Fact]
@@ -236,6 +257,9 @@ namespace DeviceTester.Tests
             Assert.Equal(Hex(printed[1]), certificate.GetSubjectKeyIdentifier());
             Assert.Equal(KeyAlgorithm.RSA, certificate.KeyAlgorithm);
             Assert.Equal(Hex(printed[2].Substring("Modulus=".Length)), certificate.GetRSAParameters(false, true).Modulus);
+
+            Openssl("openssl req -x509 -newkey ec -pkeyopt ec_paramgen_curve:P-256 -nodes -days 1 -subj /CN=ec -keyout ec.key -outform DER -out ec.der");
+            Assert.Throws<CertificateException>(() => new Certificate(Read("ec.der")).GetRSAParameters(false, true));
         }
 
         [Theory]

@@ -109,9 +109,10 @@ namespace Rebex.Security.Certificates
 		/// </summary>
 		public RSAParameters GetRSAParameters(bool includePrivateParameters, bool silent)
 		{
-			RSA rsa = (includePrivateParameters ? PrivateKey(silent) : _certificate.PublicKey.Key) as RSA;
-			if (rsa == null)
+			// Checked first: the framework can't make a key object of every other algorithm
+			if (KeyAlgorithm != KeyAlgorithm.RSA)
 				throw new CertificateException("The certificate's key is not an RSA key.");
+			RSA rsa = (RSA)(includePrivateParameters ? PrivateKey(silent) : _certificate.PublicKey.Key);
 			return rsa.ExportParameters(includePrivateParameters);
 		}
 

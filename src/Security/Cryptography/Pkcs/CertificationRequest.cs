@@ -64,6 +64,8 @@ namespace Rebex.Security.Cryptography.Pkcs
 			{
 				request = ParseBase64Encoded(request);
 			}
+			// Starts empty, as for a new request; an extension request attribute replaces it.
+			this.attributes = new CertificateExtensionCollection();
 			// Parsing runs through the UB callbacks below. XH throws if any element is missing.
 			EC.T(this, request);
 		}

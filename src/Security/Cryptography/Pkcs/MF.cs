@@ -20,16 +20,16 @@ internal class MF : UB {
 		if (signature.Length != 40) {
 			throw new ArgumentException("Invalid signature.", "signature");
 		}
-		// A set high bit would read as negative, so a zero byte is put in front. For example, a
-		// first byte of 0x9A gives 21 bytes: 00 9A followed by the other 19.
-		int rPadding = signature[0] >> 7;
-		int sPadding = signature[20] >> 7;
-		byte[] rBytes = new byte[20 + rPadding];
-		byte[] sBytes = new byte[20 + sPadding];
-		Array.Copy(signature, 0, rBytes, rBytes.Length - 20, 20);
-		Array.Copy(signature, 20, sBytes, sBytes.Length - 20, 20);
-		r = new Asn1Integer(rBytes);
-		s = new Asn1Integer(sBytes);
+		// Each value is unsigned and written in its minimal form: its leading zero bytes are
+		// dropped, and a set high bit, which would read as negative, gets one zero byte in front.
+		// For example, a first byte of 0x9A gives 21 bytes (00 9A followed by the other 19), and
+		// a value starting 00 10 gives 19.
+		byte[] rBytes = new byte[20];
+		byte[] sBytes = new byte[20];
+		Array.Copy(signature, 0, rBytes, 0, 20);
+		Array.Copy(signature, 20, sBytes, 0, 20);
+		r = new Asn1Integer(rBytes, false);
+		s = new Asn1Integer(sBytes, false);
 	}
 
 	public byte[] NO() {

@@ -23,7 +23,8 @@ namespace Rebex.Net
 		/// <summary>
 		/// Loads an RSA or DSA key file in one of the formats of <see cref="SshPrivateKeyFormat"/>,
 		/// found from its contents: PEM or DER (PKCS #1, DSA, PKCS #8 plain or encrypted), PuTTY
-		/// .ppk or OpenSSH. The password decrypts an encrypted key; it may be null for others.
+		/// .ppk or OpenSSH (without a passphrase). The password decrypts an encrypted key; it may be
+		/// null for others.
 		/// </summary>
 		/// <exception cref="CryptographicException">The file is no supported key, or the password
 		/// does not decrypt it.</exception>

@@ -60,7 +60,7 @@ namespace DeviceTester.Tests
 
         // key files that .ci/run makes with ssh-keygen and puttygen and puts in the user's authorized_keys
         [Theory]
-        [InlineData("rsa_pem", false)]
+        [InlineData("rsa_pem", true)]
         [InlineData("rsa_pkcs8", true)]
         [InlineData("rsa_openssh", false)]
         [InlineData("rsa.ppk", false)]
@@ -74,10 +74,12 @@ namespace DeviceTester.Tests
             }
         }
 
-        [Fact]
-        public void WrongKeyPassphraseIsTheLoadersError()
+        [Theory]
+        [InlineData("rsa_pkcs8")]
+        [InlineData("rsa_pem")]
+        public void WrongKeyPassphraseIsTheLoadersError(string file)
         {
-            var ex = Assert.Throws<CryptographicException>(() => new SshPrivateKey(Path.Combine(TestSettings.SshKeys, "rsa_pkcs8"), "wrong"));
+            var ex = Assert.Throws<CryptographicException>(() => new SshPrivateKey(Path.Combine(TestSettings.SshKeys, file), "wrong"));
             Assert.Contains("password is wrong", ex.Message);
         }
 

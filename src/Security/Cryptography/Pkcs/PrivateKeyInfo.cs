@@ -11,8 +11,9 @@ namespace Rebex.Security.Cryptography.Pkcs
 	/// A private key in the PKCS #8 form: SEQUENCE { version INTEGER, privateKeyAlgorithm
 	/// AlgorithmIdentifier, privateKey OCTET STRING, attributes [0] OPTIONAL }. An RSA key holds an
 	/// RSAPrivateKey, a DSA key the INTEGER X with P, Q and G in the algorithm's parameters.
-	/// <see cref="Load"/> reads key files: PEM or DER (PKCS #1 RSA, DSA, PKCS #8 plain or
-	/// encrypted with PBES1 or PBES2), PuTTY .ppk (versions 2 and 3) and OpenSSH's own format.
+	/// <see cref="Load"/> reads key files: PEM or DER (PKCS #1 RSA and DSA, plain or, in PEM,
+	/// encrypted; PKCS #8 plain or encrypted with PBES1 or PBES2), PuTTY .ppk (versions 2 and 3)
+	/// and OpenSSH's own format without a passphrase.
 	/// </summary>
 	public class PrivateKeyInfo : UB
 	{
@@ -130,6 +131,8 @@ namespace Rebex.Security.Cryptography.Pkcs
 				case PrivateKeyFormat.OpenSsh:
 					return LoadOpenSsh(Pem(text));
 				case PrivateKeyFormat.Base64Pkcs8:
+					if (text.Contains("Proc-Type: 4,ENCRYPTED"))
+						return LoadEncryptedPem(text, password);
 					return LoadDer(Pem(text), password);
 				default:
 					return LoadDer(data, password);
@@ -137,7 +140,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 		}
 
 		/// <summary>
-		/// The content of the first PEM block. Encrypted PEM headers (Proc-Type) are not read.
+		/// The content of the first PEM block, one without headers.
 		/// </summary>
 		private static byte[] Pem(string text)
 		{
@@ -148,8 +151,6 @@ namespace Rebex.Security.Cryptography.Pkcs
 				throw new CryptographicException("Invalid PEM key file.");
 
 			string body = text.Substring(start, end - start);
-			if (body.Contains("Proc-Type:"))
-				throw new CryptographicException("Encrypted PEM keys are not supported; use an encrypted PKCS #8 key.");
 			try
 			{
 				return Convert.FromBase64String(body);
@@ -158,6 +159,24 @@ namespace Rebex.Security.Cryptography.Pkcs
 			{
 				throw new CryptographicException("Invalid Base-64 encoding of a key.", e);
 			}
+		}
+
+		/// <summary>
+		/// Decrypts an OpenSSL PEM key with Proc-Type and DEK-Info headers (AES or DES-EDE3 in CBC
+		/// mode) through BouncyCastle's PEM reader, then reads it as an unencrypted key.
+		/// </summary>
+		private static PrivateKeyInfo LoadEncryptedPem(string text, string password)
+		{
+			Org.BouncyCastle.Crypto.AsymmetricCipherKeyPair pair;
+			try
+			{
+				pair = (Org.BouncyCastle.Crypto.AsymmetricCipherKeyPair)new Org.BouncyCastle.OpenSsl.PemReader(new StringReader(text), new PemPasswordFinder(password)).ReadObject();
+			}
+			catch (Exception e)
+			{
+				throw new CryptographicException(WrongPassword, e);
+			}
+			return LoadDer(Org.BouncyCastle.Pkcs.PrivateKeyInfoFactory.CreatePrivateKeyInfo(pair.Private).GetEncoded(), null);
 		}
 
 		private static PrivateKeyInfo LoadDer(byte[] der, string password)

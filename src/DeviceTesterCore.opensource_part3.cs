@@ -70,15 +70,15 @@ namespace Rebex
         }
 
         /// <summary>
-        /// Path to the item: the remote path when uploading, otherwise the local path.
+        /// Path to the item: the remote path when uploading or listing, otherwise the local path.
         /// </summary>
         public string Path
         {
             get
             {
-                // Uploading reports the remote path as the destination; every other action reports
-                // the local path.
-                return this.Action == TransferAction.Uploading
+                // Uploading reports the remote path as the destination and listing reports the listed
+                // remote path; every other action reports the local path.
+                return this.Action == TransferAction.Uploading || this.Action == TransferAction.Listing
                     ? this.RemotePath
                     : this.LocalPath;
             }

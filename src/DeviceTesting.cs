@@ -550,7 +550,20 @@ namespace Rebex
 					return false;
 				}
 			}
-			val = Convert.ToByte(str, 16);
+			if (str.Length == 0)
+			{
+				val = 0;
+				return false;
+			}
+			try
+			{
+				val = Convert.ToByte(str, 16);
+			}
+			catch (OverflowException)
+			{
+				val = 0;
+				return false;
+			}
 			return true;
 		}
 	}

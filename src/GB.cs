@@ -150,8 +150,7 @@ namespace Rebex {
                     return false;
                 }
             }
-            value = Convert.ToByte(str, 16);
-            return true;
+            return Byte.TryParse(str, System.Globalization.NumberStyles.AllowHexSpecifier, System.Globalization.CultureInfo.InvariantCulture, out value);
         }
     }
 }

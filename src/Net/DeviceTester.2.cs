@@ -330,11 +330,15 @@ private static void InvokeCallback<T>(object data){
 object[]items=(object[])data;
 System.Action<T>callback=(System.Action<T>)items[0];
 T state=(T)items[1];
+try{
 callback(state);
+}
+finally{
 // Slot 2 holds the Send wait handle, or null when the call came from Post.
 System.Threading.ManualResetEvent done=(System.Threading.ManualResetEvent)items[2];
 if(done!=null){
 done.Set();
+}
 }
 }
 #endregion InvokeCallback
@@ -344,11 +348,15 @@ object[]items=(object[])data;
 System.EventHandler<T>handler=(System.EventHandler<T>)items[0];
 object sender=items[1];
 T args=(T)items[2];
+try{
 handler(sender,args);
+}
+finally{
 // Slot 3 holds the Send wait handle, or null when the call came from Post.
 System.Threading.ManualResetEvent done=(System.Threading.ManualResetEvent)items[3];
 if(done!=null){
 done.Set();
+}
 }
 }
 #endregion InvokeEventHandler

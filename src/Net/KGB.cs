@@ -98,7 +98,7 @@ namespace Rebex.Net
 
                 // Buffered bytes count as connected even after the channel has left Connected, so
                 // callers can still read data that arrived before the close.
-                if (Available > 0)
+                if (_channel.Available > 0)
                     return true;
 
                 return _channel.State == SshChannelState.Connected;

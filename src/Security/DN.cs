@@ -190,7 +190,7 @@ namespace Rebex.Security {
                 index++;
             }
             if (needsQuotes) {
-                return "\"" + value + "\"";
+                return "\"" + value.Replace("\"", "\"\"") + "\"";
             }
             return value;
         }

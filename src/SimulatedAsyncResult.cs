@@ -239,7 +239,18 @@ namespace Rebex
 				Interlocked.Exchange(ref _completed, 1);
 				// The event is set before the callback runs, so a callback that calls End does not
 				// block.
-				bool _ = _asyncWaitHandle.Set();
+				ManualResetEvent handle = _asyncWaitHandle;
+				if (handle != null)
+				{
+					try
+					{
+						bool _ = handle.Set();
+					}
+					catch (ObjectDisposedException)
+					{
+						// The caller closed the handle before the method finished.
+					}
+				}
 
 				// The callback runs on the pooled thread, which stays busy until the callback
 				// returns.

@@ -71,7 +71,7 @@ namespace Rebex.TerminalEmulation
 			{
 				// Only the control constructor creates a cache; other surfaces ignore size
 				// changes.
-				if (cache == null)
+				if (disposed || cache == null)
 					return;
 
 				graphics.Dispose();
@@ -106,6 +106,9 @@ namespace Rebex.TerminalEmulation
 			if (disposed)
 				return;
 			disposed = true;
+
+			if (disposing && control != null)
+				control.SizeChanged -= OnControlSizeChanged;
 
 			if (disposing && disposeOwner)
 			{

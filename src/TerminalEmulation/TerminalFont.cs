@@ -848,7 +848,7 @@ namespace Rebex.TerminalEmulation
 					// offset underscores in transparent mode.
 					if ((code & 4) != 0)
 					{
-						if (mCharactersArea.Height >= 16)
+						if (mCharactersArea.Height >= 16 && mFontsH != null)
 						{
 							// Marks the font as changed so the following checks restore the styled
 							// font after the underscores.

@@ -590,6 +590,8 @@ namespace Rebex.TerminalEmulation
 				// Each pass waits only for the time left, so the whole call stays within
 				// maximumWaitTime no matter how many small chunks come in.
 				int currtimeout = selecttimeout - Environment.TickCount;
+				if (currtimeout < 0)
+					currtimeout = 0;
 
 				// read bytes, handle commands
 				int receiveResult = _scripting.ReadData(currtimeout);
@@ -603,6 +605,8 @@ namespace Rebex.TerminalEmulation
 					{
 						return match;
 					}
+					if (currtimeout == 0)
+						break;
 				}
 				else if (receiveResult == 0)
 				{

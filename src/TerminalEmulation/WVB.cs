@@ -1755,7 +1755,7 @@ namespace Rebex.TerminalEmulation
 					}
 					else
 					{
-						this.history.RemoveRange(0, this.rows);
+						this.history.RemoveRange(0, Math.Min(this.rows, this.history.Count));
 						if (this.history.Count < this.historySize - 1)
 						{
 							historyChanged = true;

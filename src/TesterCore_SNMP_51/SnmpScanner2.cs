@@ -190,7 +190,7 @@ namespace TesterCore_SNMP_51
 			try
 			{
 				// A null result or an exception from this probe is treated the same way, as an
-				// unreachable or non-responding host. Either way the scan falls through to the
+				// unreachable or non-responding host. With CheckFirstOid set, either way the scan falls through to the
 				// single "No result for all OIDs." line.
 				oid = provider.Get("1.3.6.1.2.1.1.2.0", "");
 			}
@@ -198,12 +198,13 @@ namespace TesterCore_SNMP_51
 			{
 			}
 
-			// When CheckFirstOid is false, no query is sent at all and only the "No result for all
-			// OIDs." line is returned. Turning this flag off therefore disables the scan; it does
-			// not skip the check.
-			if (CheckFirstOid && oid != null)
+			// When CheckFirstOid is false, the probe result is ignored and every query is sent.
+			// When it is true, a host that does not answer the probe gets only the "No result for
+			// all OIDs." line.
+			if (!CheckFirstOid || oid != null)
 			{
-				// An empty query list is only reported once the host has answered the probe.
+				// An empty query list is only reported once the host has answered the probe, or
+				// when the check is off.
 				if (queries.Count == 0)
 				{
 					data.Add("No OIDs selected");

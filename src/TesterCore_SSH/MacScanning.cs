@@ -69,10 +69,11 @@ namespace TesterCore_SSH
 		public static List<Dictionary<string,string>> scanMac(string hostname, string dataType, string login, string password, int timeout)
 		{
 			List < Dictionary < string, string >> xmlResult = new List<Dictionary<string, string>>();
+			Ssh myShell = null;
 			try
 			{
 
-				Ssh myShell = new Ssh();
+				myShell = new Ssh();
 				myShell.Timeout = timeout;
 				myShell.Connect(hostname);
 				myShell.Login(login, password);
@@ -109,6 +110,11 @@ namespace TesterCore_SSH
 					entryEquipment["XML"] = (string)ex.Data["xml"];
 				xmlResult.Add(entryEquipment);
 				return xmlResult;
+			}
+			finally
+			{
+				if (myShell != null)
+					myShell.Dispose();
 			}
 		}
 

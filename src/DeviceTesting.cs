@@ -240,7 +240,18 @@ namespace Rebex
 				// AsyncWaitHandle sees IsCompleted as true. The callback runs after Set, so it can
 				// call End without blocking.
 				Interlocked.Exchange(ref _completed, 1);
-				_ready.Set();
+				ManualResetEvent ready = _ready;
+				if (ready != null)
+				{
+					try
+					{
+						ready.Set();
+					}
+					catch (ObjectDisposedException)
+					{
+						// The caller closed the handle before the method finished.
+					}
+				}
 				if (_callback != null)
 				{
 					// The callback runs on the helper thread, before the slot is cleared for

@@ -2956,8 +2956,8 @@ namespace Rebex.TerminalEmulation
             if (maximumWaitTime < 0)
                 maximumWaitTime = 0;
 
-            // The wait ends at a fixed deadline, and each pass waits only for the time left. A
-            // non-positive remainder ends the loop through a zero result.
+            // The wait ends at a fixed deadline, and each pass waits only for the time left. Once
+            // no time is left, one last read ends the loop.
             int time = System.Environment.TickCount + maximumWaitTime;
             bool found = false;
             do
@@ -2978,6 +2978,8 @@ namespace Rebex.TerminalEmulation
                     found = true;
                     break;
                 }
+                if (maximumWaitInterval <= 0)
+                    break;
             } while (true);
             return found;
         }

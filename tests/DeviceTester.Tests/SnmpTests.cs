@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Net;
 using TesterCore_SNMP_51;
 using Xunit;
 
@@ -18,6 +19,9 @@ namespace DeviceTester.Tests
             var result = new SnmpScanner(Host, 2, 0, Community, null, null, 2000).getSnmpResult();
             Assert.Contains(result, line => line.StartsWith("Hostname: ") && line.Length > "Hostname: ".Length);
             Assert.Contains(result, line => line.StartsWith("No result for NTServer"));
+            // without the first-OID check the queries are sent all the same
+            var unchecked_ = new SnmpScanner2(Dns.GetHostAddresses(Host)[0], 2, 0, Community, null, null, 2, false).ScanSnmp(SnmpScanner2.oids.Where(q => q.Description == "Hostname").ToList());
+            Assert.StartsWith("Hostname: ", Assert.Single(unchecked_));
         }
 
         [Theory]

@@ -1,8 +1,12 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
 using Rebex.Net;
 using Rebex.TerminalEmulation;
 using Xunit;
@@ -44,6 +48,10 @@ namespace DeviceTester.Tests
                 Assert.NotNull(ssh.Fingerprint);
                 Assert.True(ssh.IsAuthenticated);
                 Assert.Equal("hello " + User + "\n", ssh.RunCommand("echo hello $(whoami)"));
+                // a second Connect or Login is refused and leaves the session as it was
+                Assert.Throws<InvalidOperationException>(() => ssh.Connect(Host, Port));
+                Assert.Throws<InvalidOperationException>(() => ssh.Login(User, Password));
+                Assert.Equal("ok\n", ssh.RunCommand("echo ok"));
             }
         }
 
@@ -122,6 +130,53 @@ namespace DeviceTester.Tests
             var ex = Assert.Throws<SshException>(() => Connect(s => s.FingerprintCheck += (sender, e) => { seen = e.Fingerprint.ToString(); e.Accept = false; }, false));
             Assert.Equal("9", ex.ProtocolCode);
             Assert.Matches("^([0-9a-f]{2}:){15}[0-9a-f]{2}$", seen);
+        }
+
+        // a context that posts to the pool, as a UI context posts to its thread
+        class PostingContext : SynchronizationContext { }
+
+        [Fact]
+        public void ConnectAsyncWaitsForTheFingerprintVerdict()
+        {
+            SynchronizationContext previous = SynchronizationContext.Current;
+            SynchronizationContext.SetSynchronizationContext(new PostingContext());
+            try
+            {
+                using (var ssh = new Ssh { Timeout = 20000 })
+                {
+                    ssh.FingerprintCheck += (sender, e) => { Thread.Sleep(300); e.Accept = true; };
+                    Assert.True(ssh.ConnectAsync(Host, Port).Wait(30000));
+                    Assert.True(ssh.IsConnected);
+                }
+            }
+            finally
+            {
+                SynchronizationContext.SetSynchronizationContext(previous);
+            }
+        }
+
+        [Fact]
+        public void TunnelSocketIsConnectedWithNothingToRead()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            try
+            {
+                using (Ssh ssh = Connect())
+                {
+                    ISocket socket = ssh.Session.ToSocketFactory().CreateSocket();
+                    socket.Connect("127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port);
+                    using (TcpClient peer = listener.AcceptTcpClient())
+                    {
+                        Task<bool> connected = Task.Run(() => socket.Connected);
+                        Assert.True(connected.Wait(5000) && connected.Result);
+                    }
+                }
+            }
+            finally
+            {
+                listener.Stop();
+            }
         }
 
         [Fact]

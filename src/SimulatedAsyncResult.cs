@@ -188,7 +188,7 @@ namespace Rebex
 			if (_asyncWaitHandle != null)
 			{
 				// This blocks until InvokeMethod sets the event in its finally block.
-				bool _ = _asyncWaitHandle.WaitOne();
+				_asyncWaitHandle.WaitOne();
 				_asyncWaitHandle.Close();
 			}
 			
@@ -244,7 +244,7 @@ namespace Rebex
 				{
 					try
 					{
-						bool _ = handle.Set();
+						handle.Set();
 					}
 					catch (ObjectDisposedException)
 					{
@@ -285,7 +285,7 @@ namespace Rebex
 					// The routine is stored before signalling. The event is manual-reset, so the
 					// signal is kept even if the runner is not waiting yet.
 					runner.routine = d;
-					bool _ = runner.are.Set();
+					runner.are.Set();
 					return runner.thread;
 				}
 			}
@@ -372,7 +372,7 @@ namespace Rebex
 						if (routine == null)
 						{
 							runner.are.Close();
-							bool _ = s_threads.Remove(runner);
+							s_threads.Remove(runner);
 							break;
 						}
 					}
@@ -383,7 +383,7 @@ namespace Rebex
 						// A null routine marks the runner as idle. Clearing it and resetting the
 						// event under the lock keeps Run from handing over work in between.
 						runner.routine = null;
-						bool _ = runner.are.Reset();
+						runner.are.Reset();
 					}
 				}
 			}

@@ -505,12 +505,12 @@ namespace Rebex.TerminalEmulation
 		{
 			if (mCachedForeground != foreground)
 			{
-				int color = NativeMethods.SetTextColor(hdc, foreground);
+				NativeMethods.SetTextColor(hdc, foreground);
 				mCachedForeground = foreground;
 			}
 			if (mCachedBackground != background)
 			{
-				int color = NativeMethods.SetBkColor(hdc, background);
+				NativeMethods.SetBkColor(hdc, background);
 				mCachedBackground = background;
 			}
 		}
@@ -537,7 +537,7 @@ namespace Rebex.TerminalEmulation
 					// 0.
 					mEncodingBuffer[0] = 0;
 					mOneCharArray[0] = ch;
-					int count = mEncodingInt.GetBytes(mOneCharArray, 0, 1, mEncodingBuffer, 0);
+					mEncodingInt.GetBytes(mOneCharArray, 0, 1, mEncodingBuffer, 0);
 					c = mEncodingBuffer[0];
 				}
 			}
@@ -560,7 +560,7 @@ namespace Rebex.TerminalEmulation
 						{
 							Marshal.WriteInt32(mBitmapColorMatrices, 8, bg);
 							Marshal.WriteInt32(mBitmapColorMatrices, 12, fg);
-							int status = NativeMethods.GdipSetImagePalette(mBitmapNativeObject, mBitmapColorMatrices);
+							NativeMethods.GdipSetImagePalette(mBitmapNativeObject, mBitmapColorMatrices);
 						}
 						else
 						{
@@ -613,11 +613,11 @@ namespace Rebex.TerminalEmulation
 				if (mNormalCachedInBitmap && ch != ' ' && ch != '█')
 				{
 					SetUnmanagedColors(hdc, brushFg.ColorRef, brushBg.ColorRef);
-					bool b = NativeMethods.FillRect(hdc, ref r, mUnmanagedCharacterMaps[c].Handle) != 0;
+					NativeMethods.FillRect(hdc, ref r, mUnmanagedCharacterMaps[c].Handle);
 					if ((style & FontStyle.Underline) != 0)
 					{
 						r = new NativeMethods.NativeRect(x, y + mCharactersArea.Height * 14 / 16, mCharactersArea.Width, 1);
-						b = NativeMethods.FillRect(hdc, ref r, brushFg.Handle) != 0;
+						NativeMethods.FillRect(hdc, ref r, brushFg.Handle);
 					}
 				}
 				else
@@ -631,7 +631,7 @@ namespace Rebex.TerminalEmulation
 					{
 						case ' ':
 							{
-								bool b = NativeMethods.FillRect(hdc, ref r, brushBg.Handle) != 0;
+								NativeMethods.FillRect(hdc, ref r, brushBg.Handle);
 								// A space still reaches the underline code when underline or
 								// strikeout is set.
 								if ((style & (FontStyle.Underline | FontStyle.Strikeout)) == 0)
@@ -641,21 +641,21 @@ namespace Rebex.TerminalEmulation
 						case '_':
 							if (mCharactersArea.Height < 16)
 							{
-								bool b = NativeMethods.FillRect(hdc, ref r, brushBg.Handle) != 0;
+								NativeMethods.FillRect(hdc, ref r, brushBg.Handle);
 								r = new NativeMethods.NativeRect(0, (mCharactersArea.Height - 1), mCharactersArea.Width - 1, 1);
 								r.Offset(x, y);
-								b = NativeMethods.FillRect(hdc, ref r, brushFg.Handle) != 0;
+								NativeMethods.FillRect(hdc, ref r, brushFg.Handle);
 								return;
 							}
 							break;
 						case '▀':
 							r = new NativeMethods.NativeRect(0, 0, mCharactersArea.Width, mCharactersArea.Height / 2);
 							r.Offset(x, y);
-							bool b2 = NativeMethods.FillRect(hdc, ref r, brushFg.Handle) != 0;
+							NativeMethods.FillRect(hdc, ref r, brushFg.Handle);
 							r = new NativeMethods.NativeRect(0, mCharactersArea.Height / 2, mCharactersArea.Width,
 								mCharactersArea.Height - mCharactersArea.Height / 2);
 							r.Offset(x, y);
-							bool b3 = NativeMethods.FillRect(hdc, ref r, brushBg.Handle) != 0;
+							NativeMethods.FillRect(hdc, ref r, brushBg.Handle);
 							return;
 
 						case '▄':
@@ -673,15 +673,15 @@ namespace Rebex.TerminalEmulation
 								a = a * mCharactersArea.Height / 8;
 								r = new NativeMethods.NativeRect(0, 0, mCharactersArea.Width, a);
 								r.Offset(x, y);
-								bool b4 = NativeMethods.FillRect(hdc, ref r, brushBg.Handle) != 0;
+								NativeMethods.FillRect(hdc, ref r, brushBg.Handle);
 								r = new NativeMethods.NativeRect(0, a, mCharactersArea.Width, mCharactersArea.Height - a);
 								r.Offset(x, y);
-								bool b5 = NativeMethods.FillRect(hdc, ref r, brushFg.Handle) != 0;
+								NativeMethods.FillRect(hdc, ref r, brushFg.Handle);
 								return;
 							}
 						case '█':
 							{
-								bool b = NativeMethods.FillRect(hdc, ref r, brushFg.Handle) != 0;
+								NativeMethods.FillRect(hdc, ref r, brushFg.Handle);
 								return;
 							}
 						case '▌':
@@ -698,20 +698,20 @@ namespace Rebex.TerminalEmulation
 								a = a * mCharactersArea.Width / 8;
 								r = new NativeMethods.NativeRect(0, 0, a, mCharactersArea.Height);
 								r.Offset(x, y);
-								bool b6 = NativeMethods.FillRect(hdc, ref r, brushFg.Handle) != 0;
+								NativeMethods.FillRect(hdc, ref r, brushFg.Handle);
 								r = new NativeMethods.NativeRect(a, 0, mCharactersArea.Width - a, mCharactersArea.Height);
 								r.Offset(x, y);
-								bool b7 = NativeMethods.FillRect(hdc, ref r, brushBg.Handle) != 0;
+								NativeMethods.FillRect(hdc, ref r, brushBg.Handle);
 								return;
 							}
 						case '▐':
 							r = new NativeMethods.NativeRect(0, 0, mCharactersArea.Width / 2, mCharactersArea.Height);
 							r.Offset(x, y);
-							bool b8 = NativeMethods.FillRect(hdc, ref r, brushBg.Handle) != 0;
+							NativeMethods.FillRect(hdc, ref r, brushBg.Handle);
 							r = new NativeMethods.NativeRect(mCharactersArea.Width / 2, 0, mCharactersArea.Width - mCharactersArea.Width / 2,
 								mCharactersArea.Height);
 							r.Offset(x, y);
-							bool b9 = NativeMethods.FillRect(hdc, ref r, brushFg.Handle) != 0;
+							NativeMethods.FillRect(hdc, ref r, brushFg.Handle);
 							return;
 
 						case '░':
@@ -719,7 +719,7 @@ namespace Rebex.TerminalEmulation
 						case '▓':
 							SetUnmanagedColors(hdc, brushFg.ColorRef, brushBg.ColorRef);
 							// Indexes 0-2 match light, medium and dark shade.
-							bool b10 = NativeMethods.FillRect(hdc, ref r, sLineBoxes[ch - 0x2591].Handle) != 0;
+							NativeMethods.FillRect(hdc, ref r, sLineBoxes[ch - 0x2591].Handle);
 							return;
 						case '▔':
 							{
@@ -727,10 +727,10 @@ namespace Rebex.TerminalEmulation
 								a = a * mCharactersArea.Height / 8;
 								r = new NativeMethods.NativeRect(0, 0, mCharactersArea.Width, a);
 								r.Offset(x, y);
-								bool b11 = NativeMethods.FillRect(hdc, ref r, brushFg.Handle) != 0;
+								NativeMethods.FillRect(hdc, ref r, brushFg.Handle);
 								r = new NativeMethods.NativeRect(0, a, mCharactersArea.Width, mCharactersArea.Height - a);
 								r.Offset(x, y);
-								bool b12 = NativeMethods.FillRect(hdc, ref r, brushBg.Handle) != 0;
+								NativeMethods.FillRect(hdc, ref r, brushBg.Handle);
 								return;
 							}
 						case '▕':
@@ -739,10 +739,10 @@ namespace Rebex.TerminalEmulation
 								a = a * mCharactersArea.Width / 8;
 								r = new NativeMethods.NativeRect(0, 0, a, mCharactersArea.Height);
 								r.Offset(x, y);
-								bool b13 = NativeMethods.FillRect(hdc, ref r, brushBg.Handle) != 0;
+								NativeMethods.FillRect(hdc, ref r, brushBg.Handle);
 								r = new NativeMethods.NativeRect(a, 0, mCharactersArea.Width - a, mCharactersArea.Height);
 								r.Offset(x, y);
-								bool b14 = NativeMethods.FillRect(hdc, ref r, brushFg.Handle) != 0;
+								NativeMethods.FillRect(hdc, ref r, brushFg.Handle);
 								return;
 							}
 						case '▖':
@@ -773,22 +773,22 @@ namespace Rebex.TerminalEmulation
 										case 1:
 											r = new NativeMethods.NativeRect(0, 0, hw, hh);
 											r.Offset(x, y);
-											bool b15 = NativeMethods.FillRect(hdc, ref r, br) != 0;
+											NativeMethods.FillRect(hdc, ref r, br);
 											break;
 										case 2:
 											r = new NativeMethods.NativeRect(hw, 0, mCharactersArea.Width - hw, hh);
 											r.Offset(x, y);
-											bool b16 = NativeMethods.FillRect(hdc, ref r, br) != 0;
+											NativeMethods.FillRect(hdc, ref r, br);
 											break;
 										case 4:
 											r = new NativeMethods.NativeRect(0, hh, hw, mCharactersArea.Height - hh);
 											r.Offset(x, y);
-											bool b17 = NativeMethods.FillRect(hdc, ref r, br) != 0;
+											NativeMethods.FillRect(hdc, ref r, br);
 											break;
 										case 8:
 											r = new NativeMethods.NativeRect(hw, hh, mCharactersArea.Width - hw, mCharactersArea.Height - hh);
 											r.Offset(x, y);
-											bool b18 = NativeMethods.FillRect(hdc, ref r, br) != 0;
+											NativeMethods.FillRect(hdc, ref r, br);
 											break;
 									}
 								}
@@ -796,11 +796,11 @@ namespace Rebex.TerminalEmulation
 							}
 						case '■':
 							{
-								bool b = NativeMethods.FillRect(hdc, ref r, brushBg.Handle) != 0;
+								NativeMethods.FillRect(hdc, ref r, brushBg.Handle);
 								r = new NativeMethods.NativeRect(mCharactersArea.Width / 4, mCharactersArea.Height / 4,
 									   mCharactersArea.Width / 2, mCharactersArea.Height / 2);
 								r.Offset(x, y);
-								bool b19 = NativeMethods.FillRect(hdc, ref r, brushFg.Handle) != 0;
+								NativeMethods.FillRect(hdc, ref r, brushFg.Handle);
 								return;
 							}
 						case '─':
@@ -818,7 +818,7 @@ namespace Rebex.TerminalEmulation
 											br = brushBg.Handle;
 										r = new NativeMethods.NativeRect(mX[i], mY[j], mX[i + 1] - mX[i], mY[j + 1] - mY[j]);
 										r.Offset(x, y);
-										bool b20 = NativeMethods.FillRect(hdc, ref r, br) != 0;
+										NativeMethods.FillRect(hdc, ref r, br);
 										++cnt;
 									}
 								}
@@ -838,10 +838,10 @@ namespace Rebex.TerminalEmulation
 						if (mCachedFontFlags != code)
 						{
 							mCachedFontFlags = code;
-							IntPtr previous = NativeMethods.SelectObject(hdc, mFontsH[index]);
+							NativeMethods.SelectObject(hdc, mFontsH[index]);
 						}
 
-						bool b2 = NativeMethods.ExtTextOutW(hdc, xx, yy, 6, ref r, ref ch, 1, IntPtr.Zero) != 0;
+						NativeMethods.ExtTextOutW(hdc, xx, yy, 6, ref r, ref ch, 1, IntPtr.Zero);
 					}
 
 					// Bit 2 of the style is underline; cells 16 or more pixels tall draw it as two
@@ -855,29 +855,29 @@ namespace Rebex.TerminalEmulation
 							mCachedFontFlags = code;
 							if (mCachedFontFlags != 0)
 							{
-								IntPtr previous = NativeMethods.SelectObject(hdc, mFontsH[0]);
+								NativeMethods.SelectObject(hdc, mFontsH[0]);
 							}
 
-							bool b4 = NativeMethods.SetBkMode(hdc, 1) != 0;
+							NativeMethods.SetBkMode(hdc, 1);
 							ch = '_';
 
 							int off = mCharactersArea.Width / 5;
 							xx -= off;
-							bool b5 = NativeMethods.ExtTextOutW(hdc, xx, yy, 4, ref r, ref ch, 1, IntPtr.Zero) != 0;
+							NativeMethods.ExtTextOutW(hdc, xx, yy, 4, ref r, ref ch, 1, IntPtr.Zero);
 							xx += off * 2;
-							bool b6 = NativeMethods.ExtTextOutW(hdc, xx, yy, 4, ref r, ref ch, 1, IntPtr.Zero) != 0;
-							bool b7 = NativeMethods.SetBkMode(hdc, 2) != 0;
+							NativeMethods.ExtTextOutW(hdc, xx, yy, 4, ref r, ref ch, 1, IntPtr.Zero);
+							NativeMethods.SetBkMode(hdc, 2);
 
 							if (mCachedFontFlags != 0)
 							{
-								IntPtr previous = NativeMethods.SelectObject(hdc, mFontsH[index]);
+								NativeMethods.SelectObject(hdc, mFontsH[index]);
 							}
 						}
 						else
 						{
 							r = new NativeMethods.NativeRect(0, (mCharactersArea.Height - 1), mCharactersArea.Width, 1);
 							r.Offset(x, y);
-							bool b9 = NativeMethods.FillRect(hdc, ref r, brushFg.Handle) != 0;
+							NativeMethods.FillRect(hdc, ref r, brushFg.Handle);
 						}
 					}
 				}
@@ -904,7 +904,7 @@ namespace Rebex.TerminalEmulation
 				{
 					if (mFontsH[i] != IntPtr.Zero)
 					{
-						int hr = NativeMethods.DeleteObject(mFontsH[i]);
+						NativeMethods.DeleteObject(mFontsH[i]);
 						mFontsH[i] = IntPtr.Zero;
 					}
 				}

@@ -307,12 +307,12 @@ namespace Rebex.Net
     }
     internal class SshPendingRequest
     {
-        private readonly XFB _request;
+        private readonly GlobalRequestMessage _request;
         private readonly YFB _handler;
         private bool _completed;
         private object[] _result;
 
-        public SshPendingRequest(XFB request, YFB handler) {
+        public SshPendingRequest(GlobalRequestMessage request, YFB handler) {
             this._request = request;
             this._handler = handler;
         }
@@ -329,7 +329,7 @@ namespace Rebex.Net
             }
         }
 
-        public XFB Request {
+        public GlobalRequestMessage Request {
             get {
                 return this._request;
             }
@@ -345,7 +345,7 @@ namespace Rebex.Net
         /// Stores the response's payload as Result. The parameterless overload marks completion and
         /// leaves Result null.
         /// </summary>
-        public void Complete(ZFB response) {
+        public void Complete(GlobalRequestReplyMessage response) {
             this._completed = true;
             this._result = response.DE;
         }
@@ -521,7 +521,7 @@ namespace Rebex.Net
         protected void VerifyHostKey(byte[] hostKey, byte[] exchangeHash, byte[] signature, out SshPublicKey serverKey) {
             serverKey = new SshPublicKey(hostKey);
             if (serverKey.KeyAlgorithmId != this._hostKeyAlgorithm) {
-                throw new SshException(MGB.I, "Host key algorithm mismatch.");
+                throw new SshException(SshDisconnectReason.I, "Host key algorithm mismatch.");
             }
 
             // The signature over the exchange hash is checked with SHA-1 here, whatever the key
@@ -529,7 +529,7 @@ namespace Rebex.Net
             bool isSignatureVerified = serverKey.VerifySignature(exchangeHash, signature, SignatureHashAlgorithm.SHA1);
 
             if (!isSignatureVerified) {
-                throw new SshException(MGB.I, "Server signature is not valid.");
+                throw new SshException(SshDisconnectReason.I, "Server signature is not valid.");
             }
         }
 
@@ -577,7 +577,7 @@ namespace Rebex.Net
                 minBits = bits2;
                 bits = bits2;
                 maxBits = bits2;
-                NDB request = new MFB(bits);
+                SshMessageBase request = new KexDiffieHellmanGroupExchangeRequestOldMessage(bits);
                 session.QY(request, true);
             }
             else
@@ -585,11 +585,11 @@ namespace Rebex.Net
                 minBits = 1024;
                 bits = 2048;
                 maxBits = 4096;
-                NDB request2 = new LFB(minBits, bits, maxBits);
+                SshMessageBase request2 = new KexDiffieHellmanGroupExchangeRequestMessage(minBits, bits, maxBits);
                 session.QY(request2, true);
             }
             byte[] array = session.ZY(NGB.A);
-            NFB groupReply = new NFB(array, 0, array.Length, EncodingTools.ASCII);
+            KexDiffieHellmanGroupExchangeGroupMessage groupReply = new KexDiffieHellmanGroupExchangeGroupMessage(array, 0, array.Length, EncodingTools.ASCII);
             session.JL(LogLevel.Debug, "Negotiating key.", new object[0]);
             byte[] p = groupReply.SD();
             byte[] g = groupReply.TD();
@@ -602,10 +602,10 @@ namespace Rebex.Net
                 // The result is sent as the client's public value and is hashed later in this same
                 // padded form.
                 byte[] clientValue = SshKeyExchange.ToPositive(akAlgorithm.Encrypt(new byte[0]));
-                KFB init = new KFB(clientValue);
+                KexDiffieHellmanGroupExchangeInitMessage init = new KexDiffieHellmanGroupExchangeInitMessage(clientValue);
                 session.QY(init, true);
                 array = session.ZY(NGB.A);
-                OFB reply = new OFB(array, 0, array.Length, EncodingTools.ASCII);
+                KexDiffieHellmanGroupExchangeReplyMessage reply = new KexDiffieHellmanGroupExchangeReplyMessage(array, 0, array.Length, EncodingTools.ASCII);
                 byte[] signature = reply.QD();
                 byte[] hostKey = reply.RD();
                 byte[] f = reply.PD();
@@ -668,10 +668,10 @@ namespace Rebex.Net
             using (Rebex.Security.Cryptography.AsymmetricKeyAlgorithm akAlgorithm = new Rebex.Security.Cryptography.AsymmetricKeyAlgorithm()) {
                 akAlgorithm.GenerateKey(Rebex.Security.Cryptography.AsymmetricKeyAlgorithmId.DiffieHellman, bits);
                 byte[] array = SshKeyExchange.ToPositive(akAlgorithm.Encrypt(new byte[0]));
-                IFB init = new IFB(array);
+                KexDiffieHellmanInitMessage init = new KexDiffieHellmanInitMessage(array);
                 session.QY(init, true);
                 byte[] array2 = session.ZY(NGB.A);
-                JFB reply = new JFB(array2, 0, array2.Length, EncodingTools.ASCII);
+                KexDiffieHellmanReplyMessage reply = new KexDiffieHellmanReplyMessage(array2, 0, array2.Length, EncodingTools.ASCII);
                 byte[] signature = reply.QD();
                 byte[] hostKey = reply.RD();
                 byte[] f = reply.PD();

@@ -192,15 +192,15 @@ namespace Rebex.Net
 				case 2:
 					return new ServerHelloMessage(buffer, offset, count);
 				case 11:
-					return new RHB(buffer, offset, count);
+					return new CertificateMessage(buffer, offset, count);
 				case 12:
 					return new ServerKeyExchangeMessage(buffer, offset, count, protocol);
 				case 13:
-					return new THB(buffer, offset, count, protocol);
+					return new CertificateRequestMessage(buffer, offset, count, protocol);
 				case 14:
 					return new ServerHelloDoneHandshake(buffer, offset, count);
 				case 15:
-					return new SHB(buffer, offset, count);
+					return new CertificateVerifyMessage(buffer, offset, count);
 				case 16:
 					return new ClientKeyExchangeHandshake(buffer, offset, count);
 				case 20:

@@ -37,7 +37,7 @@ namespace Rebex.Net
 			int packetLength = packet[0] << 24 | packet[1] << 16 | packet[2] << 8 | packet[3];
 			int paddingLength = packet[4];
 			if (packetLength < 5 || packetLength > 16777215 || paddingLength >= packetLength)
-				throw new SshException(MGB.D, "Received invalid packet.");
+				throw new SshException(SshDisconnectReason.D, "Received invalid packet.");
 			this.payloadLength = packetLength - paddingLength - 1;
 			return packetLength + 4;
 		}

@@ -177,13 +177,13 @@ namespace Rebex.Net
 					// did not fit in the packet.
 					if (compressor.LD != XCB.A)
 					{
-						throw new SshException(MGB.B, "Error while compressing data.",
+						throw new SshException(SshDisconnectReason.B, "Error while compressing data.",
 							new InvalidOperationException("Compressed block size too long."));
 					}
 				}
 				catch (Exception x)
 				{
-					throw new SshException(MGB.B, "Error while compressing data.", x);
+					throw new SshException(SshDisconnectReason.B, "Error while compressing data.", x);
 				}
 			}
 			else
@@ -205,7 +205,7 @@ namespace Rebex.Net
 			// in 24 bits.
 			if (packetLength > 16777215)
 			{
-				throw new SshException(MGB.D,
+				throw new SshException(SshDisconnectReason.D,
 					string.Format("Attempt to send a packet that is too long - {0} bytes.", packetLength));
 			}
 			packet[0] = 0;
@@ -279,7 +279,7 @@ namespace Rebex.Net
 			}
 			catch (Exception x)
 			{
-				throw new SshException(MGB.L, "Error while decrypting data.", x);
+				throw new SshException(SshDisconnectReason.L, "Error while decrypting data.", x);
 			}
 		}
 
@@ -287,19 +287,19 @@ namespace Rebex.Net
 		{
 			if (packet[0] != 0)
 			{
-				throw new SshException(MGB.D, "Received invalid packet.");
+				throw new SshException(SshDisconnectReason.D, "Received invalid packet.");
 			}
 			// Example: bytes 00 00 14 09 give packet length 20, padding 9 and payload 10.
 			int packetLength = packet[1]*65536 + packet[2]*256 + packet[3];
 			paddingLength = packet[4];
 			if (paddingLength < 4)
 			{
-				throw new SshException(MGB.D, "Received invalid packet.");
+				throw new SshException(SshDisconnectReason.D, "Received invalid packet.");
 			}
 			int length = packetLength - paddingLength - 1;
 			if (length < 1)
 			{
-				throw new SshException(MGB.D, "Received invalid packet.");
+				throw new SshException(SshDisconnectReason.D, "Received invalid packet.");
 			}
 			payloadLength = length;
 			// Total bytes to read: the 4 length bytes, the packet, then the MAC.
@@ -322,7 +322,7 @@ namespace Rebex.Net
 				}
 				catch (Exception x)
 				{
-					throw new SshException(MGB.L, "Error while decrypting data.", x);
+					throw new SshException(SshDisconnectReason.L, "Error while decrypting data.", x);
 				}
 			}
 			bool macInvalid = false;
@@ -339,7 +339,7 @@ namespace Rebex.Net
 			}
 			if (macInvalid)
 			{
-				throw new SshException(MGB.L, "Message authentication code is invalid.");
+				throw new SshException(SshDisconnectReason.L, "Message authentication code is invalid.");
 			}
 			int length;
 			if (!compressionEnabled)
@@ -387,7 +387,7 @@ namespace Rebex.Net
 				}
 				catch (Exception x)
 				{
-					throw new SshException(MGB.M, "Error while decompressing data.", x);
+					throw new SshException(SshDisconnectReason.M, "Error while decompressing data.", x);
 				}
 			}
 			// Resets the state so the next DecryptFirstBlock is allowed.
@@ -410,7 +410,7 @@ namespace Rebex.Net
 		}
 	}
 
-	internal class DisconnectMessage : NDB
+	internal class DisconnectMessage : SshMessageBase
 	{
 		private uint reasonCode;
 		private string description;
@@ -426,28 +426,28 @@ namespace Rebex.Net
 
 		public DisconnectMessage(byte[] data, int offset, int count, Encoding encoding)
 		{
-			LDB reader = new LDB(data, offset, count, encoding);
+			SshDataReader reader = new SshDataReader(data, offset, count, encoding);
 			byte type = reader.Q();
 			// Rejects any packet whose first byte is not this message's type.
 			if (type != 1)
 			{
-				throw new SshException(MGB.B, string.Format(CultureInfo.InvariantCulture, "Unexpected packet {0}.", type));
+				throw new SshException(SshDisconnectReason.B, string.Format(CultureInfo.InvariantCulture, "Unexpected packet {0}.", type));
 			}
 			reasonCode = reader.T();
 			description = reader.Z();
 			language = reader.Z();
 		}
 
-		public MGB Reason
+		public SshDisconnectReason Reason
 		{
 			get
 			{
-				// Reason codes outside 1 to 15 map to MGB.A.
+				// Reason codes outside 1 to 15 map to SshDisconnectReason.A.
 				if (reasonCode < 1 || reasonCode > 15)
 				{
-					return MGB.A;
+					return SshDisconnectReason.A;
 				}
-				return (MGB) reasonCode;
+				return (SshDisconnectReason) reasonCode;
 			}
 		}
 
@@ -456,7 +456,7 @@ namespace Rebex.Net
 			get { return description; }
 		}
 
-		public override void TC(MDB A)
+		public override void TC(SshMessageBuffer A)
 		{
 			TC(A, 1);
 			TC(A, reasonCode);
@@ -465,7 +465,7 @@ namespace Rebex.Net
 		}
 	}
 
-	internal class IgnoreMessage : NDB
+	internal class IgnoreMessage : SshMessageBase
 	{
 		private byte[] data;
 
@@ -476,18 +476,18 @@ namespace Rebex.Net
 
 		public IgnoreMessage(byte[] data, int offset, int count, Encoding encoding)
 		{
-			LDB reader = new LDB(data, offset, count, encoding);
+			SshDataReader reader = new SshDataReader(data, offset, count, encoding);
 			byte type = reader.Q();
 			if (type != 2)
 			{
-				throw new SshException(MGB.B, string.Format(CultureInfo.InvariantCulture, "Unexpected packet {0}.", type));
+				throw new SshException(SshDisconnectReason.B, string.Format(CultureInfo.InvariantCulture, "Unexpected packet {0}.", type));
 			}
 			this.data = reader.V();
 		}
 
 		public static readonly IgnoreMessage Empty = new IgnoreMessage(new byte[0]);
 
-		public override void TC(MDB A)
+		public override void TC(SshMessageBuffer A)
 		{
 			TC(A, 2);
 			if (data != null)
@@ -500,7 +500,7 @@ namespace Rebex.Net
 		}
 	}
 
-	internal class ServiceAcceptMessage : NDB
+	internal class ServiceAcceptMessage : SshMessageBase
 	{
 		private string serviceName;
 
@@ -511,23 +511,23 @@ namespace Rebex.Net
 
 		public ServiceAcceptMessage(byte[] data, int offset, int count, Encoding encoding)
 		{
-			LDB reader = new LDB(data, offset, count, encoding);
+			SshDataReader reader = new SshDataReader(data, offset, count, encoding);
 			byte type = reader.Q();
 			if (type != 6)
 			{
-				throw new SshException(MGB.B, string.Format(CultureInfo.InvariantCulture, "Unexpected packet {0}.", type));
+				throw new SshException(SshDisconnectReason.B, string.Format(CultureInfo.InvariantCulture, "Unexpected packet {0}.", type));
 			}
 			serviceName = reader.Z();
 		}
 
-		public override void TC(MDB A)
+		public override void TC(SshMessageBuffer A)
 		{
 			TC(A, 6);
 			TC(A, serviceName);
 		}
 	}
 
-	internal class ServiceRequestMessage : NDB
+	internal class ServiceRequestMessage : SshMessageBase
 	{
 		private string serviceName;
 
@@ -538,23 +538,23 @@ namespace Rebex.Net
 
 		public ServiceRequestMessage(byte[] data, int offset, int count, Encoding encoding)
 		{
-			LDB reader = new LDB(data, offset, count, encoding);
+			SshDataReader reader = new SshDataReader(data, offset, count, encoding);
 			byte type = reader.Q();
 			if (type != 5)
 			{
-				throw new SshException(MGB.B, string.Format(CultureInfo.InvariantCulture, "Unexpected packet {0}.", type));
+				throw new SshException(SshDisconnectReason.B, string.Format(CultureInfo.InvariantCulture, "Unexpected packet {0}.", type));
 			}
 			serviceName = reader.Z();
 		}
 
-		public override void TC(MDB A)
+		public override void TC(SshMessageBuffer A)
 		{
 			TC(A, 5);
 			TC(A, serviceName);
 		}
 	}
 
-	internal class UnimplementedMessage : NDB
+	internal class UnimplementedMessage : SshMessageBase
 	{
 		private uint sequenceNumber;
 
@@ -565,16 +565,16 @@ namespace Rebex.Net
 
 		public UnimplementedMessage(byte[] data, int offset, int count, Encoding encoding)
 		{
-			LDB reader = new LDB(data, offset, count, encoding);
+			SshDataReader reader = new SshDataReader(data, offset, count, encoding);
 			byte type = reader.Q();
 			if (type != 3)
 			{
-				throw new SshException(MGB.B, string.Format(CultureInfo.InvariantCulture, "Unexpected packet {0}.", type));
+				throw new SshException(SshDisconnectReason.B, string.Format(CultureInfo.InvariantCulture, "Unexpected packet {0}.", type));
 			}
 			sequenceNumber = reader.T();
 		}
 
-		public override void TC(MDB A)
+		public override void TC(SshMessageBuffer A)
 		{
 			TC(A, 3);
 			TC(A, sequenceNumber);

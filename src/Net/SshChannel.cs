@@ -159,7 +159,7 @@ namespace Rebex.Net
 			fields[1] = type;
 			fields[2] = wantReply;
 			data.CopyTo(fields, 3);
-			this.session.QY(new SshMessage(AFB.ChannelRequest, fields), true);
+			this.session.QY(new SshMessage(SshMessageType.ChannelRequest, fields), true);
 			if (!wantReply)
 				return;
 
@@ -209,7 +209,7 @@ namespace Rebex.Net
 					Array.Copy(buffer, offset + sent, data, 0, chunk);
 					this.remoteWindow -= (uint)chunk;
 					sent += chunk;
-					this.session.QY(new SshMessage(AFB.ChannelData, this.remoteId, data), sent == count);
+					this.session.QY(new SshMessage(SshMessageType.ChannelData, this.remoteId, data), sent == count);
 				}
 			}
 			return sent;
@@ -247,7 +247,7 @@ namespace Rebex.Net
 			this.consumed += count;
 			if (this.consumed >= this.windowSize / 2 && this.state == SshChannelState.Connected && !this.closeSent && !this.eofReceived)
 			{
-				this.session.QY(new SshMessage(AFB.ChannelWindowAdjust, this.remoteId, (uint)this.consumed), true);
+				this.session.QY(new SshMessage(SshMessageType.ChannelWindowAdjust, this.remoteId, (uint)this.consumed), true);
 				this.localWindow += this.consumed;
 				this.consumed = 0;
 			}
@@ -321,7 +321,7 @@ namespace Rebex.Net
 			if (this.state == SshChannelState.Connected && !this.closeSent && this.session.CanProcessPackets)
 			{
 				this.closeSent = true;
-				this.session.QY(new SshMessage(AFB.ChannelClose, this.remoteId), true);
+				this.session.QY(new SshMessage(SshMessageType.ChannelClose, this.remoteId), true);
 			}
 			while (this.state == SshChannelState.Connected && this.session.CanProcessPackets)
 				this.session.ProcessPacket();
@@ -341,59 +341,59 @@ namespace Rebex.Net
 		/// <summary>
 		/// Handles one channel message; the reader stands after the recipient channel.
 		/// </summary>
-		internal void Handle(AFB type, LDB reader)
+		internal void Handle(SshMessageType type, SshDataReader reader)
 		{
 			switch (type)
 			{
-				case AFB.ChannelOpenConfirmation:
+				case SshMessageType.ChannelOpenConfirmation:
 					this.remoteId = reader.T();
 					this.remoteWindow = reader.T();
 					this.remoteMaxPacket = (int)Math.Min(reader.T(), 32768u);
 					this.state = SshChannelState.Connected;
 					break;
 
-				case AFB.ChannelOpenFailure:
+				case SshMessageType.ChannelOpenFailure:
 					uint reason = reader.T();
 					this.openError = string.Format(CultureInfo.InvariantCulture, "The server refused to open the channel ({0}): {1}", reason, reader.Z());
 					break;
 
-				case AFB.ChannelWindowAdjust:
+				case SshMessageType.ChannelWindowAdjust:
 					this.remoteWindow += reader.T();
 					break;
 
-				case AFB.ChannelData:
+				case SshMessageType.ChannelData:
 					Received(reader.V(), false);
 					break;
 
-				case AFB.ChannelExtendedData:
+				case SshMessageType.ChannelExtendedData:
 					reader.T();
 					Received(reader.V(), this.extendedDataMode == SshChannelExtendedDataMode.Discard);
 					break;
 
-				case AFB.ChannelEof:
+				case SshMessageType.ChannelEof:
 					this.eofReceived = true;
 					break;
 
-				case AFB.ChannelClose:
+				case SshMessageType.ChannelClose:
 					this.closeReceived = true;
 					if (!this.closeSent && this.session.CanProcessPackets)
 					{
 						this.closeSent = true;
-						this.session.QY(new SshMessage(AFB.ChannelClose, this.remoteId), true);
+						this.session.QY(new SshMessage(SshMessageType.ChannelClose, this.remoteId), true);
 					}
 					SetClosed();
 					break;
 
-				case AFB.ChannelRequest:
+				case SshMessageType.ChannelRequest:
 					HandleRequest(reader);
 					break;
 
-				case AFB.ChannelSuccess:
-				case AFB.ChannelFailure:
+				case SshMessageType.ChannelSuccess:
+				case SshMessageType.ChannelFailure:
 					if (this.pendingReplies > 0)
 					{
 						this.pendingReplies--;
-						if (type == AFB.ChannelFailure)
+						if (type == SshMessageType.ChannelFailure)
 							this.requestFailed = true;
 					}
 					break;
@@ -403,7 +403,7 @@ namespace Rebex.Net
 		private void Received(byte[] data, bool discard)
 		{
 			if (data.Length > this.localWindow)
-				throw new SshException(MGB.ProtocolError, "The server sent more data than the window allows.");
+				throw new SshException(SshDisconnectReason.ProtocolError, "The server sent more data than the window allows.");
 			this.localWindow -= data.Length;
 			if (discard)
 			{
@@ -413,7 +413,7 @@ namespace Rebex.Net
 			Append(data);
 		}
 
-		private void HandleRequest(LDB reader)
+		private void HandleRequest(SshDataReader reader)
 		{
 			string type = reader.Z();
 			bool wantReply = reader.R();
@@ -432,7 +432,7 @@ namespace Rebex.Net
 					break;
 			}
 			if (wantReply && !this.closeSent)
-				this.session.QY(new SshMessage(AFB.ChannelFailure, this.remoteId), true);
+				this.session.QY(new SshMessage(SshMessageType.ChannelFailure, this.remoteId), true);
 		}
 
 		#endregion

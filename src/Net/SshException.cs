@@ -24,26 +24,26 @@ namespace Rebex.Net
 		}
 
 		public SshException(string message, Exception innerException, SshExceptionStatus status)
-			: this(MGB.Unspecified, false, message, innerException, status)
+			: this(SshDisconnectReason.Unspecified, false, message, innerException, status)
 		{
 		}
 
-		internal SshException(MGB reason, string message)
+		internal SshException(SshDisconnectReason reason, string message)
 			: this(reason, false, message, null)
 		{
 		}
 
-		internal SshException(MGB reason, string message, Exception innerException)
+		internal SshException(SshDisconnectReason reason, string message, Exception innerException)
 			: this(reason, false, message, innerException)
 		{
 		}
 
-		internal SshException(MGB reason, bool remote, string message, Exception innerException)
-			: this(reason, remote, message, innerException, reason == MGB.Unspecified ? SshExceptionStatus.UnclassifiableError : SshExceptionStatus.ProtocolError)
+		internal SshException(SshDisconnectReason reason, bool remote, string message, Exception innerException)
+			: this(reason, remote, message, innerException, reason == SshDisconnectReason.Unspecified ? SshExceptionStatus.UnclassifiableError : SshExceptionStatus.ProtocolError)
 		{
 		}
 
-		private SshException(MGB reason, bool remote, string message, Exception innerException, SshExceptionStatus status)
+		private SshException(SshDisconnectReason reason, bool remote, string message, Exception innerException, SshExceptionStatus status)
 			: base(message, innerException)
 		{
 			this.status = status;
@@ -65,9 +65,9 @@ namespace Rebex.Net
 			get { return this.status; }
 		}
 
-		internal MGB Reason
+		internal SshDisconnectReason Reason
 		{
-			get { return Data["SshReason"] is MGB ? (MGB)Data["SshReason"] : MGB.Unspecified; }
+			get { return Data["SshReason"] is SshDisconnectReason ? (SshDisconnectReason)Data["SshReason"] : SshDisconnectReason.Unspecified; }
 		}
 
 		/// <summary>

@@ -8,23 +8,23 @@ namespace Rebex.Net
 	/// byte[] as a string, string[] as a name-list).
 	/// </summary>
 	internal class SshMessage
-		: NDB
+		: SshMessageBase
 	{
-		private readonly AFB type;
+		private readonly SshMessageType type;
 		private readonly object[] fields;
 
-		public SshMessage(AFB type, params object[] fields)
+		public SshMessage(SshMessageType type, params object[] fields)
 		{
 			this.type = type;
 			this.fields = fields;
 		}
 
-		public AFB Type
+		public SshMessageType Type
 		{
 			get { return this.type; }
 		}
 
-		public override void TC(MDB buf)
+		public override void TC(SshMessageBuffer buf)
 		{
 			TC(buf, (byte)this.type);
 			foreach (object field in this.fields)

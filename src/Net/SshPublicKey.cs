@@ -18,7 +18,7 @@ namespace Rebex.Net
 			if (blob == null)
 				throw new ArgumentNullException("blob");
 			this.blob = blob;
-			LDB reader = new LDB(blob, 0, blob.Length, EncodingTools.ASCII);
+			SshDataReader reader = new SshDataReader(blob, 0, blob.Length, EncodingTools.ASCII);
 			this.algorithm = reader.Z();
 			int count;
 			switch (this.algorithm)
@@ -58,7 +58,7 @@ namespace Rebex.Net
 			if (hashAlgorithm != SignatureHashAlgorithm.SHA1)
 				throw new NotSupportedException("Only SHA-1 signatures are supported.");
 
-			LDB reader = new LDB(signature, 0, signature.Length, EncodingTools.ASCII);
+			SshDataReader reader = new SshDataReader(signature, 0, signature.Length, EncodingTools.ASCII);
 			if (reader.Z() != this.algorithm)
 				return false;
 			byte[] sig = reader.V();

@@ -253,7 +253,7 @@ namespace Rebex.Net
 			do
 			{
 				if (++lines > 1000)
-					throw new SshException(MGB.ProtocolError, "The server did not send its identification.");
+					throw new SshException(SshDisconnectReason.ProtocolError, "The server did not send its identification.");
 				server = ReadLine();
 				if (!server.StartsWith("SSH-", StringComparison.Ordinal))
 					JL(LogLevel.Debug, "Server: {0}", server);
@@ -266,7 +266,7 @@ namespace Rebex.Net
 			this.serverIdentification = server;
 			JL(LogLevel.Info, "Server identification: {0}", server);
 			if (!server.StartsWith("SSH-2.0-", StringComparison.Ordinal) && !server.StartsWith("SSH-1.99-", StringComparison.Ordinal))
-				throw new SshException(MGB.ProtocolVersionNotSupported, "Unsupported server protocol version: " + server);
+				throw new SshException(SshDisconnectReason.ProtocolVersionNotSupported, "Unsupported server protocol version: " + server);
 
 			KeyExchange(null);
 		}
@@ -280,7 +280,7 @@ namespace Rebex.Net
 				if (b == 10)
 					break;
 				if (bytes.Count > 8192)
-					throw new SshException(MGB.ProtocolError, "The server sent an overlong identification line.");
+					throw new SshException(SshDisconnectReason.ProtocolError, "The server sent an overlong identification line.");
 				bytes.Add(b);
 			}
 			if (bytes.Count > 0 && bytes[bytes.Count - 1] == 13)
@@ -296,30 +296,30 @@ namespace Rebex.Net
 		{
 			this.inKeyExchange = true;
 
-			GFB client = new GFB(this.parameters, this.serverIdentification);
+			KexInitMessage client = new KexInitMessage(this.parameters, this.serverIdentification);
 			byte[] clientInit = client.ToArray(this.encoding);
 			QY(client, true);
 
 			if (serverInit == null)
 				serverInit = ZY(NGB.A);
-			GFB server = new GFB(serverInit, 0, serverInit.Length, this.encoding);
+			KexInitMessage server = new KexInitMessage(serverInit, 0, serverInit.Length, this.encoding);
 
 			SshKeyExchangeAlgorithm keyExchangeAlgorithm;
 			SshHostKeyAlgorithm hostKeyAlgorithm;
 			IHashTransform hash;
 			SshKeyExchange exchange = client.DD(server, out keyExchangeAlgorithm, out hostKeyAlgorithm, out hash);
 			if (exchange == null)
-				throw Fail(MGB.KeyExchangeFailed, "The server supports none of the requested key exchange or host key algorithms.");
+				throw Fail(SshDisconnectReason.KeyExchangeFailed, "The server supports none of the requested key exchange or host key algorithms.");
 
-			YDB cipherOut = client.ED(server);
-			YDB cipherIn = client.FD(server);
+			SshCipherInfo cipherOut = client.ED(server);
+			SshCipherInfo cipherIn = client.FD(server);
 			if (cipherOut == null || cipherIn == null)
-				throw Fail(MGB.KeyExchangeFailed, "The server supports none of the requested encryption algorithms.");
+				throw Fail(SshDisconnectReason.KeyExchangeFailed, "The server supports none of the requested encryption algorithms.");
 
 			SshMacInfo macOut = client.GD(server);
 			SshMacInfo macIn = client.HD(server);
 			if (macOut == null || macIn == null)
-				throw Fail(MGB.KeyExchangeFailed, "The server supports none of the requested MAC algorithms.");
+				throw Fail(SshDisconnectReason.KeyExchangeFailed, "The server supports none of the requested MAC algorithms.");
 
 			string compressionOut = client.JD(server);
 			string compressionIn = client.KD(server);
@@ -338,7 +338,7 @@ namespace Rebex.Net
 				SshFingerprintEventArgs e = new SshFingerprintEventArgs(key);
 				OnFingerprintCheck(e);
 				if (!e.Accept)
-					throw Fail(MGB.HostKeyNotVerifiable, "The server's fingerprint was rejected.");
+					throw Fail(SshDisconnectReason.HostKeyNotVerifiable, "The server's fingerprint was rejected.");
 				this.sessionId = exchangeHash;
 				this.serverKey = key;
 			}
@@ -356,7 +356,7 @@ namespace Rebex.Net
 			this.delayedCompression = compressionOut == "zlib@openssh.com" || compressionIn == "zlib@openssh.com";
 
 			// the new codecs continue the sequence numbers, so each is made after NEWKEYS passed
-			QY(new HFB(), true);
+			QY(new NewKeysMessage(), true);
 			PacketCodec newEncoder = new PacketEncoder(this.encoder, macOut.CreateTransform(), cipherOut.CreateTransform(keyOut, ivOut), compressionOut != null);
 			if (compressionOut == "zlib" || (compressionOut != null && this.authenticated))
 				newEncoder.EnableCompression();
@@ -364,7 +364,7 @@ namespace Rebex.Net
 			this.encoder = newEncoder;
 
 			byte[] newKeys = ZY(NGB.A);
-			new HFB(newKeys, 0, newKeys.Length, this.encoding);
+			new NewKeysMessage(newKeys, 0, newKeys.Length, this.encoding);
 			PacketCodec newDecoder = new PacketDecoder(this.decoder, macIn.CreateTransform(), cipherIn.CreateTransform(keyIn, ivIn), compressionIn != null);
 			if (compressionIn == "zlib" || (compressionIn != null && this.authenticated))
 				newDecoder.EnableCompression();
@@ -412,7 +412,7 @@ namespace Rebex.Net
 		/// <summary>
 		/// Tells the server why the connection ends, closes it and returns the exception to throw.
 		/// </summary>
-		private SshException Fail(MGB reason, string message)
+		private SshException Fail(SshDisconnectReason reason, string message)
 		{
 			JL(LogLevel.Error, message);
 			try
@@ -435,7 +435,7 @@ namespace Rebex.Net
 		/// Sends one message; without flush it may wait in the output buffer until the next
 		/// flushed message or read.
 		/// </summary>
-		internal void QY(NDB message, bool flush)
+		internal void QY(SshMessageBase message, bool flush)
 		{
 			lock (this.syncRoot)
 			{
@@ -564,7 +564,7 @@ namespace Rebex.Net
 			this.decoder.DecryptFirstBlock(this.inPacket);
 			int total = this.decoder.ReadPacketLength(this.inPacket);
 			if (total > MaxPacketLength || total < blockSize)
-				throw Fail(MGB.ProtocolError, "Received invalid packet.");
+				throw Fail(SshDisconnectReason.ProtocolError, "Received invalid packet.");
 			if (this.inPacket.Length < total)
 			{
 				byte[] bigger = new byte[total + 1024];
@@ -575,7 +575,7 @@ namespace Rebex.Net
 			byte[] payload;
 			length = this.decoder.DecodePacket(this.inPacket, out payload);
 			if (length < 1)
-				throw Fail(MGB.ProtocolError, "Received empty packet.");
+				throw Fail(SshDisconnectReason.ProtocolError, "Received empty packet.");
 			return payload;
 		}
 
@@ -588,28 +588,28 @@ namespace Rebex.Net
 			while (true)
 			{
 				byte[] payload = ReceivePacket(out length);
-				LDB reader = new LDB(payload, 0, length, this.encoding);
-				switch ((AFB)reader.Q())
+				SshDataReader reader = new SshDataReader(payload, 0, length, this.encoding);
+				switch ((SshMessageType)reader.Q())
 				{
-					case AFB.Ignore:
+					case SshMessageType.Ignore:
 						continue;
 
-					case AFB.Debug:
+					case SshMessageType.Debug:
 						reader.R();
 						JL(LogLevel.Debug, "Server debug message: {0}", reader.Z());
 						continue;
 
-					case AFB.Unimplemented:
+					case SshMessageType.Unimplemented:
 						JL(LogLevel.Debug, "Server did not implement packet {0}.", reader.T());
 						continue;
 
-					case AFB.Disconnect:
+					case SshMessageType.Disconnect:
 						DisconnectMessage disconnect = new DisconnectMessage(payload, 0, length, this.encoding);
 						JL(LogLevel.Info, "Server disconnected: {0}", disconnect.Description);
 						Close();
 						throw new SshException(disconnect.Reason, true, "The server closed the connection: " + disconnect.Description, null);
 
-					case AFB.KexInit:
+					case SshMessageType.KexInit:
 						if (this.inKeyExchange)
 							return payload;
 						JL(LogLevel.Debug, "Server started a key re-exchange.");
@@ -618,14 +618,14 @@ namespace Rebex.Net
 						KeyExchange(serverInit);
 						continue;
 
-					case AFB.GlobalRequest:
+					case SshMessageType.GlobalRequest:
 						string name = reader.Z();
 						JL(LogLevel.Debug, "Server global request {0}.", name);
 						if (reader.R())
-							QY(new SshMessage(AFB.RequestFailure), true);
+							QY(new SshMessage(SshMessageType.RequestFailure), true);
 						continue;
 
-					case AFB.UserAuthBanner:
+					case SshMessageType.UserAuthBanner:
 						OnBannerReceived(new SshMessageEventArgs(reader.Z()));
 						continue;
 
@@ -648,26 +648,26 @@ namespace Rebex.Net
 		{
 			int length;
 			byte[] payload = ReceiveMessage(out length);
-			LDB reader = new LDB(payload, 0, length, this.encoding);
-			AFB type = (AFB)reader.Q();
-			if (type >= AFB.ChannelOpenConfirmation && type <= AFB.ChannelFailure)
+			SshDataReader reader = new SshDataReader(payload, 0, length, this.encoding);
+			SshMessageType type = (SshMessageType)reader.Q();
+			if (type >= SshMessageType.ChannelOpenConfirmation && type <= SshMessageType.ChannelFailure)
 			{
 				uint id = reader.T();
 				SshChannel channel;
 				if (!this.channels.TryGetValue(id, out channel))
-					throw Fail(MGB.ProtocolError, "Received a message for an unknown channel.");
+					throw Fail(SshDisconnectReason.ProtocolError, "Received a message for an unknown channel.");
 				channel.Handle(type, reader);
 				return;
 			}
 
 			switch (type)
 			{
-				case AFB.ChannelOpen:
+				case SshMessageType.ChannelOpen:
 					reader.Z();
-					QY(new SshMessage(AFB.ChannelOpenFailure, reader.T(), 1u, "Not supported.", ""), true);
+					QY(new SshMessage(SshMessageType.ChannelOpenFailure, reader.T(), 1u, "Not supported.", ""), true);
 					return;
-				case AFB.RequestSuccess:
-				case AFB.RequestFailure:
+				case SshMessageType.RequestSuccess:
+				case SshMessageType.RequestFailure:
 					return;
 				default:
 					JL(LogLevel.Debug, "Unexpected packet {0}.", (int)type);
@@ -707,7 +707,7 @@ namespace Rebex.Net
 			if (privateKey != null && (allowed & SshAuthenticationMethod.PublicKey) != 0 && Offered("publickey"))
 			{
 				byte[] publicKey = privateKey.GetPublicKey();
-				byte[] request = new SshMessage(AFB.UserAuthRequest, userName, "ssh-connection", "publickey", true, privateKey.KeyAlgorithmId, publicKey).ToArray(this.encoding);
+				byte[] request = new SshMessage(SshMessageType.UserAuthRequest, userName, "ssh-connection", "publickey", true, privateKey.KeyAlgorithmId, publicKey).ToArray(this.encoding);
 				byte[] signature = privateKey.CreateSignature(SessionSigned(request));
 				if (TryMethod(userName, "publickey", true, privateKey.KeyAlgorithmId, publicKey, signature))
 					return;
@@ -728,7 +728,7 @@ namespace Rebex.Net
 				}
 			}
 
-			throw new SshException(MGB.NoMoreAuthMethodsAvailable, "Authentication failed: permission denied (" + string.Join(",", this.authMethods ?? new string[0]) + ").");
+			throw new SshException(SshDisconnectReason.NoMoreAuthMethodsAvailable, "Authentication failed: permission denied (" + string.Join(",", this.authMethods ?? new string[0]) + ").");
 		}
 
 		/// <summary>
@@ -759,10 +759,10 @@ namespace Rebex.Net
 				}
 				catch (SspiException ex)
 				{
-					throw new SshException(MGB.NoMoreAuthMethodsAvailable, "GSSAPI authentication failed: " + ex.Message, ex);
+					throw new SshException(SshDisconnectReason.NoMoreAuthMethodsAvailable, "GSSAPI authentication failed: " + ex.Message, ex);
 				}
 			}
-			throw new SshException(MGB.NoMoreAuthMethodsAvailable, "Authentication failed: permission denied (" + string.Join(",", this.authMethods ?? new string[0]) + ").");
+			throw new SshException(SshDisconnectReason.NoMoreAuthMethodsAvailable, "Authentication failed: permission denied (" + string.Join(",", this.authMethods ?? new string[0]) + ").");
 		}
 
 		/// <summary>
@@ -777,14 +777,14 @@ namespace Rebex.Net
 			else if (BinaryHelper.AreEqual(this.lastGssApiOid, NtlmOid))
 				package = "NTLM";
 			else
-				throw Fail(MGB.ProtocolError, "The server chose a GSSAPI mechanism that was not offered.");
+				throw Fail(SshDisconnectReason.ProtocolError, "The server chose a GSSAPI mechanism that was not offered.");
 			JL(LogLevel.Debug, "Server chose the {0} mechanism.", package);
 
 			using (CredHandle credential = SspiAuthentication.AcquireCredentials(package, CredentialUse.Outbound, null))
 			using (CtxtHandle context = new CtxtHandle())
 			{
-				LDB reader;
-				AFB type;
+				SshDataReader reader;
+				SshMessageType type;
 				byte[] input = null;
 				SspiRequirements granted;
 				while (true)
@@ -792,25 +792,25 @@ namespace Rebex.Net
 					byte[] output;
 					bool complete = SspiAuthentication.InitializeContext(credential, context, package, "host/" + credentials.TargetName, SspiRequirements.MutualAuthentication | SspiRequirements.Integrity, input, out output, out granted);
 					if (output != null && output.Length > 0)
-						QY(new SshMessage(AFB.UserAuthGssApiToken, output), true);
+						QY(new SshMessage(SshMessageType.UserAuthGssApiToken, output), true);
 					if (complete)
 						break;
 
 					// the server's next token; an error token goes to the context, which reports the failure
 					type = ReceiveGssApiMessage(out reader);
-					if (type != AFB.UserAuthGssApiToken && type != AFB.UserAuthGssApiErrorToken)
+					if (type != SshMessageType.UserAuthGssApiToken && type != SshMessageType.UserAuthGssApiErrorToken)
 						return AuthResult(type, reader);
 					input = reader.V();
 				}
 
 				if ((granted & SspiRequirements.Integrity) != 0)
 				{
-					byte[] request = new SshMessage(AFB.UserAuthRequest, credentials.UserName, "ssh-connection", "gssapi-with-mic").ToArray(this.encoding);
-					QY(new SshMessage(AFB.UserAuthGssApiMic, SspiAuthentication.MakeSignature(context, SessionSigned(request))), true);
+					byte[] request = new SshMessage(SshMessageType.UserAuthRequest, credentials.UserName, "ssh-connection", "gssapi-with-mic").ToArray(this.encoding);
+					QY(new SshMessage(SshMessageType.UserAuthGssApiMic, SspiAuthentication.MakeSignature(context, SessionSigned(request))), true);
 				}
 				else
 				{
-					QY(new SshMessage(AFB.UserAuthGssApiExchangeComplete), true);
+					QY(new SshMessage(SshMessageType.UserAuthGssApiExchangeComplete), true);
 				}
 				type = ReceiveGssApiMessage(out reader);
 				return AuthResult(type, reader);
@@ -820,15 +820,15 @@ namespace Rebex.Net
 		/// <summary>
 		/// Reads the next authentication message, logging the GSSAPI ERROR messages on the way.
 		/// </summary>
-		private AFB ReceiveGssApiMessage(out LDB reader)
+		private SshMessageType ReceiveGssApiMessage(out SshDataReader reader)
 		{
 			while (true)
 			{
 				int length;
 				byte[] payload = ReceiveMessage(out length);
-				reader = new LDB(payload, 0, length, this.encoding);
-				AFB type = (AFB)reader.Q();
-				if (type != AFB.UserAuthGssApiError)
+				reader = new SshDataReader(payload, 0, length, this.encoding);
+				SshMessageType type = (SshMessageType)reader.Q();
+				if (type != SshMessageType.UserAuthGssApiError)
 					return type;
 				uint major = reader.T();
 				uint minor = reader.T();
@@ -892,17 +892,17 @@ namespace Rebex.Net
 			all[1] = "ssh-connection";
 			all[2] = method;
 			fields.CopyTo(all, 3);
-			QY(new SshMessage(AFB.UserAuthRequest, all), true);
+			QY(new SshMessage(SshMessageType.UserAuthRequest, all), true);
 			JL(LogLevel.Debug, "Trying {0} authentication.", method);
 
 			int length;
 			byte[] payload = ReceiveMessage(out length);
-			LDB reader = new LDB(payload, 0, length, this.encoding);
-			AFB type = (AFB)reader.Q();
-			if (type == AFB.UserAuthPasswordChangeRequest && method == "password")
+			SshDataReader reader = new SshDataReader(payload, 0, length, this.encoding);
+			SshMessageType type = (SshMessageType)reader.Q();
+			if (type == SshMessageType.UserAuthPasswordChangeRequest && method == "password")
 				throw new SshException("The server requires a password change: " + reader.Z(), null, SshExceptionStatus.PasswordChangeRequired);
 			this.lastGssApiOid = null;
-			if (type == AFB.UserAuthGssApiResponse && method == "gssapi-with-mic")
+			if (type == SshMessageType.UserAuthGssApiResponse && method == "gssapi-with-mic")
 			{
 				this.lastGssApiOid = reader.V();
 				return false;
@@ -910,11 +910,11 @@ namespace Rebex.Net
 			return AuthResult(type, reader);
 		}
 
-		private bool AuthResult(AFB type, LDB reader)
+		private bool AuthResult(SshMessageType type, SshDataReader reader)
 		{
 			switch (type)
 			{
-				case AFB.UserAuthSuccess:
+				case SshMessageType.UserAuthSuccess:
 					this.authenticated = true;
 					JL(LogLevel.Info, "Authentication successful.");
 					if (this.delayedCompression)
@@ -923,11 +923,11 @@ namespace Rebex.Net
 						this.decoder.EnableCompression();
 					}
 					return true;
-				case AFB.UserAuthFailure:
+				case SshMessageType.UserAuthFailure:
 					this.authMethods = reader.AB();
 					return false;
 				default:
-					throw Fail(MGB.ProtocolError, string.Format(CultureInfo.InvariantCulture, "Unexpected packet {0}.", (int)type));
+					throw Fail(SshDisconnectReason.ProtocolError, string.Format(CultureInfo.InvariantCulture, "Unexpected packet {0}.", (int)type));
 			}
 		}
 
@@ -937,15 +937,15 @@ namespace Rebex.Net
 		/// </summary>
 		private bool TryKeyboardInteractive(string userName, string password)
 		{
-			QY(new SshMessage(AFB.UserAuthRequest, userName, "ssh-connection", "keyboard-interactive", "", ""), true);
+			QY(new SshMessage(SshMessageType.UserAuthRequest, userName, "ssh-connection", "keyboard-interactive", "", ""), true);
 			JL(LogLevel.Debug, "Trying keyboard-interactive authentication.");
 			while (true)
 			{
 				int length;
 				byte[] payload = ReceiveMessage(out length);
-				LDB reader = new LDB(payload, 0, length, this.encoding);
-				AFB type = (AFB)reader.Q();
-				if (type != AFB.UserAuthInfoRequest)
+				SshDataReader reader = new SshDataReader(payload, 0, length, this.encoding);
+				SshMessageType type = (SshMessageType)reader.Q();
+				if (type != SshMessageType.UserAuthInfoRequest)
 					return AuthResult(type, reader);
 
 				string name = reader.Z();
@@ -953,7 +953,7 @@ namespace Rebex.Net
 				reader.Z();
 				uint count = reader.T();
 				if (count > 256)
-					throw Fail(MGB.ProtocolError, "Received invalid packet.");
+					throw Fail(SshDisconnectReason.ProtocolError, "Received invalid packet.");
 				string[] prompts = new string[count];
 				bool[] echo = new bool[count];
 				for (int i = 0; i < count; i++)
@@ -965,7 +965,7 @@ namespace Rebex.Net
 				SshAuthenticationRequestEventArgs e = new SshAuthenticationRequestEventArgs(name, instruction, prompts, echo);
 				OnAuthenticationRequest(e);
 				if (e.Cancel)
-					throw new SshException(MGB.AuthCancelledByUser, "Authentication was cancelled.");
+					throw new SshException(SshDisconnectReason.AuthCancelledByUser, "Authentication was cancelled.");
 				if (e.WasIgnored)
 				{
 					foreach (SshAuthenticationRequestItem item in e.Items)
@@ -977,7 +977,7 @@ namespace Rebex.Net
 				object[] fields = new object[responses.Length + 1];
 				fields[0] = (uint)responses.Length;
 				responses.CopyTo(fields, 1);
-				QY(new SshMessage(AFB.UserAuthInfoResponse, fields), true);
+				QY(new SshMessage(SshMessageType.UserAuthInfoResponse, fields), true);
 			}
 		}
 
@@ -1027,7 +1027,7 @@ namespace Rebex.Net
 			fields[2] = (uint)windowSize;
 			fields[3] = (uint)ChannelMaxPacket;
 			extra.CopyTo(fields, 4);
-			QY(new SshMessage(AFB.ChannelOpen, fields), true);
+			QY(new SshMessage(SshMessageType.ChannelOpen, fields), true);
 
 			while (channel.State == SshChannelState.None && channel.OpenError == null)
 				ProcessPacket();
@@ -1064,7 +1064,7 @@ namespace Rebex.Net
 
 			public ISocket CreateSocket()
 			{
-				return new KGB(this.session);
+				return new SshTunnelSocket(this.session);
 			}
 		}
 
@@ -1081,7 +1081,7 @@ namespace Rebex.Net
 				return;
 			try
 			{
-				QY(new DisconnectMessage((uint)MGB.ByApplication, "Connection closed by the client."), true);
+				QY(new DisconnectMessage((uint)SshDisconnectReason.ByApplication, "Connection closed by the client."), true);
 			}
 			finally
 			{

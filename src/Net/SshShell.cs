@@ -11,7 +11,7 @@ namespace Rebex.Net
         /// Wraps the SSH channel in an SshShellChannel before handing it to the Shell base.
         /// </summary>
         internal SshShell(Ssh ssh, SshChannel channel, ShellChannelOptions options)
-            : base(new ZRB(ssh, channel, options))
+            : base(new SshShellChannel(ssh, channel, options))
         {
         }
 

@@ -10,11 +10,11 @@ namespace Rebex.Net
 		private int createdTick, lastUsedTick;
 		private int usedCounter;
 		private byte[] masterSecret, clientRandom;
-		private RHB readState;
-		private RHB writeState;
+		private CertificateMessage readState;
+		private CertificateMessage writeState;
 		private Int32 protocol;
 		internal TlsSession(string sessionid, byte[] masterSecret, byte[] clientRandom,
-			RHB writeState, RHB readState, Int32 protocol)
+			CertificateMessage writeState, CertificateMessage readState, Int32 protocol)
 		{
 			this.sessionid = sessionid;
 			this.createdTick = this.lastUsedTick = Environment.TickCount;
@@ -159,11 +159,11 @@ namespace Rebex.Net
 		{
 			get { return this.clientRandom; }
 		}
-		internal RHB ReadState
+		internal CertificateMessage ReadState
 		{
 			get { return this.readState; }
 		}
-		internal RHB WriteState
+		internal CertificateMessage WriteState
 		{
 			get { return this.writeState; }
 		}

@@ -113,7 +113,7 @@ namespace DeviceTester.Tests
             var hello = (ServerHelloMessage)messages[0];
             Assert.Equal((int)TlsProtocol.TLS12, hello.Version);
             Assert.Equal((int)TlsCipherSuiteId.RSA_WITH_AES_128_CBC_SHA, hello.CipherSuite);
-            CertificateChain chain = ((RHB)messages[1]).BC;
+            CertificateChain chain = ((CertificateMessage)messages[1]).BC;
             Assert.Equal(1, chain.Count);
             Assert.Equal(File.ReadAllBytes(Path.Combine(dir, "c.der")), chain[0].GetRawCertData());
             Assert.IsType<ServerHelloDoneHandshake>(messages[2]);
@@ -152,7 +152,7 @@ namespace DeviceTester.Tests
         [Fact]
         public void DefaultVerifierRejectsTheSelfSignedChainAndAcceptAllTakesIt()
         {
-            CertificateChain chain = ((RHB)Handshake(TlsCipherSuite.RSA_WITH_AES_128_CBC_SHA)[1]).BC;
+            CertificateChain chain = ((CertificateMessage)Handshake(TlsCipherSuite.RSA_WITH_AES_128_CBC_SHA)[1]).BC;
             var socket = new TlsSocket();
             Assert.Equal(TlsCertificateAcceptance.UnknownAuthority, CertificateVerifier.Default.Verify(socket, "localhost", chain));
             Assert.Equal(TlsCertificateAcceptance.Accept, CertificateVerifier.AcceptAll.Verify(socket, "localhost", chain));

@@ -2,9 +2,9 @@ using System;
 using Rebex.Security.Certificates;
 namespace Rebex.Net
 {
-	internal class RHB : HandshakeMessage
+	internal class CertificateMessage : HandshakeMessage
 	{
-		public RHB(byte[] data, int offset, int length) : base(TlsHandshakeType.Certificate)
+		public CertificateMessage(byte[] data, int offset, int length) : base(TlsHandshakeType.Certificate)
 		{
 			// Skips the 4-byte handshake header. The body starts with a 3-byte total length for
 			// the certificate list.
@@ -39,7 +39,7 @@ namespace Rebex.Net
 				num += 3 + num2;
 			}
 		}
-		public RHB(CertificateChain chain) : base(TlsHandshakeType.Certificate)
+		public CertificateMessage(CertificateChain chain) : base(TlsHandshakeType.Certificate)
 		{
 			this.chain = chain;
 			this.certificatesLength = 0;

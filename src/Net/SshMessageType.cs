@@ -3,7 +3,7 @@ namespace Rebex.Net
 	/// <summary>
 	/// SSH message numbers (RFC 4250 section 4.1, RFC 4419, RFC 4462).
 	/// </summary>
-	internal enum AFB : byte
+	internal enum SshMessageType : byte
 	{
 		Disconnect = 1,
 		Ignore = 2,

@@ -6,7 +6,7 @@ using System.Threading;
 
 namespace Rebex.Net
 {
-    internal class KGB : ISocket
+    internal class SshTunnelSocket : ISocket
     {
         private readonly SshSession _session;
         private SshChannel _channel;
@@ -21,9 +21,9 @@ namespace Rebex.Net
         /// run them through AsyncMethodCall. Renaming them or changing their signatures leaves
         /// these fields null.
         /// </summary>
-        static KGB()
+        static SshTunnelSocket()
         {
-            Type me = typeof(KGB);
+            Type me = typeof(SshTunnelSocket);
             _connectEndPoint = me.GetMethod("Connect", new[] { typeof(EndPoint) });
             _connectTwo = me.GetMethod("Connect", new[] { typeof(string), typeof(int) });
         }
@@ -35,7 +35,7 @@ namespace Rebex.Net
         /// <summary>
         /// No channel exists until a Connect overload opens a tunnel.
         /// </summary>
-        internal KGB(SshSession session)
+        internal SshTunnelSocket(SshSession session)
         {
             _session = session;
         }
@@ -43,7 +43,7 @@ namespace Rebex.Net
         /// <summary>
         /// Wraps a channel that is already open, so the socket starts out connected.
         /// </summary>
-        internal KGB(SshChannel channel)
+        internal SshTunnelSocket(SshChannel channel)
         {
             _session = channel.Session;
             _channel = channel;
@@ -297,7 +297,7 @@ namespace Rebex.Net
                 if (sshError != null)
                     throw new SshException(sshError.Reason, sshError.Remote, error.Message, error);
 
-                throw new SshException(MGB.Unspecified, false, error.Message, error);
+                throw new SshException(SshDisconnectReason.Unspecified, false, error.Message, error);
             }
 
             return result;

@@ -8,7 +8,7 @@ namespace Rebex.Net
 	/// One negotiated SSH cipher for one direction: its key, IV and block sizes and the transform
 	/// that encrypts (client to server) or decrypts (server to client) the packets.
 	/// </summary>
-	internal class YDB
+	internal class SshCipherInfo
 	{
 		private readonly string name;
 		private readonly bool clientToServer;
@@ -18,7 +18,7 @@ namespace Rebex.Net
 		private readonly int blockSize;
 		private readonly int discard;
 
-		public YDB(string name, bool clientToServer)
+		public SshCipherInfo(string name, bool clientToServer)
 		{
 			this.clientToServer = clientToServer;
 			if (name == null)

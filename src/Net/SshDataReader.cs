@@ -6,14 +6,14 @@ namespace Rebex.Net
 	/// <summary>
 	/// Reads the SSH data types (RFC 4251 section 5) from a received payload, in order.
 	/// </summary>
-	internal class LDB
+	internal class SshDataReader
 	{
 		private readonly byte[] data;
 		private readonly int end;
 		private readonly Encoding encoding;
 		private int position;
 
-		public LDB(byte[] data, int offset, int length, Encoding encoding)
+		public SshDataReader(byte[] data, int offset, int length, Encoding encoding)
 		{
 			this.data = data;
 			this.position = offset;
@@ -32,7 +32,7 @@ namespace Rebex.Net
 		private void Need(int count)
 		{
 			if (count < 0 || count > this.end - this.position)
-				throw new SshException(MGB.ProtocolError, "Received invalid packet.");
+				throw new SshException(SshDisconnectReason.ProtocolError, "Received invalid packet.");
 		}
 
 		public byte Q()
@@ -61,7 +61,7 @@ namespace Rebex.Net
 		{
 			uint length = T();
 			if (length > int.MaxValue)
-				throw new SshException(MGB.ProtocolError, "Received invalid packet.");
+				throw new SshException(SshDisconnectReason.ProtocolError, "Received invalid packet.");
 			return V((int)length);
 		}
 

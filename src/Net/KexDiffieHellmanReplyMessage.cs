@@ -7,16 +7,16 @@ namespace Rebex.Net
 	/// Key-exchange reply: server host key, server public value f and signature, read in that
 	/// order.
 	/// </summary>
-	internal class JFB
-		: NDB
+	internal class KexDiffieHellmanReplyMessage
+		: SshMessageBase
 	{
-		protected JFB(byte[] data, int offset, int length, AFB type, Encoding encoding)
+		protected KexDiffieHellmanReplyMessage(byte[] data, int offset, int length, SshMessageType type, Encoding encoding)
 		{
-			LDB packet = new LDB(data, offset, length, encoding);
+			SshDataReader packet = new SshDataReader(data, offset, length, encoding);
 
 			byte packetType = packet.Q();
 			if (packetType != (byte)type)
-				throw new SshException(MGB.ProtocolError, String.Format(System.Globalization.CultureInfo.InvariantCulture, "Unexpected packet {0}.", (int)packetType));
+				throw new SshException(SshDisconnectReason.ProtocolError, String.Format(System.Globalization.CultureInfo.InvariantCulture, "Unexpected packet {0}.", (int)packetType));
 
 			// host key, server's public value and signature
 			this.serverHostKey = packet.V();
@@ -27,8 +27,8 @@ namespace Rebex.Net
 		/// <summary>
 		/// Reply for the fixed-group Diffie-Hellman exchange.
 		/// </summary>
-		public JFB(byte[] data, int offset, int length, Encoding encoding)
-		: this(data, offset, length, AFB.KexDiffieHellmanReply, encoding)
+		public KexDiffieHellmanReplyMessage(byte[] data, int offset, int length, Encoding encoding)
+		: this(data, offset, length, SshMessageType.KexDiffieHellmanReply, encoding)
 		{
 		}
 
@@ -46,13 +46,13 @@ namespace Rebex.Net
 			// return the signature as received.
 			if (this.signature.Length == 40)
 			{
-				LDB buffer = new LDB(this.serverHostKey, 0, this.serverHostKey.Length, EncodingTools.ASCII);
+				SshDataReader buffer = new SshDataReader(this.serverHostKey, 0, this.serverHostKey.Length, EncodingTools.ASCII);
 				// The host key blob starts with its method name.
 				string publicKeyMethod = buffer.Z();
 
 				if (publicKeyMethod == "ssh-dss")
 				{
-					MDB correctedSignature = new MDB(EncodingTools.ASCII);
+					SshMessageBuffer correctedSignature = new SshMessageBuffer(EncodingTools.ASCII);
 					TC(correctedSignature, publicKeyMethod);
 					TC(correctedSignature, this.signature, false);
 

@@ -3,7 +3,7 @@ namespace Rebex.Net
 	/// <summary>
 	/// Why an SSH connection failed: the disconnect reason codes of RFC 4253 section 11.1.
 	/// </summary>
-	internal enum MGB
+	internal enum SshDisconnectReason
 	{
 		Unspecified = 0,
 		HostNotAllowedToConnect = 1,

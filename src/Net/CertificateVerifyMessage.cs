@@ -2,13 +2,13 @@ using System;
 using Rebex.Security.Certificates;
 namespace Rebex.Net
 {
-	internal class SHB : HandshakeMessage
+	internal class CertificateVerifyMessage : HandshakeMessage
 	{
-		public SHB(byte[] signature) : base(TlsHandshakeType.CertificateVerify)
+		public CertificateVerifyMessage(byte[] signature) : base(TlsHandshakeType.CertificateVerify)
 		{
 			this.signature = signature;
 		}
-		public SHB(byte[] data, int offset, int length) : base(TlsHandshakeType.CertificateVerify)
+		public CertificateVerifyMessage(byte[] data, int offset, int length) : base(TlsHandshakeType.CertificateVerify)
 		{
 			int num = offset + 4;
 			if (offset + length < num + 2)

@@ -4,15 +4,15 @@ namespace Rebex.Net
 	using System.Text;
 
 	/// <summary>
-	/// Base of the SSH messages: each writes its payload, type byte first, into an MDB; the static
+	/// Base of the SSH messages: each writes its payload, type byte first, into an SshMessageBuffer; the static
 	/// helpers write the SSH data types (RFC 4251 section 5).
 	/// </summary>
-	internal class NDB
+	internal class SshMessageBase
 	{
 		/// <summary>
 		/// Writes the message; messages that are only received cannot be written.
 		/// </summary>
-		public virtual void TC(MDB buf)
+		public virtual void TC(SshMessageBuffer buf)
 		{
 			throw new NotSupportedException("This message is only received.");
 		}
@@ -22,17 +22,17 @@ namespace Rebex.Net
 		/// </summary>
 		public byte[] ToArray(Encoding encoding)
 		{
-			MDB buf = new MDB(encoding);
+			SshMessageBuffer buf = new SshMessageBuffer(encoding);
 			TC(buf);
 			return buf.ToArray();
 		}
 
-		protected static void TC(MDB buf, byte value)
+		protected static void TC(SshMessageBuffer buf, byte value)
 		{
 			buf.WriteByte(value);
 		}
 
-		protected static void TC(MDB buf, uint value)
+		protected static void TC(SshMessageBuffer buf, uint value)
 		{
 			buf.WriteByte((byte)(value >> 24));
 			buf.WriteByte((byte)(value >> 16));
@@ -40,12 +40,12 @@ namespace Rebex.Net
 			buf.WriteByte((byte)value);
 		}
 
-		protected static void TC(MDB buf, bool value)
+		protected static void TC(SshMessageBuffer buf, bool value)
 		{
 			buf.WriteByte(value ? (byte)1 : (byte)0);
 		}
 
-		protected static void TC(MDB buf, string value)
+		protected static void TC(SshMessageBuffer buf, string value)
 		{
 			TC(buf, buf.Encoding.GetBytes(value), false);
 		}
@@ -53,7 +53,7 @@ namespace Rebex.Net
 		/// <summary>
 		/// Writes a name-list: the names joined by commas, as one string.
 		/// </summary>
-		protected static void TC(MDB buf, string[] value)
+		protected static void TC(SshMessageBuffer buf, string[] value)
 		{
 			TC(buf, String.Join(",", value));
 		}
@@ -61,7 +61,7 @@ namespace Rebex.Net
 		/// <summary>
 		/// Writes the bytes as they are when raw is set, otherwise as a string (length first).
 		/// </summary>
-		protected static void TC(MDB buf, byte[] data, bool raw)
+		protected static void TC(SshMessageBuffer buf, byte[] data, bool raw)
 		{
 			if (!raw)
 				TC(buf, (uint)data.Length);

@@ -3,11 +3,11 @@ namespace Rebex.Net
 	/// <summary>
 	/// A global request (RFC 4254 section 4): its name, whether a reply is wanted, then its data.
 	/// </summary>
-	internal class XFB
+	internal class GlobalRequestMessage
 		: SshMessage
 	{
-		public XFB(string name, bool wantReply, params object[] data)
-			: base(AFB.GlobalRequest, Fields(name, wantReply, data))
+		public GlobalRequestMessage(string name, bool wantReply, params object[] data)
+			: base(SshMessageType.GlobalRequest, Fields(name, wantReply, data))
 		{
 		}
 

@@ -10,7 +10,7 @@ namespace Rebex.Net
     /// </summary>
     /// <exclude />
     /// <threadsafety static="true" instance="false" />
-    internal class ZRB : ShellChannel
+    internal class SshShellChannel : ShellChannel
     {
         /// <exclude />
         public const string A = "vt100";
@@ -30,10 +30,10 @@ namespace Rebex.Net
         private readonly TerminalOptions terminalOptions;
 
         /// <exclude/>
-        internal ZRB(Ssh ssh, SshChannel channel, ShellChannelOptions options) : this(ssh, channel, options, null) { }
+        internal SshShellChannel(Ssh ssh, SshChannel channel, ShellChannelOptions options) : this(ssh, channel, options, null) { }
 
         /// <exclude/>
-        internal ZRB(Ssh ssh, SshChannel channel, ShellChannelOptions options,
+        internal SshShellChannel(Ssh ssh, SshChannel channel, ShellChannelOptions options,
             TerminalOptions terminalOptions)
         {
             this.ssh = ssh;

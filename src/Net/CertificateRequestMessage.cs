@@ -3,13 +3,13 @@ using System.Collections;
 using Rebex.Security.Certificates;
 namespace Rebex.Net
 {
-	internal class THB : HandshakeMessage
+	internal class CertificateRequestMessage : HandshakeMessage
 	{
 		/// <summary>
 		/// The signature algorithm list is set only from TLS 1.2. When it stays null, Length and Write
 		/// leave that field out.
 		/// </summary>
-		public THB(DistinguishedName[] caDistinguishedNames, TlsProtocol version) : base(TlsHandshakeType.CertificateRequest)
+		public CertificateRequestMessage(DistinguishedName[] caDistinguishedNames, TlsProtocol version) : base(TlsHandshakeType.CertificateRequest)
 		{
 			this.authorities = caDistinguishedNames;
 			this.certificateTypes = new byte[]
@@ -30,7 +30,7 @@ namespace Rebex.Net
 				};
 			}
 		}
-		public THB(byte[] data, int offset, int length, TlsProtocol version) : base(TlsHandshakeType.CertificateRequest)
+		public CertificateRequestMessage(byte[] data, int offset, int length, TlsProtocol version) : base(TlsHandshakeType.CertificateRequest)
 		{
 			int num = offset + 4;
 			// The body starts with a 1-byte count of certificate types.

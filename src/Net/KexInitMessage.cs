@@ -10,14 +10,14 @@ namespace Rebex.Net
 	/// Holds one key-exchange-init message: either the list this client offers or the list read
 	/// from the server, and negotiates between the two.
 	/// </summary>
-	internal class GFB
-		: NDB
+	internal class KexInitMessage
+		: SshMessageBase
 	{
 		/// <summary>
 		/// Builds the client's offer from the parameters; every list is filtered so only methods
 		/// enabled in the parameters are sent.
 		/// </summary>
-		public GFB(SshParameters parameters, string serverSoftwareVersion)
+		public KexInitMessage(SshParameters parameters, string serverSoftwareVersion)
 		{
 			// A fresh random cookie per message, so two exchanges never hash the same init bytes.
 			this.cookie = new byte[16];
@@ -155,15 +155,15 @@ namespace Rebex.Net
 		/// Parses a received key-exchange-init; fields must be read in exactly the wire order, each
 		/// name-list in turn.
 		/// </summary>
-		public GFB(byte[] data, int offset, int length, Encoding encoding)
+		public KexInitMessage(byte[] data, int offset, int length, Encoding encoding)
 		{
-			LDB packet = new LDB(data, offset, length, encoding);
+			SshDataReader packet = new SshDataReader(data, offset, length, encoding);
 
 			// packet type
 			int packetType = packet.Q();
 			// Any other message type here is a protocol error rather than something to skip.
-			if (packetType != (int)AFB.KexInit)
-				throw new SshException(MGB.ProtocolError, String.Format(System.Globalization.CultureInfo.InvariantCulture, "Unexpected packet {0}.", packetType));
+			if (packetType != (int)SshMessageType.KexInit)
+				throw new SshException(SshDisconnectReason.ProtocolError, String.Format(System.Globalization.CultureInfo.InvariantCulture, "Unexpected packet {0}.", packetType));
 
 			// cookie
 			this.cookie = packet.V(16);
@@ -201,7 +201,7 @@ namespace Rebex.Net
 		/// Tells whether a guessed first packet matches: both sides must list a key-exchange and
 		/// host-key method, and their first choices must be equal.
 		/// </summary>
-		public bool BD(GFB server)
+		public bool BD(KexInitMessage server)
 		{
 			// An empty list has no first choice, so the guess counts as wrong.
 			if (this.kexAlgorithms.Length == 0 || server.kexAlgorithms.Length == 0)
@@ -237,7 +237,7 @@ namespace Rebex.Net
 		/// Negotiate the key exchange algorithm and the hash algorithm for the key exchange.
 		/// </summary>
 		/// <returns>The negotiated key exchange protocol.</returns>
-		public SshKeyExchange DD(GFB server, out SshKeyExchangeAlgorithm keyExchange, out SshHostKeyAlgorithm hostKeyAlgorithm, out IHashTransform hashTransform)
+		public SshKeyExchange DD(KexInitMessage server, out SshKeyExchangeAlgorithm keyExchange, out SshHostKeyAlgorithm hostKeyAlgorithm, out IHashTransform hashTransform)
 		{
 			// The client's order decides the winner (RFC 4253 section 7.1).
 			string algorithm = Negotiate(this.kexAlgorithms, server.kexAlgorithms);
@@ -314,41 +314,41 @@ namespace Rebex.Net
 		/// <summary>
 		/// Negotiate the encryption method for data sent from client to server.
 		/// </summary>
-		public YDB ED(GFB server)
+		public SshCipherInfo ED(KexInitMessage server)
 		{
 			// The transform is dropped when it has no M, which covers a failed negotiation.
-			YDB transform = new YDB(Negotiate(this.encryptionAlgsClientToServer, server.encryptionAlgsClientToServer), true);
+			SshCipherInfo transform = new SshCipherInfo(Negotiate(this.encryptionAlgsClientToServer, server.encryptionAlgsClientToServer), true);
 			return transform.M == null ? null : transform;
 		}
 
-		public YDB FD(GFB server)
+		public SshCipherInfo FD(KexInitMessage server)
 		{
 			// Same as above for data sent from server to client.
-			YDB transform = new YDB(Negotiate(this.encryptionAlgsServerToClient, server.encryptionAlgsServerToClient), false);
+			SshCipherInfo transform = new SshCipherInfo(Negotiate(this.encryptionAlgsServerToClient, server.encryptionAlgsServerToClient), false);
 			return transform.M == null ? null : transform;
 		}
 
-		public SshMacInfo GD(GFB server)
+		public SshMacInfo GD(KexInitMessage server)
 		{
 			// Null when no integrity method is shared or the shared one is not recognized.
 			var algorithm = Negotiate(this.macAlgsClientToServer, server.macAlgsClientToServer);
 			return ParseMac(algorithm);
 		}
 
-		public SshMacInfo HD(GFB server)
+		public SshMacInfo HD(KexInitMessage server)
 		{
 			var algorithm = Negotiate(this.macAlgsServerToClient, server.macAlgsServerToClient);
 			return ParseMac(algorithm);
 		}
 
-		public string JD(GFB server)
+		public string JD(KexInitMessage server)
 		{
 			// Null means no compression, both for "none" and for no common method.
 			var algorithm = Negotiate(this.compAlgsClientToServer, server.compAlgsClientToServer);
 			return ParseZlib(algorithm);
 		}
 
-		public string KD(GFB server)
+		public string KD(KexInitMessage server)
 		{
 			var algorithm = Negotiate(this.compAlgsServerToClient, server.compAlgsServerToClient);
 			return ParseZlib(algorithm);
@@ -402,9 +402,9 @@ namespace Rebex.Net
 		/// Writes the fields in the same order the parsing constructor reads them, ending with a
 		/// reserved zero uint.
 		/// </summary>
-		public override void TC(MDB buf)
+		public override void TC(SshMessageBuffer buf)
 		{
-			TC(buf, (byte)AFB.KexInit);
+			TC(buf, (byte)SshMessageType.KexInit);
 			TC(buf, this.cookie, true);
 			TC(buf, this.kexAlgorithms);
 			TC(buf, this.serverHostKeyAlgorithms);

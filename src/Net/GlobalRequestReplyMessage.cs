@@ -8,19 +8,19 @@ namespace Rebex.Net
 	/// The reply to a global request: REQUEST_SUCCESS with its data (the uint fields, such as the
 	/// bound port of "tcpip-forward"), or REQUEST_FAILURE.
 	/// </summary>
-	internal class ZFB
-		: NDB
+	internal class GlobalRequestReplyMessage
+		: SshMessageBase
 	{
 		private readonly bool success;
 		private readonly object[] data;
 
-		public ZFB(byte[] buffer, int offset, int length, Encoding encoding)
+		public GlobalRequestReplyMessage(byte[] buffer, int offset, int length, Encoding encoding)
 		{
-			LDB reader = new LDB(buffer, offset, length, encoding);
+			SshDataReader reader = new SshDataReader(buffer, offset, length, encoding);
 			byte type = reader.Q();
-			if (type != (byte)AFB.RequestSuccess && type != (byte)AFB.RequestFailure)
-				throw new SshException(MGB.ProtocolError, string.Format(CultureInfo.InvariantCulture, "Unexpected packet {0}.", type));
-			this.success = type == (byte)AFB.RequestSuccess;
+			if (type != (byte)SshMessageType.RequestSuccess && type != (byte)SshMessageType.RequestFailure)
+				throw new SshException(SshDisconnectReason.ProtocolError, string.Format(CultureInfo.InvariantCulture, "Unexpected packet {0}.", type));
+			this.success = type == (byte)SshMessageType.RequestSuccess;
 			List<object> values = new List<object>();
 			while (reader.Remaining >= 4)
 				values.Add(reader.T());

@@ -3,17 +3,17 @@ namespace Rebex.Net
 	/// <summary>
 	/// Diffie-Hellman init message carrying the client's public value.
 	/// </summary>
-	internal class IFB
-	: NDB
+	internal class KexDiffieHellmanInitMessage
+	: SshMessageBase
 	{
-		public IFB(byte[] publicValue)
+		public KexDiffieHellmanInitMessage(byte[] publicValue)
 		{
 			this.publicValue = publicValue;
 		}
 
-		public override void TC(MDB buf)
+		public override void TC(SshMessageBuffer buf)
 		{
-			TC(buf, (byte)AFB.KexDiffieHellmanInit);
+			TC(buf, (byte)SshMessageType.KexDiffieHellmanInit);
 			TC(buf, this.publicValue, false);
 		}
 

@@ -6,12 +6,12 @@ namespace Rebex.Net
 	/// <summary>
 	/// Growing buffer an SSH message is written into; strings are encoded with the given encoding.
 	/// </summary>
-	internal class MDB
+	internal class SshMessageBuffer
 		: MemoryStream
 	{
 		private readonly Encoding encoding;
 
-		public MDB(Encoding encoding)
+		public SshMessageBuffer(Encoding encoding)
 		{
 			this.encoding = encoding;
 		}

@@ -1,22 +1,22 @@
 namespace Rebex.Net
 {
-	internal class LFB
-		: NDB
+	internal class KexDiffieHellmanGroupExchangeRequestMessage
+		: SshMessageBase
 	{
 		/// <summary>
 		/// Group-exchange request with minimum, preferred and maximum group sizes in bits, written
 		/// in that order.
 		/// </summary>
-		public LFB(int rng_min, int rng_nbits, int rng_max)
+		public KexDiffieHellmanGroupExchangeRequestMessage(int rng_min, int rng_nbits, int rng_max)
 		{
 			this.rng_min = rng_min;
 			this.rng_nbits = rng_nbits;
 			this.rng_max = rng_max;
 		}
 
-		public override void TC(MDB buf)
+		public override void TC(SshMessageBuffer buf)
 		{
-			TC(buf, (byte)AFB.KexDiffieHellmanGroupExchangeRequest);
+			TC(buf, (byte)SshMessageType.KexDiffieHellmanGroupExchangeRequest);
 
 			// Values are sent as unsigned 32-bit; negative ints would be written as large numbers.
 			TC(buf, (uint)this.rng_min);

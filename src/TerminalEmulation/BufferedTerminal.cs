@@ -6,10 +6,10 @@ namespace Rebex.TerminalEmulation
 	/// <summary>
 	/// Implements a terminal with buffering support.
 	/// </summary>
-	class BufferedTerminal : DUB, EUB
+	class BufferedTerminal : IScreenOperations, IScreenOwner
 	{
-		readonly VVB terminal;
-		readonly EUB previous;
+		readonly IScreenModel terminal;
+		readonly IScreenOwner previous;
 		readonly object syncRoot;
 		StringBuilder buffer;
 		int cursorX;
@@ -22,7 +22,7 @@ namespace Rebex.TerminalEmulation
 		/// Creates a new buffered content.
 		/// </summary>
 		/// <param name="terminal">Terminal to buffer the output for.</param>
-		public BufferedTerminal(VVB terminal)
+		public BufferedTerminal(IScreenModel terminal)
 		{
 			this.terminal = terminal;
 			// Sharing the wrapped terminal's lock object keeps buffered writes and direct terminal
@@ -47,7 +47,7 @@ namespace Rebex.TerminalEmulation
 		/// <summary>
 		/// Color for subsequently printed characters.
 		/// </summary>
-		int DUB.CG
+		int IScreenOperations.CG
 		{
 			get { return terminal.CG; }
 			set
@@ -65,7 +65,7 @@ namespace Rebex.TerminalEmulation
 		/// <summary>
 		/// Color for subsequently printed characters.
 		/// </summary>
-		int DUB.DG
+		int IScreenOperations.DG
 		{
 			get { return terminal.DG; }
 			set
@@ -81,7 +81,7 @@ namespace Rebex.TerminalEmulation
 		/// <summary>
 		/// Underline style of subsequent characters.
 		/// </summary>
-		ConsoleUnderline DUB.EG
+		ConsoleUnderline IScreenOperations.EG
 		{
 			get { return terminal.EG; }
 			set
@@ -97,7 +97,7 @@ namespace Rebex.TerminalEmulation
 		/// <summary>
 		/// Format style of subsequent characters.
 		/// </summary>
-		TextIntensity DUB.FG
+		TextIntensity IScreenOperations.FG
 		{
 			get { return terminal.FG; }
 			set
@@ -110,7 +110,7 @@ namespace Rebex.TerminalEmulation
 			}
 		}
 
-		JWB DUB.BG
+		ScreenBufferMode IScreenOperations.BG
 		{
 			get { return terminal.BG; }
 		}
@@ -118,7 +118,7 @@ namespace Rebex.TerminalEmulation
 		/// <summary>
 		/// Used to synchronize terminal output.
 		/// </summary>
-		public IWB GG
+		public TextBlink GG
 		{
 			get
 			{
@@ -134,7 +134,7 @@ namespace Rebex.TerminalEmulation
 			}
 		}
 
-		bool DUB.HG
+		bool IScreenOperations.HG
 		{
 			get { return terminal.HG; }
 			set
@@ -169,7 +169,7 @@ namespace Rebex.TerminalEmulation
 		/// <summary>
 		/// Cursor position including the buffered characters.
 		/// </summary>
-		int DUB.MG
+		int IScreenOperations.MG
 		{
 			get
 			{
@@ -226,12 +226,12 @@ namespace Rebex.TerminalEmulation
 			}
 		}
 
-		int DUB.PG
+		int IScreenOperations.PG
 		{
 			get { return terminal.PG; }
 		}
 
-		int DUB.QG
+		int IScreenOperations.QG
 		{
 			get { return terminal.QG; }
 		}
@@ -380,7 +380,7 @@ namespace Rebex.TerminalEmulation
 			}
 		}
 
-		public void WG(MWB mode)
+		public void WG(ScreenEraseMode mode)
 		{
 			lock (syncRoot)
 			{
@@ -392,7 +392,7 @@ namespace Rebex.TerminalEmulation
 			}
 		}
 
-		public void XG(JWB attributes, bool overwrite)
+		public void XG(ScreenBufferMode attributes, bool overwrite)
 		{
 			lock (syncRoot)
 			{
@@ -419,7 +419,7 @@ namespace Rebex.TerminalEmulation
 		/// <summary>
 		/// Sets internal value of the vertical buffer position.
 		/// </summary>
-		void DUB.RG(int y, int virtualY)
+		void IScreenOperations.RG(int y, int virtualY)
 		{
 			terminal.RG(y, virtualY);
 		}
@@ -523,7 +523,7 @@ namespace Rebex.TerminalEmulation
 				previous.BH();
 		}
 
-		void EUB.BH()
+		void IScreenOwner.BH()
 		{
 			lock (cacheLock)
 			{
@@ -538,25 +538,25 @@ namespace Rebex.TerminalEmulation
 			previous.AH();
 		}
 
-		void EUB.AH()
+		void IScreenOwner.AH()
 		{
 		}
 
-		void EUB.EH(ref int x, ref int y)
+		void IScreenOwner.EH(ref int x, ref int y)
 		{
 			previous.EH(ref x, ref y);
 		}
 
-		void DUB.YG(ActionRequestEventArgs e)
+		void IScreenOperations.YG(ActionRequestEventArgs e)
 		{
 			previous.CH(e);
 		}
 
-		void EUB.CH(ActionRequestEventArgs e)
+		void IScreenOwner.CH(ActionRequestEventArgs e)
 		{
 		}
 
-		EWB DUB.JG
+		MouseTrackingMode IScreenOperations.JG
 		{
 			get
 			{
@@ -573,7 +573,7 @@ namespace Rebex.TerminalEmulation
 			}
 		}
 
-		void EUB.DH()
+		void IScreenOwner.DH()
 		{
 		}
 	}

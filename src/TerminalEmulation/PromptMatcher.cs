@@ -8,14 +8,14 @@ namespace Rebex.TerminalEmulation
 	internal class PromptMatcher
 	{
 		private readonly string[] prompts;
-		private readonly QWB filter;
+		private readonly ControlSequenceFilter filter;
 
 		/// <summary>
 		/// Copies the array so later changes to the caller's array do not affect matching.
 		/// </summary>
 		private PromptMatcher(TerminalOptions terminalOptions, string[] prompts)
 		{
-			filter = new QWB(terminalOptions);
+			filter = new ControlSequenceFilter(terminalOptions);
 			this.prompts = new string[prompts.Length];
 
 			for (int i = 0; i < this.prompts.Length; i++)

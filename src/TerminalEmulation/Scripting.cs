@@ -25,7 +25,7 @@ namespace Rebex.TerminalEmulation
 		private int _lastX = -1;
 		private int _lastY = -1;
 		private readonly ITerminalSession terminal;
-		private readonly KVB terminalReceiving;
+		private readonly TerminalReceiver terminalReceiving;
 		private readonly IKeyboardEncoder inputEncoder;
 		private readonly object lockRemove;
 		private readonly TerminalEmulationAdapter _channelHandler;
@@ -36,18 +36,18 @@ namespace Rebex.TerminalEmulation
 		private TerminalOptions terminalOptions;
 
 		private DataReceivedEventHandler dataReceivedEventsChain;
-		private FWB _enabledMouseExtensions;
+		private TerminalMouseButtons _enabledMouseExtensions;
 
 		private int? finalExitCode;
 
-		internal Scripting(TerminalEmulationAdapter consoleHandler, ITerminalSession terminal, VVB terminalSending)
+		internal Scripting(TerminalEmulationAdapter consoleHandler, ITerminalSession terminal, IScreenModel terminalSending)
 			: this(consoleHandler, consoleHandler, terminal, terminalSending)
 		{
 		}
 
-		private Scripting(TerminalEmulationAdapter channelHandler, LUB logWriterHandler, ITerminalSession terminal, VVB terminalSending)
+		private Scripting(TerminalEmulationAdapter channelHandler, IChannelReader logWriterHandler, ITerminalSession terminal, IScreenModel terminalSending)
 		{
-			this.terminalReceiving = new KVB(channelHandler, logWriterHandler, terminalSending, this);
+			this.terminalReceiving = new TerminalReceiver(channelHandler, logWriterHandler, terminalSending, this);
 			this.inputEncoder = new KeyboardSimulator();
 			this.lockRemove = new object();
 			this._channelHandler = channelHandler;
@@ -63,7 +63,7 @@ namespace Rebex.TerminalEmulation
 			this._locker = new Locker();
 		}
 
-		internal KVB Receiving { get { return terminalReceiving; } }
+		internal TerminalReceiver Receiving { get { return terminalReceiving; } }
 
 		public ITerminal Terminal { get { return terminal; } }
 		public string ReceivedData { get { return HoldReceivedData ? ReceivedDataInternal : null; } }
@@ -1155,15 +1155,15 @@ namespace Rebex.TerminalEmulation
 		/// each offset by 33. Values are capped at 255 so they fit in one byte. For example,
 		/// position (10, 5) is sent as bytes 43 and 38.
 		/// </summary>
-		internal void SendMouseEscSequence(int x, int y, TerminalMouseEvent mevent, FWB extensions, DWB sigEventType, bool sendsControlStatus, bool sendsShiftStatus, bool sendsMetaStatus)
+		internal void SendMouseEscSequence(int x, int y, TerminalMouseEvent mevent, TerminalMouseButtons extensions, MouseEventType sigEventType, bool sendsControlStatus, bool sendsShiftStatus, bool sendsMetaStatus)
 		{
 			// Nothing is sent when no extension is enabled, for an empty event, or for a plain
 			// move.
-			if ((extensions & (FWB.B | FWB.C | FWB.D)) == 0 || mevent == 0 || mevent == TerminalMouseEvent.Move)
+			if ((extensions & (TerminalMouseButtons.B | TerminalMouseButtons.C | TerminalMouseButtons.D)) == 0 || mevent == 0 || mevent == TerminalMouseEvent.Move)
 				return;
 
 			// remove consecutive events on the same position
-			if ((sigEventType & DWB.B) > 0)
+			if ((sigEventType & MouseEventType.B) > 0)
 			{
 				// the event must be clicked or released
 				if ((mevent & (TerminalMouseEvent.Down | TerminalMouseEvent.Up)) == 0)
@@ -1197,11 +1197,11 @@ namespace Rebex.TerminalEmulation
 
 			// The base code is 32. Control, Shift and Meta add 4, 8 and 16, and motion adds
 			// another 32. A release uses button value 3.
-			if (sigEventType == DWB.C)
+			if (sigEventType == MouseEventType.C)
 				eventCode = eventCode + 32;
 
 			// mouse up / disable the specified extensions
-			if (sigEventType == DWB.B)
+			if (sigEventType == MouseEventType.B)
 			{
 				this._responseEscSequenceTemplate[3] = (byte)(eventCode | 3);
 				SendRawToEmulation();
@@ -1211,17 +1211,17 @@ namespace Rebex.TerminalEmulation
 				return;
 			}
 
-			if (MissingExtension(sigEventType, extensions, FWB.B))
+			if (MissingExtension(sigEventType, extensions, TerminalMouseButtons.B))
 			{
 				this._responseEscSequenceTemplate[3] = (byte)eventCode;
 				SendRawToEmulation();
 			}
-			else if (MissingExtension(sigEventType, extensions, FWB.D))
+			else if (MissingExtension(sigEventType, extensions, TerminalMouseButtons.D))
 			{
 				this._responseEscSequenceTemplate[3] = (byte)(eventCode | 1);
 				SendRawToEmulation();
 			}
-			else if (MissingExtension(sigEventType, extensions, FWB.C))
+			else if (MissingExtension(sigEventType, extensions, TerminalMouseButtons.C))
 			{
 				this._responseEscSequenceTemplate[3] = (byte)(eventCode | 2);
 				SendRawToEmulation();
@@ -1235,9 +1235,9 @@ namespace Rebex.TerminalEmulation
 		/// For motion, every requested button is reported. For other events, a button is reported
 		/// only if it is requested and not already enabled.
 		/// </summary>
-		private bool MissingExtension(DWB eventType, FWB extension, FWB flag)
+		private bool MissingExtension(MouseEventType eventType, TerminalMouseButtons extension, TerminalMouseButtons flag)
 		{
-			if (eventType == DWB.C)
+			if (eventType == MouseEventType.C)
 				return (extension & flag) > 0;
 			if ((extension & flag) > 0 && (this._enabledMouseExtensions & flag) == 0)
 				return true;

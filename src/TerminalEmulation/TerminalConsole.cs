@@ -31,7 +31,7 @@ namespace Rebex.TerminalEmulation
 		/// <summary>
 		/// Terminal instance.
 		/// </summary>
-		private readonly VVB terminal;
+		private readonly IScreenModel terminal;
 		/// <summary>
 		/// Global terminal lock.
 		/// </summary>
@@ -41,7 +41,7 @@ namespace Rebex.TerminalEmulation
 		/// Initializes new instance of the <see cref="TerminalConsole"/> class.
 		/// </summary>
 		/// <param name="terminal">Terminal object.</param>
-		public TerminalConsole(VVB terminal)
+		public TerminalConsole(IScreenModel terminal)
 			: base(terminal)
 		{
 			this.terminal = terminal;

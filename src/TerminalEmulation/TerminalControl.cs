@@ -19,7 +19,7 @@ namespace Rebex.TerminalEmulation
         : Control
         , ITerminalSession
         , ITerminal
-        , EUB // necessary for WinFormsAdapter
+        , IScreenOwner // necessary for WinFormsAdapter
     {
         #region nested types
 
@@ -91,7 +91,7 @@ namespace Rebex.TerminalEmulation
         /// <summary>
         /// Screen-related stuff.
         /// </summary>
-        private readonly WVB view;
+        private readonly TerminalScreenBuffer view;
 
         /// <summary>
         /// Script management.
@@ -312,7 +312,7 @@ namespace Rebex.TerminalEmulation
         /// <summary>
         /// Word/line selection.
         /// </summary>
-        private KWB selectionUnit;
+        private SelectionUnit selectionUnit;
 
         /// <summary>
         /// Y: user is selecting text at this very moment.
@@ -402,7 +402,7 @@ namespace Rebex.TerminalEmulation
             this.syncRoot = new object();
 
             // screen-related stuff
-            this.view = new WVB(TerminalGraphics.Create(this), null, this, 80, 25, Rebex.TerminalEmulation.TerminalFont.FontX);
+            this.view = new TerminalScreenBuffer(TerminalGraphics.Create(this), null, this, 80, 25, Rebex.TerminalEmulation.TerminalFont.FontX);
 
             // initialize the channel monitor
             this.channelMonitor = new TerminalEmulationAdapter();
@@ -673,7 +673,7 @@ namespace Rebex.TerminalEmulation
         }
 
         /// <include file="Help.xml" path='doc/item[@type="function" and @name="EUB.EH"]/member[1]/node()'/>
-        void EUB.EH(ref int foreColor, ref int backColor)
+        void IScreenOwner.EH(ref int foreColor, ref int backColor)
         {
             int effectiveForeColor, effectiveBackColor;
             // Background index 3 gets a different default cursor foreground (11 instead of 10).
@@ -764,7 +764,7 @@ namespace Rebex.TerminalEmulation
         }
 
         /// <include file="Help.xml" path='doc/item[@type="function" and @name="EUB.CH"]/member[1]/node()'/>
-        void EUB.CH(ActionRequestEventArgs e)
+        void IScreenOwner.CH(ActionRequestEventArgs e)
         {
             HandleActionRequest(e);
         }
@@ -793,7 +793,7 @@ namespace Rebex.TerminalEmulation
         }
 
         /// <include file="Help.xml" path='doc/item[@type="function" and @name="EUB.AH"]/member[1]/node()'/>
-        void EUB.AH()
+        void IScreenOwner.AH()
         {
             if (ScrollbackResetOnDisplayActivity)
             {
@@ -1165,7 +1165,7 @@ namespace Rebex.TerminalEmulation
             }
         }
 
-        void EUB.BH()
+        void IScreenOwner.BH()
         {
             bool reinit = false;
 
@@ -1226,7 +1226,7 @@ namespace Rebex.TerminalEmulation
 
         #region cursor
 
-        void EUB.DH()
+        void IScreenOwner.DH()
         {
             if (InvokeRequired)
             {
@@ -1734,7 +1734,7 @@ namespace Rebex.TerminalEmulation
             // mouse events are reported to the server
             if (mode == MouseMode.Reporting)
             {
-                ReportMouse(e, DWB.A);
+                ReportMouse(e, MouseEventType.A);
                 return;
             }
 
@@ -1792,7 +1792,7 @@ namespace Rebex.TerminalEmulation
                         selectionStart = cell;
                         // The click count cycles through the three selection units in turn. For
                         // example, clicks 1, 2, 3 and 4 map to units 0, 1, 2 and 0.
-                        selectionUnit = (KWB)((clickCount - 1) % 3);
+                        selectionUnit = (SelectionUnit)((clickCount - 1) % 3);
                         // The previous drag's mode is used for this initial point because
                         // activeSelectionMode is only updated a few lines below.
                         view.WL(selectionStart, selectionStart, activeSelectionMode, selectionUnit);
@@ -1866,7 +1866,7 @@ namespace Rebex.TerminalEmulation
                 // mouse events are reported to the server?
                 if (mode == MouseMode.Reporting)
                 {
-                    ReportMouse(e, DWB.C);
+                    ReportMouse(e, MouseEventType.C);
                 }
             }
         }
@@ -1912,7 +1912,7 @@ namespace Rebex.TerminalEmulation
                     MouseMode mode = GetMouseMode();
                     if (mode == MouseMode.Reporting)
                     {
-                        ReportMouse(e, DWB.B);
+                        ReportMouse(e, MouseEventType.B);
                     }
                 }
             }
@@ -1961,19 +1961,19 @@ namespace Rebex.TerminalEmulation
             }
         }
 
-        private void ReportMouse(MouseEventArgs e, DWB eventType)
+        private void ReportMouse(MouseEventArgs e, MouseEventType eventType)
         {
             if (!userInputEnabled)
                 return;
             int x, y;
             GetCellAt(e, out x, out y);
             // MouseEventType.Up may be sent with negative 'y', don't ignore such events
-            if (y >= 0 || eventType != DWB.A /* != Down */)
+            if (y >= 0 || eventType != MouseEventType.A /* != Down */)
             {
                 if (y < 0)
                     y = 0;
                 // translate buttons to the mouse protocol
-                FWB button = (FWB) ((int) e.Button >> 20 & 7);
+                TerminalMouseButtons button = (TerminalMouseButtons) ((int) e.Button >> 20 & 7);
                 SendMouse(x, y, button, eventType);
             }
         }
@@ -2242,15 +2242,15 @@ namespace Rebex.TerminalEmulation
         /// <summary>
         /// Sends a mouse event to the server.
         /// </summary>
-        private void SendMouse(int column, int row, FWB button, DWB eventType)
+        private void SendMouse(int column, int row, TerminalMouseButtons button, MouseEventType eventType)
         {
             if (!scripting.IsChannelOpened)
                 return;
             try
             {
-                EWB tracking = view.JG;
-                TerminalMouseEvent events = tracking == EWB.A ? 0 : tracking == EWB.B ? TerminalMouseEvent.Down
-                    : tracking == EWB.C ? TerminalMouseEvent.Down | TerminalMouseEvent.Up : TerminalMouseEvent.Down | TerminalMouseEvent.Up | TerminalMouseEvent.Move;
+                MouseTrackingMode tracking = view.JG;
+                TerminalMouseEvent events = tracking == MouseTrackingMode.A ? 0 : tracking == MouseTrackingMode.B ? TerminalMouseEvent.Down
+                    : tracking == MouseTrackingMode.C ? TerminalMouseEvent.Down | TerminalMouseEvent.Up : TerminalMouseEvent.Down | TerminalMouseEvent.Up | TerminalMouseEvent.Move;
                 scripting.SendMouseEscSequence(column, row, events, button, eventType, this.controlDown, this.shiftDown, this.altDown);
             }
             catch (Exception ex)
@@ -3120,7 +3120,7 @@ namespace Rebex.TerminalEmulation
             if (output == null)
                 throw new ArgumentNullException("output");
             EnsureNotDisposed();
-            this.view.RM(output, format, options, this.view.YK, GWB.A);
+            this.view.RM(output, format, options, this.view.YK, TerminalCaptureBuffer.A);
         }
 
         /// <summary>
@@ -3177,7 +3177,7 @@ namespace Rebex.TerminalEmulation
             view.WL(new Point(startColumn, startRow),
                  new Point(endColumn, endRow),
                  selectionMode,
-                 KWB.A);
+                 SelectionUnit.A);
             OnSelectionChanged(new SelectionChangedEventArgs());
         }
 

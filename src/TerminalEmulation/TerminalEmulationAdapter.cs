@@ -8,7 +8,7 @@ namespace Rebex.TerminalEmulation
 	/// <summary>
 	/// Base class that implements common features of all <see cref="T:Rebex.TerminalEmulation.TerminalEmulationAdapter" />s.
 	/// </summary>
-	internal class TerminalEmulationAdapter : KUB, LUB
+	internal class TerminalEmulationAdapter : IChannelWriter, IChannelReader
 	{
 		private readonly object syncRoot;
 
@@ -28,7 +28,7 @@ namespace Rebex.TerminalEmulation
 
 		private TerminalOptions options;
 
-		private VTB decodingMode;
+		private DecodingMode decodingMode;
 
 		private Encoding encoding;
 
@@ -46,13 +46,13 @@ namespace Rebex.TerminalEmulation
 			// bytes kept back from a cut-off multibyte sequence.
 			this.receiveBuffer = new byte[32768];
 			// Used both as decode output and, in table mode, as the 256-entry byte-to-char lookup
-			// filled by WTB.Q, so it must stay at least 256 long.
+			// filled by DecodingModeSelector.Q, so it must stay at least 256 long.
 			this.charBuffer = new char[256];
 			// Send(string) rebuilds its bytes here, and this stream is also the lock that keeps
 			// sends, resizes and breaks from interleaving on the channel.
 			this.sendStream = new MemoryStream(4);
 			this.readBuffer = new StringBuilder();
-			((LUB)this).EB();
+			((IChannelReader)this).EB();
 		}
 
 		/// <summary>Is a shell channel bound?</summary>
@@ -130,7 +130,7 @@ namespace Rebex.TerminalEmulation
 		public void SetOptions(TerminalOptions options)
 		{
 			this.options = options;
-			((LUB)this).EB();
+			((IChannelReader)this).EB();
 		}
 
 		/// <summary>
@@ -183,7 +183,7 @@ namespace Rebex.TerminalEmulation
 		/// <summary>
 		/// Is there a character in the reading buffer or is the channel connected?
 		/// </summary>
-		bool LUB.V
+		bool IChannelReader.V
 		{
 			get
 			{
@@ -219,7 +219,7 @@ namespace Rebex.TerminalEmulation
 		/// <returns>
 		/// 0 if <see cref="M:Rebex.TerminalEmulation.TerminalEmulationAdapter.Poll(System.Int32)" /> timeouts, 1 if new data is available and -1
 		/// when the channel is closed.</returns>
-		int LUB.AB(int timeout)
+		int IChannelReader.AB(int timeout)
 		{
 			bool flag = false;
 			int result;
@@ -292,7 +292,7 @@ namespace Rebex.TerminalEmulation
 		/// <summary>
 		/// Gets a current encoding.
 		/// </summary>
-		Encoding LUB.FB
+		Encoding IChannelReader.FB
 		{
 			get
 			{
@@ -303,7 +303,7 @@ namespace Rebex.TerminalEmulation
 		/// <summary>
 		/// Updates encoding (after terminal options were changed) and returns true if encoding was changed.
 		/// </summary>
-		bool LUB.EB()
+		bool IChannelReader.EB()
 		{
 			// Without options, ASCII is used; this runs from the constructor before any options
 			// are set.
@@ -318,7 +318,7 @@ namespace Rebex.TerminalEmulation
 			this.decoder = this.encoding.GetDecoder();
 			// The mode picks one of three paths in ReadAll: a stateful decoder, a manual UTF-8
 			// splitter, or a single-byte table.
-			this.decodingMode = WTB.Q(this.encoding, this.charBuffer);
+			this.decodingMode = DecodingModeSelector.Q(this.encoding, this.charBuffer);
 			return true;
 		}
 
@@ -327,7 +327,7 @@ namespace Rebex.TerminalEmulation
 		/// </summary>
 		/// <param name="c">The character.</param>
 		/// <param name="remaining">A number of characters remaining in the buffer.</param>
-		bool LUB.BB(out char c, out int remaining)
+		bool IChannelReader.BB(out char c, out int remaining)
 		{
 			bool flag = false;
 			bool result;
@@ -407,7 +407,7 @@ namespace Rebex.TerminalEmulation
 							char c;
 							switch (this.decodingMode)
 							{
-							case VTB.C:
+							case DecodingMode.C:
 							{
 								int num3 = Math.Min(this.receivedCount - i, this.charBuffer.Length);
 								// flush is false, so the decoder keeps an incomplete trailing
@@ -419,7 +419,7 @@ namespace Rebex.TerminalEmulation
 								i += num3;
 								continue;
 							}
-							case VTB.B:
+							case DecodingMode.B:
 							{
 								int num4 = (int)this.receiveBuffer[i];
 								if (num4 < 128)
@@ -613,7 +613,7 @@ namespace Rebex.TerminalEmulation
 		/// Sends the specified data.
 		/// </summary>
 		/// <param name="data">The data.</param>
-		void KUB.W(string data)
+		void IChannelWriter.W(string data)
 		{
 			// Null or empty text is ignored here, while the public Send throws on null.
 			if (data == null || data.Length == 0)
@@ -623,7 +623,7 @@ namespace Rebex.TerminalEmulation
 			this.Send(data);
 		}
 
-		void KUB.W(byte[] data, int offset, int count)
+		void IChannelWriter.W(byte[] data, int offset, int count)
 		{
 			if (count == 0)
 			{

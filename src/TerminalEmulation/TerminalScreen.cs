@@ -8,14 +8,14 @@ namespace Rebex.TerminalEmulation
 	/// </summary>
 	public class TerminalScreen
 	{
-		private readonly VVB screen;
+		private readonly IScreenModel screen;
 		private readonly TerminalConsole console;
 		private TerminalOptions options;
 
 		/// <summary>
 		/// console is the screen processor that the received data goes through (the input pump's U).
 		/// </summary>
-		internal TerminalScreen(VVB screen, TerminalConsole console)
+		internal TerminalScreen(IScreenModel screen, TerminalConsole console)
 		{
 			if (screen == null)
 				throw new ArgumentNullException("screen");

@@ -27,14 +27,14 @@ namespace Rebex.TerminalEmulation
 	///		<item>Bind the terminal to the channel using <see cref="Bind(IShellChannelFactory)"/>.</item>
 	///	</list>
 	///</remarks>
-	public sealed class VirtualTerminal : ITerminalSession, ITerminal, IDisposable, EUB
+	public sealed class VirtualTerminal : ITerminalSession, ITerminal, IDisposable, IScreenOwner
 	{
 		private readonly object _operationLock;
 		private bool _isDisposed;
 
 		private readonly TerminalEmulationAdapter _connection;
 
-		private readonly WVB _session;
+		private readonly TerminalScreenBuffer _session;
 
 		private readonly Scripting _scripting;
 
@@ -90,7 +90,7 @@ namespace Rebex.TerminalEmulation
 			// initialize members
 			_operationLock = new object();
 
-			_session = new WVB(
+			_session = new TerminalScreenBuffer(
 				TerminalGraphics.Create(),
 				null,
 				this,
@@ -129,7 +129,7 @@ namespace Rebex.TerminalEmulation
 		/// A resize request raises RemoteResize first, and then ActionRequested is raised for every
 		/// action, the resize included.
 		/// </summary>
-		void EUB.CH(ActionRequestEventArgs e)
+		void IScreenOwner.CH(ActionRequestEventArgs e)
 		{
 			// raise event
 			switch (e.Action)
@@ -146,17 +146,17 @@ namespace Rebex.TerminalEmulation
 				actionRequested(this, e);
 		}
 
-		void EUB.BH()
+		void IScreenOwner.BH()
 		{
 			// no code in virtual terminal
 		}
 
-		void EUB.AH()
+		void IScreenOwner.AH()
 		{
 			// no code in virtual terminal
 		}
 
-		void EUB.DH()
+		void IScreenOwner.DH()
 		{
 			// no code in virtual terminal
 		}
@@ -165,7 +165,7 @@ namespace Rebex.TerminalEmulation
 		/// Answers a query from the engine with fixed values: secondary becomes 11 when it arrives
 		/// as 3 and 10 otherwise, and help is always 0.
 		/// </summary>
-		void EUB.EH(ref int help, ref int secondary)
+		void IScreenOwner.EH(ref int help, ref int secondary)
 		{
 			if (secondary == 3)
 			{
@@ -911,7 +911,7 @@ namespace Rebex.TerminalEmulation
 
 			CheckState();
 
-			_session.RM(output, format, options, _terminalFont, GWB.A);
+			_session.RM(output, format, options, _terminalFont, TerminalCaptureBuffer.A);
 		}
 
 		/// <summary>

@@ -7,7 +7,7 @@ namespace DeviceTester.Tests
     public class ParserTests
     {
         // The screen host and the reply channel of the parser.
-        class Host : EUB, KUB
+        class Host : IScreenOwner, IChannelWriter
         {
             public readonly StringBuilder Replies = new StringBuilder();
             public void AH() { }
@@ -20,16 +20,16 @@ namespace DeviceTester.Tests
         }
 
         readonly Host host = new Host();
-        readonly WVB screen;
+        readonly TerminalScreenBuffer screen;
         readonly TerminalConsole console;
-        readonly ZUB parser;
+        readonly EscapeSequenceParser parser;
 
         public ParserTests()
         {
-            screen = new WVB(TerminalGraphics.Create(), null, host, 10, 5, null);
+            screen = new TerminalScreenBuffer(TerminalGraphics.Create(), null, host, 10, 5, null);
             screen.XK(new TerminalOptions());
             console = new TerminalConsole(screen);
-            parser = new ZUB(console, host);
+            parser = new EscapeSequenceParser(console, host);
         }
 
         void Feed(string data)
@@ -42,13 +42,13 @@ namespace DeviceTester.Tests
         string Row(int row)
         {
             var sb = new StringBuilder();
-            ((VVB)screen).TI(row, 0, 10, sb);
+            ((IScreenModel)screen).TI(row, 0, 10, sb);
             return sb.ToString();
         }
 
         TerminalCell Cell(int x, int y)
         {
-            return ((VVB)screen).RI[y * 10 + x];
+            return ((IScreenModel)screen).RI[y * 10 + x];
         }
 
         [Fact]
@@ -78,8 +78,8 @@ namespace DeviceTester.Tests
             Assert.Equal(new[] { "0", "", "1", "2", "4" }, new[] { Row(0).Trim(), Row(1).Trim(), Row(2).Trim(), Row(3).Trim(), Row(4).Trim() });
             Feed("\u001b[2;1H\u001b[M");
             Assert.Equal(new[] { "0", "1", "2", "", "4" }, new[] { Row(0).Trim(), Row(1).Trim(), Row(2).Trim(), Row(3).Trim(), Row(4).Trim() });
-            Assert.Equal(1, ((DUB)screen).PG);
-            Assert.Equal(3, ((DUB)screen).QG);
+            Assert.Equal(1, ((IScreenOperations)screen).PG);
+            Assert.Equal(3, ((IScreenOperations)screen).QG);
         }
 
         [Fact]
@@ -102,10 +102,10 @@ namespace DeviceTester.Tests
         public void AlternateBufferIsClearedAndLeftWithTheCursorRestored()
         {
             Feed("main\u001b[?1049h\u001b[Halt");
-            Assert.Equal(JWB.B, ((DUB)screen).BG);
+            Assert.Equal(ScreenBufferMode.B, ((IScreenOperations)screen).BG);
             Assert.Equal("alt       ", Row(0));
             Feed("\u001b[?1049l!");
-            Assert.Equal(JWB.A, ((DUB)screen).BG);
+            Assert.Equal(ScreenBufferMode.A, ((IScreenOperations)screen).BG);
             Assert.Equal("main!     ", Row(0));
         }
 

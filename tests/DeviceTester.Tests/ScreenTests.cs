@@ -9,7 +9,7 @@ namespace DeviceTester.Tests
 {
     public class ScreenTests
     {
-        class Host : EUB
+        class Host : IScreenOwner
         {
             public int HistoryChanges;
             public void AH() { }
@@ -19,9 +19,9 @@ namespace DeviceTester.Tests
             public void EH(ref int foreColor, ref int backColor) { }
         }
 
-        static WVB CreateScreen(TerminalGraphics graphics, Host host, int columns, int rows, TerminalFont font)
+        static TerminalScreenBuffer CreateScreen(TerminalGraphics graphics, Host host, int columns, int rows, TerminalFont font)
         {
-            var screen = new WVB(graphics, null, host, columns, rows, font);
+            var screen = new TerminalScreenBuffer(graphics, null, host, columns, rows, font);
             screen.XK(new TerminalOptions());
             return screen;
         }
@@ -30,19 +30,19 @@ namespace DeviceTester.Tests
         public void ScreenPrintsWrapsScrollsIntoHistoryAndCapturesText()
         {
             var host = new Host();
-            WVB screen = CreateScreen(TerminalGraphics.Create(), host, 10, 3, null);
-            ((VVB)screen).TG("ab\tc\r\n0123456789XY\r\nz");
+            TerminalScreenBuffer screen = CreateScreen(TerminalGraphics.Create(), host, 10, 3, null);
+            ((IScreenModel)screen).TG("ab\tc\r\n0123456789XY\r\nz");
 
             Assert.Equal(1, screen.NI);
             Assert.Equal(1, host.HistoryChanges);
-            Assert.True(((VVB)screen).RI[9].IgnoreEndOfLine);
+            Assert.True(((IScreenModel)screen).RI[9].IgnoreEndOfLine);
             var text = new TerminalScreen(screen, null);
             Assert.Equal(new[] { "0123456789", "XY        ", "z         " }, text.GetRegionText(0, 0, 10, 3));
             Assert.Equal(1, text.CursorLeft);
             Assert.Equal(2, text.CursorTop);
 
             var output = new MemoryStream();
-            screen.RM(output, TerminalCaptureFormat.Text, TerminalCaptureOptions.SaveHistory, null, GWB.A);
+            screen.RM(output, TerminalCaptureFormat.Text, TerminalCaptureOptions.SaveHistory, null, TerminalCaptureBuffer.A);
             string[] lines = Encoding.UTF8.GetString(output.ToArray()).Replace("\r", "").TrimEnd('\n').Split('\n');
             Assert.Equal(new[] { "ab      c", "0123456789", "XY", "z" }, Array.ConvertAll(lines, l => l.TrimEnd()));
         }
@@ -51,11 +51,11 @@ namespace DeviceTester.Tests
         public void BitmapDrawingShowsCellColours()
         {
             var font = TerminalFont.FontX;
-            WVB screen = CreateScreen(TerminalGraphics.Create(), new Host(), 4, 2, font);
-            DUB cells = screen;
+            TerminalScreenBuffer screen = CreateScreen(TerminalGraphics.Create(), new Host(), 4, 2, font);
+            IScreenOperations cells = screen;
             cells.CG = 9;
             cells.DG = 4;
-            ((VVB)screen).TG("W ");
+            ((IScreenModel)screen).TG("W ");
             using (Bitmap image = screen.JM(font))
             {
                 Assert.Equal(4 * font.Width, image.Width);

@@ -5,11 +5,11 @@ using System.IO;
 using System.Text;
 namespace Rebex.TerminalEmulation
 {
-    class KVB
+    class TerminalReceiver
     {
-        readonly LUB reader; readonly VUB parser; readonly TerminalConsole screen; readonly IDataReceivedRaiser recorder; ScriptWalker session; bool stopRequested; readonly StringBuilder logBuffer; readonly StringBuilder recordedOutput; readonly StringBuilder recordedInput; TextWriter logWriter; int? lastLogTick; readonly Queue<string> pendingLogEntries; public KVB(KUB parserSettings, LUB inputReader, VVB screenSettings, IDataReceivedRaiser inputRecorder)
-        { screen = new ScreenHandler(this, screenSettings);reader = inputReader; recorder = inputRecorder; parser = new ZUB(screen, parserSettings);logBuffer = new StringBuilder();recordedOutput = new StringBuilder();recordedInput = new StringBuilder();pendingLogEntries = new Queue<string>(); }
-        public VUB T { get { return parser; } }
+        readonly IChannelReader reader; readonly ITerminalParser parser; readonly TerminalConsole screen; readonly IDataReceivedRaiser recorder; ScriptWalker session; bool stopRequested; readonly StringBuilder logBuffer; readonly StringBuilder recordedOutput; readonly StringBuilder recordedInput; TextWriter logWriter; int? lastLogTick; readonly Queue<string> pendingLogEntries; public TerminalReceiver(IChannelWriter parserSettings, IChannelReader inputReader, IScreenModel screenSettings, IDataReceivedRaiser inputRecorder)
+        { screen = new ScreenHandler(this, screenSettings);reader = inputReader; recorder = inputRecorder; parser = new EscapeSequenceParser(screen, parserSettings);logBuffer = new StringBuilder();recordedOutput = new StringBuilder();recordedInput = new StringBuilder();pendingLogEntries = new Queue<string>(); }
+        public ITerminalParser T { get { return parser; } }
         public TerminalConsole U { get { return screen; } }
         internal void V(TerminalOptions options) { parser.HE = options; }
         public int? W { get { return reader.CB; } }
@@ -22,7 +22,7 @@ namespace Rebex.TerminalEmulation
         public int BB(int timeout) { if (timeout > 0) { timeout = (int)Math.Min(timeout * 1000L, int.MaxValue); } else { timeout = 1; } return reader.AB(timeout); }
         void ProcessInput()
         {
-            if (reader.EB()) { GB(RWB.B(reader.FB)); }
+            if (reader.EB()) { GB(TerminalLogEntries.B(reader.FB)); }
             char ch; int available; if (!reader.BB(out ch, out available)) { return; }
             int now = Environment.TickCount; LogElapsed(now);
             if (available > 16) { screen.UI(); }
@@ -62,7 +62,7 @@ namespace Rebex.TerminalEmulation
             logWriter = writer; lastLogTick = null;
             if (writer != null) { logWriter.Write(parser.JE); }
         }
-        public void FB() { GB(string.Format("{0}{1}{2}", RWB.C, ((ZUB)parser).NE, RWB.D)); }
+        public void FB() { GB(string.Format("{0}{1}{2}", TerminalLogEntries.C, ((EscapeSequenceParser)parser).NE, TerminalLogEntries.D)); }
         public void GB(string entry)
         {
             // While the parser is mid-sequence (IE set), log entries are queued so they are not
@@ -75,7 +75,7 @@ namespace Rebex.TerminalEmulation
         {
             if (logWriter == null) { return; }
             if (lastLogTick != null)
-            { int elapsed = tick - lastLogTick.Value; if (elapsed >= 40) { GB(RWB.A(elapsed)); lastLogTick = tick; } } else { lastLogTick = tick; }
+            { int elapsed = tick - lastLogTick.Value; if (elapsed >= 40) { GB(TerminalLogEntries.A(elapsed)); lastLogTick = tick; } } else { lastLogTick = tick; }
         }
         void FlushPendingLog()
         {
@@ -84,8 +84,8 @@ namespace Rebex.TerminalEmulation
         }
         class ScreenHandler : TerminalConsole
         {
-            readonly KVB owner;
-            public ScreenHandler(KVB terminal, VVB settings) : base(settings)
+            readonly TerminalReceiver owner;
+            public ScreenHandler(TerminalReceiver terminal, IScreenModel settings) : base(settings)
             { owner = terminal; }
             public override void TG(char ch)
             {

@@ -3,7 +3,7 @@ namespace Rebex.TerminalEmulation
 	/// <summary>
 	/// Callbacks from the screen model to its host.
 	/// </summary>
-	internal interface EUB
+	internal interface IScreenOwner
 	{
 		/// <summary>Display activity.</summary>
 		void AH();

@@ -3,7 +3,7 @@ namespace Rebex.TerminalEmulation
 	/// <summary>
 	/// Blinking: A none, B slow, C rapid.
 	/// </summary>
-	internal enum IWB
+	internal enum TextBlink
 	{
 		A,
 		B,

@@ -3,7 +3,7 @@ namespace Rebex.TerminalEmulation
 	/// <summary>
 	/// Reported mouse event: A button down, B button up, C motion.
 	/// </summary>
-	internal enum DWB
+	internal enum MouseEventType
 	{
 		A,
 		B,

@@ -3,7 +3,7 @@ namespace Rebex.TerminalEmulation
 	/// <summary>
 	/// Captured buffer: A the active screen, B the other (primary or alternate) buffer.
 	/// </summary>
-	internal enum GWB
+	internal enum TerminalCaptureBuffer
 	{
 		A,
 		B

@@ -3,7 +3,7 @@ namespace Rebex.TerminalEmulation
 	/// <summary>
 	/// Sends data to the remote side.
 	/// </summary>
-	internal interface KUB
+	internal interface IChannelWriter
 	{
 		void W(string data);
 

@@ -5,7 +5,7 @@ namespace Rebex.TerminalEmulation
 	/// <summary>
 	/// Point arithmetic for selections.
 	/// </summary>
-	internal static class SWB
+	internal static class PointTools
 	{
 		/// <summary>
 		/// The point offset by size: the inclusive end of a selection area whose size is end minus

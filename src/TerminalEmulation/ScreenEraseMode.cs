@@ -3,7 +3,7 @@ namespace Rebex.TerminalEmulation
 	/// <summary>
 	/// Screen erase: A screen only, B screen and history, C screen saved to history first.
 	/// </summary>
-	internal enum MWB
+	internal enum ScreenEraseMode
 	{
 		A,
 		B,

@@ -3,7 +3,7 @@ namespace Rebex.TerminalEmulation
 	/// <summary>
 	/// Screen buffer: A primary, B alternate.
 	/// </summary>
-	internal enum JWB
+	internal enum ScreenBufferMode
 	{
 		A,
 		B

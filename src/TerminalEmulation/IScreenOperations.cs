@@ -3,10 +3,10 @@ namespace Rebex.TerminalEmulation
 	/// <summary>
 	/// Screen operations called by the escape-sequence parser.
 	/// </summary>
-	internal interface DUB
+	internal interface IScreenOperations
 	{
 		/// <summary>Active buffer (primary or alternate).</summary>
-		JWB BG { get; }
+		ScreenBufferMode BG { get; }
 
 		/// <summary>Palette index of the foreground colour; 16 and above are allowed.</summary>
 		int CG { get; set; }
@@ -18,7 +18,7 @@ namespace Rebex.TerminalEmulation
 
 		TextIntensity FG { get; set; }
 
-		IWB GG { get; set; }
+		TextBlink GG { get; set; }
 
 		/// <summary>Italic.</summary>
 		bool HG { get; set; }
@@ -27,7 +27,7 @@ namespace Rebex.TerminalEmulation
 		bool IG { get; set; }
 
 		/// <summary>Mouse tracking mode.</summary>
-		EWB JG { get; set; }
+		MouseTrackingMode JG { get; set; }
 
 		/// <summary>Columns.</summary>
 		int KG { get; }
@@ -66,10 +66,10 @@ namespace Rebex.TerminalEmulation
 		void VG(int sourceX, int sourceY, int width, int height, int targetX, int targetY);
 
 		/// <summary>Erases the screen.</summary>
-		void WG(MWB mode);
+		void WG(ScreenEraseMode mode);
 
 		/// <summary>Switches between the primary and alternate buffer.</summary>
-		void XG(JWB mode, bool clear);
+		void XG(ScreenBufferMode mode, bool clear);
 
 		/// <summary>Hands an action request to the host.</summary>
 		void YG(ActionRequestEventArgs args);

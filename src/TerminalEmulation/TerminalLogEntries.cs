@@ -7,7 +7,7 @@ namespace Rebex.TerminalEmulation
 	/// Entries written between the received data of a terminal log. Each is an APC string
 	/// (ESC _ ... ESC \), which a terminal replaying the log skips.
 	/// </summary>
-	internal static class RWB
+	internal static class TerminalLogEntries
 	{
 		/// <summary>
 		/// Starts the screen resolution entry.

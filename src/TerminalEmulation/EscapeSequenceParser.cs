@@ -7,7 +7,7 @@ namespace Rebex.TerminalEmulation
 	/// Escape-sequence parser for VT100/xterm output (and VT52 mode). Control characters and
 	/// sequences become screen operations; printable characters are written at the cursor.
 	/// </summary>
-	internal class ZUB : VUB
+	internal class EscapeSequenceParser : ITerminalParser
 	{
 		/// <summary>
 		/// DEC special graphics for the characters 0x5F to 0x7E.
@@ -16,8 +16,8 @@ namespace Rebex.TerminalEmulation
 
 		enum State { Ground, Escape, Charset, Skip, Csi, String, StringEscape, Vt52Y }
 
-		readonly DUB screen;
-		readonly KUB replies;
+		readonly IScreenOperations screen;
+		readonly IChannelWriter replies;
 		TerminalOptions options;
 		State state;
 		bool vt52;
@@ -43,10 +43,10 @@ namespace Rebex.TerminalEmulation
 		bool savedInverse, savedItalic;
 		TextIntensity savedIntensity;
 		ConsoleUnderline savedUnderline;
-		IWB savedBlink;
+		TextBlink savedBlink;
 		bool[] savedGraphics = new bool[4];
 
-		public ZUB(DUB screen, KUB replies)
+		public EscapeSequenceParser(IScreenOperations screen, IChannelWriter replies)
 		{
 			this.screen = screen;
 			this.replies = replies;
@@ -59,7 +59,7 @@ namespace Rebex.TerminalEmulation
 
 		public string JE
 		{
-			get { return RWB.C + NE + RWB.D; }
+			get { return TerminalLogEntries.C + NE + TerminalLogEntries.D; }
 		}
 
 		public TerminalOptions HE
@@ -455,7 +455,7 @@ namespace Rebex.TerminalEmulation
 					break;
 				case 47:
 				case 1047:
-					screen.XG(on ? JWB.B : JWB.A, on && mode == 1047);
+					screen.XG(on ? ScreenBufferMode.B : ScreenBufferMode.A, on && mode == 1047);
 					break;
 				case 1048:
 					if (on)
@@ -467,11 +467,11 @@ namespace Rebex.TerminalEmulation
 					if (on)
 					{
 						SaveCursor();
-						screen.XG(JWB.B, true);
+						screen.XG(ScreenBufferMode.B, true);
 					}
 					else
 					{
-						screen.XG(JWB.A, false);
+						screen.XG(ScreenBufferMode.A, false);
 						RestoreCursor();
 					}
 					break;
@@ -479,7 +479,7 @@ namespace Rebex.TerminalEmulation
 				case 1000:
 				case 1002:
 				case 1003:
-					screen.JG = !on ? EWB.A : mode == 9 ? EWB.B : mode == 1000 ? EWB.C : mode == 1002 ? EWB.D : EWB.E;
+					screen.JG = !on ? MouseTrackingMode.A : mode == 9 ? MouseTrackingMode.B : mode == 1000 ? MouseTrackingMode.C : mode == 1002 ? MouseTrackingMode.D : MouseTrackingMode.E;
 					break;
 			}
 		}
@@ -531,7 +531,7 @@ namespace Rebex.TerminalEmulation
 							inverse = false;
 							screen.FG = TextIntensity.Normal;
 							screen.EG = ConsoleUnderline.None;
-							screen.GG = IWB.A;
+							screen.GG = TextBlink.A;
 							screen.HG = false;
 							break;
 						case 1:
@@ -557,13 +557,13 @@ namespace Rebex.TerminalEmulation
 							screen.EG = ConsoleUnderline.None;
 							break;
 						case 5:
-							screen.GG = IWB.B;
+							screen.GG = TextBlink.B;
 							break;
 						case 6:
-							screen.GG = IWB.C;
+							screen.GG = TextBlink.C;
 							break;
 						case 25:
-							screen.GG = IWB.A;
+							screen.GG = TextBlink.A;
 							break;
 						case 7:
 						case 27:
@@ -694,10 +694,10 @@ namespace Rebex.TerminalEmulation
 			Array.Clear(graphics, 0, graphics.Length);
 			shift = 0;
 			screen.IG = true;
-			screen.JG = EWB.A;
-			screen.XG(JWB.A, false);
+			screen.JG = MouseTrackingMode.A;
+			screen.XG(ScreenBufferMode.A, false);
 			screen.RG(0, -1);
-			screen.WG(MWB.A);
+			screen.WG(ScreenEraseMode.A);
 		}
 	}
 }

@@ -3,7 +3,7 @@ namespace Rebex.TerminalEmulation
 	/// <summary>
 	/// Reported mouse button, the MouseButtons value shifted right by 20: A none, B left, C right, D middle.
 	/// </summary>
-	internal enum FWB
+	internal enum TerminalMouseButtons
 	{
 		A = 0,
 		B = 1,

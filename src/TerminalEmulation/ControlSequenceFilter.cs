@@ -4,7 +4,7 @@ namespace Rebex.TerminalEmulation
 	/// Tells terminal control output (control characters and escape sequences) from printable
 	/// text, one character at a time.
 	/// </summary>
-	internal class QWB
+	internal class ControlSequenceFilter
 	{
 		private enum State
 		{
@@ -19,7 +19,7 @@ namespace Rebex.TerminalEmulation
 		private readonly TerminalOptions options;
 		private State state;
 
-		public QWB(TerminalOptions options)
+		public ControlSequenceFilter(TerminalOptions options)
 		{
 			this.options = options;
 		}

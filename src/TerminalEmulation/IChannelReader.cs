@@ -5,7 +5,7 @@ namespace Rebex.TerminalEmulation
 	/// <summary>
 	/// Reads decoded characters from the remote side.
 	/// </summary>
-	internal interface LUB
+	internal interface IChannelReader
 	{
 		/// <summary>Characters are buffered or the channel is connected.</summary>
 		bool V { get; }

@@ -3,7 +3,7 @@ namespace Rebex.TerminalEmulation
 	/// <summary>
 	/// Selection unit: A character, B word, C line.
 	/// </summary>
-	internal enum KWB
+	internal enum SelectionUnit
 	{
 		A,
 		B,

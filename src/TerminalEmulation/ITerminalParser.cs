@@ -3,7 +3,7 @@ namespace Rebex.TerminalEmulation
 	/// <summary>
 	/// Turns received characters into screen operations.
 	/// </summary>
-	internal interface VUB
+	internal interface ITerminalParser
 	{
 		/// <summary>
 		/// True while a control sequence is only partly received.

@@ -6,13 +6,13 @@ namespace Rebex.TerminalEmulation
 	/// <summary>
 	/// The screen model: the parser's operations plus locking, batching and buffer access.
 	/// </summary>
-	internal interface VVB : DUB
+	internal interface IScreenModel : IScreenOperations
 	{
 		/// <summary>Lock object shared by the screen and its wrappers.</summary>
 		object PI { get; }
 
 		/// <summary>Host callbacks.</summary>
-		EUB QI { get; set; }
+		IScreenOwner QI { get; set; }
 
 		/// <summary>Raised before a resize.</summary>
 		event EventHandler FD;

@@ -9,11 +9,11 @@ using System.Text;
 
 namespace Rebex.TerminalEmulation
 {
-	internal class WVB : VVB, DUB
+	internal class TerminalScreenBuffer : IScreenModel, IScreenOperations
 	{
 		private const TextSelectionMode NoSelection = (TextSelectionMode)(-1);
 
-		public WVB(TerminalGraphics graphics, IScreen screen, EUB owner, int columns, int rows, TerminalFont font)
+		public TerminalScreenBuffer(TerminalGraphics graphics, IScreen screen, IScreenOwner owner, int columns, int rows, TerminalFont font)
 		{
 			this.font = font;
 			if (font != null)
@@ -175,7 +175,7 @@ namespace Rebex.TerminalEmulation
 			}
 		}
 
-		public EUB QI
+		public IScreenOwner QI
 		{
 			get
 			{
@@ -187,12 +187,12 @@ namespace Rebex.TerminalEmulation
 			}
 		}
 
-		JWB DUB.BG
+		ScreenBufferMode IScreenOperations.BG
 		{
 			get { return this.bufferMode; }
 		}
 
-		void VVB.UI()
+		void IScreenModel.UI()
 		{
 			lock (this.syncRoot)
 			{
@@ -215,7 +215,7 @@ namespace Rebex.TerminalEmulation
 		/// <summary>
 		/// Shows the cursor again after UI. It only draws when the cursor is enabled.
 		/// </summary>
-		void VVB.VI()
+		void IScreenModel.VI()
 		{
 			lock (this.syncRoot)
 			{
@@ -232,7 +232,7 @@ namespace Rebex.TerminalEmulation
 		/// Locks the view only while it shows the live screen. New lines then raise scrollOffset,
 		/// so the view does not move.
 		/// </summary>
-		void VVB.WI()
+		void IScreenModel.WI()
 		{
 			lock (this.syncRoot)
 			{
@@ -243,7 +243,7 @@ namespace Rebex.TerminalEmulation
 			}
 		}
 
-		void VVB.XI()
+		void IScreenModel.XI()
 		{
 			lock (this.syncRoot)
 			{
@@ -274,7 +274,7 @@ namespace Rebex.TerminalEmulation
 			return row;
 		}
 
-		void DUB.YG(ActionRequestEventArgs args)
+		void IScreenOperations.YG(ActionRequestEventArgs args)
 		{
 			this.owner.CH(args);
 		}
@@ -332,7 +332,7 @@ namespace Rebex.TerminalEmulation
 			this.scrollBottom = newRows;
 			TerminalCell[] newCells = new TerminalCell[newColumns * newRows];
 			TerminalCell[] newAlternateCells = new TerminalCell[newColumns * newRows];
-			this.blankRow = WVB.CreateBlankRow(newColumns);
+			this.blankRow = TerminalScreenBuffer.CreateBlankRow(newColumns);
 			int copyColumns = Math.Min(newColumns, this.columns);
 			int copyRows = Math.Min(newRows, this.rows);
 			int lastUsedRow = 0;
@@ -376,10 +376,10 @@ namespace Rebex.TerminalEmulation
 				Array.Copy(this.blankRow, 0, newCells, target, newColumns);
 				Array.Copy(this.blankRow, 0, newAlternateCells, target, newColumns);
 				target += newColumns;
-				// In alternate mode (JWB.B) history starts with a screen-sized block that XG pops.
+				// In alternate mode (ScreenBufferMode.B) history starts with a screen-sized block that XG pops.
 				// Each added row needs a matching empty history entry to keep that block aligned
 				// with rows.
-				if (this.bufferMode == JWB.B)
+				if (this.bufferMode == ScreenBufferMode.B)
 				{
 					this.history.Insert(0, new TerminalCell[0]);
 					historyChanged = true;
@@ -503,7 +503,7 @@ namespace Rebex.TerminalEmulation
 			this.cachedBackColor = null;
 		}
 
-		int DUB.CG
+		int IScreenOperations.CG
 		{
 			get
 			{
@@ -515,7 +515,7 @@ namespace Rebex.TerminalEmulation
 			}
 		}
 
-		int DUB.DG
+		int IScreenOperations.DG
 		{
 			get
 			{
@@ -550,7 +550,7 @@ namespace Rebex.TerminalEmulation
 						int fore = this.foreColor;
 						int back = this.backColor;
 						FontStyle fontStyle;
-						this.options.HB(this.palette, this.italic, this.underline, this.intensity == TextIntensity.Bold, this.blinkMode != IWB.A, ref fore, ref back, out fontStyle);
+						this.options.HB(this.palette, this.italic, this.underline, this.intensity == TextIntensity.Bold, this.blinkMode != TextBlink.A, ref fore, ref back, out fontStyle);
 						this.cachedBackColor = new Color?(this.palette.GetColor(back));
 					}
 				}
@@ -558,7 +558,7 @@ namespace Rebex.TerminalEmulation
 			}
 		}
 
-		ConsoleUnderline DUB.EG
+		ConsoleUnderline IScreenOperations.EG
 		{
 			get
 			{
@@ -570,7 +570,7 @@ namespace Rebex.TerminalEmulation
 			}
 		}
 
-		TextIntensity DUB.FG
+		TextIntensity IScreenOperations.FG
 		{
 			get
 			{
@@ -582,7 +582,7 @@ namespace Rebex.TerminalEmulation
 			}
 		}
 
-		IWB DUB.GG
+		TextBlink IScreenOperations.GG
 		{
 			get
 			{
@@ -594,7 +594,7 @@ namespace Rebex.TerminalEmulation
 			}
 		}
 
-		bool DUB.HG
+		bool IScreenOperations.HG
 		{
 			get
 			{
@@ -610,11 +610,11 @@ namespace Rebex.TerminalEmulation
 		{
 			get
 			{
-				return this.currentMode != EWB.A;
+				return this.currentMode != MouseTrackingMode.A;
 			}
 		}
 
-		public EWB JG
+		public MouseTrackingMode JG
 		{
 			get
 			{
@@ -622,18 +622,18 @@ namespace Rebex.TerminalEmulation
 			}
 		}
 
-		EWB DUB.JG
+		MouseTrackingMode IScreenOperations.JG
 		{
 			get { return this.currentMode; }
 			set { this.currentMode = value; }
 		}
 
-		int DUB.PG
+		int IScreenOperations.PG
 		{
 			get { return this.scrollTop; }
 		}
 
-		int DUB.QG
+		int IScreenOperations.QG
 		{
 			get { return this.scrollBottom - 1; }
 		}
@@ -643,7 +643,7 @@ namespace Rebex.TerminalEmulation
 		/// means 0. Internally scrollBottom is stored exclusive (bottom + 1), which is why QG
 		/// subtracts 1.
 		/// </summary>
-		void DUB.RG(int top, int bottom)
+		void IScreenOperations.RG(int top, int bottom)
 		{
 			lock (this.syncRoot)
 			{
@@ -713,7 +713,7 @@ namespace Rebex.TerminalEmulation
 					{
 						this.historySize = value;
 						int limit = this.historySize;
-						if (this.bufferMode == JWB.B)
+						if (this.bufferMode == ScreenBufferMode.B)
 						{
 							limit += this.rows;
 						}
@@ -776,7 +776,7 @@ namespace Rebex.TerminalEmulation
 		{
 			if (overlap.Width == 0 || overlap.Height == 0)
 			{
-				this.AddSelectionRectangles(area.Location, SWB.A(area.Location, area.Size), rectangles);
+				this.AddSelectionRectangles(area.Location, PointTools.A(area.Location, area.Size), rectangles);
 				return;
 			}
 			this.clipRects[0] = new Rectangle(0, -this.historySize, this.columns, overlap.Top + this.historySize);
@@ -790,7 +790,7 @@ namespace Rebex.TerminalEmulation
 				{
 					if (part.Height != 0)
 					{
-						this.AddSelectionRectangles(part.Location, SWB.A(part.Location, part.Size), rectangles);
+						this.AddSelectionRectangles(part.Location, PointTools.A(part.Location, part.Size), rectangles);
 					}
 				}
 			}
@@ -810,7 +810,7 @@ namespace Rebex.TerminalEmulation
 			}
 			int minStart = -this.history.Count;
 			int minEnd = minStart;
-			if (this.bufferMode != JWB.A)
+			if (this.bufferMode != ScreenBufferMode.A)
 			{
 				if (this.selectionStart.Y >= 0)
 				{
@@ -991,19 +991,19 @@ namespace Rebex.TerminalEmulation
 		}
 
 		/// <summary>
-		/// Extends position to the edge of the word (KWB.C: line) containing it. Wrapped rows,
+		/// Extends position to the edge of the word (SelectionUnit.C: line) containing it. Wrapped rows,
 		/// flagged IgnoreEndOfLine on their last cell, are followed across into neighbouring
 		/// history or screen rows while the class stays the same.
 		/// </summary>
-		public Point VL(Point position, KWB unit, bool backward)
+		public Point VL(Point position, SelectionUnit unit, bool backward)
 		{
 			lock (this.syncRoot)
 			{
 				switch (unit)
 				{
-				case KWB.A:
+				case SelectionUnit.A:
 					return position;
-				case KWB.C:
+				case SelectionUnit.C:
 					return new Point(backward ? 0 : (this.columns - 1), position.Y);
 				default:
 				{
@@ -1023,13 +1023,13 @@ namespace Rebex.TerminalEmulation
 						line = this.cells;
 						offset = position.Y * this.columns;
 					}
-					int charClass = WVB.GetCharClass(line, offset + position.X);
+					int charClass = TerminalScreenBuffer.GetCharClass(line, offset + position.X);
 					Point result = position;
 					if (backward)
 					{
 						for (int x = position.X; x >= 0; x--)
 						{
-							if (WVB.GetCharClass(line, offset + x) != charClass)
+							if (TerminalScreenBuffer.GetCharClass(line, offset + x) != charClass)
 							{
 								break;
 							}
@@ -1045,7 +1045,7 @@ namespace Rebex.TerminalEmulation
 							{
 								line = (TerminalCell[])this.history[-result.Y];
 								int last = line.Length - 1;
-								if (line.Length < this.columns || !line[last].IgnoreEndOfLine || WVB.GetCharClass(line, last) != charClass)
+								if (line.Length < this.columns || !line[last].IgnoreEndOfLine || TerminalScreenBuffer.GetCharClass(line, last) != charClass)
 								{
 									break;
 								}
@@ -1053,7 +1053,7 @@ namespace Rebex.TerminalEmulation
 								result.Y = result.Y - 1;
 								result.X = x;
 							}
-							else if (result.Y > 0 && line[offset - 1].IgnoreEndOfLine && WVB.GetCharClass(line, offset - 1) == charClass)
+							else if (result.Y > 0 && line[offset - 1].IgnoreEndOfLine && TerminalScreenBuffer.GetCharClass(line, offset - 1) == charClass)
 							{
 								x = this.columns - 1;
 								offset -= this.columns;
@@ -1066,7 +1066,7 @@ namespace Rebex.TerminalEmulation
 					{
 						for (int x = position.X; x < this.columns; x++)
 						{
-							if (WVB.GetCharClass(line, offset + x) != charClass)
+							if (TerminalScreenBuffer.GetCharClass(line, offset + x) != charClass)
 							{
 								break;
 							}
@@ -1085,7 +1085,7 @@ namespace Rebex.TerminalEmulation
 								// history lines it is history[-Y-2], since history is stored
 								// newest-first.
 								line = (result.Y == -1) ? this.cells : (TerminalCell[])this.history[-result.Y - 2];
-								if (WVB.GetCharClass(line, 0) != charClass)
+								if (TerminalScreenBuffer.GetCharClass(line, 0) != charClass)
 								{
 									break;
 								}
@@ -1093,7 +1093,7 @@ namespace Rebex.TerminalEmulation
 								result.Y = result.Y + 1;
 								result.X = x;
 							}
-							else if (result.Y < this.rows - 1 && line[offset + x].IgnoreEndOfLine && WVB.GetCharClass(line, offset + x + 1) == charClass)
+							else if (result.Y < this.rows - 1 && line[offset + x].IgnoreEndOfLine && TerminalScreenBuffer.GetCharClass(line, offset + x + 1) == charClass)
 							{
 								offset += this.columns;
 								x = 0;
@@ -1114,7 +1114,7 @@ namespace Rebex.TerminalEmulation
 		/// then redrawn: the symmetric difference for Normal mode, and the area outside the overlap
 		/// for Block mode.
 		/// </summary>
-		public void WL(Point start, Point end, TextSelectionMode mode, KWB unit)
+		public void WL(Point start, Point end, TextSelectionMode mode, SelectionUnit unit)
 		{
 			lock (this.syncRoot)
 			{
@@ -1138,7 +1138,7 @@ namespace Rebex.TerminalEmulation
 				}
 				start = new Point(Math.Max(Math.Min(start.X, this.columns), 0), Math.Max(Math.Min(start.Y, this.rows), -this.NI));
 				end = new Point(Math.Max(Math.Min(end.X, this.columns), 0), Math.Max(Math.Min(end.Y, this.rows), -this.NI));
-				if (unit != KWB.A)
+				if (unit != SelectionUnit.A)
 				{
 					start = this.VL(start, unit, true);
 					end = this.VL(end, unit, false);
@@ -1368,7 +1368,7 @@ namespace Rebex.TerminalEmulation
 			return bottom <= this.rows;
 		}
 
-		void DUB.UG(int x, int y, int width, int height)
+		void IScreenOperations.UG(int x, int y, int width, int height)
 		{
 			if (this.screen != null)
 			{
@@ -1431,7 +1431,7 @@ namespace Rebex.TerminalEmulation
 		/// and repainted instead. The console mirror replays the same copy and clears after the
 		/// lock is released.
 		/// </summary>
-		void DUB.VG(int sourceX, int sourceY, int width, int height, int targetX, int targetY)
+		void IScreenOperations.VG(int sourceX, int sourceY, int width, int height, int targetX, int targetY)
 		{
 			List<Rectangle> cleared = null;
 			if (this.screen != null)
@@ -1490,7 +1490,7 @@ namespace Rebex.TerminalEmulation
 			}
 		}
 
-		void DUB.ZG(LWB feature)
+		void IScreenOperations.ZG(LWB feature)
 		{
 			lock (this.syncRoot)
 			{
@@ -1570,7 +1570,7 @@ namespace Rebex.TerminalEmulation
 			return new TerminalCell[0];
 		}
 
-		TerminalCell[] VVB.SI(int index)
+		TerminalCell[] IScreenModel.SI(int index)
 		{
 			if (index < 0 || index >= this.history.Count)
 			{
@@ -1583,7 +1583,7 @@ namespace Rebex.TerminalEmulation
 		/// Appends the row from column onward. It is padded with spaces when length exceeds the
 		/// columns left.
 		/// </summary>
-		void VVB.TI(int row, int column, int length, StringBuilder builder)
+		void IScreenModel.TI(int row, int column, int length, StringBuilder builder)
 		{
 			lock (this.syncRoot)
 			{
@@ -1613,10 +1613,10 @@ namespace Rebex.TerminalEmulation
 				return false;
 			}
 			bool historyChanged = false;
-			// Only the primary buffer (JWB.A) feeds history. The top row is trimmed and stored
+			// Only the primary buffer (ScreenBufferMode.A) feeds history. The top row is trimmed and stored
 			// newest-first at index 0. The list is then cut back to historySize, so historySize 0
 			// keeps none.
-			if (this.bufferMode == JWB.A)
+			if (this.bufferMode == ScreenBufferMode.A)
 			{
 				int count = this.history.Count;
 				if (this.historySize > 0)
@@ -1659,7 +1659,7 @@ namespace Rebex.TerminalEmulation
 				// The user is scrolled back. The view stays anchored to the same history lines by
 				// bumping scrollOffset until it reaches historySize. After that, the pixels have
 				// to be shifted.
-				if (this.bufferMode == JWB.A)
+				if (this.bufferMode == ScreenBufferMode.A)
 				{
 					if (this.scrollOffset < this.historySize)
 					{
@@ -1680,13 +1680,13 @@ namespace Rebex.TerminalEmulation
 		/// Erases the screen. Mode C first saves the visible rows to history, newest-first with
 		/// leading blank rows dropped. Mode B also wipes history and returns the view to live.
 		/// </summary>
-		void DUB.WG(MWB mode)
+		void IScreenOperations.WG(ScreenEraseMode mode)
 		{
 			bool historyChanged = false;
 			lock (this.syncRoot)
 			{
 				int count = this.history.Count;
-				if (mode == MWB.C)
+				if (mode == ScreenEraseMode.C)
 				{
 					List<TerminalCell[]> lines = new List<TerminalCell[]>();
 					for (int row = 0; row < this.rows; row++)
@@ -1703,7 +1703,7 @@ namespace Rebex.TerminalEmulation
 				}
 				this.self.SG(0, 0);
 				this.self.UG(0, 0, this.columns, this.rows);
-				if (mode == MWB.B)
+				if (mode == ScreenEraseMode.B)
 				{
 					this.ClearSelection();
 					this.history.Clear();
@@ -1723,7 +1723,7 @@ namespace Rebex.TerminalEmulation
 		/// entries. That relies on ResizeBuffers and OI keeping that block intact while in
 		/// alternate mode.
 		/// </summary>
-		void DUB.XG(JWB mode, bool clear)
+		void IScreenOperations.XG(ScreenBufferMode mode, bool clear)
 		{
 			bool historyChanged = false;
 			lock (this.syncRoot)
@@ -1734,15 +1734,15 @@ namespace Rebex.TerminalEmulation
 				}
 				switch (mode)
 				{
-				case JWB.A:
-				case JWB.B:
+				case ScreenBufferMode.A:
+				case ScreenBufferMode.B:
 					this.ClearSelection();
 					if (this.scrollOffset != 0)
 					{
 						this.scrollOffset = 0;
 						historyChanged = true;
 					}
-					if (mode == JWB.B)
+					if (mode == ScreenBufferMode.B)
 					{
 						if (this.history.Count < this.historySize - 1)
 						{
@@ -1793,7 +1793,7 @@ namespace Rebex.TerminalEmulation
 			}
 		}
 
-		int DUB.MG
+		int IScreenOperations.MG
 		{
 			get
 			{
@@ -1804,7 +1804,7 @@ namespace Rebex.TerminalEmulation
 		/// <summary>
 		/// The same as X, except that a pending-wrap cursor reports the last column.
 		/// </summary>
-		int DUB.NG
+		int IScreenOperations.NG
 		{
 			get
 			{
@@ -1815,7 +1815,7 @@ namespace Rebex.TerminalEmulation
 			}
 		}
 
-		int DUB.OG
+		int IScreenOperations.OG
 		{
 			get
 			{
@@ -1823,7 +1823,7 @@ namespace Rebex.TerminalEmulation
 			}
 		}
 
-		bool DUB.IG
+		bool IScreenOperations.IG
 		{
 			get
 			{
@@ -1898,7 +1898,7 @@ namespace Rebex.TerminalEmulation
 			get { return this.columns; }
 		}
 
-		TerminalCell[] VVB.RI
+		TerminalCell[] IScreenModel.RI
 		{
 			get
 			{
@@ -1906,7 +1906,7 @@ namespace Rebex.TerminalEmulation
 			}
 		}
 
-		void DUB.SG(int x, int y)
+		void IScreenOperations.SG(int x, int y)
 		{
 			lock (this.syncRoot)
 			{
@@ -1925,7 +1925,7 @@ namespace Rebex.TerminalEmulation
 			}
 		}
 
-		void DUB.TG(char character)
+		void IScreenOperations.TG(char character)
 		{
 			this.self.TG(character.ToString());
 		}
@@ -1937,7 +1937,7 @@ namespace Rebex.TerminalEmulation
 		/// the cursor is not visible, dirtyEnd starts one below dirtyStart, so an empty range is
 		/// not redrawn.
 		/// </summary>
-		void VVB.TG(string text)
+		void IScreenModel.TG(string text)
 		{
 			bool historyChanged = false;
 			lock (this.syncRoot)
@@ -1963,7 +1963,7 @@ namespace Rebex.TerminalEmulation
 				cell.Italic = this.italic;
 				cell.Underline = this.underline;
 				cell.Bold = (this.intensity == TextIntensity.Bold);
-				cell.Blink = (this.blinkMode != IWB.A);
+				cell.Blink = (this.blinkMode != TextBlink.A);
 				for (int i = 0; i < text.Length; i++)
 				{
 					char c = text[i];
@@ -2858,7 +2858,7 @@ namespace Rebex.TerminalEmulation
 		/// throws.
 		/// </summary>
 		[SecuritySafeCritical]
-		public void RM(Stream output, TerminalCaptureFormat format, TerminalCaptureOptions captureOptions, TerminalFont imageFont, GWB buffer)
+		public void RM(Stream output, TerminalCaptureFormat format, TerminalCaptureOptions captureOptions, TerminalFont imageFont, TerminalCaptureBuffer buffer)
 		{
 			lock (this.syncRoot)
 			{
@@ -2869,10 +2869,10 @@ namespace Rebex.TerminalEmulation
 				TerminalCell[] source;
 				switch (buffer)
 				{
-				case GWB.A:
+				case TerminalCaptureBuffer.A:
 					source = this.cells;
 					break;
-				case GWB.B:
+				case TerminalCaptureBuffer.B:
 					source = this.alternateCells;
 					break;
 				default:
@@ -2923,7 +2923,7 @@ namespace Rebex.TerminalEmulation
 			}
 		}
 
-		void VVB.YI()
+		void IScreenModel.YI()
 		{
 			this.graphics.Flush();
 			if (this.screen != null)
@@ -2932,7 +2932,7 @@ namespace Rebex.TerminalEmulation
 			}
 		}
 
-		void VVB.ZI()
+		void IScreenModel.ZI()
 		{
 			if (this.screen != null)
 			{
@@ -2961,11 +2961,11 @@ namespace Rebex.TerminalEmulation
 
 		private int pixelHeight;
 
-		private readonly VVB self;
+		private readonly IScreenModel self;
 
 		private IScreen screen;
 
-		private EUB owner;
+		private IScreenOwner owner;
 
 		private TerminalOptions options;
 
@@ -2983,7 +2983,7 @@ namespace Rebex.TerminalEmulation
 
 		private TerminalCell[] alternateCells;
 
-		private JWB bufferMode;
+		private ScreenBufferMode bufferMode;
 
 		private readonly ArrayList history;
 
@@ -3001,7 +3001,7 @@ namespace Rebex.TerminalEmulation
 
 		private bool viewLocked;
 
-		private EWB currentMode;
+		private MouseTrackingMode currentMode;
 
 		private TextSelectionMode selectionMode;
 
@@ -3029,7 +3029,7 @@ namespace Rebex.TerminalEmulation
 
 		private TextIntensity intensity;
 
-		private IWB blinkMode;
+		private TextBlink blinkMode;
 
 		private bool italic;
 

@@ -14,7 +14,7 @@ namespace Rebex
 				if (_monoPosixAssembly == null)
 				{
 					// Load Mono.Posix.dll.
-					_monoPosixAssembly = MB.B("Mono.Posix, Version=2.0.0.0, Culture=neutral, PublicKeyToken=0738eb9f132ed756");
+					_monoPosixAssembly = AssemblyLoader.B("Mono.Posix, Version=2.0.0.0, Culture=neutral, PublicKeyToken=0738eb9f132ed756");
 				}
 
 				return _monoPosixAssembly;

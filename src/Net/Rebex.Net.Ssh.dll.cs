@@ -108,7 +108,7 @@ namespace Rebex.Net
 	/// </summary>
 	internal class PacketEncoder : EncryptedPacketCodec
 	{
-		private readonly SCB compressor;
+		private readonly DeflateCompressor compressor;
 		private ICryptoTransform cipher;
 		private int blockSize;
 		private int macSize;
@@ -122,7 +122,7 @@ namespace Rebex.Net
 			blockSize = Math.Max(this.cipher.InputBlockSize, 8);
 			if (compress)
 			{
-				compressor = new SCB();
+				compressor = new DeflateCompressor();
 				PacketEncoder previousEncoder = previous as PacketEncoder;
 				// A new encoder keeps the previous encoder's on/off state, but its compressor is
 				// new, so the header is written again.
@@ -156,7 +156,7 @@ namespace Rebex.Net
 			{
 				try
 				{
-					compressor.MD(payload, 0, length, WCB.B);
+					compressor.MD(payload, 0, length, CompressionFlush.B);
 					if (!headerWritten)
 					{
 						// The two-byte zlib stream header goes only into the first compressed
@@ -173,9 +173,9 @@ namespace Rebex.Net
 						length = compressor.ND(packet, 5, packet.Length - 5);
 					}
 
-					// Any state other than XCB.A after one output call means the compressed data
+					// Any state other than CompressionState.A after one output call means the compressed data
 					// did not fit in the packet.
-					if (compressor.LD != XCB.A)
+					if (compressor.LD != CompressionState.A)
 					{
 						throw new SshException(SshDisconnectReason.B, "Error while compressing data.",
 							new InvalidOperationException("Compressed block size too long."));
@@ -236,7 +236,7 @@ namespace Rebex.Net
 	/// </summary>
 	internal class PacketDecoder : EncryptedPacketCodec
 	{
-		private readonly UCB decompressor;
+		private readonly DeflateDecompressor decompressor;
 		private int payloadLength = -1;
 		private int paddingLength;
 		private ICryptoTransform cipher;
@@ -253,7 +253,7 @@ namespace Rebex.Net
 			blockSize = Math.Max(this.cipher.InputBlockSize, 8);
 			if (compress)
 			{
-				decompressor = new UCB();
+				decompressor = new DeflateDecompressor();
 				PacketDecoder previousDecoder = previous as PacketDecoder;
 				if (previousDecoder != null) compressionEnabled = previousDecoder.compressionEnabled;
 			}
@@ -361,17 +361,17 @@ namespace Rebex.Net
 					if (!headerSkipped)
 					{
 						// Skips the two zlib header bytes of the first compressed packet.
-						decompressor.MD(packet, 7, payloadLength - 2, WCB.A);
+						decompressor.MD(packet, 7, payloadLength - 2, CompressionFlush.A);
 						headerSkipped = true;
 					}
 					else
 					{
-						decompressor.MD(packet, 5, payloadLength, WCB.A);
+						decompressor.MD(packet, 5, payloadLength, CompressionFlush.A);
 					}
 					for (;;)
 					{
 						length += decompressor.ND(buffer, length, buffer.Length - length);
-						if (decompressor.LD == XCB.A)
+						if (decompressor.LD == CompressionState.A)
 						{
 							break;
 						}

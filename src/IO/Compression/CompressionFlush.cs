@@ -3,7 +3,7 @@ namespace Rebex.IO.Compression
 	/// <summary>
 	/// How much of the input a compression step must push out.
 	/// </summary>
-	internal enum WCB
+	internal enum CompressionFlush
 	{
 		/// <summary>No flush (decompression input).</summary>
 		A,

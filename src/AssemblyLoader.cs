@@ -5,7 +5,7 @@ namespace Rebex
 	/// <summary>
 	/// Loads assemblies that the libraries use only through reflection.
 	/// </summary>
-	internal static class MB
+	internal static class AssemblyLoader
 	{
 		/// <summary>
 		/// Loads the assembly with the given display name.

@@ -3,7 +3,7 @@ namespace Rebex.IO.Compression
 	/// <summary>
 	/// State of a compressor or decompressor after an output call.
 	/// </summary>
-	internal enum XCB
+	internal enum CompressionState
 	{
 		/// <summary>All output for the given input has been returned.</summary>
 		A,

@@ -5,18 +5,18 @@ namespace Rebex.IO.Compression
 	/// <summary>
 	/// Raw deflate compressor of one SSH packet stream (the zlib header is written by the caller).
 	/// </summary>
-	internal class SCB
+	internal class DeflateCompressor
 	{
 		private readonly Deflater deflater = new Deflater(Deflater.DEFAULT_COMPRESSION, true);
-		private XCB state = XCB.A;
+		private CompressionState state = CompressionState.A;
 
 		/// <summary>
-		/// Hands over input; with WCB.B the next output calls return all of it.
+		/// Hands over input; with CompressionFlush.B the next output calls return all of it.
 		/// </summary>
-		public void MD(byte[] buffer, int offset, int count, WCB flush)
+		public void MD(byte[] buffer, int offset, int count, CompressionFlush flush)
 		{
 			this.deflater.SetInput(buffer, offset, count);
-			if (flush == WCB.B)
+			if (flush == CompressionFlush.B)
 				this.deflater.Flush();
 		}
 
@@ -26,11 +26,11 @@ namespace Rebex.IO.Compression
 		public int ND(byte[] buffer, int offset, int count)
 		{
 			int n = this.deflater.Deflate(buffer, offset, count);
-			this.state = n < count && this.deflater.IsNeedingInput ? XCB.A : XCB.B;
+			this.state = n < count && this.deflater.IsNeedingInput ? CompressionState.A : CompressionState.B;
 			return n;
 		}
 
-		public XCB LD
+		public CompressionState LD
 		{
 			get { return this.state; }
 		}

@@ -5,12 +5,12 @@ namespace Rebex.IO.Compression
 	/// <summary>
 	/// Raw deflate decompressor of one SSH packet stream (the zlib header is skipped by the caller).
 	/// </summary>
-	internal class UCB
+	internal class DeflateDecompressor
 	{
 		private readonly Inflater inflater = new Inflater(true);
-		private XCB state = XCB.A;
+		private CompressionState state = CompressionState.A;
 
-		public void MD(byte[] buffer, int offset, int count, WCB flush)
+		public void MD(byte[] buffer, int offset, int count, CompressionFlush flush)
 		{
 			this.inflater.SetInput(buffer, offset, count);
 		}
@@ -21,11 +21,11 @@ namespace Rebex.IO.Compression
 		public int ND(byte[] buffer, int offset, int count)
 		{
 			int n = this.inflater.Inflate(buffer, offset, count);
-			this.state = n < count ? XCB.A : XCB.B;
+			this.state = n < count ? CompressionState.A : CompressionState.B;
 			return n;
 		}
 
-		public XCB LD
+		public CompressionState LD
 		{
 			get { return this.state; }
 		}

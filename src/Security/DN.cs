@@ -108,7 +108,7 @@ namespace Rebex.Security {
             if (data == null || data.Length == 0) {
                 return string.Empty;
             }
-            Rebex.Security.Cryptography.Pkcs.QE name = new Rebex.Security.Cryptography.Pkcs.QE();
+            Rebex.Security.Cryptography.Pkcs.RdnSequence name = new Rebex.Security.Cryptography.Pkcs.RdnSequence();
             Rebex.Security.Cryptography.Pkcs.EC.T(name, data);
             StringBuilder builder = new StringBuilder();
             bool first = true;
@@ -125,7 +125,7 @@ namespace Rebex.Security {
             }
             return builder.ToString();
         }
-        static string FormatRdn(Rebex.Security.Cryptography.Pkcs.RE rdn) {
+        static string FormatRdn(Rebex.Security.Cryptography.Pkcs.RelativeDistinguishedName rdn) {
             // An RDN with no attribute is rejected rather than formatted as an empty piece.
             if (rdn.Count == 0) {
                 throw new DistinguishedNameException("Distinguished name in binary format is not correct. Missing 'Attribute Type and Value' part in Relative Distinguished Name.");
@@ -147,9 +147,9 @@ namespace Rebex.Security {
             }
             return builder.ToString();
         }
-        static string FormatAttribute(Rebex.Security.Cryptography.Pkcs.SE attribute) {
+        static string FormatAttribute(Rebex.Security.Cryptography.Pkcs.AttributeTypeAndValue attribute) {
             StringBuilder builder = new StringBuilder();
-            QB oid = QB.O(attribute.SI.Value);
+            AttributeTypeName oid = AttributeTypeName.O(attribute.SI.Value);
             builder.Append(oid.FriendlyName);
             builder.Append("=");
             // A type name containing "OID." (any case) gets its value as hex instead of decoded
@@ -169,7 +169,7 @@ namespace Rebex.Security {
             }
             return builder.ToString();
         }
-        static void AppendHex(Rebex.Security.Cryptography.Pkcs.SE attribute, StringBuilder builder) {
+        static void AppendHex(Rebex.Security.Cryptography.Pkcs.AttributeTypeAndValue attribute, StringBuilder builder) {
             // Bytes 0C 02 41 42 give #0C024142, because BitConverter's "0C-02-41-42" is written
             // without dashes.
             builder.Append('#');

@@ -86,7 +86,7 @@ namespace DeviceTester.Tests
             byte[] rsaDer = Read("rsa.der");
             var rsaBlob = new RsaPrivateKeyBlob();
             EC.T(rsaBlob, rsaDer);
-            Assert.Equal(rsaDer, FC.W(rsaBlob));
+            Assert.Equal(rsaDer, DerWriter.W(rsaBlob));
             RSAParameters rsaKey = rsaBlob.GetKey();
             using (var signer = new RSACryptoServiceProvider())
             using (var verifier = new RSACryptoServiceProvider())
@@ -99,7 +99,7 @@ namespace DeviceTester.Tests
             byte[] dsaDer = Read("dsa.der");
             var dsaBlob = new DssPrivateKeyBlob();
             EC.T(dsaBlob, dsaDer);
-            Assert.Equal(dsaDer, FC.W(dsaBlob));
+            Assert.Equal(dsaDer, DerWriter.W(dsaBlob));
             DSAParameters dsaKey = dsaBlob.GetKey();
             using (var signer = new DSACryptoServiceProvider())
             using (var verifier = new DSACryptoServiceProvider())
@@ -115,13 +115,13 @@ namespace DeviceTester.Tests
         {
             MakeCertificate();
             var names = new IA5StringCollection();
-            names.Add("a.example", NF.B);
-            names.Add("b.example", NF.B);
+            names.Add("a.example", GeneralNameType.B);
+            names.Add("b.example", GeneralNameType.B);
             string[] usages = { "1.3.6.1.5.5.7.3.1", "1.3.6.1.5.5.7.3.2" };
 
-            Assert.Equal(Extension("X509v3 Key Usage"), FC.W(CertificateExtension.KeyUsage(KeyUses.DigitalSignature | KeyUses.KeyEncipherment)));
-            Assert.Equal(Extension("X509v3 Extended Key Usage"), FC.W(CertificateExtension.EnhancedKeyUsage(false, usages)));
-            Assert.Equal(Extension("X509v3 Subject Alternative Name"), FC.W(new CertificateExtension("2.5.29.17", false, FC.W(names))));
+            Assert.Equal(Extension("X509v3 Key Usage"), DerWriter.W(CertificateExtension.KeyUsage(KeyUses.DigitalSignature | KeyUses.KeyEncipherment)));
+            Assert.Equal(Extension("X509v3 Extended Key Usage"), DerWriter.W(CertificateExtension.EnhancedKeyUsage(false, usages)));
+            Assert.Equal(Extension("X509v3 Subject Alternative Name"), DerWriter.W(new CertificateExtension("2.5.29.17", false, DerWriter.W(names))));
 
             CertificateExtension keyUsage = ParseExtension(Extension("X509v3 Key Usage"));
             var bits = new Asn1BitString();
@@ -132,7 +132,7 @@ namespace DeviceTester.Tests
             Assert.Equal(usages, new[] { parsedUsages[0].Value, parsedUsages[1].Value });
             var parsedNames = new IA5StringCollection();
             EC.T(parsedNames, ParseExtension(Extension("X509v3 Subject Alternative Name")).Value);
-            Assert.Equal(new[] { "a.example", "b.example" }, parsedNames.GetValues(NF.B));
+            Assert.Equal(new[] { "a.example", "b.example" }, parsedNames.GetValues(GeneralNameType.B));
         }
 
         [Fact]
@@ -145,7 +145,7 @@ namespace DeviceTester.Tests
             var points = new CrlDistributionPointCollection();
             points.Add(new CrlDistributionPoint(urls[0]));
             points.Add(new CrlDistributionPoint(urls[1]));
-            byte[] encoded = FC.W(points);
+            byte[] encoded = DerWriter.W(points);
             Assert.Equal(ParseExtension(Extension("X509v3 CRL Distribution Points")).Value, encoded);
             var parsed = new CrlDistributionPointCollection();
             EC.T(parsed, encoded);
@@ -154,7 +154,7 @@ namespace DeviceTester.Tests
             // A parsed point without a name encodes again.
             byte[] nameless = { 0x30, 0x02, 0x30, 0x00 };
             EC.T(parsed = new CrlDistributionPointCollection(), nameless);
-            Assert.Equal(nameless, FC.W(parsed));
+            Assert.Equal(nameless, DerWriter.W(parsed));
         }
 
         [Fact]
@@ -193,7 +193,7 @@ namespace DeviceTester.Tests
             expected[23] = 0x02; expected[24] = 21; expected[26] = 0x9A;
             byte[] der = CryptoHelper.EncodeSignature(raw, KeyAlgorithm.DSA);
             Assert.Equal(expected, der);
-            var decoded = new MF();
+            var decoded = new DssSignatureBlob();
             EC.T(decoded, der);
             Assert.Equal(raw, decoded.NO());
         }
@@ -271,9 +271,9 @@ namespace DeviceTester.Tests
             using (var key = new AsymmetricKeyAlgorithm())
             {
                 key.GenerateKey(algorithm, bits);
-                var signer = new EE(hash, key);
-                var structure = new FE(signer, name, new byte[] { 0x05 }, name, signer.GetPublicKey(), new CertificateExtensionCollection(), DateTime.Now.AddHours(-1), DateTime.Now.AddDays(1));
-                File.WriteAllBytes(Path.Combine(dir, "c.der"), FC.W(structure));
+                var signer = new SigningIdentity(hash, key);
+                var structure = new CertificateStructure(signer, name, new byte[] { 0x05 }, name, signer.GetPublicKey(), new CertificateExtensionCollection(), DateTime.Now.AddHours(-1), DateTime.Now.AddDays(1));
+                File.WriteAllBytes(Path.Combine(dir, "c.der"), DerWriter.W(structure));
             }
             Assert.Equal("CN=made here", new X509Certificate2(Read("c.der")).Subject);
             Assert.Contains("c.pem: OK", Openssl("openssl x509 -inform DER -in c.der -out c.pem && openssl verify -CAfile c.pem c.pem"));
@@ -332,7 +332,7 @@ namespace DeviceTester.Tests
             EC.T(new TC(choices, SignedData), Read("p7.der"));
             RevokedCertificateCollection entries = choices.Crl[0].RevokedCertificates;
             Assert.Single(entries);
-            Assert.Equal(Read("crl.der"), FC.W(choices.Crl[0]));
+            Assert.Equal(Read("crl.der"), DerWriter.W(choices.Crl[0]));
             Assert.Equal(new byte[] { 0x01, 0x23 }, entries[0].SerialNumber);
             Assert.Equal(revoked, entries[0].RevocationDate.ToUniversalTime().ToString("yyMMddHHmmss'Z'"));
         }
@@ -345,7 +345,7 @@ namespace DeviceTester.Tests
                 + " && echo text | openssl cms -encrypt -aes128 -outform DER -out m.der l.pem ec.pem");
             var message = new EnvelopedData();
             EC.T(new TC(message, new ObjectIdentifier("1.2.840.113549.1.7.3")), Read("m.der"));
-            Assert.Contains(BitConverter.ToString(FC.W(message.RecipientInfos)), BitConverter.ToString(Read("m.der")));
+            Assert.Contains(BitConverter.ToString(DerWriter.W(message.RecipientInfos)), BitConverter.ToString(Read("m.der")));
 
             SubjectIdentifier rsaRecipient = ((KeyTransRecipientInfo)message.RecipientInfos[0]).RecipientIdentifier;
             Assert.Equal("CN=ca", rsaRecipient.Issuer.ToString());

@@ -7,18 +7,18 @@ using Rebex.Security.Cryptography.Pkcs;
 namespace Rebex.Security.Certificates
 {
 	/// <summary>
-	/// An X.509 certificate. Its fields are read from the parsed structure (FE); its private key,
+	/// An X.509 certificate. Its fields are read from the parsed structure (CertificateStructure); its private key,
 	/// when it has one, and chain building come from the framework's X509Certificate2.
 	/// </summary>
-	public class Certificate : VB
+	public class Certificate : IAsn1RawNode
 	{
 		private X509Certificate2 _certificate;
-		private FE _structure;
+		private CertificateStructure _structure;
 
 		/// <summary>
 		/// Collects the encoding while the certificate is parsed as an ASN.1 node.
 		/// </summary>
-		private ZB _encoding;
+		private Asn1RawNode _encoding;
 
 		internal Certificate()
 		{
@@ -44,7 +44,7 @@ namespace Rebex.Security.Certificates
 		private void Load(X509Certificate2 certificate)
 		{
 			_certificate = certificate;
-			_structure = new FE(certificate.RawData);
+			_structure = new CertificateStructure(certificate.RawData);
 		}
 
 		internal X509Certificate2 X509
@@ -153,31 +153,31 @@ namespace Rebex.Security.Certificates
 
 		#region ASN.1
 
-		void UB.UH(Asn1Type type, bool constructed, int index)
+		void IAsn1Node.UH(Asn1Type type, bool constructed, int index)
 		{
 			EC.V(Asn1Type.Sequence, type, constructed);
-			_encoding = new ZB();
+			_encoding = new Asn1RawNode();
 			_encoding.UH(type, constructed, index);
 		}
 
-		UB UB.VH(Asn1Type type, bool constructed, int index)
+		IAsn1Node IAsn1Node.VH(Asn1Type type, bool constructed, int index)
 		{
 			return _encoding.VH(type, constructed, index);
 		}
 
-		void UB.WH(byte[] data, int offset, int count)
+		void IAsn1Node.WH(byte[] data, int offset, int count)
 		{
 			_encoding.WH(data, offset, count);
 		}
 
-		void UB.XH()
+		void IAsn1Node.XH()
 		{
 			_encoding.XH();
 			Load(new X509Certificate2(_encoding.Value));
 			_encoding = null;
 		}
 
-		void UB.YH(FC writer)
+		void IAsn1Node.YH(DerWriter writer)
 		{
 			writer.Expain(GetRawCertData());
 		}

@@ -113,7 +113,7 @@ namespace Rebex.Security.Certificates
 			{
 				IA5StringCollection parsed = new IA5StringCollection();
 				EC.T(parsed, alternativeNames.Value);
-				names.AddRange(parsed.GetValues(NF.B));
+				names.AddRange(parsed.GetValues(GeneralNameType.B));
 			}
 
 			// A wildcard stands for the first label only: *.example.com matches www.example.com.

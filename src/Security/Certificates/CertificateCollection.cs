@@ -10,7 +10,7 @@ namespace Rebex.Security.Certificates
 	/// List of <see cref="Certificate"/> objects. <b>(deprecated)</b>
 	/// </summary>
 	/// <threadsafety static="true" instance="true"/>
-	public class CertificateCollection : CryptographicCollection, UB
+	public class CertificateCollection : CryptographicCollection, IAsn1Node
 	{
 		/// <summary>
 		/// Initializes a new instance of the <see cref="CertificateCollection"/> class. <b>(deprecated)</b>
@@ -24,9 +24,9 @@ namespace Rebex.Security.Certificates
 		/// Called once per encoded element. The empty Certificate is added before its contents are
 		/// parsed, so a parse that fails partway leaves it in the list.
 		/// </summary>
-		UB UB.VH(Asn1Type type, bool constructed, int index)
+		IAsn1Node IAsn1Node.VH(Asn1Type type, bool constructed, int index)
 		{
-			UB certificate = new Certificate();
+			IAsn1Node certificate = new Certificate();
 			MK(certificate);
 			return certificate;
 		}

@@ -10,7 +10,7 @@ namespace Rebex.Security.Certificates
 	/// X.509 extension.
 	/// </summary>
 	/// <threadsafety static="true" instance="true"/>
-	public class CertificateExtension : UB
+	public class CertificateExtension : IAsn1Node
 	{
 		private ObjectIdentifierAsn1Type _oid;
 		private Asn1Boolean _critical;
@@ -58,7 +58,7 @@ namespace Rebex.Security.Certificates
 			}
 			// A null usages array throws NullReferenceException in the foreach. An empty array
 			// gives an empty SEQUENCE.
-			return new CertificateExtension(new ObjectIdentifier("2.5.29.37"), critical, FC.W(usageList));
+			return new CertificateExtension(new ObjectIdentifier("2.5.29.37"), critical, DerWriter.W(usageList));
 		}
 
 		/// <summary>
@@ -155,12 +155,12 @@ namespace Rebex.Security.Certificates
 
 		#region ASN1
 
-		void UB.UH(Asn1Type type, bool constructed, int index)
+		void IAsn1Node.UH(Asn1Type type, bool constructed, int index)
 		{
 			EC.V(Asn1Type.Sequence, type, constructed);
 		}
 
-		UB UB.VH(Asn1Type type, bool constructed, int index)
+		IAsn1Node IAsn1Node.VH(Asn1Type type, bool constructed, int index)
 		{
 			switch (index)
 			{
@@ -189,15 +189,15 @@ namespace Rebex.Security.Certificates
 			}
 		}
 
-		void UB.WH(byte[] data, int offset, int count)
+		void IAsn1Node.WH(byte[] data, int offset, int count)
 		{
 		}
 
-		void UB.XH()
+		void IAsn1Node.XH()
 		{
 		}
 
-		void UB.YH(FC writer)
+		void IAsn1Node.YH(DerWriter writer)
 		{
 			// The BOOLEAN is written only when it was set or parsed, so a round trip keeps the
 			// presence or absence seen on input.

@@ -10,7 +10,7 @@ namespace Rebex.Security.Certificates
 	/// List of <see cref="CertificateExtension"/> objects.
 	/// </summary>
 	/// <threadsafety static="true" instance="true"/>
-	public class CertificateExtensionCollection : CryptographicCollection, UB
+	public class CertificateExtensionCollection : CryptographicCollection, IAsn1Node
 	{
 		/// <summary>
 		/// Initializes a new instance of the <see cref="CertificateExtensionCollection"/> class.
@@ -37,9 +37,9 @@ namespace Rebex.Security.Certificates
 		/// Each element of the sequence becomes a new CertificateExtension, appended in encoded
 		/// order.
 		/// </summary>
-		UB UB.VH(Asn1Type type, bool constructed, int index)
+		IAsn1Node IAsn1Node.VH(Asn1Type type, bool constructed, int index)
 		{
-			UB extension = new CertificateExtension();
+			IAsn1Node extension = new CertificateExtension();
 			MK(extension);
 			return extension;
 		}

@@ -5,7 +5,7 @@ namespace Rebex.Security.Certificates
     /// <summary>
     /// A collection of <see cref="CrlDistributionPoint" />.
     /// </summary>
-    public class CrlDistributionPointCollection : Cryptography.CryptographicCollection, UB
+    public class CrlDistributionPointCollection : Cryptography.CryptographicCollection, IAsn1Node
     {
         /// <summary>
         /// Constructs a new, empty collection.
@@ -18,9 +18,9 @@ namespace Rebex.Security.Certificates
         /// Tag and type are ignored. Every element asked for here becomes a new
         /// CrlDistributionPoint, which is passed to MK before being returned.
         /// </summary>
-        UB Rebex.Security.Cryptography.Pkcs.UB.VH(Asn1Type type, bool constructed, int tag)
+        IAsn1Node Rebex.Security.Cryptography.Pkcs.IAsn1Node.VH(Asn1Type type, bool constructed, int tag)
         {
-            UB distributionPoint = new CrlDistributionPoint();
+            IAsn1Node distributionPoint = new CrlDistributionPoint();
             MK(distributionPoint);
             return distributionPoint;
         }
@@ -76,7 +76,7 @@ namespace Rebex.Security.Certificates
             }
         }
 
-        void UB.XH()
+        void IAsn1Node.XH()
         {
         }
 
@@ -94,15 +94,15 @@ namespace Rebex.Security.Certificates
     /// <summary>
     /// Represents one CRL distribution point for a certificate.
     /// </summary>
-    public class CrlDistributionPoint : UB
+    public class CrlDistributionPoint : IAsn1Node
 	{
         /// <summary>
         /// Stays null after the internal constructor until tag 0x010000 is read. Url then returns
         /// null.
         /// </summary>
         CrlDistributionPointName pointName;
-        ZB reasons;
-        ZB crlIssuer;
+        Asn1RawNode reasons;
+        Asn1RawNode crlIssuer;
 
         /// <summary>
         /// Initializes a new instance of the <see cref="CrlDistributionPoint"/> class.
@@ -139,12 +139,12 @@ namespace Rebex.Security.Certificates
             }
         }
 
-        void UB.UH(Asn1Type type, bool constructed, int tag)
+        void IAsn1Node.UH(Asn1Type type, bool constructed, int tag)
 		{
 			EC.V(Asn1Type.Sequence, type, constructed);
         }
 
-		UB UB.VH(Asn1Type type, bool constructed, int tag)
+		IAsn1Node IAsn1Node.VH(Asn1Type type, bool constructed, int tag)
 		{
 			// Tags 0x010000 to 0x010002 map to numbers 0 to 2 for pointName, reasons and
 			// crlIssuer. A repeated tag replaces the earlier field. Any other tag returns null.
@@ -153,28 +153,28 @@ namespace Rebex.Security.Certificates
                     this.pointName = new CrlDistributionPointName();
                     return new XB(this.pointName, 0);
                 case 0x010001:
-                    this.reasons = new ZB();
+                    this.reasons = new Asn1RawNode();
                     return new XB(this.reasons, 1);
                 case 0x010002:
-                    this.crlIssuer = new ZB();
+                    this.crlIssuer = new Asn1RawNode();
                     return new XB(this.crlIssuer, 2);
             }
 			return null;
         }
 
-		void UB.WH(byte[] buffer, int offset, int count)
+		void IAsn1Node.WH(byte[] buffer, int offset, int count)
 		{
 		}
 
-		void UB.XH()
+		void IAsn1Node.XH()
 		{
 		}
 
-		void UB.YH(FC writer)
+		void IAsn1Node.YH(DerWriter writer)
 		{
 			// Only pointName is written, under number 0, and only when there is one. The reasons
 			// and crlIssuer that were read are not written.
-			writer.N(this.pointName == null ? new UB[0] : new UB[] { new XB(this.pointName, 0) });
+			writer.N(this.pointName == null ? new IAsn1Node[0] : new IAsn1Node[] { new XB(this.pointName, 0) });
 		}
 	}
 
@@ -182,11 +182,11 @@ namespace Rebex.Security.Certificates
     /// Holds either fullName or relativeName. current marks the one selected by UH, and later VH,
     /// WH and XH calls are forwarded to it.
     /// </summary>
-    class CrlDistributionPointName : Rebex.Security.Cryptography.Pkcs.UB
+    class CrlDistributionPointName : Rebex.Security.Cryptography.Pkcs.IAsn1Node
     {
         IA5StringCollection fullName;
-        ZB relativeName;
-        UB current;
+        Asn1RawNode relativeName;
+        IAsn1Node current;
 
         public CrlDistributionPointName()
         {
@@ -203,9 +203,9 @@ namespace Rebex.Security.Certificates
                 {
                     return null;
                 }
-                // Gives the first entry selected by NF.C. It returns null when fullName is absent
+                // Gives the first entry selected by GeneralNameType.C. It returns null when fullName is absent
                 // or has no such entry.
-                string[] array = fullName.GetValues(NF.C);
+                string[] array = fullName.GetValues(GeneralNameType.C);
                 if (array.Length == 0)
                 {
                     return null;
@@ -218,11 +218,11 @@ namespace Rebex.Security.Certificates
                 // anyway.
                 this.relativeName = null;
                 fullName = new IA5StringCollection();
-                fullName.Add(value, NF.C);
+                fullName.Add(value, GeneralNameType.C);
             }
         }
 
-        void UB.UH(Asn1Type type, bool constructed, int tag)
+        void IAsn1Node.UH(Asn1Type type, bool constructed, int tag)
         {
             EC.V(Asn1Type.Tagged, type, constructed);
             // Tag 0x010000 reads fullName as a Sequence and 0x010001 reads relativeName as a Set.
@@ -233,7 +233,7 @@ namespace Rebex.Security.Certificates
                     type = Asn1Type.Sequence;
                     break;
                 case 0x010001:
-                    this.current = (relativeName = new ZB());
+                    this.current = (relativeName = new Asn1RawNode());
                     type = Asn1Type.Set;
                     break;
                 default:
@@ -242,23 +242,23 @@ namespace Rebex.Security.Certificates
             this.current.UH(type, constructed, tag);
         }
 
-        UB UB.VH(Asn1Type type, bool constructed, int tag)
+        IAsn1Node IAsn1Node.VH(Asn1Type type, bool constructed, int tag)
         {
             // current is null until UH runs, so calling this first throws NullReferenceException.
             return this.current.VH(type, constructed, tag);
         }
 
-        void UB.WH(byte[] buffer, int offset, int count)
+        void IAsn1Node.WH(byte[] buffer, int offset, int count)
         {
             this.current.WH(buffer, offset, count);
         }
 
-        void UB.XH()
+        void IAsn1Node.XH()
         {
             this.current.XH();
         }
 
-        void UB.YH(FC writer)
+        void IAsn1Node.YH(DerWriter writer)
         {
             // fullName wins if both are set. It is written under 0, and relativeName under 1.
             if (fullName != null) {

@@ -256,7 +256,7 @@ namespace Rebex.Security.Cryptography
 				return deformatter.VerifySignature(hash, signature);
 			}
 
-			MF sequence = new MF();
+			DssSignatureBlob sequence = new DssSignatureBlob();
 			try
 			{
 				EC.T(sequence, signature);

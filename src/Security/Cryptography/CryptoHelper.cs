@@ -40,7 +40,7 @@ namespace Rebex.Security.Cryptography
 		{
 			if (keyAlgorithm != KeyAlgorithm.DSA)
 				return signature;
-			return FC.W(new MF(signature));
+			return DerWriter.W(new DssSignatureBlob(signature));
 		}
 	}
 }

@@ -10,7 +10,7 @@ namespace Rebex.Security.Cryptography
 	/// Base class for lists of cryptographic objects.
 	/// </summary>
 	/// <threadsafety static="true" instance="true"/>
-	public abstract class CryptographicCollection : ICollection, UB
+	public abstract class CryptographicCollection : ICollection, IAsn1Node
 	{
 		/// <summary>
 		/// Untyped storage. Each subclass checks element types in its public members.
@@ -35,24 +35,24 @@ namespace Rebex.Security.Cryptography
 
 		#region ASN1
 
-		void UB.UH(Asn1Type type, bool constructed, int index)
+		void IAsn1Node.UH(Asn1Type type, bool constructed, int index)
 		{
 			// Checks that the incoming tag matches the constructed type fixed at construction.
 			EC.V(this._asn1Type, type, constructed);
 		}
 
-		UB UB.VH(Asn1Type type, bool constructed, int index)
+		IAsn1Node IAsn1Node.VH(Asn1Type type, bool constructed, int index)
 		{
 			// The base class cannot create elements. Each subclass re-implements VH to create and
 			// add one element for each entry in the encoding.
 			throw new NotSupportedException("The collection does not implement an ASN.1 parser.");
 		}
 
-		void UB.WH(byte[] data, int offset, int count)
+		void IAsn1Node.WH(byte[] data, int offset, int count)
 		{
 		}
 
-		void UB.XH()
+		void IAsn1Node.XH()
 		{
 		}
 
@@ -138,7 +138,7 @@ namespace Rebex.Security.Cryptography
 			_items.Clear();
 		}
 
-		void UB.YH(FC writer)
+		void IAsn1Node.YH(DerWriter writer)
 		{
 			// Items are written in list order under the type given to the constructor: Set for
 			// certificates, Sequence for extensions.

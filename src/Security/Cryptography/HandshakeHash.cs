@@ -87,7 +87,7 @@ namespace Rebex.Security.Cryptography {
 			byte[] result = new byte[36];
 
 			if (this.md5 != null) {
-				Ssl3Hash h = new Ssl3Hash(HashingAlgorithmId.MD5, secret, EEB.B);
+				Ssl3Hash h = new Ssl3Hash(HashingAlgorithmId.MD5, secret, Ssl3HashMode.B);
 				// Finishing feeds secret and pad1 into the running md5 transform itself, so its
 				// state changes.
 				byte[] value = h.FinishHash(this.md5);
@@ -95,7 +95,7 @@ namespace Rebex.Security.Cryptography {
 			}
 
 			if (this.sha1 != null) {
-				Ssl3Hash h = new Ssl3Hash(HashingAlgorithmId.SHA1, secret, EEB.B);
+				Ssl3Hash h = new Ssl3Hash(HashingAlgorithmId.SHA1, secret, Ssl3HashMode.B);
 				byte[] value = h.FinishHash(this.sha1);
 				Array.Copy(value, 0, result, 16, 20);
 			}

@@ -12,14 +12,14 @@ namespace Rebex.Security.Cryptography {
 		private HashingAlgorithmId algorithm;
 		private byte[]             pad1;
 		private byte[]             pad2;
-		private EEB mode;
+		private Ssl3HashMode mode;
 		private byte[]             secret;
 		private int                hashSize;
 
-		public Ssl3Hash(HashingAlgorithmId algorithm, EEB mode) : this(algorithm, null, mode) {
+		public Ssl3Hash(HashingAlgorithmId algorithm, Ssl3HashMode mode) : this(algorithm, null, mode) {
 		}
 
-		public Ssl3Hash(HashingAlgorithmId algorithm, byte[] secret, EEB mode) {
+		public Ssl3Hash(HashingAlgorithmId algorithm, byte[] secret, Ssl3HashMode mode) {
 			int D;
 
 			// The pad length depends on the algorithm: 48 bytes for MD5 and 40 for SHA-1. Any
@@ -83,7 +83,7 @@ namespace Rebex.Security.Cryptography {
 			if (this.inner == null) {
 				this.inner = (new HashingAlgorithm(this.algorithm)).CreateTransform();
 
-				if (this.mode == EEB.None) {
+				if (this.mode == Ssl3HashMode.None) {
 					this.inner.Process(this.secret, 0, this.secret.Length);
 					this.inner.Process(this.pad1, 0, this.pad1.Length);
 				}
@@ -99,7 +99,7 @@ namespace Rebex.Security.Cryptography {
 		public byte[] FinishHash(IHashTransform A) {
 			// In modes other than None, the secret and pad1 are appended after the data rather
 			// than prepended.
-			if (this.mode != EEB.None) {
+			if (this.mode != Ssl3HashMode.None) {
 				A.Process(this.secret, 0, this.secret.Length);
 				A.Process(this.pad1, 0, this.pad1.Length);
 			}

@@ -6,7 +6,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 	/// <summary>
 	/// An AlgorithmIdentifier: SEQUENCE { algorithm OBJECT IDENTIFIER, parameters ANY OPTIONAL }.
 	/// </summary>
-	public class AlgorithmIdentifier : UB
+	public class AlgorithmIdentifier : IAsn1Node
 	{
 		/// <summary>
 		/// The signature, digest and key algorithms known here, with their hash and key.
@@ -30,7 +30,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 		};
 
 		private ObjectIdentifierAsn1Type _oid;
-		private ZB _parameters;
+		private Asn1RawNode _parameters;
 
 		public AlgorithmIdentifier()
 		{
@@ -44,7 +44,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 			_oid = new ObjectIdentifierAsn1Type(oid);
 			if (parameters != null)
 			{
-				_parameters = new ZB();
+				_parameters = new Asn1RawNode();
 				EC.T(_parameters, parameters);
 			}
 		}
@@ -190,12 +190,12 @@ namespace Rebex.Security.Cryptography.Pkcs
 
 		#region ASN.1
 
-		void UB.UH(Asn1Type type, bool constructed, int index)
+		void IAsn1Node.UH(Asn1Type type, bool constructed, int index)
 		{
 			EC.V(Asn1Type.Sequence, type, constructed);
 		}
 
-		UB UB.VH(Asn1Type type, bool constructed, int index)
+		IAsn1Node IAsn1Node.VH(Asn1Type type, bool constructed, int index)
 		{
 			switch (index)
 			{
@@ -203,24 +203,24 @@ namespace Rebex.Security.Cryptography.Pkcs
 					_oid = new ObjectIdentifierAsn1Type();
 					return _oid;
 				case 1:
-					_parameters = new ZB();
+					_parameters = new Asn1RawNode();
 					return _parameters;
 				default:
 					return null;
 			}
 		}
 
-		void UB.WH(byte[] data, int offset, int count)
+		void IAsn1Node.WH(byte[] data, int offset, int count)
 		{
 		}
 
-		void UB.XH()
+		void IAsn1Node.XH()
 		{
 			if (_oid == null)
 				throw new CryptographicException("Algorithm identifier does not contain an algorithm.");
 		}
 
-		void UB.YH(FC writer)
+		void IAsn1Node.YH(DerWriter writer)
 		{
 			if (_parameters == null)
 				writer.N(_oid);

@@ -10,7 +10,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 	/// Sequence of an algorithm identifier and the digest as an octet string. Both must be present
 	/// after reading.
 	/// </summary>
-	internal class DigestInfo : UB
+	internal class DigestInfo : IAsn1Node
 	{
 		#region // fields
 
@@ -50,12 +50,12 @@ namespace Rebex.Security.Cryptography.Pkcs
 		#endregion
 		#region // reading / writing
 
-		void UB.UH(Asn1Type tagClass, bool isConstructed, int tagNumber)
+		void IAsn1Node.UH(Asn1Type tagClass, bool isConstructed, int tagNumber)
 		{
 			EC.V(Asn1Type.Sequence, tagClass, isConstructed);
 		}
 
-		UB UB.VH(Asn1Type tagClass, bool isConstructed, int tagNumber)
+		IAsn1Node IAsn1Node.VH(Asn1Type tagClass, bool isConstructed, int tagNumber)
 		{
 			switch (tagNumber)
 			{
@@ -69,11 +69,11 @@ namespace Rebex.Security.Cryptography.Pkcs
 			return null;
 		}
 
-		void UB.WH(byte[] node, int offset, int size)
+		void IAsn1Node.WH(byte[] node, int offset, int size)
 		{
 		}
 
-		void UB.XH()
+		void IAsn1Node.XH()
 		{
 			if (this._digestAlgorithm == null)
 				throw new CryptographicException("Digest algorithm not found in DigestInfo.");
@@ -82,9 +82,9 @@ namespace Rebex.Security.Cryptography.Pkcs
 				throw new CryptographicException("Digest not found in DigestInfo.");
 		}
 
-		public void YH(FC writer)
+		public void YH(DerWriter writer)
 		{
-			writer.N(new UB[] { this._digestAlgorithm, this._digest });
+			writer.N(new IAsn1Node[] { this._digestAlgorithm, this._digest });
 		}
 		#endregion
 	}
@@ -93,7 +93,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 	/// DSA domain parameters, read and written in the order P, Q, G whatever order the fields are
 	/// declared in.
 	/// </summary>
-	internal class DssParamsBlob : UB
+	internal class DssParamsBlob : IAsn1Node
 	{
 		#region // fields
 
@@ -130,12 +130,12 @@ namespace Rebex.Security.Cryptography.Pkcs
 		#endregion
 		#region // reading & writing
 
-		void UB.UH(Asn1Type tagClass, bool isConstructed, int tagNumber)
+		void IAsn1Node.UH(Asn1Type tagClass, bool isConstructed, int tagNumber)
 		{
 			EC.V(Asn1Type.Sequence, tagClass, isConstructed);
 		}
 
-		UB UB.VH(Asn1Type tagClass, bool isConstructed, int tagNumber)
+		IAsn1Node IAsn1Node.VH(Asn1Type tagClass, bool isConstructed, int tagNumber)
 		{
 			switch (tagNumber)
 			{
@@ -150,19 +150,19 @@ namespace Rebex.Security.Cryptography.Pkcs
 			return null;
 		}
 
-		void UB.WH(byte[] node, int offset, int size)
+		void IAsn1Node.WH(byte[] node, int offset, int size)
 		{
 		}
 
-		void UB.XH()
+		void IAsn1Node.XH()
 		{
 			if (!this._sequenceParsed)
 				throw new CryptographicException("Invalid DssParms.");
 		}
 
-		public void YH(FC writer)
+		public void YH(DerWriter writer)
 		{
-			writer.N(new UB[] { this._valueP, this._valueQ, this._valueG });
+			writer.N(new IAsn1Node[] { this._valueP, this._valueQ, this._valueG });
 		}
 		#endregion
 	}

@@ -7,7 +7,7 @@ namespace Rebex.Security.Cryptography.Pkcs
     /// Represents Universal BIT STRING ASN.1 type. Raw bits contents can be read using
     /// <see cref="Contents"/>.
     /// </summary>
-    internal class Asn1BitString : UB
+    internal class Asn1BitString : IAsn1Node
     {
         /// <summary>
         /// Holds the bits without the leading unused-bits byte; that count lives in unusedBits.
@@ -80,7 +80,7 @@ namespace Rebex.Security.Cryptography.Pkcs
         /// constructed.</param>
         /// <param name="depth">Depth.</param>
         /// <returns>Substructure builder.</returns>
-        public virtual UB VH(Asn1Type asn1Type, bool isConstructed, int depth)
+        public virtual IAsn1Node VH(Asn1Type asn1Type, bool isConstructed, int depth)
         {
             return this.collector;
         }
@@ -153,11 +153,11 @@ namespace Rebex.Security.Cryptography.Pkcs
         /// </summary>
         /// <param name="sink">Destination.</param>
         /// <param name="value">Assigned value.</param>
-        protected virtual void WriteNode(FC sink, byte value)
+        protected virtual void WriteNode(DerWriter sink, byte value)
         {
         }
 
-        void UB.YH(FC sink)
+        void IAsn1Node.YH(DerWriter sink)
         {
             // contents must already be set by the constructor or by a finished parse.
             byte[] encoded = new byte[this.contents.Length + 1];
@@ -173,10 +173,10 @@ namespace Rebex.Security.Cryptography.Pkcs
         /// <returns>An array.</returns>
         public byte[] GetDerEncoding()
         {
-            return FC.W(this);
+            return DerWriter.W(this);
         }
 
-        private class SegmentCollector : UB
+        private class SegmentCollector : IAsn1Node
         {
             private readonly Asn1BitString owner;
 
@@ -199,7 +199,7 @@ namespace Rebex.Security.Cryptography.Pkcs
                 this.buffer = new System.IO.MemoryStream();
             }
 
-            public UB VH(Asn1Type asn1Type, bool isConstructed, int depth)
+            public IAsn1Node VH(Asn1Type asn1Type, bool isConstructed, int depth)
             {
                 throw new CryptographicException("Constructed node encountered within constructed primitive node.");
             }
@@ -224,7 +224,7 @@ namespace Rebex.Security.Cryptography.Pkcs
                 this.owner.buffer.Write(segment, 1, (int)this.buffer.Length - 1);
             }
 
-            void UB.YH(FC sink)
+            void IAsn1Node.YH(DerWriter sink)
             {
             }
         }

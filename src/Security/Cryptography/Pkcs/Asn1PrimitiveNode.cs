@@ -9,9 +9,9 @@ namespace Rebex.Security.Cryptography.Pkcs
     /// </summary>
     /// <remarks>
     /// Writes all nodes to a sink (instance of <see cref="FC" />) as parameter
-    /// to <c>UB.YH</c>.
+    /// to <c>IAsn1Node.YH</c>.
     /// </remarks>
-    internal abstract class Asn1PrimitiveNode : UB
+    internal abstract class Asn1PrimitiveNode : IAsn1Node
     {
         /// <summary>
         /// Set by the two-argument constructor or by UH from the parsed tag; YH writes this value
@@ -93,7 +93,7 @@ namespace Rebex.Security.Cryptography.Pkcs
         /// <param name="isConstructed">True for constructed encoding.</param>
         /// <param name="depth">Depth.</param>
         /// <returns>An object representing the node.</returns>
-        public virtual UB VH(Asn1Type asn1Type, bool isConstructed, int depth)
+        public virtual IAsn1Node VH(Asn1Type asn1Type, bool isConstructed, int depth)
         {
             // Child segments of a constructed string go to the collector, which appends their
             // bytes to this node's buffer.
@@ -166,7 +166,7 @@ namespace Rebex.Security.Cryptography.Pkcs
         /// </summary>
         /// <param name="sink">Destination.</param>
         /// <param name="value">Assigned value.</param>
-        protected virtual void WriteNode(FC sink, byte value)
+        protected virtual void WriteNode(DerWriter sink, byte value)
         {
         }
 
@@ -174,7 +174,7 @@ namespace Rebex.Security.Cryptography.Pkcs
         /// Accepts only primitive children and forwards their bytes to the owner, so one level of
         /// segmentation is flattened into plain contents.
         /// </summary>
-        private class ContentCollector : UB
+        private class ContentCollector : IAsn1Node
         {
             private readonly Asn1PrimitiveNode owner;
 
@@ -187,7 +187,7 @@ namespace Rebex.Security.Cryptography.Pkcs
             {
             }
 
-            public UB VH(Asn1Type asn1Type, bool isConstructed, int depth)
+            public IAsn1Node VH(Asn1Type asn1Type, bool isConstructed, int depth)
             {
                 // Nesting deeper than one constructed level is rejected.
                 throw new CryptographicException("Constructed node encountered within constructed primitive node.");
@@ -202,12 +202,12 @@ namespace Rebex.Security.Cryptography.Pkcs
             {
             }
 
-            void UB.YH(FC sink)
+            void IAsn1Node.YH(DerWriter sink)
             {
             }
         }
 
-        void UB.YH(FC sink)
+        void IAsn1Node.YH(DerWriter sink)
         {
             sink.V(this.nodeType, this.contents);
         }
@@ -218,7 +218,7 @@ namespace Rebex.Security.Cryptography.Pkcs
         /// <returns>An array.</returns>
         public byte[] GetDerEncoding()
         {
-            return FC.W(this);
+            return DerWriter.W(this);
         }
     }
 }

@@ -12,9 +12,9 @@ namespace Rebex.Security.Cryptography.Pkcs
 	///   signatureValue BIT STRING }
 	/// </code>
 	/// </summary>
-	public class CertificateRevocationList : UB
+	public class CertificateRevocationList : IAsn1Node
 	{
-		private ZB _tbsCertListBytes;
+		private Asn1RawNode _tbsCertListBytes;
 		private AlgorithmIdentifier _signatureAlgorithm;
 		private Asn1BitString _signature;
 		private TBSCertList _tbsCertList;
@@ -34,31 +34,31 @@ namespace Rebex.Security.Cryptography.Pkcs
 		/// </summary>
 		internal void ValidateParsedContentInternal()
 		{
-			if (!Asn1Integer.AreEqual(FC.W(_signatureAlgorithm), FC.W(_tbsCertList.Algorithm)))
+			if (!Asn1Integer.AreEqual(DerWriter.W(_signatureAlgorithm), DerWriter.W(_tbsCertList.Algorithm)))
 				throw new CryptographicException("Signature algorithms do not match.");
 		}
 
-		void UB.UH(Asn1Type type, bool constructed, int index)
+		void IAsn1Node.UH(Asn1Type type, bool constructed, int index)
 		{
 			EC.V(Asn1Type.Sequence, type, constructed);
 		}
 
-		UB UB.VH(Asn1Type type, bool constructed, int index)
+		IAsn1Node IAsn1Node.VH(Asn1Type type, bool constructed, int index)
 		{
 			switch (index)
 			{
-				case 0: return _tbsCertListBytes = new ZB();
+				case 0: return _tbsCertListBytes = new Asn1RawNode();
 				case 1: return _signatureAlgorithm = new AlgorithmIdentifier();
 				case 2: return _signature = new Asn1BitString();
 				default: return null;
 			}
 		}
 
-		void UB.WH(byte[] data, int offset, int count)
+		void IAsn1Node.WH(byte[] data, int offset, int count)
 		{
 		}
 
-		void UB.XH()
+		void IAsn1Node.XH()
 		{
 			if (_tbsCertListBytes == null || _signatureAlgorithm == null || _signature == null)
 				throw new CryptographicException("Invalid certificate revocation list.");
@@ -67,7 +67,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 			EC.T(_tbsCertList, _tbsCertListBytes.Value);
 		}
 
-		void UB.YH(FC writer)
+		void IAsn1Node.YH(DerWriter writer)
 		{
 			writer.N(_tbsCertListBytes, _signatureAlgorithm, _signature);
 		}

@@ -9,11 +9,11 @@ namespace Rebex.Security.Cryptography.Pkcs
 	/// <summary>
 	/// Represents a certification request in the PKCS #10 format.
 	/// </summary>
-	public class CertificationRequest: UB
+	public class CertificationRequest: IAsn1Node
 	{
 		#region Fields
 
-		private ZB rawCertificationRequestInfo;
+		private Asn1RawNode rawCertificationRequestInfo;
 		private AlgorithmIdentifier signatureAlgorithm;
 		private Asn1BitString signature;
 		private CertificationRequestInfo certificationRequestInfo;
@@ -66,7 +66,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 			}
 			// Starts empty, as for a new request; an extension request attribute replaces it.
 			this.attributes = new CertificateExtensionCollection();
-			// Parsing runs through the UB callbacks below. XH throws if any element is missing.
+			// Parsing runs through the IAsn1Node callbacks below. XH throws if any element is missing.
 			EC.T(this, request);
 		}
 
@@ -235,7 +235,7 @@ namespace Rebex.Security.Cryptography.Pkcs
             // With no extensions, no extension request attribute is added at all.
             if (this.attributes.Count > 0)
             {
-                byte[] extensions = FC.W(this.attributes);
+                byte[] extensions = DerWriter.W(this.attributes);
                 CryptographicAttributeNode attribute = new CryptographicAttributeNode(
                     CertificationRequest.extensionRequestOid,
                     new byte[][] { extensions });
@@ -249,8 +249,8 @@ namespace Rebex.Security.Cryptography.Pkcs
 
             // The info is encoded once. The same bytes are kept for Validate and Encode and are
             // hashed for the signature, so all three agree.
-            byte[] der = FC.W(this.certificationRequestInfo);
-            this.rawCertificationRequestInfo = new ZB(der);
+            byte[] der = DerWriter.W(this.certificationRequestInfo);
+            this.rawCertificationRequestInfo = new Asn1RawNode(der);
 
             byte[] hash = alg.ComputeHash(der);
             byte[] signature = CryptoHelper.EncodeSignature(algorithm.SignHash(hash, shal), this.signatureAlgorithm.FL());
@@ -314,7 +314,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 
             ArrayList alternativeHostNamesArray = new ArrayList();
 
-            foreach (string alternativeHostName in subjAltName.GetValues(NF.B))
+            foreach (string alternativeHostName in subjAltName.GetValues(GeneralNameType.B))
                 alternativeHostNamesArray.Add(alternativeHostName);
 
             // Returns null, never an empty array, both when the extension is missing and when no
@@ -356,7 +356,7 @@ namespace Rebex.Security.Cryptography.Pkcs
             if (this.signature == null)
                 throw new InvalidOperationException("The request has not been signed yet.");
 
-            return FC.W(this);
+            return DerWriter.W(this);
         }
 
         /// <summary>
@@ -383,12 +383,12 @@ namespace Rebex.Security.Cryptography.Pkcs
 
 		#region Serialization
 
-        void UB.UH(Asn1Type dataType, bool isChoice, int index)
+        void IAsn1Node.UH(Asn1Type dataType, bool isChoice, int index)
         {
             EC.V(Asn1Type.Sequence, dataType, isChoice);
         }
 
-        UB UB.VH(Asn1Type dataType, bool isChoice, int index)
+        IAsn1Node IAsn1Node.VH(Asn1Type dataType, bool isChoice, int index)
         {
             // Indices 0 to 2 follow the element order of the outer SEQUENCE: request info,
             // signature algorithm, signature. The info is kept as raw bytes so its exact encoding
@@ -396,7 +396,7 @@ namespace Rebex.Security.Cryptography.Pkcs
             switch (index)
             {
                 case 0:
-                    this.rawCertificationRequestInfo = new ZB();
+                    this.rawCertificationRequestInfo = new Asn1RawNode();
                     return this.rawCertificationRequestInfo;
                 case 1:
                     this.signatureAlgorithm = new AlgorithmIdentifier();
@@ -409,9 +409,9 @@ namespace Rebex.Security.Cryptography.Pkcs
             return null;
         }
 
-        void UB.WH(byte[] A, int B, int C) { }
+        void IAsn1Node.WH(byte[] A, int B, int C) { }
 
-        void UB.XH()
+        void IAsn1Node.XH()
         {
             // All three elements are mandatory. Parsing fails unless each one was read.
             if (this.rawCertificationRequestInfo == null)
@@ -441,11 +441,11 @@ namespace Rebex.Security.Cryptography.Pkcs
             }
         }
 
-        void UB.YH(FC A)
+        void IAsn1Node.YH(DerWriter A)
         {
             // The stored encoding of the request info is written, not certificationRequestInfo, so
             // the output holds exactly the bytes the signature covers.
-            A.N(new UB[] { this.rawCertificationRequestInfo, this.signatureAlgorithm, this.signature }); }
+            A.N(new IAsn1Node[] { this.rawCertificationRequestInfo, this.signatureAlgorithm, this.signature }); }
 
 		#endregion
 
@@ -502,14 +502,14 @@ namespace Rebex.Security.Cryptography.Pkcs
         internal void C(byte[] content) { this.content = content; }
     }
 
-    internal class ME : UB
+    internal class ContentInfoWrapper : IAsn1Node
     {
         private ObjectIdentifierAsn1Type contentType;
         private Asn1OctetString content;
 
-        public ME() { }
+        public ContentInfoWrapper() { }
 
-        public ME(ContentInfo info, bool lazy)
+        public ContentInfoWrapper(ContentInfo info, bool lazy)
         {
             // With no info, only the data content type is set and no content is written.
             if (info == null)
@@ -538,21 +538,21 @@ namespace Rebex.Security.Cryptography.Pkcs
         /// <summary>
         /// The copy shares the content type object and wraps the same content bytes in a new Asn1OctetString.
         /// </summary>
-        public ME PI()
+        public ContentInfoWrapper PI()
         {
-            ME ci = new ME();
+            ContentInfoWrapper ci = new ContentInfoWrapper();
             ci.contentType = this.contentType;
             if (this.content != null)
                 ci.content = new Asn1OctetString(this.content.Contents, true);
             return ci;
         }
 
-        void UB.UH(Asn1Type dataType, bool isChoice, int index)
+        void IAsn1Node.UH(Asn1Type dataType, bool isChoice, int index)
         {
             EC.V(Asn1Type.Sequence, dataType, isChoice);
         }
 
-        UB UB.VH(Asn1Type dataType, bool isChoice, int index)
+        IAsn1Node IAsn1Node.VH(Asn1Type dataType, bool isChoice, int index)
         {
             switch (index)
             {
@@ -562,19 +562,19 @@ namespace Rebex.Security.Cryptography.Pkcs
             }
         }
 
-        void UB.WH(byte[] A, int B, int C) { }
-        void UB.XH() { if (this.contentType == null) throw new CryptographicException("Content info does not contain a type."); }
-        void UB.YH(FC A)
+        void IAsn1Node.WH(byte[] A, int B, int C) { }
+        void IAsn1Node.XH() { if (this.contentType == null) throw new CryptographicException("Content info does not contain a type."); }
+        void IAsn1Node.YH(DerWriter A)
         {
             // Content is optional: when it is null, the SEQUENCE holds only the type.
             if (this.content == null)
-                A.N(new UB[] { this.contentType });
+                A.N(new IAsn1Node[] { this.contentType });
             else
-                A.N(new UB[] { this.contentType, new XB(this.content, 0) });
+                A.N(new IAsn1Node[] { this.contentType, new XB(this.content, 0) });
         }
     }
 
-    internal class NE : UB
+    internal class NE : IAsn1Node
     {
         private readonly Asn1OctetString anyValue;
 
@@ -583,30 +583,30 @@ namespace Rebex.Security.Cryptography.Pkcs
         /// writes the wrapped value as its sole element.
         /// </summary>
         public NE(Asn1OctetString anyValue) { this.anyValue = anyValue; }
-        void UB.UH(Asn1Type dataType, bool isChoice, int index) { throw new NotSupportedException(); }
-        UB UB.VH(Asn1Type dataType, bool isChoice, int index) { throw new NotSupportedException(); }
-        void UB.WH(byte[] A, int B, int C) { throw new NotSupportedException(); }
-        void UB.XH() { throw new NotSupportedException(); }
-        void UB.YH(FC A) { A.N(new UB[] { this.anyValue }); }
+        void IAsn1Node.UH(Asn1Type dataType, bool isChoice, int index) { throw new NotSupportedException(); }
+        IAsn1Node IAsn1Node.VH(Asn1Type dataType, bool isChoice, int index) { throw new NotSupportedException(); }
+        void IAsn1Node.WH(byte[] A, int B, int C) { throw new NotSupportedException(); }
+        void IAsn1Node.XH() { throw new NotSupportedException(); }
+        void IAsn1Node.YH(DerWriter A) { A.N(new IAsn1Node[] { this.anyValue }); }
     }
 
-    internal class OE : UB
+    internal class EncryptedContentInfo : IAsn1Node
     {
         private ObjectIdentifierAsn1Type contentType;
         private AlgorithmIdentifier contentEncryptionAlgorithm;
         private Asn1OctetString encryptedContent;
 
-        public OE() { }
-        public OE(ContentInfo info, AlgorithmIdentifier encryptionAlgorithmIdentifier)
+        public EncryptedContentInfo() { }
+        public EncryptedContentInfo(ContentInfo info, AlgorithmIdentifier encryptionAlgorithmIdentifier)
         {
             this.contentType = new ObjectIdentifierAsn1Type(info.ContentType);
             this.encryptedContent = new Asn1OctetString(info.Content, false);
             this.contentEncryptionAlgorithm = encryptionAlgorithmIdentifier;
         }
 
-        public OE PI()
+        public EncryptedContentInfo PI()
         {
-            OE ci = new OE();
+            EncryptedContentInfo ci = new EncryptedContentInfo();
             ci.contentType = this.contentType;
             ci.contentEncryptionAlgorithm = this.contentEncryptionAlgorithm;
             ci.encryptedContent = new Asn1OctetString(this.encryptedContent.Contents, true);
@@ -623,11 +623,11 @@ namespace Rebex.Security.Cryptography.Pkcs
             set { this.encryptedContent = new Asn1OctetString(value, false); }
         }
 
-        void UB.UH(Asn1Type dataType, bool isChoice, int index)
+        void IAsn1Node.UH(Asn1Type dataType, bool isChoice, int index)
         {
             EC.V(Asn1Type.Sequence, dataType, isChoice);
         }
-        UB UB.VH(Asn1Type dataType, bool isChoice, int index)
+        IAsn1Node IAsn1Node.VH(Asn1Type dataType, bool isChoice, int index)
         {
             switch (index)
             {
@@ -638,24 +638,24 @@ namespace Rebex.Security.Cryptography.Pkcs
             }
             return null;
         }
-        void UB.WH(byte[] A, int B, int C) { }
-        void UB.XH()
+        void IAsn1Node.WH(byte[] A, int B, int C) { }
+        void IAsn1Node.XH()
         {
             if (this.contentType == null)
                 throw new CryptographicException("Content info does not contain a type.");
             if (this.contentEncryptionAlgorithm == null)
                 throw new CryptographicException("Content info does not contain an encryption algorithm.");
         }
-        void UB.YH(FC A)
+        void IAsn1Node.YH(DerWriter A)
         {
             // Encrypted content is optional; without it only the type and algorithm are written.
             if (this.encryptedContent == null)
-                A.N(new UB[] { 
+                A.N(new IAsn1Node[] { 
                     this.contentType,
                     this.contentEncryptionAlgorithm
                 });
             else
-                A.N(new UB[] {
+                A.N(new IAsn1Node[] {
                     this.contentType,
                     this.contentEncryptionAlgorithm,
 					new WB(new NE(this.encryptedContent), 0, Asn1Type.Sequence)

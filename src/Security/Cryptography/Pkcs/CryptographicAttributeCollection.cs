@@ -5,16 +5,16 @@ namespace Rebex.Security.Cryptography.Pkcs
 	/// <summary>
 	/// Represents a collection of <see cref="CryptographicAttributeNode"/> objects.
 	/// </summary>
-	public class CryptographicAttributeCollection : CryptographicCollection, UB
+	public class CryptographicAttributeCollection : CryptographicCollection, IAsn1Node
 	{
 		internal CryptographicAttributeCollection() : base(Asn1Type.Set) { }
 
 		/// <summary>
 		/// Every decoded element becomes a CryptographicAttributeNode, whatever its tag.
 		/// </summary>
-		UB UB.VH(Asn1Type type, bool isImplicit, int structureTag)
+		IAsn1Node IAsn1Node.VH(Asn1Type type, bool isImplicit, int structureTag)
 		{
-			UB item = new CryptographicAttributeNode();
+			IAsn1Node item = new CryptographicAttributeNode();
 			MK(item);
 			return item;
 		}

@@ -7,7 +7,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 	/// <summary>
 	/// Represents a node in a cryptographic attribute.
 	/// </summary>
-	public class CryptographicAttributeNode : UB
+	public class CryptographicAttributeNode : IAsn1Node
 	{
 		private ObjectIdentifierAsn1Type AttributeObject;
 		private readonly CryptographicAttributeValueCollection AttributeValue = new CryptographicAttributeValueCollection();
@@ -38,8 +38,8 @@ namespace Rebex.Security.Cryptography.Pkcs
 			this.AttributeObject = new ObjectIdentifierAsn1Type(oid);
 			for (int i = 0; i < values.Length; i++)
 			{
-				// Each raw value is wrapped in its own ZB node, in array order.
-				ZB ca = new ZB();
+				// Each raw value is wrapped in its own Asn1RawNode node, in array order.
+				Asn1RawNode ca = new Asn1RawNode();
 				EC.T(ca, values[i]);
 				this.AttributeValue.MK(ca);
 			}
@@ -86,7 +86,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 		internal byte[] OL { get { return this.AttributeValue.Count == 0 ? new byte[] { } : this.AttributeValue[0]; } }
 
 		/// <summary>
-		/// The clone shares this node's AttributeObject instance but gets new ZB wrappers and its
+		/// The clone shares this node's AttributeObject instance but gets new Asn1RawNode wrappers and its
 		/// own value collection.
 		/// </summary>
 		internal CryptographicAttributeNode PI()
@@ -96,14 +96,14 @@ namespace Rebex.Security.Cryptography.Pkcs
 			for (int i = 0; i < this.AttributeValue.Count; i++)
 			{
 				byte[] copy = this.AttributeValue[i];
-				clone.AttributeValue.MK(new ZB(copy));
+				clone.AttributeValue.MK(new Asn1RawNode(copy));
 			}
 			return clone;
 		}
 
 		#region ASN.1
 
-		void UB.UH(Asn1Type type, bool isImplicit, int structureTag)
+		void IAsn1Node.UH(Asn1Type type, bool isImplicit, int structureTag)
 		{
 			EC.V(Asn1Type.Sequence, type, isImplicit);
 		}
@@ -112,7 +112,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 		/// Tag 0 replaces the type object and tag 1 fills the existing value set, so decoding adds
 		/// to any values already present.
 		/// </summary>
-		UB UB.VH(Asn1Type type, bool isImplicit, int structureTag)
+		IAsn1Node IAsn1Node.VH(Asn1Type type, bool isImplicit, int structureTag)
 		{
 			switch (structureTag)
 			{
@@ -126,14 +126,14 @@ namespace Rebex.Security.Cryptography.Pkcs
 			}
 		}
 
-		void UB.WH(byte[] data, int index, int count)
+		void IAsn1Node.WH(byte[] data, int index, int count)
 		{
 		}
 
 		/// <summary>
 		/// A decoded attribute must have a type; an empty value set is accepted.
 		/// </summary>
-		void UB.XH()
+		void IAsn1Node.XH()
 		{
 			if (this.AttributeObject == null)
 			{
@@ -141,7 +141,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 			}
 		}
 
-		void UB.YH(FC encoder)
+		void IAsn1Node.YH(DerWriter encoder)
 		{
 			// Type first, then the value set; decoding relies on the same order.
 			encoder.N(this.AttributeObject, this.AttributeValue);

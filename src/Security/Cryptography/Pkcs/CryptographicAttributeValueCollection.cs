@@ -3,7 +3,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 	/// <summary>
 	/// Represents a collection of attribute values for a specific registered attribute.
 	/// </summary>
-	public class CryptographicAttributeValueCollection : CryptographicCollection, UB
+	public class CryptographicAttributeValueCollection : CryptographicCollection, IAsn1Node
 	{
 		/// <summary>
 		/// Internal constructor, so value collections exist only inside attribute nodes.
@@ -11,12 +11,12 @@ namespace Rebex.Security.Cryptography.Pkcs
 		internal CryptographicAttributeValueCollection() : base(Asn1Type.Set) { }
 
 		/// <summary>
-		/// Each decoded element is appended as a ZB. The node constructor also adds only ZB items,
+		/// Each decoded element is appended as a Asn1RawNode. The node constructor also adds only Asn1RawNode items,
 		/// so the indexer cast holds.
 		/// </summary>
-		UB UB.VH(Asn1Type type, bool isImplicit, int structureTag)
+		IAsn1Node IAsn1Node.VH(Asn1Type type, bool isImplicit, int structureTag)
 		{
-			UB value = new ZB();
+			IAsn1Node value = new Asn1RawNode();
 			MK(value);
 			return value;
 		}
@@ -29,8 +29,8 @@ namespace Rebex.Security.Cryptography.Pkcs
 		/// </value>
 		public byte[] this[int index]
 		{
-			// Gives the stored byte array of the ZB at that index.
-			get { return ((ZB)base[index]).Value; }
+			// Gives the stored byte array of the Asn1RawNode at that index.
+			get { return ((Asn1RawNode)base[index]).Value; }
 		}
 
 		/// <summary>

@@ -1,6 +1,6 @@
 namespace Rebex.Security.Cryptography.Pkcs
 {
-	internal class DE : UB
+	internal class DE : IAsn1Node
 	{
 		private readonly Asn1Integer algorithmIdentifier;
 		private readonly Asn1OctetString Key;
@@ -51,7 +51,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 
 		#region ASN.1
 
-		void UB.UH(Asn1Type type, bool isImplicit, int structureTag)
+		void IAsn1Node.UH(Asn1Type type, bool isImplicit, int structureTag)
 		{
 			EC.V(Asn1Type.Sequence, type, isImplicit);
 		}
@@ -59,7 +59,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 		/// <summary>
 		/// Tag 0 is the algorithm code and tag 1 is the key, matching the order YH writes.
 		/// </summary>
-		UB UB.VH(Asn1Type type, bool isImplicit, int structureTag)
+		IAsn1Node IAsn1Node.VH(Asn1Type type, bool isImplicit, int structureTag)
 		{
 			switch (structureTag)
 			{
@@ -69,15 +69,15 @@ namespace Rebex.Security.Cryptography.Pkcs
 			}
 		}
 
-		void UB.WH(byte[] data, int index, int count)
+		void IAsn1Node.WH(byte[] data, int index, int count)
 		{
 		}
 
-		void UB.XH()
+		void IAsn1Node.XH()
 		{
 		}
 
-		void UB.YH(FC encoder)
+		void IAsn1Node.YH(DerWriter encoder)
 		{
 			encoder.J();
 			encoder.N(this.algorithmIdentifier, this.Key);

@@ -8,7 +8,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 	/// DSA private key as a sequence of six integers in the order version, P, Q, G, Y, X. Reading
 	/// and writing use the same order.
 	/// </summary>
-	internal class DssPrivateKeyBlob : UB
+	internal class DssPrivateKeyBlob : IAsn1Node
 	{
 		private readonly Asn1Integer _version;
 		private readonly Asn1Integer _valueP; // prime
@@ -103,7 +103,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 		{
 			DssParamsBlob p = new DssParamsBlob(this._valueP, this._valueQ, this._valueG);
 
-			AlgorithmIdentifier alg = new AlgorithmIdentifier(new ObjectIdentifier(ObjectIdentifierAsn1Type.DsaPublicKey), FC.W(p));
+			AlgorithmIdentifier alg = new AlgorithmIdentifier(new ObjectIdentifier(ObjectIdentifierAsn1Type.DsaPublicKey), DerWriter.W(p));
 
 			return alg;
 		}
@@ -129,12 +129,12 @@ namespace Rebex.Security.Cryptography.Pkcs
 
 		#region // reading & writing
 
-		void UB.UH(Asn1Type tagClass, bool isConstructed, int tagNumber)
+		void IAsn1Node.UH(Asn1Type tagClass, bool isConstructed, int tagNumber)
 		{
 			EC.V(Asn1Type.Sequence, tagClass, isConstructed);
 		}
 
-		UB UB.VH(Asn1Type tagClass, bool isConstructed, int tagNumber)
+		IAsn1Node IAsn1Node.VH(Asn1Type tagClass, bool isConstructed, int tagNumber)
 		{
 			switch (tagNumber)
 			{
@@ -157,19 +157,19 @@ namespace Rebex.Security.Cryptography.Pkcs
 			return null;
 		}
 
-		void UB.WH(byte[] node, int offset, int size)
+		void IAsn1Node.WH(byte[] node, int offset, int size)
 		{
 		}
 
-		void UB.XH()
+		void IAsn1Node.XH()
 		{
 			if (!this._parsed)
 				throw new CryptographicException("Invalid DssPrivateKey.");
 		}
 
-		public void YH(FC writer)
+		public void YH(DerWriter writer)
 		{
-			writer.N(new UB[] { this._version, this._valueP, this._valueQ, this._valueG, this._valueY, this._valueX });
+			writer.N(new IAsn1Node[] { this._version, this._valueP, this._valueQ, this._valueG, this._valueY, this._valueX });
 		}
 
 		#endregion

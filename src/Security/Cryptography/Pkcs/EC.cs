@@ -7,7 +7,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 	/// BER/DER reader. It walks the encoding and reports it to a node: UH when an element starts,
 	/// VH for each child of a constructed element, WH with the content of a primitive one, XH at
 	/// its end. A child's index is the number of untagged elements before it; a child with the
-	/// context tag [n] comes as Asn1Type.Tagged with the index 0x10000 + n. A node that is a VB
+	/// context tag [n] comes as Asn1Type.Tagged with the index 0x10000 + n. A node that is a IAsn1RawNode
 	/// also receives each element's identifier and length bytes.
 	/// </summary>
 	internal static class EC
@@ -17,7 +17,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 		/// <summary>
 		/// Parses one element that must fill the whole array.
 		/// </summary>
-		public static void T(UB node, byte[] data)
+		public static void T(IAsn1Node node, byte[] data)
 		{
 			if (data == null)
 				throw new ArgumentNullException("data");
@@ -30,7 +30,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 		/// </summary>
 		/// <exception cref="CryptographicException">The data is not a valid encoding, or there is
 		/// extra data after it.</exception>
-		public static void T(UB node, byte[] data, int offset, int count)
+		public static void T(IAsn1Node node, byte[] data, int offset, int count)
 		{
 			if (node == null)
 				throw new ArgumentNullException("node");
@@ -101,7 +101,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 		/// Reports the element at position, which must end by end, to the node; returns the
 		/// position after it.
 		/// </summary>
-		private static int Read(UB node, byte[] data, int position, int end, int index)
+		private static int Read(IAsn1Node node, byte[] data, int position, int end, int index)
 		{
 			int start = position;
 			Asn1Type type;
@@ -110,7 +110,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 			int length = Header(data, ref position, end, out type, out constructed, out tag);
 
 			node.UH(type, constructed, index);
-			if (node is VB)
+			if (node is IAsn1RawNode)
 				node.WH(data, start, position - start);
 
 			if (!constructed)
@@ -131,7 +131,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 					Header(data, ref position, limit, out childType, out childConstructed, out childTag);
 
 					int childIndex = childType == Asn1Type.Tagged ? ContextIndex + childTag : untagged++;
-					UB child = node.VH(childType, childConstructed, childIndex);
+					IAsn1Node child = node.VH(childType, childConstructed, childIndex);
 					position = child != null
 						? Read(child, data, childStart, limit, childIndex)
 						: Skip(data, childStart, limit);
@@ -139,7 +139,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 
 				if (length < 0)
 				{
-					if (node is VB)
+					if (node is IAsn1RawNode)
 						node.WH(data, position, 2);
 					position += 2;
 				}

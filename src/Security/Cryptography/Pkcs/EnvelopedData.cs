@@ -15,13 +15,13 @@ namespace Rebex.Security.Cryptography.Pkcs
 	///   unprotectedAttrs [1] IMPLICIT UnprotectedAttributes OPTIONAL }
 	/// </code>
 	/// </summary>
-	public class EnvelopedData : UB
+	public class EnvelopedData : IAsn1Node
 	{
 		private Asn1Integer _version;
-		private ZB _originatorInfo;
+		private Asn1RawNode _originatorInfo;
 		private readonly RecipientInfoCollection _recipientInfos;
-		private OE _encryptedContentInfo;
-		private ZB _unprotectedAttributes;
+		private EncryptedContentInfo _encryptedContentInfo;
+		private Asn1RawNode _unprotectedAttributes;
 
 		internal EnvelopedData()
 		{
@@ -33,35 +33,35 @@ namespace Rebex.Security.Cryptography.Pkcs
 			get { return _recipientInfos; }
 		}
 
-		void UB.UH(Asn1Type type, bool constructed, int index)
+		void IAsn1Node.UH(Asn1Type type, bool constructed, int index)
 		{
 			EC.V(Asn1Type.Sequence, type, constructed);
 		}
 
-		UB UB.VH(Asn1Type type, bool constructed, int index)
+		IAsn1Node IAsn1Node.VH(Asn1Type type, bool constructed, int index)
 		{
 			switch (index)
 			{
 				case 0: return _version = new Asn1Integer();
-				case 0x10000: return _originatorInfo = new ZB();
+				case 0x10000: return _originatorInfo = new Asn1RawNode();
 				case 1: return _recipientInfos;
-				case 2: return _encryptedContentInfo = new OE();
-				case 0x10001: return _unprotectedAttributes = new ZB();
+				case 2: return _encryptedContentInfo = new EncryptedContentInfo();
+				case 0x10001: return _unprotectedAttributes = new Asn1RawNode();
 				default: return null;
 			}
 		}
 
-		void UB.WH(byte[] data, int offset, int count)
+		void IAsn1Node.WH(byte[] data, int offset, int count)
 		{
 		}
 
-		void UB.XH()
+		void IAsn1Node.XH()
 		{
 			if (_version == null || _encryptedContentInfo == null)
 				throw new CryptographicException("Invalid enveloped data.");
 		}
 
-		void UB.YH(FC writer)
+		void IAsn1Node.YH(DerWriter writer)
 		{
 			ArrayList items = new ArrayList();
 			items.Add(_version);

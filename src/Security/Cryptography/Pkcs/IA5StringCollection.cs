@@ -6,7 +6,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 	/// CryptographicCollection of OIDs with values represented in IA5String (ASCII).
 	/// Used in the S/MIME standard.
 	/// </summary>
-	internal class IA5StringCollection : CryptographicCollection, UB
+	internal class IA5StringCollection : CryptographicCollection, IAsn1Node
 	{
 
 		internal IA5StringCollection()
@@ -14,7 +14,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 		{
 		}
 
-		UB UB.VH(Asn1Type type, bool constructed, int tag)
+		IAsn1Node IAsn1Node.VH(Asn1Type type, bool constructed, int tag)
 		{
 			// Context-specific tags arrive offset by 0x10000, so 0x10002 - 0x10000 stores context
 			// tag 2. Only 1, 2 and 6 are accepted; any other tag returns null.
@@ -23,7 +23,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 				case 0x10001:
 				case 0x10002:
 				case 0x10006:
-					UB item = new WB(new Asn1CharacterString(), (tag - 0x10000), Asn1Type.IA5String);
+					IAsn1Node item = new WB(new Asn1CharacterString(), (tag - 0x10000), Asn1Type.IA5String);
 					MK(item);
 					return item;
 			}
@@ -32,15 +32,15 @@ namespace Rebex.Security.Cryptography.Pkcs
 			return null;
 		}
 
-		public void Add(string value, NF kind)
+		public void Add(string value, GeneralNameType kind)
 		{
 			// add to the collection
 			MK(new WB(new Asn1CharacterString(Asn1Type.IA5String, EncodingTools.ASCII.GetBytes(value)), (int)kind, Asn1Type.IA5String));
 		}
 
-		public string[] GetValues(NF kind)
+		public string[] GetValues(GeneralNameType kind)
 		{
-			// The NF value is the context tag number itself, the same number Add stores.
+			// The GeneralNameType value is the context tag number itself, the same number Add stores.
 			int tag = (int)kind;
 			ArrayList found = new ArrayList();
 

@@ -14,6 +14,6 @@ namespace Rebex.Security.Cryptography.Pkcs
 
 		void Close();
 
-		void Write(UB value);
+		void Write(IAsn1Node value);
 	}
 }

@@ -6,7 +6,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 	/// <summary>
 	/// Issuer and serial number pair.
 	/// </summary>
-	internal class IssuerAndSerialNumber : UB
+	internal class IssuerAndSerialNumber : IAsn1Node
 	{
 		/// <summary>
 		/// Initializes a new instance of the IssuerAndSerialNumber class.
@@ -22,7 +22,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 		/// <param name="serialNumber">The serial number.</param>
 		public IssuerAndSerialNumber(DistinguishedName issuer, byte[] serialNumber)
 		{
-			_issuer = new PE(issuer);
+			_issuer = new DistinguishedNameNode(issuer);
 			_serialNumber = new Asn1Integer(serialNumber);
 		}
 
@@ -42,10 +42,10 @@ namespace Rebex.Security.Cryptography.Pkcs
 		/// Null until set by the two-argument constructor or by decoding. Issuer and SerialNumber
 		/// read them without a check.
 		/// </summary>
-		private PE _issuer;
+		private DistinguishedNameNode _issuer;
 		private Asn1Integer _serialNumber;
 
-		void UB.UH(Asn1Type type, bool constructed, int tag)
+		void IAsn1Node.UH(Asn1Type type, bool constructed, int tag)
 		{
 			// IssuerAndSerialNumber is a SEQUENCE in BER encoding
 			EC.V(Asn1Type.Sequence, type, constructed);
@@ -55,12 +55,12 @@ namespace Rebex.Security.Cryptography.Pkcs
 		/// The issuer is expected under tag 0 and the serial number under tag 1. Any other child
 		/// returns null.
 		/// </summary>
-		UB UB.VH(Asn1Type type, bool constructed, int tag)
+		IAsn1Node IAsn1Node.VH(Asn1Type type, bool constructed, int tag)
 		{
 			switch (tag)
 			{
 				case 0:
-					return _issuer = new PE();
+					return _issuer = new DistinguishedNameNode();
 				case 1:
 					return _serialNumber = new Asn1Integer();
 				default:
@@ -68,7 +68,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 			}
 		}
 
-		void UB.WH(byte[] data, int offset, int length)
+		void IAsn1Node.WH(byte[] data, int offset, int length)
 		{
 			// no simple value
 		}
@@ -77,7 +77,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 		/// Runs when decoding ends. Both parts are required, so a sequence missing either one fails
 		/// here.
 		/// </summary>
-		void UB.XH()
+		void IAsn1Node.XH()
 		{
 			// we need issuer
 			if (_issuer == null)
@@ -88,7 +88,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 				throw new CryptographicException("Subject identifier does not contain a serial number.");
 		}
 
-		void UB.YH(FC acceptor)
+		void IAsn1Node.YH(DerWriter acceptor)
 		{
 			// The issuer is written before the serial number, the same order decoding expects.
 			acceptor.O(Asn1Type.Sequence, _issuer, _serialNumber);

@@ -16,7 +16,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 	///   recipientEncryptedKeys RecipientEncryptedKeys }
 	/// </code>
 	/// </summary>
-	public class KeyAgreeRecipientInfo : RecipientInfo, UB
+	public class KeyAgreeRecipientInfo : RecipientInfo, IAsn1Node
 	{
 		private Asn1Integer _version;
 		private OriginatorIdentifierOrKey _originator;
@@ -33,12 +33,12 @@ namespace Rebex.Security.Cryptography.Pkcs
 			get { return _recipientEncryptedKeys; }
 		}
 
-		void UB.UH(Asn1Type type, bool constructed, int index)
+		void IAsn1Node.UH(Asn1Type type, bool constructed, int index)
 		{
 			EC.V(Asn1Type.Tagged, type, constructed);
 		}
 
-		UB UB.VH(Asn1Type type, bool constructed, int index)
+		IAsn1Node IAsn1Node.VH(Asn1Type type, bool constructed, int index)
 		{
 			switch (index)
 			{
@@ -51,17 +51,17 @@ namespace Rebex.Security.Cryptography.Pkcs
 			}
 		}
 
-		void UB.WH(byte[] data, int offset, int count)
+		void IAsn1Node.WH(byte[] data, int offset, int count)
 		{
 		}
 
-		void UB.XH()
+		void IAsn1Node.XH()
 		{
 			if (_version == null || _originator == null || _keyEncryptionAlgorithm == null || _recipientEncryptedKeys == null)
 				throw new CryptographicException("Invalid key agreement recipient info.");
 		}
 
-		void UB.YH(FC writer)
+		void IAsn1Node.YH(DerWriter writer)
 		{
 			ArrayList items = new ArrayList();
 			items.Add(_version);

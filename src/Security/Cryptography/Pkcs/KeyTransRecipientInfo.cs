@@ -16,7 +16,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 	///   subjectKeyIdentifier [0] SubjectKeyIdentifier }
 	/// </code>
 	/// </summary>
-	public class KeyTransRecipientInfo : RecipientInfo, UB
+	public class KeyTransRecipientInfo : RecipientInfo, IAsn1Node
 	{
 		private Asn1Integer _version;
 		private SubjectIdentifier _recipient;
@@ -32,7 +32,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 			get { return _recipient; }
 		}
 
-		void UB.UH(Asn1Type type, bool constructed, int index)
+		void IAsn1Node.UH(Asn1Type type, bool constructed, int index)
 		{
 			EC.V(Asn1Type.Sequence, type, constructed);
 		}
@@ -41,7 +41,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 		/// The fields come in order; the recipient identifier is the first one after the version,
 		/// tagged [0] or not.
 		/// </summary>
-		UB UB.VH(Asn1Type type, bool constructed, int index)
+		IAsn1Node IAsn1Node.VH(Asn1Type type, bool constructed, int index)
 		{
 			if (index == 0)
 				return _version = new Asn1Integer();
@@ -57,17 +57,17 @@ namespace Rebex.Security.Cryptography.Pkcs
 			return null;
 		}
 
-		void UB.WH(byte[] data, int offset, int count)
+		void IAsn1Node.WH(byte[] data, int offset, int count)
 		{
 		}
 
-		void UB.XH()
+		void IAsn1Node.XH()
 		{
 			if (_version == null || _recipient == null || _keyEncryptionAlgorithm == null || _encryptedKey == null)
 				throw new CryptographicException("Invalid key transport recipient info.");
 		}
 
-		void UB.YH(FC writer)
+		void IAsn1Node.YH(DerWriter writer)
 		{
 			writer.N(_version, _recipient.GetCMSObject(), _keyEncryptionAlgorithm, _encryptedKey);
 		}

@@ -6,7 +6,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 	/// <summary>
 	/// Represents a sequence of object identifiers.
 	/// </summary>
-	internal class ObjectIdentifierCollection : CryptographicCollection, UB
+	internal class ObjectIdentifierCollection : CryptographicCollection, IAsn1Node
 	{
 		/// <summary>
 		/// Inits.
@@ -16,11 +16,11 @@ namespace Rebex.Security.Cryptography.Pkcs
 		}
 
 
-		UB UB.VH(Asn1Type asn1Type, bool raw, int tag)
+		IAsn1Node IAsn1Node.VH(Asn1Type asn1Type, bool raw, int tag)
 		{
 			// Every item is treated as an object identifier whatever its type or tag, and is added
 			// at once, so indexes follow the decoded order.
-			UB item = new ObjectIdentifierAsn1Type();
+			IAsn1Node item = new ObjectIdentifierAsn1Type();
 			base.MK(item);
 			return item;
 		}

@@ -10,7 +10,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 	/// <remarks>
 	/// Specified in RFC #3852 (Cryptographic Message Syntax)
 	/// </remarks>
-	internal class OriginatorIdentifierOrKey : UB
+	internal class OriginatorIdentifierOrKey : IAsn1Node
 	{
 		/// <summary>
 		/// Initializes a new instance of the <see cref="OriginatorIdentifierOrKey"/> class.
@@ -39,7 +39,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 			return null;
 		}
 
-		void UB.UH(Asn1Type type, bool constructed, int tag)
+		void IAsn1Node.UH(Asn1Type type, bool constructed, int tag)
 		{
 			// tag is always explicit
 			EC.V(Asn1Type.Tagged, type, constructed);
@@ -63,16 +63,16 @@ namespace Rebex.Security.Cryptography.Pkcs
 					this._element = new WB(_publicKey, 1, Asn1Type.Sequence);
 					break;
 				default:
-					// For an unknown alternative, AC.Instance takes the content, and ToSubjectIdentifier
+					// For an unknown alternative, Asn1DiscardNode.Instance takes the content, and ToSubjectIdentifier
 					// then returns null.
-					this._element = AC.Instance;
+					this._element = Asn1DiscardNode.Instance;
 					break;
 			}
 			// The header is passed on so that the chosen element checks its own type.
 			this._element.UH(type, constructed, tag);
 		}
 
-		UB UB.VH(Asn1Type type, bool constructed, int tag)
+		IAsn1Node IAsn1Node.VH(Asn1Type type, bool constructed, int tag)
 		{
 			// _element is set only by UH, so children arriving before a header are dropped.
 			if (this._element != null)
@@ -81,19 +81,19 @@ namespace Rebex.Security.Cryptography.Pkcs
 			return null;
 		}
 
-		void UB.WH(byte[] data, int offset, int length)
+		void IAsn1Node.WH(byte[] data, int offset, int length)
 		{
 			if (this._element != null)
 				this._element.WH(data, offset, length);
 		}
 
-		void UB.XH()
+		void IAsn1Node.XH()
 		{
 			if (this._element != null)
 				this._element.XH();
 		}
 
-		void UB.YH(FC acceptor)
+		void IAsn1Node.YH(DerWriter acceptor)
 		{
 			// No null check here, so encoding needs UH to have run first.
 			this._element.YH(acceptor);
@@ -102,6 +102,6 @@ namespace Rebex.Security.Cryptography.Pkcs
 		private IssuerAndSerialNumber _issuerSerial;
 		private Asn1OctetString _keyIdentifier;
 		private OriginatorPublicKey _publicKey;
-		private UB _element;
+		private IAsn1Node _element;
 	}
 }

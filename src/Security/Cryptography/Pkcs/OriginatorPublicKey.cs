@@ -5,7 +5,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 	/// <summary>
 	/// Originator and public key.
 	/// </summary>
-	internal class OriginatorPublicKey : UB
+	internal class OriginatorPublicKey : IAsn1Node
 	{
 
 		/// <summary>
@@ -31,9 +31,9 @@ namespace Rebex.Security.Cryptography.Pkcs
 		/// Both stay null until decoding fills them. PublicKey reads _publicKey without a check.
 		/// </summary>
 		private AlgorithmIdentifier _algorithm;
-		private ZB _publicKey;
+		private Asn1RawNode _publicKey;
 
-		void UB.UH(Asn1Type type, bool constructed, int tag)
+		void IAsn1Node.UH(Asn1Type type, bool constructed, int tag)
 		{
 			// OriginatorPublicKey is a SEQUENCE in BER encoding
 			EC.V(Asn1Type.Sequence, type, constructed);
@@ -43,20 +43,20 @@ namespace Rebex.Security.Cryptography.Pkcs
 		/// The algorithm is expected under tag 0 and the key under tag 1. Any other child returns
 		/// null.
 		/// </summary>
-		UB UB.VH(Asn1Type type, bool constructed, int tag)
+		IAsn1Node IAsn1Node.VH(Asn1Type type, bool constructed, int tag)
 		{
 			switch (tag)
 			{
 				case 0:
 					return _algorithm = new AlgorithmIdentifier();
 				case 1:
-					return _publicKey = new ZB();
+					return _publicKey = new Asn1RawNode();
 				default:
 					return null;
 			}
 		}
 
-		void UB.WH(byte[] data, int offset, int length)
+		void IAsn1Node.WH(byte[] data, int offset, int length)
 		{
 			// no simple value
 		}
@@ -64,7 +64,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 		/// <summary>
 		/// Runs when decoding ends. A sequence lacking either part fails here.
 		/// </summary>
-		void UB.XH()
+		void IAsn1Node.XH()
 		{
 			// we need algorithm identifier
 			if (_algorithm == null)
@@ -75,7 +75,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 				throw new CryptographicException("Originator identifier does not contain a public key.");
 		}
 
-		void UB.YH(FC acceptor)
+		void IAsn1Node.YH(DerWriter acceptor)
 		{
 			// The algorithm is written before the key, the same order decoding expects.
 			acceptor.O(Asn1Type.Sequence, _algorithm, _publicKey);

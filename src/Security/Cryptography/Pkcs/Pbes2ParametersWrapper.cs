@@ -11,7 +11,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 	///    keyDerivationFunc AlgorithmIdentifier {{PBES2-KDFs}},
 	///    encryptionScheme AlgorithmIdentifier {{PBES2-Encs}} }
 	/// </code>
-	internal class Pbes2ParametersWrapper : UB
+	internal class Pbes2ParametersWrapper : IAsn1Node
 	{
 		AlgorithmIdentifier _keyDerivationFunction;
 		AlgorithmIdentifier _encryptionScheme;
@@ -42,12 +42,12 @@ namespace Rebex.Security.Cryptography.Pkcs
 			get { return _encryptionScheme; }
 		}
 
-		void UB.UH(Asn1Type type, bool isImplicit, int tag)
+		void IAsn1Node.UH(Asn1Type type, bool isImplicit, int tag)
 		{
 			EC.V(Asn1Type.Sequence, type, isImplicit);
 		}
 
-		UB UB.VH(Asn1Type type, bool isImplicit, int tag)
+		IAsn1Node IAsn1Node.VH(Asn1Type type, bool isImplicit, int tag)
 		{
 			// A new AlgorithmIdentifier is stored before the parser fills it. This leaves the
 			// field set whenever its element was seen.
@@ -62,14 +62,14 @@ namespace Rebex.Security.Cryptography.Pkcs
 			}
 		}
 
-		void UB.WH(byte[] value, int start, int end)
+		void IAsn1Node.WH(byte[] value, int start, int end)
 		{
 		}
 
 		/// <summary>
 		/// Both elements are required; either one missing makes decoding fail.
 		/// </summary>
-		void UB.XH()
+		void IAsn1Node.XH()
 		{
 			if (_keyDerivationFunction == null)
 				throw new CryptographicException("Key derivation algorithm not found in PBES2Parameters.");
@@ -78,10 +78,10 @@ namespace Rebex.Security.Cryptography.Pkcs
 				throw new CryptographicException("Key encryption algorithm not found in PBES2Parameters.");
 		}
 
-		void UB.YH(FC writer)
+		void IAsn1Node.YH(DerWriter writer)
 		{
 			// Written in schema order: key derivation function, then encryption scheme.
-			writer.N(new UB[] { _keyDerivationFunction, _encryptionScheme });
+			writer.N(new IAsn1Node[] { _keyDerivationFunction, _encryptionScheme });
 		}
 	}
 }

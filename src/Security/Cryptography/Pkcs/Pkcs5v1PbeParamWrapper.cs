@@ -16,7 +16,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 	///    }
 	/// </pre>
 	/// </summary>
-	internal class Pkcs5v1PbeParamWrapper : UB
+	internal class Pkcs5v1PbeParamWrapper : IAsn1Node
 	{
 		private readonly Asn1OctetString _salt = new Asn1OctetString();
 		private readonly Asn1Integer _iterations = new Asn1Integer();
@@ -48,14 +48,14 @@ namespace Rebex.Security.Cryptography.Pkcs
 			get { return _iterations.ToInt32(); }
 		}
 
-		#region UB members
+		#region IAsn1Node members
 
-		void UB.UH(Asn1Type type, bool isImplicit, int tag)
+		void IAsn1Node.UH(Asn1Type type, bool isImplicit, int tag)
 		{
 			EC.V(Asn1Type.Sequence, type, isImplicit);
 		}
 
-		UB UB.VH(Asn1Type type, bool isImplicit, int tag)
+		IAsn1Node IAsn1Node.VH(Asn1Type type, bool isImplicit, int tag)
 		{
 			switch (tag)
 			{
@@ -67,11 +67,11 @@ namespace Rebex.Security.Cryptography.Pkcs
 			}
 		}
 
-		void UB.WH(byte[] value, int start, int end)
+		void IAsn1Node.WH(byte[] value, int start, int end)
 		{
 		}
 
-		void UB.XH()
+		void IAsn1Node.XH()
 		{
 			// Only the iteration count is required. A missing salt leaves the default wrapper in
 			// place.
@@ -79,9 +79,9 @@ namespace Rebex.Security.Cryptography.Pkcs
 				throw new CryptographicException("Invalid PBEParameter.");
 		}
 
-		void UB.YH(FC writer)
+		void IAsn1Node.YH(DerWriter writer)
 		{
-			writer.N(new UB[] { _salt, _iterations });
+			writer.N(new IAsn1Node[] { _salt, _iterations });
 		}
 		#endregion
 	}

@@ -7,7 +7,7 @@ using System.Security.Cryptography;
 
 namespace Rebex.Security.Cryptography.Pkcs
 {
-	internal class TBSCertList : UB
+	internal class TBSCertList : IAsn1Node
 	{ // TBSCertList
 		// TBSCertList  ::=  SEQUENCE  {
 		//     version                 Version OPTIONAL,
@@ -26,7 +26,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 		// }
 		private Asn1Integer mVersion;
 		private AlgorithmIdentifier mSignatureAlgorithm;
-		private PE mIssuer;
+		private DistinguishedNameNode mIssuer;
 		private Asn1Time mThisUpdate;
 		private Asn1Time mNextUpdate;
 		private RevokedCertificateCollection mRevokedCertificates = new RevokedCertificateCollection();
@@ -42,7 +42,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 			mVersion = new Asn1Integer(1);
 			mSignatureAlgorithm = signatureAlgorithm;
 			// The list's issuer is the subject name of the issuing certificate.
-			mIssuer = new PE(issuer.GetSubject());
+			mIssuer = new DistinguishedNameNode(issuer.GetSubject());
 			mThisUpdate = new Asn1Time(thisUpdate);
 			mNextUpdate = new Asn1Time(nextUpdate);
 		} // TBSCertList
@@ -99,16 +99,16 @@ namespace Rebex.Security.Cryptography.Pkcs
 		}// CrlExtensions
 
 		// parsing functions
-		void UB.UH(Asn1Type type, bool isExplicit, int index)
-		{ // UB.UH
+		void IAsn1Node.UH(Asn1Type type, bool isExplicit, int index)
+		{ // IAsn1Node.UH
 			EC.V(Asn1Type.Sequence, type, isExplicit);
 			// The shift is reset so that each parse of the sequence starts from zero.
 			mElementNumCorrection = 0;
-		} // UB.UH
+		} // IAsn1Node.UH
 
 
-		UB UB.VH(Asn1Type wantedType, bool isExplicit, int index)
-		{ // UB.VH
+		IAsn1Node IAsn1Node.VH(Asn1Type wantedType, bool isExplicit, int index)
+		{ // IAsn1Node.VH
 			switch (index)
 			{ // switch
 				// This is matched against the raw index before the correction is subtracted, so
@@ -140,7 +140,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 					return mSignatureAlgorithm;
 
 				case mIssuerIndex:
-					mIssuer = new PE();
+					mIssuer = new DistinguishedNameNode();
 					return mIssuer;
 
 				case mThisUpdateIndex:
@@ -168,16 +168,16 @@ namespace Rebex.Security.Cryptography.Pkcs
 				default:
 					return null;
 			} // switch
-		} // UB.VH
+		} // IAsn1Node.VH
 
 
-		void UB.WH(byte[] buffer, int contentStart, int wholeLength)
-		{ // UB.WH
+		void IAsn1Node.WH(byte[] buffer, int contentStart, int wholeLength)
+		{ // IAsn1Node.WH
 			// through subelements
-		} // UB.WH
+		} // IAsn1Node.WH
 
-		void UB.XH()
-		{ // UB.XH
+		void IAsn1Node.XH()
+		{ // IAsn1Node.XH
 			// Only signature, issuer and thisUpdate are required. nextUpdate, revoked entries and
 			// extensions may be absent.
 			if (mSignatureAlgorithm == null)
@@ -191,10 +191,10 @@ namespace Rebex.Security.Cryptography.Pkcs
 			if (mThisUpdate == null)
 				throw new System.Security.Cryptography.CryptographicException(
 					"Update time not found in certificate.");
-		} // UB.XH
+		} // IAsn1Node.XH
 
-		void UB.YH(FC content)
-		{// UB.YH
+		void IAsn1Node.YH(DerWriter content)
+		{// IAsn1Node.YH
 			// Elements are added in schema order, and absent optional ones are skipped.
 			ArrayList elementSet = new ArrayList();
 
@@ -217,7 +217,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 				elementSet.Add(new XB(mCrlExtensions, 0));
 
 			content.O(Asn1Type.Sequence, elementSet);
-		}// UB.YH
+		}// IAsn1Node.YH
 
 		#region Sub elements
 		#region Element indexes
@@ -238,7 +238,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 	/// <summary>
 	///   Represents a collection of revoked X.509 certificates.
 	/// </summary>
-	public class RevokedCertificateCollection : CryptographicCollection, UB
+	public class RevokedCertificateCollection : CryptographicCollection, IAsn1Node
 	{ // RevokedCertificateCollection
 
 		/// <summary>
@@ -249,14 +249,14 @@ namespace Rebex.Security.Cryptography.Pkcs
 		{ // RevokedCertificateCollection
 		} // RevokedCertificateCollection
 
-		UB UB.VH(Asn1Type wantedType, bool isExplicit, int index)
-		{ // UB.VH
+		IAsn1Node IAsn1Node.VH(Asn1Type wantedType, bool isExplicit, int index)
+		{ // IAsn1Node.VH
 			// Every opened element becomes a RevokedCertificate and joins the collection before
 			// its content is parsed.
-			UB tmp = new RevokedCertificate();
+			IAsn1Node tmp = new RevokedCertificate();
 			MK(tmp);
 			return tmp;
-		} // UB.VH
+		} // IAsn1Node.VH
 
 		/// <summary>
 		///   Adds a revoked certificate to the RevokedCertificateCollection.
@@ -332,7 +332,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 	/// <summary>
 	///   Represents a collection of CertificateRevocationList, i.e. X.509 CRL's.
 	/// </summary>
-	public class CertificateRevocationListCollection : CryptographicCollection, UB
+	public class CertificateRevocationListCollection : CryptographicCollection, IAsn1Node
 	{ // CertificateRevocationListCollection
 
 		internal CertificateRevocationListCollection()
@@ -340,14 +340,14 @@ namespace Rebex.Security.Cryptography.Pkcs
 		{ // CertificateRevocationListCollection
 		} // CertificateRevocationListCollection
 
-		UB UB.VH(Asn1Type wantedType, bool isExplicit, int index)
-		{ // UB.VH
+		IAsn1Node IAsn1Node.VH(Asn1Type wantedType, bool isExplicit, int index)
+		{ // IAsn1Node.VH
 			// Every opened element becomes a CertificateRevocationList and joins the collection
 			// before its content is parsed.
-			UB cert = new CertificateRevocationList();
+			IAsn1Node cert = new CertificateRevocationList();
 			MK(cert);
 			return cert;
-		} // UB.VH
+		} // IAsn1Node.VH
 
 		/// <summary>
 		///   Gets the X.509 CertificateRevocationList at the specified index within the
@@ -377,15 +377,15 @@ namespace Rebex.Security.Cryptography.Pkcs
 
 
 		// validating function
-		void UB.XH()
-		{ // UB.XH
+		void IAsn1Node.XH()
+		{ // IAsn1Node.XH
 			// Each parsed list is validated in turn, and an exception from one stops the loop.
 			for (int i = 0; i < Count; i++)
 			{ // for
 				CertificateRevocationList crl = this[i];
 				crl.ValidateParsedContentInternal();
 			} // for
-		} // UB.XH
+		} // IAsn1Node.XH
 	} // CertificateRevocationListCollection
 
 } // Rebex.Security.Cryptography.Pkcs

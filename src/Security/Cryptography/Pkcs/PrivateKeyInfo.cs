@@ -15,7 +15,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 	/// encrypted; PKCS #8 plain or encrypted with PBES1 or PBES2), PuTTY .ppk (versions 2 and 3)
 	/// and OpenSSH's own format without a passphrase.
 	/// </summary>
-	public class PrivateKeyInfo : UB
+	public class PrivateKeyInfo : IAsn1Node
 	{
 		/// <summary>
 		/// What a DER blob holds, as PrivateKeyInfoMock tells it from its layout.
@@ -49,7 +49,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 		}
 
 		private PrivateKeyInfo(RsaPrivateKeyBlob key)
-			: this(new AlgorithmIdentifier(new ObjectIdentifier(ObjectIdentifierAsn1Type.RsaEncryption), new Asn1Null().GetDerEncoding()), FC.W(key))
+			: this(new AlgorithmIdentifier(new ObjectIdentifier(ObjectIdentifierAsn1Type.RsaEncryption), new Asn1Null().GetDerEncoding()), DerWriter.W(key))
 		{
 		}
 
@@ -459,12 +459,12 @@ namespace Rebex.Security.Cryptography.Pkcs
 
 		#region ASN.1
 
-		void UB.UH(Asn1Type type, bool constructed, int index)
+		void IAsn1Node.UH(Asn1Type type, bool constructed, int index)
 		{
 			EC.V(Asn1Type.Sequence, type, constructed);
 		}
 
-		UB UB.VH(Asn1Type type, bool constructed, int index)
+		IAsn1Node IAsn1Node.VH(Asn1Type type, bool constructed, int index)
 		{
 			// A version first makes a PrivateKeyInfo; an algorithm first an
 			// EncryptedPrivateKeyInfo.
@@ -477,17 +477,17 @@ namespace Rebex.Security.Cryptography.Pkcs
 			return null;
 		}
 
-		void UB.WH(byte[] data, int offset, int count)
+		void IAsn1Node.WH(byte[] data, int offset, int count)
 		{
 		}
 
-		void UB.XH()
+		void IAsn1Node.XH()
 		{
 			if (_algorithm == null || _privateKey == null)
 				throw new CryptographicException("Invalid private key info.");
 		}
 
-		void UB.YH(FC writer)
+		void IAsn1Node.YH(DerWriter writer)
 		{
 			if (_version == null)
 				writer.N(_algorithm, _privateKey);

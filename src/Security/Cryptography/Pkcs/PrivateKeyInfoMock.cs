@@ -3,7 +3,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 	using Rebex.Security.Certificates;
 
 	// this is a simple mock-up used for checking recognized formats
-	internal class PrivateKeyInfoMock : UB
+	internal class PrivateKeyInfoMock : IAsn1Node
 	{
 		private int _tagCounter;
 		private readonly Asn1Type[] _tags = new Asn1Type[4];
@@ -78,11 +78,11 @@ namespace Rebex.Security.Cryptography.Pkcs
 			return false;
 		}
 
-		void UB.UH(Asn1Type tagClass, bool isConstructed, int tagNumber)
+		void IAsn1Node.UH(Asn1Type tagClass, bool isConstructed, int tagNumber)
 		{
 			EC.V(Asn1Type.Sequence, tagClass, isConstructed);
 		}
-		UB UB.VH(Asn1Type tagClass, bool isConstructed, int tagNumber)
+		IAsn1Node IAsn1Node.VH(Asn1Type tagClass, bool isConstructed, int tagNumber)
 		{
 			// The count is the highest index plus one. Tags past the fourth are counted but not
 			// kept.
@@ -91,15 +91,15 @@ namespace Rebex.Security.Cryptography.Pkcs
 				this._tags[tagNumber] = tagClass;
 			return null;
 		}
-		void UB.WH(byte[] node, int offset, int size)
+		void IAsn1Node.WH(byte[] node, int offset, int size)
 		{
 		}
 
-		void UB.XH()
+		void IAsn1Node.XH()
 		{
 		}
 
-		public void YH(FC writer)
+		public void YH(DerWriter writer)
 		{
 			// write not supported
 		}

@@ -10,7 +10,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 	/// P, Q and G in the algorithm's parameters.
 	/// </summary>
 	[Serializable]
-	public class PublicKeyInfo : UB
+	public class PublicKeyInfo : IAsn1Node
 	{
 		private AlgorithmIdentifier _algorithm;
 		private Asn1BitString _publicKey;
@@ -22,13 +22,13 @@ namespace Rebex.Security.Cryptography.Pkcs
 		public PublicKeyInfo(RSAParameters parameters)
 		{
 			_algorithm = new AlgorithmIdentifier(new ObjectIdentifier(ObjectIdentifierAsn1Type.RsaEncryption), new Asn1Null().GetDerEncoding());
-			_publicKey = new Asn1BitString(FC.W(new RsaPublicKeyBlob(parameters)), 0);
+			_publicKey = new Asn1BitString(DerWriter.W(new RsaPublicKeyBlob(parameters)), 0);
 		}
 
 		public PublicKeyInfo(DSAParameters parameters)
 		{
 			DssParamsBlob domain = new DssParamsBlob(new Asn1Integer(parameters.P, false), new Asn1Integer(parameters.Q, false), new Asn1Integer(parameters.G, false));
-			_algorithm = new AlgorithmIdentifier(new ObjectIdentifier(ObjectIdentifierAsn1Type.DsaPublicKey), FC.W(domain));
+			_algorithm = new AlgorithmIdentifier(new ObjectIdentifier(ObjectIdentifierAsn1Type.DsaPublicKey), DerWriter.W(domain));
 			_publicKey = new Asn1BitString(new Asn1Integer(parameters.Y, false).GetDerEncoding(), 0);
 		}
 
@@ -85,7 +85,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 
 		public byte[] Encode()
 		{
-			return FC.W(this);
+			return DerWriter.W(this);
 		}
 
 		/// <summary>
@@ -102,12 +102,12 @@ namespace Rebex.Security.Cryptography.Pkcs
 
 		#region ASN.1
 
-		void UB.UH(Asn1Type type, bool constructed, int index)
+		void IAsn1Node.UH(Asn1Type type, bool constructed, int index)
 		{
 			EC.V(Asn1Type.Sequence, type, constructed);
 		}
 
-		UB UB.VH(Asn1Type type, bool constructed, int index)
+		IAsn1Node IAsn1Node.VH(Asn1Type type, bool constructed, int index)
 		{
 			switch (index)
 			{
@@ -117,17 +117,17 @@ namespace Rebex.Security.Cryptography.Pkcs
 			}
 		}
 
-		void UB.WH(byte[] data, int offset, int count)
+		void IAsn1Node.WH(byte[] data, int offset, int count)
 		{
 		}
 
-		void UB.XH()
+		void IAsn1Node.XH()
 		{
 			if (_algorithm == null || _publicKey == null)
 				throw new CryptographicException("Invalid public key info.");
 		}
 
-		void UB.YH(FC writer)
+		void IAsn1Node.YH(DerWriter writer)
 		{
 			writer.N(_algorithm, _publicKey);
 		}

@@ -7,7 +7,7 @@ namespace Rebex.Security.Cryptography.Pkcs
     /// One recipient entry: an identifier, either issuer and serial number or a key identifier,
     /// followed by its encrypted key.
     /// </summary>
-    internal class RecipientEncryptedKey : UB
+    internal class RecipientEncryptedKey : IAsn1Node
     {
         private SubjectIdentifier m_subjectIdent;
         private RecipientKeyIdentifier m_keyIdentifier;
@@ -31,12 +31,12 @@ namespace Rebex.Security.Cryptography.Pkcs
             get { return m_encCert.Contents; }
         }
 
-        void UB.UH(Asn1Type type, bool constructed, int tag)
+        void IAsn1Node.UH(Asn1Type type, bool constructed, int tag)
         {
             EC.V(Asn1Type.Sequence, type, constructed);
         }
 
-        UB UB.VH(Asn1Type type, bool constructed, int tag)
+        IAsn1Node IAsn1Node.VH(Asn1Type type, bool constructed, int tag)
         {
             // Tag 0 depends on order: before a key identifier it starts the issuer-and-serial
             // identifier, and after one it is the encrypted key. Tag 1 is taken as the encrypted
@@ -74,11 +74,11 @@ namespace Rebex.Security.Cryptography.Pkcs
             return (null);
         }
 
-        void UB.WH(byte[] ba, int offset, int length)
+        void IAsn1Node.WH(byte[] ba, int offset, int length)
         {
         }
 
-        void UB.XH()
+        void IAsn1Node.XH()
         {
             // For the key-identifier form, SubjectId is derived here, so it stays null until
             // decoding ends.
@@ -86,14 +86,14 @@ namespace Rebex.Security.Cryptography.Pkcs
                 m_subjectIdent = m_keyIdentifier.ExtractSubject();
         }
 
-        void UB.YH(FC output)
+        void IAsn1Node.YH(DerWriter output)
         {
             // Writes the same form that was decoded, chosen by whether a key identifier is
             // present.
             if (m_keyIdentifier == null)
-                output.N(new UB[] { m_subjectIdent.GetCMSObject(), m_encCert });
+                output.N(new IAsn1Node[] { m_subjectIdent.GetCMSObject(), m_encCert });
             else
-                output.N(new UB[] {
+                output.N(new IAsn1Node[] {
                                     new WB(m_keyIdentifier, 0, Asn1Type.Sequence),
                                     m_encCert });
         }
@@ -101,10 +101,10 @@ namespace Rebex.Security.Cryptography.Pkcs
         /// <summary>
         /// The optional date and other attribute follow the required subject key identifier.
         /// </summary>
-        private class RecipientKeyIdentifier : UB
+        private class RecipientKeyIdentifier : IAsn1Node
         {
             private Asn1Time m_date;
-            private ZB m_otherAttribute;
+            private Asn1RawNode m_otherAttribute;
 
             private readonly Asn1OctetString m_subjectKeyIdentifier = new Asn1OctetString();
 
@@ -117,12 +117,12 @@ namespace Rebex.Security.Cryptography.Pkcs
                 return new SubjectIdentifier(m_subjectKeyIdentifier);
             }
 
-            void UB.UH(Asn1Type type, bool constructed, int tag)
+            void IAsn1Node.UH(Asn1Type type, bool constructed, int tag)
             {
                 EC.V(Asn1Type.Sequence, type, constructed);
             }
 
-            UB UB.VH(Asn1Type type, bool constructed, int tag)
+            IAsn1Node IAsn1Node.VH(Asn1Type type, bool constructed, int tag)
             {
                 switch (tag)
                 {
@@ -138,7 +138,7 @@ namespace Rebex.Security.Cryptography.Pkcs
                         }
                         else if (type == Asn1Type.Sequence)
                         {
-                            m_otherAttribute = new ZB();
+                            m_otherAttribute = new Asn1RawNode();
                             return (m_otherAttribute);
                         }
                         else
@@ -149,7 +149,7 @@ namespace Rebex.Security.Cryptography.Pkcs
                         // order identifier, date, attribute.
                         if ((m_date != null) && (type == Asn1Type.Sequence))
                         {
-                            m_otherAttribute = new ZB();
+                            m_otherAttribute = new Asn1RawNode();
                             return (m_otherAttribute);
                         }
                         else
@@ -159,15 +159,15 @@ namespace Rebex.Security.Cryptography.Pkcs
                 return (null);
             }
 
-            void UB.WH(byte[] ba, int offset, int length)
+            void IAsn1Node.WH(byte[] ba, int offset, int length)
             {
             }
 
-            void UB.XH()
+            void IAsn1Node.XH()
             {
             }
 
-            void UB.YH(FC output)
+            void IAsn1Node.YH(DerWriter output)
             {
                 // Absent optional parts are left out; the identifier is always written, since it
                 // is never null.

@@ -4,13 +4,13 @@ namespace Rebex.Security.Cryptography.Pkcs
     /// Every child becomes a RecipientEncryptedKey regardless of its tag, so the sequence is taken
     /// to hold only such entries.
     /// </summary>
-    internal class RecipientEncryptedKeyCollection : CryptographicCollection, UB
+    internal class RecipientEncryptedKeyCollection : CryptographicCollection, IAsn1Node
     {
         public RecipientEncryptedKeyCollection() : base(Asn1Type.Sequence)
         {
         }
 
-        UB UB.VH(Asn1Type type, bool constructed, int tag)
+        IAsn1Node IAsn1Node.VH(Asn1Type type, bool constructed, int tag)
         {
             RecipientEncryptedKey ret = new RecipientEncryptedKey();
             MK(ret);

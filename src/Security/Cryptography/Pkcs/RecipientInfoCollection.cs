@@ -9,7 +9,7 @@ namespace Rebex.Security.Cryptography.Pkcs
     /// ASN.1 encoded data format that can be used to digitally sign or encrypt arbitrary message.
     /// </para>
     /// </remarks>
-    public class RecipientInfoCollection : CryptographicCollection, UB
+    public class RecipientInfoCollection : CryptographicCollection, IAsn1Node
     {
         private readonly EnvelopedData m_parent;
         private bool m_hasOriginatorInfo;
@@ -105,9 +105,9 @@ namespace Rebex.Security.Cryptography.Pkcs
         }
 
 
-        UB UB.VH(Asn1Type type, bool constructed, int tag)
+        IAsn1Node IAsn1Node.VH(Asn1Type type, bool constructed, int tag)
         {
-            UB ret;
+            IAsn1Node ret;
             // Plain tags give key-transport entries. 65537 is the form matched by the explicit tag
             // 1 that YH writes for key-agreement entries, so the two must change together.
             if (tag < 65536)
@@ -128,20 +128,20 @@ namespace Rebex.Security.Cryptography.Pkcs
                     tag == 65540)
                     m_hasOriginatorInfo = true;
 
-                ret = new ZB();
+                ret = new Asn1RawNode();
                 int linkNum = m_otherRecipientInfos.Add(ret);
             }
             return ret;
         }
 
-        void UB.YH(FC output)
+        void IAsn1Node.YH(DerWriter output)
         {
             output.J();
 
             // Typed entries fill the first Count slots and raw entries follow. For example, two
             // typed entries and one raw entry give three slots, with the raw one at index 2. Raw
             // entries are therefore always written after typed ones, whatever their decoded order.
-            UB[] recipientInfos = new UB[Count + m_otherRecipientInfos.Count];
+            IAsn1Node[] recipientInfos = new IAsn1Node[Count + m_otherRecipientInfos.Count];
             base.CopyTo(recipientInfos, 0);
 
             // encode all KeyAgreeRecipientInfo objects with EXPLICIT tagging as defined by the standard.

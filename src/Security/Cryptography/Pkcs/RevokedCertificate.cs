@@ -13,7 +13,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 	///   crlEntryExtensions Extensions OPTIONAL }
 	/// </code>
 	/// </summary>
-	public class RevokedCertificate : UB
+	public class RevokedCertificate : IAsn1Node
 	{
 		private Asn1Integer _serialNumber;
 		private Asn1Time _revocationDate;
@@ -33,12 +33,12 @@ namespace Rebex.Security.Cryptography.Pkcs
 			get { return _revocationDate.ToDateTime(); }
 		}
 
-		void UB.UH(Asn1Type type, bool constructed, int index)
+		void IAsn1Node.UH(Asn1Type type, bool constructed, int index)
 		{
 			EC.V(Asn1Type.Sequence, type, constructed);
 		}
 
-		UB UB.VH(Asn1Type type, bool constructed, int index)
+		IAsn1Node IAsn1Node.VH(Asn1Type type, bool constructed, int index)
 		{
 			switch (index)
 			{
@@ -49,17 +49,17 @@ namespace Rebex.Security.Cryptography.Pkcs
 			}
 		}
 
-		void UB.WH(byte[] data, int offset, int count)
+		void IAsn1Node.WH(byte[] data, int offset, int count)
 		{
 		}
 
-		void UB.XH()
+		void IAsn1Node.XH()
 		{
 			if (_serialNumber == null || _revocationDate == null)
 				throw new CryptographicException("Invalid revoked certificate entry.");
 		}
 
-		void UB.YH(FC writer)
+		void IAsn1Node.YH(DerWriter writer)
 		{
 			if (_extensions == null)
 				writer.N(_serialNumber, _revocationDate);

@@ -11,7 +11,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 	/// RFC 3447: A.1.2
 	/// See: RSA Labs: PKCS #1
 	/// </remarks>
-	internal class RsaPrivateKeyBlob : UB
+	internal class RsaPrivateKeyBlob : IAsn1Node
 	{
 		private readonly Asn1Integer _version = new Asn1Integer();
 		// modulus
@@ -31,7 +31,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 		// coefficient
 		private readonly Asn1Integer _coefficient = new Asn1Integer();
 		// dummy used for decoding
-		private ZB _versionsEx;
+		private Asn1RawNode _versionsEx;
 		/// <summary>
 		/// Set when the ninth element is reached. XH rejects a sequence with fewer.
 		/// </summary>
@@ -167,12 +167,12 @@ namespace Rebex.Security.Cryptography.Pkcs
 
 		#region // reading / writing
 
-		void UB.UH(Asn1Type tagClass, bool isConstructed, int tagNumber)
+		void IAsn1Node.UH(Asn1Type tagClass, bool isConstructed, int tagNumber)
 		{
 			EC.V(Asn1Type.Sequence, tagClass, isConstructed);
 		}
 
-		UB UB.VH(Asn1Type tagClass, bool isConstructed, int tagNumber)
+		IAsn1Node IAsn1Node.VH(Asn1Type tagClass, bool isConstructed, int tagNumber)
 		{
 			switch (tagNumber)
 			{
@@ -198,37 +198,37 @@ namespace Rebex.Security.Cryptography.Pkcs
 				// A tenth element is kept as a generic sequence so Write can emit it again.
 				// Anything after it is ignored.
 				case 9:
-					this._versionsEx = new ZB();
+					this._versionsEx = new Asn1RawNode();
 					return this._versionsEx;
 			}
 			return null;
 		}
 
-		void UB.WH(byte[] node, int offset, int size)
+		void IAsn1Node.WH(byte[] node, int offset, int size)
 		{
 		}
 
-		void UB.XH()
+		void IAsn1Node.XH()
 		{
 			if (!this._coefficientParsed)
 				throw new CryptographicException("Invalid RsaPrivateKey.");
 		}
 
 		#endregion
-		public void YH(FC writer)
+		public void YH(DerWriter writer)
 		{
 			// Only a key read with a tenth element has one. Keys built from parameters or SSH data
 			// are written as nine integers.
 			if (this._versionsEx == null)
 			{
-				writer.N(new UB[]
+				writer.N(new IAsn1Node[]
 				{
 					this._version, this._modulus, this._publicExponent, this._privateExponent, this._prime1, this._prime2, this._exponent1, this._exponent2, this._coefficient
 				});
 			}
 			else
 			{
-				writer.N(new UB[]
+				writer.N(new IAsn1Node[]
 				{
 					this._version, this._modulus, this._publicExponent, this._privateExponent, this._prime1, this._prime2, this._exponent1, this._exponent2, this._coefficient,
 					this._versionsEx
@@ -244,7 +244,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 	/// RFC 3447: A.1.1
 	/// See: RSA Labs: PKCS #1
 	/// </remarks>
-	internal class RsaPublicKeyBlob : UB
+	internal class RsaPublicKeyBlob : IAsn1Node
 	{
 		/// <summary>
 		/// Set when the exponent, the second element, is reached. XH rejects a sequence
@@ -283,12 +283,12 @@ namespace Rebex.Security.Cryptography.Pkcs
 			return p;
 		}
 
-		void UB.UH(Asn1Type tagClass, bool isConstructed, int tagNumber)
+		void IAsn1Node.UH(Asn1Type tagClass, bool isConstructed, int tagNumber)
 		{
 			EC.V(Asn1Type.Sequence, tagClass, isConstructed);
 		}
 
-		UB UB.VH(Asn1Type tagClass, bool isConstructed, int tagNumber)
+		IAsn1Node IAsn1Node.VH(Asn1Type tagClass, bool isConstructed, int tagNumber)
 		{
 			switch (tagNumber)
 			{
@@ -301,19 +301,19 @@ namespace Rebex.Security.Cryptography.Pkcs
 			return null;
 		}
 
-		void UB.WH(byte[] node, int offset, int size)
+		void IAsn1Node.WH(byte[] node, int offset, int size)
 		{
 		}
 
-		void UB.XH()
+		void IAsn1Node.XH()
 		{
 			if (!this._sequenceParsed)
 				throw new CryptographicException("Invalid RsaPublicKey.");
 		}
 
-		public void YH(FC writer)
+		public void YH(DerWriter writer)
 		{
-			writer.N(new UB[] { this._modulus, this._publicExponent });
+			writer.N(new IAsn1Node[] { this._modulus, this._publicExponent });
 		}
 	}
 }

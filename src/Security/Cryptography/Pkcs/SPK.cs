@@ -7,9 +7,9 @@ namespace Rebex.Security.Cryptography.Pkcs
 	/// <summary>
 	/// Provides operations on Public Key and Challenge.
 	/// </summary>
-	public class SignedPublicKeyAndChallenge : UB
+	public class SignedPublicKeyAndChallenge : IAsn1Node
 	{
-		private ZB publicKeyAndChallenge;
+		private Asn1RawNode publicKeyAndChallenge;
 		private AlgorithmIdentifier signatureAlgorithm;
 		private Asn1BitString signature;
 
@@ -105,22 +105,22 @@ namespace Rebex.Security.Cryptography.Pkcs
 		}
 
 
-		#region UB Members
+		#region IAsn1Node Members
 
-		void UB.UH(Asn1Type asn1Type, bool raw, int tag)
+		void IAsn1Node.UH(Asn1Type asn1Type, bool raw, int tag)
 		{
 			EC.V(Asn1Type.Sequence, asn1Type, raw);
 		}
 
 
-		UB UB.VH(Asn1Type asn1type, bool raw, int tag)
+		IAsn1Node IAsn1Node.VH(Asn1Type asn1type, bool raw, int tag)
 		{
 			// Untagged items are numbered by their position in the sequence: 0, 1, 2.
 			switch (tag)
 			{
 				//publics key and challenge:
 				case 0:
-					this.publicKeyAndChallenge = new ZB();
+					this.publicKeyAndChallenge = new Asn1RawNode();
 					// The raw encoded bytes are kept because the signature covers exactly these
 					// bytes; a re-encoding might not match them byte for byte.
 					return this.publicKeyAndChallenge;
@@ -143,12 +143,12 @@ namespace Rebex.Security.Cryptography.Pkcs
 		/// <summary>
 		/// The sequence has no content of its own; all data goes to the item receivers.
 		/// </summary>
-		void UB.WH(byte[] buffer, int offset, int length)
+		void IAsn1Node.WH(byte[] buffer, int offset, int length)
 		{
 		}
 
 
-		void UB.XH()
+		void IAsn1Node.XH()
 		{
 			// All three parts must be present before the inner structure is decoded.
 			if (this.publicKeyAndChallenge == null)
@@ -175,10 +175,10 @@ namespace Rebex.Security.Cryptography.Pkcs
 		}
 
 
-		void UB.YH(FC coder)
+		void IAsn1Node.YH(DerWriter coder)
 		{
 			//encode all
-			coder.N(new UB[] { this.publicKeyAndChallenge, this.signatureAlgorithm, this.signature });
+			coder.N(new IAsn1Node[] { this.publicKeyAndChallenge, this.signatureAlgorithm, this.signature });
 		}
 		#endregion
 	}
@@ -187,7 +187,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 	/// <summary>
 	/// Represents PublicKeyAndChallenge structure
 	/// </summary>
-	internal class PublicKeyAndChallenge : UB
+	internal class PublicKeyAndChallenge : IAsn1Node
 	{
 		private PublicKeyInfo publicKeyInfo;
 		private Asn1CharacterString challenge;
@@ -232,15 +232,15 @@ namespace Rebex.Security.Cryptography.Pkcs
 		}
 
 
-		#region UB Members
+		#region IAsn1Node Members
 
-		void UB.UH(Asn1Type asn1Type, bool raw, int tag)
+		void IAsn1Node.UH(Asn1Type asn1Type, bool raw, int tag)
 		{
 			EC.V(Asn1Type.Sequence, asn1Type, raw);
 		}
 
 
-		UB UB.VH(Asn1Type asn1Type, bool raw, int tag)
+		IAsn1Node IAsn1Node.VH(Asn1Type asn1Type, bool raw, int tag)
 		{
 			switch (tag)
 			{
@@ -257,12 +257,12 @@ namespace Rebex.Security.Cryptography.Pkcs
 		}
 
 
-		void UB.WH(byte[] buffer, int offset, int length)
+		void IAsn1Node.WH(byte[] buffer, int offset, int length)
 		{
 		}
 
 
-		void UB.XH()
+		void IAsn1Node.XH()
 		{
 			// Both fields are required, so PublicKey and Challenge are set once decoding succeeds.
 			if (this.publicKeyInfo == null)
@@ -277,9 +277,9 @@ namespace Rebex.Security.Cryptography.Pkcs
 		}
 
 
-		void UB.YH(FC coder)
+		void IAsn1Node.YH(DerWriter coder)
 		{
-			coder.N(new UB[] { this.publicKeyInfo, this.challenge });
+			coder.N(new IAsn1Node[] { this.publicKeyInfo, this.challenge });
 		}
 		#endregion
 	}
@@ -288,10 +288,10 @@ namespace Rebex.Security.Cryptography.Pkcs
 	/// <summary>
 	/// Represents CertificationRequestInfo structure
 	/// </summary>
-	internal class CertificationRequestInfo : UB
+	internal class CertificationRequestInfo : IAsn1Node
 	{
 		private Asn1Integer version;
-		private PE subject;
+		private DistinguishedNameNode subject;
 		private PublicKeyInfo subjectPublicKeyInfo;
 		private CryptographicAttributeCollection attributes = new CryptographicAttributeCollection();
 
@@ -320,7 +320,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 					return;
 				}
 
-				this.subject = new PE(value);
+				this.subject = new DistinguishedNameNode(value);
 			}
 		}
 
@@ -353,15 +353,15 @@ namespace Rebex.Security.Cryptography.Pkcs
 		}
 
 
-		#region UB Members
+		#region IAsn1Node Members
 
-		void UB.UH(Asn1Type asn1Type, bool raw, int tag)
+		void IAsn1Node.UH(Asn1Type asn1Type, bool raw, int tag)
 		{
 			EC.V(Asn1Type.Sequence, asn1Type, raw);
 		}
 
 
-		UB UB.VH(Asn1Type asn1Type, bool raw, int tag)
+		IAsn1Node IAsn1Node.VH(Asn1Type asn1Type, bool raw, int tag)
 		{
 			switch (tag)
 			{
@@ -371,7 +371,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 					return this.version;
 				//subject:
 				case 1:
-					this.subject = new PE();
+					this.subject = new DistinguishedNameNode();
 					return this.subject;
 				//subjectPublicKeyInfo
 				case 2:
@@ -387,11 +387,11 @@ namespace Rebex.Security.Cryptography.Pkcs
 		}
 
 
-		void UB.WH(byte[] buffer, int offset, int length)
+		void IAsn1Node.WH(byte[] buffer, int offset, int length)
 		{
 		}
 
-		void UB.XH()
+		void IAsn1Node.XH()
 		{
 			if (this.version == null)
 			{
@@ -416,10 +416,10 @@ namespace Rebex.Security.Cryptography.Pkcs
 		}
 
 
-		void UB.YH(FC coder)
+		void IAsn1Node.YH(DerWriter coder)
 		{
 			// Attributes are always written, even when the collection is empty.
-			coder.N(new UB[] { this.version, this.subject, this.subjectPublicKeyInfo, new WB(this.attributes, 0, Asn1Type.Set) });
+			coder.N(new IAsn1Node[] { this.version, this.subject, this.subjectPublicKeyInfo, new WB(this.attributes, 0, Asn1Type.Set) });
 		}
 		#endregion
 	}

@@ -6,10 +6,10 @@ using Rebex.Security;
 using Rebex.Security.Certificates;
 using Rebex.Security.Cryptography;
 namespace Rebex.Security.Cryptography.Pkcs {
-public class SecureMimeCapability : UB {
+public class SecureMimeCapability : IAsn1Node {
 	private ObjectIdentifierAsn1Type identifier;
 
-	private ZB parameterData;
+	private Asn1RawNode parameterData;
 
 	internal SecureMimeCapability() {
 	}
@@ -23,7 +23,7 @@ public class SecureMimeCapability : UB {
 	public SecureMimeCapability(ObjectIdentifier oid, byte[] parameters) {
 		identifier = new ObjectIdentifierAsn1Type(oid);
 		if (parameters != null) {
-			ZB data = new ZB();
+			Asn1RawNode data = new Asn1RawNode();
 			EC.T(data, parameters);
 			this.parameterData = data;
 		}
@@ -60,50 +60,50 @@ public class SecureMimeCapability : UB {
 		return copy;
 	}
 
-	void UB.UH(Asn1Type type, bool constructed, int index) {
+	void IAsn1Node.UH(Asn1Type type, bool constructed, int index) {
 		EC.V(Asn1Type.Sequence, type, constructed);
 	}
 
 	/// <summary>
 	/// Element 0 is the identifier and element 1 the optional parameters.
 	/// </summary>
-	UB UB.VH(Asn1Type type, bool constructed, int index) {
+	IAsn1Node IAsn1Node.VH(Asn1Type type, bool constructed, int index) {
 		int position = index;
 		switch (position) {
 		case 0:
 			identifier = new ObjectIdentifierAsn1Type();
 			return identifier;
 		case 1:
-			this.parameterData = new ZB();
+			this.parameterData = new Asn1RawNode();
 			return this.parameterData;
 		default:
 			return null;
 		}
 	}
 
-	void UB.WH(byte[] buffer, int offset, int count) {
+	void IAsn1Node.WH(byte[] buffer, int offset, int count) {
 	}
 
 	/// <summary>
 	/// Parameters are optional, but the identifier is required.
 	/// </summary>
-	void UB.XH() {
+	void IAsn1Node.XH() {
 		if (identifier == null) {
 			throw new CryptographicException("S/MIME capability does not contain an identifier.");
 		}
 	}
 
-	void UB.YH(FC writer) {
-		UB[] single;
+	void IAsn1Node.YH(DerWriter writer) {
+		IAsn1Node[] single;
 		if (this.parameterData == null) {
-			FC output = writer;
-			single = new UB[1];
+			DerWriter output = writer;
+			single = new IAsn1Node[1];
 			single[0] = identifier;
 			output.N(single);
 			return;
 		}
-		FC target = writer;
-		UB[] items = new UB[2];
+		DerWriter target = writer;
+		IAsn1Node[] items = new IAsn1Node[2];
 		items[0] = identifier;
 		items[1] = this.parameterData;
 		target.N(items);

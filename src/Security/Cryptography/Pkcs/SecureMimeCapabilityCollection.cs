@@ -8,7 +8,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 	/// <remarks>
 	/// This is the actual list being referenced as S/MIME capabilities in many places (PKCS#10, S/MIME messages).
 	/// </remarks>
-	public class SecureMimeCapabilityCollection : CryptographicCollection, UB
+	public class SecureMimeCapabilityCollection : CryptographicCollection, IAsn1Node
 	{
 		internal SecureMimeCapabilityCollection()
 			: base(Asn1Type.Sequence)
@@ -19,9 +19,9 @@ namespace Rebex.Security.Cryptography.Pkcs
 		/// Called while decoding for every child element, whatever its type or tag. Each child
 		/// becomes a new SecureMimeCapability and joins the collection before its content is read.
 		/// </summary>
-		UB UB.VH(Asn1Type type, bool constructed, int tag)
+		IAsn1Node IAsn1Node.VH(Asn1Type type, bool constructed, int tag)
 		{
-			UB item = new SecureMimeCapability();
+			IAsn1Node item = new SecureMimeCapability();
 			MK(item);
 			return item;
 		}

@@ -79,7 +79,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 		/// The identifier's CMS encoding: the IssuerAndSerialNumber SEQUENCE, the key identifier as
 		/// [0] IMPLICIT OCTET STRING, or the originator key as [1] IMPLICIT SEQUENCE.
 		/// </summary>
-		internal UB GetCMSObject()
+		internal IAsn1Node GetCMSObject()
 		{
 			switch (_type)
 			{

@@ -8,7 +8,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 	{
 		private IssuerAndSerialNumber _issuerSerial;
 		private Asn1OctetString _keyIdentifier;
-		private UB _element;
+		private IAsn1Node _element;
 
 		public SubjectIdentifierChoice(IssuerAndSerialNumber issuerSerial)
 		{
@@ -41,7 +41,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 					this._element = new WB(this._keyIdentifier, 2, Asn1Type.OctetString);
 					return;
 				default:
-					this._element = AC.Instance;
+					this._element = Asn1DiscardNode.Instance;
 					return;
 			}
 		}
@@ -59,7 +59,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 			return null;
 		}
 
-		public UB GetElement()
+		public IAsn1Node GetElement()
 		{
 			return this._element;
 		}

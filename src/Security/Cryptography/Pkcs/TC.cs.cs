@@ -3,10 +3,10 @@ using Rebex.Security.Cryptography;
 
 namespace Rebex.Security.Cryptography.Pkcs
 {
-	internal class TC : UB
+	internal class TC : IAsn1Node
 	{
 		private readonly ObjectIdentifierAsn1Type _contentType;
-		private UB _content;
+		private IAsn1Node _content;
 		private readonly bool _contentOptional;
 		private readonly ObjectIdentifier _expectedContentType;
 		private bool _contentFound;
@@ -17,7 +17,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 			_contentType = new ObjectIdentifierAsn1Type();
 		}
 
-		internal TC(UB content, ObjectIdentifier contentType)
+		internal TC(IAsn1Node content, ObjectIdentifier contentType)
 		{
 			_contentType = new ObjectIdentifierAsn1Type(contentType);
 			_expectedContentType = contentType;
@@ -29,17 +29,17 @@ namespace Rebex.Security.Cryptography.Pkcs
 			get { return _contentType.Oid; }
 		}
 
-		protected virtual UB II()
+		protected virtual IAsn1Node II()
 		{
 			return null;
 		}
 
-		void UB.UH(Asn1Type type, bool constructed, int index)
+		void IAsn1Node.UH(Asn1Type type, bool constructed, int index)
 		{
 			EC.V(Asn1Type.Sequence, type, constructed);
 		}
 
-		UB UB.VH(Asn1Type type, bool constructed, int index)
+		IAsn1Node IAsn1Node.VH(Asn1Type type, bool constructed, int index)
 		{
 			switch (index)
 			{
@@ -67,18 +67,18 @@ namespace Rebex.Security.Cryptography.Pkcs
 			}
 		}
 
-		void UB.WH(byte[] data, int offset, int count)
+		void IAsn1Node.WH(byte[] data, int offset, int count)
 		{
 		}
 
-		void UB.XH()
+		void IAsn1Node.XH()
 		{
 			// Parsing ends with an error if the content element never appeared.
 			if (!_contentFound)
 				throw new CryptographicException("Content was not found.");
 		}
 
-		void UB.YH(FC writer)
+		void IAsn1Node.YH(DerWriter writer)
 		{
 			writer.N(_contentType, new XB(_content, 0));
 		}

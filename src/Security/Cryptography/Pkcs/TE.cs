@@ -26,7 +26,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 	///   otherRevInfoFormat OBJECT IDENTIFIER,
 	///   otherRevInfo ANY DEFINED BY otherRevInfoFormat}
 	/// </code>
-	internal class RevocationInfoChoices : UB
+	internal class RevocationInfoChoices : IAsn1Node
 	{
 		/// <summary>
 		/// Created eagerly so Certificates never returns null and decoding has a collection to
@@ -63,12 +63,12 @@ namespace Rebex.Security.Cryptography.Pkcs
 			}
 		}
 		
-		void UB.UH(Asn1Type type, bool isImplicit, int tag)
+		void IAsn1Node.UH(Asn1Type type, bool isImplicit, int tag)
 		{
 			EC.V(Asn1Type.Sequence, type, isImplicit);
 		}
 		
-		UB UB.VH(Asn1Type type, bool isImplicit, int tag)
+		IAsn1Node IAsn1Node.VH(Asn1Type type, bool isImplicit, int tag)
 		{
 			// Only tags 0x10000 and 0x10001 get a handler. They are routed to wrappers built with
 			// tags 0 and 1, so the same tags are written back on encode. Any other element gets no
@@ -81,15 +81,15 @@ namespace Rebex.Security.Cryptography.Pkcs
 			}
 		}
 		
-		void UB.WH(byte[] value, int start, int end)
+		void IAsn1Node.WH(byte[] value, int start, int end)
 		{
 		}
 		
-		void UB.XH()
+		void IAsn1Node.XH()
 		{
 		}
 		
-		void UB.YH(FC writer)
+		void IAsn1Node.YH(DerWriter writer)
 		{
 			// Empty collections are left out entirely. With both empty, an empty SEQUENCE is
 			// written.

@@ -5,7 +5,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 	/// <summary>
 	/// Represents a sequence holding an optional tagged octet string.
 	/// </summary>
-	internal class TaggedOctetString : UB
+	internal class TaggedOctetString : IAsn1Node
 	{
 		private Asn1OctetString value;
 
@@ -41,15 +41,15 @@ namespace Rebex.Security.Cryptography.Pkcs
 		}
 
 
-		#region UB Members
+		#region IAsn1Node Members
 
-		void UB.UH(Asn1Type asn1Type, bool raw, int tag)
+		void IAsn1Node.UH(Asn1Type asn1Type, bool raw, int tag)
 		{
 			EC.V(Asn1Type.Sequence, asn1Type, raw);
 		}
 
 
-		UB UB.VH(Asn1Type asn1Type, bool raw, int tag)
+		IAsn1Node IAsn1Node.VH(Asn1Type asn1Type, bool raw, int tag)
 		{
 			// Only a context-tagged [0] item is accepted; the wrapper reads its implicitly tagged
 			// content as an OCTET STRING.
@@ -62,7 +62,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 		}
 
 
-		void UB.WH(byte[] buffer, int offset, int length)
+		void IAsn1Node.WH(byte[] buffer, int offset, int length)
 		{
 		}
 
@@ -70,16 +70,16 @@ namespace Rebex.Security.Cryptography.Pkcs
 		/// <summary>
 		/// No check: the item is optional, and when it is absent Value returns null.
 		/// </summary>
-		void UB.XH()
+		void IAsn1Node.XH()
 		{
 		}
 
 
-		void UB.YH(FC coder)
+		void IAsn1Node.YH(DerWriter coder)
 		{
 			// The value is wrapped the same way as on decode, so encoding and decoding use the
 			// same tag.
-			coder.N(new UB[] { new WB(this.value, 0, Asn1Type.OctetString) });
+			coder.N(new IAsn1Node[] { new WB(this.value, 0, Asn1Type.OctetString) });
 		}
 		#endregion
 	}

@@ -8,14 +8,14 @@ namespace Rebex.Security.Cryptography.Pkcs
 	/// <summary>
 	/// Represents the signed part of a certificate.
 	/// </summary>
-	internal class TbsCertificate : UB
+	internal class TbsCertificate : IAsn1Node
 	{
 		public Asn1Integer VersionCoder;
 		public Asn1Integer SerialNumberCoder;
 		public AlgorithmIdentifier SignatureAlgorithmIdentifier;
-		public PE IssuerCoder;
+		public DistinguishedNameNode IssuerCoder;
 		public CertificateValidity ValidityInfo;
-		public PE SubjectCoder;
+		public DistinguishedNameNode SubjectCoder;
 		public PublicKeyInfo SubjectPublicKey;
 		private CertificateExtensionCollection extensions = new CertificateExtensionCollection();
 
@@ -28,9 +28,9 @@ namespace Rebex.Security.Cryptography.Pkcs
 			this.VersionCoder = new Asn1Integer(2);
 			this.SerialNumberCoder = new Asn1Integer(serialNumber);
 			this.SignatureAlgorithmIdentifier = signatureAlgorithm;
-			this.IssuerCoder = new PE(issuer);
+			this.IssuerCoder = new DistinguishedNameNode(issuer);
 			this.ValidityInfo = validity;
-			this.SubjectCoder = new PE(subject);
+			this.SubjectCoder = new DistinguishedNameNode(subject);
 			this.SubjectPublicKey = publicKey;
 		}
 
@@ -119,15 +119,15 @@ namespace Rebex.Security.Cryptography.Pkcs
 		}
 
 
-		#region UB Members
+		#region IAsn1Node Members
 
-		void UB.UH(Asn1Type asn1Type, bool raw, int tag)
+		void IAsn1Node.UH(Asn1Type asn1Type, bool raw, int tag)
 		{
 			EC.V(Asn1Type.Sequence, asn1Type, raw);
 		}
 
 
-		UB UB.VH(Asn1Type asn1Type, bool raw, int tag)
+		IAsn1Node IAsn1Node.VH(Asn1Type asn1Type, bool raw, int tag)
 		{
 			switch (tag)
 			{
@@ -147,7 +147,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 					return this.SignatureAlgorithmIdentifier;
 				//issuer
 				case 2:
-					this.IssuerCoder = new PE();
+					this.IssuerCoder = new DistinguishedNameNode();
 					return this.IssuerCoder;
 				//validity
 				case 3:
@@ -155,7 +155,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 					return this.ValidityInfo;
 				//subject
 				case 4:
-					this.SubjectCoder = new PE();
+					this.SubjectCoder = new DistinguishedNameNode();
 					return this.SubjectCoder;
 				//subject public key info
 				case 5:
@@ -171,12 +171,12 @@ namespace Rebex.Security.Cryptography.Pkcs
 		}
 
 
-		void UB.WH(byte[] buffer, int offset, int length)
+		void IAsn1Node.WH(byte[] buffer, int offset, int length)
 		{
 		}
 
 
-		void UB.XH()
+		void IAsn1Node.XH()
 		{
 			// The version is not required; when it is absent VersionCoder stays null, as X.509
 			// then means version 1.
@@ -212,7 +212,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 		}
 
 
-		void UB.YH(FC coder)
+		void IAsn1Node.YH(DerWriter coder)
 		{
 			ArrayList items = new ArrayList();
 
@@ -249,7 +249,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 	/// <summary>
 	/// Represents the validity period of a certificate.
 	/// </summary>
-	internal class CertificateValidity : UB
+	internal class CertificateValidity : IAsn1Node
 	{
 		private Asn1Time notBefore;
 		private Asn1Time notAfter;
@@ -293,15 +293,15 @@ namespace Rebex.Security.Cryptography.Pkcs
 		}
 
 
-		#region UB Members
+		#region IAsn1Node Members
 
-		void UB.UH(Asn1Type asn1Type, bool raw, int tag)
+		void IAsn1Node.UH(Asn1Type asn1Type, bool raw, int tag)
 		{
 			EC.V(Asn1Type.Sequence, asn1Type, raw);
 		}
 
 
-		UB UB.VH(Asn1Type asn1Type, bool raw, int tag)
+		IAsn1Node IAsn1Node.VH(Asn1Type asn1Type, bool raw, int tag)
 		{
 			switch (tag)
 			{
@@ -318,12 +318,12 @@ namespace Rebex.Security.Cryptography.Pkcs
 		}
 
 
-		void UB.WH(byte[] buffer, int offset, int length)
+		void IAsn1Node.WH(byte[] buffer, int offset, int length)
 		{
 		}
 
 
-		void UB.XH()
+		void IAsn1Node.XH()
 		{
 			if (this.notBefore == null)
 			{
@@ -337,10 +337,10 @@ namespace Rebex.Security.Cryptography.Pkcs
 		}
 
 
-		void UB.YH(FC coder)
+		void IAsn1Node.YH(DerWriter coder)
 		{
 			// The effective date must come before the expiration date in the encoding.
-			coder.N(new UB[] { this.notBefore, this.notAfter });
+			coder.N(new IAsn1Node[] { this.notBefore, this.notAfter });
 		}
 		#endregion
 	}

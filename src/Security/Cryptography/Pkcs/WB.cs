@@ -7,16 +7,16 @@ namespace Rebex.Security.Cryptography.Pkcs
     /// Implicit-tag wrapper. The tagged element's content is passed to the inner node as if it had
     /// the bound type.
     /// </summary>
-    internal class WB : UB
+    internal class WB : IAsn1Node
     {
-        private UB m_node;
+        private IAsn1Node m_node;
 
         private readonly int m_tagNumber;
 
         private readonly Asn1Type m_boundType;
 
         /// <exception cref="T:System.ArgumentNullException"><paramref name="inner" /> is null.</exception>
-        public WB(UB inner, int tagNumber, Asn1Type boundType)
+        public WB(IAsn1Node inner, int tagNumber, Asn1Type boundType)
         {
             if (inner == null)
             {
@@ -28,7 +28,7 @@ namespace Rebex.Security.Cryptography.Pkcs
             m_boundType = boundType;
         }
 
-        internal UB Inner
+        internal IAsn1Node Inner
         {
             get { return m_node; }
         }
@@ -47,7 +47,7 @@ namespace Rebex.Security.Cryptography.Pkcs
             m_node.UH(m_boundType, primitive, length);
         }
 
-        public UB VH(Asn1Type type, bool primitive, int length)
+        public IAsn1Node VH(Asn1Type type, bool primitive, int length)
         {
             return m_node.VH(type, primitive, length);
         }
@@ -62,7 +62,7 @@ namespace Rebex.Security.Cryptography.Pkcs
             m_node.XH();
         }
 
-        void UB.YH(FC bounds)
+        void IAsn1Node.YH(DerWriter bounds)
         {
             // Binds the tag number to the inner node and not to this wrapper.
             bounds.R(m_tagNumber, m_node);

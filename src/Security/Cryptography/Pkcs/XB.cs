@@ -6,14 +6,14 @@ namespace Rebex.Security.Cryptography.Pkcs
     /// <summary>
     /// An ASN.1 node standing as an explicit-encoding container.
     /// </summary>
-    internal class XB : UB
+    internal class XB : IAsn1Node
     {
-        private UB m_node;
+        private IAsn1Node m_node;
 
         private readonly int m_tagNumber;
 
         /// <exception cref="T:System.ArgumentNullException"><paramref name="inner" /> is null.</exception>
-        public XB(UB inner, int tagNumber)
+        public XB(IAsn1Node inner, int tagNumber)
         {
             if (inner == null)
             {
@@ -39,14 +39,14 @@ namespace Rebex.Security.Cryptography.Pkcs
         /// Returns the inner node exactly once. Any later child throws, so the container holds at
         /// most one element.
         /// </summary>
-        public UB VH(Asn1Type type, bool primitive, int length)
+        public IAsn1Node VH(Asn1Type type, bool primitive, int length)
         {
             if (m_node == null)
             {
                 throw new CryptographicException("Explicit node with more than one underlying node encountered.");
             }
 
-            UB result = m_node;
+            IAsn1Node result = m_node;
             m_node = null;
 
             return result;
@@ -64,7 +64,7 @@ namespace Rebex.Security.Cryptography.Pkcs
         {
         }
 
-        void UB.YH(FC bounds)
+        void IAsn1Node.YH(DerWriter bounds)
         {
             bounds.Expain(m_tagNumber, m_node);
         }

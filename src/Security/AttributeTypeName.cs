@@ -5,7 +5,7 @@ namespace Rebex.Security {
     /// The short name of a distinguished name attribute type, such as CN; "OID." and the dotted
     /// form for a type without one.
     /// </summary>
-    class QB {
+    class AttributeTypeName {
         static readonly Dictionary<string, string> Names = new Dictionary<string, string> {
             { "2.5.4.3", "CN" },
             { "2.5.4.4", "SN" },
@@ -24,10 +24,10 @@ namespace Rebex.Security {
             { "0.9.2342.19200300.100.1.25", "DC" },
         };
         string friendlyName;
-        QB() {
+        AttributeTypeName() {
         }
-        public static QB O(string oid) {
-            QB result = new QB();
+        public static AttributeTypeName O(string oid) {
+            AttributeTypeName result = new AttributeTypeName();
             if (!Names.TryGetValue(oid, out result.friendlyName)) {
                 result.friendlyName = "OID." + oid;
             }

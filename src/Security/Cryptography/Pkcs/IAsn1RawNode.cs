@@ -4,7 +4,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 	/// A node that takes an element's raw encoding: the reader passes it each element's
 	/// identifier and length bytes through WH as well as the content.
 	/// </summary>
-	internal interface VB : UB
+	internal interface IAsn1RawNode : IAsn1Node
 	{
 	}
 }

@@ -8,14 +8,14 @@ namespace Rebex.Security.Cryptography.Pkcs
     /// Collects an element's raw bytes, including nested content, and orders instances by byte-wise
     /// comparison.
     /// </summary>
-    internal class ZB : VB, UB, IComparable<ZB>
+    internal class Asn1RawNode : IAsn1RawNode, IAsn1Node, IComparable<Asn1RawNode>
     {
         private byte[] m_data;
         private MemoryStream m_buffer;
 
-        private VB m_node;
+        private IAsn1RawNode m_node;
 
-        public ZB(byte[] data)
+        public Asn1RawNode(byte[] data)
         {
             if (data == null)
             {
@@ -25,7 +25,7 @@ namespace Rebex.Security.Cryptography.Pkcs
             m_data = data;
         }
 
-        internal ZB()
+        internal Asn1RawNode()
         {
         }
 
@@ -33,9 +33,9 @@ namespace Rebex.Security.Cryptography.Pkcs
         /// Copies only the finished bytes. A clone made while bytes are still being collected gets
         /// none of them.
         /// </summary>
-        public ZB Clone()
+        public Asn1RawNode Clone()
         {
-            ZB result = new ZB();
+            Asn1RawNode result = new Asn1RawNode();
             if (m_data != null)
             {
                 result.m_data = (byte[])m_data.Clone();
@@ -50,7 +50,7 @@ namespace Rebex.Security.Cryptography.Pkcs
             m_buffer = new MemoryStream();
         }
 
-        public UB VH(Asn1Type type, bool primitive, int length)
+        public IAsn1Node VH(Asn1Type type, bool primitive, int length)
         {
             // All nested nodes share one SelfNode, which writes into this buffer, so nested
             // content is kept as part of this element's bytes.
@@ -85,7 +85,7 @@ namespace Rebex.Security.Cryptography.Pkcs
             get { return m_buffer != null ? m_buffer.ToArray() : m_data; }
         }
 
-        void UB.YH(FC bounds)
+        void IAsn1Node.YH(DerWriter bounds)
         {
             bounds.Expain(m_data);
         }
@@ -94,7 +94,7 @@ namespace Rebex.Security.Cryptography.Pkcs
         /// Null values sort first. Otherwise the first differing byte decides, then length.
         /// Example: {01,FF} &lt; {02} and {01,02} &lt; {01,02,00}.
         /// </summary>
-        int IComparable<ZB>.CompareTo(ZB other)
+        int IComparable<Asn1RawNode>.CompareTo(Asn1RawNode other)
         {
             byte[] thisValue = this.Value;
             byte[] otherValue = other != null ? other.Value : null;
@@ -122,11 +122,11 @@ namespace Rebex.Security.Cryptography.Pkcs
             return thisValue.Length.CompareTo(otherValue.Length);
         }
 
-        private class SelfNode : VB, UB
+        private class SelfNode : IAsn1RawNode, IAsn1Node
         {
-            private readonly ZB m_outer;
+            private readonly Asn1RawNode m_outer;
 
-            public SelfNode(ZB value)
+            public SelfNode(Asn1RawNode value)
             {
                 m_outer = value;
             }
@@ -135,7 +135,7 @@ namespace Rebex.Security.Cryptography.Pkcs
             {
             }
 
-            public UB VH(Asn1Type type, bool primitive, int length)
+            public IAsn1Node VH(Asn1Type type, bool primitive, int length)
             {
                 return this;
             }
@@ -149,7 +149,7 @@ namespace Rebex.Security.Cryptography.Pkcs
             {
             }
 
-            void UB.YH(FC bounds)
+            void IAsn1Node.YH(DerWriter bounds)
             {
             }
         }

@@ -10,7 +10,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 	/// DER writer. Nodes write themselves through YH. The content of each constructed value is
 	/// gathered in a buffer of its own, so its length is known before its header is written.
 	/// </summary>
-	internal class FC
+	internal class DerWriter
 	{
 		private readonly Stream _output;
 		private readonly Stack<Frame> _frames = new Stack<Frame>();
@@ -20,7 +20,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 		/// </summary>
 		private int _implicitTag = -1;
 
-		public FC(Stream output)
+		public DerWriter(Stream output)
 		{
 			if (output == null)
 				throw new ArgumentNullException("output");
@@ -32,10 +32,10 @@ namespace Rebex.Security.Cryptography.Pkcs
 		/// <summary>
 		/// Encodes one node.
 		/// </summary>
-		public static byte[] W(UB node)
+		public static byte[] W(IAsn1Node node)
 		{
 			MemoryStream stream = new MemoryStream();
-			FC writer = new FC(stream);
+			DerWriter writer = new DerWriter(stream);
 			writer.Q(node);
 			writer.D();
 			return stream.ToArray();
@@ -55,7 +55,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 		/// <summary>
 		/// Writes one node.
 		/// </summary>
-		public void Q(UB node)
+		public void Q(IAsn1Node node)
 		{
 			node.YH(this);
 		}
@@ -63,7 +63,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 		/// <summary>
 		/// Writes a SEQUENCE of the nodes.
 		/// </summary>
-		public void N(params UB[] items)
+		public void N(params IAsn1Node[] items)
 		{
 			O(Asn1Type.Sequence, items);
 		}
@@ -71,7 +71,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 		/// <summary>
 		/// Writes a constructed value of the given type holding the nodes in list order.
 		/// </summary>
-		public void O(Asn1Type type, params UB[] items)
+		public void O(Asn1Type type, params IAsn1Node[] items)
 		{
 			O(type, (IList)items);
 		}
@@ -80,7 +80,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 		{
 			byte[] header = Identifier(type, true);
 			_frames.Push(new Frame(false));
-			foreach (UB item in items)
+			foreach (IAsn1Node item in items)
 				Q(item);
 			Put(header, _frames.Pop().Data.ToArray());
 		}
@@ -89,7 +89,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 		/// Writes the node with its outermost tag replaced by the context tag [tagNumber] (IMPLICIT
 		/// tagging). An outer R wins over one the node itself asks for.
 		/// </summary>
-		public void R(int tagNumber, UB node)
+		public void R(int tagNumber, IAsn1Node node)
 		{
 			bool outer = _implicitTag < 0;
 			if (outer)
@@ -110,7 +110,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 		/// <summary>
 		/// Writes the node inside a constructed context tag [tagNumber] (EXPLICIT tagging).
 		/// </summary>
-		public void Expain(int tagNumber, UB node)
+		public void Expain(int tagNumber, IAsn1Node node)
 		{
 			byte[] header = Identifier(0x80, tagNumber, true);
 			_frames.Push(new Frame(false));
@@ -159,7 +159,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 		{
 			Frame set = _frames.Pop();
 			set.Elements.Sort();
-			foreach (ZB element in set.Elements)
+			foreach (Asn1RawNode element in set.Elements)
 				Emit(element.Value);
 		}
 
@@ -223,7 +223,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 		{
 			Frame frame = _frames.Peek();
 			if (frame.Elements != null)
-				frame.Elements.Add(new ZB(element));
+				frame.Elements.Add(new Asn1RawNode(element));
 			else
 				frame.Data.Write(element, 0, element.Length);
 		}
@@ -234,12 +234,12 @@ namespace Rebex.Security.Cryptography.Pkcs
 		private class Frame
 		{
 			public readonly MemoryStream Data = new MemoryStream();
-			public readonly List<ZB> Elements;
+			public readonly List<Asn1RawNode> Elements;
 
 			public Frame(bool set)
 			{
 				if (set)
-					Elements = new List<ZB>();
+					Elements = new List<Asn1RawNode>();
 			}
 		}
 	}

@@ -5,17 +5,17 @@ namespace Rebex.Security.Cryptography.Pkcs
 	/// <summary>
 	/// A set of AlgorithmIdentifier values.
 	/// </summary>
-	internal class CE : CryptographicCollection, UB
+	internal class AlgorithmIdentifierCollection : CryptographicCollection, IAsn1Node
 	{
-		public CE() : base(Asn1Type.Set) { }
+		public AlgorithmIdentifierCollection() : base(Asn1Type.Set) { }
 
 		/// <summary>
 		/// Every decoded element becomes an AlgorithmIdentifier, whatever its tag, which keeps the
 		/// indexer cast valid.
 		/// </summary>
-		UB UB.VH(Asn1Type type, bool isImplicit, int structureTag)
+		IAsn1Node IAsn1Node.VH(Asn1Type type, bool isImplicit, int structureTag)
 		{
-			UB value = new AlgorithmIdentifier();
+			IAsn1Node value = new AlgorithmIdentifier();
 			base.MK(value);
 			return value;
 		}

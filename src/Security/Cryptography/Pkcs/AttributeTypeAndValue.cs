@@ -1,26 +1,26 @@
 namespace Rebex.Security.Cryptography.Pkcs
 {
-    internal class SE : UB
+    internal class AttributeTypeAndValue : IAsn1Node
     {
         private readonly ObjectIdentifierAsn1Type attrType;
-        private readonly ZB value;
+        private readonly Asn1RawNode value;
 
         /// <summary>
         /// The fields are created up front so VH can return them as parse targets.
         /// </summary>
-        public SE() { this.attrType = new ObjectIdentifierAsn1Type(); this.value = new ZB(); }
+        public AttributeTypeAndValue() { this.attrType = new ObjectIdentifierAsn1Type(); this.value = new Asn1RawNode(); }
         /// <summary>
         /// The value is stored as its encoding, so L returns the encoded bytes, not the object.
         /// </summary>
-        public SE(ObjectIdentifier type, UB value) { this.attrType = new ObjectIdentifierAsn1Type(type); this.value = new ZB(FC.W(value)); }
+        public AttributeTypeAndValue(ObjectIdentifier type, IAsn1Node value) { this.attrType = new ObjectIdentifierAsn1Type(type); this.value = new Asn1RawNode(DerWriter.W(value)); }
 
         public ObjectIdentifier SI { get { return this.attrType.Oid; } }
 
         public byte[] L { get { return this.value.Value; } }
 
-        void UB.UH(Asn1Type dataType, bool isChoice, int index)
+        void IAsn1Node.UH(Asn1Type dataType, bool isChoice, int index)
         { EC.V(Asn1Type.Sequence, dataType, isChoice); }
-        UB UB.VH(Asn1Type dataType, bool isChoice, int index)
+        IAsn1Node IAsn1Node.VH(Asn1Type dataType, bool isChoice, int index)
         {
             switch (index)
             {
@@ -32,8 +32,8 @@ namespace Rebex.Security.Cryptography.Pkcs
                     return null;
             }
         }
-        void UB.WH(byte[] A, int B, int C) { }
-        void UB.XH() { }
-        void UB.YH(FC A) { A.N(new UB[] { this.attrType, this.value }); }
+        void IAsn1Node.WH(byte[] A, int B, int C) { }
+        void IAsn1Node.XH() { }
+        void IAsn1Node.YH(DerWriter A) { A.N(new IAsn1Node[] { this.attrType, this.value }); }
     }
 }

@@ -2,16 +2,16 @@ using Rebex.Security.Certificates;
 
 namespace Rebex.Security.Cryptography.Pkcs
 {
-    internal class PE : ZB
+    internal class DistinguishedNameNode : Asn1RawNode
     {
         private DistinguishedName distinguishedName;
 
-        public PE() { }
+        public DistinguishedNameNode() { }
         /// <summary>
         /// The base is built from the name's encoding, so the raw bytes and the DistinguishedName
         /// match from the start.
         /// </summary>
-        public PE(DistinguishedName distinguishedName) : base(distinguishedName.ToArray()) { this.distinguishedName = distinguishedName; }
+        public DistinguishedNameNode(DistinguishedName distinguishedName) : base(distinguishedName.ToArray()) { this.distinguishedName = distinguishedName; }
 
         public DistinguishedName L { get { return this.distinguishedName; } }
         public override void XH()

@@ -6,19 +6,19 @@ namespace Rebex.Security.Cryptography.Pkcs
     /// <summary>
     /// Shared sink that discards everything. VH returns itself, so a whole subtree is skipped.
     /// </summary>
-    internal sealed class AC : UB
+    internal sealed class Asn1DiscardNode : IAsn1Node
     {
-        private AC()
+        private Asn1DiscardNode()
         {
         }
 
-        public static readonly AC Instance = new AC();
+        public static readonly Asn1DiscardNode Instance = new Asn1DiscardNode();
 
         public void UH(Asn1Type type, bool primitive, int length)
         {
         }
 
-        public UB VH(Asn1Type type, bool primitive, int length)
+        public IAsn1Node VH(Asn1Type type, bool primitive, int length)
         {
             return this;
         }
@@ -31,7 +31,7 @@ namespace Rebex.Security.Cryptography.Pkcs
         {
         }
 
-        void UB.YH(FC bounds)
+        void IAsn1Node.YH(DerWriter bounds)
         {
         }
     }

@@ -7,15 +7,15 @@ using Rebex.Security;
 using Rebex.Security.Certificates;
 using Rebex.Security.Cryptography;
 namespace Rebex.Security.Cryptography.Pkcs {
-internal class MF : UB {
+internal class DssSignatureBlob : IAsn1Node {
 	Asn1Integer r;
 
 	Asn1Integer s;
 
-	public MF() {
+	public DssSignatureBlob() {
 	}
 
-	public MF(byte[] signature) {
+	public DssSignatureBlob(byte[] signature) {
 		// The raw form is r followed by s, each 20 bytes.
 		if (signature.Length != 40) {
 			throw new ArgumentException("Invalid signature.", "signature");
@@ -41,11 +41,11 @@ internal class MF : UB {
 		return result;
 	}
 
-	void UB.UH(Asn1Type type, bool constructed, int index) {
+	void IAsn1Node.UH(Asn1Type type, bool constructed, int index) {
 		EC.V(Asn1Type.Sequence, type, constructed);
 	}
 
-	UB UB.VH(Asn1Type type, bool constructed, int index) {
+	IAsn1Node IAsn1Node.VH(Asn1Type type, bool constructed, int index) {
 		int position = index;
 		switch (position) {
 		case 0:
@@ -59,13 +59,13 @@ internal class MF : UB {
 		}
 	}
 
-	void UB.WH(byte[] buffer, int offset, int count) {
+	void IAsn1Node.WH(byte[] buffer, int offset, int count) {
 	}
 
 	/// <summary>
 	/// Both values must have been decoded, or the signature is rejected.
 	/// </summary>
-	void UB.XH() {
+	void IAsn1Node.XH() {
 		if (r == null) {
 			throw new CryptographicException("R value not found in DSS signature.");
 		}
@@ -77,9 +77,9 @@ internal class MF : UB {
 	/// <summary>
 	/// Encoded as a sequence with r first, then s.
 	/// </summary>
-	void UB.YH(FC writer) {
-		FC output = writer;
-		UB[] items = new UB[2];
+	void IAsn1Node.YH(DerWriter writer) {
+		DerWriter output = writer;
+		IAsn1Node[] items = new IAsn1Node[2];
 		items[0] = r;
 		items[1] = s;
 		output.N(items);

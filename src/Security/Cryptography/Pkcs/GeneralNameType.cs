@@ -3,7 +3,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 	/// <summary>
 	/// GeneralName kinds (RFC 5280); each value is the name's context tag number.
 	/// </summary>
-	internal enum NF
+	internal enum GeneralNameType
 	{
 		/// <summary>dNSName [2]</summary>
 		B = 2,

@@ -6,7 +6,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 	///<summary> Intended for signing necessity. </summary>
 	///<remarks> <para> If certificate is not null, uses its private key. In the other case presupposes, that
 	///          privateKeyReference is not null and uses it. </para></remarks>
-	internal class EE
+	internal class SigningIdentity
 	{
 		/// <summary>
 		/// Set only when built from a certificate; Sign then prefers it over privateKeyReference.
@@ -19,7 +19,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 		private readonly AsymmetricKeyAlgorithm privateKeyReference;
 		private readonly AlgorithmIdentifier algorithmIdentifier;
 
-		private EE(SignatureHashAlgorithm signatureAlgorithm, KeyAlgorithm keyAlgorithm)
+		private SigningIdentity(SignatureHashAlgorithm signatureAlgorithm, KeyAlgorithm keyAlgorithm)
 		{
 			this.algorithmIdentifier = AlgorithmIdentifier.CL(signatureAlgorithm, keyAlgorithm);
 		}
@@ -28,7 +28,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 		/// Key(key) runs before this body, so a null or non-RSA/DSA key throws before any field is
 		/// set.
 		/// </summary>
-		public EE(SignatureHashAlgorithm signatureAlgorithm, AsymmetricKeyAlgorithm key)
+		public SigningIdentity(SignatureHashAlgorithm signatureAlgorithm, AsymmetricKeyAlgorithm key)
 			: this(signatureAlgorithm, Key(key))
 		{
 			this.privateKeyReference = key;
@@ -38,7 +38,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 		/// A null certificate fails while reading KeyAlgorithm, before the chained constructor
 		/// runs.
 		/// </summary>
-		public EE(SignatureHashAlgorithm signatureAlgorithm, Certificate certificate)
+		public SigningIdentity(SignatureHashAlgorithm signatureAlgorithm, Certificate certificate)
 			: this(signatureAlgorithm, certificate.KeyAlgorithm)
 		{
 			this.certificate = certificate;
@@ -47,7 +47,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 		/// <summary>
 		/// Generates a fresh key pair of keySize bits; only RSA and DSA are accepted.
 		/// </summary>
-		public EE(SignatureHashAlgorithm signatureAlgorithm, KeyAlgorithm keyAlgorithm, int keySize)
+		public SigningIdentity(SignatureHashAlgorithm signatureAlgorithm, KeyAlgorithm keyAlgorithm, int keySize)
 			: this(signatureAlgorithm, keyAlgorithm)
 		{
 			this.privateKeyReference = new AsymmetricKeyAlgorithm();

@@ -4,9 +4,9 @@ using Rebex.Security.Certificates;
 
 namespace Rebex.Security.Cryptography.Pkcs
 {
-	internal class FE : UB
+	internal class CertificateStructure : IAsn1Node
 	{
-		private ZB tbsCertificateBytes;
+		private Asn1RawNode tbsCertificateBytes;
 		private AlgorithmIdentifier signingAlgorithm;
 		private Asn1BitString signatureBits;
 		private TbsCertificate trusteeInfo;
@@ -15,7 +15,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 		/// Builds and signs a certificate in one step; the resulting object cannot be changed
 		/// afterwards.
 		/// </summary>
-		internal FE(EE signingIdentity, DistinguishedName issuer, byte[] signerSerialNumber, DistinguishedName such,
+		internal CertificateStructure(SigningIdentity signingIdentity, DistinguishedName issuer, byte[] signerSerialNumber, DistinguishedName such,
 					PublicKeyInfo thisReference, CertificateExtensionCollection certificateExtensions,
 					System.DateTime fromTime, System.DateTime toTime)
 		{
@@ -35,14 +35,14 @@ namespace Rebex.Security.Cryptography.Pkcs
 
 			// The exact bytes that were signed are kept, so later encoding and hashing use them
 			// unchanged.
-			this.tbsCertificateBytes = new ZB(data);
+			this.tbsCertificateBytes = new Asn1RawNode(data);
 			this.signatureBits = new Asn1BitString(signature, 0);
 		}
 
 		/// <summary>
 		/// Parses a DER-encoded signed certificate; the checks in XH run as part of this.
 		/// </summary>
-		public FE(byte[] certificate)
+		public CertificateStructure(byte[] certificate)
 		{
 			EC.T(this, certificate);
 		}
@@ -52,7 +52,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 			// Wraps trusteeInfo in a single element with J/L and flushes with D before reading the
 			// buffer.
 			MemoryStream memoryStream = new MemoryStream ();
-			FC encoder = new FC (memoryStream);
+			DerWriter encoder = new DerWriter (memoryStream);
 			encoder.J ();
 			encoder.Q (trusteeInfo);
 			encoder.L ();
@@ -84,7 +84,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 
 		#region ASN.1
 
-		void UB.UH(Asn1Type type, bool isImplicit, int structureTag)
+		void IAsn1Node.UH(Asn1Type type, bool isImplicit, int structureTag)
 		{
 			EC.V(Asn1Type.Sequence, type, isImplicit);
 		}
@@ -93,12 +93,12 @@ namespace Rebex.Security.Cryptography.Pkcs
 		/// The outer sequence order is fixed: 0 is TBSCertificate, 1 is the algorithm and 2 is the
 		/// signature. Other tags give null.
 		/// </summary>
-		UB UB.VH(Asn1Type type, bool isImplicit, int structureTag)
+		IAsn1Node IAsn1Node.VH(Asn1Type type, bool isImplicit, int structureTag)
 		{
 			switch (structureTag)
 			{
 				case 0:
-					this.tbsCertificateBytes = new ZB();
+					this.tbsCertificateBytes = new Asn1RawNode();
 					return this.tbsCertificateBytes;
 				case 1:
 					this.signingAlgorithm = new AlgorithmIdentifier();
@@ -111,11 +111,11 @@ namespace Rebex.Security.Cryptography.Pkcs
 			}
 		}
 
-		void UB.WH(byte[] data, int index, int count)
+		void IAsn1Node.WH(byte[] data, int index, int count)
 		{
 		}
 
-		void UB.XH()
+		void IAsn1Node.XH()
 		{
 			// All three outer parts must be present before the TBS is parsed.
 			if (this.tbsCertificateBytes == null)
@@ -132,13 +132,13 @@ namespace Rebex.Security.Cryptography.Pkcs
 
 			// Both identifiers are encoded first and then compared as bytes, so any difference in
 			// their parameters also counts as a mismatch.
-			byte[] outerIdentifier = FC.W(this.signingAlgorithm);
-			byte[] innerIdentifier = FC.W(this.trusteeInfo.SignatureAlgorithm);
+			byte[] outerIdentifier = DerWriter.W(this.signingAlgorithm);
+			byte[] innerIdentifier = DerWriter.W(this.trusteeInfo.SignatureAlgorithm);
 			if (!Asn1Integer.AreEqual(outerIdentifier, innerIdentifier))
 				throw new System.Security.Cryptography.CryptographicException("Signature algorithms do not match.");
 		}
 
-		void UB.YH(FC encoder)
+		void IAsn1Node.YH(DerWriter encoder)
 		{
 			// The stored raw TBS bytes are written as they are, which preserves the signed
 			// encoding.

@@ -109,7 +109,7 @@ namespace Rebex.Security {
                 return string.Empty;
             }
             Rebex.Security.Cryptography.Pkcs.RdnSequence name = new Rebex.Security.Cryptography.Pkcs.RdnSequence();
-            Rebex.Security.Cryptography.Pkcs.EC.T(name, data);
+            Rebex.Security.Cryptography.Pkcs.BerReader.T(name, data);
             StringBuilder builder = new StringBuilder();
             bool first = true;
             // RDNs are emitted from last to first, so the text lists them in reverse of the

@@ -21,7 +21,7 @@ namespace Rebex.TerminalEmulation
 
 		/// <overloads>
 		/// <summary>
-		/// Telnet BRK code (EC).
+		/// Telnet BRK code (BerReader).
 		/// </summary>
 		/// </overloads>
 		/// <include file='BreakSequence.xml' path='docs/member[@name="BreakSequence.TelnetBreakCode"]/*' />

@@ -71,7 +71,7 @@ namespace DeviceTester.Tests
         private static CertificateExtension ParseExtension(byte[] der)
         {
             var extension = new CertificateExtension();
-            EC.T(extension, der);
+            BerReader.T(extension, der);
             return extension;
         }
 
@@ -85,7 +85,7 @@ namespace DeviceTester.Tests
 
             byte[] rsaDer = Read("rsa.der");
             var rsaBlob = new RsaPrivateKeyBlob();
-            EC.T(rsaBlob, rsaDer);
+            BerReader.T(rsaBlob, rsaDer);
             Assert.Equal(rsaDer, DerWriter.W(rsaBlob));
             RSAParameters rsaKey = rsaBlob.GetKey();
             using (var signer = new RSACryptoServiceProvider())
@@ -98,7 +98,7 @@ namespace DeviceTester.Tests
 
             byte[] dsaDer = Read("dsa.der");
             var dsaBlob = new DssPrivateKeyBlob();
-            EC.T(dsaBlob, dsaDer);
+            BerReader.T(dsaBlob, dsaDer);
             Assert.Equal(dsaDer, DerWriter.W(dsaBlob));
             DSAParameters dsaKey = dsaBlob.GetKey();
             using (var signer = new DSACryptoServiceProvider())
@@ -125,13 +125,13 @@ namespace DeviceTester.Tests
 
             CertificateExtension keyUsage = ParseExtension(Extension("X509v3 Key Usage"));
             var bits = new Asn1BitString();
-            EC.T(bits, keyUsage.Value);
+            BerReader.T(bits, keyUsage.Value);
             Assert.Equal(new object[] { "2.5.29.15", true, (int)(KeyUses.DigitalSignature | KeyUses.KeyEncipherment) }, new object[] { keyUsage.Oid, keyUsage.Critical, (int)bits.Contents[0] });
             var parsedUsages = new ObjectIdentifierCollection();
-            EC.T(parsedUsages, ParseExtension(Extension("X509v3 Extended Key Usage")).Value);
+            BerReader.T(parsedUsages, ParseExtension(Extension("X509v3 Extended Key Usage")).Value);
             Assert.Equal(usages, new[] { parsedUsages[0].Value, parsedUsages[1].Value });
             var parsedNames = new IA5StringCollection();
-            EC.T(parsedNames, ParseExtension(Extension("X509v3 Subject Alternative Name")).Value);
+            BerReader.T(parsedNames, ParseExtension(Extension("X509v3 Subject Alternative Name")).Value);
             Assert.Equal(new[] { "a.example", "b.example" }, parsedNames.GetValues(GeneralNameType.B));
         }
 
@@ -148,12 +148,12 @@ namespace DeviceTester.Tests
             byte[] encoded = DerWriter.W(points);
             Assert.Equal(ParseExtension(Extension("X509v3 CRL Distribution Points")).Value, encoded);
             var parsed = new CrlDistributionPointCollection();
-            EC.T(parsed, encoded);
+            BerReader.T(parsed, encoded);
             Assert.Equal(urls, new[] { parsed[0].Url, parsed[1].Url });
 
             // A parsed point without a name encodes again.
             byte[] nameless = { 0x30, 0x02, 0x30, 0x00 };
-            EC.T(parsed = new CrlDistributionPointCollection(), nameless);
+            BerReader.T(parsed = new CrlDistributionPointCollection(), nameless);
             Assert.Equal(nameless, DerWriter.W(parsed));
         }
 
@@ -161,7 +161,7 @@ namespace DeviceTester.Tests
         public void SubjectOfAnOpensslCertificatePrintsLastNameFirst()
         {
             MakeCertificate();
-            Assert.Equal("CN=name, O=Org", RC.SubjectOf(new X509Certificate2(certificate)).ToString());
+            Assert.Equal("CN=name, O=Org", X509CertificateHelper.SubjectOf(new X509Certificate2(certificate)).ToString());
         }
 
         [Theory]
@@ -173,7 +173,7 @@ namespace DeviceTester.Tests
             using (var key = new AsymmetricKeyAlgorithm())
             {
                 key.GenerateKey(algorithm, bits);
-                var request = new CertificationRequest(RC.SubjectOf(new X509Certificate2(certificate)), key.GetPublicKey());
+                var request = new CertificationRequest(X509CertificateHelper.SubjectOf(new X509Certificate2(certificate)), key.GetPublicKey());
                 request.Sign(key.GetPrivateKey(), hash);
                 File.WriteAllBytes(Path.Combine(dir, "r.pem"), request.Encode(CertificateFormat.Base64Der));
             }
@@ -194,7 +194,7 @@ namespace DeviceTester.Tests
             byte[] der = CryptoHelper.EncodeSignature(raw, KeyAlgorithm.DSA);
             Assert.Equal(expected, der);
             var decoded = new DssSignatureBlob();
-            EC.T(decoded, der);
+            BerReader.T(decoded, der);
             Assert.Equal(raw, decoded.NO());
         }
 
@@ -313,7 +313,7 @@ namespace DeviceTester.Tests
             MakeIssuedCertificate();
             Openssl("cat ca.pem l.pem > both.pem && openssl crl2pkcs7 -nocrl -certfile both.pem -outform DER -out p7.der && openssl x509 -in ca.pem -outform DER -out ca.der");
             var choices = new RevocationInfoChoices();
-            EC.T(new TC(choices, SignedData), Read("p7.der"));
+            BerReader.T(new TC(choices, SignedData), Read("p7.der"));
             Assert.Equal(2, choices.Certificates.Count);
             Assert.Equal(Read("ca.der"), choices.Certificates[0].GetRawCertData());
             Assert.Equal(Read("l.der"), choices.Certificates[1].GetRawCertData());
@@ -329,7 +329,7 @@ namespace DeviceTester.Tests
             string revoked = File.ReadAllText(Path.Combine(dir, "index.txt")).Split('\t')[2];
 
             var choices = new RevocationInfoChoices();
-            EC.T(new TC(choices, SignedData), Read("p7.der"));
+            BerReader.T(new TC(choices, SignedData), Read("p7.der"));
             RevokedCertificateCollection entries = choices.Crl[0].RevokedCertificates;
             Assert.Single(entries);
             Assert.Equal(Read("crl.der"), DerWriter.W(choices.Crl[0]));
@@ -344,7 +344,7 @@ namespace DeviceTester.Tests
             Openssl("openssl req -x509 -newkey ec -pkeyopt ec_paramgen_curve:P-256 -nodes -days 1 -subj /CN=ec -set_serial 0x0a02 -keyout ec.key -out ec.pem"
                 + " && echo text | openssl cms -encrypt -aes128 -outform DER -out m.der l.pem ec.pem");
             var message = new EnvelopedData();
-            EC.T(new TC(message, new ObjectIdentifier("1.2.840.113549.1.7.3")), Read("m.der"));
+            BerReader.T(new TC(message, new ObjectIdentifier("1.2.840.113549.1.7.3")), Read("m.der"));
             Assert.Contains(BitConverter.ToString(DerWriter.W(message.RecipientInfos)), BitConverter.ToString(Read("m.der")));
 
             SubjectIdentifier rsaRecipient = ((KeyTransRecipientInfo)message.RecipientInfos[0]).RecipientIdentifier;
@@ -385,7 +385,7 @@ namespace DeviceTester.Tests
         [Fact]
         public void TruncatedDerRaisesCryptographicException()
         {
-            Assert.Throws<CryptographicException>(() => EC.T(new DssParamsBlob(), new byte[] { 0x30, 0x06, 0x02, 0x01, 0x01, 0x02, 0x01 }));
+            Assert.Throws<CryptographicException>(() => BerReader.T(new DssParamsBlob(), new byte[] { 0x30, 0x06, 0x02, 0x01, 0x01, 0x02, 0x01 }));
         }
     }
 }

@@ -155,7 +155,7 @@ namespace Rebex.Security.Certificates
 
 		void IAsn1Node.UH(Asn1Type type, bool constructed, int index)
 		{
-			EC.V(Asn1Type.Sequence, type, constructed);
+			BerReader.V(Asn1Type.Sequence, type, constructed);
 			_encoding = new Asn1RawNode();
 			_encoding.UH(type, constructed, index);
 		}

@@ -112,7 +112,7 @@ namespace Rebex.Security.Certificates
 			if (alternativeNames != null)
 			{
 				IA5StringCollection parsed = new IA5StringCollection();
-				EC.T(parsed, alternativeNames.Value);
+				BerReader.T(parsed, alternativeNames.Value);
 				names.AddRange(parsed.GetValues(GeneralNameType.B));
 			}
 

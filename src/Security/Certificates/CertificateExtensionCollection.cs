@@ -28,9 +28,9 @@ namespace Rebex.Security.Certificates
 		public CertificateExtensionCollection(byte[] data)
 			: this()
 		{
-			// EC.T parses data into this collection. Each extension is created by VH below. The
+			// BerReader.T parses data into this collection. Each extension is created by VH below. The
 			// read-only flag is not set, so the result stays editable.
-			EC.T(this, data);
+			BerReader.T(this, data);
 		}
 
 		/// <summary>

@@ -141,7 +141,7 @@ namespace Rebex.Security.Certificates
 
         void IAsn1Node.UH(Asn1Type type, bool constructed, int tag)
 		{
-			EC.V(Asn1Type.Sequence, type, constructed);
+			BerReader.V(Asn1Type.Sequence, type, constructed);
         }
 
 		IAsn1Node IAsn1Node.VH(Asn1Type type, bool constructed, int tag)
@@ -151,13 +151,13 @@ namespace Rebex.Security.Certificates
 			switch (tag) {
                 case 0x010000:
                     this.pointName = new CrlDistributionPointName();
-                    return new XB(this.pointName, 0);
+                    return new ExplicitTaggedNode(this.pointName, 0);
                 case 0x010001:
                     this.reasons = new Asn1RawNode();
-                    return new XB(this.reasons, 1);
+                    return new ExplicitTaggedNode(this.reasons, 1);
                 case 0x010002:
                     this.crlIssuer = new Asn1RawNode();
-                    return new XB(this.crlIssuer, 2);
+                    return new ExplicitTaggedNode(this.crlIssuer, 2);
             }
 			return null;
         }
@@ -174,7 +174,7 @@ namespace Rebex.Security.Certificates
 		{
 			// Only pointName is written, under number 0, and only when there is one. The reasons
 			// and crlIssuer that were read are not written.
-			writer.N(this.pointName == null ? new IAsn1Node[0] : new IAsn1Node[] { new XB(this.pointName, 0) });
+			writer.N(this.pointName == null ? new IAsn1Node[0] : new IAsn1Node[] { new ExplicitTaggedNode(this.pointName, 0) });
 		}
 	}
 
@@ -224,7 +224,7 @@ namespace Rebex.Security.Certificates
 
         void IAsn1Node.UH(Asn1Type type, bool constructed, int tag)
         {
-            EC.V(Asn1Type.Tagged, type, constructed);
+            BerReader.V(Asn1Type.Tagged, type, constructed);
             // Tag 0x010000 reads fullName as a Sequence and 0x010001 reads relativeName as a Set.
             // The type is rewritten before forwarding, and any other tag throws.
             switch (tag) {

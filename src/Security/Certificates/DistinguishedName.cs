@@ -19,7 +19,7 @@ namespace Rebex.Security.Certificates
 			if (encoded == null)
 				throw new ArgumentNullException("encoded");
 
-			EC.T(new RdnSequence(), encoded);
+			BerReader.T(new RdnSequence(), encoded);
 			_encoded = (byte[])encoded.Clone();
 		}
 

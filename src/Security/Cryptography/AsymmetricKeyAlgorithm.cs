@@ -259,7 +259,7 @@ namespace Rebex.Security.Cryptography
 			DssSignatureBlob sequence = new DssSignatureBlob();
 			try
 			{
-				EC.T(sequence, signature);
+				BerReader.T(sequence, signature);
 				return ((DSA)_key).VerifySignature(hash, sequence.NO());
 			}
 			catch (CryptographicException)

@@ -38,7 +38,7 @@ namespace Rebex.Security.Cryptography
 		void IAsn1Node.UH(Asn1Type type, bool constructed, int index)
 		{
 			// Checks that the incoming tag matches the constructed type fixed at construction.
-			EC.V(this._asn1Type, type, constructed);
+			BerReader.V(this._asn1Type, type, constructed);
 		}
 
 		IAsn1Node IAsn1Node.VH(Asn1Type type, bool constructed, int index)

@@ -45,7 +45,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 			if (parameters != null)
 			{
 				_parameters = new Asn1RawNode();
-				EC.T(_parameters, parameters);
+				BerReader.T(_parameters, parameters);
 			}
 		}
 
@@ -151,8 +151,8 @@ namespace Rebex.Security.Cryptography.Pkcs
 					iv = Asn1OctetString.Read(_parameters.Value).Contents;
 					break;
 				case ObjectIdentifierAsn1Type.RC2Cbc:
-					DE parameters = new DE();
-					EC.T(parameters, _parameters.Value);
+					Rc2CbcParameters parameters = new Rc2CbcParameters();
+					BerReader.T(parameters, _parameters.Value);
 					cipher = SymmetricKeyAlgorithm.Create(SymmetricKeyAlgorithmId.ArcTwo);
 					cipher.KeySize = parameters.LL;
 					iv = parameters.ML;
@@ -192,7 +192,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 
 		void IAsn1Node.UH(Asn1Type type, bool constructed, int index)
 		{
-			EC.V(Asn1Type.Sequence, type, constructed);
+			BerReader.V(Asn1Type.Sequence, type, constructed);
 		}
 
 		IAsn1Node IAsn1Node.VH(Asn1Type type, bool constructed, int index)

@@ -52,7 +52,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 
 		void IAsn1Node.UH(Asn1Type tagClass, bool isConstructed, int tagNumber)
 		{
-			EC.V(Asn1Type.Sequence, tagClass, isConstructed);
+			BerReader.V(Asn1Type.Sequence, tagClass, isConstructed);
 		}
 
 		IAsn1Node IAsn1Node.VH(Asn1Type tagClass, bool isConstructed, int tagNumber)
@@ -132,7 +132,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 
 		void IAsn1Node.UH(Asn1Type tagClass, bool isConstructed, int tagNumber)
 		{
-			EC.V(Asn1Type.Sequence, tagClass, isConstructed);
+			BerReader.V(Asn1Type.Sequence, tagClass, isConstructed);
 		}
 
 		IAsn1Node IAsn1Node.VH(Asn1Type tagClass, bool isConstructed, int tagNumber)
@@ -284,7 +284,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 
 		public override void UH(Asn1Type tagClass, bool isConstructed, int tagNumber)
 		{
-			EC.V(Asn1Type.Oid, tagClass, isConstructed);
+			BerReader.V(Asn1Type.Oid, tagClass, isConstructed);
 			base.UH(tagClass, isConstructed, tagNumber);
 		}
 
@@ -319,7 +319,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 		public static ObjectIdentifierAsn1Type FromBytes(byte[] oid)
 		{
 			ObjectIdentifierAsn1Type id = new ObjectIdentifierAsn1Type();
-			EC.T(id, oid, 0, oid.Length);
+			BerReader.T(id, oid, 0, oid.Length);
 			return id;
 		}
 

@@ -54,7 +54,7 @@ namespace Rebex.Security.Cryptography.Pkcs
         /// node is not a valid Universal BOOLEAN.</exception>
         public override void UH(Asn1Type asn1Type, bool isConstructed, int depth)
         {
-            EC.V(Asn1Type.Boolean, asn1Type, isConstructed);
+            BerReader.V(Asn1Type.Boolean, asn1Type, isConstructed);
             base.UH(asn1Type, isConstructed, depth);
         }
 
@@ -85,7 +85,7 @@ namespace Rebex.Security.Cryptography.Pkcs
         {
             Asn1Boolean node = new Asn1Boolean();
             // der must not be null, since its Length is read before parsing.
-            EC.T(node, der, 0, der.Length);
+            BerReader.T(node, der, 0, der.Length);
             return node;
         }
     }

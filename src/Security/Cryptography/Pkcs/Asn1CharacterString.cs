@@ -37,7 +37,7 @@ namespace Rebex.Security.Cryptography.Pkcs
         /// <param name="depth">Depth.</param>
         public override void UH(Asn1Type asn1Type, bool isConstructed, int depth)
         {
-            EC.V(Asn1Type.AnyString, asn1Type, isConstructed);
+            BerReader.V(Asn1Type.AnyString, asn1Type, isConstructed);
             // Only these types are decoded to text. Any other accepted type leaves Value null.
             switch (asn1Type)
             {
@@ -119,7 +119,7 @@ namespace Rebex.Security.Cryptography.Pkcs
         {
             Asn1CharacterString node = new Asn1CharacterString();
             // der must not be null, since its Length is read before parsing.
-            EC.T(node, der, 0, der.Length);
+            BerReader.T(node, der, 0, der.Length);
             return node;
         }
     }

@@ -65,7 +65,7 @@ namespace Rebex.Security.Cryptography.Pkcs
         /// <param name="depth">Depth.</param>
         public override void UH(Asn1Type asn1Type, bool isConstructed, int depth)
         {
-            EC.V(Asn1Type.Integer, asn1Type, isConstructed);
+            BerReader.V(Asn1Type.Integer, asn1Type, isConstructed);
             base.UH(asn1Type, isConstructed, depth);
         }
 
@@ -80,7 +80,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 
         /// <summary>
         /// Reads a Universal INTEGER from buffer (as a root I.e. the same as in call to
-        /// EC.T().
+        /// BerReader.T().
         /// </summary>
         /// <param name="der">The source DER encoded stream.</param>
         /// <returns>Created integer node.</returns>
@@ -91,7 +91,7 @@ namespace Rebex.Security.Cryptography.Pkcs
             Asn1Integer node = new Asn1Integer();
             // der must not be null, since its Length is read before parsing. The whole array is
             // passed as the input range.
-            EC.T(node, der, 0, der.Length);
+            BerReader.T(node, der, 0, der.Length);
             return node;
         }
 

@@ -26,7 +26,7 @@ namespace Rebex.Security.Cryptography.Pkcs
         {
             // Contents start as an empty array, so a new node can be written without parsing. A
             // parse replaces them when it ends.
-            EC.V(Asn1Type.Null, asn1Type, isConstructed);
+            BerReader.V(Asn1Type.Null, asn1Type, isConstructed);
             base.UH(asn1Type, isConstructed, depth);
         }
 

@@ -90,7 +90,7 @@ namespace Rebex.Security.Cryptography.Pkcs
         /// node is not a valid Universal OCTET STRING.</exception>
         public override void UH(Asn1Type asn1Type, bool isConstructed, int depth)
         {
-            EC.V(Asn1Type.OctetString, asn1Type, isConstructed);
+            BerReader.V(Asn1Type.OctetString, asn1Type, isConstructed);
             base.UH(asn1Type, isConstructed, depth);
         }
 
@@ -106,7 +106,7 @@ namespace Rebex.Security.Cryptography.Pkcs
             Asn1OctetString node = new Asn1OctetString();
             // der must not be null, since its Length is read before parsing. The whole array is
             // passed as the input range.
-            EC.T(node, der, 0, der.Length);
+            BerReader.T(node, der, 0, der.Length);
             return node;
         }
     }

@@ -42,7 +42,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 
         public override void UH(Asn1Type asn1Type, bool isConstructed, int depth)
         {
-            EC.V(Asn1Type.AnyTime, asn1Type, isConstructed);
+            BerReader.V(Asn1Type.AnyTime, asn1Type, isConstructed);
             base.UH(asn1Type, isConstructed, depth);
         }
 

@@ -19,7 +19,7 @@ namespace Rebex.Security.Cryptography.Pkcs
         public byte[] L { get { return this.value.Value; } }
 
         void IAsn1Node.UH(Asn1Type dataType, bool isChoice, int index)
-        { EC.V(Asn1Type.Sequence, dataType, isChoice); }
+        { BerReader.V(Asn1Type.Sequence, dataType, isChoice); }
         IAsn1Node IAsn1Node.VH(Asn1Type dataType, bool isChoice, int index)
         {
             switch (index)

@@ -40,7 +40,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 
 		void IAsn1Node.UH(Asn1Type type, bool constructed, int index)
 		{
-			EC.V(Asn1Type.Sequence, type, constructed);
+			BerReader.V(Asn1Type.Sequence, type, constructed);
 		}
 
 		IAsn1Node IAsn1Node.VH(Asn1Type type, bool constructed, int index)
@@ -64,7 +64,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 				throw new CryptographicException("Invalid certificate revocation list.");
 
 			_tbsCertList = new TBSCertList();
-			EC.T(_tbsCertList, _tbsCertListBytes.Value);
+			BerReader.T(_tbsCertList, _tbsCertListBytes.Value);
 		}
 
 		void IAsn1Node.YH(DerWriter writer)

@@ -44,7 +44,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 		/// </summary>
 		public CertificateStructure(byte[] certificate)
 		{
-			EC.T(this, certificate);
+			BerReader.T(this, certificate);
 		}
 
 		/// <summary>Establishes TBSCertificates' DER encoding.</summary>
@@ -86,7 +86,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 
 		void IAsn1Node.UH(Asn1Type type, bool isImplicit, int structureTag)
 		{
-			EC.V(Asn1Type.Sequence, type, isImplicit);
+			BerReader.V(Asn1Type.Sequence, type, isImplicit);
 		}
 
 		/// <summary>
@@ -128,7 +128,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 			// The TBS is decoded only after the outer sequence is complete, from the kept raw
 			// bytes.
 			this.trusteeInfo = new TbsCertificate();
-			EC.T(this.trusteeInfo, this.tbsCertificateBytes.Value);
+			BerReader.T(this.trusteeInfo, this.tbsCertificateBytes.Value);
 
 			// Both identifiers are encoded first and then compared as bytes, so any difference in
 			// their parameters also counts as a mismatch.

@@ -67,7 +67,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 			// Starts empty, as for a new request; an extension request attribute replaces it.
 			this.attributes = new CertificateExtensionCollection();
 			// Parsing runs through the IAsn1Node callbacks below. XH throws if any element is missing.
-			EC.T(this, request);
+			BerReader.T(this, request);
 		}
 
         /// <summary>
@@ -310,7 +310,7 @@ namespace Rebex.Security.Cryptography.Pkcs
                 return null;
 
             IA5StringCollection subjAltName = new IA5StringCollection();
-            EC.T(subjAltName, alternativeNames.Value);
+            BerReader.T(subjAltName, alternativeNames.Value);
 
             ArrayList alternativeHostNamesArray = new ArrayList();
 
@@ -385,7 +385,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 
         void IAsn1Node.UH(Asn1Type dataType, bool isChoice, int index)
         {
-            EC.V(Asn1Type.Sequence, dataType, isChoice);
+            BerReader.V(Asn1Type.Sequence, dataType, isChoice);
         }
 
         IAsn1Node IAsn1Node.VH(Asn1Type dataType, bool isChoice, int index)
@@ -424,7 +424,7 @@ namespace Rebex.Security.Cryptography.Pkcs
             // The request info is decoded from the raw bytes only after the outer structure is
             // complete.
             this.certificationRequestInfo = new CertificationRequestInfo();
-            EC.T(this.certificationRequestInfo, this.rawCertificationRequestInfo.Value);
+            BerReader.T(this.certificationRequestInfo, this.rawCertificationRequestInfo.Value);
 
 			this.subject = this.certificationRequestInfo.SubjectName.C();
 
@@ -549,7 +549,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 
         void IAsn1Node.UH(Asn1Type dataType, bool isChoice, int index)
         {
-            EC.V(Asn1Type.Sequence, dataType, isChoice);
+            BerReader.V(Asn1Type.Sequence, dataType, isChoice);
         }
 
         IAsn1Node IAsn1Node.VH(Asn1Type dataType, bool isChoice, int index)
@@ -557,7 +557,7 @@ namespace Rebex.Security.Cryptography.Pkcs
             switch (index)
             {
                 case 0: return this.contentType = new ObjectIdentifierAsn1Type();
-                case 0x00010000: return new XB(this.content = new Asn1OctetString(), 0);
+                case 0x00010000: return new ExplicitTaggedNode(this.content = new Asn1OctetString(), 0);
                 default: return null;
             }
         }
@@ -570,7 +570,7 @@ namespace Rebex.Security.Cryptography.Pkcs
             if (this.content == null)
                 A.N(new IAsn1Node[] { this.contentType });
             else
-                A.N(new IAsn1Node[] { this.contentType, new XB(this.content, 0) });
+                A.N(new IAsn1Node[] { this.contentType, new ExplicitTaggedNode(this.content, 0) });
         }
     }
 
@@ -625,7 +625,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 
         void IAsn1Node.UH(Asn1Type dataType, bool isChoice, int index)
         {
-            EC.V(Asn1Type.Sequence, dataType, isChoice);
+            BerReader.V(Asn1Type.Sequence, dataType, isChoice);
         }
         IAsn1Node IAsn1Node.VH(Asn1Type dataType, bool isChoice, int index)
         {
@@ -634,7 +634,7 @@ namespace Rebex.Security.Cryptography.Pkcs
                 case 0: return this.contentType = new ObjectIdentifierAsn1Type();
                 case 1: return this.contentEncryptionAlgorithm = new AlgorithmIdentifier();
 				case 0x00010000: return 
-						new WB(this.encryptedContent = new Asn1OctetString(), 0, Asn1Type.OctetString);
+						new ImplicitTaggedNode(this.encryptedContent = new Asn1OctetString(), 0, Asn1Type.OctetString);
             }
             return null;
         }
@@ -658,7 +658,7 @@ namespace Rebex.Security.Cryptography.Pkcs
                 A.N(new IAsn1Node[] {
                     this.contentType,
                     this.contentEncryptionAlgorithm,
-					new WB(new NE(this.encryptedContent), 0, Asn1Type.Sequence)
+					new ImplicitTaggedNode(new NE(this.encryptedContent), 0, Asn1Type.Sequence)
 				});
         }
 

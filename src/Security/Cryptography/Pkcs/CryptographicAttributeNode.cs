@@ -40,7 +40,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 			{
 				// Each raw value is wrapped in its own Asn1RawNode node, in array order.
 				Asn1RawNode ca = new Asn1RawNode();
-				EC.T(ca, values[i]);
+				BerReader.T(ca, values[i]);
 				this.AttributeValue.MK(ca);
 			}
 		}
@@ -105,7 +105,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 
 		void IAsn1Node.UH(Asn1Type type, bool isImplicit, int structureTag)
 		{
-			EC.V(Asn1Type.Sequence, type, isImplicit);
+			BerReader.V(Asn1Type.Sequence, type, isImplicit);
 		}
 
 		/// <summary>

@@ -42,7 +42,7 @@ internal class DssSignatureBlob : IAsn1Node {
 	}
 
 	void IAsn1Node.UH(Asn1Type type, bool constructed, int index) {
-		EC.V(Asn1Type.Sequence, type, constructed);
+		BerReader.V(Asn1Type.Sequence, type, constructed);
 	}
 
 	IAsn1Node IAsn1Node.VH(Asn1Type type, bool constructed, int index) {

@@ -23,7 +23,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 				case 0x10001:
 				case 0x10002:
 				case 0x10006:
-					IAsn1Node item = new WB(new Asn1CharacterString(), (tag - 0x10000), Asn1Type.IA5String);
+					IAsn1Node item = new ImplicitTaggedNode(new Asn1CharacterString(), (tag - 0x10000), Asn1Type.IA5String);
 					MK(item);
 					return item;
 			}
@@ -35,7 +35,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 		public void Add(string value, GeneralNameType kind)
 		{
 			// add to the collection
-			MK(new WB(new Asn1CharacterString(Asn1Type.IA5String, EncodingTools.ASCII.GetBytes(value)), (int)kind, Asn1Type.IA5String));
+			MK(new ImplicitTaggedNode(new Asn1CharacterString(Asn1Type.IA5String, EncodingTools.ASCII.GetBytes(value)), (int)kind, Asn1Type.IA5String));
 		}
 
 		public string[] GetValues(GeneralNameType kind)
@@ -45,7 +45,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 			ArrayList found = new ArrayList();
 
 			// iterate the collection and store matching values into list
-			foreach (WB i in this)
+			foreach (ImplicitTaggedNode i in this)
 			{
 				// match context tag; the text comes from the contents, since a value built by Add
 				// has no decoded Value

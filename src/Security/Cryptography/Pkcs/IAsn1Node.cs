@@ -1,7 +1,7 @@
 namespace Rebex.Security.Cryptography.Pkcs
 {
 	/// <summary>
-	/// An ASN.1 node. The reader (EC) calls UH when an element starts, VH for each child of a
+	/// An ASN.1 node. The reader (BerReader) calls UH when an element starts, VH for each child of a
 	/// constructed element (a null result skips the child), WH with content bytes and XH at the
 	/// end; the writer (DerWriter) calls YH to have the node write itself.
 	/// </summary>

@@ -48,7 +48,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 		void IAsn1Node.UH(Asn1Type type, bool constructed, int tag)
 		{
 			// IssuerAndSerialNumber is a SEQUENCE in BER encoding
-			EC.V(Asn1Type.Sequence, type, constructed);
+			BerReader.V(Asn1Type.Sequence, type, constructed);
 		}
 
 		/// <summary>

@@ -35,7 +35,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 
 		void IAsn1Node.UH(Asn1Type type, bool constructed, int index)
 		{
-			EC.V(Asn1Type.Tagged, type, constructed);
+			BerReader.V(Asn1Type.Tagged, type, constructed);
 		}
 
 		IAsn1Node IAsn1Node.VH(Asn1Type type, bool constructed, int index)
@@ -43,8 +43,8 @@ namespace Rebex.Security.Cryptography.Pkcs
 			switch (index)
 			{
 				case 0: return _version = new Asn1Integer();
-				case 0x10000: return new XB(_originator = new OriginatorIdentifierOrKey(), 0);
-				case 0x10001: return new XB(_userKeyingMaterial = new Asn1OctetString(), 1);
+				case 0x10000: return new ExplicitTaggedNode(_originator = new OriginatorIdentifierOrKey(), 0);
+				case 0x10001: return new ExplicitTaggedNode(_userKeyingMaterial = new Asn1OctetString(), 1);
 				case 1: return _keyEncryptionAlgorithm = new AlgorithmIdentifier();
 				case 2: return _recipientEncryptedKeys = new RecipientEncryptedKeyCollection();
 				default: return null;
@@ -65,9 +65,9 @@ namespace Rebex.Security.Cryptography.Pkcs
 		{
 			ArrayList items = new ArrayList();
 			items.Add(_version);
-			items.Add(new XB(_originator, 0));
+			items.Add(new ExplicitTaggedNode(_originator, 0));
 			if (_userKeyingMaterial != null)
-				items.Add(new XB(_userKeyingMaterial, 1));
+				items.Add(new ExplicitTaggedNode(_userKeyingMaterial, 1));
 			items.Add(_keyEncryptionAlgorithm);
 			items.Add(_recipientEncryptedKeys);
 			writer.O(Asn1Type.Sequence, items);

@@ -42,7 +42,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 		void IAsn1Node.UH(Asn1Type type, bool constructed, int tag)
 		{
 			// tag is always explicit
-			EC.V(Asn1Type.Tagged, type, constructed);
+			BerReader.V(Asn1Type.Tagged, type, constructed);
 
 			// switch inner type
 			switch (tag)
@@ -55,12 +55,12 @@ namespace Rebex.Security.Cryptography.Pkcs
 				// SubjectKeyIdentifier
 				case 0x10000:
 					this._keyIdentifier = new Asn1OctetString();
-					this._element = new WB(_keyIdentifier, 0, Asn1Type.OctetString);
+					this._element = new ImplicitTaggedNode(_keyIdentifier, 0, Asn1Type.OctetString);
 					break;
 				// OriginatorPublicKey
 				case 0x10001:
 					this._publicKey = new OriginatorPublicKey();
-					this._element = new WB(_publicKey, 1, Asn1Type.Sequence);
+					this._element = new ImplicitTaggedNode(_publicKey, 1, Asn1Type.Sequence);
 					break;
 				default:
 					// For an unknown alternative, Asn1DiscardNode.Instance takes the content, and ToSubjectIdentifier

@@ -36,7 +36,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 		void IAsn1Node.UH(Asn1Type type, bool constructed, int tag)
 		{
 			// OriginatorPublicKey is a SEQUENCE in BER encoding
-			EC.V(Asn1Type.Sequence, type, constructed);
+			BerReader.V(Asn1Type.Sequence, type, constructed);
 		}
 
 		/// <summary>

@@ -52,7 +52,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 
 		void IAsn1Node.UH(Asn1Type type, bool isImplicit, int tag)
 		{
-			EC.V(Asn1Type.Sequence, type, isImplicit);
+			BerReader.V(Asn1Type.Sequence, type, isImplicit);
 		}
 
 		IAsn1Node IAsn1Node.VH(Asn1Type type, bool isImplicit, int tag)

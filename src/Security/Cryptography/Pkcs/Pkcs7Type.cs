@@ -101,7 +101,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 		// parsing functions
 		void IAsn1Node.UH(Asn1Type type, bool isExplicit, int index)
 		{ // IAsn1Node.UH
-			EC.V(Asn1Type.Sequence, type, isExplicit);
+			BerReader.V(Asn1Type.Sequence, type, isExplicit);
 			// The shift is reset so that each parse of the sequence starts from zero.
 			mElementNumCorrection = 0;
 		} // IAsn1Node.UH
@@ -114,7 +114,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 				// This is matched against the raw index before the correction is subtracted, so
 				// optional elements never shift it.
 				case mCrlExtensionsIndex:
-					return new XB(mCrlExtensions, 0);
+					return new ExplicitTaggedNode(mCrlExtensions, 0);
 			}// switch
 
 			// Optional elements shift the raw index, so the correction maps it back to the schema
@@ -214,7 +214,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 				elementSet.Add(mRevokedCertificates);
 
 			if (mCrlExtensions.Count > 0)
-				elementSet.Add(new XB(mCrlExtensions, 0));
+				elementSet.Add(new ExplicitTaggedNode(mCrlExtensions, 0));
 
 			content.O(Asn1Type.Sequence, elementSet);
 		}// IAsn1Node.YH

@@ -81,7 +81,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 				throw new CryptographicException("Not an RSA key.");
 
 			RsaPrivateKeyBlob key = new RsaPrivateKeyBlob();
-			EC.T(key, _privateKey.Contents);
+			BerReader.T(key, _privateKey.Contents);
 			return key.GetKey();
 		}
 
@@ -91,7 +91,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 				throw new CryptographicException("Not a DSA key with parameters.");
 
 			DssParamsBlob domain = new DssParamsBlob();
-			EC.T(domain, _algorithm.Parameters);
+			BerReader.T(domain, _algorithm.Parameters);
 			DSAParameters parameters = domain.GetKey();
 			parameters.X = Asn1Integer.ToMinimalUnsigned(Asn1Integer.Read(_privateKey.Contents).Contents);
 			// PKCS #8 leaves out the public value: Y = G^X mod P.
@@ -191,15 +191,15 @@ namespace Rebex.Security.Cryptography.Pkcs
 			switch (contents)
 			{
 				case BlobContentType.Pkcs8:
-					EC.T(key, der);
+					BerReader.T(key, der);
 					return key;
 				case BlobContentType.EncryptedPkcs8:
-					EC.T(key, der);
+					BerReader.T(key, der);
 					byte[] plain = Decrypt(key._algorithm, key._privateKey.Contents, password);
 					key = new PrivateKeyInfo();
 					try
 					{
-						EC.T(key, plain);
+						BerReader.T(key, plain);
 					}
 					catch (CryptographicException)
 					{
@@ -211,11 +211,11 @@ namespace Rebex.Security.Cryptography.Pkcs
 					if (algorithm == KeyAlgorithm.DSA)
 					{
 						DssPrivateKeyBlob dsa = new DssPrivateKeyBlob();
-						EC.T(dsa, der);
+						BerReader.T(dsa, der);
 						return new PrivateKeyInfo(dsa);
 					}
 					RsaPrivateKeyBlob rsa = new RsaPrivateKeyBlob();
-					EC.T(rsa, der);
+					BerReader.T(rsa, der);
 					return new PrivateKeyInfo(rsa);
 				default:
 					throw new CryptographicException("The data holds a public key, not a private key.");
@@ -235,7 +235,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 			if (oid == Pbes2Oid)
 			{
 				Pbes2ParametersWrapper pbes2 = new Pbes2ParametersWrapper();
-				EC.T(pbes2, scheme.Parameters);
+				BerReader.T(pbes2, scheme.Parameters);
 				cipher = pbes2.EncryptionScheme.IL();
 				if (cipher == null || pbes2.KeyDerivationFunction.Oid.Value != Pbkdf2Oid)
 					throw new CryptographicException("Unsupported key encryption algorithm.");
@@ -266,7 +266,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 					default: throw new CryptographicException(string.Format("Unsupported key encryption algorithm ({0}).", oid));
 				}
 				Pkcs5v1PbeParamWrapper pbes1 = new Pkcs5v1PbeParamWrapper();
-				EC.T(pbes1, scheme.Parameters);
+				BerReader.T(pbes1, scheme.Parameters);
 
 				// PBKDF1: the hash of password and salt, hashed again for each further iteration;
 				// the first 8 bytes are the key, the next 8 the IV.
@@ -438,7 +438,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 				throw new CryptographicException("Unsupported OpenSSH private key: " + e.Message, e);
 			}
 			PrivateKeyInfo info = new PrivateKeyInfo();
-			EC.T(info, Org.BouncyCastle.Pkcs.PrivateKeyInfoFactory.CreatePrivateKeyInfo(key).GetEncoded());
+			BerReader.T(info, Org.BouncyCastle.Pkcs.PrivateKeyInfoFactory.CreatePrivateKeyInfo(key).GetEncoded());
 			return info;
 		}
 
@@ -461,7 +461,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 
 		void IAsn1Node.UH(Asn1Type type, bool constructed, int index)
 		{
-			EC.V(Asn1Type.Sequence, type, constructed);
+			BerReader.V(Asn1Type.Sequence, type, constructed);
 		}
 
 		IAsn1Node IAsn1Node.VH(Asn1Type type, bool constructed, int index)

@@ -18,7 +18,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 		{
 			// instantiate a parser to check the format
 			PrivateKeyInfoMock pki = new PrivateKeyInfoMock();
-			EC.T(pki, data, 0, length);
+			BerReader.T(pki, data, 0, length);
 			format = null;
 			algo = KeyAlgorithm.Unsupported;
 			contents = PrivateKeyInfo.BlobContentType.PublicKey;
@@ -80,7 +80,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 
 		void IAsn1Node.UH(Asn1Type tagClass, bool isConstructed, int tagNumber)
 		{
-			EC.V(Asn1Type.Sequence, tagClass, isConstructed);
+			BerReader.V(Asn1Type.Sequence, tagClass, isConstructed);
 		}
 		IAsn1Node IAsn1Node.VH(Asn1Type tagClass, bool isConstructed, int tagNumber)
 		{

@@ -59,7 +59,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 				throw new CryptographicException("Not an RSA key.");
 
 			RsaPublicKeyBlob key = new RsaPublicKeyBlob();
-			EC.T(key, _publicKey.Contents);
+			BerReader.T(key, _publicKey.Contents);
 			return key.GetKey();
 		}
 
@@ -69,7 +69,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 				throw new CryptographicException("Not a DSA key with parameters.");
 
 			DssParamsBlob domain = new DssParamsBlob();
-			EC.T(domain, _algorithm.Parameters);
+			BerReader.T(domain, _algorithm.Parameters);
 			DSAParameters parameters = domain.GetKey();
 			parameters.Y = Asn1Integer.ToMinimalUnsigned(Asn1Integer.Read(_publicKey.Contents).Contents);
 			return parameters;
@@ -104,7 +104,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 
 		void IAsn1Node.UH(Asn1Type type, bool constructed, int index)
 		{
-			EC.V(Asn1Type.Sequence, type, constructed);
+			BerReader.V(Asn1Type.Sequence, type, constructed);
 		}
 
 		IAsn1Node IAsn1Node.VH(Asn1Type type, bool constructed, int index)

@@ -33,7 +33,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 
         void IAsn1Node.UH(Asn1Type type, bool constructed, int tag)
         {
-            EC.V(Asn1Type.Sequence, type, constructed);
+            BerReader.V(Asn1Type.Sequence, type, constructed);
         }
 
         IAsn1Node IAsn1Node.VH(Asn1Type type, bool constructed, int tag)
@@ -59,7 +59,7 @@ namespace Rebex.Security.Cryptography.Pkcs
                 // m_keyIdentifier.
                 case 0x10000:
                     m_keyIdentifier = new RecipientKeyIdentifier();
-                    return (new WB(m_keyIdentifier, 0, Asn1Type.Sequence));
+                    return (new ImplicitTaggedNode(m_keyIdentifier, 0, Asn1Type.Sequence));
 
                 case 1:
                     if (m_keyIdentifier == null)
@@ -94,7 +94,7 @@ namespace Rebex.Security.Cryptography.Pkcs
                 output.N(new IAsn1Node[] { m_subjectIdent.GetCMSObject(), m_encCert });
             else
                 output.N(new IAsn1Node[] {
-                                    new WB(m_keyIdentifier, 0, Asn1Type.Sequence),
+                                    new ImplicitTaggedNode(m_keyIdentifier, 0, Asn1Type.Sequence),
                                     m_encCert });
         }
 
@@ -119,7 +119,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 
             void IAsn1Node.UH(Asn1Type type, bool constructed, int tag)
             {
-                EC.V(Asn1Type.Sequence, type, constructed);
+                BerReader.V(Asn1Type.Sequence, type, constructed);
             }
 
             IAsn1Node IAsn1Node.VH(Asn1Type type, bool constructed, int tag)

@@ -150,7 +150,7 @@ namespace Rebex.Security.Cryptography.Pkcs
             {
                 // Only the typed slots are wrapped; the raw entries copied next are left as read.
                 if (recipientInfos[i] is KeyAgreeRecipientInfo)
-                    recipientInfos[i] = new WB(recipientInfos[i], 1, Asn1Type.Sequence);
+                    recipientInfos[i] = new ImplicitTaggedNode(recipientInfos[i], 1, Asn1Type.Sequence);
             }
 
             // copy other recipient info objects to output array

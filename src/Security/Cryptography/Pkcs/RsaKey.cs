@@ -169,7 +169,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 
 		void IAsn1Node.UH(Asn1Type tagClass, bool isConstructed, int tagNumber)
 		{
-			EC.V(Asn1Type.Sequence, tagClass, isConstructed);
+			BerReader.V(Asn1Type.Sequence, tagClass, isConstructed);
 		}
 
 		IAsn1Node IAsn1Node.VH(Asn1Type tagClass, bool isConstructed, int tagNumber)
@@ -285,7 +285,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 
 		void IAsn1Node.UH(Asn1Type tagClass, bool isConstructed, int tagNumber)
 		{
-			EC.V(Asn1Type.Sequence, tagClass, isConstructed);
+			BerReader.V(Asn1Type.Sequence, tagClass, isConstructed);
 		}
 
 		IAsn1Node IAsn1Node.VH(Asn1Type tagClass, bool isConstructed, int tagNumber)

@@ -24,7 +24,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 		{
 			// Decoding drives the receiver methods below; a missing part makes XH throw
 			// CryptographicException, so a missing part fails construction.
-			EC.T(this, request);
+			BerReader.T(this, request);
 		}
 
 
@@ -109,7 +109,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 
 		void IAsn1Node.UH(Asn1Type asn1Type, bool raw, int tag)
 		{
-			EC.V(Asn1Type.Sequence, asn1Type, raw);
+			BerReader.V(Asn1Type.Sequence, asn1Type, raw);
 		}
 
 
@@ -171,7 +171,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 			this.publicKeyAndChallengeObject = new PublicKeyAndChallenge();
 			// A second decode of the same raw bytes gives the structured view used by Validate and
 			// PublicKey.
-			EC.T(this.publicKeyAndChallengeObject, this.publicKeyAndChallenge.Value);
+			BerReader.T(this.publicKeyAndChallengeObject, this.publicKeyAndChallenge.Value);
 		}
 
 
@@ -236,7 +236,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 
 		void IAsn1Node.UH(Asn1Type asn1Type, bool raw, int tag)
 		{
-			EC.V(Asn1Type.Sequence, asn1Type, raw);
+			BerReader.V(Asn1Type.Sequence, asn1Type, raw);
 		}
 
 
@@ -357,7 +357,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 
 		void IAsn1Node.UH(Asn1Type asn1Type, bool raw, int tag)
 		{
-			EC.V(Asn1Type.Sequence, asn1Type, raw);
+			BerReader.V(Asn1Type.Sequence, asn1Type, raw);
 		}
 
 
@@ -381,7 +381,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 				case 65536:
 					// Attributes arrive as context tag [0], reported as 65536; the wrapper reads
 					// the implicitly tagged content as a SET into the existing collection.
-					return new WB(this.attributes, 0, Asn1Type.Set);
+					return new ImplicitTaggedNode(this.attributes, 0, Asn1Type.Set);
 			}
 			return null;
 		}
@@ -419,7 +419,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 		void IAsn1Node.YH(DerWriter coder)
 		{
 			// Attributes are always written, even when the collection is empty.
-			coder.N(new IAsn1Node[] { this.version, this.subject, this.subjectPublicKeyInfo, new WB(this.attributes, 0, Asn1Type.Set) });
+			coder.N(new IAsn1Node[] { this.version, this.subject, this.subjectPublicKeyInfo, new ImplicitTaggedNode(this.attributes, 0, Asn1Type.Set) });
 		}
 		#endregion
 	}

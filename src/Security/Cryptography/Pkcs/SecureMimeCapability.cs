@@ -24,7 +24,7 @@ public class SecureMimeCapability : IAsn1Node {
 		identifier = new ObjectIdentifierAsn1Type(oid);
 		if (parameters != null) {
 			Asn1RawNode data = new Asn1RawNode();
-			EC.T(data, parameters);
+			BerReader.T(data, parameters);
 			this.parameterData = data;
 		}
 	}
@@ -61,7 +61,7 @@ public class SecureMimeCapability : IAsn1Node {
 	}
 
 	void IAsn1Node.UH(Asn1Type type, bool constructed, int index) {
-		EC.V(Asn1Type.Sequence, type, constructed);
+		BerReader.V(Asn1Type.Sequence, type, constructed);
 	}
 
 	/// <summary>

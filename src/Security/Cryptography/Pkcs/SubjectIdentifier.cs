@@ -84,8 +84,8 @@ namespace Rebex.Security.Cryptography.Pkcs
 			switch (_type)
 			{
 				case SubjectIdentifierType.IssuerAndSerialNumber: return _issuerSerial;
-				case SubjectIdentifierType.SubjectKeyIdentifier: return new WB(_keyIdentifier, 0, Asn1Type.OctetString);
-				default: return new WB(_publicKey, 1, Asn1Type.Sequence);
+				case SubjectIdentifierType.SubjectKeyIdentifier: return new ImplicitTaggedNode(_keyIdentifier, 0, Asn1Type.OctetString);
+				default: return new ImplicitTaggedNode(_publicKey, 1, Asn1Type.Sequence);
 			}
 		}
 	}

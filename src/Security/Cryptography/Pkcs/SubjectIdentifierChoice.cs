@@ -15,13 +15,13 @@ namespace Rebex.Security.Cryptography.Pkcs
 			this._issuerSerial = issuerSerial;
 			// The issuer and serial number are carried under context tag 0, and a key identifier
 			// under context tag 2.
-			this._element = new WB(this._issuerSerial, 0, Asn1Type.Sequence); // IssuerAndSerialNumber is a SEQUENCE in BER encoding
+			this._element = new ImplicitTaggedNode(this._issuerSerial, 0, Asn1Type.Sequence); // IssuerAndSerialNumber is a SEQUENCE in BER encoding
 		}
 
 		public SubjectIdentifierChoice(Asn1OctetString keyIdentifier)
 		{
 			this._keyIdentifier = keyIdentifier;
-			this._element = new WB(this._keyIdentifier, 2, Asn1Type.OctetString);
+			this._element = new ImplicitTaggedNode(this._keyIdentifier, 2, Asn1Type.OctetString);
 		}
 
 		/// <summary>
@@ -34,11 +34,11 @@ namespace Rebex.Security.Cryptography.Pkcs
 			{
 				case 0x10000:
 					this._issuerSerial = new IssuerAndSerialNumber();
-					this._element = new WB(this._issuerSerial, 0, Asn1Type.Sequence); // IssuerAndSerialNumber is a SEQUENCE in BER encoding
+					this._element = new ImplicitTaggedNode(this._issuerSerial, 0, Asn1Type.Sequence); // IssuerAndSerialNumber is a SEQUENCE in BER encoding
 					return;
 				case 0x10002:
 					this._keyIdentifier = new Asn1OctetString();
-					this._element = new WB(this._keyIdentifier, 2, Asn1Type.OctetString);
+					this._element = new ImplicitTaggedNode(this._keyIdentifier, 2, Asn1Type.OctetString);
 					return;
 				default:
 					this._element = Asn1DiscardNode.Instance;

@@ -36,7 +36,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 
 		void IAsn1Node.UH(Asn1Type type, bool constructed, int index)
 		{
-			EC.V(Asn1Type.Sequence, type, constructed);
+			BerReader.V(Asn1Type.Sequence, type, constructed);
 		}
 
 		IAsn1Node IAsn1Node.VH(Asn1Type type, bool constructed, int index)
@@ -61,7 +61,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 						throw new CryptographicException("Unexpected content type.");
 					// With an expected type, the content object passed to the constructor is
 					// reused, and only after the parsed type matches.
-					return new XB(_content, 0);
+					return new ExplicitTaggedNode(_content, 0);
 				default:
 					return null;
 			}
@@ -80,7 +80,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 
 		void IAsn1Node.YH(DerWriter writer)
 		{
-			writer.N(_contentType, new XB(_content, 0));
+			writer.N(_contentType, new ExplicitTaggedNode(_content, 0));
 		}
 	}
 }

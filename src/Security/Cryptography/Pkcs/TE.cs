@@ -65,7 +65,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 		
 		void IAsn1Node.UH(Asn1Type type, bool isImplicit, int tag)
 		{
-			EC.V(Asn1Type.Sequence, type, isImplicit);
+			BerReader.V(Asn1Type.Sequence, type, isImplicit);
 		}
 		
 		IAsn1Node IAsn1Node.VH(Asn1Type type, bool isImplicit, int tag)
@@ -75,8 +75,8 @@ namespace Rebex.Security.Cryptography.Pkcs
 			// handler.
 			switch (tag)
 			{
-				case 0x10000: return new WB(certificateCollection, 0, Asn1Type.Set);
-				case 0x10001: return new WB(crlCollection, 1, Asn1Type.Set);
+				case 0x10000: return new ImplicitTaggedNode(certificateCollection, 0, Asn1Type.Set);
+				case 0x10001: return new ImplicitTaggedNode(crlCollection, 1, Asn1Type.Set);
 				default: return null;
 			}
 		}
@@ -96,10 +96,10 @@ namespace Rebex.Security.Cryptography.Pkcs
 			ArrayList list = new ArrayList();
 			
 			if (certificateCollection != null)
-				if (certificateCollection.Count > 0) list.Add(new WB(certificateCollection, 0, Asn1Type.Set));
+				if (certificateCollection.Count > 0) list.Add(new ImplicitTaggedNode(certificateCollection, 0, Asn1Type.Set));
 			
 			if (crlCollection != null)
-				if (crlCollection.Count > 0) list.Add(new WB(crlCollection, 1, Asn1Type.Set));
+				if (crlCollection.Count > 0) list.Add(new ImplicitTaggedNode(crlCollection, 1, Asn1Type.Set));
 			
 			writer.O(Asn1Type.Sequence, list);
 		}

@@ -45,7 +45,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 
 		void IAsn1Node.UH(Asn1Type asn1Type, bool raw, int tag)
 		{
-			EC.V(Asn1Type.Sequence, asn1Type, raw);
+			BerReader.V(Asn1Type.Sequence, asn1Type, raw);
 		}
 
 
@@ -56,7 +56,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 			if (tag == 65536)
 			{
 				this.value = new Asn1OctetString();
-				return new WB(this.value, 0, Asn1Type.OctetString);
+				return new ImplicitTaggedNode(this.value, 0, Asn1Type.OctetString);
 			}
 			return null;
 		}
@@ -79,7 +79,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 		{
 			// The value is wrapped the same way as on decode, so encoding and decoding use the
 			// same tag.
-			coder.N(new IAsn1Node[] { new WB(this.value, 0, Asn1Type.OctetString) });
+			coder.N(new IAsn1Node[] { new ImplicitTaggedNode(this.value, 0, Asn1Type.OctetString) });
 		}
 		#endregion
 	}

@@ -123,7 +123,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 
 		void IAsn1Node.UH(Asn1Type asn1Type, bool raw, int tag)
 		{
-			EC.V(Asn1Type.Sequence, asn1Type, raw);
+			BerReader.V(Asn1Type.Sequence, asn1Type, raw);
 		}
 
 
@@ -136,7 +136,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 					this.VersionCoder = new Asn1Integer();
 					// The version is explicitly tagged [0]; the wrapper removes the tag and passes
 					// the integer to VersionCoder.
-					return new XB(this.VersionCoder, 0);
+					return new ExplicitTaggedNode(this.VersionCoder, 0);
 				//serial number
 				case 0:
 					this.SerialNumberCoder = new Asn1Integer();
@@ -165,7 +165,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 				case 65539:
 					// Decoded extensions are added to the collection created with the object, so
 					// Extensions is never null.
-					return new XB(this.extensions, 3);
+					return new ExplicitTaggedNode(this.extensions, 3);
 			}
 			return null;
 		}
@@ -221,7 +221,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 			{
 				// A certificate decoded without a version is encoded without one, so the encoding
 				// reproduces the input.
-				items.Add(new XB(this.VersionCoder, 0));
+				items.Add(new ExplicitTaggedNode(this.VersionCoder, 0));
 			}
 
 			items.Add(this.SerialNumberCoder);
@@ -237,7 +237,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 			if (this.extensions.Count > 0)
 			{
 				// An empty collection leaves the [3] field out entirely.
-				items.Add(new XB(this.extensions, 3));
+				items.Add(new ExplicitTaggedNode(this.extensions, 3));
 			}
 
 			coder.O(Asn1Type.Sequence, items);
@@ -297,7 +297,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 
 		void IAsn1Node.UH(Asn1Type asn1Type, bool raw, int tag)
 		{
-			EC.V(Asn1Type.Sequence, asn1Type, raw);
+			BerReader.V(Asn1Type.Sequence, asn1Type, raw);
 		}
 
 

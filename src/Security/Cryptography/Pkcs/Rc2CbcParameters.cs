@@ -1,11 +1,11 @@
 namespace Rebex.Security.Cryptography.Pkcs
 {
-	internal class DE : IAsn1Node
+	internal class Rc2CbcParameters : IAsn1Node
 	{
 		private readonly Asn1Integer algorithmIdentifier;
 		private readonly Asn1OctetString Key;
 
-		public DE()
+		public Rc2CbcParameters()
 		{
 			this.algorithmIdentifier = new Asn1Integer();
 			this.Key = new Asn1OctetString();
@@ -15,7 +15,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 		/// keyLength is in bits and only 40, 64 or 128 are accepted. The stored code must stay in
 		/// step with LL, so 40 is stored as 160 and read back as 40.
 		/// </summary>
-		public DE(int keyLength, byte[] key)
+		public Rc2CbcParameters(int keyLength, byte[] key)
 		{
 			switch (keyLength)
 			{
@@ -53,7 +53,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 
 		void IAsn1Node.UH(Asn1Type type, bool isImplicit, int structureTag)
 		{
-			EC.V(Asn1Type.Sequence, type, isImplicit);
+			BerReader.V(Asn1Type.Sequence, type, isImplicit);
 		}
 
 		/// <summary>

@@ -7,7 +7,7 @@ namespace Rebex.Security.Cryptography.Pkcs
     /// Implicit-tag wrapper. The tagged element's content is passed to the inner node as if it had
     /// the bound type.
     /// </summary>
-    internal class WB : IAsn1Node
+    internal class ImplicitTaggedNode : IAsn1Node
     {
         private IAsn1Node m_node;
 
@@ -16,7 +16,7 @@ namespace Rebex.Security.Cryptography.Pkcs
         private readonly Asn1Type m_boundType;
 
         /// <exception cref="T:System.ArgumentNullException"><paramref name="inner" /> is null.</exception>
-        public WB(IAsn1Node inner, int tagNumber, Asn1Type boundType)
+        public ImplicitTaggedNode(IAsn1Node inner, int tagNumber, Asn1Type boundType)
         {
             if (inner == null)
             {
@@ -40,7 +40,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 
         public void UH(Asn1Type type, bool primitive, int length)
         {
-            EC.V(Asn1Type.Tagged, type, primitive);
+            BerReader.V(Asn1Type.Tagged, type, primitive);
 
             // The inner node receives m_boundType rather than the incoming type, so it parses the
             // content as the type the tag stands for.

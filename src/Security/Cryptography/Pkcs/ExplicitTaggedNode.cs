@@ -6,14 +6,14 @@ namespace Rebex.Security.Cryptography.Pkcs
     /// <summary>
     /// An ASN.1 node standing as an explicit-encoding container.
     /// </summary>
-    internal class XB : IAsn1Node
+    internal class ExplicitTaggedNode : IAsn1Node
     {
         private IAsn1Node m_node;
 
         private readonly int m_tagNumber;
 
         /// <exception cref="T:System.ArgumentNullException"><paramref name="inner" /> is null.</exception>
-        public XB(IAsn1Node inner, int tagNumber)
+        public ExplicitTaggedNode(IAsn1Node inner, int tagNumber)
         {
             if (inner == null)
             {
@@ -32,7 +32,7 @@ namespace Rebex.Security.Cryptography.Pkcs
                 throw new CryptographicException("Primitive explicit node encountered.");
             }
 
-            EC.V(Asn1Type.Tagged, type, primitive);
+            BerReader.V(Asn1Type.Tagged, type, primitive);
         }
 
         /// <summary>

@@ -10,7 +10,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 	/// context tag [n] comes as Asn1Type.Tagged with the index 0x10000 + n. A node that is a IAsn1RawNode
 	/// also receives each element's identifier and length bytes.
 	/// </summary>
-	internal static class EC
+	internal static class BerReader
 	{
 		private const int ContextIndex = 0x10000;
 

@@ -6,7 +6,7 @@ namespace Rebex.Security.Certificates
     /// <summary>
     /// Certificate utilities.
     /// </summary>
-    internal static class RC
+    internal static class X509CertificateHelper
     {
         /// <summary>
         /// Returns the issuer name for <paramref name="certificate"/>.

@@ -313,7 +313,7 @@ namespace DeviceTester.Tests
             MakeIssuedCertificate();
             Openssl("cat ca.pem l.pem > both.pem && openssl crl2pkcs7 -nocrl -certfile both.pem -outform DER -out p7.der && openssl x509 -in ca.pem -outform DER -out ca.der");
             var choices = new RevocationInfoChoices();
-            BerReader.T(new TC(choices, SignedData), Read("p7.der"));
+            BerReader.T(new Pkcs7ContentInfo(choices, SignedData), Read("p7.der"));
             Assert.Equal(2, choices.Certificates.Count);
             Assert.Equal(Read("ca.der"), choices.Certificates[0].GetRawCertData());
             Assert.Equal(Read("l.der"), choices.Certificates[1].GetRawCertData());
@@ -329,7 +329,7 @@ namespace DeviceTester.Tests
             string revoked = File.ReadAllText(Path.Combine(dir, "index.txt")).Split('\t')[2];
 
             var choices = new RevocationInfoChoices();
-            BerReader.T(new TC(choices, SignedData), Read("p7.der"));
+            BerReader.T(new Pkcs7ContentInfo(choices, SignedData), Read("p7.der"));
             RevokedCertificateCollection entries = choices.Crl[0].RevokedCertificates;
             Assert.Single(entries);
             Assert.Equal(Read("crl.der"), DerWriter.W(choices.Crl[0]));
@@ -344,7 +344,7 @@ namespace DeviceTester.Tests
             Openssl("openssl req -x509 -newkey ec -pkeyopt ec_paramgen_curve:P-256 -nodes -days 1 -subj /CN=ec -set_serial 0x0a02 -keyout ec.key -out ec.pem"
                 + " && echo text | openssl cms -encrypt -aes128 -outform DER -out m.der l.pem ec.pem");
             var message = new EnvelopedData();
-            BerReader.T(new TC(message, new ObjectIdentifier("1.2.840.113549.1.7.3")), Read("m.der"));
+            BerReader.T(new Pkcs7ContentInfo(message, new ObjectIdentifier("1.2.840.113549.1.7.3")), Read("m.der"));
             Assert.Contains(BitConverter.ToString(DerWriter.W(message.RecipientInfos)), BitConverter.ToString(Read("m.der")));
 
             SubjectIdentifier rsaRecipient = ((KeyTransRecipientInfo)message.RecipientInfos[0]).RecipientIdentifier;

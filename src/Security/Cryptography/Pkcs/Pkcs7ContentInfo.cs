@@ -3,7 +3,7 @@ using Rebex.Security.Cryptography;
 
 namespace Rebex.Security.Cryptography.Pkcs
 {
-	internal class TC : IAsn1Node
+	internal class Pkcs7ContentInfo : IAsn1Node
 	{
 		private readonly ObjectIdentifierAsn1Type _contentType;
 		private IAsn1Node _content;
@@ -11,13 +11,13 @@ namespace Rebex.Security.Cryptography.Pkcs
 		private readonly ObjectIdentifier _expectedContentType;
 		private bool _contentFound;
 
-		internal TC(bool contentOptional)
+		internal Pkcs7ContentInfo(bool contentOptional)
 		{
 			_contentOptional = contentOptional;
 			_contentType = new ObjectIdentifierAsn1Type();
 		}
 
-		internal TC(IAsn1Node content, ObjectIdentifier contentType)
+		internal Pkcs7ContentInfo(IAsn1Node content, ObjectIdentifier contentType)
 		{
 			_contentType = new ObjectIdentifierAsn1Type(contentType);
 			_expectedContentType = contentType;

@@ -483,19 +483,26 @@ namespace Rebex.TerminalEmulation
             {
                 if (!IsDisposed)
                 {
+                    IAsyncResult call = null;
                     lock (invokeLock)
                     {
                         // Checked under the same lock that StopProcessing uses, so an invocation
-                        // is either queued or invoked, never lost between the two.
+                        // is either queued or posted, never lost between the two.
                         if (deferInvokes)
                         {
                             deferredInvokes.Invoke(method, args);
                         }
                         else
                         {
-                            object rr = Invoke(method, args);
+                            call = BeginInvoke(method, args);
                         }
                     }
+                    // A posted call is waited for outside the lock, and no longer once
+                    // StopProcessing defers: the UI thread then waits for this thread, and the
+                    // call runs when it is back in its message loop.
+                    while (call != null && !call.AsyncWaitHandle.WaitOne(10) && !deferInvokes) { }
+                    if (call != null && call.IsCompleted)
+                        EndInvoke(call);
                 }
             }
             catch (ObjectDisposedException)

@@ -112,6 +112,33 @@ namespace DeviceTester.Tests
             }
         }
 
+        [Fact]
+        public void ProcessingStopsWhileTheWorkerWaitsForTheUiThread()
+        {
+            var channel = new PlayedChannel();
+            bool stopped = false;
+            var ui = new System.Threading.Thread(() =>
+            {
+                using (var form = new Form())
+                using (var terminal = new TerminalControl())
+                {
+                    form.Controls.Add(terminal);
+                    form.Show();
+                    terminal.Bind(channel);
+                    // the worker scrolls lines into the history and asks this thread, busy here,
+                    // to update the scroll bar
+                    channel.Play(new StringBuilder().Insert(0, "line\r\n", 30).ToString());
+                    System.Threading.Thread.Sleep(500);
+                    terminal.SetDataProcessingMode(DataProcessingMode.None);
+                    stopped = true;
+                }
+            });
+            ui.IsBackground = true;
+            ui.SetApartmentState(System.Threading.ApartmentState.STA);
+            ui.Start();
+            Assert.True(ui.Join(20000) && stopped);
+        }
+
 
         [Fact]
         public void SshTerminalControlConnectsLogsInAndShowsThePrompt()

@@ -1437,17 +1437,17 @@ namespace Rebex.TerminalEmulation
                 e.Graphics.FillRegion(this.backgroundBrush, clipRegion);
             }
 
+            // The clip region is released after each paint, a margin-only one too, so the next
+            // paint builds a new one.
+            clipRegion.Dispose();
+            clipRegion = null;
+
             if (r2.IsEmpty(g))
                 return;
 
             using (TerminalGraphics m = TerminalGraphics.Create(g, false))
             {
                 RectangleF[] scans = r2.GetRegionScans(identityMatrix);
-                
-                // The clip region is released after each paint, so the next WM_PAINT builds a new
-                // one.
-                clipRegion.Dispose();
-                clipRegion = null;
 
                 for (int i = 0; i < scans.Length; i++)
                     DrawRegion(m, (int)scans[i].X, (int)scans[i].Y, (int)scans[i].Right, (int)scans[i].Bottom);

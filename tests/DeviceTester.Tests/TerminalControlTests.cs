@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Drawing;
 using System.Text;
 using System.Windows.Forms;
 using Rebex.TerminalEmulation;
@@ -53,9 +54,11 @@ namespace DeviceTester.Tests
             }
         }
 
-        /// <summary>Types keys through the control's own key handlers, as a keyboard would.</summary>
+        /// <summary>Types keys through the control's own key handlers, as a keyboard would, and paints as a window would.</summary>
         class TypedTerminal : TerminalControl
         {
+            public void Paint(Graphics g, Rectangle invalid) { OnPaint(new PaintEventArgs(g, invalid)); }
+
             public void Type(Keys key, char? keyChar)
             {
                 OnKeyDown(new KeyEventArgs(key));
@@ -109,6 +112,20 @@ namespace DeviceTester.Tests
                 channel.Sent.Length = 0;
                 terminal.CtrlClick();
                 Assert.Equal("\x1b[M$!!\x1b[M'!!", channel.Sent.ToString());
+            }
+        }
+
+        [Fact]
+        public void PaintAfterAMarginOnlyPaintDrawsTheCells()
+        {
+            using (var terminal = new TypedTerminal())
+            using (var image = new Bitmap(20, 20))
+            using (var g = Graphics.FromImage(image))
+            {
+                // first only the margin, right of the 80 columns, is invalid, then the first cells
+                terminal.Paint(g, new Rectangle(5000, 0, 10, 10));
+                terminal.Paint(g, new Rectangle(0, 0, 10, 10));
+                Assert.Equal(255, image.GetPixel(5, 5).A);
             }
         }
 

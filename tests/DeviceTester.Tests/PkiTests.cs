@@ -177,7 +177,9 @@ namespace DeviceTester.Tests
                 request.Sign(key.GetPrivateKey(), hash);
                 File.WriteAllBytes(Path.Combine(dir, "r.pem"), request.Encode(CertificateFormat.Base64Der));
             }
-            Assert.Contains("CN = name", Openssl("openssl req -verify -noout -subject -in r.pem"));
+            string text = Openssl("openssl req -verify -noout -subject -text -in r.pem");
+            Assert.Contains("CN = name", text);
+            Assert.Contains("Version: 1 (0x0)", text);
         }
 
         [Fact]

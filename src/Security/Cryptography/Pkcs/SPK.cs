@@ -300,7 +300,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 		/// </summary>
 		internal CertificationRequestInfo()
 		{
-			this.version = new Asn1Integer(1);
+			this.version = new Asn1Integer(0);
 		}
 
 		/// <summary>

@@ -1189,13 +1189,13 @@ namespace Rebex.TerminalEmulation
 			int eventCode = 32;
 
 			if (sendsControlStatus)
-				eventCode |= 4;
-			if (sendsShiftStatus)
-				eventCode |= 8;
-			if (sendsMetaStatus)
 				eventCode |= 16;
+			if (sendsShiftStatus)
+				eventCode |= 4;
+			if (sendsMetaStatus)
+				eventCode |= 8;
 
-			// The base code is 32. Control, Shift and Meta add 4, 8 and 16, and motion adds
+			// The base code is 32. Shift, Meta and Control add 4, 8 and 16, and motion adds
 			// another 32. A release uses button value 3.
 			if (sigEventType == MouseEventType.C)
 				eventCode = eventCode + 32;

@@ -108,10 +108,10 @@ namespace DeviceTester.Tests
                 Assert.Equal("l\x03\r", channel.Sent.ToString());
 
                 // the host asked for mouse reports (mode 1000): a Ctrl+click on cell (0, 0) is
-                // reported as a press and a release with the Ctrl bit (4)
+                // reported as a press and a release with the Ctrl bit (16)
                 channel.Sent.Length = 0;
                 terminal.CtrlClick();
-                Assert.Equal("\x1b[M$!!\x1b[M'!!", channel.Sent.ToString());
+                Assert.Equal("\x1b[M0!!\x1b[M3!!", channel.Sent.ToString());
             }
         }
 

@@ -372,10 +372,10 @@ namespace Rebex.TerminalEmulation
 				if (mods > 0)
 					subcodes = ";" + mods;
 
-				// In CommonExtended mode F1-F4 use SS3 P-S with the modifier parameter; F5 and above fall
-				// through to the CSI ~ encoding below.
+				// In CommonExtended mode F1-F4 use SS3 P-S, or CSI 1 with the modifier parameter
+				// before P-S; F5 and above fall through to the CSI ~ encoding below.
 				if (options.FunctionKeysMode == FunctionKeysMode.CommonExtended && key <= ConsoleKey.F4)
-					return Ss3Sequence + (char)((int)'P' + (int)key - (int)ConsoleKey.F1) + subcodes;
+					return (mods > 0 ? CsiSequence + "1" + subcodes : Ss3Sequence) + (char)((int)'P' + (int)key - (int)ConsoleKey.F1);
 			}
 			else if (options.FunctionKeysMode == FunctionKeysMode.Wyse60)
 			{

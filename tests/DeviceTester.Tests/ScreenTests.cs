@@ -82,7 +82,7 @@ namespace DeviceTester.Tests
             var keys = new KeyboardSimulator { TerminalOptions = options };
             Assert.Equal("\x1b[A", Key(keys, ConsoleKey.UpArrow));
             Assert.Equal("\x1bOP", Key(keys, ConsoleKey.F1));
-            Assert.Equal("\x1bOP;2", Key(keys, ConsoleKey.F1, shift: true));
+            Assert.Equal("\x1b[1;2P", Key(keys, ConsoleKey.F1, shift: true));
             Assert.Equal("\x1b[17~", Key(keys, ConsoleKey.F6));
             Assert.Equal("\x03", Key(keys, ConsoleKey.C, 'c', ctrl: true));
             Assert.Equal("\x1bx", Key(keys, ConsoleKey.X, 'x', alt: true));

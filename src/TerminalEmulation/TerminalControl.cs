@@ -1325,6 +1325,13 @@ namespace Rebex.TerminalEmulation
                     this.backgroundBrush.Dispose();
                 this.windowHandle = IntPtr.Zero;
 
+                // stop the timers, which would otherwise keep ticking into the disposed control
+                this.deferredTimer.Dispose();
+                if (this.cursorBlinkTimer != null)
+                    this.cursorBlinkTimer.Dispose();
+                if (this.selectionScrollTimer != null)
+                    this.selectionScrollTimer.Dispose();
+
                 // release remaining resources
                 this.view.WK();
                 this.channelMonitor.DB();

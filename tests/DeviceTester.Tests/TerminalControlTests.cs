@@ -130,6 +130,14 @@ namespace DeviceTester.Tests
         }
 
         [Fact]
+        public void DisposeStopsTheCursorBlinking()
+        {
+            var terminal = new TerminalControl { CursorBlinkingInterval = 500 };
+            terminal.Dispose();
+            Assert.Equal(0, terminal.CursorBlinkingInterval);
+        }
+
+        [Fact]
         public void ProcessingStopsWhileTheWorkerWaitsForTheUiThread()
         {
             var channel = new PlayedChannel();

@@ -127,6 +127,13 @@ namespace DeviceTester.Tests
             var bits = new Asn1BitString();
             BerReader.T(bits, keyUsage.Value);
             Assert.Equal(new object[] { "2.5.29.15", true, (int)(KeyUses.DigitalSignature | KeyUses.KeyEncipherment) }, new object[] { keyUsage.Oid, keyUsage.Critical, (int)bits.Contents[0] });
+            // the same content in two chunks, the first holding only the unused-bits byte
+            var chunked = new Asn1BitString();
+            chunked.UH(Asn1Type.BitString, false, 0);
+            chunked.WH(keyUsage.Value, 2, 1);
+            chunked.WH(keyUsage.Value, 3, keyUsage.Value.Length - 3);
+            chunked.XH();
+            Assert.Equal(new object[] { bits.UnusedBits, bits.Contents }, new object[] { chunked.UnusedBits, chunked.Contents });
             var parsedUsages = new ObjectIdentifierCollection();
             BerReader.T(parsedUsages, ParseExtension(Extension("X509v3 Extended Key Usage")).Value);
             Assert.Equal(usages, new[] { parsedUsages[0].Value, parsedUsages[1].Value });

@@ -66,6 +66,7 @@ namespace Rebex.Security.Cryptography.Pkcs
         public virtual void UH(Asn1Type asn1Type, bool isConstructed, int depth)
         {
             this.buffer = new System.IO.MemoryStream();
+            this.unusedBitsRead = false;
             if (isConstructed)
             {
                 this.collector = new SegmentCollector(this);
@@ -94,9 +95,10 @@ namespace Rebex.Security.Cryptography.Pkcs
         public virtual void WH(byte[] data, int offset, int count)
         {
             // The first contents byte is the unused-bits count, not data. It is taken only from
-            // the first non-empty chunk.
-            if (count > 0 && this.buffer.Length == 0L)
+            // the first non-empty chunk, even when that chunk holds nothing else.
+            if (count > 0 && !this.unusedBitsRead)
             {
+                this.unusedBitsRead = true;
                 this.unusedBits = data[offset];
                 offset++;
                 count--;
@@ -145,6 +147,8 @@ namespace Rebex.Security.Cryptography.Pkcs
         }
 
         private System.IO.MemoryStream buffer;
+
+        private bool unusedBitsRead;
 
         private SegmentCollector collector;
 

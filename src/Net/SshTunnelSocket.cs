@@ -68,9 +68,9 @@ namespace Rebex.Net
         {
             get
             {
-                // Loops until the channel holds buffered bytes. It returns 0 once the channel
-                // leaves Connected or the session can no longer process packets; otherwise it
-                // processes incoming channel traffic and checks again.
+                // Returns at once, as a socket's Available does: 0 once the channel leaves
+                // Connected, the session can no longer process packets, or the channel traffic
+                // that has arrived, processed without waiting for more, holds no bytes.
                 while (true)
                 {
                     int available = _channel.Available;
@@ -83,8 +83,9 @@ namespace Rebex.Net
                     if (!_session.CanProcessPackets)
                         return 0;
 
-                    _channel.EnsureReadable();
                     _channel.ProcessIncoming(false);
+                    if (_channel.Available == 0)
+                        return 0;
                 }
             }
         }

@@ -170,6 +170,8 @@ namespace DeviceTester.Tests
                     {
                         Task<bool> connected = Task.Run(() => socket.Connected);
                         Assert.True(connected.Wait(5000) && connected.Result);
+                        Task<int> available = Task.Run(() => socket.Available);
+                        Assert.True(available.Wait(5000) && available.Result == 0);
                     }
                 }
             }

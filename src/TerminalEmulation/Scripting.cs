@@ -938,7 +938,9 @@ namespace Rebex.TerminalEmulation
 					text = TrimMatch(text, events.First);
 					break;
 				case ScriptEventId.WaitForPrompt:
-					Match m = promptRegex.Match(text);
+					// Matched as the wait matched it: at the end of the last line, so a mask's * or
+					// an earlier copy of the prompt in the output cannot move the cut.
+					Match m = new Regex("(?:" + promptRegex + @")\z", promptRegex.Options).Match(text, text.LastIndexOf('\n') + 1);
 					if (m.Success)
 					{
 						// It may be better to TrimMatch(string text, Match m) separately for better performance.

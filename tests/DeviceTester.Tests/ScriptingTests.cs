@@ -129,6 +129,11 @@ namespace DeviceTester.Tests
                 scripting.Prompt = "mask:me@*$ ";
                 scripting.SendCommand("id");
                 Assert.Equal("out id\r\n", scripting.ReadUntilPrompt());
+
+                // a mask's * could span the output; the prompt is cut from the last line alone
+                scripting.Prompt = "mask:*$ ";
+                scripting.SendCommand("who");
+                Assert.Equal("out who\r\n", scripting.ReadUntilPrompt());
                 Assert.StartsWith("uname", channel.Sent);
             }
         }

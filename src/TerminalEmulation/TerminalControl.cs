@@ -1807,15 +1807,15 @@ namespace Rebex.TerminalEmulation
                         // The click count cycles through the three selection units in turn. For
                         // example, clicks 1, 2, 3 and 4 map to units 0, 1, 2 and 0.
                         selectionUnit = (SelectionUnit)((clickCount - 1) % 3);
-                        // The previous drag's mode is used for this initial point because
-                        // activeSelectionMode is only updated a few lines below.
+                        // This click's mode is used from its initial point on, so a plain click
+                        // after a Block drag selects nothing rather than one cell.
+                        activeSelectionMode = newMode;
                         view.WL(selectionStart, selectionStart, activeSelectionMode, selectionUnit);
                         string current = view.TL();
 
                         if (old != current) OnSelectionChanged(new SelectionChangedEventArgs());
 
                         selecting = true;
-                        activeSelectionMode = newMode;
 
                         // While the drag continues, this timer scrolls the view every 50 ms
                         // whenever the mouse is above or below the control. EndSelection disposes
@@ -3198,7 +3198,11 @@ namespace Rebex.TerminalEmulation
         /// <include file="Help.xml" path='doc/item[@type="method" and @name="ResetSelection"]/*'/>
         public void ResetSelection()
         {
-            SetSelection(0, 0, 0, 0);
+            // An empty Standard selection clears it; an empty Block one would keep cell (0, 0).
+            if (selecting)
+                return;
+            view.WL(Point.Empty, Point.Empty, TextSelectionMode.Standard, SelectionUnit.A);
+            OnSelectionChanged(new SelectionChangedEventArgs());
         }
         #endregion
         #region asynchronous

@@ -67,6 +67,18 @@ namespace DeviceTester.Tests
                 OnKeyUp(new KeyEventArgs(key & ~Keys.Modifiers));
             }
 
+            public void Drag(bool ctrl, Point from, Point to)
+            {
+                if (ctrl)
+                    OnKeyDown(new KeyEventArgs(Keys.ControlKey | Keys.Control));
+                OnMouseDown(new MouseEventArgs(MouseButtons.Left, 1, from.X, from.Y, 0));
+                if (to != from)
+                    OnMouseMove(new MouseEventArgs(MouseButtons.Left, 0, to.X, to.Y, 0));
+                OnMouseUp(new MouseEventArgs(MouseButtons.Left, 1, to.X, to.Y, 0));
+                if (ctrl)
+                    OnKeyUp(new KeyEventArgs(Keys.ControlKey));
+            }
+
             public void CtrlClick()
             {
                 OnKeyDown(new KeyEventArgs(Keys.ControlKey | Keys.Control));
@@ -126,6 +138,30 @@ namespace DeviceTester.Tests
                 terminal.Paint(g, new Rectangle(5000, 0, 10, 10));
                 terminal.Paint(g, new Rectangle(0, 0, 10, 10));
                 Assert.Equal(255, image.GetPixel(5, 5).A);
+            }
+        }
+
+        [Fact]
+        public void PlainClickAfterABlockDragAndResetInBlockModeSelectNothing()
+        {
+            using (var form = new Form())
+            using (var terminal = new TypedTerminal())
+            {
+                form.Controls.Add(terminal);
+                form.Show();
+                terminal.Screen.Write("hello world");
+                Size cell = terminal.CellSize;
+                // Ctrl+drag over the first five cells selects a block; a plain click far off selects nothing
+                terminal.Drag(true, new Point(1, 1), new Point(4 * cell.Width + 1, 1));
+                Assert.Equal("hello", terminal.GetSelectedText());
+                Point far = new Point(8 * cell.Width + 1, 1);
+                terminal.Drag(false, far, far);
+                Assert.Null(terminal.GetSelectedText());
+
+                terminal.SelectionMode = TextSelectionMode.Block;
+                terminal.SetSelection(0, 0, 4, 0);
+                terminal.ResetSelection();
+                Assert.Null(terminal.GetSelectedText());
             }
         }
 

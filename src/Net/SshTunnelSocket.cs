@@ -68,25 +68,10 @@ namespace Rebex.Net
         {
             get
             {
-                // Returns at once, as a socket's Available does: 0 once the channel leaves
-                // Connected, the session can no longer process packets, or the channel traffic
-                // that has arrived, processed without waiting for more, holds no bytes.
-                while (true)
-                {
-                    int available = _channel.Available;
-                    if (available > 0)
-                        return available;
-
-                    if (_channel.State != SshChannelState.Connected)
-                        return 0;
-
-                    if (!_session.CanProcessPackets)
-                        return 0;
-
-                    _channel.ProcessIncoming(false);
-                    if (_channel.Available == 0)
-                        return 0;
-                }
+                // Returns at once, as a socket's Available does: the buffered bytes, or else those
+                // of the channel traffic that has arrived, processed without waiting for more.
+                int available = _channel.Available;
+                return available > 0 ? available : _channel.GetAvailable();
             }
         }
 
